@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Controls
 {

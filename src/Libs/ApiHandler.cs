@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Quavilia.Libs
 {
-    using Newton;
+    using static Newton;
 
     /// <summary>
     /// Talks to the TalviRo API. Two kinds of host serve two different concerns:
@@ -672,9 +672,9 @@ namespace Quavilia.Libs
                 // or password." contains neither word and becomes InvalidCredentials. "link" also
                 // matches inside words such as "unlinked".
                 var outcome = msg.IndexOf("locked", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? LoginOutcome.Locked
+                    ? LoginOutcome.AccountLocked
                     : msg.IndexOf("link", StringComparison.OrdinalIgnoreCase) >= 0
-                        ? LoginOutcome.MissingDiscordLink
+                        ? LoginOutcome.NotLinked
                         : LoginOutcome.InvalidCredentials;
                 return new LoginResult { Outcome = outcome, Message = msg };
             }

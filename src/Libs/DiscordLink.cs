@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Libs
 {

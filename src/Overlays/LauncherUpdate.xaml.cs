@@ -5,7 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 // Pairs with LauncherUpdate.xaml.
 namespace Quavilia.Overlays

@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

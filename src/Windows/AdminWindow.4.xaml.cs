@@ -1,5 +1,5 @@
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

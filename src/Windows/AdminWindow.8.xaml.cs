@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Quavilia.Libs;
-using static Quavilia.Core.GlobalSettings;
 
 namespace Quavilia.Windows;
 

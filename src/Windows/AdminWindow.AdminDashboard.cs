@@ -2,8 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
-using static Quavilia.Core.GlobalSettings;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows;
 

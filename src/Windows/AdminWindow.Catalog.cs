@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {
@@ -409,23 +409,6 @@ namespace Quavilia.Windows
             // IsChecked is bool?; the indeterminate state (null) counts as off.
             _catalogActiveOnly = CBCatalogActiveOnly.IsChecked == true;
             RenderItemList();
-        }
-
-        /// <summary>
-        /// A single marketplace listing projected for the admin list UI. Bundles the source
-        /// item with the pre-formatted display strings so the XAML binding stays declarative.
-        /// </summary>
-        public class ShopCatalogRow
-        {
-            public AdminShopItem Item                  { get; set; }
-            /// <summary>
-            /// MainKey is the game item id and SubKey is the enchant level.
-            /// </summary>
-            public int           MainKey               { get; set; }
-            public int           SubKey                { get; set; }
-            public string        DisplayName           { get; set; }
-            public string        VisibleToggleLabel    { get; set; }
-            public Brush         VisibleToggleForeground { get; set; }
         }
 
         private void RenderItemList()

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

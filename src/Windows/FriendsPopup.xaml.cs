@@ -9,7 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Quavilia.Controls;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

@@ -10,7 +10,7 @@ using System.Net.Http;
 using Newtonsoft.Json.Linq;
 
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

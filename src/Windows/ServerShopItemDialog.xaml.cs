@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Quavilia.Controls;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows
 {

@@ -9,7 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Windows {
     public partial class AdminWindow : Window {
@@ -185,35 +185,5 @@ namespace Quavilia.Windows {
             }
         }
         #endregion
-
-        // Row view-models carry both the raw value and a nicer display form for the columns.
-        public class UserRowView {
-            /// <summary>
-            /// Keeps the source summary so opening a profile can use its AccountId.
-            /// </summary>
-            public AdminUserSummary Inner { get; set; }
-            public string Title { get; set; }
-            public string Sub { get; set; }
-            public string DiscordName { get; set; }
-            public Brush DiscordBrush { get; set; }
-            public string DiscordIdText { get; set; }
-            public Visibility DiscordIdVisibility { get; set; }
-            public string LastLogin { get; set; }
-            public string LastLoginTip { get; set; }
-            public string Joined { get; set; }
-            public string Cash { get; set; }
-
-            // Live launcher presence, not a permanent label - blank when the player isn't around.
-            public string PresenceLabel { get; set; }
-            public string PresenceTone { get; set; }
-            public Brush PresenceBrush { get; set; }
-            public string PresenceTip { get; set; }
-            public Visibility PresenceVisibility { get; set; }
-
-            public string FlagLabel { get; set; }
-            public string FlagTone { get; set; }
-            public Brush FlagBrush { get; set; }
-            public Visibility FlagVisibility { get; set; }
-        }
     }
 }

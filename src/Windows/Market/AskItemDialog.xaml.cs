@@ -1,5 +1,5 @@
 using Quavilia.Libs;
-using Quavilia.Libs.Newton;
+using static Quavilia.Libs.Newton;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;

@@ -1,0 +1,28 @@
+using System.Windows;
+using System.Windows.Input;
+using Quavilia.Libs;
+
+namespace Quavilia
+{
+    /// <summary>
+    /// The main window, which App.xaml starts. Every other window and overlay reaches it through
+    /// Statics.mainWindow, so that is set before anything can call back.
+    /// </summary>
+    public partial class Launcher : Window
+    {
+        public Launcher()
+        {
+            Statics.mainWindow = this;
+            InitializeComponent();
+        }
+
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
+        }
+
+        private void BtnMinimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+        private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+    }
+}
