@@ -30,11 +30,18 @@ namespace Quavilia.Libs
     /// </summary>
     internal static class ApiHandler
     {
-        private const string LauncherInfoUrl = "https://launcherassets.gameportal.example/GetLauncherInfo.json";
+        /// <summary>
+        /// QUAVILIA_API_BASE, read once, points every host below at one other server (a local
+        /// stand-in); unset, the hosts in the code are used. The test channel's files sit under
+        /// /test there.
+        /// </summary>
+        private static readonly string HostOverride = Environment.GetEnvironmentVariable("QUAVILIA_API_BASE")?.TrimEnd('/');
 
-        private const string AuthBase = "https://webapi.gameportal.example";
-        private const string ProdAssetsBase = "https://launcherassets.gameportal.example";
-        private const string TestAssetsBase = "https://testlauncherassets.gameportal.example";
+        private static readonly string LauncherInfoUrl = (HostOverride ?? "https://launcherassets.gameportal.example") + "/GetLauncherInfo.json";
+
+        private static readonly string AuthBase = HostOverride ?? "https://webapi.gameportal.example";
+        private static readonly string ProdAssetsBase = HostOverride ?? "https://launcherassets.gameportal.example";
+        private static readonly string TestAssetsBase = HostOverride != null ? HostOverride + "/test" : "https://testlauncherassets.gameportal.example";
 
         // One client for the launcher's whole life: every call shares the connection
         // pool instead of paying for a new TCP connection and TLS handshake per call.

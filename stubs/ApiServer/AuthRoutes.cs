@@ -1,0 +1,171 @@
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+/// <summary>
+/// /auth: register, sign-in with an e-mailed second factor, reset with the recovery code,
+/// two-factor on, and sign-out. A code "sent by mail" lands in Store.Outbox.
+/// </summary>
+public static class AuthRoutes
+{
+    private sealed class Pending
+    {
+        public Account Account;
+        public string Kind, Code, NewPassword;
+        public int Misses;
+    }
+
+    private static readonly ConcurrentDictionary<string, Pending> Challenges = new();
+    private const int MaxMisses = 5;
+
+    private static string Flat(string code) => new string((code ?? "").Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
+
+    private static string Challenge(Account a, string kind, string newPassword = null)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var code = Store.NewCode(6);
+        Challenges[id] = new Pending { Account = a, Kind = kind, Code = code, NewPassword = newPassword };
+        Store.Outbox[a.UserId] = code;
+        return id;
+    }
+
+    /// <summary>A pending challenge of the right kind, with the code checked; misses count towards a block.</summary>
+    private static (Pending p, bool blocked) Check(string challenge, string kind, string code)
+    {
+        if (challenge == null || !Challenges.TryGetValue(challenge, out var p) || p.Kind != kind) return (null, false);
+        if (p.Code == code) { Challenges.TryRemove(challenge, out _); return (p, false); }
+        if (++p.Misses >= MaxMisses) { Challenges.TryRemove(challenge, out _); return (null, true); }
+        return (null, false);
+    }
+
+    private static JsonObject SignedIn(Account a, string deviceToken = null) => new()
+    {
+        ["authenticated"] = true,
+        ["token"] = Store.IssueToken(a).ToString("N"),
+        ["tokenExpiresAt"] = DateTime.UtcNow.AddDays(7),
+        ["user"] = a.ToJson(),
+        ["hasRecoveryCode"] = a.RecoveryCode != null,
+        ["deviceToken"] = deviceToken,
+    };
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/_standin/outbox/{userId}", (string userId) =>
+            Store.Outbox.TryGetValue(userId, out var code) ? Results.Text(code) : Results.NotFound());
+
+        app.MapPost("/auth/register", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            string user = b.Str("Username")?.Trim(), pass = b.Str("Password"), email = b.Str("Email")?.Trim();
+            if (string.IsNullOrEmpty(user) || user.Length < 3 || !user.All(char.IsLetterOrDigit))
+                return Results.Json(new { success = false, message = "Pick a username of 3 or more letters and digits.", field = "username" });
+            if (string.IsNullOrEmpty(pass) || pass.Length < 6)
+                return Results.Json(new { success = false, message = "The password needs at least 6 characters.", field = "password" });
+            if (string.IsNullOrEmpty(email) || !email.Contains('@'))
+                return Results.Json(new { success = false, message = "Enter a valid e-mail address.", field = "email" });
+            var a = new Account { UserId = user, Nickname = user, Email = email, Password = pass, RecoveryCode = Flat(Store.NewRecoveryCode()) };
+            lock (Store.Gate)
+            {
+                if (Store.Accounts.ContainsKey(user))
+                    return Results.Json(new { success = false, message = "That username is taken.", field = "username" });
+                Store.Accounts[user] = a;
+            }
+            return Results.Json(new { success = true, accountId = a.AccountId, userId = a.UserId, recoveryCode = a.RecoveryCode, message = "Account created." });
+        });
+
+        app.MapPost("/auth/login", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Store.Find(b.Str("Username"));
+            if (a == null || a.Password != b.Str("Password"))
+                return Results.Json(new { authenticated = false, message = "Invalid username or password." }, statusCode: 401);
+            if (a.TwoFactor && !a.DeviceTokens.Contains(b.Str("DeviceToken") ?? ""))
+                return Results.Json(new { authenticated = false, twoFactorRequired = true, challenge = Challenge(a, "login"), message = "We sent a code to your e-mail." });
+            return Results.Json(SignedIn(a));
+        });
+
+        app.MapPost("/auth/login/verify", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var (p, blocked) = Check(b.Str("Challenge"), "login", b.Str("Code"));
+            if (blocked) return Results.Json(new { authenticated = false, twoFactorBlocked = true, message = "Too many wrong codes. Sign in again." });
+            if (p == null) return Results.Json(new { authenticated = false, twoFactorRequired = true, challenge = b.Str("Challenge"), message = "That code isn't right." });
+            string device = null;
+            if (b["RememberDevice"]?.GetValue<bool>() == true) lock (Store.Gate) p.Account.DeviceTokens.Add(device = Guid.NewGuid().ToString("N"));
+            return Results.Json(SignedIn(p.Account, device));
+        });
+
+        app.MapPost("/auth/login/resend", async (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "login"));
+        app.MapPost("/auth/reset-password/resend", async (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "reset"));
+
+        app.MapPost("/auth/logout", (HttpContext ctx) =>
+        {
+            var header = ctx.Request.Headers.Authorization.ToString();
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            Store.Tokens.TryRemove(Guid.Parse(header.Substring(7).Trim()), out _);
+            return Store.Ok();
+        });
+
+        app.MapPost("/auth/reset-password", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Store.Find(b.Str("Username"));
+            if (a == null || a.RecoveryCode != Flat(b.Str("RecoveryCode")))
+                return Results.Json(new { success = false, message = "That username and recovery code don't match." });
+            if (string.IsNullOrEmpty(b.Str("NewPassword")) || b.Str("NewPassword").Length < 6)
+                return Results.Json(new { success = false, message = "The password needs at least 6 characters." });
+            if (a.TwoFactor)
+                return Results.Json(new { success = false, twoFactorRequired = true, challenge = Challenge(a, "reset", b.Str("NewPassword")), message = "We sent a code to your e-mail." });
+            return Reset(a, b.Str("NewPassword"));
+        });
+
+        app.MapPost("/auth/reset-password/verify", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var (p, blocked) = Check(b.Str("Challenge"), "reset", b.Str("Code"));
+            if (blocked) return Results.Json(new { success = false, twoFactorBlocked = true, message = "Too many wrong codes. Start again." });
+            if (p == null) return Results.Json(new { success = false, twoFactorRequired = true, challenge = b.Str("Challenge"), message = "That code isn't right." });
+            return Reset(p.Account, p.NewPassword);
+        });
+
+        app.MapPost("/auth/2fa/enable/start", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            if (a.Password != b.Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
+            if (a.TwoFactor) return Store.Fail("Two-factor is already on.");
+            return Results.Json(new { success = true, challenge = Challenge(a, "enable"), message = "We sent a code to your e-mail." });
+        });
+
+        app.MapPost("/auth/2fa/enable/confirm", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            var (p, blocked) = Check(b.Str("Challenge"), "enable", b.Str("Code"));
+            if (p == null || p.Account != a) return Results.Json(new { success = false, canRetry = !blocked, message = "That code isn't right." });
+            string device = Guid.NewGuid().ToString("N");
+            lock (Store.Gate) { a.TwoFactor = true; a.DeviceTokens.Add(device); }
+            return Results.Json(new { success = true, deviceToken = device, message = "Two-factor is on." });
+        });
+    }
+
+    private static IResult Resend(JsonObject b, string kind)
+    {
+        var id = b.Str("Challenge");
+        if (id == null || !Challenges.TryGetValue(id, out var p) || p.Kind != kind) return Store.Fail("That sign-in has expired. Start again.");
+        p.Code = Store.NewCode(6);
+        Store.Outbox[p.Account.UserId] = p.Code;
+        return Results.Json(new { success = true, challenge = id, message = "We sent a new code." });
+    }
+
+    private static IResult Reset(Account a, string newPassword)
+    {
+        string code;
+        lock (Store.Gate) { a.Password = newPassword; a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); }
+        foreach (var t in Store.Tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) Store.Tokens.TryRemove(t, out _);
+        return Results.Json(new { success = true, recoveryCode = code, message = "Your password was changed." });
+    }
+}

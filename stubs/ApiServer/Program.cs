@@ -1,0 +1,21 @@
+// Stand-in for the game's web API and file hosts, which this project can't have. It is not the
+// game's server: a plain in-memory replacement that answers the launcher's ApiHandler on the same
+// paths, verbs and JSON shapes, doing the obvious work for each route, so the launcher's jobs can
+// run and be tested here. Start it on loopback, e.g.
+//   dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:5080
+// and point the launcher at it with QUAVILIA_API_BASE=http://127.0.0.1:5080.
+//
+// Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
+// the stand-in's own: they play the mail a real server would send (sign-in codes), and nothing in
+// the launcher calls them.
+using ApiServer;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
+
+app.MapGet("/_standin/health", () => "ok");
+AuthRoutes.Map(app);
+FileRoutes.Map(app);
+
+app.Run();
