@@ -5,6 +5,9 @@
 //   dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:5080
 // and point the launcher at it with QUAVILIA_API_BASE=http://127.0.0.1:5080.
 //
+// STANDIN_ADMIN=user:password makes one account with full admin rights (privilege 5) at start, the
+// way a real server's operators would; the tests sign in with it.
+//
 // Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
 // the stand-in's own: they play the mail a real server would send (sign-in codes), and nothing in
 // the launcher calls them.
@@ -15,6 +18,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 
 app.MapGet("/_standin/health", () => "ok");
+Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
 

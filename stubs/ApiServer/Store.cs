@@ -33,6 +33,13 @@ public static class Store
     /// <summary>Codes "mailed" to an account, newest last; /_standin/outbox reads them.</summary>
     public static readonly ConcurrentDictionary<string, string> Outbox = new(StringComparer.OrdinalIgnoreCase);
 
+    public static void SeedAdmin(string userAndPassword)
+    {
+        var parts = userAndPassword?.Split(':', 2);
+        if (parts?.Length != 2) return;
+        lock (Gate) Accounts[parts[0]] = new Account { UserId = parts[0], Nickname = parts[0], Email = parts[0] + "@standin.local", Password = parts[1], Privilege = 5 };
+    }
+
     public static Account Find(string userId)
     {
         lock (Gate) return userId != null && Accounts.TryGetValue(userId, out var a) ? a : null;
