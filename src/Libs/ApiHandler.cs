@@ -675,7 +675,7 @@ namespace Quavilia.Libs
             {
                 var msg = parsed?.Message ?? "Invalid username or password.";
                 // The outcome is picked from the message text, and "locked" is tested before
-                // "link". "Account locked; link Discord" is Locked. The default "Invalid username
+                // "link". "Account locked; link Discord" is AccountLocked. The default "Invalid username
                 // or password." contains neither word and becomes InvalidCredentials. "link" also
                 // matches inside words such as "unlinked".
                 var outcome = msg.IndexOf("locked", StringComparison.OrdinalIgnoreCase) >= 0

@@ -28,15 +28,15 @@ namespace Quavilia.Windows
         /// </summary>
         public bool Remember => ChkRemember.Visibility == Visibility.Visible && ChkRemember.IsChecked == true;
 
-        public TwoFactorCodeDialog(string title, string body, bool offerRemember, Func<string, bool, Task<Outcome>> submit, Func<Task<(bool queued, string message)>> resend)
+        public TwoFactorCodeDialog(string title, string intro, bool rememberDevice, Func<string, bool, Task<Outcome>> verify, Func<Task<(bool queued, string message)>> resend)
         {
             InitializeComponent();
-            _submit = submit;
+            _submit = verify;
             _resend = resend;
             TBTitle.Text = (title ?? "Sign-in code").ToUpperInvariant();
-            TBBody.Text = body ?? "";
+            TBBody.Text = intro ?? "";
             ChkRemember.Content = "Remember this PC";
-            ChkRemember.Visibility = offerRemember ? Visibility.Visible : Visibility.Collapsed;
+            ChkRemember.Visibility = rememberDevice ? Visibility.Visible : Visibility.Collapsed;
             Loaded += (_, __) => TBCode.Focus();
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -25,6 +26,95 @@ namespace Quavilia.Tests
             Assert.Equal(LoginOutcome.Success, ok.Outcome);
             Assert.Equal(userId, ok.User.UserId);
             Assert.False(string.IsNullOrEmpty(ok.Token));
+        }
+
+        [Fact]
+        public async Task TwoFactorAccountSignsInWithTheMailedCode()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
+            Assert.True(start.Success, start.Message);
+            var on = await ApiHandler.TwoFactorEnableConfirmAsync(start.Challenge, await StandIn.OutboxAsync(userId));
+            Assert.True(on.Success, on.Message);
+
+            var first = await ApiHandler.LoginAsync(userId, "pass-123");
+            Assert.Equal(LoginOutcome.TwoFactorRequired, first.Outcome);
+            string code = await StandIn.OutboxAsync(userId);
+
+            var miss = await ApiHandler.VerifyLoginAsync(first.Challenge, code == "000000" ? "111111" : "000000", false);
+            Assert.Equal(LoginOutcome.TwoFactorRequired, miss.Outcome);
+
+            var done = await ApiHandler.VerifyLoginAsync(first.Challenge, code, rememberDevice: true);
+            Assert.Equal(LoginOutcome.Success, done.Outcome);
+            Assert.False(string.IsNullOrEmpty(done.DeviceToken));
+        }
+
+        [Fact]
+        public async Task ResetPasswordWithTheRecoveryCode()
+        {
+            string userId = StandIn.NewUserId();
+            var reg = await ApiHandler.RegisterAsync(userId, "pass-123", userId + "@example.test", "2000-01-01");
+
+            var bad = await ApiHandler.ResetPasswordAsync(userId, "AAAA-BBBB-CCCC-DDDD", "pass-456");
+            Assert.False(bad.Success);
+
+            // Typed lower-case and without dashes: Normalize makes it the code the server issued.
+            var reset = await ApiHandler.ResetPasswordAsync(userId, reg.RecoveryCode.Replace("-", "").ToLowerInvariant(), "pass-456");
+            Assert.True(reset.Success, reset.Message);
+            Assert.NotEqual(reg.RecoveryCode, reset.RecoveryCode);
+
+            Assert.Equal(LoginOutcome.InvalidCredentials, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-456")).Outcome);
+        }
+
+        [Fact]
+        public async Task SignOutEndsTheServerSession()
+        {
+            await StandIn.NewSignedInUserAsync();
+            Assert.NotNull(await ApiHandler.TwoFactorEnableStartAsync("pass-123"));
+
+            await ApiHandler.LogoutAsync();
+            Session.Current.SignOut();
+
+            Assert.False(Session.Current.IsLoggedIn);
+            Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-123"));
+        }
+
+        [Fact]
+        public async Task RejectedBearerRaisesSessionExpiredOncePerSignIn()
+        {
+            string userId = StandIn.NewUserId();
+            var reg = await ApiHandler.RegisterAsync(userId, "pass-123", userId + "@example.test", "2000-01-01");
+            await StandIn.SignInAsync(userId);
+            int raised = 0;
+            Action onExpired = () => raised++;
+            ApiHandler.SessionExpired += onExpired;
+            try
+            {
+                // A password reset elsewhere ends every session of the account.
+                Assert.True((await ApiHandler.ResetPasswordAsync(userId, reg.RecoveryCode, "pass-456")).Success);
+                Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-456"));
+                Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-456"));
+                Assert.Equal(1, raised);
+
+                // An account switch's own sign-out is not an expiry.
+                await StandIn.SignInAsync(userId, "pass-456");
+                ApiHandler.LoggingOutForSwitch = true;
+                await ApiHandler.LogoutAsync();
+                Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-456"));
+                ApiHandler.LoggingOutForSwitch = false;
+                Assert.Equal(1, raised);
+
+                // A fresh sign-in re-arms it.
+                Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-456"));
+                Assert.Equal(2, raised);
+            }
+            finally
+            {
+                ApiHandler.SessionExpired -= onExpired;
+                ApiHandler.LoggingOutForSwitch = false;
+                Session.Current.SignOut();
+            }
         }
     }
 }
