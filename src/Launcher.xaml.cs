@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using Quavilia.Libs;
+using Quavilia.Windows;
 
 namespace Quavilia
 {
@@ -24,5 +25,13 @@ namespace Quavilia
         private void BtnMinimize_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        // Community windows: vote, news (patch notes) and boss alerts.
+        private void BtnVote_Click(object sender, RoutedEventArgs e) => new VoteWindow { Owner = this }.ShowDialog();
+
+        private void BtnNews_Click(object sender, RoutedEventArgs e) => new PatchNotesWindow { Owner = this }.ShowDialog();
+
+        /// <summary>Boss alert subscriptions; Settings' "Configure boss alerts" closes itself and lands here.</summary>
+        public void OpenBossAlerts() => new BossAlertsWindow { Owner = this }.ShowDialog();
     }
 }
