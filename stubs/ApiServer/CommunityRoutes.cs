@@ -1,0 +1,227 @@
+namespace ApiServer;
+
+/// <summary>
+/// Top-up packages, vote sites and their outcomes, leaderboards, the boss schedule with each
+/// account's alerts, and patch notes. What the real server has from its config, its admins or the
+/// game's database (packages, vote sites, patch notes, the boss timetable, the game's kill records)
+/// starts here with a few entries, the way a server starts with its config. POST
+/// /_standin/vote/{site}/{userId} plays a vote site confirming a player's vote.
+/// </summary>
+public static class CommunityRoutes
+{
+    public sealed record TopupPackage(int Id, string Name, int Cash, int CashBonus, decimal PriceUsd);
+
+    public static readonly List<TopupPackage> Packages = new()
+    {
+        new(1, "Starter", 500, 0, 4.99m), new(2, "Adventurer", 1000, 100, 9.99m), new(3, "Hero", 2500, 400, 24.99m),
+    };
+
+    /// <summary>A vote site as an admin sets it up; the player's vote address carries their user id in TokenParam.</summary>
+    public sealed class VoteSite
+    {
+        public string Key, Name, VoteUrl, TokenParam = "user";
+        public bool Enabled = true;
+        public int CooldownHours, RewardCash;
+        public long RewardItemKey, RewardItemCount;
+    }
+
+    public static readonly List<VoteSite> VoteSites = new()
+    {
+        new() { Key = "toplist", Name = "Top List", VoteUrl = "https://toplist.example/vote/quavilia", CooldownHours = 12, RewardCash = 20 },
+        new() { Key = "arena", Name = "Arena Top 100", VoteUrl = "https://arena-top100.example/in/quavilia", CooldownHours = 24, RewardCash = 30 },
+    };
+
+    /// <summary>One account's record on one site.</summary>
+    private sealed class Vote { public DateTime? LastRewardAt, LastOutcomeAt; public string LastOutcome, LastOutcomeText; }
+    private static readonly Dictionary<(Guid, string), Vote> Votes = new();
+
+    /// <summary>One slot of the boss timetable; Weekday counts from Sunday (0), times are UTC.</summary>
+    public sealed record BossSlot(int EventNo, string EventName, int BossCharacterKey, byte Weekday, byte StartHour, byte StartMinute, int DurationMinutes);
+
+    public static readonly List<BossSlot> BossSchedule = new()
+    {
+        new(1, "Northern Ridge", 23001, 1, 19, 0, 30), new(2, "Northern Ridge", 23001, 4, 19, 0, 30),
+        new(3, "Sunken Temple", 23002, 2, 21, 30, 45), new(4, "Ashen Field", 23003, 6, 15, 0, 60),
+    };
+
+    /// <summary>Per account: boss key → (lead minutes, subscribed at).</summary>
+    private static readonly Dictionary<Guid, Dictionary<int, (int Lead, DateTime At)>> BossAlerts = new();
+
+    public sealed class PatchNote
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Version, Title, Summary, Body, Tags;
+        public DateTime PublishedAt;
+        public bool IsPublished = true, Pinned;
+    }
+
+    public static readonly List<PatchNote> PatchNotes = new()
+    {
+        new() { Version = "v1.2", Title = "Sunken Temple", Summary = "A new world boss and fishing changes.", Body = "The Sunken Temple boss now spawns on Tuesdays. Fishing rewards were raised.", Tags = "Content,Balance", PublishedAt = DateTime.UtcNow.AddDays(-3) },
+        new() { Version = "v1.1", Title = "Launcher update", Summary = "Boss alerts and vote rewards.", Body = "Boss alerts and vote rewards arrive in the launcher.", Tags = "Major", PublishedAt = DateTime.UtcNow.AddDays(-20) },
+    };
+
+    /// <summary>What the game records and the leaderboards add up: a character's points in a category at a time.</summary>
+    private sealed record GameRecord(string Family, string Character, int ClassType, string Guild, string Cat, long Value, DateTime At);
+
+    private static readonly List<GameRecord> Records = new()
+    {
+        new("Valen", "Aria", 1, "Dawn", "kills", 40, DateTime.UtcNow.AddDays(-40)),
+        new("Valen", "Aria", 1, "Dawn", "kills", 5, DateTime.UtcNow.AddDays(-2)),
+        new("Morrow", "Kest", 4, "Dawn", "kills", 12, DateTime.UtcNow.AddHours(-3)),
+        new("Ibsen", "Tove", 2, null, "kills", 9, DateTime.UtcNow.AddDays(-10)),
+    };
+
+    private static DateTime NextSpawn(BossSlot s, DateTime now)
+    {
+        var at = now.Date.AddDays(((s.Weekday - (int)now.DayOfWeek) + 7) % 7).AddHours(s.StartHour).AddMinutes(s.StartMinute);
+        return at <= now ? at.AddDays(7) : at;
+    }
+
+    private static DateTime PeriodStart(string period, DateTime now) => period switch
+    {
+        "today" => now.Date,
+        "week" => now.AddDays(-7),
+        "month" => now.AddDays(-30),
+        _ => DateTime.MinValue,
+    };
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/topup/packages", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized()
+            : Results.Json(Packages.Select(p => new { id = p.Id, name = p.Name, cash = p.Cash, cashBonus = p.CashBonus, priceUsd = p.PriceUsd })));
+
+        app.MapGet("/vote/sites", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    success = true, canVote = true, message = (string)null,
+                    sites = VoteSites.Where(s => s.Enabled).Select(s =>
+                    {
+                        Votes.TryGetValue((a.AccountId, s.Key), out var v);
+                        var next = v?.LastRewardAt?.AddHours(s.CooldownHours);
+                        return new
+                        {
+                            key = s.Key, name = s.Name, url = $"{s.VoteUrl}?{s.TokenParam}={Uri.EscapeDataString(a.UserId)}",
+                            cooldownHours = s.CooldownHours, rewardCash = s.RewardCash, rewardItemKey = s.RewardItemKey, rewardItemCount = s.RewardItemCount,
+                            lastRewardAt = v?.LastRewardAt, nextVoteAt = next, waitSeconds = next > now ? (int)(next.Value - now).TotalSeconds : 0,
+                            lastOutcome = v?.LastOutcome, lastOutcomeAt = v?.LastOutcomeAt, lastOutcomeText = v?.LastOutcomeText,
+                        };
+                    }).ToList(),
+                });
+        });
+
+        // The vote site's confirmation: a reward once per cooldown, anything sooner earns nothing.
+        app.MapPost("/_standin/vote/{site}/{userId}", (string site, string userId) =>
+        {
+            var a = Store.Find(userId);
+            var s = VoteSites.FirstOrDefault(x => x.Key == site);
+            if (a == null || s == null) return Results.NotFound();
+            var now = DateTime.UtcNow;
+            lock (Store.Gate)
+            {
+                if (!Votes.TryGetValue((a.AccountId, s.Key), out var v)) Votes[(a.AccountId, s.Key)] = v = new Vote();
+                if (v.LastRewardAt is DateTime last && now < last.AddHours(s.CooldownHours))
+                    (v.LastOutcome, v.LastOutcomeText) = ("TooSoon", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
+                else
+                {
+                    a.CashBalance += s.RewardCash;
+                    v.LastRewardAt = now;
+                    (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
+                }
+                v.LastOutcomeAt = now;
+                return Results.Text(v.LastOutcome);
+            }
+        });
+
+        app.MapGet("/leaderboard", (HttpContext ctx, string cat, string period, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            var from = PeriodStart(period, now);
+            var ranked = Records.Where(r => r.Cat == cat && r.At >= from)
+                .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
+                .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
+                .OrderByDescending(x => x.Value).ToList();
+            return Results.Json(new
+            {
+                total = ranked.Count, updatedAt = now, myRank = (object)null, warmingUp = false,
+                rows = ranked.Take(limit ?? 20).Select((x, i) => new
+                {
+                    rank = i + 1, name = x.Key.Family, character = x.Key.Character, classType = x.Key.ClassType,
+                    guild = x.Key.Guild, online = false, value = x.Value, trend = 0,
+                }),
+            });
+        });
+
+        app.MapGet("/boss/schedule", (HttpContext ctx) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            return Results.Json(BossSchedule.Select(s => new
+            {
+                eventNo = s.EventNo, eventName = s.EventName, bossCharacterKey = s.BossCharacterKey, weekday = s.Weekday,
+                startHour = s.StartHour, startMinute = s.StartMinute, durationMinutes = s.DurationMinutes, nextSpawnUtc = NextSpawn(s, now),
+            }));
+        });
+
+        app.MapGet("/boss/alerts", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(BossAlerts.TryGetValue(a.AccountId, out var subs)
+                    ? subs.Select(kv => new { bossCharacterKey = kv.Key, leadTimeMinutes = kv.Value.Lead, subscribedAt = kv.Value.At }).ToList()
+                    : new());
+        });
+
+        app.MapPost("/boss/alerts", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            if (!int.TryParse(b.Str("BossCharacterKey"), out var key) || BossSchedule.All(s => s.BossCharacterKey != key))
+                return Store.Fail("There is no such boss on the schedule.");
+            if (!int.TryParse(b.Str("LeadMinutes"), out var lead) || lead <= 0) return Store.Fail("Pick how many minutes before the spawn to be told.");
+            lock (Store.Gate)
+            {
+                if (!BossAlerts.TryGetValue(a.AccountId, out var subs)) BossAlerts[a.AccountId] = subs = new();
+                subs[key] = (lead, subs.TryGetValue(key, out var old) ? old.At : DateTime.UtcNow);
+            }
+            return Store.Ok("Alert saved.");
+        });
+
+        app.MapDelete("/boss/alerts/{key:int}", (HttpContext ctx, int key) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                if (BossAlerts.TryGetValue(a.AccountId, out var subs)) subs.Remove(key);
+            return Store.Ok("Alert removed.");
+        });
+
+        app.MapGet("/patchnotes", (HttpContext ctx, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate)
+            {
+                var notes = PatchNotes.Where(n => n.IsPublished).OrderByDescending(n => n.Pinned).ThenByDescending(n => n.PublishedAt).Take(limit ?? 20).ToList();
+                return Results.Json(new
+                {
+                    source = "api",
+                    lastUpdated = notes.Count == 0 ? null : notes.Max(n => n.PublishedAt).ToString("o"),
+                    notes = notes.Select(n => new
+                    {
+                        id = n.Id.ToString(), version = n.Version, title = n.Title, date = n.PublishedAt.ToString("yyyy-MM-dd"),
+                        tags = (n.Tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                        summary = n.Summary, body = n.Body,
+                    }),
+                });
+            }
+        });
+    }
+}

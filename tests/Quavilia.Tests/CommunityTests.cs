@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>
+    /// The top-up, vote, leaderboard, boss-alert and patch-notes windows' calls, as the windows make
+    /// them. The packages, vote sites, boss timetable, game records and notes are the stand-in's own
+    /// starting data.
+    /// </summary>
+    public class CommunityTests
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        [Fact]
+        public async Task TopupPackagesAreListed()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var packages = await ApiHandler.GetTopupPackagesAsync();
+            Assert.NotEmpty(packages);
+            Assert.All(packages, p => Assert.True(p.Cash > 0 && p.PriceUsd > 0 && !string.IsNullOrEmpty(p.Name)));
+        }
+
+        [Fact]
+        public async Task VoteSitesAreListedAndAVotesOutcomeIsPickedUp()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var before = await ApiHandler.VoteSitesAsync();
+            Assert.True(before.CanVote);
+            var site = before.Sites.First();
+            Assert.True(Uri.TryCreate(site.Url, UriKind.Absolute, out _));
+            Assert.Equal(0, site.WaitSeconds);
+            Assert.Null(site.LastOutcomeAt);
+
+            // The vote site confirms the vote to the server; the next poll carries the outcome.
+            (await Http.PostAsync(StandIn.Base + "/_standin/vote/" + site.Key + "/" + userId, null)).EnsureSuccessStatusCode();
+            var after = (await ApiHandler.VoteSitesAsync()).Sites.Single(s => s.Key == site.Key);
+            Assert.Equal("Rewarded", after.LastOutcome);
+            Assert.NotNull(after.LastOutcomeAt);
+            Assert.False(string.IsNullOrEmpty(after.LastOutcomeText));
+            Assert.InRange(after.WaitSeconds, 1, site.CooldownHours * 3600);
+        }
+
+        [Fact]
+        public async Task LeaderboardForACategoryAndPeriod()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var alltime = await ApiHandler.GetLeaderboardAsync("kills", "alltime", 2);
+            var week = await ApiHandler.GetLeaderboardAsync("kills", "week");
+
+            Assert.Equal(2, alltime.Rows.Count);
+            Assert.True(alltime.Total > alltime.Rows.Count);
+            Assert.Equal(new[] { 1, 2 }, alltime.Rows.Select(r => r.Rank));
+            Assert.True(alltime.Rows[0].Value >= alltime.Rows[1].Value);
+            Assert.True(week.Total < alltime.Total);
+        }
+
+        [Fact]
+        public async Task BossScheduleWithSubscribeLeadChangeAndUnsubscribe()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var schedule = await ApiHandler.GetBossScheduleAsync();
+            Assert.NotEmpty(schedule);
+            Assert.All(schedule, r => Assert.True(r.NextSpawnUtc > DateTime.UtcNow));
+            int boss = schedule[0].BossCharacterKey;
+            Assert.Empty(await ApiHandler.GetBossAlertsAsync());
+
+            Assert.True(await ApiHandler.SubscribeBossAsync(boss, 15));
+            Assert.Equal(15, (await ApiHandler.GetBossAlertsAsync()).Single(a => a.BossCharacterKey == boss).LeadTimeMinutes);
+
+            // A new lead re-subscribes the same boss.
+            Assert.True(await ApiHandler.SubscribeBossAsync(boss, 30));
+            Assert.Equal(30, (await ApiHandler.GetBossAlertsAsync()).Single().LeadTimeMinutes);
+
+            // A refusal comes back as false, which the window reverts on.
+            Assert.False(await ApiHandler.SubscribeBossAsync(-1, 15));
+
+            Assert.True(await ApiHandler.UnsubscribeBossAsync(boss));
+            Assert.Empty(await ApiHandler.GetBossAlertsAsync());
+        }
+
+        [Fact]
+        public async Task PatchNotesAreListedAndNeverBlank()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var notes = await ApiHandler.GetPatchNotesAsync();
+            Assert.NotEmpty(notes);
+            Assert.DoesNotContain(notes, n => n.Id == "offline");
+            Assert.All(notes, n => Assert.False(string.IsNullOrEmpty(n.Title) || string.IsNullOrEmpty(n.Body)));
+
+            // Unreadable (here: signed out), the list holds the one placeholder note.
+            Session.Current.SignOut();
+            Assert.Equal("offline", (await ApiHandler.GetPatchNotesAsync()).Single().Id);
+        }
+    }
+}
