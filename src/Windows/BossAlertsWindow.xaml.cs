@@ -158,7 +158,8 @@ namespace Quavilia.Windows
                 // makes ToDictionary throw, and the catch below then leaves the list empty.
                 var subMap = subs.ToDictionary(s => s.BossCharacterKey, s => s.LeadTimeMinutes);
 
-                // Keep only rows that pass the real-boss heuristic.
+                // Keep only rows that pass the real-boss heuristic, which knows only loaded names.
+                await BossNames.EnsureLoadedAsync();
                 sched = sched.Where(r =>
                     BossNames.IsLikelyRealBoss(r.BossCharacterKey))
                     .ToList();
