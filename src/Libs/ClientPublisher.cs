@@ -471,7 +471,7 @@ namespace Quavilia.Libs
             return orphans;
         }
 
-        private static bool IsClientKey(string key)
+        internal static bool IsClientKey(string key)
         {
             int slash = key.IndexOf('/');
             // Only the first segment is checked. "Paz/x/y.paz" belongs to "Paz", and a key with no
