@@ -75,7 +75,7 @@ public partial class GifPickerDialog : Window
 
     private void BtnPick_Click(object sender, RoutedEventArgs e)
     {
-        // Each tile's Tag is bound to its result's Url in the item template.
+        // Each tile's Tag is bound to its result's FullUrl in the item template.
         string url = (sender as System.Windows.FrameworkElement)?.Tag as string;
         if (url == null) return;
         PickedUrl = url;

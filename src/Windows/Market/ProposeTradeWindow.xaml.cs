@@ -234,8 +234,8 @@ namespace Quavilia.Windows.Market
             BitmapSource icon = LauncherAssets.GetIcon(walletRow.MainKey);
             // The default is 1 when more than one is held, otherwise the whole count. Rows reach
             // here only from the filtered list, which drops zero counts.
-            var dlg = new QuantityDialog(display, icon, maxQty, defaultQty: maxQty > 1 ? 1L : maxQty,
-                                         title: "Add to offer") { Owner = this };
+            var dlg = new QuantityDialog(display, icon, maxQty, initial: maxQty > 1 ? 1L : maxQty,
+                                         saveButtonText: "Add to offer") { Owner = this };
             if (dlg.ShowDialog() != true) return;
             long q = dlg.SelectedQuantity;
             if (q <= 0) return;

@@ -38,7 +38,7 @@ namespace Quavilia.Windows.Market
         // Primary CTA icon kind ("plus", "minus", "coin", "spark", "cart", "check") lets
         // the dialog reflect its action without forcing the literal label.
         public QuantityDialog(string itemName, BitmapSource icon, long available, long initial,
-                              string saveButtonText, int subKey, string context, string saveButtonIcon)
+                              string saveButtonText, int subKey, string context = null, string saveButtonIcon = null)
         {
             InitializeComponent();
 
