@@ -44,6 +44,11 @@ namespace Quavilia
 
         private void BtnNews_Click(object sender, RoutedEventArgs e) => new PatchNotesWindow { Owner = this }.ShowDialog();
 
+        private void BtnLeaderboard_Click(object sender, RoutedEventArgs e) => new LeaderboardWindow { Owner = this }.ShowDialog();
+
+        /// <summary>Opens the friends popup, or closes it when it is open.</summary>
+        private void BtnFriends_Click(object sender, RoutedEventArgs e) => FriendsPopup.Toggle(this);
+
         /// <summary>Boss alert subscriptions; Settings' "Configure boss alerts" closes itself and lands here.</summary>
         public void OpenBossAlerts() => new BossAlertsWindow { Owner = this }.ShowDialog();
 
