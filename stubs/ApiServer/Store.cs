@@ -61,13 +61,25 @@ public static class Store
         return string.Join("-", Enumerable.Range(0, 4).Select(i => new string(chars, i * 4, 4)));
     }
 
-    /// <summary>The signed-in account for the request's bearer, or null (the caller answers 401).</summary>
+    /// <summary>
+    /// The signed-in account for the request's bearer, or null (the caller answers 401). Every call
+    /// with a bearer is the launcher calling in, which keeps the account's presence fresh.
+    /// </summary>
     public static Account Caller(HttpContext ctx)
     {
         var header = ctx.Request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
-        return Guid.TryParse(header.Substring(7).Trim(), out var token) && Tokens.TryGetValue(token, out var a) ? a : null;
+        if (!Guid.TryParse(header.Substring(7).Trim(), out var token) || !Tokens.TryGetValue(token, out var a)) return null;
+        LastSeen[a.AccountId] = DateTime.UtcNow;
+        return a;
     }
+
+    /// <summary>When each account's launcher last called in with a bearer.</summary>
+    public static readonly ConcurrentDictionary<Guid, DateTime> LastSeen = new();
+
+    /// <summary>Online: still signed in, and its launcher called in within the admin online list's 90 seconds.</summary>
+    public static bool Online(Account a)
+        => LastSeen.TryGetValue(a.AccountId, out var at) && DateTime.UtcNow - at < TimeSpan.FromSeconds(90) && Tokens.Values.Contains(a);
 
     public static Guid IssueToken(Account a)
     {
