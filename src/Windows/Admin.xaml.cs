@@ -54,20 +54,19 @@ namespace Quavilia.Windows
                 var lv = MakeTable(p, RowsHeight(p.Count), ("When", "When", 140), ("Item", "Item", 360), ("Qty", "Qty", 80), ("Price", "Price", 120), ("Status", "Status", 200));
                 SPUserDetail.Children.Add(Framed(lv));
                 var refund = new Button { Content = "Refund selected", Style = (Style)FindResource("DialogSecondaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-                refund.Click += async (_, __) =>
+                refund.Click += (_, __) =>
                 {
-                    if (lv.SelectedItem is not PurchaseHistoryEntry sel) { ThemedDialog.Show(this, "Select a purchase first.", "Refund", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+                    // The rows are projections, so the purchase is found again in the list by its Id.
+                    var sel = lv.SelectedItem == null ? null : cash.FirstOrDefault(x => x.Id == RowValue<Guid>(lv.SelectedItem, "Id"));
+                    if (sel is null) { ThemedDialog.Show(this, "Select a purchase first.", "Refund", MessageBoxButton.OK, MessageBoxImage.Information); return; }
                     if (sel.RefundedAt is not null) { ThemedDialog.Show(this, "That purchase is already refunded.", "Refund", MessageBoxButton.OK, MessageBoxImage.Information); return; }
                     // A purchase is refunded only when its delivery status starts with DONE, in
                     // any case; a null status also stops it, since the null-conditional yields
                     // null, not true.
                     if (sel.DeliveryStatus?.StartsWith("DONE", StringComparison.OrdinalIgnoreCase) != true)
                     { ThemedDialog.Show(this, $"{sel.ItemName} never got delivered ({sel.DeliveryStatus ?? "status unknown"}) — not refunding; fix the delivery instead.", "Refund", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-                    var note = LaunchConfig.ShowInputDialog("Refund purchase", "Why is this being refunded? (goes in the audit log)", "");
-                    var r = await ApiHandler.AdminRefundPurchaseAsync(id, sel.Id, note);
-                    ThemedDialog.Show(this, r.Message ?? (r.Success ? "Refunded." : "Refund failed."), "Refund", MessageBoxButton.OK, r.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
-                    // Reloads the whole profile so the list shows the refund as Refunded.
-                    if (r.Success) PopulateProfile(id);
+                    // RefundFlow confirms, refunds and reloads the profile so the list shows it as Refunded.
+                    RefundFlow(lv, id);
                 };
                 SPUserDetail.Children.Add(refund);
             }
@@ -112,6 +111,8 @@ namespace Quavilia.Windows
                 SPUserDetail.Children.Add(Framed(MakeTable(ep, RowsHeight(ep.Count), ("When", "When", 140), ("Item", "Item", 300), ("Qty", "Qty", 70), ("Price", "Price", 100), ("Character", "Character", 160), ("Gift to", "GiftTo", 130))));
             }
         }
+
+        private void TBDscRequireLink_Click(object sender, RoutedEventArgs e) => OnRequireLinkChanged();
 
         private async void OnRequireLinkChanged()
         {

@@ -71,6 +71,9 @@ namespace Quavilia.Windows
             }
         }
 
+        /// <summary>The market's own admin window, for staff with economy.market.</summary>
+        private void BtnOpenMarket_Click(object sender, RoutedEventArgs e) => new Market.MarketAdminWindow { Owner = this }.Show();
+
         // ================================================================ STAFF
 
         private async Task RefreshStaffAsync()

@@ -542,7 +542,7 @@ public partial class AdminWindow : Window
     }
 
     private Border BuildStatusRow(string tone, string label, string sub,
-        (string Text, string Tone, Func<Task> Action)[] actions)
+        params (string Text, string Tone, Func<Task> Action)[] actions)
     {
         Brush bg, border, textBrush;
         // An unknown tone falls back to the neutral white and TextMain look.

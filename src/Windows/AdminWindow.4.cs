@@ -212,7 +212,7 @@ namespace Quavilia.Windows
         // bans that also match other accounts are kept. afterUnban only changes the wording and stays quiet
         // when nothing needs clearing.
         private async Task ClearDeviceBansFlowAsync(Guid accountId, string userId,
-            bool afterUnban)
+            bool afterUnban = false)
         {
             List<Quavilia.Libs.Newton.AdminAccountDeviceBan>? bans;
             try { bans = await ApiHandler.AdminListAccountDeviceBansAsync(accountId); }
@@ -492,19 +492,13 @@ namespace Quavilia.Windows
             var menu = new ContextMenu { PlacementTarget = LVChat };
             if (Can("chat.mute"))
             {
-                Item($"Mute {who}…", async () =>
-                {
-                    var ids = MuteAccountIdentities(await ApiHandler.AdminGetUser(userNo));
-                    if (ids.Count == 0) { ThemedDialog.Show($"No account identifiers for {who} (no UID/UUID on file).", "Mute"); return; }
-                    var dlg = new MuteDialog([.. ids]) { Owner = this, Title = $"Mute {who}" };
-                    if (dlg.ShowDialog() == true) await AdminFlows.ApplyMuteAsync(dlg.Result!, [.. ids.Select(i => i.Value)]);
-                });
-                Item($"Unmute {who}", async () => ReportMute(await ApiHandler.AdminRemoveAccountMuteAsync(userNo), who));
+                Item($"Mute {who}…", () => MuteRowMuteAsync(userNo, who));
+                Item($"Unmute {who}", () => MuteRowUnmuteAsync(userNo, who));
                 // The separator is added only together with the mute items.
                 menu.Items.Add(new Separator());
             }
             if (Can("players.view"))
-                Item("Open profile", async () => await OpenProfileByUserNo(userNo));
+                Item("Open profile", () => MuteRowOpenProfileAsync(userNo, who));
             // A user with neither permission gets no menu at all.
             if (menu.Items.Count == 0) return;
             menu.IsOpen = true;

@@ -37,6 +37,136 @@ namespace Quavilia.Windows
             await OpenUserAsync(accountId);
         }
 
+        /// <summary>
+        /// Everyone seen in the last 90 seconds, launcher or game. While the tab stays open the
+        /// list refreshes itself every 15 seconds; StopOnlineTail ends that.
+        /// </summary>
+        private async Task RefreshOnlineUsersAsync()
+        {
+            if (_onlineUsersTimer == null)
+            {
+                _onlineUsersTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+                // A tick after another tab took over stops the tail instead of loading a hidden list.
+                _onlineUsersTimer.Tick += async (_, _) =>
+                {
+                    if (_currentTab != "online") StopOnlineTail();
+                    else await RefreshOnlineUsersAsync();
+                };
+            }
+            _onlineUsersTimer.Start();
+            try
+            {
+                var rows = await ApiHandler.AdminGetOnlineUsersAsync(90);
+                // On a null result the rows already shown stay.
+                if (rows == null) { TBOnlineCount.Text = "Couldn't load who is online."; return; }
+                _onlineRows = rows;
+                LVOnline.ItemsSource = rows.Select(OnlineRow).ToList();
+                TBOnlineCount.Text = $"{rows.Count} online · {rows.Count(r => r.InGameServerNo != null)} in game";
+            }
+            catch (Exception ex) { Logger.Warn("Online users refresh failed", ex); }
+        }
+
+        private OnlineRowView OnlineRow(AdminOnlineUser u)
+        {
+            bool inGame = u.InGameServerNo != null;
+            bool discord = !string.IsNullOrWhiteSpace(u.DiscordId);
+            return new OnlineRowView
+            {
+                AccountId = u.AccountId,
+                Family = string.IsNullOrWhiteSpace(u.Nickname) ? "(no family yet)" : u.Nickname,
+                AdminVisibility = u.IsAdmin ? Visibility.Visible : Visibility.Collapsed,
+                Login = u.UserId,
+                StatusLabel = inGame ? "IN GAME" : "ONLINE",
+                StatusTone = inGame ? "green" : "neutral",
+                StatusBrush = Res(inGame ? "GreenBright" : "SteelBrush"),
+                StatusTip = inGame
+                    ? "In game on " + GameNames.Server(u.InGameServerNo.Value) + (u.LauncherOpen ? "." : ". Their launcher isn't calling in.")
+                    : "Launcher open, not in game.",
+                Character = string.IsNullOrWhiteSpace(u.Character) ? "—" : u.Character,
+                CharacterSub = u.CharacterClass is int c ? GameNames.Class(c) + (u.CharacterLevel is int lv ? " · level " + lv : "") : "",
+                Server = inGame ? GameNames.Server(u.InGameServerNo.Value) : "—",
+                For = u.CharacterMinutes is int m ? PlayedText(m) : "—",
+                Discord = discord ? "linked" : "not linked",
+                DiscordBrush = Res(discord ? "Text2" : "Text4"),
+                LastSeen = u.LastSeenAt is DateTime t ? Ago(t) : "—",
+                // A row without an account can't be messaged or opened.
+                ActionsVisibility = u.AccountId != null ? Visibility.Visible : Visibility.Collapsed,
+            };
+        }
+
+        private async void BtnOnlineRefresh_Click(object sender, RoutedEventArgs e) => await RefreshOnlineUsersAsync();
+
+        /// <summary>Stops the online list refreshing itself, as the chat and kill tails stop.</summary>
+        private void StopOnlineTail() => _onlineUsersTimer?.Stop();
+
+        // ==================== MAINTENANCE ====================
+
+        /// <summary>Launcher maintenance: while on, players can't press PLAY.</summary>
+        private async Task RefreshMaintenanceAsync()
+        {
+            try
+            {
+                var m = await ApiHandler.GetMaintenanceAsync();
+                // On a null result the toggle and message keep their previous values.
+                if (m == null) { TBMaintenanceStatus.Text = "Maintenance · unknown (couldn't reach the server)"; return; }
+                _maintenanceEnabled = m.Enabled;
+                _maintenanceMessage = m.Message ?? "";
+                TBMaintenanceMode.IsChecked = m.Enabled;
+                TBMaintenanceMode.Content = m.Enabled ? "ON" : "OFF";
+                TBMaintenanceStatus.Text = m.Enabled
+                    ? "Maintenance ON — players can't press PLAY"
+                    : "Maintenance OFF — everyone can play";
+                TBMaintenanceMessage.Text = _maintenanceMessage;
+            }
+            catch (Exception ex) { Logger.Warn("Maintenance refresh failed", ex); }
+        }
+
+        private async void TBMaintenanceMode_Click(object sender, RoutedEventArgs e)
+        {
+            // IsChecked has already flipped, so this is the requested state.
+            bool enabled = TBMaintenanceMode.IsChecked == true;
+            if (ThemedDialog.Show(this,
+                    enabled
+                        ? "Turn maintenance ON? Players can't press PLAY until it's off again."
+                        : "Turn maintenance OFF? Everyone can play again.",
+                    "Maintenance", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                TBMaintenanceMode.IsChecked = _maintenanceEnabled;
+                return;
+            }
+            // Like the whitelist toggle, this sends the last loaded message, not unsaved edits.
+            Report(await ApiHandler.AdminSetMaintenanceAsync(enabled, _maintenanceMessage), "Maintenance");
+            await RefreshMaintenanceAsync();
+        }
+
+        private async void BtnMaintenanceSaveMessage_Click(object sender, RoutedEventArgs e)
+        {
+            // The message goes through the same call, with the state last loaded.
+            Report(await ApiHandler.AdminSetMaintenanceAsync(_maintenanceEnabled, TBMaintenanceMessage.Text ?? ""), "Maintenance");
+            await RefreshMaintenanceAsync();
+        }
+
+        /// <summary>The hero banner every launcher shows: its pill, title and body.</summary>
+        private async Task RefreshHeroBannerAsync()
+        {
+            try
+            {
+                var h = await ApiHandler.GetHeroAsync();
+                // On a null result the boxes keep what they had.
+                if (h == null) return;
+                TBHeroPill.Text = h.Pill ?? "";
+                TBHeroTitle.Text = h.Title ?? "";
+                TBHeroBody.Text = h.Body ?? "";
+            }
+            catch (Exception ex) { Logger.Warn("Hero banner refresh failed", ex); }
+        }
+
+        private async void BtnHeroSave_Click(object sender, RoutedEventArgs e)
+        {
+            Report(await ApiHandler.AdminSetHeroAsync(TBHeroPill.Text.Trim(), TBHeroTitle.Text.Trim(), TBHeroBody.Text.Trim()), "Hero banner");
+            await RefreshHeroBannerAsync();
+        }
+
         // ==================== WHITELIST ====================
 
         private async Task RefreshWhitelistAsync()
@@ -230,6 +360,26 @@ namespace Quavilia.Windows
             {
                 BtnWhitelistCheck.IsEnabled = true;
             }
+        }
+
+        /// <summary>
+        /// One finding of a server check (Discord, download lock, game login lock): its text,
+        /// marked and coloured by its state.
+        /// </summary>
+        private UIElement BuildCheckLine(AdminDiscordCheckLine line)
+        {
+            var (mark, brush) = (line.State ?? "").ToLowerInvariant() switch
+            {
+                "ok" or "pass" or "good" => ("✓ ", "GreenBright"),
+                "warn" or "warning" => ("! ", "AmberBright"),
+                "fail" or "error" or "bad" => ("✗ ", "RedBrush"),
+                _ => ("· ", "Text3")
+            };
+            return new TextBlock
+            {
+                Text = mark + line.Text, Foreground = Res(brush), FontSize = 11,
+                TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0)
+            };
         }
 
         private async void BtnWhitelistSaveMessage_Click(object sender, RoutedEventArgs e)
@@ -525,7 +675,7 @@ namespace Quavilia.Windows
                 MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (confirm != MessageBoxResult.Yes) return;
 
-            bool ok = await ApiHandler.AdminAntiCheatDismissAsync(_acSelected.Id);
+            bool ok = await ApiHandler.AdminAntiCheatDismissAsync(_acSelected.Id, "Dismissed from Cheats detected");
             // Only failures are reported. A successful dismiss just reloads the list.
             if (!ok) ThemedDialog.Show("Failed. See launcher log.", "Cheats detected");
             await RefreshAntiCheatAsync();

@@ -64,7 +64,7 @@ namespace Quavilia.Windows
                 ["overview"]     = new[] { "stats.view" },
             };
 
-        private static readonly (string Key, string Label)[] AltKinds =
+        private static readonly (string Kind, string Label)[] AltKinds =
         {
             ("hwid",     "HWID"),
             ("hardware", "Same PC"),

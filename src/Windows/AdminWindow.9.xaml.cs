@@ -155,8 +155,11 @@ namespace Quavilia.Windows
         private Func<bool> DetailStale(int token, AdminUserDetail d) =>
             () => token != _userDetailRenderToken || !ReferenceEquals(_profile, d);
 
+        // "just now", "5m ago", "3h ago", "4d ago" or the date.
+        private static string Ago(DateTime t) => AmountParse.RelativeTime(t);
+
         // One label/value column of the cash tile.
-        private FrameworkElement CashStat(string label, string value, int col)
+        private FrameworkElement Stat(string label, string value, int col)
         {
             var panel = new StackPanel
             {

@@ -10,7 +10,7 @@ namespace Quavilia.Windows;
 public partial class AdminWindow
 {
     // Tail tick: pull rows newer than the cursor and prepend.
-    private async Task ChatTick()
+    private async Task PullChatBatch()
     {
         try
         {

@@ -63,7 +63,7 @@ public partial class AdminWindow
             };
             // Captures this profile's detail, so the button acts on the account it was rendered
             // for.
-            clearHwid.Click += (_, _) => ClearHwidBans(d);
+            clearHwid.Click += (_, _) => ShowProfileHwids(d);
             SPUserDetail.Children.Add(clearHwid);
         }
     }
@@ -100,7 +100,7 @@ public partial class AdminWindow
                 // The selected item is one of these anonymous rows. Matching by reference gives
                 // typed access to AccountId, and no selection means no navigation.
                 if (rows.FirstOrDefault(r => ReferenceEquals(r, lv.SelectedItem)) is { } sel)
-                    _ = SelectAccountAsync(sel.AccountId);
+                    _ = OpenProfileAsync(sel.AccountId, sel.UserId);
             };
             SPUserDetail.Children.Add(Framed(lv));
         }

@@ -419,14 +419,14 @@ namespace Quavilia.Windows
             LVHwidChanges.SelectedItem = v;
             var c = v.Inner;
             var menu = new ContextMenu { PlacementTarget = LVHwidChanges };
-            AddItem(menu, "Open profile", async () => await OpenUserFromAsync("hwidchanges", c.AccountId, v.Title));
+            HwidRow_Open(menu, "Open profile", () => HwidRowOpenProfileAsync(c, v));
             // The last argument is false for rows already seen.
-            AddItem(menu, c.Seen ? "Seen" : "Mark seen", async () => await MarkHwidSeenAsync(new[] { c.Id }), !c.Seen);
+            HwidRow_Open(menu, c.Seen ? "Seen" : "Mark seen", () => HwidRowMarkSeenAsync(c), !c.Seen);
             menu.Items.Add(new Separator());
-            // A missing HWID copies as an empty line.
-            AddItem(menu, "Copy both HWIDs", () => { CopyText(c.FromHwid + "\n" + c.ToHwid, "HWIDs copied"); return Task.CompletedTask; });
+            // A missing HWID copies as a placeholder.
+            HwidRow_Open(menu, "Copy both HWIDs", () => HwidRowCopyHwids(c));
             // Offered only when at least one address is on record.
-            AddItem(menu, "Copy both addresses", () => { CopyText(c.FromIp + "\n" + c.ToIp, "Addresses copied"); return Task.CompletedTask; },
+            HwidRow_Open(menu, "Copy both addresses", () => HwidRowCopyIps(c),
                 !string.IsNullOrEmpty(c.FromIp) || !string.IsNullOrEmpty(c.ToIp));
             menu.IsOpen = true;
         }

@@ -17,16 +17,16 @@ public partial class AdminWindow
     private static Task<List<ServerCommandHit>> ItemHits(string q) => Task.Run(() =>
         string.IsNullOrWhiteSpace(q) ? new List<ServerCommandHit>() :
             MarketItemNames.Search(q.Trim(), 20)
-                .Select(x => new ServerCommandHit { Value = x.Type.ToString(CultureInfo.InvariantCulture), Label = x.Name, Detail = "item #" + x.Type })
+                .Select(x => new ServerCommandHit { Value = x.key.ToString(CultureInfo.InvariantCulture), Label = x.name, Detail = "item #" + x.key })
                 .ToList());
 
     private static Task<List<ServerCommandHit>> MonsterHits(string q) => Task.Run(() =>
         BossNames.Search(q, 20).Select(x =>
         {
-            string title = BossNames.LookupTitle(x.Type);
+            string title = BossNames.LookupTitle(x.Key);
             // A blank title, or one reading null with or without angle brackets in any case,
             // leaves the detail as just the number.
             bool empty = string.IsNullOrWhiteSpace(title) || title.Trim().Trim('<', '>').Equals("null", StringComparison.OrdinalIgnoreCase);
-            return new ServerCommandHit { Value = x.Type.ToString(CultureInfo.InvariantCulture), Label = x.Name, Detail = (empty ? "" : title.Trim() + " · ") + "#" + x.Type };
+            return new ServerCommandHit { Value = x.Key.ToString(CultureInfo.InvariantCulture), Label = x.Name, Detail = (empty ? "" : title.Trim() + " · ") + "#" + x.Key };
         }).ToList());
 }

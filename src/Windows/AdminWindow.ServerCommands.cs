@@ -132,13 +132,13 @@ public partial class AdminWindow
                 // the others send the picked value as it is.
                 bool numeric = f.Kind is "family" or "guild" or "event" or "item" or "monster";
                 bool name = f.Kind is "familyName" or "character";
-                // Items and monsters have their own lists; every other kind here searches through
-                // ScPlayerHits.
+                // Items and monsters have their own lists; every other kind here is looked up on the
+                // server by its kind.
                 Func<string, Task<List<ServerCommandHit>>> search = f.Kind switch
                 {
                     "item" => ItemHits,
                     "monster" => MonsterHits,
-                    _ => ScPlayerHits
+                    _ => q => ScLookup(f.Kind, q)
                 };
                 string searching = f.Kind switch
                 {
@@ -156,17 +156,17 @@ public partial class AdminWindow
                 // A query typed but not picked is always an error; otherwise an empty optional
                 // field gives no value and no error, numbers must fall in Min..Max, and other
                 // kinds need a non-empty pick.
-                editor.Read = () => !picker.Picked && picker.Query.Length > 0
+                editor.Read = () => picker.Value == null && picker.Text.Trim().Length > 0
                     ? ("", name ? $"Pick a {f.Label.ToLowerInvariant()}: " + (numeric ? "search it, or type its number." : "search the name, then pick it.")
-                        : picker.Query.Length >= 3
+                        : picker.Text.Trim().Length >= 3
                             ? "You didn't pick one: select the " + f.Kind + " from the list."
-                            : picker.Query + " matches nothing here: check the spelling on the board.")
-                    : (f.Optional && picker.Value.Length == 0
+                            : picker.Text.Trim() + " matches nothing here: check the spelling on the board.")
+                    : (f.Optional && (picker.Value ?? "").Length == 0
                         ? ("", (string)null)
-                        : (numeric ? !int.TryParse(picker.Value.Trim(), out int n) || n < f.Min || n > f.Max
+                        : (numeric ? !int.TryParse((picker.Value ?? "").Trim(), out int n) || n < f.Min || n > f.Max
                                 ? ("", $"{label} is a number from {f.Min:N0} to {f.Max:N0}.")
                                 : (n.ToString(CultureInfo.InvariantCulture), (string)null)
-                              : picker.Value.Length == 0
+                              : (picker.Value ?? "").Length == 0
                                 ? ("", $"{char.ToUpper(label[0])}{label.Substring(1)} is a chosen {f.Label.ToLowerInvariant()}: pick it.")
                                 : (picker.Value.Trim(), (string)null)));
                 input = picker.View;

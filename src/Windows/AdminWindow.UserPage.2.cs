@@ -430,7 +430,7 @@ namespace Quavilia.Windows
             await AfterProfileChangeAsync(d.AccountId);
             // Runs after the refresh, so clearing device bans is only offered once the unban has
             // been accepted.
-            await ClearDeviceBansFlowAsync(d.AccountId, d.UserId, offerUnlock: true);   //  offer to clear the device bans too
+            await ClearDeviceBansFlowAsync(d.AccountId, d.UserId, afterUnban: true);   //  offer to clear the device bans too
         }
 
         private async Task GrantPremiumDaysAsync(AdminUserDetail d, int days)

@@ -316,7 +316,7 @@ namespace Quavilia.Windows
         // Cash and what it has been spent on.
         private async Task RenderMoneyAsync(AdminUserDetail d, Func<bool> stale)
         {
-            int id = d.AccountId;
+            var id = d.AccountId;
             int current = (int)d.CashBalance;
 
             var bal = new StackPanel();
@@ -346,28 +346,8 @@ namespace Quavilia.Windows
                 Content = "Set balance", MinWidth = 110,
                 Style = (Style)FindResource("DialogSecondaryButton"), Margin = new Thickness(8, 0, 0, 0),
             };
-            setBtn.Click += async (_, _) =>
-            {
-                // Zero is accepted; unparseable or negative input is rejected before any
-                // confirmation.
-                if (!PlayerFinance.TryParseCash(box.Text, out long cash) || cash < 0)
-                {
-                    ThemedDialog.Show(this, "That isn't an amount. Try 250000, 5k or 1.5m.", "Cash",
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                // The change is signed with the custom format, e.g. going from 1,000 to 5,000
-                // shows "+4,000", and an unchanged value shows "0".
-                if (ThemedDialog.Show(this,
-                        $"Set cash to {cash:N0}?\n\nIt takes {cash - current:+#,##0;-#,##0;0} either way, and is noted in the ledger.",
-                        "Cash", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-                    return;
-                setBtn.IsEnabled = false;
-                var r = await ApiHandler.AdminSetCashAsync(id, (int)cash);
-                Report(r, "Cash");
-                setBtn.IsEnabled = true;
-                if (r.Success) await AfterProfileChangeAsync(id);
-            };
+            // SetCashFlow sends the difference from the current balance as a grant.
+            setBtn.Click += (_, _) => SetCashFlow(setBtn, box, current, d, id);
             box.KeyDown += (_, k) =>
             {
                 // Enter in the box submits the same way as clicking Set balance.

@@ -221,6 +221,51 @@ namespace Quavilia.Windows
             catch (Exception ex) { Logger.Warn("Admin trades refresh failed", ex); }
         }
 
+        /// <summary>Items banned from player trading, by main key.</summary>
+        private async Task RefreshTradeBansAsync()
+        {
+            try
+            {
+                var bans = await ApiHandler.AdminListTradeBansAsync();
+                // On a null result the rows already shown stay.
+                if (bans is null) { TBTradeBansStatus.Text = "Couldn't load the trade bans."; return; }
+                LVTradeBans.ItemsSource = bans.Select(b => new
+                {
+                    b.MainKey,
+                    Item = MarketItemNames.Lookup(b.MainKey) ?? "#" + b.MainKey,
+                    Reason = b.Reason ?? "",
+                    Added = b.AddedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
+                }).ToList();
+                TBTradeBansStatus.Text = bans.Count == 1 ? "1 item" : bans.Count + " items";
+            }
+            catch (Exception ex) { Logger.Warn("Trade bans refresh failed", ex); }
+        }
+
+        private async void BtnTradeBanAdd_Click(object sender, RoutedEventArgs e)
+        {
+            string raw = (TBTradeBanItem.Text ?? "").Trim();
+            // A number is taken as the main key; other text takes the first name match, as mail does.
+            int key = int.TryParse(raw, out int n) ? n : raw.Length > 0 ? MarketItemNames.SearchKeys(raw, 1).FirstOrDefault() : 0;
+            if (key <= 0)
+            {
+                ThemedDialog.Show(this, "Type an item name or its main key.", "Trade bans", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            var r = await ApiHandler.AdminAddTradeBanAsync(key, TBTradeBanReason.Text?.Trim());
+            Report(r, "Trade bans");
+            if (r.Success) { TBTradeBanItem.Clear(); TBTradeBanReason.Clear(); }
+            await RefreshTradeBansAsync();
+        }
+
+        private async void BtnTradeBanRemove_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is not int key) return;
+            if (ThemedDialog.Show(this, "Let " + (MarketItemNames.Lookup(key) ?? "#" + key) + " be traded again?", "Trade bans",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            Report(await ApiHandler.AdminRemoveTradeBanAsync(key), "Trade bans");
+            await RefreshTradeBansAsync();
+        }
+
         private static string FormatTradePayload(long silver, List<TradeItem> items)
         {
             var parts = new List<string>();
@@ -373,7 +418,7 @@ namespace Quavilia.Windows
                 await Libs.MarketItemNames.EnsureLoadedAsync();
 
                 var rowsTask = ApiHandler.AdminServerShopListAsync();
-                var buysTask = ApiHandler.AdminServerShopPurchasesAsync(limit: 100);
+                var buysTask = ApiHandler.AdminServerShopPurchasesAsync(null, limit: 100);
                 // Both requests run at once. Once WhenAll completes, reading Result does not
                 // block. If either request faults, WhenAll throws into the catch and neither list
                 // is updated.

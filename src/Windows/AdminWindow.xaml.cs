@@ -41,16 +41,16 @@ namespace Quavilia.Windows
       }
       Item("Open profile", () => OpenUserAsync(u.AccountId, family), true);
       if (Can("economy.mail"))
-        Item("Send mail…", () => SendUserMailAsync(u.AccountId, u.Nickname), u.GameLinked);
-      Item("Message…", () => MessageUserFlowAsync(u.AccountId, family), true);
+        Item("Send mail…", () => MailUserAsync(u, family), u.GameLinked);
+      Item("Message…", () => MessageUserAsync(u, family), true);
       if (Can("chat.mute"))
-        Item("Mute chat…", () => MuteUserFlowAsync(u.AccountId, u.GameUserNo, family), u.GameLinked && u.GameUserNo != null);
+        Item("Mute chat…", () => MuteUserFromGame(u.GameUserNo, family), u.GameLinked && u.GameUserNo != null);
       menu.Items.Add(new Separator());
       // Accounts with hidden identity never offer their login for copying.
-      if (!u.IdentityHidden) Item("Copy login", () => CopyToClipboardAsync(u.UserId), true);
-      Item("Copy account ID", () => CopyToClipboardAsync(u.AccountId.ToString()), true);
+      if (!u.IdentityHidden) Item("Copy login", () => CopyUserLogin(u), true);
+      Item("Copy account ID", () => CopyUserAccountId(u), true);
       if (Can("players.kick")) menu.Items.Add(new Separator());
-      if (Can("players.kick")) Item("Kick", () => KickUserFlowAsync(u.AccountId, u.Nickname ?? u.UserId), true);
+      if (Can("players.kick")) Item("Kick", () => KickUserFromGame(u.AccountId, u.Nickname ?? u.UserId), true);
       menu.IsOpen = true;
     }
 
@@ -531,8 +531,8 @@ namespace Quavilia.Windows
         // user has switched away.
         case "characters": await RenderCharactersAsync(d, () => token != _userDetailRenderToken); break;
         case "money": await RenderMoneyAsync(d, () => token != _userDetailRenderToken); break;
-        case "purchases": await RenderPurchasesAsync(d, () => token != _userDetailRenderToken); break;
-        case "alts": await RenderAltsAsync(d, () => token != _userDetailRenderToken); break;
+        case "purchases": await FillProfilePurchasesAsync(d, () => token != _userDetailRenderToken); break;
+        case "alts": await RenderProfileAltsAsync(d, () => token != _userDetailRenderToken); break;
         case "activity": await RenderActivityAsync(d, () => token != _userDetailRenderToken); break;
         default: RenderOverview(d); break;
       }

@@ -778,7 +778,7 @@ namespace Quavilia.Windows
 			plus.Click += (_, __) => { int.TryParse(tb.Text, out var cur); tb.Text = Clamp(cur + 1).ToString(); setter(int.Parse(tb.Text)); UpdateCreateEnabled(); };
 			tb.PreviewTextInput += (_, e) =>
 			{
-				if (!int.TryParse(e.Text, out _)) e.Handled = true; // digits only
+				if (!int.TryParse(e.Text, out int _)) e.Handled = true; // digits only
 			};
 			// Typed digits are only clamped and written to the row when the box loses focus.
 			tb.LostFocus += (_, __) => Apply(); // clamp + commit

@@ -162,7 +162,7 @@ namespace Quavilia.Windows
             // Ctrl+V anywhere outside a TextBox: if clipboard is note-shaped
             // (markdown), import it into title+body.
             if (e.Key == Key.V && (Keyboard.Modifiers & ModifierKeys.Control) != 0
-                && !(Keyboard.FocusedElement is TextBoxBase))
+                && !(Keyboard.FocusedElement is System.Windows.Controls.Primitives.TextBoxBase))
             {
                 var clip = ClipboardText();
                 // Clipboard text that is not note-shaped is left alone, and the key is not marked
@@ -2851,14 +2851,14 @@ namespace Quavilia.Windows
             TBFooterStatus.Text = "Saving…";
             TBFooterStatus.Foreground = (Brush)FindResource("Text4");
 
-            // rawText goes up as null; the body is always the block JSON from SerializeBlocks.
+            // version goes up as null; the body is always the block JSON from SerializeBlocks.
             var r = await ApiHandler.AdminUpsertPatchNoteAsync(
                 id: _existingId,
-                rawText: null,
+                version: null,
                 title: title,
                 summary: (TBSummary.Text ?? string.Empty).Trim(),
                 body: bodyJson,
-                tags: tags,
+                tagsCsv: tags,
                 publishedAt: when,
                 isPublished: CBPublished.IsChecked == true,
                 pinned: CBPinned.IsChecked == true);

@@ -247,7 +247,7 @@ namespace Quavilia.Windows
                 BorderBrush = (Brush)FindResource("StrokeSoft"),
                 BorderThickness = new Thickness(1),
                 ClipToBounds = true,
-                Child = new EnchantedIcon { MainKey = row.MainKey, IconSize = 26, SuppressTooltip = true },
+                Child = new EnchantedIcon { MainKey = (int)row.MainKey, IconSize = 26, SuppressTooltip = true },
             });
 
             var stack = new StackPanel();

@@ -47,7 +47,7 @@ namespace Quavilia.Windows {
         private DispatcherTimer _catalogSearchDebounce;
         private Point? _catalogDragStart;
         private object _catalogDragPayload;
-        private int? _mailResolvedKey;
+        private long? _mailResolvedKey;
         private bool _suppressMailItem;
         private bool _unbanningSelected;
         private long _chatCursor;

@@ -376,7 +376,7 @@ namespace Quavilia.Windows.Market
         {
             // Up to 100 rows are fetched. Only the first 40 are listed, followed by a count of the
             // rest.
-            var rows = await ApiHandler.MarketWebLogAsync(pageSize: 100);
+            var rows = await ApiHandler.MarketWebLogAsync(limit: 100);
             if (rows == null) { Fail("Couldn't load the web trade log"); return; }
 
             if (rows.Count == 0)
