@@ -308,7 +308,9 @@ namespace Quavilia.Libs
                 "--s3-chunk-size", "32M",
                 "--s3-no-check-bucket",
                 "--retries", "5", "--low-level-retries", "10",
-                "--stats", "1s",
+                // rclone logs its stats at INFO, below what it prints by default; NOTICE lets
+                // RcloneRunner read them and mirror the progress.
+                "--stats", "1s", "--stats-log-level", "NOTICE",
             };
             if (dryRun) args.Add("--dry-run");
 
@@ -493,7 +495,7 @@ namespace Quavilia.Libs
                 "--files-from", Quote(listFile),
                 "--s3-no-check-bucket",
                 "--retries", "3",
-                "--stats", "1s",
+                "--stats", "1s", "--stats-log-level", "NOTICE",
             }, progress, "Removing orphans", ct, _cfg.RcloneConfigPath);
         }
 

@@ -219,6 +219,9 @@ namespace Quavilia.Libs
                 using (ct.Register(() => { try { if (!proc.HasExited) proc.Kill(); } catch { } }))
                 {
                     int code = await tcs.Task.ConfigureAwait(false);
+                    // Exited can fire before the last output lines are read. The untimed wait
+                    // returns once both streams reach their end, so Planned and the tail are whole.
+                    proc.WaitForExit();
                     var text = string.Join(Environment.NewLine, tail);
 
                     // Checked before the exit code because a killed process exits non-zero. This

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>
+    /// PatchNoteEditor's publish jobs, step by step as its buttons run them. The client root is the
+    /// launcher's own folder (here the test's), publish-settings.json sits beside it, and the
+    /// "bucket" is a folder behind an rclone local remote.
+    /// </summary>
+    public class PublishTests : IDisposable
+    {
+        private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string[] ClientParts = { "Paz", "bin64", "ads", "Resource.ini", "service.ini", "launcher/publish-hashes.json" };
+        private readonly string _tmp = Path.Combine(Path.GetTempPath(), "quavilia-publish-" + Guid.NewGuid().ToString("N"));
+        private readonly CancellationToken _ct = CancellationToken.None;
+
+        public PublishTests()
+        {
+            Directory.CreateDirectory(_tmp);
+            RemoveClient();
+        }
+
+        public void Dispose()
+        {
+            RemoveClient();
+            File.Delete(PublishSettings.ConfigPath);
+            Directory.Delete(_tmp, true);
+        }
+
+        private static void RemoveClient()
+        {
+            foreach (string part in ClientParts.Select(p => Path.Combine(Root, p)))
+            {
+                if (Directory.Exists(part)) Directory.Delete(part, true);
+                else if (File.Exists(part)) File.Delete(part);
+            }
+        }
+
+        private static void Write(string dir, string rel, string text)
+        {
+            string path = Path.Combine(dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        private static string Hex(HashAlgorithm algo, byte[] bytes)
+        {
+            using (algo) return BitConverter.ToString(algo.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+        }
+
+        /// <summary>publish-settings.json as an admin keeps it, loaded the way the editor loads it.</summary>
+        private PublishSettings LoadSettings()
+        {
+            string rclone = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+                .Select(d => Path.Combine(d, "rclone")).First(File.Exists);
+            string conf = Path.Combine(_tmp, "rclone.conf");
+            File.WriteAllText(conf, "[r2]\ntype = local\n");
+            Directory.CreateDirectory(Path.Combine(_tmp, "drop"));
+            Directory.CreateDirectory(Path.Combine(_tmp, "bucket"));
+            File.WriteAllText(PublishSettings.ConfigPath, new JObject
+            {
+                ["bucket"] = Path.Combine(_tmp, "bucket"),
+                ["cdnBase"] = "https://cdn.example/client/",
+                ["manifestDropPath"] = Path.Combine(_tmp, "drop"),
+                ["rclonePath"] = rclone,
+                ["rcloneConfigPath"] = conf,
+            }.ToString());
+            var cfg = PublishSettings.LoadOrNull();
+            Assert.Null(cfg.Validate());
+            return cfg;
+        }
+
+        private string[] BucketFiles() =>
+            Directory.GetFiles(Path.Combine(_tmp, "bucket"), "*", SearchOption.AllDirectories)
+                .Select(f => f.Substring(_tmp.Length + "/bucket/".Length)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+
+        /// <summary>The dropped GameFileList.json, each entry checked against the client file it names.</summary>
+        private string[] ManifestPaths()
+        {
+            var arr = JArray.Parse(File.ReadAllText(Path.Combine(_tmp, "drop", "GameFileList.json")));
+            var rels = new List<string>();
+            foreach (JToken t in arr)
+            {
+                string rel = ((string)t["url"]).Substring("https://cdn.example/client/".Length);
+                byte[] bytes = File.ReadAllBytes(Path.Combine(Root, rel));
+                Assert.Equal(Path.GetFileName(rel), (string)t["name"]);
+                Assert.Equal(bytes.Length, (long)t["size"]);
+                Assert.Equal(Hex(MD5.Create(), bytes), (string)t["hash"]);
+                rels.Add(rel);
+            }
+            return rels.ToArray();
+        }
+
+        [Fact]
+        public async Task PublishClientThenOnlyItsChanges()
+        {
+            var cfg = LoadSettings();
+            Write(Root, "Paz/a.paz", "alpha");
+            Write(Root, "Paz/b.paz", "bravo-bravo");
+            Write(Root, "bin64/game.exe", "MZ-game");
+            Write(Root, "Resource.ini", "[opt]");
+            // Junk and retired files a player's install holds but the manifest never offers.
+            Write(Root, "bin64/version.dll", "MZ-module");
+            Write(Root, "bin64/CryPresence.dll", "retired");
+            Write(Root, "Paz/.a.paz.~x1y2z3", "in-flight");
+            Write(Root, "ads/backup/languagedata_en.loc", "original");
+            Write(Root, "bin64/crash.log", "log");
+            var first = new[] { "Paz/a.paz", "Paz/b.paz", "Resource.ini", "bin64/game.exe" };
+
+            // First publish: no snapshot yet, so the editor takes the full path (dry run, sync, manifest).
+            var pub = new ClientPublisher(cfg);
+            var files = pub.Scan();
+            await pub.HashAsync(files, null, _ct);
+            Assert.Null(pub.LoadPublished());
+            var dry = await pub.SyncAsync(files, true, null, _ct);
+            Assert.True(dry.Ok, dry.Message + dry.Tail);
+            Assert.Equal(first, dry.Planned.Select(p => p.Path).OrderBy(p => p, StringComparer.Ordinal));
+            Assert.Empty(BucketFiles());
+            var reports = new List<ClientPublisher.Progress>();
+            var sync = await pub.SyncAsync(files, false, new Reports(reports), _ct);
+            Assert.True(sync.Ok, sync.Message + sync.Tail);
+            Assert.Contains(reports, r => r.Stage == "Uploading" && r.Done == 100);
+            Assert.True((await pub.PublishManifestAsync(pub.BuildManifestJson(files), null, _ct)).Ok);
+            Assert.Equal(first, ManifestPaths());
+            Assert.Equal(first, BucketFiles());
+
+            // Second publish: the snapshot decides what changed; only that uploads, then the orphan goes.
+            Write(Root, "Paz/a.paz", "alpha, second cut");
+            File.Delete(Path.Combine(Root, "Paz/b.paz"));
+            Write(Root, "ads/new.loc", "new");
+            pub = new ClientPublisher(cfg);
+            files = pub.Scan();
+            await pub.HashAsync(files, null, _ct);
+            var (changed, removed) = ClientPublisher.Diff(files, pub.LoadPublished());
+            Assert.Equal(new[] { "Paz/a.paz", "ads/new.loc" }, changed.Select(f => f.Rel));
+            Assert.Equal(new[] { "Paz/b.paz" }, removed);
+            Assert.True((await pub.SyncAsync(changed, false, null, _ct)).Ok);
+            Assert.True((await pub.PublishManifestAsync(pub.BuildManifestJson(files), null, _ct)).Ok);
+            Assert.True(File.Exists(Path.Combine(_tmp, "drop", "GameFileList.json.prev")));
+
+            var orphans = await pub.FindOrphansAsync(files, _ct);
+            Assert.Equal(new[] { "Paz/b.paz" }, orphans);
+            Assert.True(pub.OrphanPruneLooksSafe(files.Count, files.Count + orphans.Count, out _));
+            Assert.True((await pub.DeleteOrphansAsync(orphans, null, _ct)).Ok);
+            var second = new[] { "Paz/a.paz", "Resource.ini", "ads/new.loc", "bin64/game.exe" };
+            Assert.Equal(second, ManifestPaths());
+            Assert.Equal(second, BucketFiles());
+            Assert.Equal("alpha, second cut", File.ReadAllText(Path.Combine(_tmp, "bucket", "Paz", "a.paz")));
+        }
+
+        /// <summary>Collects reports on the reporting thread, unlike Progress&lt;T&gt;.</summary>
+        private sealed class Reports : IProgress<ClientPublisher.Progress>
+        {
+            private readonly List<ClientPublisher.Progress> _into;
+            public Reports(List<ClientPublisher.Progress> into) { _into = into; }
+            public void Report(ClientPublisher.Progress p) { lock (_into) _into.Add(p); }
+        }
+    }
+}
