@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -163,6 +167,87 @@ namespace Quavilia.Tests
             private readonly List<ClientPublisher.Progress> _into;
             public Reports(List<ClientPublisher.Progress> into) { _into = into; }
             public void Report(ClientPublisher.Progress p) { lock (_into) _into.Add(p); }
+        }
+
+        /// <summary>The download host: serves the drop folder under /dl/ on a free loopback port.</summary>
+        private static HttpListener ServeDrop(string drop, out string prefix)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            prefix = "http://127.0.0.1:" + port + "/dl/";
+            var host = new HttpListener();
+            host.Prefixes.Add(prefix);
+            host.Start();
+            Task.Run(async () =>
+            {
+                while (host.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = await host.GetContextAsync(); } catch { return; }
+                    string file = Path.Combine(drop, Uri.UnescapeDataString(c.Request.Url.AbsolutePath.Substring("/dl/".Length)));
+                    if (File.Exists(file)) { byte[] b = File.ReadAllBytes(file); c.Response.OutputStream.Write(b, 0, b.Length); }
+                    else c.Response.StatusCode = 404;
+                    c.Response.Close();
+                }
+            });
+            return host;
+        }
+
+        [Fact]
+        public async Task PublishLauncherBundleAsTheUpdaterChecksIt()
+        {
+            var cfg = LoadSettings();
+            string drop = cfg.ManifestDropPath;
+            // A launcher build: the exe (this assembly), its .config, its libraries and an unrelated one.
+            string build = Path.Combine(_tmp, "build");
+            Directory.CreateDirectory(build);
+            string exe = Path.Combine(build, "Quavilia.exe");
+            File.Copy(Path.Combine(Root, "Quavilia.dll"), exe);
+            Write(build, "Quavilia.exe.config", "<configuration />");
+            foreach (string dll in new[] { "Newtonsoft.Json.dll", "INIFileParser.dll", "xunit.core.dll" })
+                File.Copy(Path.Combine(Root, dll), Path.Combine(build, dll));
+
+            using (var host = ServeDrop(drop, out string prefix))
+            using (var http = new HttpClient())
+            {
+                File.WriteAllText(Path.Combine(drop, LauncherPublisher.InfoFileName),
+                    new JObject { ["launcher_version"] = "0.0.0.1", ["launcher_url"] = prefix + "old.exe?v=0.0.0.1", ["icon_base"] = "kept" }.ToString());
+
+                var plan = LauncherPublisher.Prepare(cfg, exe);
+                Assert.False(plan.VersionUnchanged);
+                await LauncherPublisher.StageAsync(plan, _ct);
+                Assert.Equal(LauncherPublisher.Readiness.Ready,
+                    await LauncherPublisher.WaitForServableAsync(plan, null, TimeSpan.FromSeconds(30), _ct));
+                LauncherPublisher.CommitInfo(plan);
+
+                // What the self-updater reads: GetLauncherInfo.json, then the bundle, hash-checked.
+                var info = Newton.LauncherInfo.FromJson(File.ReadAllText(Path.Combine(drop, LauncherPublisher.InfoFileName)));
+                Assert.Equal(typeof(LauncherPublisher).Assembly.GetName().Version.ToString(), info.LauncherVersion);
+                Assert.Equal("kept", info.IconBase);
+                byte[] zip = await http.GetByteArrayAsync(info.BundleUrl);
+                Assert.Equal(info.BundleSha256, Hex(SHA256.Create(), zip));
+                Assert.Equal(info.BundleSize, zip.Length);
+                Assert.Equal(info.LauncherSha256, Hex(SHA256.Create(), await http.GetByteArrayAsync(info.LauncherUrl)));
+                Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(Path.Combine(drop, LauncherPublisher.StableExeName)));
+
+                // Flat entries under their own names, each the file beside the built exe.
+                using (var archive = new ZipArchive(new MemoryStream(zip)))
+                {
+                    var names = archive.Entries.Select(e => e.FullName).ToList();
+                    Assert.Subset(new HashSet<string>(names), new HashSet<string> { "Quavilia.exe", "Quavilia.exe.config", "Newtonsoft.Json.dll", "INIFileParser.dll" });
+                    Assert.DoesNotContain("xunit.core.dll", names);
+                    foreach (var entry in archive.Entries)
+                        using (var s = entry.Open())
+                        using (var m = new MemoryStream())
+                        {
+                            s.CopyTo(m);
+                            Assert.Equal(File.ReadAllBytes(Path.Combine(build, entry.FullName)), m.ToArray());
+                        }
+                }
+                host.Stop();
+            }
         }
     }
 }
