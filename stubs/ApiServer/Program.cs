@@ -21,5 +21,6 @@ app.MapGet("/_standin/health", () => "ok");
 Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
+GameModuleRoutes.Map(app);
 
 app.Run();

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -248,6 +249,37 @@ namespace Quavilia.Tests
                 }
                 host.Stop();
             }
+        }
+
+        [Fact]
+        public async Task PushGameModuleThenReadItBack()
+        {
+            byte[] dll = Encoding.ASCII.GetBytes("MZ game module " + Guid.NewGuid());
+            string sha = GameModule.Sha256Hex(dll);
+
+            await StandIn.NewSignedInUserAsync();
+            var refused = await ApiHandler.AdminPushGameModuleAsync(dll, true, "not an admin");
+            Assert.False(refused.Ok);
+            Assert.Equal("Only admins can manage the game module.", refused.Error);
+
+            await StandIn.SignInAdminAsync();
+            var pushed = await ApiHandler.AdminPushGameModuleAsync(dll, true, "built today");
+            Assert.True(pushed.Ok, pushed.Error);
+            Assert.False(pushed.Reused);
+            Assert.Equal(sha, pushed.Dll.Sha256);
+
+            var view = await ApiHandler.AdminGameModuleInfoAsync(true);
+            Assert.Equal(sha, view.Active.Sha256);
+            Assert.Equal(dll.Length, view.Active.SizeBytes);
+            Assert.Equal("built today", view.Active.Note);
+            Assert.Contains(view.History, h => h.Sha256 == sha);
+
+            // The same build again is re-activated, not stored twice; players get it as pushed.
+            Assert.True((await ApiHandler.AdminPushGameModuleAsync(dll, true, null)).Reused);
+            var fetched = await ApiHandler.FetchGameModuleAsync(true);
+            Assert.Null(fetched.Failure);
+            Assert.Equal(dll, fetched.Bytes);
+            Assert.Equal(sha, fetched.Sha256);
         }
     }
 }
