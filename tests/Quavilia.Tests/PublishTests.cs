@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -211,7 +210,6 @@ namespace Quavilia.Tests
                 File.Copy(Path.Combine(Root, dll), Path.Combine(build, dll));
 
             using (var host = ServeDrop(drop, out string prefix))
-            using (var http = new HttpClient())
             {
                 File.WriteAllText(Path.Combine(drop, LauncherPublisher.InfoFileName),
                     new JObject { ["launcher_version"] = "0.0.0.1", ["launcher_url"] = prefix + "old.exe?v=0.0.0.1", ["icon_base"] = "kept" }.ToString());
@@ -223,30 +221,26 @@ namespace Quavilia.Tests
                     await LauncherPublisher.WaitForServableAsync(plan, null, TimeSpan.FromSeconds(30), _ct));
                 LauncherPublisher.CommitInfo(plan);
 
-                // What the self-updater reads: GetLauncherInfo.json, then the bundle, hash-checked.
+                // What the self-updater does: read GetLauncherInfo.json, fetch and hash-check the
+                // bundle and the bare exe, then install the bundle over an older launcher.
                 var info = Newton.LauncherInfo.FromJson(File.ReadAllText(Path.Combine(drop, LauncherPublisher.InfoFileName)));
                 Assert.Equal(typeof(LauncherPublisher).Assembly.GetName().Version.ToString(), info.LauncherVersion);
                 Assert.Equal("kept", info.IconBase);
-                byte[] zip = await http.GetByteArrayAsync(info.BundleUrl);
-                Assert.Equal(info.BundleSha256, Hex(SHA256.Create(), zip));
-                Assert.Equal(info.BundleSize, zip.Length);
-                Assert.Equal(info.LauncherSha256, Hex(SHA256.Create(), await http.GetByteArrayAsync(info.LauncherUrl)));
-                Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(Path.Combine(drop, LauncherPublisher.StableExeName)));
+                string bundle = Path.Combine(_tmp, "got", LauncherPublisher.BundleName);
+                await SelfUpdater.FetchVerifiedAsync(info.BundleUrl, info.BundleSha256, bundle, null);
+                Assert.Equal(info.BundleSize, new FileInfo(bundle).Length);
+                await SelfUpdater.FetchVerifiedAsync(info.LauncherUrl, info.LauncherSha256, Path.Combine(_tmp, "got", "launcher.exe"), null);
 
-                // Flat entries under their own names, each the file beside the built exe.
-                using (var archive = new ZipArchive(new MemoryStream(zip)))
-                {
-                    var names = archive.Entries.Select(e => e.FullName).ToList();
-                    Assert.Subset(new HashSet<string>(names), new HashSet<string> { "Quavilia.exe", "Quavilia.exe.config", "Newtonsoft.Json.dll", "INIFileParser.dll" });
-                    Assert.DoesNotContain("xunit.core.dll", names);
-                    foreach (var entry in archive.Entries)
-                        using (var s = entry.Open())
-                        using (var m = new MemoryStream())
-                        {
-                            s.CopyTo(m);
-                            Assert.Equal(File.ReadAllBytes(Path.Combine(build, entry.FullName)), m.ToArray());
-                        }
-                }
+                string installed = Path.Combine(_tmp, "installed", LauncherPublisher.StableExeName);
+                Write(_tmp, "installed/" + LauncherPublisher.StableExeName, "older launcher");
+                using (var zip = new ZipArchive(File.OpenRead(bundle)))
+                    Assert.All(zip.Entries, e => Assert.Equal(e.Name, e.FullName));
+                SelfUpdater.SwapBundle(bundle, installed);
+                Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(installed));
+                foreach (string f in new[] { "Quavilia.exe.config", "Newtonsoft.Json.dll", "INIFileParser.dll" })
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(build, f)),
+                        File.ReadAllBytes(f.EndsWith(".config") ? installed + ".config" : Path.Combine(_tmp, "installed", f)));
+                Assert.False(File.Exists(Path.Combine(_tmp, "installed", "xunit.core.dll")));
                 host.Stop();
             }
         }
