@@ -1,19 +1,145 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Security.Cryptography;
+
 namespace ApiServer;
 
 /// <summary>
-/// The static-file hosts: GetLauncherInfo.json and the public game-file manifest, for the live
-/// channel at the root and the test channel under /test. The manifest lists the files of a folder
-/// the stand-in fills itself.
+/// The static-file hosts and the gated manifest. The game files are those of a folder the stand-in
+/// fills itself at start (client/, beside it); the manifest lists them the way the launcher's
+/// ClientPublisher writes it (name, url, size, MD5), for the live channel at the root, the test
+/// channel under /test and the signed-in copy at /launcher/manifest. GetLauncherInfo.json names a
+/// launcher bundle the stand-in packs itself (placeholder files, flat, as LauncherPublisher packs
+/// them), with its SHA-256. It claims the version the launcher builds as (1.0.0.0), so a launcher
+/// run against the stand-in is current and never installs the placeholders.
+///
+/// Routes under /_standin play what a real server does on its own, for the tests: lock an account
+/// out of the gated manifest (403 naming an access code), take the file lists offline, or serve a
+/// file whose bytes don't match its listed hash.
 /// </summary>
 public static class FileRoutes
 {
+    private const string LauncherVersion = "1.0.0.0";
+    private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "client");
+    private static readonly ConcurrentDictionary<Guid, (string code, string message)> Locks = new();
+    private static readonly ConcurrentDictionary<string, bool> Damaged = new(StringComparer.OrdinalIgnoreCase);
+    private static volatile bool _offline;
+    private static byte[] _bundle;
+
     public static void Map(WebApplication app)
     {
-        app.MapGet("/GetLauncherInfo.json", () => Results.Json(new
+        Fill();
+        _bundle = Bundle();
+
+        app.MapGet("/GetLauncherInfo.json", (HttpContext ctx) => Results.Json(new Dictionary<string, object>
         {
-            launcherVersion = typeof(FileRoutes).Assembly.GetName().Version?.ToString(),
+            ["launcher_version"] = LauncherVersion,
+            ["bundle_url"] = Host(ctx) + "/TalviRo-Launcher.zip?v=" + LauncherVersion,
+            ["bundle_sha256"] = Convert.ToHexStringLower(SHA256.HashData(_bundle)),
+            ["bundle_size"] = _bundle.Length,
         }));
-        app.MapGet("/GameFileList.json", () => Results.Json(Array.Empty<object>()));
-        app.MapGet("/test/GameFileList.json", () => Results.Json(Array.Empty<object>()));
+        app.MapGet("/TalviRo-Launcher.zip", () => Results.Bytes(_bundle, "application/zip"));
+
+        app.MapGet("/GameFileList.json", Manifest);
+        app.MapGet("/test/GameFileList.json", Manifest);
+        app.MapGet("/launcher/manifest", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            if (Locks.TryGetValue(a.AccountId, out var refusal))
+                return Results.Json(new { code = refusal.code, message = refusal.message }, statusCode: 403);
+            return Manifest(ctx);
+        });
+
+        app.MapGet("/files/{**rel}", (string rel) =>
+        {
+            string full = Path.GetFullPath(Path.Combine(Root, rel));
+            if (!full.StartsWith(Root + Path.DirectorySeparatorChar) || !File.Exists(full)) return Results.NotFound();
+            byte[] bytes = File.ReadAllBytes(full);
+            if (Damaged.ContainsKey(rel) && bytes.Length > 0) bytes[0] ^= 0xFF;
+            return Results.Bytes(bytes, "application/octet-stream");
+        });
+
+        app.MapPost("/_standin/lock/{userId}", (string userId, string code, string message) =>
+        {
+            var a = Store.Find(userId);
+            if (a == null) return Results.NotFound();
+            if (string.IsNullOrEmpty(code)) Locks.TryRemove(a.AccountId, out _);
+            else Locks[a.AccountId] = (code, message ?? "");
+            return Results.Ok();
+        });
+        app.MapPost("/_standin/files/offline", (bool on) => { _offline = on; return Results.Ok(); });
+        app.MapPost("/_standin/files/damage", (string path, bool on) =>
+        {
+            if (on) Damaged[path] = true;
+            else Damaged.TryRemove(path, out _);
+            return Results.Ok();
+        });
+    }
+
+    private static string Host(HttpContext ctx) => ctx.Request.Scheme + "://" + ctx.Request.Host;
+
+    private static IResult Manifest(HttpContext ctx)
+    {
+        if (_offline) return Results.StatusCode(503);
+        var list = Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories)
+            .Select(full => Path.GetRelativePath(Root, full).Replace(Path.DirectorySeparatorChar, '/'))
+            .OrderBy(rel => rel, StringComparer.Ordinal)
+            .Select(rel => new
+            {
+                name = rel.Substring(rel.LastIndexOf('/') + 1),
+                url = Host(ctx) + "/files/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString)),
+                size = new FileInfo(Path.Combine(Root, rel)).Length,
+                hash = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(Path.Combine(Root, rel)))),
+            });
+        return Results.Json(list);
+    }
+
+    /// <summary>A small client: the two root files, and a few files in each folder the launcher owns.</summary>
+    private static void Fill()
+    {
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        var files = new Dictionary<string, int>
+        {
+            ["Paz/pad00000.meta"] = 2048,
+            ["Paz/PAD00001.PAZ"] = 256 * 1024,
+            ["bin64/client.bin"] = 64 * 1024,
+            ["ads/languagedata_en.loc"] = 4096,
+        };
+        int seed = 0;
+        foreach (var (rel, size) in files)
+        {
+            var bytes = new byte[size];
+            new Random(++seed).NextBytes(bytes);
+            Write(rel, bytes);
+        }
+        Write("Resource.ini", "[Options]\r\nGraphics=2\r\n"u8.ToArray());
+        Write("service.ini", "[Service]\r\nType=live\r\n"u8.ToArray());
+    }
+
+    private static void Write(string rel, byte[] bytes)
+    {
+        string full = Path.Combine(Root, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(full));
+        File.WriteAllBytes(full, bytes);
+    }
+
+    /// <summary>The launcher's exe and its .config, placeholders, zipped flat.</summary>
+    private static byte[] Bundle()
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in new[]
+            {
+                ("Quavilia.exe", "Stand-in launcher build " + LauncherVersion),
+                ("Quavilia.exe.config", "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration/>"),
+            })
+            {
+                using var w = new StreamWriter(zip.CreateEntry(name).Open());
+                w.Write(text);
+            }
+        }
+        return ms.ToArray();
     }
 }
