@@ -39,6 +39,14 @@ namespace Quavilia
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
 
+        // Community windows: vote, news (patch notes) and boss alerts.
+        private void BtnVote_Click(object sender, RoutedEventArgs e) => new VoteWindow { Owner = this }.ShowDialog();
+
+        private void BtnNews_Click(object sender, RoutedEventArgs e) => new PatchNotesWindow { Owner = this }.ShowDialog();
+
+        /// <summary>Boss alert subscriptions; Settings' "Configure boss alerts" closes itself and lands here.</summary>
+        public void OpenBossAlerts() => new BossAlertsWindow { Owner = this }.ShowDialog();
+
         // ------------------------------------------------------------ launcher and game files
 
         /// <summary>
