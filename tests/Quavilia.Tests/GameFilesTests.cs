@@ -180,5 +180,16 @@ namespace Quavilia.Tests
             await Assert.ThrowsAsync<SelfUpdateException>(() => SelfUpdater.FetchVerifiedAsync(info.BundleUrl, new string('0', 64), refused, null));
             Assert.False(File.Exists(refused));
         }
+
+        [Fact]
+        public void TheCrashDialogNamesOnlyALauncherLibraryThatFailedToLoad()
+        {
+            var missing = new FileNotFoundException("Could not load", "Newtonsoft.Json, Version=13.0.0.0, Culture=neutral, PublicKeyToken=30ad4fe6b2a6aeed");
+            Assert.Equal("Newtonsoft.Json.dll", LauncherFiles.UnloadableLibrary(
+                new System.Reflection.TargetInvocationException(new TypeInitializationException("Quavilia.Libs.ApiHandler", missing))));
+            Assert.Null(LauncherFiles.UnloadableLibrary(new FileNotFoundException("Could not load",
+                "PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35")));
+            Assert.Null(LauncherFiles.UnloadableLibrary(new FileNotFoundException("Not found", "launcherSettings.json")));
+        }
     }
 }
