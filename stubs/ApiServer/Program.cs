@@ -9,8 +9,9 @@
 // way a real server's operators would; the tests sign in with it.
 //
 // Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
-// the stand-in's own: they play the mail a real server would send (sign-in codes), and nothing in
-// the launcher calls them.
+// the stand-in's own: they play what reaches a real server from outside the launcher (the mail it
+// sends, a vote site's confirmation, a damaged or unreachable file host, an access lock), and
+// nothing in the launcher calls them.
 using ApiServer;
 
 var builder = WebApplication.CreateBuilder(args);
