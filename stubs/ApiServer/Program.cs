@@ -9,8 +9,9 @@
 // way a real server's operators would; the tests sign in with it.
 //
 // Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
-// the stand-in's own: they play the mail a real server would send (sign-in codes), and nothing in
-// the launcher calls them.
+// the stand-in's own: they play the mail a real server would send (sign-in codes) and what the game
+// itself would write (GameRoutes), and nothing in the launcher calls them. Admin routes check the
+// caller's staff level (StaffRoutes.Need): 401 without a bearer, 403 below the level.
 using ApiServer;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -21,5 +22,12 @@ app.MapGet("/_standin/health", () => "ok");
 Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
+StaffRoutes.Map(app);
+AuditRoutes.Map(app);
+AdminUserRoutes.Map(app);
+CashRoutes.Map(app);
+SupportRoutes.Map(app);
+ServerRoutes.Map(app);
+GameRoutes.Map(app);
 
 app.Run();

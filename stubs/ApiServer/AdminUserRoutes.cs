@@ -1,0 +1,272 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+/// <summary>
+/// /admin/users and the moderation around an account: list and search, a user's detail, ban
+/// (a lock that refuses sign-in until it ends), premium, the per-account whitelist, a password
+/// reset, kick, leaderboard exclusions and chat mutes (kept by game user number, as the game does).
+/// </summary>
+public static class AdminUserRoutes
+{
+    private sealed class Flags
+    {
+        public bool Locked, Whitelisted;
+        public DateTime? LockedUntil, PremiumUntil;
+        public string LockReason;
+    }
+
+    public sealed record Hidden(Guid AccountId, string Note, DateTime AddedAt, string AddedBy, Guid AddedByAccountId);
+    private sealed record Mute(DateTime UntilUtc, string Reason);
+
+    private static readonly Dictionary<Guid, Flags> State = new();
+    private static readonly Dictionary<Guid, Hidden> LeaderboardHidden = new();
+    private static readonly Dictionary<long, Mute> Mutes = new();
+    private const int MaxHidden = 50;
+
+    private static Flags Of(Account a)
+    {
+        lock (Store.Gate) return State.TryGetValue(a.AccountId, out var f) ? f : State[a.AccountId] = new Flags();
+    }
+
+    private static bool IsLocked(Flags f) => f.Locked && (f.LockedUntil == null || f.LockedUntil > DateTime.UtcNow);
+
+    public static bool Whitelisted(Account a) => Of(a).Whitelisted;
+
+    /// <summary>Why sign-in is refused (a current ban), or null. The text names the lock, which LoginAsync reads.</summary>
+    public static string LoginRefusal(Account a)
+    {
+        var f = Of(a);
+        if (!IsLocked(f)) return null;
+        return "This account is locked" + (f.LockedUntil is DateTime u ? " until " + u.ToString("yyyy-MM-dd HH:mm") + " UTC" : "") + (string.IsNullOrEmpty(f.LockReason) ? "." : ": " + f.LockReason);
+    }
+
+    /// <summary>Ends every session of the account: its bearer tokens stop working and its game port closes.</summary>
+    public static void SignOut(Account a)
+    {
+        foreach (var t in Store.Tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) Store.Tokens.TryRemove(t, out _);
+        ServerRoutes.CloseGrants(a.AccountId);
+    }
+
+    /// <summary>An account named by login, family name or account id.</summary>
+    public static Account Resolve(string who)
+    {
+        who = who?.Trim();
+        if (string.IsNullOrEmpty(who)) return null;
+        if (Guid.TryParse(who, out var id)) return Store.FindById(id);
+        lock (Store.Gate) return Store.Find(who) ?? Store.Accounts.Values.FirstOrDefault(a => string.Equals(a.Nickname, who, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static JsonObject Summary(Account a)
+    {
+        var o = a.ToJson();
+        o["createdAt"] = a.CreatedUtc;
+        o["lastLoginAt"] = SupportRoutes.LastLogin(a);
+        o["locked"] = IsLocked(Of(a));
+        o["isAdmin"] = a.Privilege >= 5;
+        o["staffLevel"] = (int)a.Privilege;
+        return o;
+    }
+
+    private static JsonObject Detail(Account a)
+    {
+        var o = Summary(a);
+        var f = Of(a);
+        var (ip, mac, hwid) = SupportRoutes.LastDevice(a);
+        Mute mute = null;
+        lock (Store.Gate)
+        {
+            if (a.GameUserNo is int no) Mutes.TryGetValue(no, out mute);
+            LeaderboardHidden.TryGetValue(a.AccountId, out var hidden);
+            o["leaderboardHidden"] = hidden != null;
+            o["leaderboardNote"] = hidden?.Note;
+        }
+        o["lockedUntil"] = IsLocked(f) ? f.LockedUntil : null;
+        o["lockReason"] = IsLocked(f) ? f.LockReason : null;
+        o["premiumExpiresAt"] = f.PremiumUntil;
+        o["whitelisted"] = f.Whitelisted;
+        o["chatMutedUntil"] = mute?.UntilUtc;
+        o["chatMuteReason"] = mute?.Reason;
+        o["lastKnownIp"] = ip;
+        o["lastKnownMac"] = mac;
+        o["lastKnownHwid"] = hwid;
+        o["twoFactorEnabled"] = a.TwoFactor;
+        o["activeSessionCount"] = Store.Tokens.Count(t => t.Value == a);
+        o["totalCashEver"] = CashRoutes.TotalEver(a);
+        o["totalCashDonated"] = CashRoutes.TotalDonated(a);
+        return o;
+    }
+
+    /// <summary>Locks the account, for good when minutes is null, and ends its sessions.</summary>
+    public static string Ban(Account by, Account a, int? minutes, string reason)
+    {
+        var f = Of(a);
+        lock (Store.Gate)
+        {
+            f.Locked = true;
+            f.LockedUntil = minutes == null ? null : DateTime.UtcNow.AddMinutes(minutes.Value);
+            f.LockReason = reason;
+        }
+        SignOut(a);
+        var done = "Banned " + a.UserId + (minutes == null ? " for good" : " for " + minutes + " min") + ".";
+        AuditRoutes.Add(by, "Ban", a.UserId, done + " " + reason);
+        return done;
+    }
+
+    /// <summary>Runs change on the account named in the path and records it in the audit log.</summary>
+    private static IResult Act(HttpContext ctx, Guid id, string action, Func<Account, string> change)
+    {
+        var a = Store.FindById(id);
+        if (a == null) return Store.Fail("No such account.");
+        string done;
+        lock (Store.Gate) done = change(a);
+        AuditRoutes.Add(Store.Caller(ctx), action, a.UserId, done);
+        return Store.Ok(done);
+    }
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/admin/users", (string search, int? limit, int? offset) =>
+        {
+            List<Account> all;
+            lock (Store.Gate) all = Store.Accounts.Values.ToList();
+            var q = search?.Trim();
+            return Results.Json(all.Where(a => string.IsNullOrEmpty(q) || a.AccountId.ToString() == q.ToLowerInvariant()
+                    || new[] { a.UserId, a.Nickname, a.Email }.Any(s => s?.Contains(q, StringComparison.OrdinalIgnoreCase) == true))
+                .OrderByDescending(a => a.CreatedUtc).Skip(offset ?? 0).Take(limit ?? 100).Select(Summary).ToList());
+        }).Need("players.view");
+
+        app.MapGet("/admin/users/{id:guid}", (Guid id) => Store.FindById(id) is { } a ? Results.Json(Detail(a)) : Results.NotFound()).Need("players.view");
+
+        app.MapPost("/admin/users/{id:guid}/lock", async (HttpContext ctx, Guid id) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int? minutes = (int?)b["Minutes"];
+            var a = Store.FindById(id);
+            if (a == null) return Store.Fail("No such account.");
+            if (minutes <= 0) return Store.Fail("A ban lasts at least a minute.");
+            return Store.Ok(Ban(Store.Caller(ctx), a, minutes, b.Str("Reason")));
+        }).Need("players.ban");
+
+        app.MapPost("/admin/users/{id:guid}/unlock", (HttpContext ctx, Guid id) => Act(ctx, id, "Unban", a =>
+        {
+            var f = Of(a);
+            f.Locked = false;
+            f.LockedUntil = null;
+            f.LockReason = null;
+            return "Unbanned " + a.UserId + ".";
+        })).Need("players.ban");
+
+        app.MapPost("/admin/users/{id:guid}/premium", async (HttpContext ctx, Guid id) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int? days = (int?)b["AddDays"];
+            DateTime? at = (DateTime?)b["ExpiresAt"];
+            bool revoke = (bool?)b["Revoke"] == true;
+            if (!revoke && at == null && !(days > 0)) return Store.Fail("Give days to add, an end date or revoke.");
+            return Act(ctx, id, "Premium", a =>
+            {
+                var f = Of(a);
+                var from = f.PremiumUntil > DateTime.UtcNow ? f.PremiumUntil.Value : DateTime.UtcNow;
+                f.PremiumUntil = revoke ? null : at?.ToUniversalTime() ?? from.AddDays(days.Value);
+                return f.PremiumUntil == null ? "Premium revoked." : "Premium until " + f.PremiumUntil.Value.ToString("yyyy-MM-dd") + ".";
+            });
+        }).Need("economy.cash");
+
+        app.MapPost("/admin/users/{id:guid}/whitelist", async (HttpContext ctx, Guid id) =>
+        {
+            bool on = (bool?)(await Store.BodyAsync(ctx))["Whitelisted"] == true;
+            return Act(ctx, id, "Whitelist", a => { Of(a).Whitelisted = on; return a.UserId + (on ? " is on the whitelist." : " is off the whitelist."); });
+        }).Need("players.support");
+
+        app.MapPost("/admin/users/{id:guid}/reset-password", async (HttpContext ctx, Guid id) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            bool generate = (bool?)b["Generate"] == true;
+            string pass = generate ? Store.NewRecoveryCode().Replace("-", "").Substring(0, 12).ToLowerInvariant() : b.Str("NewPassword");
+            if (string.IsNullOrEmpty(pass) || pass.Length < 6) return Store.Fail("The password needs at least 6 characters.");
+            var a = Store.FindById(id);
+            if (a == null) return Store.Fail("No such account.");
+            lock (Store.Gate) a.Password = pass;
+            SignOut(a);
+            AuditRoutes.Add(Store.Caller(ctx), "ResetPassword", a.UserId, generate ? "generated" : "typed");
+            return Results.Json(new { success = true, message = "Password changed; they were signed out.", recoveryCode = generate ? pass : null });
+        }).Need("players.support");
+
+        app.MapPost("/admin/kick", async (HttpContext ctx) =>
+        {
+            var a = Guid.TryParse((await Store.BodyAsync(ctx)).Str("AccountId"), out var id) ? Store.FindById(id) : null;
+            if (a == null) return Store.Fail("No such account.");
+            SignOut(a);
+            AuditRoutes.Add(Store.Caller(ctx), "Kick", a.UserId, null);
+            return Store.Ok("Kicked " + a.UserId + ".");
+        }).Need("players.kick");
+
+        app.MapGet("/admin/leaderboard-exclusions", () =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    ready = true, max = MaxHidden,
+                    rows = LeaderboardHidden.Values.OrderByDescending(h => h.AddedAt).Select(h => Store.FindById(h.AccountId) is { } a
+                        ? new { accountId = a.AccountId, login = a.UserId, family = a.Nickname, gameUserNo = a.GameUserNo, note = h.Note, addedAt = h.AddedAt, addedBy = h.AddedBy, addedByAccountId = h.AddedByAccountId }
+                        : null).Where(r => r != null).ToList(),
+                });
+        }).Need("leaderboards.hide");
+
+        app.MapPost("/admin/leaderboard-exclusions", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Resolve(b.Str("Account"));
+            var me = Store.Caller(ctx);
+            if (a == null) return Store.Fail("No account by that login, family name or ID.");
+            lock (Store.Gate)
+            {
+                if (LeaderboardHidden.ContainsKey(a.AccountId)) return Store.Fail(a.UserId + " is already hidden.");
+                if (LeaderboardHidden.Count >= MaxHidden) return Store.Fail("At most " + MaxHidden + " accounts can be hidden.");
+                LeaderboardHidden[a.AccountId] = new Hidden(a.AccountId, b.Str("Note"), DateTime.UtcNow, me.UserId, me.AccountId);
+            }
+            AuditRoutes.Add(me, "LeaderboardHide", a.UserId, b.Str("Note"));
+            return Store.Ok(a.UserId + " is hidden from the leaderboards.");
+        }).Need("leaderboards.hide");
+
+        app.MapDelete("/admin/leaderboard-exclusions/{id:guid}", (HttpContext ctx, Guid id) =>
+        {
+            bool removed;
+            lock (Store.Gate) removed = LeaderboardHidden.Remove(id);
+            if (!removed) return Store.Fail("That account isn't hidden.");
+            AuditRoutes.Add(Store.Caller(ctx), "LeaderboardShow", Store.FindById(id)?.UserId, null);
+            return Store.Ok("Shown on the leaderboards again.");
+        }).Need("leaderboards.hide");
+
+        app.MapGet("/admin/chat-mutes/{userNo:long}", (long userNo) =>
+        {
+            lock (Store.Gate)
+            {
+                var m = Mutes.TryGetValue(userNo, out var x) && x.UntilUtc > DateTime.UtcNow ? x : null;
+                return Results.Json(new { userNo, muted = m != null, untilUtc = m?.UntilUtc, reason = m?.Reason });
+            }
+        }).Need("chat.mute");
+
+        app.MapPost("/admin/chat-mutes", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            long userNo = (long?)b["UserNo"] ?? 0;
+            int minutes = (int?)b["Minutes"] ?? 0;
+            if (userNo <= 0 || minutes <= 0) return Store.Fail("Pick a player and a duration.");
+            var until = DateTime.UtcNow.AddMinutes(minutes);
+            lock (Store.Gate) Mutes[userNo] = new Mute(until, b.Str("Reason"));
+            AuditRoutes.Add(Store.Caller(ctx), "ChatMute", "userNo " + userNo, "minutes=" + minutes + " " + b.Str("Reason"));
+            return Results.Json(new { success = true, message = "Muted for " + minutes + " min.", untilUtc = until, via = "standin" });
+        }).Need("chat.mute");
+
+        app.MapPost("/admin/chat-mutes/{userNo:long}/lift", (HttpContext ctx, long userNo) =>
+        {
+            bool lifted;
+            lock (Store.Gate) lifted = Mutes.Remove(userNo);
+            if (!lifted) return Store.Fail("They aren't muted.");
+            AuditRoutes.Add(Store.Caller(ctx), "ChatUnmute", "userNo " + userNo, null);
+            return Results.Json(new { success = true, message = "Unmuted.", via = "standin" });
+        }).Need("chat.mute");
+    }
+}

@@ -1,0 +1,61 @@
+namespace ApiServer;
+
+/// <summary>
+/// The game server's side, which the stand-in has no game for. Routes under /_standin/game play
+/// what the game itself would write: an account's game account made at its first play (its game
+/// user number), chat lines and kills. Staff read the chat and kill logs at /admin/chat and
+/// /admin/kills, newest first, after a cursor.
+/// </summary>
+public static class GameRoutes
+{
+    public sealed record Chat(long LogNo, int ChatType, string Message, long UserNo, string Nickname, DateTime When);
+    public sealed record Kill(long KillNo, DateTime When, string Killer, string KillerGuild, string Victim, string VictimGuild, int KillStreak, string TypeOfKill);
+
+    private static readonly List<Chat> ChatLog = new();
+    private static readonly List<Kill> KillLog = new();
+    private static int _lastUserNo = 100000;
+
+    private static bool Has(string s, string part) => s?.Contains(part.Trim(), StringComparison.OrdinalIgnoreCase) == true;
+
+    public static void Map(WebApplication app)
+    {
+        app.MapPost("/_standin/game/link/{userId}", (string userId) =>
+        {
+            var a = Store.Find(userId);
+            if (a == null) return Results.NotFound();
+            lock (Store.Gate) { a.GameLinked = true; a.GameUserNo ??= ++_lastUserNo; }
+            return Results.Json(new { gameUserNo = a.GameUserNo });
+        });
+
+        app.MapPost("/_standin/game/chat", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            lock (ChatLog) ChatLog.Add(new Chat(ChatLog.Count + 1, (int?)b["ChatType"] ?? 3, b.Str("Message"), (long?)b["UserNo"] ?? 0, b.Str("Nickname"), DateTime.UtcNow));
+            return Results.Ok();
+        });
+
+        app.MapPost("/_standin/game/kill", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            lock (KillLog) KillLog.Add(new Kill(KillLog.Count + 1, DateTime.UtcNow, b.Str("Killer"), b.Str("KillerGuild"), b.Str("Victim"), b.Str("VictimGuild"), (int?)b["KillStreak"] ?? 0, "pvp"));
+            return Results.Ok();
+        });
+
+        app.MapGet("/admin/chat", (long? sinceLogNo, int? limit, int? chatType, string player, DateTime? fromUtc, DateTime? toUtc, string keyword) =>
+        {
+            lock (ChatLog)
+                return Results.Json(ChatLog.Where(c => c.LogNo > (sinceLogNo ?? 0) && (chatType == null || c.ChatType == chatType)
+                        && (string.IsNullOrWhiteSpace(player) || Has(c.Nickname, player) || c.UserNo.ToString() == player.Trim())
+                        && (string.IsNullOrWhiteSpace(keyword) || Has(c.Message, keyword))
+                        && (fromUtc == null || c.When >= fromUtc.Value.ToUniversalTime()) && (toUtc == null || c.When < toUtc.Value.ToUniversalTime()))
+                    .Reverse().Take(limit ?? 100).ToList());
+        }).Need("chat.view");
+
+        app.MapGet("/admin/kills", (long? sinceKillNo, int? limit, string player) =>
+        {
+            lock (KillLog)
+                return Results.Json(KillLog.Where(k => k.KillNo > (sinceKillNo ?? 0) && (string.IsNullOrWhiteSpace(player) || Has(k.Killer, player) || Has(k.Victim, player)))
+                    .Reverse().Take(limit ?? 100).ToList());
+        }).Need("logs.kills");
+    }
+}

@@ -1,0 +1,229 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+/// <summary>
+/// What launchers report and staff review: the device each sign-in came from (an HWID other than
+/// the last one is an HWID change), launcher issues and crash reports, and anti-cheat detections
+/// (promoting one bans the account for good). Staff mark them seen, dismiss or promote them.
+/// </summary>
+public static class SupportRoutes
+{
+    private sealed record Device(string Ip, string Mac, string Hwid, DateTime At);
+
+    private sealed class Change
+    {
+        public long Id;
+        public Guid AccountId;
+        public string Kind, FromHwid, ToHwid, FromIp, ToIp;
+        public DateTime At;
+        public bool Seen;
+    }
+
+    private sealed class Issue
+    {
+        public long Id;
+        public Guid? AccountId;
+        public string UserId, Kind, Code, Detail, Version, Ip;
+        public int HitCount = 1;
+        public DateTime CreatedAt = DateTime.UtcNow, LastSeen = DateTime.UtcNow;
+        public bool Seen;
+    }
+
+    private sealed class Crash
+    {
+        public long Id;
+        public Guid? AccountId;
+        public string UserId, Version, OsVersion, Source, ExceptionType, Message, StackTrace;
+        public DateTime OccurredAt = DateTime.UtcNow;
+        public bool Seen;
+    }
+
+    private sealed class Detection
+    {
+        public long Id;
+        public Guid? AccountId;
+        public string UserId, Value, Ip, Status = "pending";
+        public int Kind, HitCount = 1;
+        public DateTime CreatedAt = DateTime.UtcNow;
+    }
+
+    private static readonly Dictionary<Guid, List<Device>> Devices = new();
+    private static readonly List<Change> Changes = new();
+    private static readonly List<Issue> Issues = new();
+    private static readonly List<Crash> Crashes = new();
+    private static readonly List<Detection> Detections = new();
+
+    private static string Ip(HttpContext ctx) => ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+
+    /// <summary>Called at each sign-in: keeps the device, and an HWID other than the last is a change (back to an earlier one, or a new PC).</summary>
+    public static void SignedIn(Account a, JsonObject body, HttpContext ctx)
+    {
+        var d = new Device(Ip(ctx), body.Str("Mac"), body.Str("Hwid"), DateTime.UtcNow);
+        lock (Store.Gate)
+        {
+            if (!Devices.TryGetValue(a.AccountId, out var seen)) Devices[a.AccountId] = seen = new();
+            var last = seen.LastOrDefault();
+            if (last != null && !string.IsNullOrEmpty(d.Hwid) && d.Hwid != last.Hwid)
+                Changes.Add(new Change
+                {
+                    Id = Changes.Count + 1, AccountId = a.AccountId, Kind = seen.Any(x => x.Hwid == d.Hwid) ? "back" : "newpc",
+                    FromHwid = last.Hwid, ToHwid = d.Hwid, FromIp = last.Ip, ToIp = d.Ip, At = d.At,
+                });
+            seen.Add(d);
+        }
+    }
+
+    public static DateTime? LastLogin(Account a)
+    {
+        lock (Store.Gate) return Devices.TryGetValue(a.AccountId, out var l) ? l.Last().At : null;
+    }
+
+    public static (string ip, string mac, string hwid) LastDevice(Account a)
+    {
+        lock (Store.Gate) return Devices.TryGetValue(a.AccountId, out var l) ? (l.Last().Ip, l.Last().Mac, l.Last().Hwid) : (null, null, null);
+    }
+
+    /// <summary>Whether two accounts have signed in from one machine (the same HWID).</summary>
+    public static bool SameMachine(Account a, Account b)
+    {
+        lock (Store.Gate)
+            return Devices.TryGetValue(a.AccountId, out var x) && Devices.TryGetValue(b.AccountId, out var y)
+                && x.Any(d => !string.IsNullOrEmpty(d.Hwid) && y.Any(e => e.Hwid == d.Hwid));
+    }
+
+    private static bool Flag(string v) => v == "true";
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/admin/alts/changes", (string unseenOnly, string samePc, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    ready = true, unseen = Changes.Count(c => !c.Seen),
+                    rows = Changes.AsEnumerable().Reverse().Where(c => !(Flag(unseenOnly) && c.Seen) && !(Flag(samePc) && c.Kind != "samepc")).Take(limit ?? 300)
+                        .Select(c =>
+                        {
+                            var a = Store.FindById(c.AccountId);
+                            return new
+                            {
+                                id = c.Id, accountId = c.AccountId, login = a.UserId, family = a.Nickname, accountCreatedAt = a.CreatedUtc,
+                                banned = AdminUserRoutes.LoginRefusal(a) != null, isAdmin = a.Privilege >= 5, kind = c.Kind, source = "login",
+                                at = c.At, lastAt = c.At, hits = 1, fromHwid = c.FromHwid, toHwid = c.ToHwid, fromIp = c.FromIp, toIp = c.ToIp, seen = c.Seen,
+                            };
+                        }).ToList(),
+                });
+        }).Need("players.identity");
+
+        app.MapGet("/admin/alts/changes/count", () => { lock (Store.Gate) return Results.Json(new { ready = true, unseen = Changes.Count(c => !c.Seen) }); }).Need("players.identity");
+
+        app.MapPost("/admin/alts/changes/seen", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var ids = b["Ids"]?.AsArray().Select(n => (long)n).ToHashSet();
+            int n;
+            lock (Store.Gate)
+            {
+                var hit = Changes.Where(c => !c.Seen && ((bool?)b["All"] == true || ids?.Contains(c.Id) == true)).ToList();
+                hit.ForEach(c => c.Seen = true);
+                n = hit.Count;
+            }
+            return Store.Ok(n + " marked as seen.");
+        }).Need("players.identity");
+
+        app.MapPost("/launcher/issue", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Store.Caller(ctx);
+            string user = a?.UserId ?? b.Str("UserId"), kind = b.Str("Kind"), code = b.Str("Code");
+            lock (Store.Gate)
+            {
+                var same = Issues.FirstOrDefault(i => i.UserId == user && i.Kind == kind && i.Code == code);
+                if (same != null) { same.HitCount++; same.LastSeen = DateTime.UtcNow; same.Detail = b.Str("Detail"); same.Seen = false; }
+                else Issues.Add(new Issue { Id = Issues.Count + 1, AccountId = a?.AccountId, UserId = user, Kind = kind, Code = code, Detail = b.Str("Detail"), Version = b.Str("Version"), Ip = Ip(ctx) });
+            }
+            return Results.Json(new { success = true });
+        });
+
+        app.MapPost("/launcher/crash-report", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Store.Caller(ctx);
+            lock (Store.Gate)
+                Crashes.Add(new Crash
+                {
+                    Id = Crashes.Count + 1, AccountId = a?.AccountId, UserId = a?.UserId ?? b.Str("UserId"), Version = b.Str("Version"), OsVersion = b.Str("OsVersion"),
+                    Source = b.Str("Source"), ExceptionType = b.Str("ExceptionType"), Message = b.Str("Message"), StackTrace = b.Str("StackTrace"),
+                });
+            return Results.Json(new { success = true });
+        });
+
+        app.MapGet("/admin/launch-issues", (string unseenOnly, Guid? accountId, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Issues.Where(i => !(Flag(unseenOnly) && i.Seen) && (accountId == null || i.AccountId == accountId)).OrderByDescending(i => i.LastSeen).Take(limit ?? 200)
+                    .Select(i => new { id = i.Id, accountId = i.AccountId, userId = i.UserId, source = "launcher", kind = i.Kind, code = i.Code, label = i.Kind, detail = i.Detail, version = i.Version, ip = i.Ip, hitCount = i.HitCount, createdAt = i.CreatedAt, lastSeen = i.LastSeen, seen = i.Seen }).ToList());
+        }).Need("support.issues");
+
+        app.MapGet("/admin/launch-issues/crashes", (string unseenOnly, Guid? accountId, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Crashes.Where(c => !(Flag(unseenOnly) && c.Seen) && (accountId == null || c.AccountId == accountId)).OrderByDescending(c => c.OccurredAt).Take(limit ?? 100)
+                    .Select(c => new { id = c.Id, occurredAt = c.OccurredAt, accountId = c.AccountId, userId = c.UserId, version = c.Version, osVersion = c.OsVersion, source = c.Source, exceptionType = c.ExceptionType, message = c.Message, stackTrace = c.StackTrace, seen = c.Seen }).ToList());
+        }).Need("support.issues");
+
+        app.MapGet("/admin/launch-issues/counts", () => { lock (Store.Gate) return Results.Json(new { issues = Issues.Count(i => !i.Seen), crashes = Crashes.Count(c => !c.Seen) }); }).Need("support.issues");
+
+        app.MapPost("/admin/launch-issues/mark-seen", () =>
+        {
+            lock (Store.Gate) { Issues.ForEach(i => i.Seen = true); Crashes.ForEach(c => c.Seen = true); }
+            return Store.Ok("Marked as seen.");
+        }).Need("support.issues");
+
+        app.MapPost("/api/anticheat/report", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var a = Store.Caller(ctx);
+            lock (Store.Gate)
+                foreach (var r in b["Reports"]?.AsArray() ?? new JsonArray())
+                {
+                    int kind = (int?)r["Kind"] ?? 0;
+                    string value = (string)r["Value"];
+                    var same = Detections.FirstOrDefault(d => d.AccountId == a?.AccountId && d.Kind == kind && d.Value == value && d.Status == "pending");
+                    if (same != null) same.HitCount++;
+                    else Detections.Add(new Detection { Id = Detections.Count + 1, AccountId = a?.AccountId, UserId = a?.UserId, Kind = kind, Value = value, Ip = Ip(ctx) });
+                }
+            return Results.Json(new { success = true });
+        });
+
+        app.MapGet("/api/anticheat/admin/detections", (string filter, string user, Guid? accountId, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    pending = Detections.Count(d => d.Status == "pending"),
+                    rows = Detections.AsEnumerable().Reverse()
+                        .Where(d => (filter is null or "all" || d.Status == filter) && (accountId == null || d.AccountId == accountId)
+                            && (string.IsNullOrWhiteSpace(user) || d.UserId?.Contains(user.Trim(), StringComparison.OrdinalIgnoreCase) == true))
+                        .Take(limit ?? 200)
+                        .Select(d => new { id = d.Id, createdAt = d.CreatedAt, userId = d.UserId, accountId = d.AccountId, kind = d.Kind, kindLabel = "Kind " + d.Kind, value = d.Value, ip = d.Ip, status = d.Status, hitCount = d.HitCount }).ToList(),
+                });
+        }).Need("anticheat.view");
+
+        app.MapGet("/api/anticheat/admin/count", () => { lock (Store.Gate) return Results.Json(new { pending = Detections.Count(d => d.Status == "pending") }); }).Need("anticheat.view");
+
+        app.MapPost("/api/anticheat/admin/detections/{id:long}/{verdict}", (HttpContext ctx, long id, string verdict) =>
+        {
+            Detection d;
+            lock (Store.Gate) d = Detections.FirstOrDefault(x => x.Id == id && x.Status == "pending");
+            if (d == null || verdict is not ("dismiss" or "promote")) return Results.NotFound();
+            d.Status = verdict == "dismiss" ? "dismissed" : "banned";
+            var me = Store.Caller(ctx);
+            if (verdict == "promote" && d.AccountId is Guid acct && Store.FindById(acct) is { } a)
+                AdminUserRoutes.Ban(me, a, null, "Anti-cheat detection #" + d.Id);
+            AuditRoutes.Add(me, verdict == "dismiss" ? "AntiCheatDismiss" : "AntiCheatPromote", d.UserId, "detection=" + d.Id);
+            return Results.Json(new { success = true });
+        }).Need("anticheat.view");
+    }
+}

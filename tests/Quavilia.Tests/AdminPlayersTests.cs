@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>
+    /// What the game itself would write, played through the stand-in's /_standin/game routes: an
+    /// account's game account (made at its first play), chat lines and kills.
+    /// </summary>
+    internal static class Game
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        private static Task<HttpResponseMessage> PostAsync(string path, object body)
+            => Http.PostAsync(StandIn.Base + path, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body ?? new { }), Encoding.UTF8, "application/json"));
+
+        public static async Task<long> LinkAsync(string userId)
+            => (long)JObject.Parse(await (await PostAsync("/_standin/game/link/" + userId, null)).Content.ReadAsStringAsync())["gameUserNo"];
+
+        public static Task ChatAsync(long userNo, string nickname, string message) => PostAsync("/_standin/game/chat", new { UserNo = userNo, Nickname = nickname, ChatType = 3, Message = message });
+
+        public static Task KillAsync(string killer, string victim) => PostAsync("/_standin/game/kill", new { Killer = killer, Victim = victim, KillStreak = 1 });
+    }
+
+    /// <summary>The admin panel's player jobs, through ApiHandler as the panel calls it.</summary>
+    public class AdminPlayersTests
+    {
+        private static async Task<Guid> AccountIdAsync(string userId)
+            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
+
+        [Fact]
+        public async Task NonAdminIsRefused()
+        {
+            await StandIn.NewSignedInUserAsync();
+            Assert.Null(await ApiHandler.AdminListUsersAsync());
+            Assert.Equal("You can't do that.", ApiHandler.DescribeRecentFailure());
+            Assert.False((await ApiHandler.AdminSetMaintenanceAsync(true, "no")).Success);
+
+            Session.Current.SignOut();
+            Assert.Null(await ApiHandler.AdminListUsersAsync());
+            Assert.Equal("Your session expired. Sign in again.", ApiHandler.DescribeRecentFailure());
+        }
+
+        [Fact]
+        public async Task ListAndSearchUsers()
+        {
+            string a = await StandIn.RegisterAsync(), b = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+
+            var all = await ApiHandler.AdminListUsersAsync(null, 100, 0);
+            Assert.Contains(all, u => u.UserId == a);
+            Assert.Contains(all, u => u.UserId == b);
+            var found = await ApiHandler.AdminListUsersAsync(a, 25, 0);
+            Assert.Equal(a, Assert.Single(found).UserId);
+            Assert.Equal(a, Assert.Single(await ApiHandler.AdminListUsersAsync(found[0].AccountId.ToString())).UserId);
+            Assert.Equal(b, Assert.Single(await ApiHandler.AdminListUsersAsync(b + "@example.test")).UserId);
+        }
+
+        [Fact]
+        public async Task UserDetail()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await StandIn.SignInAdminAsync();
+
+            var d = await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId));
+            Assert.Equal(userId, d.UserId);
+            Assert.Equal(userId + "@example.test", d.Email);
+            Assert.False(d.Locked);
+            Assert.NotNull(d.LastLoginAt);
+            Assert.Equal("127.0.0.1", d.LastKnownIp);
+            Assert.Null(await ApiHandler.AdminGetUserAsync(Guid.NewGuid()));
+        }
+
+        [Fact]
+        public async Task BanForADurationThenUnban()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var player = CaptureSession();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+
+            Assert.False((await ApiHandler.AdminBanUserAsync(id, 0, "zero", false, false, false)).Success);
+            Assert.True((await ApiHandler.AdminBanUserAsync(id, 60, "botting", false, false, false)).Success);
+            var d = await ApiHandler.AdminGetUserAsync(id);
+            Assert.True(d.Locked);
+            Assert.Equal("botting", d.LockReason);
+            Assert.InRange(d.LockedUntil.Value.ToUniversalTime(), DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+            Assert.Equal(LoginOutcome.AccountLocked, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+            player();
+            Assert.Null(await ApiHandler.GetBalanceAsync());
+
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminUnlockUserAsync(id)).Success);
+            Assert.False((await ApiHandler.AdminGetUserAsync(id)).Locked);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+        }
+
+        [Fact]
+        public async Task MuteAndUnmuteInChat()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await StandIn.SignInAdminAsync();
+
+            var muted = await ApiHandler.AdminChatMuteAsync(userNo, 30, "spam");
+            Assert.True(muted.Success, muted.Message);
+            var state = await ApiHandler.AdminChatMuteStateAsync(userNo);
+            Assert.True(state.Muted);
+            Assert.Equal("spam", state.Reason);
+            Assert.Equal("spam", (await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId))).ChatMuteReason);
+
+            Assert.True((await ApiHandler.AdminChatUnmuteAsync(userNo)).Success);
+            Assert.False((await ApiHandler.AdminChatMuteStateAsync(userNo)).Muted);
+            Assert.False((await ApiHandler.AdminChatUnmuteAsync(userNo)).Success);
+        }
+
+        [Fact]
+        public async Task KickEndsTheSessionAndClosesTheGamePort()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            var player = CaptureSession();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+            Assert.Contains(await ApiHandler.AdminPortGateGrantsAsync(), g => g.AccountId == id);
+
+            Assert.True((await ApiHandler.AdminKickAsync(id)).Success);
+            Assert.DoesNotContain(await ApiHandler.AdminPortGateGrantsAsync(), g => g.AccountId == id);
+            Assert.False((await ApiHandler.AdminKickAsync(Guid.NewGuid())).Success);
+            player();
+            Assert.Null(await ApiHandler.GetBalanceAsync());
+        }
+
+        /// <summary>The signed-in session as it is now; calling the result signs it back in.</summary>
+        private static Action CaptureSession()
+        {
+            var s = Session.Current;
+            var (id, user, nick, mail, token, until) = (s.AccountId, s.UserId, s.Nickname, s.Email, s.Token, s.TokenExpiresAt);
+            return () => s.SignIn(id, user, nick, mail, 0, 0, false, null, false, token, until, false);
+        }
+
+        [Fact]
+        public async Task PremiumOnAndOff()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
+            Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
+            var until = (await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt.Value.ToUniversalTime();
+            Assert.InRange(until, DateTime.UtcNow.AddDays(59.9), DateTime.UtcNow.AddDays(60.1));
+
+            Assert.True((await ApiHandler.AdminSetPremiumAsync(id, null, null, true)).Success);
+            Assert.Null((await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt);
+        }
+
+        [Fact]
+        public async Task WhitelistModeLetsOnlyListedPlayersPlay()
+        {
+            string listed = await StandIn.RegisterAsync(), other = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(listed);
+            Assert.True((await ApiHandler.AdminSetUserWhitelistAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminSetWhitelistModeAsync(true, "Invite only this week.")).Success);
+            try
+            {
+                var view = await ApiHandler.AdminGetWhitelistAsync();
+                Assert.True(view.Enabled);
+                Assert.Equal(listed, Assert.Single(view.Accounts).UserId);
+                Assert.True((await ApiHandler.AdminGetUserAsync(id)).Whitelisted);
+
+                await StandIn.SignInAsync(other);
+                var locked = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
+                Assert.Equal(AccessCodes.Whitelist, locked.Code);
+                Assert.Equal("Invite only this week.", locked.Message);
+                await StandIn.SignInAsync(listed);
+                Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSetWhitelistModeAsync(false, null);
+                await ApiHandler.AdminSetUserWhitelistAsync(id, false);
+            }
+        }
+
+        [Fact]
+        public async Task StaffLevelAndTheLadder()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+            Assert.True((await ApiHandler.AdminSetStaffLevelAsync(id, 2)).Success);
+            Assert.Contains(((JArray)(await ApiHandler.AdminStaffListAsync())["staff"]), s => (string)s["login"] == userId && (int)s["level"] == 2);
+
+            await StandIn.SignInAsync(userId);
+            var me = await ApiHandler.AdminStaffMeAsync();
+            Assert.Equal(2, (int)me["level"]);
+            Assert.Empty(me["perms"]);
+            Assert.Null(await ApiHandler.AdminGetChatAsync());
+
+            await StandIn.SignInAdminAsync();
+            var saved = await ApiHandler.AdminSaveStaffLadderAsync(new Dictionary<string, int> { ["chat.view"] = 2 }, new Dictionary<int, string> { [2] = "Moderator" });
+            Assert.True(saved.Success, saved.Message);
+            try
+            {
+                await StandIn.SignInAsync(userId);
+                me = await ApiHandler.AdminStaffMeAsync();
+                Assert.Equal("Moderator", (string)me["levelName"]);
+                Assert.Equal(new[] { "chat.view" }, me["perms"].Values<string>());
+                Assert.NotNull(await ApiHandler.AdminGetChatAsync());
+                Assert.False((await ApiHandler.AdminSaveStaffLadderAsync(new Dictionary<string, int> { ["chat.view"] = 1 }, new Dictionary<int, string>())).Success);
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSaveStaffLadderAsync(new Dictionary<string, int> { ["chat.view"] = 5 }, new Dictionary<int, string> { [2] = "CM" });
+            }
+        }
+
+        [Fact]
+        public async Task HideFromAndShowOnLeaderboards()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminHideFromLeaderboardsAsync(userId, "alt farm")).Success);
+            Assert.False((await ApiHandler.AdminHideFromLeaderboardsAsync(id.ToString(), "again")).Success);
+            Assert.False((await ApiHandler.AdminHideFromLeaderboardsAsync("nobody-" + Guid.NewGuid(), null)).Success);
+            var row = Assert.Single((await ApiHandler.AdminLeaderboardHiddenAsync()).Rows, r => r.AccountId == id);
+            Assert.Equal("alt farm", row.Note);
+            Assert.Equal(StandIn.AdminUser, row.AddedBy);
+            Assert.True((await ApiHandler.AdminGetUserAsync(id)).LeaderboardHidden);
+
+            Assert.True((await ApiHandler.AdminShowOnLeaderboardsAsync(id)).Success);
+            Assert.DoesNotContain((await ApiHandler.AdminLeaderboardHiddenAsync()).Rows, r => r.AccountId == id);
+        }
+
+        [Fact]
+        public async Task ResetAPassword()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+
+            var generated = await ApiHandler.AdminResetPasswordAsync(id, null, generate: true);
+            Assert.True(generated.Success, generated.Message);
+            Assert.Equal(LoginOutcome.InvalidCredentials, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, generated.RecoveryCode)).Outcome);
+
+            Assert.False((await ApiHandler.AdminResetPasswordAsync(id, "short", false)).Success);
+            Assert.True((await ApiHandler.AdminResetPasswordAsync(id, "typed-pass", false)).Success);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "typed-pass")).Outcome);
+        }
+    }
+}
