@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Quavilia.Libs;
+using Xunit;
+using static Quavilia.Libs.Newton;
+
+namespace Quavilia.Tests
+{
+    /// <summary>The admin panel's logs group: audit, chat and kills, cheats detected, launcher issues, HWID changes.</summary>
+    public class AdminLogsTests
+    {
+        private static async Task<Guid> AccountIdAsync(string userId)
+            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
+
+        [Fact]
+        public async Task AuditSearchWithFilters()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+            var before = DateTime.UtcNow.AddSeconds(-1);
+            await ApiHandler.AdminGrantCashAsync(id, 500, "event prize");
+            await ApiHandler.AdminSetPremiumAsync(id, 7);
+
+            var rows = await ApiHandler.AdminSearchAuditAsync(null, StandIn.AdminUser, userId, null, before, null, 50, 0);
+            Assert.Equal(new[] { "Premium", "GrantCash" }, rows.Select(r => r.ActionType));
+            var grant = Assert.Single(await ApiHandler.AdminSearchAuditAsync("GrantCash", null, userId, "event prize", null, null, 50, 0));
+            Assert.Equal(StandIn.AdminUser, grant.ByUserId);
+            Assert.Empty(await ApiHandler.AdminSearchAuditAsync("GrantCash", null, userId, "other words", null, null, 50, 0));
+            Assert.Empty(await ApiHandler.AdminSearchAuditAsync(null, null, userId, null, DateTime.UtcNow.AddMinutes(1), null, 50, 0));
+            Assert.Contains("GrantCash", await ApiHandler.AdminGetAuditActionTypesAsync());
+            Assert.Contains(StandIn.AdminUser, await ApiHandler.AdminGetAuditByUsersAsync());
+        }
+
+        [Fact]
+        public async Task ChatAndKillLogsFollowTheirCursors()
+        {
+            string nick = "n" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await Game.ChatAsync(7001, nick, "hello there");
+            await Game.ChatAsync(7001, nick, "selling swords");
+            await Game.KillAsync(nick, "victim" + nick);
+            await StandIn.SignInAdminAsync();
+
+            var chat = await ApiHandler.AdminGetChatAsync(0, 200, null, nick);
+            Assert.Equal(new[] { "selling swords", "hello there" }, chat.Select(c => c.Message));
+            long cursor = chat.Max(c => c.LogNo);
+            Assert.Empty(await ApiHandler.AdminGetChatAsync(cursor, 200, null, nick));
+            await Game.ChatAsync(7001, nick, "third line");
+            Assert.Equal("third line", Assert.Single(await ApiHandler.AdminGetChatAsync(cursor, 200, null, nick)).Message);
+            Assert.Equal("selling swords", Assert.Single(await ApiHandler.AdminGetChatAsync(0, 200, null, nick, keyword: "sword")).Message);
+            Assert.Empty(await ApiHandler.AdminGetChatAsync(0, 200, 4, nick));
+
+            var kill = Assert.Single(await ApiHandler.AdminGetKillsAsync(0, 200, nick));
+            Assert.Equal("victim" + nick, kill.Victim);
+            Assert.Empty(await ApiHandler.AdminGetKillsAsync(kill.KillNo, 200, nick));
+            await Game.KillAsync("victim" + nick, nick);
+            Assert.Equal(nick, Assert.Single(await ApiHandler.AdminGetKillsAsync(kill.KillNo, 200, nick)).Victim);
+        }
+
+        [Fact]
+        public async Task AntiCheatAlertsPromotedAndDismissed()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var reports = new List<AntiCheatReports.Report>
+            {
+                new AntiCheatReports.Report { Kind = AntiCheatReports.Kind.OverlayWindow, TimestampUtc = DateTime.UtcNow, Value = "overlay.exe" },
+                new AntiCheatReports.Report { Kind = AntiCheatReports.Kind.CheatDriver, TimestampUtc = DateTime.UtcNow, Value = "cheat.sys" },
+            };
+            Assert.True(await ApiHandler.ReportAntiCheatAsync(reports));
+            await StandIn.SignInAdminAsync();
+
+            var rows = (await ApiHandler.AdminListAntiCheatAsync("pending", userId))["rows"];
+            Assert.Equal(2, rows.Count());
+            long overlay = (long)rows.Single(r => (string)r["value"] == "overlay.exe")["id"], driver = (long)rows.Single(r => (string)r["value"] == "cheat.sys")["id"];
+            int pending = await ApiHandler.AdminAntiCheatPendingCountAsync();
+
+            Assert.True(await ApiHandler.AdminAntiCheatDismissAsync(overlay, "false positive"));
+            Assert.True(await ApiHandler.AdminAntiCheatPromoteAsync(driver));
+            Assert.False(await ApiHandler.AdminAntiCheatPromoteAsync(driver));
+            Assert.Equal(pending - 2, await ApiHandler.AdminAntiCheatPendingCountAsync());
+            Assert.Equal("overlay.exe", (string)(await ApiHandler.AdminListAntiCheatAsync("dismissed", userId))["rows"].Single()["value"]);
+            Assert.Equal("cheat.sys", (string)(await ApiHandler.AdminListAntiCheatAsync("banned", userId))["rows"].Single()["value"]);
+            Assert.True((await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId))).Locked);
+        }
+
+        [Fact]
+        public async Task LauncherIssuesMarkedSeen()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await ApiHandler.SubmitCrashReportAsync(userId, "1.0", "Linux", "launcher", "NullReferenceException", "boom", "at X");
+            ApiHandler.ReportLaunchIssue("gameExit", "the game closed at once", "0xC0000005");
+            await StandIn.SignInAdminAsync();
+            var id = await AccountIdAsync(userId);
+
+            List<LaunchIssue> issues = null;
+            for (int i = 0; i < 50 && !(issues?.Count > 0); i++, await Task.Delay(100))
+                issues = await ApiHandler.AdminLaunchIssuesAsync(id, true, 100);
+            var issue = Assert.Single(issues);
+            Assert.Equal(("gameExit", "0xC0000005", userId), (issue.Kind, issue.Code, issue.UserId));
+            Assert.Equal("boom", Assert.Single(await ApiHandler.AdminLaunchCrashesAsync(id, true, 50)).Message);
+            var counts = await ApiHandler.AdminLaunchIssueCountsAsync();
+            Assert.True(counts.Issues >= 1 && counts.Crashes >= 1);
+
+            Assert.True((await ApiHandler.AdminMarkLaunchIssuesSeenAsync()).Success);
+            counts = await ApiHandler.AdminLaunchIssueCountsAsync();
+            Assert.Equal((0, 0), (counts.Issues, counts.Crashes));
+            Assert.Empty(await ApiHandler.AdminLaunchIssuesAsync(id, true, 100));
+            Assert.Single(await ApiHandler.AdminLaunchIssuesAsync(id, false, 100));
+        }
+
+        [Fact]
+        public async Task HwidChangesMarkedSeen()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await SignInFromAsync(userId, "HWID-HOME");
+            await SignInFromAsync(userId, "HWID-LAPTOP");
+            await SignInFromAsync(userId, "HWID-HOME");
+            await StandIn.SignInAdminAsync();
+
+            var r = await ApiHandler.AdminHwidChangesAsync(true, false, 300);
+            var mine = r.Rows.Where(c => c.Login == userId).ToList();
+            Assert.Equal(new[] { ("back", "HWID-LAPTOP", "HWID-HOME"), ("newpc", "HWID-HOME", "HWID-LAPTOP") }, mine.Select(c => (c.Kind, c.FromHwid, c.ToHwid)));
+            int unseen = (await ApiHandler.AdminHwidChangeCountAsync()).Unseen;
+            Assert.True(unseen >= 2);
+
+            Assert.True((await ApiHandler.AdminMarkHwidChangesSeenAsync(new[] { mine[0].Id })).Success);
+            Assert.Equal(unseen - 1, (await ApiHandler.AdminHwidChangeCountAsync()).Unseen);
+            Assert.True((await ApiHandler.AdminMarkHwidChangesSeenAsync(null)).Success);
+            Assert.Equal(0, (await ApiHandler.AdminHwidChangeCountAsync()).Unseen);
+            Assert.DoesNotContain((await ApiHandler.AdminHwidChangesAsync(true, false, 300)).Rows, c => c.Login == userId);
+        }
+
+        /// <summary>A sign-in from another machine: the launcher there sends its own HWID.</summary>
+        private static async Task SignInFromAsync(string userId, string hwid)
+        {
+            using (var http = new HttpClient())
+            {
+                var resp = await http.PostAsync(StandIn.Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = "00-11-22-33-44-55",
+                }));
+                Assert.True(resp.IsSuccessStatusCode);
+            }
+        }
+    }
+}
