@@ -29,5 +29,11 @@ CashRoutes.Map(app);
 SupportRoutes.Map(app);
 ServerRoutes.Map(app);
 GameRoutes.Map(app);
+ShopRoutes.Map(app);
+GiftCodeRoutes.Map(app);
+MailRoutes.Map(app);
+MarketAdminRoutes.Map(app);
+ServerShopRoutes.Map(app);
+TradeRoutes.Map(app);
 
 app.Run();

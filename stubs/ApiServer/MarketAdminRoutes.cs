@@ -1,0 +1,208 @@
+namespace ApiServer;
+
+/// <summary>
+/// The market as the market admin window edits it: registered entries (a base price kept inside
+/// the band the entry was registered with), game users' market wallets (silver is the key 1/0
+/// row) and listings, including the server's own, which the server can buy from and close for
+/// their owner. The players' own market routes would share this state.
+/// </summary>
+public static class MarketAdminRoutes
+{
+    public const int SilverKey = 1;
+    private const int ServerUserNo = 0;
+
+    public sealed class Entry
+    {
+        public int MainCategory, SubCategory, MainKey, SubKey;
+        public long BasePrice, RealMinPrice, RealMaxPrice;
+        public bool Blocked;
+    }
+
+    public sealed class Sell
+    {
+        public long SellNo, PricePerOne, LeftCount, SoldCount, AccumulateMoney, UserNo;
+        public int MainKey, SubKey, Level;
+        public string Nickname;
+        public DateTime RegisterDate = DateTime.UtcNow;
+    }
+
+    private static readonly List<Entry> Entries = new();
+    private static readonly Dictionary<long, Dictionary<(int Main, int Sub), long>> Wallets = new();
+    private static readonly List<Sell> Sells = new();
+    private static long _lastSellNo;
+
+    public static Entry Find(int mainKey, int subKey)
+    {
+        lock (Store.Gate) return Entries.FirstOrDefault(e => e.MainKey == mainKey && e.SubKey == subKey);
+    }
+
+    /// <summary>A game user's wallet, or null when no account has that game user number.</summary>
+    public static Dictionary<(int Main, int Sub), long> Wallet(long userNo)
+    {
+        lock (Store.Gate)
+        {
+            if (!Store.Accounts.Values.Any(a => a.GameUserNo == userNo)) return null;
+            return Wallets.TryGetValue(userNo, out var w) ? w : Wallets[userNo] = new();
+        }
+    }
+
+    /// <summary>Moves a wallet row by delta; false, and nothing changes, if it would go below zero.</summary>
+    public static bool Move(Dictionary<(int, int), long> w, int mainKey, int subKey, long delta)
+    {
+        lock (Store.Gate)
+        {
+            long now = w.GetValueOrDefault((mainKey, subKey)) + delta;
+            if (now < 0) return false;
+            if (now == 0) w.Remove((mainKey, subKey)); else w[(mainKey, subKey)] = now;
+            return true;
+        }
+    }
+
+    private static IResult Rows(int rows, string message) => Results.Json(new { rows, success = rows > 0, message });
+    private static IResult Refused(string message) => Results.Json(new { rows = 0, success = false, message }, statusCode: 400);
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/admin/market/summaries", (int? mainCategory, int? subCategory, string activeOnly, string q, string keys) =>
+        {
+            var wanted = (keys ?? q)?.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(k => int.TryParse(k.Trim(), out var n) ? n : -1).ToHashSet();
+            lock (Store.Gate)
+                return Results.Json(Entries.Where(e => (mainCategory == null || e.MainCategory == mainCategory) && (subCategory == null || e.SubCategory == subCategory)
+                        && !(activeOnly == "true" && e.Blocked) && (wanted == null || wanted.Contains(e.MainKey)))
+                    .GroupBy(e => e.MainKey).Select(g => new
+                    {
+                        mainKey = g.Key, basePrice = g.OrderBy(e => e.SubKey).First().BasePrice, variantCount = g.Count(),
+                        totalStock = Sells.Where(s => s.MainKey == g.Key).Sum(s => s.LeftCount), preOrderTotal = 0,
+                    }).ToList());
+        }).Need("economy.market");
+
+        app.MapGet("/admin/market/items/{main:int}/{sub:int}", (int main, int sub) => Find(main, sub) is { } e
+            ? Results.Json(new { mainKey = e.MainKey, subKey = e.SubKey, basePrice = e.BasePrice, realMinPrice = e.RealMinPrice, realMaxPrice = e.RealMaxPrice, minPrice = e.RealMinPrice, maxPrice = e.RealMaxPrice, isDisplay = !e.Blocked, blocked = e.Blocked, isMarketEntry = true })
+            : Results.NotFound()).Need("economy.market");
+
+        app.MapPost("/admin/market/items", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var e = new Entry { MainCategory = (int?)b["MainCategory"] ?? 0, SubCategory = (int?)b["SubCategory"] ?? 0, MainKey = (int?)b["MainKey"] ?? 0, SubKey = (int?)b["SubKey"] ?? 0, BasePrice = (long?)b["BasePrice"] ?? 0 };
+            if (e.MainKey <= 0 || e.BasePrice <= 0) return Refused("Give a main key and a positive base price.");
+            (e.RealMinPrice, e.RealMaxPrice) = (Math.Max(1, e.BasePrice / 10), e.BasePrice * 10);
+            lock (Store.Gate)
+            {
+                if (Find(e.MainKey, e.SubKey) != null) return Refused("That entry is already on the market.");
+                Entries.Add(e);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketItemCreate", null, $"item={e.MainKey}/{e.SubKey} base={e.BasePrice}");
+            return Rows(1, "Registered on the market.");
+        }).Need("economy.market");
+
+        app.MapMethods("/admin/market/items/{main:int}/{sub:int}", new[] { "PATCH" }, async (HttpContext ctx, int main, int sub) =>
+        {
+            long price = (long?)(await Store.BodyAsync(ctx))["NewBasePrice"] ?? 0;
+            var e = Find(main, sub);
+            if (e == null) return Results.NotFound();
+            if (price < e.RealMinPrice || price > e.RealMaxPrice) return Refused("The price must stay between " + e.RealMinPrice + " and " + e.RealMaxPrice + ".");
+            lock (Store.Gate) e.BasePrice = price;
+            AuditRoutes.Add(Store.Caller(ctx), "MarketBasePrice", null, $"item={main}/{sub} base={price}");
+            return Rows(1, "Base price set to " + price + ".");
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/items/{main:int}/listings", async (HttpContext ctx, int main) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int sub = (int?)b["SubKey"] ?? 0;
+            long qty = (long?)b["Quantity"] ?? 0, price = (long?)b["PricePerOne"] ?? 0;
+            var e = Find(main, sub);
+            if (e == null || e.Blocked) return Refused("That entry isn't open on the market.");
+            if (qty <= 0 || price < e.RealMinPrice || price > e.RealMaxPrice) return Refused("Give a quantity and a price inside the entry's band.");
+            var s = new Sell { MainKey = main, SubKey = sub, Level = (int?)b["Level"] ?? 0, LeftCount = qty, PricePerOne = price, UserNo = ServerUserNo, Nickname = "Server" };
+            lock (Store.Gate) { s.SellNo = ++_lastSellNo; Sells.Add(s); }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketListing", null, $"sell={s.SellNo} item={main}/{sub} qty={qty} price={price}");
+            return Rows(1, "Listed #" + s.SellNo + ".");
+        }).Need("economy.market");
+
+        app.MapGet("/admin/market/items/{main:int}/variants", (int main) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    sells = Sells.Where(s => s.MainKey == main).Select(s => new
+                    {
+                        sellNo = s.SellNo, mainKey = s.MainKey, subKey = s.SubKey, level = s.Level, pricePerOne = s.PricePerOne, leftCount = s.LeftCount, soldCount = s.SoldCount,
+                        accumulateMoney = s.AccumulateMoney, userNo = s.UserNo, registerDate = s.RegisterDate, isActive = s.LeftCount > 0, nickname = s.Nickname,
+                    }).ToList(),
+                    buys = Array.Empty<object>(),
+                });
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/listings/{sellNo:long}/buy", async (HttpContext ctx, long sellNo) =>
+        {
+            long qty = (long?)(await Store.BodyAsync(ctx))["Quantity"] ?? 0;
+            lock (Store.Gate)
+            {
+                var s = Sells.FirstOrDefault(x => x.SellNo == sellNo);
+                if (s == null || qty <= 0 || qty > s.LeftCount) return Refused("Not that many left on #" + sellNo + ".");
+                (s.LeftCount, s.SoldCount, s.AccumulateMoney) = (s.LeftCount - qty, s.SoldCount + qty, s.AccumulateMoney + qty * s.PricePerOne);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketServerBuy", null, $"sell={sellNo} qty={qty}");
+            return Rows(1, "Bought " + qty + " on #" + sellNo + ".");
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/listings/{sellNo:long}/cancel", (HttpContext ctx, long sellNo) =>
+        {
+            Sell s;
+            lock (Store.Gate)
+            {
+                s = Sells.FirstOrDefault(x => x.SellNo == sellNo);
+                if (s == null) return Refused("No listing #" + sellNo + ".");
+                if (Wallet(s.UserNo) is { } w) { Move(w, SilverKey, 0, s.AccumulateMoney); Move(w, s.MainKey, s.SubKey, s.LeftCount); }
+                Sells.Remove(s);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketListingClose", null, $"sell={sellNo}");
+            return Results.Json(new { rows = 1, userNo = s.UserNo, refundedQty = s.LeftCount, mainKey = s.MainKey, subKey = s.SubKey, paidSilver = s.AccumulateMoney, message = "Closed #" + sellNo + "." });
+        }).Need("economy.market");
+
+        app.MapGet("/admin/market/users", (string search, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Store.Accounts.Values.Where(a => a.GameUserNo != null && (string.IsNullOrWhiteSpace(search)
+                        || a.UserId.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) || a.Nickname?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true))
+                    .Take(limit ?? 500).Select(a => (a, w: Wallet(a.GameUserNo.Value)))
+                    .Select(x => new { userNo = (long)x.a.GameUserNo, nickname = x.a.Nickname, userId = x.a.UserId, silver = x.w.GetValueOrDefault((SilverKey, 0)), walletRows = x.w.Count }).ToList());
+        }).Need("economy.market");
+
+        app.MapGet("/admin/market/users/{userNo:long}/wallet", (long userNo) =>
+        {
+            lock (Store.Gate)
+                return Wallet(userNo) is { } w
+                    ? Results.Json(new { silver = w.GetValueOrDefault((SilverKey, 0)), items = w.Select(kv => new { mainKey = kv.Key.Main, subKey = kv.Key.Sub, count = kv.Value, @sealed = false }).ToList() })
+                    : Results.NotFound();
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/users/{userNo:long}/wallet", async (HttpContext ctx, long userNo) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int main = (int?)b["MainKey"] ?? 0, sub = (int?)b["SubKey"] ?? 0;
+            long qty = (long?)b["Quantity"] ?? 0;
+            var w = Wallet(userNo);
+            if (w == null) return Results.NotFound();
+            if (main <= 0 || qty <= 0 || !Move(w, main, sub, qty)) return Refused("Give an item and a positive quantity.");
+            AuditRoutes.Add(Store.Caller(ctx), "MarketWalletAdd", "userNo " + userNo, $"item={main}/{sub} qty={qty}");
+            return Rows(1, "Added.");
+        }).Need("economy.market");
+
+        app.MapMethods("/admin/market/users/{userNo:long}/wallet/{main:int}/{sub:int}", new[] { "PATCH", "DELETE" }, async (HttpContext ctx, long userNo, int main, int sub) =>
+        {
+            long qty = ctx.Request.Method == "DELETE" ? 0 : (long?)(await Store.BodyAsync(ctx))["Quantity"] ?? -1;
+            var w = Wallet(userNo);
+            if (w == null) return Results.NotFound();
+            if (qty < 0) return Refused("The count can't be negative.");
+            lock (Store.Gate)
+            {
+                if (qty == 0 && !w.ContainsKey((main, sub))) return Refused("No such row.");
+                Move(w, main, sub, qty - w.GetValueOrDefault((main, sub)));
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketWalletSet", "userNo " + userNo, $"item={main}/{sub} qty={qty}");
+            return Rows(1, "Set to " + qty + ".");
+        }).Need("economy.market");
+    }
+}

@@ -1,0 +1,154 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+/// <summary>
+/// /admin/shop: the cash shop's catalog as staff edit it. Categories hold subcategories, both hold
+/// items; a category or subcategory is deleted only once nothing is left in it, and a reorder
+/// writes each one's place in the list as its sort order.
+/// </summary>
+public static class ShopRoutes
+{
+    public sealed class Category { public int Id, SortOrder; public string Name; public bool IsVisible; }
+    public sealed class Subcategory { public int Id, CategoryId, SortOrder; public string Name; public bool IsVisible; }
+
+    private static readonly List<Category> Categories = new();
+    private static readonly List<Subcategory> Subcategories = new();
+    private static readonly List<JsonObject> Items = new();
+    private static int _lastId;
+
+    private static int Id(JsonObject o) => (int?)o["id"] ?? 0;
+
+    /// <summary>A subcategory's items follow it into its category.</summary>
+    private static void MoveItems(Subcategory s)
+    {
+        foreach (var i in Items.Where(i => (int?)i["subCategoryId"] == s.Id)) i["categoryId"] = s.CategoryId;
+    }
+
+    private static IResult Done(HttpContext ctx, string action, string what)
+    {
+        AuditRoutes.Add(Store.Caller(ctx), action, null, what);
+        return Store.Ok(what);
+    }
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/admin/shop/categories", () => { lock (Store.Gate) return Results.Json(Categories.Select(c => new { id = c.Id, name = c.Name, sortOrder = c.SortOrder, isVisible = c.IsVisible }).ToList()); }).Need("economy.shop");
+
+        app.MapGet("/admin/shop/subcategories", (int? categoryId) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Subcategories.Where(s => categoryId == null || s.CategoryId == categoryId)
+                    .Select(s => new { id = s.Id, categoryId = s.CategoryId, name = s.Name, sortOrder = s.SortOrder, isVisible = s.IsVisible }).ToList());
+        }).Need("economy.shop");
+
+        app.MapGet("/admin/shop/items", () => { lock (Store.Gate) return Results.Json(Items.Select(i => i.DeepClone()).ToList()); }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/categories", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            string name = b.Str("Name")?.Trim();
+            if (string.IsNullOrEmpty(name)) return Store.Fail("Give the category a name.");
+            lock (Store.Gate)
+            {
+                var c = (int?)b["Id"] is int id ? Categories.FirstOrDefault(x => x.Id == id) : new Category { Id = ++_lastId };
+                if (c == null) return Store.Fail("No such category.");
+                if (!Categories.Contains(c)) Categories.Add(c);
+                (c.Name, c.SortOrder, c.IsVisible) = (name, (int?)b["SortOrder"] ?? 0, (bool?)b["IsVisible"] == true);
+            }
+            return Done(ctx, "ShopCategory", "Saved " + name + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/categories/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+            {
+                if (Subcategories.Any(s => s.CategoryId == id) || Items.Any(i => (int?)i["categoryId"] == id)) return Store.Fail("Empty the category first.");
+                if (Categories.RemoveAll(c => c.Id == id) == 0) return Store.Fail("No such category.");
+            }
+            return Done(ctx, "ShopCategoryDelete", "Deleted category " + id + ".");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/subcategories", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            string name = b.Str("Name")?.Trim();
+            int cat = (int?)b["CategoryId"] ?? 0;
+            if (string.IsNullOrEmpty(name)) return Store.Fail("Give the subcategory a name.");
+            lock (Store.Gate)
+            {
+                if (!Categories.Any(c => c.Id == cat)) return Store.Fail("No such category.");
+                var s = (int?)b["Id"] is int id ? Subcategories.FirstOrDefault(x => x.Id == id) : new Subcategory { Id = ++_lastId };
+                if (s == null) return Store.Fail("No such subcategory.");
+                if (!Subcategories.Contains(s)) Subcategories.Add(s);
+                (s.CategoryId, s.Name, s.SortOrder, s.IsVisible) = (cat, name, (int?)b["SortOrder"] ?? 0, (bool?)b["IsVisible"] == true);
+                MoveItems(s);
+            }
+            return Done(ctx, "ShopSubcategory", "Saved " + name + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/subcategories/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+            {
+                if (Items.Any(i => (int?)i["subCategoryId"] == id)) return Store.Fail("Empty the subcategory first.");
+                if (Subcategories.RemoveAll(s => s.Id == id) == 0) return Store.Fail("No such subcategory.");
+            }
+            return Done(ctx, "ShopSubcategoryDelete", "Deleted subcategory " + id + ".");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/categories/reorder", async (HttpContext ctx) =>
+        {
+            var ids = (await Store.BodyAsync(ctx))["Ids"]?.AsArray().Select(n => (int)n).ToList() ?? new();
+            lock (Store.Gate)
+            {
+                if (ids.Count != Categories.Count || ids.Any(id => !Categories.Any(c => c.Id == id))) return Store.Fail("The list doesn't match the categories; refresh.");
+                foreach (var c in Categories) c.SortOrder = ids.IndexOf(c.Id);
+            }
+            return Done(ctx, "ShopReorder", "Categories reordered.");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/subcategories/reorder", async (HttpContext ctx) =>
+        {
+            var items = (await Store.BodyAsync(ctx))["Items"]?.AsArray().Select(n => (Id: (int)n["Id"], Cat: (int)n["CategoryId"])).ToList() ?? new();
+            lock (Store.Gate)
+            {
+                if (items.Any(p => !Subcategories.Any(s => s.Id == p.Id) || !Categories.Any(c => c.Id == p.Cat))) return Store.Fail("The list doesn't match the catalog; refresh.");
+                foreach (var g in items.GroupBy(p => p.Cat))
+                    foreach (var (p, place) in g.Select((p, place) => (p, place)))
+                    {
+                        var s = Subcategories.First(x => x.Id == p.Id);
+                        (s.CategoryId, s.SortOrder) = (p.Cat, place);
+                        MoveItems(s);
+                    }
+            }
+            return Done(ctx, "ShopReorder", "Subcategories reordered.");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/items", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var item = new JsonObject();
+            foreach (var kv in b) item[char.ToLowerInvariant(kv.Key[0]) + kv.Key.Substring(1)] = kv.Value?.DeepClone();
+            int cat = (int?)item["categoryId"] ?? 0;
+            int? sub = (int?)item["subCategoryId"];
+            if (string.IsNullOrWhiteSpace((string)item["name"]) || ((int?)item["price"] ?? 0) <= 0) return Store.Fail("An item needs a name and a price.");
+            lock (Store.Gate)
+            {
+                if (!Categories.Any(c => c.Id == cat) || (sub != null && !Subcategories.Any(s => s.Id == sub && s.CategoryId == cat))) return Store.Fail("Pick a category (and a subcategory of it).");
+                int? id = (int?)item["id"];
+                if (id != null && Items.RemoveAll(i => Id(i) == id) == 0) return Store.Fail("No such item.");
+                item["id"] = id ?? ++_lastId;
+                Items.Add(item);
+            }
+            return Done(ctx, "ShopItem", "Saved " + (string)item["name"] + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/items/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+                if (Items.RemoveAll(i => Id(i) == id) == 0) return Store.Fail("No such item.");
+            return Done(ctx, "ShopItemDelete", "Deleted item " + id + ".");
+        }).Need("economy.shop");
+    }
+}
