@@ -35,5 +35,7 @@ MailRoutes.Map(app);
 MarketAdminRoutes.Map(app);
 ServerShopRoutes.Map(app);
 TradeRoutes.Map(app);
+PatchNoteRoutes.Map(app);
+CommunityRoutes.Map(app);
 
 app.Run();

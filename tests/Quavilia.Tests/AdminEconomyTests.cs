@@ -16,15 +16,12 @@ namespace Quavilia.Tests
         /// <summary>An item key no other test uses.</summary>
         private static int NewKey() => Rng.Next(100000, 900000);
 
-        private static async Task<Guid> AccountIdAsync(string userId)
-            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
-
         [Fact]
         public async Task GrantAndSetCashAndADonation()
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             Assert.True((await ApiHandler.AdminGrantCashAsync(id, 500, "event prize")).Success);
             Assert.True((await ApiHandler.AdminGrantCashAsync(id, 200 - 500, "Admin set balance")).Success);
@@ -103,7 +100,7 @@ namespace Quavilia.Tests
             Assert.Equal(3000, bought.SpentSilver);
 
             await StandIn.SignInAdminAsync();
-            var p = Assert.Single(await ApiHandler.AdminServerShopPurchasesAsync(await AccountIdAsync(userId)));
+            var p = Assert.Single(await ApiHandler.AdminServerShopPurchasesAsync(await Accounts.IdAsync(userId)));
             Assert.Equal((id, 2L, 3000L), (p.ItemId, p.Quantity, p.Spent));
             var wallet = await ApiHandler.MarketGetWalletAsync(userNo);
             Assert.Equal(2000, wallet.Silver);

@@ -12,15 +12,12 @@ namespace Quavilia.Tests
     /// <summary>The admin panel's logs group: audit, chat and kills, cheats detected, launcher issues, HWID changes.</summary>
     public class AdminLogsTests
     {
-        private static async Task<Guid> AccountIdAsync(string userId)
-            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
-
         [Fact]
         public async Task AuditSearchWithFilters()
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
             var before = DateTime.UtcNow.AddSeconds(-1);
             await ApiHandler.AdminGrantCashAsync(id, 500, "event prize");
             await ApiHandler.AdminSetPremiumAsync(id, 7);
@@ -83,7 +80,7 @@ namespace Quavilia.Tests
             Assert.Equal(pending - 2, await ApiHandler.AdminAntiCheatPendingCountAsync());
             Assert.Equal("overlay.exe", (string)(await ApiHandler.AdminListAntiCheatAsync("dismissed", userId))["rows"].Single()["value"]);
             Assert.Equal("cheat.sys", (string)(await ApiHandler.AdminListAntiCheatAsync("banned", userId))["rows"].Single()["value"]);
-            Assert.True((await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId))).Locked);
+            Assert.True((await ApiHandler.AdminGetUserAsync(await Accounts.IdAsync(userId))).Locked);
         }
 
         [Fact]
@@ -93,7 +90,7 @@ namespace Quavilia.Tests
             await ApiHandler.SubmitCrashReportAsync(userId, "1.0", "Linux", "launcher", "NullReferenceException", "boom", "at X");
             ApiHandler.ReportLaunchIssue("gameExit", "the game closed at once", "0xC0000005");
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             List<LaunchIssue> issues = null;
             for (int i = 0; i < 50 && !(issues?.Count > 0); i++, await Task.Delay(100))

@@ -29,12 +29,16 @@ namespace Quavilia.Tests
         public static Task KillAsync(string killer, string victim) => PostAsync("/_standin/game/kill", new { Killer = killer, Victim = victim, KillStreak = 1 });
     }
 
+    internal static class Accounts
+    {
+        /// <summary>An account's id, found the way the admin panel's search finds it (needs a staff session).</summary>
+        public static async Task<Guid> IdAsync(string userId)
+            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
+    }
+
     /// <summary>The admin panel's player jobs, through ApiHandler as the panel calls it.</summary>
     public class AdminPlayersTests
     {
-        private static async Task<Guid> AccountIdAsync(string userId)
-            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
-
         [Fact]
         public async Task NonAdminIsRefused()
         {
@@ -69,7 +73,7 @@ namespace Quavilia.Tests
             string userId = await StandIn.NewSignedInUserAsync();
             await StandIn.SignInAdminAsync();
 
-            var d = await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId));
+            var d = await ApiHandler.AdminGetUserAsync(await Accounts.IdAsync(userId));
             Assert.Equal(userId, d.UserId);
             Assert.Equal(userId + "@example.test", d.Email);
             Assert.False(d.Locked);
@@ -84,7 +88,7 @@ namespace Quavilia.Tests
             string userId = await StandIn.NewSignedInUserAsync();
             var player = CaptureSession();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             Assert.False((await ApiHandler.AdminBanUserAsync(id, 0, "zero", false, false, false)).Success);
             Assert.True((await ApiHandler.AdminBanUserAsync(id, 60, "botting", false, false, false)).Success);
@@ -114,7 +118,7 @@ namespace Quavilia.Tests
             var state = await ApiHandler.AdminChatMuteStateAsync(userNo);
             Assert.True(state.Muted);
             Assert.Equal("spam", state.Reason);
-            Assert.Equal("spam", (await ApiHandler.AdminGetUserAsync(await AccountIdAsync(userId))).ChatMuteReason);
+            Assert.Equal("spam", (await ApiHandler.AdminGetUserAsync(await Accounts.IdAsync(userId))).ChatMuteReason);
 
             Assert.True((await ApiHandler.AdminChatUnmuteAsync(userNo)).Success);
             Assert.False((await ApiHandler.AdminChatMuteStateAsync(userNo)).Muted);
@@ -128,7 +132,7 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
             var player = CaptureSession();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
             Assert.Contains(await ApiHandler.AdminPortGateGrantsAsync(), g => g.AccountId == id);
 
             Assert.True((await ApiHandler.AdminKickAsync(id)).Success);
@@ -151,7 +155,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
@@ -167,7 +171,7 @@ namespace Quavilia.Tests
         {
             string listed = await StandIn.RegisterAsync(), other = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(listed);
+            var id = await Accounts.IdAsync(listed);
             Assert.True((await ApiHandler.AdminSetUserWhitelistAsync(id, true)).Success);
             Assert.True((await ApiHandler.AdminSetWhitelistModeAsync(true, "Invite only this week.")).Success);
             try
@@ -197,7 +201,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
             Assert.True((await ApiHandler.AdminSetStaffLevelAsync(id, 2)).Success);
             Assert.Contains(((JArray)(await ApiHandler.AdminStaffListAsync())["staff"]), s => (string)s["login"] == userId && (int)s["level"] == 2);
 
@@ -231,7 +235,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             Assert.True((await ApiHandler.AdminHideFromLeaderboardsAsync(userId, "alt farm")).Success);
             Assert.False((await ApiHandler.AdminHideFromLeaderboardsAsync(id.ToString(), "again")).Success);
@@ -250,7 +254,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             await StandIn.SignInAdminAsync();
-            var id = await AccountIdAsync(userId);
+            var id = await Accounts.IdAsync(userId);
 
             var generated = await ApiHandler.AdminResetPasswordAsync(id, null, generate: true);
             Assert.True(generated.Success, generated.Message);

@@ -1,0 +1,84 @@
+namespace ApiServer;
+
+/// <summary>
+/// Patch notes: staff write, publish and delete them at /admin/patchnotes; every launcher reads the
+/// published ones at /patchnotes, pinned first, then newest.
+/// </summary>
+public static class PatchNoteRoutes
+{
+    public sealed class Note
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Version, Title, Summary, Body, Tags;
+        public DateTime PublishedAt, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow;
+        public bool IsPublished, Pinned;
+    }
+
+    private static readonly List<Note> Notes = new();
+
+    private static IEnumerable<Note> Ordered() => Notes.OrderByDescending(n => n.Pinned).ThenByDescending(n => n.PublishedAt);
+
+    public static void Map(WebApplication app)
+    {
+        app.MapGet("/patchnotes", (HttpContext ctx, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    source = "api", lastUpdated = Notes.Where(n => n.IsPublished).Select(n => (DateTime?)n.UpdatedAt).Max()?.ToString("o"),
+                    notes = Ordered().Where(n => n.IsPublished).Take(limit ?? 20).Select(n => new
+                    {
+                        id = n.Id.ToString(), version = n.Version, title = n.Title, date = n.PublishedAt.ToString("yyyy-MM-dd"), summary = n.Summary, body = n.Body,
+                        tags = (n.Tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                    }).ToList(),
+                });
+        });
+
+        app.MapGet("/admin/patchnotes", (int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Ordered().Take(limit ?? 200).Select(n => new
+                {
+                    id = n.Id, version = n.Version, title = n.Title, summary = n.Summary, body = n.Body, tags = n.Tags, publishedAt = n.PublishedAt,
+                    isPublished = n.IsPublished, pinned = n.Pinned, createdAt = n.CreatedAt, updatedAt = n.UpdatedAt,
+                }).ToList());
+        }).Need("content.news");
+
+        app.MapPost("/admin/patchnotes", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            if (string.IsNullOrWhiteSpace(b.Str("Title"))) return Store.Fail("Give the note a title.");
+            lock (Store.Gate)
+            {
+                var n = Guid.TryParse(b.Str("Id"), out var id) ? Notes.FirstOrDefault(x => x.Id == id) : new Note();
+                if (n == null) return Store.Fail("No such note.");
+                if (!Notes.Contains(n)) Notes.Add(n);
+                (n.Version, n.Title, n.Summary, n.Body, n.Tags) = (b.Str("Version"), b.Str("Title"), b.Str("Summary"), b.Str("Body"), b.Str("Tags"));
+                (n.PublishedAt, n.IsPublished, n.Pinned, n.UpdatedAt) = (((DateTime?)b["PublishedAt"])?.ToUniversalTime() ?? DateTime.UtcNow, (bool?)b["IsPublished"] == true, (bool?)b["Pinned"] == true, DateTime.UtcNow);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "PatchNote", null, b.Str("Title"));
+            return Store.Ok("Saved.");
+        }).Need("content.news");
+
+        app.MapPost("/admin/patchnotes/{id:guid}/publish", async (HttpContext ctx, Guid id) =>
+        {
+            bool on = (bool?)(await Store.BodyAsync(ctx))["Published"] == true;
+            lock (Store.Gate)
+            {
+                if (Notes.FirstOrDefault(x => x.Id == id) is not { } n) return Store.Fail("No such note.");
+                (n.IsPublished, n.UpdatedAt) = (on, DateTime.UtcNow);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "PatchNotePublish", null, id + " " + on);
+            return Store.Ok(on ? "Published." : "Unpublished.");
+        }).Need("content.news");
+
+        app.MapDelete("/admin/patchnotes/{id:guid}", (HttpContext ctx, Guid id) =>
+        {
+            lock (Store.Gate)
+                if (Notes.RemoveAll(x => x.Id == id) == 0) return Store.Fail("No such note.");
+            AuditRoutes.Add(Store.Caller(ctx), "PatchNoteDelete", null, id.ToString());
+            return Store.Ok("Deleted.");
+        }).Need("content.news");
+    }
+}
