@@ -1,192 +1,227 @@
-using System.Text.Json.Nodes;
-
 namespace ApiServer;
 
 /// <summary>
-/// Community settings: the Discord bot's settings (no bot runs here, so the check only reads
-/// what is set), vote sites with their secret callback URLs, and referrals. A player names who
-/// referred them at /account/referral; when the two accounts share a device or an address the
-/// referral is held for staff to approve.
+/// Top-up packages, vote sites and their outcomes, leaderboards, the boss schedule with each
+/// account's alerts, and patch notes. What the real server has from its config, its admins or the
+/// game's database (packages, vote sites, patch notes, the boss timetable, the game's kill records)
+/// starts here with a few entries, the way a server starts with its config. POST
+/// /_standin/vote/{site}/{userId} plays a vote site confirming a player's vote.
 /// </summary>
 public static class CommunityRoutes
 {
-    private static readonly string[] DiscordIds = { "guildId", "memberRoleId", "wallOfShameChannelId", "killFeedChannelId", "worldChatChannelId", "staffChatChannelId", "leaderboardChannelId", "statusChannelId", "antiCheatChannelId" };
-    private static readonly JsonObject Discord = new();
-    private static bool _requireLink;
+    public sealed record TopupPackage(int Id, string Name, int Cash, int CashBonus, decimal PriceUsd);
 
-    private static readonly Dictionary<string, JsonObject> Sites = new();
-
-    private sealed class Referral
+    public static readonly List<TopupPackage> Packages = new()
     {
-        public Guid AccountId, ReferrerId;
-        public DateTime CreatedAt = DateTime.UtcNow;
-        public DateTime? ApprovedAt;
-        public string ReviewReason;
+        new(1, "Starter", 500, 0, 4.99m), new(2, "Adventurer", 1000, 100, 9.99m), new(3, "Hero", 2500, 400, 24.99m),
+    };
+
+    /// <summary>A vote site as an admin sets it up; the player's vote address carries their user id in TokenParam.</summary>
+    public sealed class VoteSite
+    {
+        public string Key, Name, VoteUrl, TokenParam = "user";
+        public bool Enabled = true;
+        public int CooldownHours, RewardCash;
+        public long RewardItemKey, RewardItemCount;
     }
 
-    private static readonly List<Referral> Referrals = new();
-    private static JsonObject _referralSettings = new() { ["enabled"] = false, ["hours"] = 10, ["maxPerReferrer"] = 0, ["forNew"] = new JsonObject { ["cash"] = 0 }, ["forReferrer"] = new JsonObject { ["cash"] = 0 } };
-
-    private static string Camel(string key) => char.ToLowerInvariant(key[0]) + key.Substring(1);
-
-    private static string Callback(HttpContext ctx, JsonObject site)
-        => $"{ctx.Request.Scheme}://{ctx.Request.Host}/vote/callback/{(string)site["key"]}/{(string)site["secret"]}{(string)site["callbackSuffix"]}";
-
-    private static JsonObject SiteView(HttpContext ctx, JsonObject site)
+    public static readonly List<VoteSite> VoteSites = new()
     {
-        var v = (JsonObject)site.DeepClone();
-        v.Remove("secret");
-        var problems = new JsonArray();
-        if (string.IsNullOrWhiteSpace((string)site["voteUrl"])) problems.Add("No vote URL.");
-        if (((int?)site["rewardCash"] ?? 0) <= 0 && ((long?)site["rewardItemKey"] ?? 0) <= 0) problems.Add("No reward.");
-        v["callbackUrl"] = Callback(ctx, site);
-        v["problems"] = problems;
-        v["live"] = (bool?)site["enabled"] == true && problems.Count == 0;
-        return v;
+        new() { Key = "toplist", Name = "Top List", VoteUrl = "https://toplist.example/vote/quavilia", CooldownHours = 12, RewardCash = 20 },
+        new() { Key = "arena", Name = "Arena Top 100", VoteUrl = "https://arena-top100.example/in/quavilia", CooldownHours = 24, RewardCash = 30 },
+    };
+
+    /// <summary>One account's record on one site.</summary>
+    private sealed class Vote { public DateTime? LastRewardAt, LastOutcomeAt; public string LastOutcome, LastOutcomeText; }
+    private static readonly Dictionary<(Guid, string), Vote> Votes = new();
+
+    /// <summary>One slot of the boss timetable; Weekday counts from Sunday (0), times are UTC.</summary>
+    public sealed record BossSlot(int EventNo, string EventName, int BossCharacterKey, byte Weekday, byte StartHour, byte StartMinute, int DurationMinutes);
+
+    public static readonly List<BossSlot> BossSchedule = new()
+    {
+        new(1, "Northern Ridge", 23001, 1, 19, 0, 30), new(2, "Northern Ridge", 23001, 4, 19, 0, 30),
+        new(3, "Sunken Temple", 23002, 2, 21, 30, 45), new(4, "Ashen Field", 23003, 6, 15, 0, 60),
+    };
+
+    /// <summary>Per account: boss key → (lead minutes, subscribed at).</summary>
+    private static readonly Dictionary<Guid, Dictionary<int, (int Lead, DateTime At)>> BossAlerts = new();
+
+    public sealed class PatchNote
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Version, Title, Summary, Body, Tags;
+        public DateTime PublishedAt;
+        public bool IsPublished = true, Pinned;
     }
 
-    private static string Status(Referral r) => r.ReviewReason != null && r.ApprovedAt == null ? "review" : "counting";
+    public static readonly List<PatchNote> PatchNotes = new()
+    {
+        new() { Version = "v1.2", Title = "Sunken Temple", Summary = "A new world boss and fishing changes.", Body = "The Sunken Temple boss now spawns on Tuesdays. Fishing rewards were raised.", Tags = "Content,Balance", PublishedAt = DateTime.UtcNow.AddDays(-3) },
+        new() { Version = "v1.1", Title = "Launcher update", Summary = "Boss alerts and vote rewards.", Body = "Boss alerts and vote rewards arrive in the launcher.", Tags = "Major", PublishedAt = DateTime.UtcNow.AddDays(-20) },
+    };
+
+    /// <summary>What the game records and the leaderboards add up: a character's points in a category at a time.</summary>
+    private sealed record GameRecord(string Family, string Character, int ClassType, string Guild, string Cat, long Value, DateTime At);
+
+    private static readonly List<GameRecord> Records = new()
+    {
+        new("Valen", "Aria", 1, "Dawn", "kills", 40, DateTime.UtcNow.AddDays(-40)),
+        new("Valen", "Aria", 1, "Dawn", "kills", 5, DateTime.UtcNow.AddDays(-2)),
+        new("Morrow", "Kest", 4, "Dawn", "kills", 12, DateTime.UtcNow.AddHours(-3)),
+        new("Ibsen", "Tove", 2, null, "kills", 9, DateTime.UtcNow.AddDays(-10)),
+    };
+
+    private static DateTime NextSpawn(BossSlot s, DateTime now)
+    {
+        var at = now.Date.AddDays(((s.Weekday - (int)now.DayOfWeek) + 7) % 7).AddHours(s.StartHour).AddMinutes(s.StartMinute);
+        return at <= now ? at.AddDays(7) : at;
+    }
+
+    private static DateTime PeriodStart(string period, DateTime now) => period switch
+    {
+        "today" => now.Date,
+        "week" => now.AddDays(-7),
+        "month" => now.AddDays(-30),
+        _ => DateTime.MinValue,
+    };
 
     public static void Map(WebApplication app)
     {
-        app.MapGet("/admin/discord/settings", () =>
-        {
-            lock (Store.Gate)
-            {
-                var s = (JsonObject)Discord.DeepClone();
-                s["requireLink"] = _requireLink;
-                s["linkingConfigured"] = false;
-                s["linkedAccounts"] = Store.Accounts.Values.Count(a => a.DiscordLinked);
-                s["unlinkedPlayers"] = Store.Accounts.Values.Count(a => !a.DiscordLinked && a.Privilege == 0);
-                return Results.Json(s);
-            }
-        }).Need("discord.settings");
+        app.MapGet("/topup/packages", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized()
+            : Results.Json(Packages.Select(p => new { id = p.Id, name = p.Name, cash = p.Cash, cashBonus = p.CashBonus, priceUsd = p.PriceUsd })));
 
-        app.MapPost("/admin/discord/settings", async (HttpContext ctx) =>
-        {
-            var b = await Store.BodyAsync(ctx);
-            if (DiscordIds.FirstOrDefault(k => b.Str(k) is { Length: > 0 } v && !v.All(char.IsDigit)) is { } bad)
-                return Store.Fail(bad + " must be a Discord ID (digits only).");
-            lock (Store.Gate)
-                foreach (var kv in b) Discord[Camel(kv.Key)] = kv.Value?.DeepClone();
-            AuditRoutes.Add(Store.Caller(ctx), "DiscordSettings", null, "guild=" + b.Str("guildId"));
-            return Store.Ok("Saved.");
-        }).Need("discord.settings");
-
-        app.MapGet("/admin/discord/check", () =>
-        {
-            lock (Store.Gate)
-                return Results.Json(new
-                {
-                    checks = new[] { ("guildId", "Server (guild) ID"), ("memberRoleId", "Member role") }.Select(k => string.IsNullOrEmpty((string)Discord[k.Item1])
-                        ? new { state = "failure", text = k.Item2 + " isn't set." }
-                        : new { state = "ok", text = k.Item2 + " is " + (string)Discord[k.Item1] + "." }).Append(new { state = "warning", text = "No bot is connected here, so membership and roles can't be read." }).ToList(),
-                    linked = Store.Accounts.Values.Count(a => a.DiscordLinked),
-                });
-        }).Need("discord.settings");
-
-        app.MapPost("/admin/discord/require-link", async (HttpContext ctx) =>
-        {
-            _requireLink = (bool?)(await Store.BodyAsync(ctx))["Enabled"] == true;
-            AuditRoutes.Add(Store.Caller(ctx), "DiscordRequireLink", null, _requireLink.ToString());
-            return Store.Ok(_requireLink ? "Players must link Discord to play." : "Linking Discord is optional.");
-        }).Need("discord.settings");
-
-        app.MapGet("/admin/vote/sites", (HttpContext ctx) =>
-        {
-            lock (Store.Gate) return Results.Json(Sites.Values.OrderBy(s => (int?)s["sortOrder"] ?? 0).Select(s => SiteView(ctx, s)).ToList());
-        }).Need("votes.referrals");
-
-        app.MapPost("/admin/vote/sites/{key}", async (HttpContext ctx, string key, string create) =>
-        {
-            var b = await Store.BodyAsync(ctx);
-            lock (Store.Gate)
-            {
-                if (create == "true")
-                {
-                    if (string.IsNullOrEmpty(key) || !key.All(c => char.IsAsciiLetterLower(c) || char.IsAsciiDigit(c))) return Store.Fail("A site id is lowercase letters and digits.");
-                    if (Sites.ContainsKey(key)) return Store.Fail("There is already a site " + key + ".");
-                    Sites[key] = new JsonObject { ["key"] = key, ["enabled"] = false, ["secret"] = Guid.NewGuid().ToString("N") };
-                }
-                if (!Sites.TryGetValue(key, out var site)) return Store.Fail("No site " + key + ".");
-                foreach (var kv in b) site[kv.Key == "displayName" ? "name" : Camel(kv.Key)] = kv.Value?.DeepClone();
-            }
-            AuditRoutes.Add(Store.Caller(ctx), "VoteSite", null, key);
-            return Store.Ok("Saved " + key + ".");
-        }).Need("votes.referrals");
-
-        app.MapPost("/admin/vote/sites/{key}/rotate-key", (HttpContext ctx, string key) =>
-        {
-            JsonObject site;
-            lock (Store.Gate)
-            {
-                if (!Sites.TryGetValue(key, out site)) return Results.Json(new { success = false, message = "No site " + key + "." });
-                site["secret"] = Guid.NewGuid().ToString("N");
-            }
-            AuditRoutes.Add(Store.Caller(ctx), "VoteSiteRotate", null, key);
-            return Results.Json(new { success = true, message = "New callback URL made; paste it into the site.", callbackUrl = Callback(ctx, site) });
-        }).Need("votes.referrals");
-
-        app.MapPost("/account/referral", async (HttpContext ctx) =>
+        app.MapGet("/vote/sites", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            var by = AdminUserRoutes.Resolve((await Store.BodyAsync(ctx)).Str("Referrer"));
-            IResult No(string why) => Results.Json(new { success = false, message = why });
-            if ((bool?)_referralSettings["enabled"] != true) return No("Referrals are off.");
-            if (by == null || by == a) return No("No other player by that name.");
-            var r = new Referral { AccountId = a.AccountId, ReferrerId = by.AccountId };
-            var (ip, mac, hwid) = SupportRoutes.LastDevice(a);
-            var (ip2, mac2, hwid2) = SupportRoutes.LastDevice(by);
-            if (SupportRoutes.SameMachine(a, by) || (!string.IsNullOrEmpty(mac) && mac == mac2) || (ip != null && ip == ip2))
-                r.ReviewReason = "Both accounts signed in from the same machine or address.";
+            var now = DateTime.UtcNow;
             lock (Store.Gate)
-            {
-                if (Referrals.Any(x => x.AccountId == a.AccountId)) return No("You already named who referred you.");
-                Referrals.Add(r);
-            }
-            return Results.Json(new { success = true, message = r.ReviewReason == null ? "Saved." : "Saved; staff will check it first.", review = r.ReviewReason != null });
-        });
-
-        app.MapGet("/admin/referrals", () =>
-        {
-            lock (Store.Gate)
-            {
-                var rows = Referrals.Select(r => (r, a: Store.FindById(r.AccountId), by: Store.FindById(r.ReferrerId))).Where(x => x.a != null && x.by != null).Select(x => new
-                {
-                    accountId = x.a.AccountId, login = x.a.UserId, family = x.a.Nickname, referrerId = x.by.AccountId, referrerLogin = x.by.UserId, referrerFamily = x.by.Nickname,
-                    createdAt = x.r.CreatedAt, source = "account", playedMinutes = 0, reviewReason = x.r.ReviewReason, approvedAt = x.r.ApprovedAt, status = Status(x.r),
-                }).ToList();
                 return Results.Json(new
                 {
-                    settings = _referralSettings.DeepClone(), rows,
-                    counts = new { total = rows.Count, counting = rows.Count(r => r.status == "counting"), review = rows.Count(r => r.status == "review"), due = 0, rewarded = 0 },
+                    success = true, canVote = true, message = (string)null,
+                    sites = VoteSites.Where(s => s.Enabled).Select(s =>
+                    {
+                        Votes.TryGetValue((a.AccountId, s.Key), out var v);
+                        var next = v?.LastRewardAt?.AddHours(s.CooldownHours);
+                        return new
+                        {
+                            key = s.Key, name = s.Name, url = $"{s.VoteUrl}?{s.TokenParam}={Uri.EscapeDataString(a.UserId)}",
+                            cooldownHours = s.CooldownHours, rewardCash = s.RewardCash, rewardItemKey = s.RewardItemKey, rewardItemCount = s.RewardItemCount,
+                            lastRewardAt = v?.LastRewardAt, nextVoteAt = next, waitSeconds = next > now ? (int)(next.Value - now).TotalSeconds : 0,
+                            lastOutcome = v?.LastOutcome, lastOutcomeAt = v?.LastOutcomeAt, lastOutcomeText = v?.LastOutcomeText,
+                        };
+                    }).ToList(),
                 });
-            }
-        }).Need("votes.referrals");
+        });
 
-        app.MapPost("/admin/referrals/settings", async (HttpContext ctx) =>
+        // The vote site's confirmation: a reward once per cooldown, anything sooner earns nothing.
+        app.MapPost("/_standin/vote/{site}/{userId}", (string site, string userId) =>
         {
-            var b = await Store.BodyAsync(ctx);
-            if (((int?)b["Hours"] ?? 0) < 1 || ((int?)b["MaxPerReferrer"] ?? 0) < 0) return Store.Fail("Hours is 1 or more, and the limit 0 (none) or more.");
-            var s = new JsonObject();
-            foreach (var kv in b) s[Camel(kv.Key)] = kv.Value?.DeepClone();
-            lock (Store.Gate) _referralSettings = s;
-            AuditRoutes.Add(Store.Caller(ctx), "ReferralSettings", null, s.ToJsonString());
-            return Store.Ok("Saved.");
-        }).Need("votes.referrals");
-
-        app.MapPost("/admin/referrals/{id:guid}/{verdict}", (HttpContext ctx, Guid id, string verdict) =>
-        {
+            var a = Store.Find(userId);
+            var s = VoteSites.FirstOrDefault(x => x.Key == site);
+            if (a == null || s == null) return Results.NotFound();
+            var now = DateTime.UtcNow;
             lock (Store.Gate)
             {
-                var r = Referrals.FirstOrDefault(x => x.AccountId == id);
-                if (r == null || verdict is not ("approve" or "remove")) return Store.Fail("No such referral.");
-                if (verdict == "approve" && Status(r) != "review") return Store.Fail("That referral isn't held.");
-                if (verdict == "approve") r.ApprovedAt = DateTime.UtcNow; else Referrals.Remove(r);
+                if (!Votes.TryGetValue((a.AccountId, s.Key), out var v)) Votes[(a.AccountId, s.Key)] = v = new Vote();
+                if (v.LastRewardAt is DateTime last && now < last.AddHours(s.CooldownHours))
+                    (v.LastOutcome, v.LastOutcomeText) = ("TooSoon", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
+                else
+                {
+                    a.CashBalance += s.RewardCash;
+                    v.LastRewardAt = now;
+                    (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
+                }
+                v.LastOutcomeAt = now;
+                return Results.Text(v.LastOutcome);
             }
-            AuditRoutes.Add(Store.Caller(ctx), verdict == "approve" ? "ReferralApprove" : "ReferralRemove", Store.FindById(id)?.UserId, null);
-            return Store.Ok(verdict == "approve" ? "Approved." : "Removed.");
-        }).Need("votes.referrals");
+        });
+
+        app.MapGet("/leaderboard", (HttpContext ctx, string cat, string period, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            var from = PeriodStart(period, now);
+            var ranked = Records.Where(r => r.Cat == cat && r.At >= from)
+                .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
+                .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
+                .OrderByDescending(x => x.Value).ToList();
+            return Results.Json(new
+            {
+                total = ranked.Count, updatedAt = now, myRank = (object)null, warmingUp = false,
+                rows = ranked.Take(limit ?? 20).Select((x, i) => new
+                {
+                    rank = i + 1, name = x.Key.Family, character = x.Key.Character, classType = x.Key.ClassType,
+                    guild = x.Key.Guild, online = false, value = x.Value, trend = 0,
+                }),
+            });
+        });
+
+        app.MapGet("/boss/schedule", (HttpContext ctx) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            return Results.Json(BossSchedule.Select(s => new
+            {
+                eventNo = s.EventNo, eventName = s.EventName, bossCharacterKey = s.BossCharacterKey, weekday = s.Weekday,
+                startHour = s.StartHour, startMinute = s.StartMinute, durationMinutes = s.DurationMinutes, nextSpawnUtc = NextSpawn(s, now),
+            }));
+        });
+
+        app.MapGet("/boss/alerts", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(BossAlerts.TryGetValue(a.AccountId, out var subs)
+                    ? subs.Select(kv => new { bossCharacterKey = kv.Key, leadTimeMinutes = kv.Value.Lead, subscribedAt = kv.Value.At }).ToList()
+                    : new());
+        });
+
+        app.MapPost("/boss/alerts", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            if (!int.TryParse(b.Str("BossCharacterKey"), out var key) || BossSchedule.All(s => s.BossCharacterKey != key))
+                return Store.Fail("There is no such boss on the schedule.");
+            if (!int.TryParse(b.Str("LeadMinutes"), out var lead) || lead <= 0) return Store.Fail("Pick how many minutes before the spawn to be told.");
+            lock (Store.Gate)
+            {
+                if (!BossAlerts.TryGetValue(a.AccountId, out var subs)) BossAlerts[a.AccountId] = subs = new();
+                subs[key] = (lead, subs.TryGetValue(key, out var old) ? old.At : DateTime.UtcNow);
+            }
+            return Store.Ok("Alert saved.");
+        });
+
+        app.MapDelete("/boss/alerts/{key:int}", (HttpContext ctx, int key) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                if (BossAlerts.TryGetValue(a.AccountId, out var subs)) subs.Remove(key);
+            return Store.Ok("Alert removed.");
+        });
+
+        app.MapGet("/patchnotes", (HttpContext ctx, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate)
+            {
+                var notes = PatchNotes.Where(n => n.IsPublished).OrderByDescending(n => n.Pinned).ThenByDescending(n => n.PublishedAt).Take(limit ?? 20).ToList();
+                return Results.Json(new
+                {
+                    source = "api",
+                    lastUpdated = notes.Count == 0 ? null : notes.Max(n => n.PublishedAt).ToString("o"),
+                    notes = notes.Select(n => new
+                    {
+                        id = n.Id.ToString(), version = n.Version, title = n.Title, date = n.PublishedAt.ToString("yyyy-MM-dd"),
+                        tags = (n.Tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                        summary = n.Summary, body = n.Body,
+                    }),
+                });
+            }
+        });
     }
 }

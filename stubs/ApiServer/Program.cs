@@ -9,9 +9,10 @@
 // way a real server's operators would; the tests sign in with it.
 //
 // Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
-// the stand-in's own: they play the mail a real server would send (sign-in codes) and what the game
-// itself would write (GameRoutes), and nothing in the launcher calls them. Admin routes check the
-// caller's staff level (StaffRoutes.Need): 401 without a bearer, 403 below the level.
+// the stand-in's own: they play what reaches a real server from outside the launcher (the mail it
+// sends, a vote site's confirmation, a damaged or unreachable file host, an access lock, what the
+// game itself writes), and nothing in the launcher calls them. Admin routes check the caller's
+// staff level (StaffRoutes.Need): 401 without a bearer, 403 below the level.
 using ApiServer;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -22,6 +23,8 @@ app.MapGet("/_standin/health", () => "ok");
 Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
+CommunityRoutes.Map(app);
+GameModuleRoutes.Map(app);
 StaffRoutes.Map(app);
 AuditRoutes.Map(app);
 AdminUserRoutes.Map(app);
@@ -36,6 +39,6 @@ MarketAdminRoutes.Map(app);
 ServerShopRoutes.Map(app);
 TradeRoutes.Map(app);
 PatchNoteRoutes.Map(app);
-CommunityRoutes.Map(app);
+CommunityAdminRoutes.Map(app);
 
 app.Run();

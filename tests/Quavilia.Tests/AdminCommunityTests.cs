@@ -71,6 +71,9 @@ namespace Quavilia.Tests
             site = (await ApiHandler.AdminVoteSitesAsync()).Single(x => x.Key == key);
             Assert.Equal((true, 20, 12), (site.Live, site.RewardCash, site.CooldownHours));
             Assert.Empty(site.Problems);
+            await StandIn.NewSignedInUserAsync();
+            Assert.Equal(20, (await ApiHandler.VoteSitesAsync()).Sites.Single(x => x.Key == key).RewardCash);
+            await StandIn.SignInAdminAsync();
 
             var rotated = await ApiHandler.AdminRotateVoteKeyAsync(key);
             Assert.True(rotated.Success, rotated.Message);
