@@ -104,7 +104,7 @@ public static class CommunityAdminRoutes
                 return Results.Json(new
                 {
                     checks = new[] { ("guildId", "Server (guild) ID"), ("memberRoleId", "Member role") }.Select(k => string.IsNullOrEmpty((string)Discord[k.Item1])
-                        ? new { state = "failure", text = k.Item2 + " isn't set." }
+                        ? new { state = "fail", text = k.Item2 + " isn't set." }
                         : new { state = "ok", text = k.Item2 + " is " + (string)Discord[k.Item1] + "." }).Append(new { state = "warning", text = "No bot is connected here, so membership and roles can't be read." }).ToList(),
                     linked = Store.Accounts.Values.Count(a => a.DiscordLinked),
                 });

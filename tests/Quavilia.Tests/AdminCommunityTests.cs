@@ -48,7 +48,7 @@ namespace Quavilia.Tests
             Assert.Equal(("123456789", 50), (back.GuildId, back.LinkBonusCash));
             var check = await ApiHandler.AdminDiscordCheckAsync();
             Assert.Contains(check.Checks, c => c.State == "ok" && c.Text.Contains("123456789"));
-            Assert.Contains(check.Checks, c => c.State == "failure" && c.Text.StartsWith("Member role"));
+            Assert.Contains(check.Checks, c => c.State == "fail" && c.Text.StartsWith("Member role"));
 
             Assert.True((await ApiHandler.AdminSetDiscordRequireLinkAsync(true)).Success);
             Assert.True((await ApiHandler.AdminGetDiscordSettingsAsync()).RequireLink);
