@@ -10,8 +10,9 @@
 //
 // Each area's routes sit in a file of their own and are mapped below. Routes under /_standin are
 // the stand-in's own: they play what reaches a real server from outside the launcher (the mail it
-// sends, a vote site's confirmation, a damaged or unreachable file host, an access lock), and
-// nothing in the launcher calls them.
+// sends, a vote site's confirmation, a damaged or unreachable file host, an access lock, what the
+// game itself writes), and nothing in the launcher calls them. Admin routes check the caller's
+// staff level (StaffRoutes.Need): 401 without a bearer, 403 below the level.
 using ApiServer;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -25,5 +26,20 @@ FileRoutes.Map(app);
 CommunityRoutes.Map(app);
 FriendsRoutes.Map(app);
 GameModuleRoutes.Map(app);
+StaffRoutes.Map(app);
+AuditRoutes.Map(app);
+AdminUserRoutes.Map(app);
+CashRoutes.Map(app);
+SupportRoutes.Map(app);
+ServerRoutes.Map(app);
+GameRoutes.Map(app);
+ShopRoutes.Map(app);
+GiftCodeRoutes.Map(app);
+MailRoutes.Map(app);
+MarketAdminRoutes.Map(app);
+ServerShopRoutes.Map(app);
+TradeRoutes.Map(app);
+PatchNoteRoutes.Map(app);
+CommunityAdminRoutes.Map(app);
 
 app.Run();
