@@ -169,6 +169,16 @@ public static class CommunityRoutes
             }));
         });
 
+        // The spawns due within the next hours, soonest first: what the launcher's boss alerts watch.
+        app.MapGet("/boss/upcoming", (HttpContext ctx, int? hours, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var now = DateTime.UtcNow;
+            return Results.Json(BossSchedule.Select(s => (s, At: NextSpawn(s, now))).Where(x => x.At <= now.AddHours(hours ?? 72))
+                .OrderBy(x => x.At).Take(limit ?? 50)
+                .Select(x => new { bossCharacterKey = x.s.BossCharacterKey, eventName = x.s.EventName, nextSpawnUtc = x.At, durationMinutes = x.s.DurationMinutes }));
+        });
+
         app.MapGet("/boss/alerts", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);

@@ -45,6 +45,24 @@ public static class FriendsRoutes
         };
     }
 
+    /// <summary>The account's pending requests, incoming or outgoing; the live bundle carries the incoming ones.</summary>
+    public static List<object> PendingRequests(Account me, string direction)
+    {
+        lock (Gate)
+            return Requests.Where(r => r.Status == "pending" && (direction == "outgoing" ? r.From == me : r.To == me))
+                .Select(r => (object)new
+                {
+                    id = r.Id, fromUserId = r.From.UserId, fromNickname = r.From.Nickname, toUserId = r.To.UserId,
+                    toNickname = r.To.Nickname, status = r.Status, createdAt = r.CreatedAt,
+                }).ToList();
+    }
+
+    /// <summary>Messages sent to the account and not read yet.</summary>
+    public static int Unread(Account me)
+    {
+        lock (Gate) return Messages.Count(m => m.To == me && m.ReadAt == null);
+    }
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/social/friends", (HttpContext ctx) =>
@@ -70,13 +88,7 @@ public static class FriendsRoutes
         {
             var me = Store.Caller(ctx);
             if (me == null) return Results.Unauthorized();
-            lock (Gate)
-                return Results.Json(Requests.Where(r => r.Status == "pending" && (direction == "outgoing" ? r.From == me : r.To == me))
-                    .Select(r => new
-                    {
-                        id = r.Id, fromUserId = r.From.UserId, fromNickname = r.From.Nickname, toUserId = r.To.UserId,
-                        toNickname = r.To.Nickname, status = r.Status, createdAt = r.CreatedAt,
-                    }).ToList());
+            return Results.Json(PendingRequests(me, direction));
         });
 
         app.MapPost("/social/friend-requests", async (HttpContext ctx) =>
@@ -158,7 +170,7 @@ public static class FriendsRoutes
         {
             var me = Store.Caller(ctx);
             if (me == null) return Results.Unauthorized();
-            lock (Gate) return Results.Json(new { unread = Messages.Count(m => m.To == me && m.ReadAt == null) });
+            return Results.Json(new { unread = Unread(me) });
         });
 
         // Reading a thread marks what the other party sent as read.

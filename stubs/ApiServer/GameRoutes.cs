@@ -3,22 +3,48 @@ namespace ApiServer;
 /// <summary>
 /// The game server's side, which the stand-in has no game for. Routes under /_standin/game play
 /// what the game itself would write: an account's game account made at its first play (its game
-/// user number), chat lines and kills. Staff read the chat and kill logs at /admin/chat and
-/// /admin/kills, newest first, after a cursor.
+/// user number), chat lines and kills, and each game server's population report
+/// (/_standin/game/status; a server that is down reports nothing). Staff read the chat and kill
+/// logs at /admin/chat and /admin/kills, newest first, after a cursor; launchers read the servers'
+/// reports at /account/server-status.
 /// </summary>
 public static class GameRoutes
 {
     public sealed record Chat(long LogNo, int ChatType, string Message, long UserNo, string Nickname, DateTime When);
     public sealed record Kill(long KillNo, DateTime When, string Killer, string KillerGuild, string Victim, string VictimGuild, int KillStreak, string TypeOfKill);
 
-    private static readonly List<Chat> ChatLog = new();
-    private static readonly List<Kill> KillLog = new();
+    public sealed record Status(int WorldNo, int ServerNo, int LoggingIn, int Playing, int PcRoom, DateTime UpdatedAt);
+
+    public static readonly List<Chat> ChatLog = new();
+    public static readonly List<Kill> KillLog = new();
+    /// <summary>The last report of each game server that is up, by server number; two are up at start.</summary>
+    private static readonly Dictionary<int, Status> Servers = new()
+    {
+        [10] = new(13, 10, 0, 24, 0, DateTime.UtcNow), [11] = new(13, 11, 1, 7, 0, DateTime.UtcNow),
+    };
     private static int _lastUserNo = 100000;
 
     private static bool Has(string s, string part) => s?.Contains(part.Trim(), StringComparison.OrdinalIgnoreCase) == true;
 
+    public static List<Status> ServerStatus()
+    {
+        lock (Servers) return Servers.Values.OrderBy(x => x.ServerNo).ToList();
+    }
+
     public static void Map(WebApplication app)
     {
+        app.MapGet("/account/server-status", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.Json(ServerStatus()));
+
+        app.MapPost("/_standin/game/status", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int no = (int?)b["ServerNo"] ?? 0;
+            lock (Servers)
+                if ((bool?)b["Down"] == true) Servers.Remove(no);
+                else Servers[no] = new(13, no, (int?)b["LoggingIn"] ?? 0, (int?)b["Playing"] ?? 0, 0, DateTime.UtcNow);
+            return Results.Ok();
+        });
+
         app.MapPost("/_standin/game/link/{userId}", (string userId) =>
         {
             var a = Store.Find(userId);

@@ -41,5 +41,6 @@ ServerShopRoutes.Map(app);
 TradeRoutes.Map(app);
 PatchNoteRoutes.Map(app);
 CommunityAdminRoutes.Map(app);
+LiveRoutes.Map(app);
 
 app.Run();

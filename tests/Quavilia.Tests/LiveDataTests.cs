@@ -1,0 +1,94 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>
+    /// The main window's polls, as it makes them: server status, upcoming bosses against the
+    /// account's alerts, and the live bundle with its fallback to the separate calls. Maintenance
+    /// on and off is AdminServerTests' first test. The game's server reports are played through
+    /// /_standin/game/status.
+    /// </summary>
+    public class LiveDataTests
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        private static async Task PostAsync(string path, string json = "{}")
+            => (await Http.PostAsync(StandIn.Base + path, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+        [Fact]
+        public async Task ServerStatusFollowsTheGameServersReports()
+        {
+            Session.Current.SignOut();
+            Assert.Null(await ApiHandler.GetServerStatusAsync());
+
+            await StandIn.NewSignedInUserAsync();
+            await PostAsync("/_standin/game/status", "{\"ServerNo\":12,\"LoggingIn\":2,\"Playing\":40}");
+            var up = (await ApiHandler.GetServerStatusAsync()).Single(s => s.ServerNo == 12);
+            Assert.Equal((2, 40), (up.LoggingIn, up.Playing));
+
+            // A server that goes down stops reporting, and leaves the list.
+            await PostAsync("/_standin/game/status", "{\"ServerNo\":12,\"Down\":true}");
+            var after = await ApiHandler.GetServerStatusAsync();
+            Assert.DoesNotContain(after, s => s.ServerNo == 12);
+            Assert.NotEmpty(after);
+        }
+
+        [Fact]
+        public async Task UpcomingSpawnsOfTheBossesSubscribedTo()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var week = await ApiHandler.GetBossUpcomingAsync(24 * 7);
+            Assert.NotEmpty(week);
+            Assert.Equal(week.OrderBy(u => u.NextSpawnUtc).Select(u => u.NextSpawnUtc), week.Select(u => u.NextSpawnUtc));
+            Assert.All(week, u => Assert.InRange(u.NextSpawnUtc, DateTime.UtcNow, DateTime.UtcNow.AddDays(7)));
+            Assert.Single(await ApiHandler.GetBossUpcomingAsync(24 * 7, 1));
+
+            var boss = week.Last();
+            Assert.True(await ApiHandler.SubscribeBossAsync(boss.BossCharacterKey, 30));
+            var sub = (await ApiHandler.GetBossAlertsAsync()).Single();
+            Assert.Equal((boss.BossCharacterKey, 30), (sub.BossCharacterKey, sub.LeadTimeMinutes));
+
+            // Only spawns within the hours asked for come back.
+            var soon = await ApiHandler.GetBossUpcomingAsync(1);
+            Assert.All(soon, u => Assert.True(u.NextSpawnUtc <= DateTime.UtcNow.AddHours(1)));
+            Assert.True(soon.Count < week.Count);
+        }
+
+        [Fact]
+        public async Task LiveBundleAndTheSeparateCallsWhenTheServerLacksIt()
+        {
+            string me = await StandIn.RegisterAsync();
+            await StandIn.NewSignedInUserAsync();
+            Assert.True((await ApiHandler.SendFriendRequestAsync(me)).Success);
+            Assert.True((await ApiHandler.SendMessageAsync(me, "hi")).Success);
+            Assert.True((await ApiHandler.SendMessageAsync(me, "are you on?")).Success);
+            await StandIn.SignInAsync(me);
+
+            var (bundle, notSupported) = await ApiHandler.GetLiveBundleAsync(0, 0, 0);
+            Assert.False(notSupported);
+            Assert.Equal(2, bundle.Unread);
+            Assert.Single(bundle.FriendRequests);
+            Assert.NotEmpty(bundle.Status);
+            Assert.Empty(bundle.TradeInvites);
+
+            // An older server has no /account/live: the 404 says so, and the separate calls carry the same.
+            await PostAsync("/_standin/live/absent?on=true");
+            try
+            {
+                var absent = await ApiHandler.GetLiveBundleAsync(0, 0, 0);
+                Assert.True(absent.notSupported);
+                Assert.Null(absent.bundle);
+                Assert.Equal(2, (await ApiHandler.GetUnreadCountAsync()).Unread);
+                Assert.Equal(bundle.FriendRequests.Single().Id, (await ApiHandler.GetFriendRequestsAsync("incoming")).Single().Id);
+                Assert.Equal(bundle.Status.Select(s => s.ServerNo), (await ApiHandler.GetServerStatusAsync()).Select(s => s.ServerNo));
+            }
+            finally { await PostAsync("/_standin/live/absent?on=false"); }
+        }
+    }
+}
