@@ -761,6 +761,7 @@ namespace Quavilia.Windows
 
         private List<TradeRow> _lastIncoming;
         private List<TradeRow> _lastOutgoing;
+        private List<LiveTradeState> _lastLive;
 
         private async void BtnRefreshTrades_Click(object sender, RoutedEventArgs e) => await RefreshTradesAsync();
 
@@ -780,6 +781,7 @@ namespace Quavilia.Windows
                 // These are kept so OpenTradeDetail can find the full trade behind a display row.
                 _lastIncoming = inn;
                 _lastOutgoing = outg;
+                _lastLive = live;
 
                 LVTradesIn.ItemsSource  = inn?.Select(t => ProjectTradeRow(t, incoming: true)).ToList();
                 LVTradesOut.ItemsSource = outg?.Select(t => ProjectTradeRow(t, incoming: false)).ToList();
@@ -854,6 +856,7 @@ namespace Quavilia.Windows
             // The name falls back from nickname to user ID, then to "—".
             string counterparty = sideA ? (s.NickB ?? s.UserBId) : (s.NickA ?? s.UserAId);
             return new {
+                Id          = s.Id,
                 Counterparty = counterparty ?? "—",
                 Gave        = mine,
                 Got         = theirs,
@@ -921,6 +924,26 @@ namespace Quavilia.Windows
                 await RefreshTradesAsync();
                 await RefreshWalletAsync();
             }
+        }
+
+        /// <summary>
+        /// Opens a live session from its row. An invite to me (side B, still Pending) is accepted
+        /// first, once the user agrees.
+        /// </summary>
+        private async void LVTradesLive_DoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            var row = LVTradesLive.SelectedItem;
+            if (!(row?.GetType().GetProperty("Id")?.GetValue(row) is Guid id)) return;
+            var s = _lastLive?.FirstOrDefault(t => t.Id == id);
+            if (s is null || (s.Status != "Pending" && s.Status != "Active")) return;
+            if (s.Status == "Pending" && string.Equals(s.UserBId, Session.Current.UserId, StringComparison.OrdinalIgnoreCase))
+            {
+                if (ThemedDialog.Show(this, "Join the live trade with " + (s.NickA ?? s.UserAId) + "?", "Live trade",
+                        MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+                if (await LiveTradeWindow.AcceptInviteAsync(this, id)) await RefreshTradesAsync();
+                return;
+            }
+            new LiveTradeWindow(id) { Owner = this }.Show();
         }
 
         // ===== Wishlist =====

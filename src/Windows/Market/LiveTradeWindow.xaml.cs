@@ -120,6 +120,23 @@ namespace Quavilia.Windows.Market
             };
         }
 
+        /// <summary>
+        /// The invitee's way in: accepts the invite, then opens the window on the session. False,
+        /// with the server's reason shown, when the invite can't be accepted.
+        /// </summary>
+        public static async Task<bool> AcceptInviteAsync(Window owner, Guid sessionId)
+        {
+            var r = await ApiHandler.LiveTradeAcceptAsync(sessionId);
+            if (r == null || !r.Success)
+            {
+                ThemedDialog.Show(owner, r?.Message ?? "Couldn't join the trade.", "Live trade",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+            new LiveTradeWindow(sessionId) { Owner = owner }.Show();
+            return true;
+        }
+
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
             => VisualTreeUtil.TitleBarDrag(this, e);
 
@@ -728,14 +745,14 @@ namespace Quavilia.Windows.Market
             await PollOnce();
         }
 
-        // ✕ Close — while Active/Invited: ask to cancel the in-flight session. Otherwise
+        // ✕ Close — while Active/Pending (invited): ask to cancel the in-flight session. Otherwise
         // just close the window.
         private async void BtnClose_Click(object sender, RoutedEventArgs e)
         {
             // State is refetched so the decision uses the current status. A null response closes
             // the window without cancelling.
             var state = await ApiHandler.LiveTradeStateAsync(_sessionId);
-            if (state != null && (state.Status == "Active" || state.Status == "Invited"))
+            if (state != null && (state.Status == "Active" || state.Status == "Pending"))
             {
                 if (ThemedDialog.Show("Closing will cancel this trade. Continue?", "Close", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                 await ApiHandler.LiveTradeCancelAsync(_sessionId, "Window closed.");
