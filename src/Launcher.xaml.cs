@@ -31,6 +31,8 @@ namespace Quavilia
 
         private void BtnNews_Click(object sender, RoutedEventArgs e) => new PatchNotesWindow { Owner = this }.ShowDialog();
 
+        private void BtnMarket_Click(object sender, RoutedEventArgs e) => MarketWindow.OpenOrFocus(this);
+
         /// <summary>Boss alert subscriptions; Settings' "Configure boss alerts" closes itself and lands here.</summary>
         public void OpenBossAlerts() => new BossAlertsWindow { Owner = this }.ShowDialog();
     }
