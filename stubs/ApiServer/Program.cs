@@ -22,5 +22,6 @@ Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
 CommunityRoutes.Map(app);
+MarketRoutes.Map(app);
 
 app.Run();
