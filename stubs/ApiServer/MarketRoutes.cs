@@ -4,81 +4,30 @@ using System.Text.Json.Nodes;
 namespace ApiServer;
 
 /// <summary>
-/// The Central Market as the launcher reaches it: each account's web wallet (its game account
-/// number, silver and item stacks), sell listings and buy pre-orders matched at a price, the server
-/// shop, wishlist alerts, proposed trades and live trades, and the staff settings for the A Coin
-/// exchange and the sell-to-server vendor. The catalogue (the game's item table with each item's
-/// market base price) and the shop rows start here with a few entries, the way the real server has
-/// them from the game's database and its admins. Wallets start empty: staff fill them through the
-/// market admin wallet calls, as the game would when a player moves goods to the web.
+/// The Central Market as players reach it from the launcher, over the state the market admin
+/// routes keep (registered entries, game users' wallets with silver as the 1/0 row, sell listings)
+/// and the trade routes keep (proposals): browsing, buying (what is left may wait as a pre-order,
+/// its silver held), selling (filling pre-orders first), collecting and cancelling, wishlist
+/// alerts, answering proposed trades, and live trades. It also holds the staff settings for the
+/// A Coin exchange (the A Coin trades within 7.5% of a price staff set) and the sell-to-server
+/// vendor (it buys listings that waited long enough at its rate of the base price, untaxed).
 /// </summary>
 public static class MarketRoutes
 {
-    public sealed class CatalogItem
-    {
-        public int MainKey, SubKey, MainCategory, SubCategory;
-        public string Name;
-        public long BasePrice, LastTradePrice, TotalTrades;
-        public DateTime? LastTradeTime;
-        public bool Blocked;
-    }
-
-    /// <summary>The silver "item" in staff wallet edits, and the A Coin the coin exchange trades.</summary>
-    public const int SilverKey = 1, CoinKey = 44001;
-
-    public static readonly List<CatalogItem> Catalog = new()
-    {
-        new() { MainKey = 10001, SubKey = 0, MainCategory = 1, SubCategory = 1, Name = "Iron Longsword", BasePrice = 120_000 },
-        new() { MainKey = 10001, SubKey = 10, MainCategory = 1, SubCategory = 1, Name = "Iron Longsword", BasePrice = 1_500_000 },
-        new() { MainKey = 11001, SubKey = 0, MainCategory = 15, SubCategory = 3, Name = "Leather Gloves", BasePrice = 80_000 },
-        new() { MainKey = 20001, SubKey = 0, MainCategory = 30, SubCategory = 1, Name = "Black Stone", BasePrice = 2_500 },
-        new() { MainKey = 20002, SubKey = 0, MainCategory = 25, SubCategory = 1, Name = "Copper Ore", BasePrice = 1_000 },
-        new() { MainKey = 30001, SubKey = 0, MainCategory = 25, SubCategory = 8, Name = "Old Relic Shard", BasePrice = 50_000, Blocked = true },
-        new() { MainKey = CoinKey, SubKey = 0, MainCategory = 35, SubCategory = 8, Name = "A Coin", BasePrice = 1_500_000 },
-    };
-
-    /// <summary>What a seller keeps of a sale without a Value Pack; sealed sales keep it all.</summary>
+    /// <summary>The A Coin, the item the coin exchange trades.</summary>
+    public const int CoinKey = 44001;
+    /// <summary>What a seller keeps of a sale without a Value Pack.</summary>
     public const double KeepRate = 0.845;
-
-    public sealed class Wallet
-    {
-        public long UserNo, Silver;
-        public readonly Dictionary<(int Main, int Sub, bool Sealed), long> Items = new();
-    }
-
-    public sealed class Listing
-    {
-        public long SellNo, Price, Left, SoldToCollect, SilverToCollect, GrossToCollect;
-        public Account Seller;
-        public int MainKey, SubKey, Level;
-        public bool Sealed;
-        public DateTime At = DateTime.UtcNow;
-    }
+    private const int SilverKey = MarketAdminRoutes.SilverKey;
 
     public sealed class Preorder
     {
-        public long BuyNo, Price, Left, ItemsToCollect;
-        public Account Buyer;
+        public long BuyNo, Price, Left, ItemsToCollect, UserNo;
         public int MainKey, SubKey, Level;
         public DateTime At = DateTime.UtcNow;
     }
 
-    public sealed record TradeLogRow(int MainKey, long Quantity, long Price, DateTime At);
-
-    public sealed class ShopRow
-    {
-        public int Id, MainKey, SubKey, SortOrder;
-        public string ItemName, Notes;
-        public decimal Multiplier;
-        public int? MaxPerPurchase, DailyLimit;
-        public bool IsActive = true;
-    }
-
-    public static readonly List<ShopRow> Shop = new()
-    {
-        new() { Id = 1, MainKey = 20001, ItemName = "Black Stone", Multiplier = 1.2m, MaxPerPurchase = 100, DailyLimit = 500, SortOrder = 1 },
-        new() { Id = 2, MainKey = 20002, ItemName = "Copper Ore", Multiplier = 1.5m, MaxPerPurchase = 10, DailyLimit = 20, SortOrder = 2 },
-    };
+    public sealed record TradeLogRow(int MainKey, int SubKey, long Quantity, long Price, DateTime At);
 
     public sealed class CoinExchangeSettings { public bool Enabled; public long BasePrice = 1_500_000; }
     public sealed class SellToServerSettings { public bool Enabled; public decimal Rate = 0.5m; public int WaitHours = 24; public long DailyLimit; public string RefuseCategories = ""; }
@@ -86,17 +35,6 @@ public static class MarketRoutes
     public static readonly SellToServerSettings SellToServer = new();
 
     public sealed record WishAlert(long Id, int MainKey, long PricePerOne, long StockMatched, DateTime FiredAt) { public DateTime? SeenAt; }
-
-    public sealed class Trade
-    {
-        public Guid Id = Guid.NewGuid();
-        public Account From, To;
-        public long OfferedSilver, AskingSilver;
-        public string Message, Status = "Pending", StatusReason;
-        public DateTime CreatedAt = DateTime.UtcNow, ExpiresAt = DateTime.UtcNow.AddDays(7);
-        public DateTime? RespondedAt;
-        public List<(int Main, int Sub, long Qty)> OfferItems = new(), AskItems = new();
-    }
 
     public sealed class LiveSession
     {
@@ -112,106 +50,87 @@ public static class MarketRoutes
     /// <summary>An invite lapses unanswered after this; an open session after this long idle.</summary>
     private static readonly TimeSpan InviteLife = TimeSpan.FromMinutes(5), IdleLife = TimeSpan.FromMinutes(15);
 
-    public static readonly Dictionary<Guid, Wallet> Wallets = new();
-    public static readonly List<Listing> Listings = new();
     public static readonly List<Preorder> Preorders = new();
     public static readonly List<TradeLogRow> TradeLog = new();
     public static readonly Dictionary<Guid, Dictionary<int, (long MaxPrice, DateTime AddedAt, DateTime? LastTrigger)>> Wishlists = new();
     public static readonly Dictionary<Guid, List<WishAlert>> WishAlerts = new();
-    public static readonly List<Trade> Trades = new();
     public static readonly List<LiveSession> LiveSessions = new();
-    /// <summary>Per account and day: silver bought from the shop per row, and paid by the sell-to-server vendor.</summary>
-    private static readonly Dictionary<(Guid, int, DateTime), long> ShopBought = new();
-    private static readonly Dictionary<(Guid, DateTime), long> VendorPaid = new();
-    private static long _nextUserNo = 100_001, _nextOrderNo = 1, _nextAlertNo = 1;
+    /// <summary>Silver the sell-to-server vendor paid each game user per day, for its daily limit.</summary>
+    private static readonly Dictionary<(long, DateTime), long> VendorPaid = new();
+    /// <summary>What a listing's uncollected silver was before tax, by sell number.</summary>
+    private static readonly Dictionary<long, long> GrossToCollect = new();
+    private static long _nextBuyNo = 1, _nextAlertNo = 1;
 
     // ---------------------------------------------------------------- helpers (callers hold Store.Gate)
 
-    /// <summary>Every account has a game account here; its number is handed out on first use.</summary>
-    public static Wallet WalletOf(Account a)
+    private static Dictionary<(int Main, int Sub), long> WalletOf(Account a) => a?.GameUserNo is int no ? MarketAdminRoutes.Wallet(no) : null;
+    private static long Held(Dictionary<(int, int), long> w, int main, int sub) => w.GetValueOrDefault((main, sub));
+    private static long Silver(Dictionary<(int, int), long> w) => Held(w, SilverKey, 0);
+    /// <summary>Adds (or, negative, takes) silver or a stack; false, and nothing changes, if it would go below zero.</summary>
+    private static bool Give(Dictionary<(int, int), long> w, int main, int sub, long n) => MarketAdminRoutes.Move(w, main, sub, n);
+    private static bool GiveSilver(Dictionary<(int, int), long> w, long n) => Give(w, SilverKey, 0, n);
+
+    private static bool Has(Dictionary<(int, int), long> w, long silver, IEnumerable<(int Main, int Sub, long Qty)> items)
+        => Silver(w) >= silver && items.GroupBy(i => (i.Main, i.Sub)).All(g => Held(w, g.Key.Main, g.Key.Sub) >= g.Sum(i => i.Qty));
+
+    /// <summary>Moves silver and stacks from one wallet to another; the caller checked <see cref="Has"/>.</summary>
+    private static void Move(Dictionary<(int, int), long> from, Dictionary<(int, int), long> to, long silver, IEnumerable<(int Main, int Sub, long Qty)> items)
     {
-        if (!Wallets.TryGetValue(a.AccountId, out var w)) Wallets[a.AccountId] = w = new Wallet { UserNo = _nextUserNo++ };
-        return w;
-    }
-
-    private static Account ByUserNo(long userNo)
-    {
-        var id = Wallets.FirstOrDefault(kv => kv.Value.UserNo == userNo).Key;
-        return Store.Accounts.Values.FirstOrDefault(a => a.AccountId == id && id != Guid.Empty);
-    }
-
-    private static Account ByHandle(string handle)
-        => Store.Accounts.Values.FirstOrDefault(a => string.Equals(a.UserId, handle, StringComparison.OrdinalIgnoreCase))
-           ?? Store.Accounts.Values.FirstOrDefault(a => string.Equals(a.Nickname, handle, StringComparison.OrdinalIgnoreCase));
-
-    private static long Held(Wallet w, int main, int sub, bool sealedItem = false)
-        => w.Items.TryGetValue((main, sub, sealedItem), out var n) ? n : 0;
-
-    private static void Give(Wallet w, int main, int sub, long n, bool sealedItem = false)
-    {
-        long now = Held(w, main, sub, sealedItem) + n;
-        if (now > 0) w.Items[(main, sub, sealedItem)] = now; else w.Items.Remove((main, sub, sealedItem));
-    }
-
-    private static bool Has(Wallet w, long silver, IEnumerable<(int Main, int Sub, long Qty)> items)
-        => w.Silver >= silver && items.GroupBy(i => (i.Main, i.Sub)).All(g => Held(w, g.Key.Main, g.Key.Sub) >= g.Sum(i => i.Qty));
-
-    /// <summary>Moves silver and unsealed stacks between wallets; null is the trade's own hold.</summary>
-    private static void Move(Wallet from, Wallet to, long silver, IEnumerable<(int Main, int Sub, long Qty)> items)
-    {
-        foreach (var (w, sign) in new[] { (from, -1), (to, 1) })
+        GiveSilver(from, -silver);
+        GiveSilver(to, silver);
+        foreach (var i in items)
         {
-            if (w == null) continue;
-            w.Silver += sign * silver;
-            foreach (var i in items) Give(w, i.Main, i.Sub, sign * i.Qty);
+            Give(from, i.Main, i.Sub, -i.Qty);
+            Give(to, i.Main, i.Sub, i.Qty);
         }
     }
 
-    private static CatalogItem Item(int main, int sub) => Catalog.FirstOrDefault(c => c.MainKey == main && c.SubKey == sub);
+    private static Account ByHandle(string handle) => AdminUserRoutes.Resolve(handle);
+
+    private static MarketAdminRoutes.Entry Entry(int main, int sub) => MarketAdminRoutes.Entries.FirstOrDefault(e => e.MainKey == main && e.SubKey == sub);
 
     /// <summary>
-    /// Prices an item may trade at today: base ±30% in 5% steps; the A Coin at its exchange price
-    /// ±7.5% in 2.5% steps.
+    /// Prices offered for an entry today: its base ±30% in 5% steps, inside the band it was
+    /// registered with; the A Coin at the exchange price ±7.5% in 2.5% steps.
     /// </summary>
-    private static List<long> PriceSteps(CatalogItem c)
+    private static List<long> PriceSteps(MarketAdminRoutes.Entry e)
     {
-        bool coin = c.MainKey == CoinKey;
-        long basis = coin ? CoinExchange.BasePrice : c.BasePrice;
+        bool coin = e.MainKey == CoinKey;
+        long basis = coin ? CoinExchange.BasePrice : e.BasePrice;
         decimal step = coin ? 0.025m : 0.05m;
         int n = coin ? 3 : 6;
-        return Enumerable.Range(-n, 2 * n + 1).Select(k => (long)(basis * (1 + k * step))).ToList();
+        return Enumerable.Range(-n, 2 * n + 1).Select(k => (long)(basis * (1 + k * step)))
+            .Where(p => coin || (p >= e.RealMinPrice && p <= e.RealMaxPrice)).ToList();
     }
 
-    private static bool InBand(CatalogItem c, long price)
+    private static (long Low, long High) Band(MarketAdminRoutes.Entry e)
     {
-        var steps = PriceSteps(c);
-        return price >= steps[0] && price <= steps[^1];
+        if (e.MainKey != CoinKey) return (e.RealMinPrice, e.RealMaxPrice);
+        var steps = PriceSteps(e);
+        return (steps[0], steps[^1]);
     }
 
-    private static long KeepOf(bool sealedItem, long gross) => sealedItem ? gross : (long)(gross * KeepRate);
+    private static bool InBand(MarketAdminRoutes.Entry e, long price) => e != null && price >= Band(e).Low && price <= Band(e).High;
 
-    private static void LogTrade(CatalogItem c, long qty, long price)
-    {
-        TradeLog.Add(new(c.MainKey, qty, price, DateTime.UtcNow));
-        c.LastTradePrice = price;
-        c.LastTradeTime = DateTime.UtcNow;
-        c.TotalTrades += qty;
-    }
+    private static long Keep(long gross) => (long)(gross * KeepRate);
 
-    /// <summary>Why an item can't be ordered right now, or null.</summary>
-    private static string Refusal(CatalogItem c, long price, long qty)
+    private static void LogTrade(int main, int sub, long qty, long price) => TradeLog.Add(new(main, sub, qty, price, DateTime.UtcNow));
+
+    /// <summary>Why an order can't be placed, or null.</summary>
+    private static string Refusal(Account a, MarketAdminRoutes.Entry e, long price, long qty)
     {
-        if (c == null) return "That item isn't on the market.";
-        if (c.Blocked) return "This item can't be traded right now.";
-        if (c.MainKey == CoinKey && !CoinExchange.Enabled) return "The A Coin exchange is closed.";
+        if (a.GameUserNo == null) return "Launch the game once so your character gets linked.";
+        if (e == null) return "That item isn't on the market.";
+        if (e.Blocked) return "This item can't be traded right now.";
+        if (e.MainKey == CoinKey && !CoinExchange.Enabled) return "The A Coin exchange is closed.";
         if (qty <= 0) return "Enter a quantity of 1 or more.";
-        if (!InBand(c, price)) return "That price is outside today's range.";
+        if (!InBand(e, price)) return "That price is outside today's range.";
         return null;
     }
 
     /// <summary>
-    /// Listing-side work the real server does on its own clock: the sell-to-server vendor buys
-    /// what has waited long enough, at its rate of the base price and with no tax.
+    /// Work the real server does on its own clock: the sell-to-server vendor buys what has waited
+    /// long enough, at its rate of the base price, with no tax, within each seller's daily limit.
     /// </summary>
     private static void RunVendor()
     {
@@ -219,44 +138,39 @@ public static class MarketRoutes
         if (!s.Enabled || s.Rate <= 0 || s.Rate > 1) return;
         var refused = (s.RefuseCategories ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet();
         var now = DateTime.UtcNow;
-        foreach (var l in Listings.Where(l => l.Left > 0 && l.MainKey != CoinKey && l.At.AddHours(s.WaitHours) <= now))
+        foreach (var l in MarketAdminRoutes.Sells.Where(l => l.LeftCount > 0 && l.UserNo != 0 && l.MainKey != CoinKey && l.RegisterDate.AddHours(s.WaitHours) <= now))
         {
-            var c = Item(l.MainKey, l.SubKey);
-            if (c == null || refused.Contains(c.MainCategory.ToString(CultureInfo.InvariantCulture))) continue;
-            long pay = (long)(c.BasePrice * s.Rate);
-            VendorPaid.TryGetValue((l.Seller.AccountId, now.Date), out var paid);
-            long units = s.DailyLimit > 0 ? Math.Min(l.Left, pay > 0 ? (s.DailyLimit - paid) / pay : 0) : l.Left;
+            var e = Entry(l.MainKey, l.SubKey);
+            if (e == null || refused.Contains(e.MainCategory.ToString(CultureInfo.InvariantCulture))) continue;
+            long pay = (long)(e.BasePrice * s.Rate);
+            VendorPaid.TryGetValue((l.UserNo, now.Date), out var paid);
+            long units = s.DailyLimit > 0 ? Math.Min(l.LeftCount, pay > 0 ? (s.DailyLimit - paid) / pay : 0) : l.LeftCount;
             if (units <= 0) continue;
-            l.Left -= units;
-            l.SoldToCollect += units;
-            l.SilverToCollect += units * pay;
-            l.GrossToCollect += units * pay;
-            VendorPaid[(l.Seller.AccountId, now.Date)] = paid + units * pay;
-            LogTrade(c, units, pay);
+            (l.LeftCount, l.SoldCount, l.AccumulateMoney) = (l.LeftCount - units, l.SoldCount + units, l.AccumulateMoney + units * pay);
+            VendorPaid[(l.UserNo, now.Date)] = paid + units * pay;
+            GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + units * pay;
+            LogTrade(l.MainKey, l.SubKey, units, pay);
         }
     }
 
-    /// <summary>Lapses proposals and live sessions past their time; a lapsed proposal returns the offer.</summary>
+    /// <summary>Lapses proposals and live sessions past their time.</summary>
     private static void Expire()
     {
         var now = DateTime.UtcNow;
-        foreach (var t in Trades.Where(t => t.Status == "Pending" && t.ExpiresAt < now))
-        {
-            Move(null, WalletOf(t.From), t.OfferedSilver, t.OfferItems);
-            (t.Status, t.RespondedAt) = ("Expired", now);
-        }
+        foreach (var t in TradeRoutes.Trades.Where(t => (string)t["status"] == "Pending" && (DateTime)t["expiresAt"] < now))
+            (t["status"], t["respondedAt"]) = ("Expired", now);
         foreach (var s in LiveSessions.Where(s => (s.Status == "Pending" || s.Status == "Active") && s.ExpiresAt < now))
             (s.Status, s.StatusReason) = ("Expired", "No activity.");
     }
 
-    private static void FireWishlists(Listing l)
+    private static void FireWishlists(Account seller, MarketAdminRoutes.Sell l)
     {
         foreach (var (accountId, wishes) in Wishlists)
         {
-            if (accountId == l.Seller.AccountId || !wishes.TryGetValue(l.MainKey, out var w)) continue;
-            if (w.MaxPrice > 0 && l.Price > w.MaxPrice) continue;
+            if (accountId == seller.AccountId || !wishes.TryGetValue(l.MainKey, out var w)) continue;
+            if (w.MaxPrice > 0 && l.PricePerOne > w.MaxPrice) continue;
             if (!WishAlerts.TryGetValue(accountId, out var alerts)) WishAlerts[accountId] = alerts = new();
-            alerts.Add(new(_nextAlertNo++, l.MainKey, l.Price, l.Left, DateTime.UtcNow));
+            alerts.Add(new(_nextAlertNo++, l.MainKey, l.PricePerOne, l.LeftCount, DateTime.UtcNow));
             wishes[l.MainKey] = w with { LastTrigger = DateTime.UtcNow };
         }
     }
@@ -265,43 +179,22 @@ public static class MarketRoutes
     private static long L(JsonObject b, string n) => long.TryParse(b.Str(n), out var v) ? v : 0;
     private static bool B(JsonObject b, string n) => bool.TryParse(b.Str(n), out var v) && v;
 
-    private static List<(int Main, int Sub, long Qty)> Items(JsonObject b, string n)
-        => (b[n] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-            .Select(o => (I(o, "MainKey"), I(o, "SubKey"), L(o, "Quantity"))).Where(i => i.Item3 > 0).ToList();
+    /// <summary>A proposal's item list, as TradeRoutes stored it.</summary>
+    private static List<(int Main, int Sub, long Qty)> TradeItems(JsonNode list)
+        => (list as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(o => ((int)o["mainKey"], (int)o["subKey"], (long)o["quantity"])).ToList();
 
-    /// <summary>A caller with staff rights over the market, or null.</summary>
-    private static Account Staff(HttpContext ctx) => Store.Caller(ctx) is { Privilege: >= 5 } a ? a : null;
-
-    private static IResult Denied(HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.StatusCode(403);
 
     // ---------------------------------------------------------------- JSON shapes
 
-    private static object WalletJson(Account a, Wallet w) => new
+    private static object AccountJson(Dictionary<(int, int), long> w) => new
     {
-        gameLinked = true, userNo = w.UserNo, nickname = a.Nickname, silver = w.Silver,
-        items = w.Items.Select(kv => new { mainKey = kv.Key.Main, subKey = kv.Key.Sub, count = kv.Value, sealedItem = kv.Key.Sealed }).ToList(),
-        market = AccountJson(w),
-    };
-
-    private static object AccountJson(Wallet w) => new
-    {
-        ready = true, silver = w.Silver, valuePackUntil = (DateTime?)null, valuePackActive = false, taxBonus = 0.0, saleKeepRate = KeepRate,
-    };
-
-    private static object TradeJson(Trade t) => new
-    {
-        id = t.Id, fromUserId = t.From.UserId, fromNickname = t.From.Nickname, fromGameUserNo = WalletOf(t.From).UserNo,
-        toUserId = t.To.UserId, toNickname = t.To.Nickname, toGameUserNo = WalletOf(t.To).UserNo,
-        offeredSilver = t.OfferedSilver, askingSilver = t.AskingSilver, message = t.Message, status = t.Status, statusReason = t.StatusReason,
-        createdAt = t.CreatedAt, respondedAt = t.RespondedAt, expiresAt = t.ExpiresAt,
-        offerItems = t.OfferItems.Select(i => new { mainKey = i.Main, subKey = i.Sub, quantity = i.Qty }).ToList(),
-        askItems = t.AskItems.Select(i => new { mainKey = i.Main, subKey = i.Sub, quantity = i.Qty }).ToList(),
+        ready = w != null, silver = w == null ? 0 : Silver(w), valuePackUntil = (DateTime?)null, valuePackActive = false, taxBonus = 0.0, saleKeepRate = KeepRate,
     };
 
     private static object LiveJson(LiveSession s) => new
     {
-        id = s.Id, userAId = s.A.UserId, nickA = s.A.Nickname, gameUserAId = WalletOf(s.A).UserNo,
-        userBId = s.B.UserId, nickB = s.B.Nickname, gameUserBId = WalletOf(s.B).UserNo,
+        id = s.Id, userAId = s.A.UserId, nickA = s.A.Nickname, gameUserAId = s.A.GameUserNo ?? 0,
+        userBId = s.B.UserId, nickB = s.B.Nickname, gameUserBId = s.B.GameUserNo ?? 0,
         silverA = s.SilverA, silverB = s.SilverB, lockedA = s.LockedA, lockedB = s.LockedB, acceptedA = s.AcceptedA, acceptedB = s.AcceptedB,
         status = s.Status, statusReason = s.StatusReason, revision = s.Revision, createdAt = s.CreatedAt, updatedAt = s.UpdatedAt, expiresAt = s.ExpiresAt,
         itemsA = s.ItemsA.Select(kv => new { mainKey = kv.Key.Main, subKey = kv.Key.Sub, quantity = kv.Value }).ToList(),
@@ -311,7 +204,7 @@ public static class MarketRoutes
     public static void Map(WebApplication app)
     {
         MapOrders(app);
-        MapShopAndWishlist(app);
+        MapWishlist(app);
         MapTrades(app);
         MapLiveTrades(app);
         MapStaff(app);
@@ -321,27 +214,24 @@ public static class MarketRoutes
 
     private static void MapOrders(WebApplication app)
     {
+        // The launcher turns a name search into keys itself; a number in q is an item id.
         app.MapGet("/market/browse", (HttpContext ctx, bool? activeOnly, string q, string keys, int? mainCategory, int? subCategory) =>
         {
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
             var keySet = keys?.Split(',').Select(k => int.TryParse(k, out var v) ? v : -1).ToHashSet();
             lock (Store.Gate)
-            {
-                var rows = Catalog.Where(c => activeOnly == false || !c.Blocked)
-                    .Where(c => string.IsNullOrWhiteSpace(q)
-                        ? keySet == null || keySet.Contains(c.MainKey)
-                        : int.TryParse(q, out var id) ? c.MainKey == id : c.Name.Contains(q, StringComparison.OrdinalIgnoreCase))
-                    .Where(c => (mainCategory == null || c.MainCategory == mainCategory) && (subCategory == null || c.SubCategory == subCategory))
-                    .GroupBy(c => c.MainKey)
+                return Results.Json(MarketAdminRoutes.Entries.Where(e => activeOnly == false || !e.Blocked)
+                    .Where(e => string.IsNullOrWhiteSpace(q) ? keySet == null || keySet.Contains(e.MainKey) : int.TryParse(q, out var id) && e.MainKey == id)
+                    .Where(e => (mainCategory == null || e.MainCategory == mainCategory) && (subCategory == null || e.SubCategory == subCategory))
+                    .GroupBy(e => e.MainKey)
                     .Select(g => new
                     {
-                        mainKey = g.Key, basePrice = g.Min(c => c.BasePrice), variantCount = g.Count(),
-                        totalStock = Listings.Where(l => l.MainKey == g.Key).Sum(l => l.Left),
+                        mainKey = g.Key, basePrice = g.Min(e => e.BasePrice), variantCount = g.Count(),
+                        totalStock = MarketAdminRoutes.Sells.Where(l => l.MainKey == g.Key).Sum(l => l.LeftCount),
                         preOrderTotal = Preorders.Where(p => p.MainKey == g.Key).Sum(p => p.Left),
-                        mainCategory = g.First().MainCategory, subCategory = g.First().SubCategory, totalTrades = g.Sum(c => c.TotalTrades),
-                    }).ToList();
-                return Results.Json(rows);
-            }
+                        mainCategory = g.First().MainCategory, subCategory = g.First().SubCategory,
+                        totalTrades = TradeLog.Where(t => t.MainKey == g.Key).Sum(t => t.Quantity),
+                    }).ToList());
         });
 
         app.MapGet("/market/item/{mainKey:int}", (HttpContext ctx, int mainKey) =>
@@ -349,26 +239,27 @@ public static class MarketRoutes
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
             lock (Store.Gate)
             {
-                var variants = Catalog.Where(c => c.MainKey == mainKey).ToList();
+                var variants = MarketAdminRoutes.Entries.Where(e => e.MainKey == mainKey).OrderBy(e => e.SubKey).ToList();
                 if (variants.Count == 0) return Results.NotFound();
                 return Results.Json(new
                 {
                     mainKey, mainCategory = variants[0].MainCategory, subCategory = variants[0].SubCategory, isPearlItem = false, romanFrom = (int?)null,
-                    entries = variants.Select(c =>
+                    entries = variants.Select(e =>
                     {
-                        var steps = PriceSteps(c);
-                        var selling = Listings.Where(l => l.MainKey == mainKey && l.SubKey == c.SubKey && l.Left > 0).ToList();
-                        var wanted = Preorders.Where(p => p.MainKey == mainKey && p.SubKey == c.SubKey && p.Left > 0).ToList();
+                        var (low, high) = Band(e);
+                        var selling = MarketAdminRoutes.Sells.Where(l => l.MainKey == mainKey && l.SubKey == e.SubKey && l.LeftCount > 0).ToList();
+                        var wanted = Preorders.Where(p => p.MainKey == mainKey && p.SubKey == e.SubKey && p.Left > 0).ToList();
+                        var trades = TradeLog.Where(t => t.MainKey == mainKey && t.SubKey == e.SubKey).ToList();
                         return new
                         {
-                            subKey = c.SubKey, minLevel = c.SubKey, maxLevel = c.SubKey, pricePerOne = c.MainKey == CoinKey ? CoinExchange.BasePrice : c.BasePrice,
-                            minPrice = steps[0], maxPrice = steps[^1], tradeLow = steps[0], tradeHigh = steps[^1],
-                            lastTradePrice = c.LastTradePrice, lastTradeTime = c.LastTradeTime, totalTrades = c.TotalTrades,
-                            forSale = selling.Sum(l => l.Left), wanted = wanted.Sum(p => p.Left), blocked = c.Blocked,
-                            levels = new[] { new { level = c.SubKey, materialKey = 0, materialCount = 0L, materialPrice = 0L, extraPerOne = 0L } },
-                            priceTable = selling.Select(l => l.Price).Concat(wanted.Select(p => p.Price)).Distinct().Select(p => new
+                            subKey = e.SubKey, minLevel = e.SubKey, maxLevel = e.SubKey, pricePerOne = e.MainKey == CoinKey ? CoinExchange.BasePrice : e.BasePrice,
+                            minPrice = low, maxPrice = high, tradeLow = low, tradeHigh = high,
+                            lastTradePrice = trades.LastOrDefault()?.Price ?? 0, lastTradeTime = trades.LastOrDefault()?.At, totalTrades = trades.Sum(t => t.Quantity),
+                            forSale = selling.Sum(l => l.LeftCount), wanted = wanted.Sum(p => p.Left), blocked = e.Blocked,
+                            levels = new[] { new { level = e.SubKey, materialKey = 0, materialCount = 0L, materialPrice = 0L, extraPerOne = 0L } },
+                            priceTable = selling.Select(l => l.PricePerOne).Concat(wanted.Select(p => p.Price)).Distinct().Select(p => new
                             {
-                                price = p, forSale = selling.Where(l => l.Price == p).Sum(l => l.Left), wanted = wanted.Where(w => w.Price == p).Sum(w => w.Left),
+                                price = p, forSale = selling.Where(l => l.PricePerOne == p).Sum(l => l.LeftCount), wanted = wanted.Where(w => w.Price == p).Sum(w => w.Left),
                             }).ToList(),
                         };
                     }).ToList(),
@@ -380,8 +271,8 @@ public static class MarketRoutes
         {
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
             lock (Store.Gate)
-                return Item(mainKey, subKey) is { } c
-                    ? Results.Json(new { success = true, message = (string)null, prices = PriceSteps(c) })
+                return Entry(mainKey, subKey) is { } e
+                    ? Results.Json(new { success = true, message = (string)null, prices = PriceSteps(e) })
                     : Store.Fail("That item isn't on the market.");
         });
 
@@ -389,7 +280,16 @@ public static class MarketRoutes
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            lock (Store.Gate) return Results.Json(WalletJson(a, WalletOf(a)));
+            lock (Store.Gate)
+            {
+                var w = WalletOf(a);
+                return Results.Json(new
+                {
+                    gameLinked = w != null, userNo = a.GameUserNo ?? 0, nickname = a.Nickname, silver = w == null ? 0 : Silver(w),
+                    items = (w ?? new()).Where(kv => kv.Key != (SilverKey, 0)).Select(kv => new { mainKey = kv.Key.Main, subKey = kv.Key.Sub, count = kv.Value, sealedItem = false }).ToList(),
+                    market = AccountJson(w),
+                });
+            }
         });
 
         app.MapGet("/market/orders", (HttpContext ctx) =>
@@ -399,20 +299,20 @@ public static class MarketRoutes
             lock (Store.Gate)
             {
                 RunVendor();
+                long no = a.GameUserNo ?? -1;
                 return Results.Json(new
                 {
-                    gameLinked = true, tradingOpen = true, tradingClosedReason = (string)null, account = AccountJson(WalletOf(a)),
-                    listings = Listings.Where(l => l.Seller == a).Select(l => new
+                    gameLinked = a.GameUserNo != null, tradingOpen = true, tradingClosedReason = (string)null, account = AccountJson(WalletOf(a)),
+                    listings = MarketAdminRoutes.Sells.Where(l => l.UserNo == no).Select(l => new
                     {
-                        sellNo = l.SellNo, mainKey = l.MainKey, subKey = l.SubKey, level = l.Level, sealedItem = l.Sealed, pricePerOne = l.Price,
-                        left = l.Left, soldToCollect = l.SoldToCollect, silverToCollect = l.SilverToCollect, payoutIfCollectedNow = l.SilverToCollect,
-                        inBand = Item(l.MainKey, l.SubKey) is { } c && InBand(c, l.Price), registeredAt = l.At,
+                        sellNo = l.SellNo, mainKey = l.MainKey, subKey = l.SubKey, level = l.Level, sealedItem = false, pricePerOne = l.PricePerOne,
+                        left = l.LeftCount, soldToCollect = l.SoldCount, silverToCollect = l.AccumulateMoney, payoutIfCollectedNow = l.AccumulateMoney,
+                        inBand = InBand(Entry(l.MainKey, l.SubKey), l.PricePerOne), registeredAt = l.RegisterDate,
                     }).ToList(),
-                    preorders = Preorders.Where(p => p.Buyer == a).Select(p => new
+                    preorders = Preorders.Where(p => p.UserNo == no).Select(p => new
                     {
                         buyNo = p.BuyNo, mainKey = p.MainKey, subKey = p.SubKey, level = p.Level, pricePerOne = p.Price, left = p.Left,
-                        itemsToCollect = p.ItemsToCollect, escrow = p.Price * p.Left,
-                        inBand = Item(p.MainKey, p.SubKey) is { } c && InBand(c, p.Price), registeredAt = p.At,
+                        itemsToCollect = p.ItemsToCollect, escrow = p.Price * p.Left, inBand = InBand(Entry(p.MainKey, p.SubKey), p.Price), registeredAt = p.At,
                     }).ToList(),
                 });
             }
@@ -430,58 +330,56 @@ public static class MarketRoutes
             bool preorder = B(b, "PreorderRemainder");
             lock (Store.Gate)
             {
-                var c = Item(main, sub);
+                if (Refusal(a, Entry(main, sub), price, qty) is string why) return Store.Fail(why);
+                long no = a.GameUserNo.Value;
                 var w = WalletOf(a);
-                if (Refusal(c, price, qty) is string why) return Store.Fail(why);
-                if (Listings.Any(l => l.Seller == a && l.MainKey == main && l.SubKey == sub && l.Left > 0))
+                if (MarketAdminRoutes.Sells.Any(l => l.UserNo == no && l.MainKey == main && l.SubKey == sub && l.LeftCount > 0))
                     return Store.Fail("You can't buy an item you're selling.");
-                var old = relist > 0 ? Preorders.FirstOrDefault(p => p.BuyNo == relist && p.Buyer == a) : null;
+                var old = relist > 0 ? Preorders.FirstOrDefault(p => p.BuyNo == relist && p.UserNo == no) : null;
                 if (relist > 0 && old == null) return Store.Fail($"Pre-order #{relist} no longer exists.");
-                if (relist == 0 && preorder && Preorders.Any(p => p.Buyer == a && p.MainKey == main && p.SubKey == sub))
+                if (relist == 0 && preorder && Preorders.Any(p => p.UserNo == no && p.MainKey == main && p.SubKey == sub))
                     return Store.Fail("You already have a pre-order for this item.");
                 long refund = old == null ? 0 : old.Price * old.Left;
-                if (w.Silver + refund < price * qty) return Store.Fail("You don't have enough silver in your market wallet.");
+                if (Silver(w) + refund < price * qty) return Store.Fail("You don't have enough silver in your market wallet.");
                 if (old != null)
                 {
-                    w.Silver += refund;
+                    GiveSilver(w, refund);
                     Give(w, old.MainKey, old.SubKey, old.ItemsToCollect);
                     Preorders.Remove(old);
                 }
 
                 long bought = 0, spent = 0;
-                foreach (var l in Listings.Where(l => l.MainKey == main && l.SubKey == sub && l.Seller != a && l.Left > 0 && l.Price <= price)
-                             .OrderBy(l => l.Price).ThenBy(l => l.SellNo).ToList())
+                foreach (var l in MarketAdminRoutes.Sells.Where(l => l.MainKey == main && l.SubKey == sub && l.UserNo != no && l.LeftCount > 0 && l.PricePerOne <= price)
+                             .OrderBy(l => l.PricePerOne).ThenBy(l => l.SellNo).ToList())
                 {
-                    long n = Math.Min(qty - bought, l.Left);
+                    long n = Math.Min(qty - bought, l.LeftCount);
                     if (n <= 0) break;
-                    l.Left -= n;
-                    l.SoldToCollect += n;
-                    l.GrossToCollect += n * l.Price;
-                    l.SilverToCollect += KeepOf(l.Sealed, n * l.Price);
+                    (l.LeftCount, l.SoldCount, l.AccumulateMoney) = (l.LeftCount - n, l.SoldCount + n, l.AccumulateMoney + Keep(n * l.PricePerOne));
+                    GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + n * l.PricePerOne;
                     bought += n;
-                    spent += n * l.Price;
-                    LogTrade(c, n, l.Price);
+                    spent += n * l.PricePerOne;
+                    LogTrade(main, sub, n, l.PricePerOne);
                 }
-                w.Silver -= spent;
+                GiveSilver(w, -spent);
                 Give(w, main, sub, bought);
 
                 long rest = qty - bought;
                 if (rest > 0 && preorder)
                 {
-                    var p = new Preorder { BuyNo = _nextOrderNo++, Buyer = a, MainKey = main, SubKey = sub, Level = level, Price = price, Left = rest };
+                    var p = new Preorder { BuyNo = _nextBuyNo++, UserNo = no, MainKey = main, SubKey = sub, Level = level, Price = price, Left = rest };
                     Preorders.Add(p);
-                    w.Silver -= price * rest;
+                    GiveSilver(w, -price * rest);
                     return Results.Json(new
                     {
                         success = true, message = $"Bought {bought:N0}; pre-ordered {rest:N0} at {price:N0}.", bought, spent,
-                        preorderNo = p.BuyNo, preordered = rest, escrow = price * rest, notFilled = 0L, collectedItems = bought, silverAfter = w.Silver,
+                        preorderNo = p.BuyNo, preordered = rest, escrow = price * rest, notFilled = 0L, collectedItems = bought, silverAfter = Silver(w),
                     });
                 }
                 if (bought == 0) return Store.Fail("None are for sale at that price.");
                 return Results.Json(new
                 {
                     success = true, message = $"Bought {bought:N0} for {spent:N0} silver.", bought, spent,
-                    preorderNo = 0L, preordered = 0L, escrow = 0L, notFilled = rest, collectedItems = bought, silverAfter = w.Silver,
+                    preorderNo = 0L, preordered = 0L, escrow = 0L, notFilled = rest, collectedItems = bought, silverAfter = Silver(w),
                 });
             }
         });
@@ -495,89 +393,85 @@ public static class MarketRoutes
             var b = await Store.BodyAsync(ctx);
             int main = I(b, "MainKey"), sub = I(b, "SubKey"), level = I(b, "Level");
             long price = L(b, "PricePerOne"), qty = L(b, "Quantity"), relist = L(b, "RelistSellNo");
-            bool sealedItem = B(b, "Sealed");
             lock (Store.Gate)
             {
-                var c = Item(main, sub);
+                if (Refusal(a, Entry(main, sub), price, qty) is string why) return Store.Fail(why);
+                long no = a.GameUserNo.Value;
                 var w = WalletOf(a);
-                if (Refusal(c, price, qty) is string why) return Store.Fail(why);
-                if (Preorders.Any(p => p.Buyer == a && p.MainKey == main && p.SubKey == sub && p.Left > 0))
+                if (Preorders.Any(p => p.UserNo == no && p.MainKey == main && p.SubKey == sub && p.Left > 0))
                     return Store.Fail("You can't sell an item you've pre-ordered.");
-                var old = relist > 0 ? Listings.FirstOrDefault(l => l.SellNo == relist && l.Seller == a) : null;
+                var old = relist > 0 ? MarketAdminRoutes.Sells.FirstOrDefault(l => l.SellNo == relist && l.UserNo == no) : null;
                 if (relist > 0 && old == null) return Store.Fail($"Listing #{relist} no longer exists.");
-                if (relist == 0 && Listings.Any(l => l.Seller == a && l.MainKey == main && l.SubKey == sub && l.Left > 0))
+                if (relist == 0 && MarketAdminRoutes.Sells.Any(l => l.UserNo == no && l.MainKey == main && l.SubKey == sub && l.LeftCount > 0))
                     return Store.Fail("You already have a listing for this item.");
-                long back = old?.Left ?? 0;
-                if (Held(w, main, sub, sealedItem) + (old?.Sealed == sealedItem ? back : 0) < qty) return Store.Fail("You don't have that many in your market wallet.");
+                if (Held(w, main, sub) + (old?.LeftCount ?? 0) < qty) return Store.Fail("You don't have that many in your market wallet.");
                 long collected = 0;
                 if (old != null)
                 {
-                    Give(w, old.MainKey, old.SubKey, back, old.Sealed);
-                    collected = old.SilverToCollect;
-                    w.Silver += collected;
-                    Listings.Remove(old);
+                    Give(w, old.MainKey, old.SubKey, old.LeftCount);
+                    GiveSilver(w, collected = old.AccumulateMoney);
+                    MarketAdminRoutes.Sells.Remove(old);
                 }
-                Give(w, main, sub, -qty, sealedItem);
+                Give(w, main, sub, -qty);
 
                 long sold = 0, gross = 0;
-                foreach (var p in Preorders.Where(p => p.MainKey == main && p.SubKey == sub && p.Buyer != a && p.Left > 0 && p.Price >= price)
+                foreach (var p in Preorders.Where(p => p.MainKey == main && p.SubKey == sub && p.UserNo != no && p.Left > 0 && p.Price >= price)
                              .OrderByDescending(p => p.Price).ThenBy(p => p.BuyNo).ToList())
                 {
                     long n = Math.Min(qty - sold, p.Left);
                     if (n <= 0) break;
-                    p.Left -= n;
-                    p.ItemsToCollect += n;
+                    (p.Left, p.ItemsToCollect) = (p.Left - n, p.ItemsToCollect + n);
                     sold += n;
                     gross += n * p.Price;
-                    LogTrade(c, n, p.Price);
+                    LogTrade(main, sub, n, p.Price);
                 }
-                long earned = KeepOf(sealedItem, gross);
-                w.Silver += earned;
+                long earned = Keep(gross);
+                GiveSilver(w, earned);
 
                 long rest = qty - sold;
-                Listing listing = null;
+                MarketAdminRoutes.Sell listing = null;
                 if (rest > 0)
                 {
-                    listing = new Listing { SellNo = _nextOrderNo++, Seller = a, MainKey = main, SubKey = sub, Level = level, Sealed = sealedItem, Price = price, Left = rest };
-                    Listings.Add(listing);
-                    FireWishlists(listing);
+                    listing = new MarketAdminRoutes.Sell { SellNo = ++MarketAdminRoutes._lastSellNo, UserNo = no, Nickname = a.Nickname, MainKey = main, SubKey = sub, Level = level, PricePerOne = price, LeftCount = rest };
+                    MarketAdminRoutes.Sells.Add(listing);
+                    FireWishlists(a, listing);
                 }
                 return Results.Json(new
                 {
                     success = true,
                     message = (sold > 0 ? $"Sold {sold:N0} to pre-orders for {earned:N0} silver. " : "") + (rest > 0 ? $"Listed {rest:N0} at {price:N0}." : ""),
                     sold, earned, earnedBeforeTax = gross, listingNo = listing?.SellNo ?? 0, listed = rest, queueNo = 0L, notPlaced = 0L,
-                    collectedSilver = collected, silverAfter = w.Silver,
+                    collectedSilver = collected, silverAfter = Silver(w),
                 });
             }
         });
 
-        // Collecting takes what sold (or filled); cancelling also hands back what is unsold (or
-        // the held silver). An order with nothing left to sell, fill or collect closes.
+        // Collecting takes what sold; cancelling also hands back what is unsold. A listing with
+        // nothing left to sell or collect closes.
         app.MapPost("/market/listings/{sellNo:long}/{action}", async (HttpContext ctx, long sellNo, string action) =>
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
             var b = await Store.BodyAsync(ctx);
+            if (action != "cancel" && action != "collect") return Results.NotFound();
             lock (Store.Gate)
             {
                 RunVendor();
-                var l = Listings.FirstOrDefault(x => x.SellNo == sellNo && x.Seller == a);
+                var l = MarketAdminRoutes.Sells.FirstOrDefault(x => x.SellNo == sellNo && x.UserNo == (a.GameUserNo ?? -1));
                 if (l == null) return Store.Fail("That listing isn't yours or no longer exists.");
                 var w = WalletOf(a);
-                long count = l.SoldToCollect, silver = l.SilverToCollect, gross = l.GrossToCollect;
+                long count = l.SoldCount, silver = l.AccumulateMoney;
+                GrossToCollect.Remove(sellNo, out var gross);
                 if (action == "cancel")
                 {
-                    long n = b["Quantity"] == null ? l.Left : Math.Min(l.Left, L(b, "Quantity"));
-                    l.Left -= n;
-                    Give(w, l.MainKey, l.SubKey, n, l.Sealed);
-                    count = n;
+                    count = b["Quantity"] == null ? l.LeftCount : Math.Min(l.LeftCount, L(b, "Quantity"));
+                    l.LeftCount -= count;
+                    Give(w, l.MainKey, l.SubKey, count);
                 }
-                else if (action != "collect") return Results.NotFound();
-                w.Silver += silver;
-                l.SoldToCollect = l.SilverToCollect = l.GrossToCollect = 0;
-                if (l.Left == 0) Listings.Remove(l);
-                return Results.Json(new { success = true, message = action == "cancel" ? $"Withdrew {count:N0}." : $"Collected {silver:N0} silver.", count, silver, silverBeforeTax = gross, closed = l.Left == 0 });
+                GiveSilver(w, silver);
+                (l.SoldCount, l.AccumulateMoney) = (0, 0);
+                if (l.LeftCount == 0) MarketAdminRoutes.Sells.Remove(l);
+                return Results.Json(new { success = true, message = action == "cancel" ? $"Withdrew {count:N0}." : $"Collected {silver:N0} silver.", count, silver, silverBeforeTax = gross, closed = l.LeftCount == 0 });
             }
         });
 
@@ -586,9 +480,10 @@ public static class MarketRoutes
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
             var b = await Store.BodyAsync(ctx);
+            if (action != "cancel" && action != "collect") return Results.NotFound();
             lock (Store.Gate)
             {
-                var p = Preorders.FirstOrDefault(x => x.BuyNo == buyNo && x.Buyer == a);
+                var p = Preorders.FirstOrDefault(x => x.BuyNo == buyNo && x.UserNo == (a.GameUserNo ?? -1));
                 if (p == null) return Store.Fail("That pre-order isn't yours or no longer exists.");
                 var w = WalletOf(a);
                 long count = p.ItemsToCollect, silver = 0;
@@ -596,10 +491,8 @@ public static class MarketRoutes
                 {
                     long n = b["Quantity"] == null ? p.Left : Math.Min(p.Left, L(b, "Quantity"));
                     p.Left -= n;
-                    silver = n * p.Price;
-                    w.Silver += silver;
+                    GiveSilver(w, silver = n * p.Price);
                 }
-                else if (action != "collect") return Results.NotFound();
                 Give(w, p.MainKey, p.SubKey, p.ItemsToCollect);
                 p.ItemsToCollect = 0;
                 if (p.Left == 0) Preorders.Remove(p);
@@ -608,64 +501,10 @@ public static class MarketRoutes
         });
     }
 
-    // ---------------------------------------------------------------- server shop and wishlist
+    // ---------------------------------------------------------------- wishlist
 
-    private static object ShopJson(ShopRow r, Account a, DateTime today)
+    private static void MapWishlist(WebApplication app)
     {
-        var c = Item(r.MainKey, r.SubKey);
-        ShopBought.TryGetValue((a.AccountId, r.Id, today), out var bought);
-        long soldToday = ShopBought.Where(kv => kv.Key.Item2 == r.Id && kv.Key.Item3 == today).Sum(kv => kv.Value);
-        return new
-        {
-            id = r.Id, mainKey = r.MainKey, subKey = r.SubKey, itemName = r.ItemName, unitPrice = UnitPrice(r),
-            marketMultiplier = r.Multiplier, marketPrice = c?.BasePrice, maxPerPurchase = r.MaxPerPurchase, dailyLimit = r.DailyLimit,
-            boughtToday = bought, leftToday = r.DailyLimit - bought, resetsAt = today.AddDays(1), soldToday,
-            sortOrder = r.SortOrder, notes = r.Notes, isActive = r.IsActive,
-        };
-    }
-
-    /// <summary>The shop sells at its multiplier of the item's market base price, rounded up.</summary>
-    private static long UnitPrice(ShopRow r) => (long)Math.Ceiling((Item(r.MainKey, r.SubKey)?.BasePrice ?? 0) * r.Multiplier);
-
-    private static IResult ShopFail(string headline, params string[] messages)
-        => Results.Json(new { success = false, headline, outputCount = 0L, spentSilver = 0L, messages });
-
-    private static void MapShopAndWishlist(WebApplication app)
-    {
-        app.MapGet("/wallet/tools/shop/items", (HttpContext ctx) =>
-        {
-            var a = Store.Caller(ctx);
-            if (a == null) return Results.Unauthorized();
-            lock (Store.Gate)
-                return Results.Json(Shop.Where(r => r.IsActive).OrderBy(r => r.SortOrder).Select(r => ShopJson(r, a, DateTime.UtcNow.Date)).ToList());
-        });
-
-        app.MapPost("/wallet/tools/shop/buy", async (HttpContext ctx) =>
-        {
-            var a = Store.Caller(ctx);
-            if (a == null) return Results.Unauthorized();
-            var b = await Store.BodyAsync(ctx);
-            int id = I(b, "ItemId");
-            long qty = L(b, "Quantity"), expected = L(b, "ExpectedUnitPrice");
-            var today = DateTime.UtcNow.Date;
-            lock (Store.Gate)
-            {
-                var r = Shop.FirstOrDefault(x => x.Id == id && x.IsActive);
-                if (r == null) return ShopFail("That item isn't in the shop any more.");
-                long unit = UnitPrice(r);
-                if (unit != expected) return ShopFail("The price changed.", $"It is now {unit:N0} silver each. Check it and buy again.");
-                if (qty <= 0 || (r.MaxPerPurchase is int max && qty > max)) return ShopFail("Too many at once.", $"Buy 1 to {r.MaxPerPurchase} at a time.");
-                ShopBought.TryGetValue((a.AccountId, id, today), out var bought);
-                if (r.DailyLimit is int day && bought + qty > day) return ShopFail("Today's limit reached.", $"You can buy {Math.Max(0, day - bought):N0} more today.");
-                var w = WalletOf(a);
-                if (w.Silver < unit * qty) return ShopFail("Not enough silver.", $"That costs {unit * qty:N0} silver; your market wallet has {w.Silver:N0}.");
-                w.Silver -= unit * qty;
-                Give(w, r.MainKey, r.SubKey, qty);
-                ShopBought[(a.AccountId, id, today)] = bought + qty;
-                return Results.Json(new { success = true, headline = $"Bought {qty:N0}× {r.ItemName}.", outputCount = qty, spentSilver = unit * qty, messages = new[] { "The items are in your market wallet." } });
-            }
-        });
-
         app.MapGet("/account/wishlist", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
@@ -685,7 +524,7 @@ public static class MarketRoutes
             long max = L(b, "MaxPrice");
             lock (Store.Gate)
             {
-                if (Catalog.All(c => c.MainKey != main)) return Store.Fail("That item isn't on the market.");
+                if (MarketAdminRoutes.Entries.All(e => e.MainKey != main)) return Store.Fail("That item isn't on the market.");
                 if (max < 0) return Store.Fail("The max price can't be negative.");
                 if (!Wishlists.TryGetValue(a.AccountId, out var wishes)) Wishlists[a.AccountId] = wishes = new();
                 wishes[main] = wishes.TryGetValue(main, out var old) ? old with { MaxPrice = max } : (max, DateTime.UtcNow, null);
@@ -722,37 +561,12 @@ public static class MarketRoutes
         });
     }
 
-    // ---------------------------------------------------------------- proposed trades
+    // ---------------------------------------------------------------- proposed trades (made at TradeRoutes' /market/trade)
+
+    private static bool Is(JsonObject t, string field, Account a) => string.Equals((string)t[field], a.UserId, StringComparison.OrdinalIgnoreCase);
 
     private static void MapTrades(WebApplication app)
     {
-        // The offer is held from the sender's wallet until the trade is answered; accepting also
-        // needs the recipient to have what was asked.
-        app.MapPost("/market/trade", async (HttpContext ctx) =>
-        {
-            var a = Store.Caller(ctx);
-            if (a == null) return Results.Unauthorized();
-            var b = await Store.BodyAsync(ctx);
-            lock (Store.Gate)
-            {
-                var to = ByHandle(b.Str("RecipientUserId"));
-                if (to == null) return Store.Fail("There is no such player.");
-                if (to == a) return Store.Fail("You can't trade with yourself.");
-                var t = new Trade
-                {
-                    From = a, To = to, OfferedSilver = L(b, "OfferedSilver"), AskingSilver = L(b, "AskingSilver"), Message = b.Str("Message"),
-                    OfferItems = Items(b, "OfferItems"), AskItems = Items(b, "AskItems"),
-                };
-                if (t.OfferedSilver < 0 || t.AskingSilver < 0) return Store.Fail("Silver can't be negative.");
-                if (t.OfferedSilver == 0 && t.AskingSilver == 0 && t.OfferItems.Count == 0 && t.AskItems.Count == 0) return Store.Fail("The trade is empty.");
-                var w = WalletOf(a);
-                if (!Has(w, t.OfferedSilver, t.OfferItems)) return Store.Fail("You don't have everything you offered.");
-                Move(w, null, t.OfferedSilver, t.OfferItems);
-                Trades.Add(t);
-                return Results.Json(new { success = true, message = $"Trade sent to {to.Nickname ?? to.UserId}.", tradeId = t.Id });
-            }
-        });
-
         app.MapGet("/market/trade/{direction}", (HttpContext ctx, string direction, int? limit) =>
         {
             var a = Store.Caller(ctx);
@@ -761,11 +575,12 @@ public static class MarketRoutes
             lock (Store.Gate)
             {
                 Expire();
-                return Results.Json(Trades.Where(t => direction == "incoming" ? t.To == a : t.From == a)
-                    .OrderByDescending(t => t.CreatedAt).Take(limit ?? 50).Select(TradeJson).ToList());
+                return Results.Json(TradeRoutes.Trades.Where(t => Is(t, direction == "incoming" ? "toUserId" : "fromUserId", a))
+                    .Reverse().Take(limit ?? 50).Select(t => t.DeepClone()).ToList());
             }
         });
 
+        // Accepting swaps both sides, if the sender still has the offer and the recipient what was asked.
         app.MapPost("/market/trade/{id:guid}/{action}", (HttpContext ctx, Guid id, string action) =>
         {
             var a = Store.Caller(ctx);
@@ -773,29 +588,34 @@ public static class MarketRoutes
             lock (Store.Gate)
             {
                 Expire();
-                var t = Trades.FirstOrDefault(x => x.Id == id);
-                if (t == null || (t.From != a && t.To != a)) return Store.Fail("There is no such trade.");
-                if (t.Status != "Pending") return Store.Fail($"This trade is already {t.Status.ToLowerInvariant()}.");
-                var from = WalletOf(t.From);
+                var t = TradeRoutes.Trades.FirstOrDefault(x => (Guid)x["id"] == id);
+                if (t == null || (!Is(t, "fromUserId", a) && !Is(t, "toUserId", a))) return Store.Fail("There is no such trade.");
+                string status = (string)t["status"];
+                if (status != "Pending") return Store.Fail($"This trade is already {status.ToLowerInvariant()}.");
                 switch (action)
                 {
-                    case "accept" when t.To == a:
+                    case "accept" when Is(t, "toUserId", a):
+                        var from = MarketAdminRoutes.Wallet((int)t["fromGameUserNo"]);
                         var to = WalletOf(a);
-                        if (!Has(to, t.AskingSilver, t.AskItems)) return Store.Fail("You don't have everything this trade asks for.");
-                        Move(to, from, t.AskingSilver, t.AskItems);
-                        Move(null, to, t.OfferedSilver, t.OfferItems);
-                        t.Status = "Accepted";
+                        var offer = TradeItems(t["offerItems"]);
+                        var ask = TradeItems(t["askItems"]);
+                        if (!Has(from, (long)t["offeredSilver"], offer)) return Store.Fail("The sender no longer has everything offered.");
+                        if (to == null || !Has(to, (long)t["askingSilver"], ask)) return Store.Fail("You don't have everything this trade asks for.");
+                        Move(from, to, (long)t["offeredSilver"], offer);
+                        Move(to, from, (long)t["askingSilver"], ask);
+                        t["status"] = "Accepted";
                         break;
-                    case "reject" when t.To == a:
-                    case "cancel" when t.From == a:
-                        Move(null, from, t.OfferedSilver, t.OfferItems);
-                        t.Status = action == "reject" ? "Rejected" : "Cancelled";
+                    case "reject" when Is(t, "toUserId", a):
+                        t["status"] = "Rejected";
+                        break;
+                    case "cancel" when Is(t, "fromUserId", a):
+                        t["status"] = "Cancelled";
                         break;
                     default:
                         return Store.Fail("Only the recipient may accept or reject a trade, and only its sender cancel it.");
                 }
-                t.RespondedAt = DateTime.UtcNow;
-                return Store.Ok("Trade " + t.Status.ToLowerInvariant() + ".");
+                t["respondedAt"] = DateTime.UtcNow;
+                return Store.Ok("Trade " + ((string)t["status"]).ToLowerInvariant() + ".");
             }
         });
     }
@@ -814,6 +634,7 @@ public static class MarketRoutes
                 var to = ByHandle(b.Str("UserId"));
                 if (to == null) return Store.Fail("There is no such player.");
                 if (to == a) return Store.Fail("You can't trade with yourself.");
+                if (a.GameUserNo == null || to.GameUserNo == null) return Store.Fail("Both players need a character.");
                 var s = new LiveSession { A = a, B = to };
                 LiveSessions.Add(s);
                 return Results.Json(new { success = true, message = $"Invited {to.Nickname ?? to.UserId}.", sessionId = s.Id });
@@ -881,7 +702,6 @@ public static class MarketRoutes
                 }
                 if (s.Status != "Active") return Store.Fail("Your partner hasn't joined yet.");
                 var w = WalletOf(a);
-                var myItems = mineA ? s.ItemsA : s.ItemsB;
                 switch (action)
                 {
                     case "silver":
@@ -890,19 +710,19 @@ public static class MarketRoutes
                         if (action == "silver")
                         {
                             long silver = L(b, "Silver");
-                            if (silver < 0 || silver > w.Silver) return Store.Fail("You don't have that much silver in your market wallet.");
+                            if (silver < 0 || silver > Silver(w)) return Store.Fail("You don't have that much silver in your market wallet.");
                             if (mineA) s.SilverA = silver; else s.SilverB = silver;
                         }
                         else
                         {
                             int main = I(b, "MainKey"), sub = I(b, "SubKey");
                             long qty = L(b, "Quantity");
+                            var mine = mineA ? s.ItemsA : s.ItemsB;
                             if (qty < 0 || qty > Held(w, main, sub)) return Store.Fail("You don't have that many in your market wallet.");
-                            if (qty == 0) myItems.Remove((main, sub)); else myItems[(main, sub)] = qty;
+                            if (qty == 0) mine.Remove((main, sub)); else mine[(main, sub)] = qty;
                         }
                         // A change voids the partner's lock: it was on the offer before it.
-                        s.LockedA = s.LockedB = false;
-                        s.AcceptedA = s.AcceptedB = false;
+                        s.LockedA = s.LockedB = s.AcceptedA = s.AcceptedB = false;
                         s.Revision++;
                         break;
                     case "lockin":
@@ -935,7 +755,7 @@ public static class MarketRoutes
     /// <summary>Both accepted: swap both offers if both sides still have them, else the trade fails.</summary>
     private static void Settle(LiveSession s)
     {
-        Wallet wa = WalletOf(s.A), wb = WalletOf(s.B);
+        var (wa, wb) = (WalletOf(s.A), WalletOf(s.B));
         var ia = s.ItemsA.Select(kv => (kv.Key.Main, kv.Key.Sub, kv.Value)).ToList();
         var ib = s.ItemsB.Select(kv => (kv.Key.Main, kv.Key.Sub, kv.Value)).ToList();
         if (!Has(wa, s.SilverA, ia) || !Has(wb, s.SilverB, ib))
@@ -948,102 +768,46 @@ public static class MarketRoutes
         s.Status = "Completed";
     }
 
-    // ---------------------------------------------------------------- staff: wallets, coin exchange, sell to server
+    // ---------------------------------------------------------------- staff: coin exchange, sell to server
 
     private static object CoinJson()
     {
-        var steps = PriceSteps(Item(CoinKey, 0));
-        var coinLists = Listings.Where(l => l.MainKey == CoinKey && l.Left > 0).ToList();
-        var coinPres = Preorders.Where(p => p.MainKey == CoinKey && p.Left > 0).ToList();
+        var (low, high) = Entry(CoinKey, 0) is { } e ? Band(e) : (0, 0);
+        var lists = MarketAdminRoutes.Sells.Where(l => l.MainKey == CoinKey && l.LeftCount > 0).ToList();
+        var pres = Preorders.Where(p => p.MainKey == CoinKey && p.Left > 0).ToList();
         var trades = TradeLog.Where(t => t.MainKey == CoinKey).ToList();
         var day = trades.Where(t => t.At > DateTime.UtcNow.AddDays(-1)).ToList();
         return new
         {
-            enabled = CoinExchange.Enabled, basePrice = CoinExchange.BasePrice, low = steps[0], high = steps[^1], levels = steps.Count,
-            listedCoins = coinLists.Sum(l => l.Left), listings = coinLists.Count,
-            preorderedCoins = coinPres.Sum(p => p.Left), heldSilver = coinPres.Sum(p => p.Left * p.Price), preorders = coinPres.Count,
+            enabled = CoinExchange.Enabled, basePrice = CoinExchange.BasePrice, low, high, levels = 7,
+            listedCoins = lists.Sum(l => l.LeftCount), listings = lists.Count,
+            preorderedCoins = pres.Sum(p => p.Left), heldSilver = pres.Sum(p => p.Left * p.Price), preorders = pres.Count,
             trades = trades.Count, tradedCoins = trades.Sum(t => t.Quantity), tradedSilver = trades.Sum(t => t.Quantity * t.Price),
             coins24h = day.Sum(t => t.Quantity), silver24h = day.Sum(t => t.Quantity * t.Price),
         };
     }
 
+    /// <summary>The vendor's price list is the market's base prices, so it works once entries exist.</summary>
     private static object VendorJson()
     {
         var s = SellToServer;
+        int prices = MarketAdminRoutes.Entries.Count;
         return new
         {
-            enabled = s.Enabled, working = s.Enabled && s.Rate > 0 && s.Rate <= 1 && Catalog.Count > 0, rate = s.Rate,
-            waitHours = s.WaitHours, dailyLimit = s.DailyLimit, refuseCategories = s.RefuseCategories, npcPrices = Catalog.Count,
+            enabled = s.Enabled, working = s.Enabled && s.Rate > 0 && s.Rate <= 1 && prices > 0, rate = s.Rate,
+            waitHours = s.WaitHours, dailyLimit = s.DailyLimit, refuseCategories = s.RefuseCategories, npcPrices = prices,
         };
     }
 
     private static void MapStaff(WebApplication app)
     {
-        app.MapGet("/admin/market/users", (HttpContext ctx, string search, int? limit) =>
-        {
-            if (Staff(ctx) == null) return Denied(ctx);
-            lock (Store.Gate)
-                return Results.Json(Store.Accounts.Values
-                    .Where(a => string.IsNullOrWhiteSpace(search) || a.UserId.Contains(search, StringComparison.OrdinalIgnoreCase)
-                                || (a.Nickname ?? "").Contains(search, StringComparison.OrdinalIgnoreCase))
-                    .Take(limit ?? 500)
-                    .Select(a => (a, w: WalletOf(a)))
-                    .Select(x => new { userNo = x.w.UserNo, nickname = x.a.Nickname, userId = x.a.UserId, discordId = (string)null, silver = x.w.Silver, walletRows = x.w.Items.Count })
-                    .ToList());
-        });
-
-        app.MapGet("/admin/market/users/{userNo:long}/wallet", (HttpContext ctx, long userNo) =>
-        {
-            if (Staff(ctx) == null) return Denied(ctx);
-            lock (Store.Gate)
-            {
-                if (ByUserNo(userNo) is not { } a) return Results.NotFound();
-                var w = WalletOf(a);
-                return Results.Json(new { silver = w.Silver, items = w.Items.Select(kv => new { mainKey = kv.Key.Main, subKey = kv.Key.Sub, count = kv.Value, @sealed = kv.Key.Sealed }).ToList() });
-            }
-        });
-
-        app.MapPost("/admin/market/users/{userNo:long}/wallet", async (HttpContext ctx, long userNo) =>
-        {
-            if (Staff(ctx) == null) return Denied(ctx);
-            var b = await Store.BodyAsync(ctx);
-            long qty = L(b, "Quantity");
-            lock (Store.Gate)
-            {
-                if (ByUserNo(userNo) is not { } a) return Results.NotFound();
-                if (qty <= 0) return Results.BadRequest();
-                var w = WalletOf(a);
-                if (I(b, "MainKey") == SilverKey) w.Silver += qty; else Give(w, I(b, "MainKey"), I(b, "SubKey"), qty);
-                return Store.Ok();
-            }
-        });
-
-        // Silver is set through the same call as a stack, under SilverKey.
-        app.MapMethods("/admin/market/users/{userNo:long}/wallet/{mainKey:int}/{subKey:int}", new[] { "PATCH", "DELETE" }, async (HttpContext ctx, long userNo, int mainKey, int subKey) =>
-        {
-            if (Staff(ctx) == null) return Denied(ctx);
-            var b = await Store.BodyAsync(ctx);
-            long qty = ctx.Request.Method == "DELETE" ? 0 : L(b, "Quantity");
-            lock (Store.Gate)
-            {
-                if (ByUserNo(userNo) is not { } a) return Results.NotFound();
-                if (qty < 0) return Results.Json(new { rows = 0, success = false, message = "The count can't be negative." });
-                var w = WalletOf(a);
-                if (mainKey == SilverKey) w.Silver = qty;
-                else Give(w, mainKey, subKey, qty - Held(w, mainKey, subKey));
-                return Results.Json(new { rows = 1, success = true, message = "Saved." });
-            }
-        });
-
         app.MapGet("/admin/market/coin-exchange", (HttpContext ctx) =>
         {
-            if (Staff(ctx) == null) return Denied(ctx);
             lock (Store.Gate) return Results.Json(CoinJson());
-        });
+        }).Need("economy.market");
 
         app.MapPost("/admin/market/coin-exchange", async (HttpContext ctx) =>
         {
-            if (Staff(ctx) == null) return Denied(ctx);
             var b = await Store.BodyAsync(ctx);
             long basePrice = L(b, "BasePrice");
             if (basePrice <= 0) return Results.BadRequest();
@@ -1052,34 +816,30 @@ public static class MarketRoutes
                 (CoinExchange.Enabled, CoinExchange.BasePrice) = (B(b, "Enabled"), basePrice);
                 return Results.Json(CoinJson());
             }
-        });
+        }).Need("economy.market");
 
         // Takes a player's A Coin orders off the exchange: coins and held silver go back.
         app.MapPost("/admin/market/coin-exchange/cancel", async (HttpContext ctx) =>
         {
-            if (Staff(ctx) == null) return Denied(ctx);
-            var b = await Store.BodyAsync(ctx);
+            long no = L(await Store.BodyAsync(ctx), "UserNo");
             lock (Store.Gate)
             {
-                if (ByUserNo(L(b, "UserNo")) is not { } a) return Store.Fail("There is no such game account.");
-                var w = WalletOf(a);
-                var lists = Listings.Where(l => l.Seller == a && l.MainKey == CoinKey).ToList();
-                var pres = Preorders.Where(p => p.Buyer == a && p.MainKey == CoinKey).ToList();
-                foreach (var l in lists) { Give(w, CoinKey, 0, l.Left, l.Sealed); w.Silver += l.SilverToCollect; Listings.Remove(l); }
-                foreach (var p in pres) { Give(w, CoinKey, 0, p.ItemsToCollect); w.Silver += p.Left * p.Price; Preorders.Remove(p); }
-                return Store.Ok($"Cancelled {lists.Count} listing(s) and {pres.Count} pre-order(s) for userNo {w.UserNo}.");
+                if (MarketAdminRoutes.Wallet(no) is not { } w) return Store.Fail("There is no such game account.");
+                var lists = MarketAdminRoutes.Sells.Where(l => l.UserNo == no && l.MainKey == CoinKey).ToList();
+                var pres = Preorders.Where(p => p.UserNo == no && p.MainKey == CoinKey).ToList();
+                foreach (var l in lists) { Give(w, CoinKey, 0, l.LeftCount); GiveSilver(w, l.AccumulateMoney); MarketAdminRoutes.Sells.Remove(l); }
+                foreach (var p in pres) { Give(w, CoinKey, 0, p.ItemsToCollect); GiveSilver(w, p.Left * p.Price); Preorders.Remove(p); }
+                return Store.Ok($"Cancelled {lists.Count} listing(s) and {pres.Count} pre-order(s) for userNo {no}.");
             }
-        });
+        }).Need("economy.market");
 
         app.MapGet("/admin/market/sell-to-server", (HttpContext ctx) =>
         {
-            if (Staff(ctx) == null) return Denied(ctx);
             lock (Store.Gate) return Results.Json(VendorJson());
-        });
+        }).Need("economy.market");
 
         app.MapPost("/admin/market/sell-to-server", async (HttpContext ctx) =>
         {
-            if (Staff(ctx) == null) return Denied(ctx);
             var b = await Store.BodyAsync(ctx);
             decimal.TryParse(b.Str("Rate"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate);
             lock (Store.Gate)
@@ -1088,6 +848,6 @@ public static class MarketRoutes
                 (s.Enabled, s.Rate, s.WaitHours, s.DailyLimit, s.RefuseCategories) = (B(b, "Enabled"), rate, I(b, "WaitHours"), L(b, "DailyLimit"), b.Str("RefuseCategories") ?? "");
                 return Results.Json(VendorJson());
             }
-        });
+        }).Need("economy.market");
     }
 }
