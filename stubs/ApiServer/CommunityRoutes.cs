@@ -2,10 +2,11 @@ namespace ApiServer;
 
 /// <summary>
 /// Top-up packages, vote sites and their outcomes, leaderboards, the boss schedule with each
-/// account's alerts, and patch notes. What the real server has from its config, its admins or the
-/// game's database (packages, vote sites, patch notes, the boss timetable, the game's kill records)
-/// starts here with a few entries, the way a server starts with its config. POST
-/// /_standin/vote/{site}/{userId} plays a vote site confirming a player's vote.
+/// account's alerts, and patch notes. Vote sites and patch notes are the admins' (the admin routes
+/// write these lists); what the real server has from its config and no launcher call sets (the
+/// packages, the boss timetable) starts here with a few entries. POST /_standin/vote/{site}/{userId}
+/// plays a vote site confirming a player's vote, and POST /_standin/game/record what the game
+/// records for the leaderboards.
 /// </summary>
 public static class CommunityRoutes
 {
@@ -25,11 +26,7 @@ public static class CommunityRoutes
         public long RewardItemKey, RewardItemCount;
     }
 
-    public static readonly List<VoteSite> VoteSites = new()
-    {
-        new() { Key = "toplist", Name = "Top List", VoteUrl = "https://toplist.example/vote/quavilia", CooldownHours = 12, RewardCash = 20 },
-        new() { Key = "arena", Name = "Arena Top 100", VoteUrl = "https://arena-top100.example/in/quavilia", CooldownHours = 24, RewardCash = 30 },
-    };
+    public static readonly List<VoteSite> VoteSites = new();
 
     /// <summary>One account's record on one site.</summary>
     private sealed class Vote { public DateTime? LastRewardAt, LastOutcomeAt; public string LastOutcome, LastOutcomeText; }
@@ -55,22 +52,12 @@ public static class CommunityRoutes
         public bool IsPublished = true, Pinned;
     }
 
-    public static readonly List<PatchNote> PatchNotes = new()
-    {
-        new() { Version = "v1.2", Title = "Sunken Temple", Summary = "A new world boss and fishing changes.", Body = "The Sunken Temple boss now spawns on Tuesdays. Fishing rewards were raised.", Tags = "Content,Balance", PublishedAt = DateTime.UtcNow.AddDays(-3) },
-        new() { Version = "v1.1", Title = "Launcher update", Summary = "Boss alerts and vote rewards.", Body = "Boss alerts and vote rewards arrive in the launcher.", Tags = "Major", PublishedAt = DateTime.UtcNow.AddDays(-20) },
-    };
+    public static readonly List<PatchNote> PatchNotes = new();
 
     /// <summary>What the game records and the leaderboards add up: a character's points in a category at a time.</summary>
     private sealed record GameRecord(string Family, string Character, int ClassType, string Guild, string Cat, long Value, DateTime At);
 
-    private static readonly List<GameRecord> Records = new()
-    {
-        new("Valen", "Aria", 1, "Dawn", "kills", 40, DateTime.UtcNow.AddDays(-40)),
-        new("Valen", "Aria", 1, "Dawn", "kills", 5, DateTime.UtcNow.AddDays(-2)),
-        new("Morrow", "Kest", 4, "Dawn", "kills", 12, DateTime.UtcNow.AddHours(-3)),
-        new("Ibsen", "Tove", 2, null, "kills", 9, DateTime.UtcNow.AddDays(-10)),
-    };
+    private static readonly List<GameRecord> Records = new();
 
     private static DateTime NextSpawn(BossSlot s, DateTime now)
     {
@@ -129,7 +116,7 @@ public static class CommunityRoutes
                     (v.LastOutcome, v.LastOutcomeText) = ("TooSoon", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
                 else
                 {
-                    a.CashBalance += s.RewardCash;
+                    CashRoutes.Add(a, s.RewardCash, "Vote", s.Name);
                     v.LastRewardAt = now;
                     (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
                 }
@@ -138,15 +125,25 @@ public static class CommunityRoutes
             }
         });
 
+        app.MapPost("/_standin/game/record", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            var at = b["At"] is { } when ? DateTime.Parse(when.ToString()).ToUniversalTime() : DateTime.UtcNow;
+            lock (Records) Records.Add(new GameRecord(b.Str("Family"), b.Str("Character"), (int?)b["ClassType"] ?? 0, b.Str("Guild"), b.Str("Cat"), (long?)b["Value"] ?? 0, at));
+            return Results.Ok();
+        });
+
         app.MapGet("/leaderboard", (HttpContext ctx, string cat, string period, int? limit) =>
         {
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
             var now = DateTime.UtcNow;
             var from = PeriodStart(period, now);
-            var ranked = Records.Where(r => r.Cat == cat && r.At >= from)
-                .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
-                .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
-                .OrderByDescending(x => x.Value).ToList();
+            List<((string Family, string Character, int ClassType, string Guild) Key, long Value)> ranked;
+            lock (Records)
+                ranked = Records.Where(r => r.Cat == cat && r.At >= from)
+                    .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
+                    .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
+                    .OrderByDescending(x => x.Value).ToList();
             return Results.Json(new
             {
                 total = ranked.Count, updatedAt = now, myRank = (object)null, warmingUp = false,

@@ -9,8 +9,8 @@ namespace Quavilia.Tests
 {
     /// <summary>
     /// The top-up, vote, leaderboard, boss-alert and patch-notes windows' calls, as the windows make
-    /// them. The packages, vote sites, boss timetable, game records and notes are the stand-in's own
-    /// starting data.
+    /// them. Vote sites and notes are an admin's; the packages and boss timetable are the stand-in's
+    /// starting config, and the game's records are played through /_standin/game/record.
     /// </summary>
     public class CommunityTests
     {
@@ -28,10 +28,14 @@ namespace Quavilia.Tests
         [Fact]
         public async Task VoteSitesAreListedAndAVotesOutcomeIsPickedUp()
         {
+            string key = "vote" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSaveVoteSiteAsync(key, new { displayName = "Top List", enabled = true, voteUrl = "https://toplist.example/vote", rewardCash = 20, cooldownHours = 12 }, true)).Success);
+
             string userId = await StandIn.NewSignedInUserAsync();
             var before = await ApiHandler.VoteSitesAsync();
             Assert.True(before.CanVote);
-            var site = before.Sites.First();
+            var site = before.Sites.Single(s => s.Key == key);
             Assert.True(Uri.TryCreate(site.Url, UriKind.Absolute, out _));
             Assert.Equal(0, site.WaitSeconds);
             Assert.Null(site.LastOutcomeAt);
@@ -48,6 +52,11 @@ namespace Quavilia.Tests
         [Fact]
         public async Task LeaderboardForACategoryAndPeriod()
         {
+            foreach (var (family, character, value, daysAgo) in new[] { ("Valen", "Aria", 40, 40), ("Valen", "Aria", 5, 2), ("Morrow", "Kest", 12, 0), ("Ibsen", "Tove", 9, 10) })
+                (await Http.PostAsync(StandIn.Base + "/_standin/game/record", new StringContent(
+                    $"{{\"Family\":\"{family}\",\"Character\":\"{character}\",\"Cat\":\"kills\",\"Value\":{value},\"At\":\"{DateTime.UtcNow.AddDays(-daysAgo):o}\"}}",
+                    System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
             await StandIn.NewSignedInUserAsync();
             var alltime = await ApiHandler.GetLeaderboardAsync("kills", "alltime", 2);
             var week = await ApiHandler.GetLeaderboardAsync("kills", "week");
@@ -86,6 +95,9 @@ namespace Quavilia.Tests
         [Fact]
         public async Task PatchNotesAreListedAndNeverBlank()
         {
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminUpsertPatchNoteAsync(null, "v1.2", "Sunken Temple", "A new world boss.", "The Sunken Temple boss spawns on Tuesdays.", "Content", DateTime.UtcNow, true, false)).Success);
+
             await StandIn.NewSignedInUserAsync();
             var notes = await ApiHandler.GetPatchNotesAsync();
             Assert.NotEmpty(notes);
