@@ -44,6 +44,8 @@ namespace Quavilia
 
         private void BtnNews_Click(object sender, RoutedEventArgs e) => new PatchNotesWindow { Owner = this }.ShowDialog();
 
+        private void BtnMarket_Click(object sender, RoutedEventArgs e) => MarketWindow.OpenOrFocus(this);
+
         private void BtnLeaderboard_Click(object sender, RoutedEventArgs e) => new LeaderboardWindow { Owner = this }.ShowDialog();
 
         /// <summary>Opens the friends popup, or closes it when it is open.</summary>

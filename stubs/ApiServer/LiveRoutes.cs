@@ -27,7 +27,7 @@ public static class LiveRoutes
             return Results.Json(new
             {
                 chat, kills, status = GameRoutes.ServerStatus(), unread = FriendsRoutes.Unread(me),
-                friendRequests = FriendsRoutes.PendingRequests(me, "incoming"), tradeInvites = new List<object>(),
+                friendRequests = FriendsRoutes.PendingRequests(me, "incoming"), tradeInvites = MarketRoutes.LiveInvites(me),
             });
         });
     }

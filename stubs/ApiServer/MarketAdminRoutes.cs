@@ -26,10 +26,10 @@ public static class MarketAdminRoutes
         public DateTime RegisterDate = DateTime.UtcNow;
     }
 
-    private static readonly List<Entry> Entries = new();
+    public static readonly List<Entry> Entries = new();
     private static readonly Dictionary<long, Dictionary<(int Main, int Sub), long>> Wallets = new();
-    private static readonly List<Sell> Sells = new();
-    private static long _lastSellNo;
+    public static readonly List<Sell> Sells = new();
+    internal static long _lastSellNo;
 
     public static Entry Find(int mainKey, int subKey)
     {

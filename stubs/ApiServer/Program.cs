@@ -41,6 +41,7 @@ ServerShopRoutes.Map(app);
 TradeRoutes.Map(app);
 PatchNoteRoutes.Map(app);
 CommunityAdminRoutes.Map(app);
+MarketRoutes.Map(app);
 LiveRoutes.Map(app);
 
 app.Run();

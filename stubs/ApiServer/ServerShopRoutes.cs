@@ -94,6 +94,12 @@ public static class ServerShopRoutes
             lock (Store.Gate) return Results.Json(Purchases.Where(p => accountId == null || p.AccountId == accountId).Reverse().Take(limit ?? 100).ToList());
         }).Need("economy.shop");
 
+        app.MapGet("/wallet/tools/shop/items", (HttpContext ctx) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate) return Results.Json(Items.Where(i => i.IsActive).OrderBy(i => i.SortOrder).Select(View).ToList());
+        });
+
         app.MapPost("/wallet/tools/shop/buy", async (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);

@@ -14,7 +14,7 @@ public static class TradeRoutes
     public sealed record Ban(int MainKey, string Reason, DateTime AddedAt);
     public sealed record TradeItem(int MainKey, int SubKey, long Quantity);
 
-    private static readonly List<JsonObject> Trades = new();
+    public static readonly List<JsonObject> Trades = new();
     private static readonly List<Ban> Bans = new();
     private static bool _tradingEnabled = true;
 

@@ -10,7 +10,8 @@ namespace Quavilia.Tests
 {
     /// <summary>
     /// The main window's polls, as it makes them: server status, upcoming bosses against the
-    /// account's alerts, and the live bundle with its fallback to the separate calls. Maintenance
+    /// account's alerts, the live bundle with its fallback to the separate calls, and the answer to
+    /// an incoming trade invite. Maintenance
     /// on and off is AdminServerTests' first test. The game's server reports are played through
     /// /_standin/game/status.
     /// </summary>
@@ -89,6 +90,30 @@ namespace Quavilia.Tests
                 Assert.Equal(bundle.Status.Select(s => s.ServerNo), (await ApiHandler.GetServerStatusAsync()).Select(s => s.ServerNo));
             }
             finally { await PostAsync("/_standin/live/absent?on=false"); }
+        }
+
+        [Fact]
+        public async Task TradeInvitesListedThenAcceptedOrDeclined()
+        {
+            string me = await StandIn.RegisterAsync();
+            await Game.LinkAsync(me);
+            string inviter = await StandIn.NewSignedInUserAsync();
+            await Game.LinkAsync(inviter);
+            Guid first = (await ApiHandler.LiveTradeInviteAsync(me)).SessionId.Value;
+            Guid second = (await ApiHandler.LiveTradeInviteAsync(me)).SessionId.Value;
+
+            await StandIn.SignInAsync(me);
+            var invites = (await ApiHandler.GetLiveBundleAsync(0, 0, 0)).bundle.TradeInvites;
+            Assert.Equal(new[] { first, second }, invites.Select(i => i.Id));
+            Assert.Equal(inviter, invites[0].UserAId);
+            Assert.True((await ApiHandler.LiveTradeAcceptAsync(first)).Success);
+            Assert.True((await ApiHandler.LiveTradeCancelAsync(second, "Declined.")).Success);
+            Assert.Empty(await ApiHandler.LiveTradeInvitesAsync());
+
+            await StandIn.SignInAsync(inviter);
+            Assert.Equal("Active", (await ApiHandler.LiveTradeStateAsync(first)).Status);
+            var declined = await ApiHandler.LiveTradeStateAsync(second);
+            Assert.Equal(("Cancelled", "Declined."), (declined.Status, declined.StatusReason));
         }
     }
 }
