@@ -1,7 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Threading;
+using Newtonsoft.Json;
 using Quavilia.Libs;
 using Quavilia.Windows;
 
@@ -169,6 +174,150 @@ namespace Quavilia
             BtnUpdate.IsEnabled = !filesCurrent;
             BtnPlay.IsEnabled = filesCurrent && Session.Current.IsLoggedIn;
             Statics.CanPressRepairButton = true;
+        }
+
+        // ------------------------------------------------------------ play
+
+        /// <summary>
+        /// The game's executable in bin64, the one exe name the code carries: ClientPublisher keeps
+        /// it off the manifest as a runtime file, beside the game module.
+        /// </summary>
+        private const string GameExe = "play.exe";
+
+        /// <summary>While a game runs, an anti-cheat kick the server sent is taken here and acted on.</summary>
+        private DispatcherTimer _kickWatch;
+
+        /// <summary>
+        /// PLAY: current files (or the admin skip) are what turned the button on, and any run turns
+        /// it off again; the other guards are checked here. Then the game is prepared, started from
+        /// bin64 and tracked, and the window steps aside until it exits.
+        /// </summary>
+        private async void BtnPlay_Click(object sender, RoutedEventArgs e)
+        {
+            BtnPlay.IsEnabled = false;
+            try
+            {
+                string refusal = await PlayRefusalAsync();
+                if (refusal != null)
+                {
+                    ThemedDialog.Show(this, refusal, "Play", MessageBoxButton.OK, MessageBoxImage.Information);
+                    BtnPlay.IsEnabled = true;
+                    return;
+                }
+                string failure = await StartGameAsync();
+                if (failure != null) LaunchFailed(failure, failure);
+            }
+            catch (PlayLockedException locked)
+            {
+                ThemedDialog.Show(this, locked.Message, "Play", MessageBoxButton.OK, MessageBoxImage.Warning);
+                BtnPlay.IsEnabled = true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Launch failed", ex);
+                LaunchFailed(ex.GetType().Name + ": " + ex.Message, "The game couldn't start. Try again, or ask in #launcher-help.");
+            }
+        }
+
+        /// <summary>Why this account may not play now, or null.</summary>
+        private async Task<string> PlayRefusalAsync()
+        {
+            if (!Session.Current.IsLoggedIn) return "Sign in to play.";
+            var maintenance = await ApiHandler.GetMaintenanceAsync();
+            if (maintenance?.Enabled == true)
+                return string.IsNullOrWhiteSpace(maintenance.Message) ? "The game is down for maintenance. Try again soon." : maintenance.Message;
+            var access = await ApiHandler.GetWhitelistStatusAsync();
+            if (access?.WhitelistBlocked == true)
+                return string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message;
+            if (access?.DiscordBlocked == true) return DiscordAssistCopy.Why;
+            return null;
+        }
+
+        /// <summary>
+        /// Everything between PLAY and a running game. Null once the game runs; otherwise the
+        /// sentence for the player. The knock credential and the seal key reach the game through
+        /// its environment (TALVIRO_KNOCK as the server's JSON, TALVIRO_SEALKEY as hex).
+        /// </summary>
+        private async Task<string> StartGameAsync()
+        {
+            var gate = await ApiHandler.OpenGamePortAsync();
+            if (gate == null || !gate.Success || (gate.Enforcing && !gate.UsableForGame))
+                return "Couldn't open the game's connection: " + (gate?.Message ?? ApiHandler.DescribeRecentFailure() ?? "the server didn't answer.");
+            byte[] sealKey = await ApiHandler.FetchSealKeyAsync();
+            string moduleFailure = await GameModule.InstallForLaunchAsync(SettingsManager.Current.IsTestServer);
+            if (moduleFailure != null) return moduleFailure;
+
+            AntiCheatReports.Initialize();
+            AntiCheatReports.ClearKillFlag();
+            string bin64 = Path.GetDirectoryName(GameModule.InstalledPath);
+            string portLog = Path.Combine(bin64, ".talviro-portlog");
+            if (SettingsManager.Current.PortDiagnostics) File.WriteAllText(portLog, "");
+            else File.Delete(portLog);
+
+            var start = new ProcessStartInfo(Path.Combine(bin64, GameExe)) { WorkingDirectory = bin64, UseShellExecute = false };
+            if (gate.Knock != null) start.EnvironmentVariables["TALVIRO_KNOCK"] = JsonConvert.SerializeObject(gate.Knock);
+            if (sealKey != null) start.EnvironmentVariables["TALVIRO_SEALKEY"] = BitConverter.ToString(sealKey).Replace("-", "");
+            var game = new Process { StartInfo = start, EnableRaisingEvents = true };
+            game.Exited += (_, _) => Dispatch(() => OnGameExited(game));
+            game.Start();
+            PlayTicket.Issue(game.Id);
+            Statics.TrackGame(game, Session.Current.AccountId);
+            ApplyAffinity(game);
+
+            WindowState = WindowState.Minimized;
+            if (_kickWatch == null)
+            {
+                _kickWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+                _kickWatch.Tick += (_, _) => TakeKick();
+            }
+            _kickWatch.Start();
+            return null;
+        }
+
+        /// <summary>Settings.AffinityMask, hex; blank or unreadable leaves the game on every core.</summary>
+        private static void ApplyAffinity(Process game)
+        {
+            string mask = SettingsManager.Current.AffinityMask?.Trim();
+            if (string.IsNullOrEmpty(mask) || !ulong.TryParse(mask, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ulong cores) || cores == 0) return;
+            try { game.ProcessorAffinity = (IntPtr)(long)cores; }
+            catch (Exception ex) { Logger.Warn("Couldn't apply the affinity mask " + mask, ex); }
+        }
+
+        private async void OnGameExited(Process game)
+        {
+            Statics.ForgetGame(game);
+            await AntiCheatReports.DrainNowAsync();
+            if (!Statics.AnyGameRunning)
+            {
+                PlayTicket.Revoke();
+                _kickWatch?.Stop();
+            }
+            RestoreFromTray();
+            BtnPlay.IsEnabled = Session.Current.IsLoggedIn;
+        }
+
+        /// <summary>The anti-cheat service ended this session: the game goes, and the player is told why.</summary>
+        private void TakeKick()
+        {
+            string kick = ApiHandler.TakeKickMessage();
+            if (kick == null) return;
+            Statics.KillCurrentGame(kick);
+            ThemedDialog.Show(this, kick, "Play", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void LaunchFailed(string detail, string message)
+        {
+            ApiHandler.ReportLaunchIssue("launch", detail);
+            ThemedDialog.Show(this, message, "Play", MessageBoxButton.OK, MessageBoxImage.Error);
+            BtnPlay.IsEnabled = true;
+        }
+
+        /// <summary>The launcher steps aside by minimising (there is no tray icon); this brings it back.</summary>
+        public void RestoreFromTray()
+        {
+            Show();
+            WindowState = WindowState.Normal;
+            Activate();
         }
 
         // ------------------------------------------------------------ IDownloadView, on _DownloadStatus
