@@ -21,7 +21,8 @@ public static class FileRoutes
 {
     private const string LauncherVersion = "1.0.0.0";
     private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "client");
-    private static readonly ConcurrentDictionary<Guid, (string code, string message)> Locks = new();
+    /// <summary>Accounts locked out through /_standin/lock; PlayRoutes refuses them play too.</summary>
+    internal static readonly ConcurrentDictionary<Guid, (string code, string message)> Locks = new();
     private static readonly ConcurrentDictionary<string, bool> Damaged = new(StringComparer.OrdinalIgnoreCase);
     private static volatile bool _offline;
     private static byte[] _bundle;

@@ -24,5 +24,6 @@ AuthRoutes.Map(app);
 FileRoutes.Map(app);
 CommunityRoutes.Map(app);
 GameModuleRoutes.Map(app);
+PlayRoutes.Map(app);
 
 app.Run();

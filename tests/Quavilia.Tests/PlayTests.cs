@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>
+    /// What PLAY asks of the server and puts on disk before the game starts, as the Launcher calls
+    /// it: the game module in bin64, the port gate and the seal key.
+    /// </summary>
+    public class PlayTests
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        private static async Task StandInAsync(string route) =>
+            (await Http.PostAsync(StandIn.Base + route, null)).EnsureSuccessStatusCode();
+
+        private static byte[] Installed() => File.ReadAllBytes(GameModule.InstalledPath);
+
+        /// <summary>An admin pushes a new live module; a new player is signed in afterwards.</summary>
+        private static async Task<byte[]> PushModuleAsync()
+        {
+            byte[] dll = Encoding.ASCII.GetBytes("MZ game module " + Guid.NewGuid());
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminPushGameModuleAsync(dll, false, null)).Ok);
+            await StandIn.NewSignedInUserAsync();
+            return dll;
+        }
+
+        [Fact]
+        public async Task TheGameModuleIsPutInPlaceAndLeftAloneWhenIdentical()
+        {
+            if (File.Exists(GameModule.InstalledPath)) File.Delete(GameModule.InstalledPath);
+            byte[] first = await PushModuleAsync();
+            Assert.Null(await GameModule.InstallForLaunchAsync(false));
+            Assert.Equal(first, Installed());
+
+            var stamp = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(GameModule.InstalledPath, stamp);
+            Assert.Null(await GameModule.InstallForLaunchAsync(false));
+            Assert.Equal(stamp, File.GetLastWriteTimeUtc(GameModule.InstalledPath));
+
+            byte[] second = await PushModuleAsync();
+            Assert.Null(await GameModule.InstallForLaunchAsync(false));
+            Assert.Equal(second, Installed());
+        }
+
+        [Fact]
+        public async Task AModuleThatDoesntMatchTheServersHashIsRefusedAndTheOneInPlaceKept()
+        {
+            await PushModuleAsync();
+            Assert.Null(await GameModule.InstallForLaunchAsync(false));
+            byte[] before = Installed();
+
+            await PushModuleAsync();
+            await StandInAsync("/_standin/gamemodule/damage?on=true");
+            try
+            {
+                Assert.Equal("Couldn't get the game module: the download was damaged.", await GameModule.InstallForLaunchAsync(false));
+                Assert.Equal(before, Installed());
+            }
+            finally { await StandInAsync("/_standin/gamemodule/damage?on=false"); }
+        }
+
+        [Fact]
+        public async Task AnAdminPlaysTheDevBuildAndAPlayerTheServers()
+        {
+            byte[] served = await PushModuleAsync();
+            byte[] dev = Encoding.ASCII.GetBytes("MZ dev build " + Guid.NewGuid());
+            Directory.CreateDirectory(Path.GetDirectoryName(GameModule.DevPath));
+            File.WriteAllBytes(GameModule.DevPath, dev);
+            try
+            {
+                Assert.Null(await GameModule.InstallForLaunchAsync(false));
+                Assert.Equal(served, Installed());
+
+                await StandIn.SignInAdminAsync();
+                Assert.Null(await GameModule.InstallForLaunchAsync(false));
+                Assert.Equal(dev, Installed());
+            }
+            finally { File.Delete(GameModule.DevPath); }
+        }
+
+        [Fact]
+        public async Task ThePortGateOpensWithAKnockCredentialAndTheSealKeyIsFetched()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var gate = await ApiHandler.OpenGamePortAsync();
+            Assert.True(gate.Success && gate.UsableForGame);
+            Assert.Contains(gate.Knock.Port, gate.Knock.GatedPorts);
+            Assert.False(string.IsNullOrEmpty(gate.Knock.Token));
+            Assert.True(gate.Knock.ExpiresAtUtc > DateTime.UtcNow);
+
+            byte[] key = await ApiHandler.FetchSealKeyAsync();
+            Assert.Equal(48, key.Length);
+            Assert.Equal(key, await ApiHandler.FetchSealKeyAsync());
+        }
+
+        [Fact]
+        public async Task ALockedAccountIsRefusedThePortAndTheSealKeyWithItsCode()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await StandInAsync("/_standin/lock/" + userId + "?code=banned&message=" + Uri.EscapeDataString("Banned until Friday."));
+            try
+            {
+                var port = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
+                Assert.Equal((AccessCodes.Banned, "Banned until Friday."), (port.Code, port.Message));
+                var key = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.FetchSealKeyAsync());
+                Assert.Equal(AccessCodes.Banned, key.Code);
+            }
+            finally { await StandInAsync("/_standin/lock/" + userId); }
+        }
+    }
+}
