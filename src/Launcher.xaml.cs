@@ -242,7 +242,7 @@ namespace Quavilia
         {
             var gate = await ApiHandler.OpenGamePortAsync();
             if (gate == null || !gate.Success || (gate.Enforcing && !gate.UsableForGame))
-                return "Couldn't open the game's connection: " + (gate?.Message ?? ApiHandler.DescribeRecentFailure() ?? "the server didn't answer.");
+                return gate?.Message ?? "Couldn't open the game's connection. " + (ApiHandler.DescribeRecentFailure() ?? "Try again in a moment.");
             byte[] sealKey = await ApiHandler.FetchSealKeyAsync();
             string moduleFailure = await GameModule.InstallForLaunchAsync(SettingsManager.Current.IsTestServer);
             if (moduleFailure != null) return moduleFailure;
@@ -302,6 +302,7 @@ namespace Quavilia
             string kick = ApiHandler.TakeKickMessage();
             if (kick == null) return;
             Statics.KillCurrentGame(kick);
+            RestoreFromTray();
             ThemedDialog.Show(this, kick, "Play", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
