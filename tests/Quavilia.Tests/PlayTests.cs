@@ -10,7 +10,8 @@ namespace Quavilia.Tests
 {
     /// <summary>
     /// What PLAY asks of the server and puts on disk before the game starts, as the Launcher calls
-    /// it: the game module in bin64, the port gate and the seal key.
+    /// it: the game module in bin64 and the seal key. The port gate and the launch-issue report
+    /// are the admin tests' (AdminServerTests, AdminPlayersTests, AdminLogsTests).
     /// </summary>
     public class PlayTests
     {
@@ -86,33 +87,26 @@ namespace Quavilia.Tests
         }
 
         [Fact]
-        public async Task ThePortGateOpensWithAKnockCredentialAndTheSealKeyIsFetched()
+        public async Task TheSealKeyIsFetchedAndRefusedToAPlayerTheWhitelistKeepsOut()
         {
             await StandIn.NewSignedInUserAsync();
-            var gate = await ApiHandler.OpenGamePortAsync();
-            Assert.True(gate.Success && gate.UsableForGame);
-            Assert.Contains(gate.Knock.Port, gate.Knock.GatedPorts);
-            Assert.False(string.IsNullOrEmpty(gate.Knock.Token));
-            Assert.True(gate.Knock.ExpiresAtUtc > DateTime.UtcNow);
-
             byte[] key = await ApiHandler.FetchSealKeyAsync();
             Assert.Equal(48, key.Length);
             Assert.Equal(key, await ApiHandler.FetchSealKeyAsync());
-        }
 
-        [Fact]
-        public async Task ALockedAccountIsRefusedThePortAndTheSealKeyWithItsCode()
-        {
-            string userId = await StandIn.NewSignedInUserAsync();
-            await StandInAsync("/_standin/lock/" + userId + "?code=banned&message=" + Uri.EscapeDataString("Banned until Friday."));
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSetWhitelistModeAsync(true, "Invite only this week.")).Success);
             try
             {
-                var port = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
-                Assert.Equal((AccessCodes.Banned, "Banned until Friday."), (port.Code, port.Message));
-                var key = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.FetchSealKeyAsync());
-                Assert.Equal(AccessCodes.Banned, key.Code);
+                await StandIn.NewSignedInUserAsync();
+                var locked = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.FetchSealKeyAsync());
+                Assert.Equal((AccessCodes.Whitelist, "Invite only this week."), (locked.Code, locked.Message));
             }
-            finally { await StandInAsync("/_standin/lock/" + userId); }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSetWhitelistModeAsync(false, null);
+            }
         }
     }
 }
