@@ -268,8 +268,8 @@ namespace Quavilia
 
         /// <summary>
         /// SetDebugMarker only creates or deletes names in this list. The bin64 scan reports any
-        /// other ".talviro-*" file. ".talviro-portlog" has no toggle but is listed, so it is
-        /// never reported as unrecognised.
+        /// other ".talviro-*" file. ".talviro-portlog" and LaunchConfig's ".talviro-host" have no
+        /// toggle but are listed, so they are never reported as unrecognised.
         /// </summary>
         private static readonly string[] KnownMarkers =
         {
@@ -278,6 +278,7 @@ namespace Quavilia
             ".talviro-allocwatch",
             ".talviro-retailread",
             ".talviro-portlog",
+            ".talviro-host",
         };
 
         /// <summary>
@@ -649,7 +650,7 @@ namespace Quavilia
         private static async Task<long?> GameServerRoundTripAsync()
         {
             // An IP literal skips DNS. A name is resolved below.
-            string host = SettingsManager.Current.IsTestServer ? "192.168.1.100" : "play.game-host.example";
+            string host = SettingsManager.Current.IsTestServer ? MacAddressHelper.TestGameHost : MacAddressHelper.LiveGameHost;
             if (!IPAddress.TryParse(host, out var ip))
             {
                 var all = await Dns.GetHostAddressesAsync(host).ConfigureAwait(false);

@@ -12,8 +12,13 @@ namespace Quavilia.Libs
     /// </summary>
     public static class MacAddressHelper
     {
-        internal const string LiveGameHost = "play.server.example";
-        internal const string TestGameHost = "192.168.1.100";
+        /// <summary>
+        /// The game's login servers. QUAVILIA_GAME_HOST, read once, points both at one other host
+        /// (e.g. 127.0.0.1), as QUAVILIA_API_BASE does for the web API.
+        /// </summary>
+        private static readonly string GameHostOverride = Environment.GetEnvironmentVariable("QUAVILIA_GAME_HOST");
+        internal static readonly string LiveGameHost = GameHostOverride ?? "play.server.example";
+        internal static readonly string TestGameHost = GameHostOverride ?? "192.168.1.100";
 
         /// <summary>
         /// Returns the MAC of the fastest active, non-loopback, non-tunnel adapter.

@@ -31,7 +31,7 @@ namespace Quavilia.Windows
 		public static MessageBoxResult Show(string text, string title, MessageBoxButton button)
 			=> Show(null, text, title, button, MessageBoxImage.None);
 
-		public static MessageBoxResult Show(string text, string title, MessageBoxButton button, MessageBoxImage icon)
+		public static MessageBoxResult Show(string text, string title, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
 			=> Show(null, text, title, button, icon);
 
 		public static MessageBoxResult Show(Window owner, string text)
@@ -43,7 +43,7 @@ namespace Quavilia.Windows
 		public static MessageBoxResult Show(Window owner, string text, string title, MessageBoxButton button)
 			=> Show(owner, text, title, button, MessageBoxImage.None);
 
-		public static MessageBoxResult Show(Window owner, string text, string title, MessageBoxButton button, MessageBoxImage icon)
+		public static MessageBoxResult Show(Window owner, string text, string title, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
 		{
 			var app = Application.Current;
 			// With no Application nothing is shown, and None is returned.

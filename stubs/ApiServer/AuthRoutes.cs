@@ -5,7 +5,8 @@ namespace ApiServer;
 
 /// <summary>
 /// /auth: register, sign-in with an e-mailed second factor, reset with the recovery code,
-/// two-factor on, and sign-out. A code "sent by mail" lands in Store.Outbox.
+/// two-factor on and off, trusted devices, the signed-in account's password and recovery code,
+/// and sign-out. A code "sent by mail" lands in Store.Outbox.
 /// </summary>
 public static class AuthRoutes
 {
@@ -149,6 +150,65 @@ public static class AuthRoutes
             string device = Guid.NewGuid().ToString("N");
             lock (Store.Gate) { a.TwoFactor = true; a.DeviceTokens.Add(device); }
             return Results.Json(new { success = true, deviceToken = device, message = "Two-factor is on." });
+        });
+
+        app.MapGet("/auth/2fa/status", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(new { available = true, enabled = a.TwoFactor, discordLinked = a.DiscordLinked, trustedDevices = a.DeviceTokens.Count, trustDays = 30 });
+        });
+
+        app.MapPost("/auth/2fa/disable/start", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            if (a.Password != b.Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
+            if (!a.TwoFactor) return Store.Fail("Two-factor is already off.");
+            return Results.Json(new { success = true, challenge = Challenge(a, "disable"), message = "We sent a code to your e-mail." });
+        });
+
+        app.MapPost("/auth/2fa/disable/confirm", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            var (p, blocked) = Check(b.Str("Challenge"), "disable", b.Str("Code"));
+            if (p == null || p.Account != a) return Results.Json(new { success = false, canRetry = !blocked, message = "That code isn't right." });
+            lock (Store.Gate) { a.TwoFactor = false; a.DeviceTokens.Clear(); }
+            return Store.Ok("Two-factor is off.");
+        });
+
+        app.MapPost("/auth/2fa/devices/forget", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            if (a.Password != (await Store.BodyAsync(ctx)).Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
+            lock (Store.Gate) a.DeviceTokens.Clear();
+            return Store.Ok("Every remembered PC is forgotten.");
+        });
+
+        app.MapPost("/auth/change-password", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            if (a.Password != b.Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
+            if (string.IsNullOrEmpty(b.Str("NewPassword")) || b.Str("NewPassword").Length < 6) return Store.Fail("The password needs at least 6 characters.");
+            lock (Store.Gate) a.Password = b.Str("NewPassword");
+            return Store.Ok("Your password was changed.");
+        });
+
+        app.MapPost("/auth/regenerate-recovery-code", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            if (a.Password != (await Store.BodyAsync(ctx)).Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
+            string code;
+            lock (Store.Gate) a.RecoveryCode = code = Flat(Store.NewRecoveryCode());
+            return Results.Json(new { success = true, recoveryCode = code, message = "Your new recovery code is ready." });
         });
     }
 

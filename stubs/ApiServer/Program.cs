@@ -21,5 +21,7 @@ app.MapGet("/_standin/health", () => "ok");
 Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
+AccountRoutes.Map(app);
+ShopRoutes.Map(app);
 
 app.Run();

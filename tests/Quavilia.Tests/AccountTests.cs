@@ -1,0 +1,213 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Quavilia.Libs;
+using Xunit;
+
+namespace Quavilia.Tests
+{
+    /// <summary>The Account window's jobs, through ApiHandler as the window calls it.</summary>
+    public class AccountTests
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        /// <summary>A fresh signed-in account holding cash, which only the seeded admin can grant.</summary>
+        internal static async Task<string> NewUserWithCashAsync(int cash)
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            Guid id = Session.Current.AccountId;
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminGrantCashAsync(id, cash, "test grant")).Success);
+            await StandIn.SignInAsync(userId);
+            return userId;
+        }
+
+        [Fact]
+        public async Task InfoAndBalanceFollowTheCashLedger()
+        {
+            string userId = await NewUserWithCashAsync(500);
+
+            var info = await ApiHandler.GetMyInfoAsync();
+            Assert.Equal(userId, info.UserId);
+            Assert.Equal(500, info.CashBalance);
+
+            var bal = await ApiHandler.GetBalanceAsync();
+            Assert.Equal(500, bal.CashBalance);
+            Assert.Equal(500, bal.TotalCashEver);
+
+            var row = Assert.Single(await ApiHandler.GetLedgerAsync(50));
+            Assert.Equal(500, row.DeltaSigned);
+            Assert.Equal(500, row.BalanceAfter);
+            Assert.Equal("Admin grant", CashReasons.Friendly(row.Reason));
+        }
+
+        [Fact]
+        public async Task TransferMovesCashAndRefusesMoreThanTheBalance()
+        {
+            string to = await StandIn.NewSignedInUserAsync();
+            await NewUserWithCashAsync(300);
+
+            Assert.False((await ApiHandler.TransferCashAsync("nobody-" + Guid.NewGuid().ToString("N"), 10, null)).Success);
+            Assert.False((await ApiHandler.TransferCashAsync(to, 301, null)).Success);
+            var sent = await ApiHandler.TransferCashAsync(to, 120, "thanks");
+            Assert.True(sent.Success, sent.Message);
+
+            Assert.Equal(180, (await ApiHandler.GetBalanceAsync()).CashBalance);
+            var row = (await ApiHandler.GetLedgerAsync(50)).First();
+            Assert.Equal(-120, row.DeltaSigned);
+            Assert.Equal(180, row.BalanceAfter);
+
+            await StandIn.SignInAsync(to);
+            Assert.Equal(120, (await ApiHandler.GetBalanceAsync()).CashBalance);
+        }
+
+        [Fact]
+        public async Task GiftCodeAddsItsCashOncePerAccount()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            string code = "GIFT" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await StandIn.SignInAdminAsync();
+            var made = await ApiHandler.AdminCreateGiftCodeAsync(code, "Welcome gift", 10, true, null, null, 250, null);
+            Assert.True(made.Success, made.Message);
+            await StandIn.SignInAsync(userId);
+
+            Assert.False((await ApiHandler.RedeemGiftCodeAsync("NOT" + code)).Success);
+            var first = await ApiHandler.RedeemGiftCodeAsync(code.ToLowerInvariant());
+            Assert.True(first.Success, first.Message);
+            Assert.Equal(250, first.CashAwarded);
+            Assert.Equal(250, first.NewBalance);
+            Assert.False((await ApiHandler.RedeemGiftCodeAsync(code)).Success);
+            Assert.Equal(250, (await ApiHandler.GetBalanceAsync()).CashBalance);
+        }
+
+        [Fact]
+        public async Task ChangePasswordNeedsTheCurrentOne()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+
+            Assert.False((await ApiHandler.ChangePasswordAsync("wrong-one", "pass-789")).Success);
+            var changed = await ApiHandler.ChangePasswordAsync("pass-123", "pass-789");
+            Assert.True(changed.Success, changed.Message);
+
+            Assert.Equal(LoginOutcome.InvalidCredentials, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-789")).Outcome);
+        }
+
+        [Fact]
+        public async Task RegeneratedRecoveryCodeReplacesTheOldOne()
+        {
+            string userId = StandIn.NewUserId();
+            var reg = await ApiHandler.RegisterAsync(userId, "pass-123", userId + "@example.test", "2000-01-01");
+            await StandIn.SignInAsync(userId);
+
+            Assert.False((await ApiHandler.RegenerateRecoveryCodeAsync("wrong-one")).Success);
+            var fresh = await ApiHandler.RegenerateRecoveryCodeAsync("pass-123");
+            Assert.True(fresh.Success, fresh.Message);
+            Assert.False(string.IsNullOrEmpty(fresh.RecoveryCode));
+
+            Assert.False((await ApiHandler.ResetPasswordAsync(userId, reg.RecoveryCode, "pass-456")).Success);
+            Assert.True((await ApiHandler.ResetPasswordAsync(userId, fresh.RecoveryCode, "pass-456")).Success);
+        }
+
+        private static async Task<string> TurnOnTwoFactorAsync(string userId)
+        {
+            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
+            var on = await ApiHandler.TwoFactorEnableConfirmAsync(start.Challenge, await StandIn.OutboxAsync(userId));
+            Assert.True(on.Success, on.Message);
+            return on.DeviceToken;
+        }
+
+        [Fact]
+        public async Task TwoFactorTurnsOnAndOff()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await TurnOnTwoFactorAsync(userId);
+            Assert.True((await ApiHandler.GetTwoFactorStatusAsync()).Enabled);
+
+            Assert.False((await ApiHandler.TwoFactorDisableStartAsync("wrong-one")).Success);
+            var start = await ApiHandler.TwoFactorDisableStartAsync("pass-123");
+            Assert.True(start.Success, start.Message);
+            string code = await StandIn.OutboxAsync(userId);
+            var miss = await ApiHandler.TwoFactorDisableConfirmAsync(start.Challenge, code == "000000" ? "111111" : "000000");
+            Assert.False(miss.Success);
+            Assert.True(miss.CanRetry);
+            Assert.True((await ApiHandler.TwoFactorDisableConfirmAsync(start.Challenge, code)).Success);
+
+            var status = await ApiHandler.GetTwoFactorStatusAsync();
+            Assert.False(status.Enabled);
+            Assert.Equal(0, status.TrustedDevices);
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+        }
+
+        [Fact]
+        public async Task ForgettingDevicesAsksThisPcForACodeAgain()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            TrustedDeviceStore.Save(userId, await TurnOnTwoFactorAsync(userId));
+            try
+            {
+                Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+
+                Assert.False((await ApiHandler.TwoFactorForgetDevicesAsync("wrong-one")).Success);
+                Assert.True((await ApiHandler.TwoFactorForgetDevicesAsync("pass-123")).Success);
+
+                Assert.Equal(LoginOutcome.TwoFactorRequired, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+            }
+            finally { TrustedDeviceStore.Forget(userId); }
+        }
+
+        [Fact]
+        public async Task SigningOutOtherSessionsKeepsThisOne()
+        {
+            string userId = await StandIn.RegisterAsync();
+            var elsewhere = await ApiHandler.LoginAsync(userId, "pass-123");
+            await StandIn.SignInAsync(userId);
+
+            var done = await ApiHandler.ForceLogoutOtherSessionsAsync();
+            Assert.True(done.Success, done.Message);
+            Assert.NotNull(await ApiHandler.GetBalanceAsync());
+
+            StandIn.SignIn(elsewhere);
+            Assert.Null(await ApiHandler.GetBalanceAsync());
+            Session.Current.SignOut();
+        }
+
+        [Fact]
+        public async Task ReferrerIsNamedOnceAndBothSidesSeeIt()
+        {
+            string referrer = await StandIn.RegisterAsync();
+            string userId = await StandIn.NewSignedInUserAsync();
+
+            Assert.False((await ApiHandler.SetReferrerAsync(userId)).Success);
+            var set = await ApiHandler.SetReferrerAsync(referrer);
+            Assert.True(set.Success, set.Message);
+            Assert.False((await ApiHandler.SetReferrerAsync(referrer)).Success);
+
+            var mine = await ApiHandler.ReferralsAsync();
+            Assert.Equal(referrer, mine.InvitedBy.Name);
+            Assert.False(mine.CanSet);
+
+            await StandIn.SignInAsync(referrer);
+            Assert.Equal(userId, Assert.Single((await ApiHandler.ReferralsAsync()).Invited).Name);
+        }
+
+        [Fact]
+        public async Task DiscordLinkWaitsUntilThePlayerApproves()
+        {
+            await StandIn.NewSignedInUserAsync();
+
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            Assert.True(start.Success, start.Message);
+            Assert.Equal("discord.com", new Uri(start.AuthorizeUrl).Host);
+            Assert.Equal(DiscordLink.Progress.Waiting, DiscordLink.Read(await ApiHandler.DiscordLinkStatusAsync()));
+
+            // The player approves in the browser; Discord sends them back to the server.
+            await Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+
+            var status = await ApiHandler.DiscordLinkStatusAsync();
+            Assert.Equal(DiscordLink.Progress.Linked, DiscordLink.Read(status));
+            Assert.Equal("mira", status.Handle);
+        }
+    }
+}
