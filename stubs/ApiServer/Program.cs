@@ -21,6 +21,7 @@ app.MapGet("/_standin/health", () => "ok");
 Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
+CommunityRoutes.Map(app);
 AccountRoutes.Map(app);
 ShopRoutes.Map(app);
 
