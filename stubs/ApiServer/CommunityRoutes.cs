@@ -129,7 +129,7 @@ public static class CommunityRoutes
                     (v.LastOutcome, v.LastOutcomeText) = ("TooSoon", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
                 else
                 {
-                    AccountRoutes.Move(a, s.RewardCash, "Vote", s.Name);
+                    CashRoutes.Add(a, s.RewardCash, "Vote", s.Name);
                     v.LastRewardAt = now;
                     (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
                 }

@@ -22,6 +22,7 @@ Store.SeedAdmin(Environment.GetEnvironmentVariable("STANDIN_ADMIN"));
 AuthRoutes.Map(app);
 FileRoutes.Map(app);
 CommunityRoutes.Map(app);
+CashRoutes.Map(app);
 AccountRoutes.Map(app);
 ShopRoutes.Map(app);
 

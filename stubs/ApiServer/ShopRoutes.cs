@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace ApiServer;
 
 /// <summary>
@@ -46,12 +44,12 @@ public static class ShopRoutes
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            int id = (int)(await Store.BodyAsync(ctx)).Long("ShopItemId");
+            int id = (int?)(await Store.BodyAsync(ctx))["ShopItemId"] ?? 0;
             lock (Store.Gate)
             {
                 if (!Items.TryGetValue(id, out var item) || !item.OnSale(DateTime.UtcNow)) return Store.Fail("That item isn't for sale.");
                 if (item.IsLimitedStock && !(item.StockRemaining > 0)) return Store.Fail("That item is sold out.");
-                if (!AccountRoutes.Move(a, -item.EffectivePrice, "ShopPurchase", item.Name))
+                if (!CashRoutes.Add(a, -item.EffectivePrice, "ShopPurchase", item.Name))
                     return Store.Fail($"Not enough cash: {item.Name} costs {item.EffectivePrice:N0} and you have {a.CashBalance:N0}.");
                 if (item.IsLimitedStock) item.StockRemaining--;
                 return Results.Json(new { success = true, message = "Purchase complete. " + item.Name + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = Guid.NewGuid() });
@@ -60,21 +58,21 @@ public static class ShopRoutes
 
         app.MapPost("/admin/shop/items", async (HttpContext ctx) =>
         {
-            if (AccountRoutes.NotAdmin(Store.Caller(ctx)) is { } refused) return refused;
+            if (CashRoutes.NotAdmin(Store.Caller(ctx)) is { } refused) return refused;
             var b = await Store.BodyAsync(ctx);
             if (string.IsNullOrWhiteSpace(b.Str("Name"))) return Store.Fail("The item needs a name.");
-            if (b.Long("Price") < 0 || b.Long("DiscountPct") is < 0 or > 100) return Store.Fail("Check the price and discount.");
+            if ((int?)b["Price"] < 0 || (int?)b["DiscountPct"] is < 0 or > 100) return Store.Fail("Check the price and discount.");
             lock (Store.Gate)
             {
-                int id = b["Id"] == null ? Items.Keys.DefaultIfEmpty().Max() + 1 : (int)b.Long("Id");
+                int id = (int?)b["Id"] ?? Items.Keys.DefaultIfEmpty().Max() + 1;
                 if (!Items.TryGetValue(id, out var i)) Items[id] = i = new Item { Id = id };
-                i.CategoryId = (int)b.Long("CategoryId"); i.SubCategoryId = b["SubCategoryId"] == null ? null : (int)b.Long("SubCategoryId");
-                i.GameItemId = b.Long("GameItemId"); i.EnchantLevel = (int)b.Long("EnchantLevel"); i.Quantity = b.Long("QuantityPerPurchase");
+                i.CategoryId = (int?)b["CategoryId"] ?? 0; i.SubCategoryId = (int?)b["SubCategoryId"];
+                i.GameItemId = (long?)b["GameItemId"] ?? 0; i.EnchantLevel = (int?)b["EnchantLevel"] ?? 0; i.Quantity = (long?)b["QuantityPerPurchase"] ?? 0;
                 i.Name = b.Str("Name"); i.Description = b.Str("Description"); i.ImageUrl = b.Str("ImageUrl");
-                i.Price = (int)b.Long("Price"); i.DiscountPct = (int)b.Long("DiscountPct"); i.SortOrder = (int)b.Long("SortOrder");
-                i.IsLimitedStock = b["IsLimitedStock"]?.GetValue<bool>() == true; i.IsVisible = b["IsVisible"]?.GetValue<bool>() == true;
-                i.StockRemaining = b["StockRemaining"] == null ? null : b.Long("StockRemaining");
-                i.ValidFrom = b["ValidFrom"]?.GetValue<DateTime>(); i.ValidTo = b["ValidTo"]?.GetValue<DateTime>();
+                i.Price = (int?)b["Price"] ?? 0; i.DiscountPct = (int?)b["DiscountPct"] ?? 0; i.SortOrder = (int?)b["SortOrder"] ?? 0;
+                i.IsLimitedStock = (bool?)b["IsLimitedStock"] == true; i.IsVisible = (bool?)b["IsVisible"] == true;
+                i.StockRemaining = (long?)b["StockRemaining"];
+                i.ValidFrom = (DateTime?)b["ValidFrom"]; i.ValidTo = (DateTime?)b["ValidTo"];
             }
             return Store.Ok("Saved.");
         });
