@@ -2,9 +2,9 @@ namespace ApiServer;
 
 /// <summary>
 /// Cash: an account's balance (Account.CashBalance), its ledger (one row per change) and the
-/// cash that came with a donation. Players read theirs at /account/balance and /account/ledger;
-/// an admin grants cash at /admin/users/{id}/grant-cash. Cash is a paid thing: an account starts
-/// with none, and only an admin's call (or a reward the server pays) adds it, through Add.
+/// donations recorded for it, in cents. Players read theirs at /account/balance and
+/// /account/ledger; staff grant or take cash, and record a donation, at
+/// /admin/users/{id}/grant-cash and read any ledger.
 /// </summary>
 public static class CashRoutes
 {
@@ -20,7 +20,7 @@ public static class CashRoutes
         lock (Store.Gate)
         {
             if (a.CashBalance + delta < 0) return false;
-            a.CashBalance = checked((int)(a.CashBalance + delta));
+            a.CashBalance += (int)delta;
             if (!Ledgers.TryGetValue(a.AccountId, out var l)) Ledgers[a.AccountId] = l = new();
             l.Add(new Entry(++_next, delta, a.CashBalance, reason, note, DateTime.UtcNow));
             return true;
@@ -37,8 +37,10 @@ public static class CashRoutes
         lock (Store.Gate) return Donated.GetValueOrDefault(a.AccountId);
     }
 
-    /// <summary>Null for an admin's bearer; else the answer to give (401 signed out, 403 not an admin).</summary>
-    public static IResult NotAdmin(Account a) => a == null ? Results.Unauthorized() : a.Privilege < 5 ? Results.StatusCode(403) : null;
+    private static IResult Ledger(Account a, int? limit)
+    {
+        lock (Store.Gate) return Results.Json((Ledgers.GetValueOrDefault(a.AccountId) ?? new()).AsEnumerable().Reverse().Take(limit ?? 50).ToList());
+    }
 
     public static void Map(WebApplication app)
     {
@@ -46,23 +48,22 @@ public static class CashRoutes
             ? Results.Json(new { cashBalance = a.CashBalance, totalCashEver = TotalEver(a), totalCashDonated = TotalDonated(a) })
             : Results.Unauthorized());
 
-        app.MapGet("/account/ledger", (HttpContext ctx, int? limit) =>
-        {
-            var a = Store.Caller(ctx);
-            if (a == null) return Results.Unauthorized();
-            lock (Store.Gate) return Results.Json((Ledgers.GetValueOrDefault(a.AccountId) ?? new()).AsEnumerable().Reverse().Take(limit ?? 50).ToList());
-        });
+        app.MapGet("/account/ledger", (HttpContext ctx, int? limit) => Store.Caller(ctx) is { } a ? Ledger(a, limit) : Results.Unauthorized());
+
+        app.MapGet("/admin/users/{id:guid}/ledger", (Guid id, int? limit) => Store.FindById(id) is { } a ? Ledger(a, limit) : Results.NotFound()).Need("players.view");
 
         app.MapPost("/admin/users/{id:guid}/grant-cash", async (HttpContext ctx, Guid id) =>
         {
-            if (NotAdmin(Store.Caller(ctx)) is { } refused) return refused;
             var b = await Store.BodyAsync(ctx);
             var a = Store.FindById(id);
+            int amount = (int?)b["Amount"] ?? 0;
+            long cents = (long?)b["DonatedCents"] ?? 0;
             if (a == null) return Store.Fail("No such account.");
-            long amount = (long?)b["Amount"] ?? 0;
-            if (!Add(a, amount, "AdminGrant", b.Str("Note"))) return Store.Fail("That would take the balance below zero.");
-            if ((long?)b["DonatedCents"] > 0) lock (Store.Gate) Donated[a.AccountId] = Donated.GetValueOrDefault(a.AccountId) + amount;
+            if (amount == 0 || cents < 0) return Store.Fail("Give a non-zero amount.");
+            if (!Add(a, amount, cents > 0 ? "Donation" : "AdminGrant", b.Str("Note"))) return Store.Fail("That would take the balance below zero.");
+            if (cents > 0) lock (Store.Gate) Donated[a.AccountId] = Donated.GetValueOrDefault(a.AccountId) + cents;
+            AuditRoutes.Add(Store.Caller(ctx), "GrantCash", a.UserId, "amount=" + amount + " cents=" + cents + " " + b.Str("Note"));
             return Store.Ok("Balance is now " + a.CashBalance + ".");
-        });
+        }).Need("economy.cash");
     }
 }

@@ -1,26 +1,54 @@
+using System.Text.Json.Nodes;
+
 namespace ApiServer;
 
 /// <summary>
-/// The cash shop: the catalog players see, a purchase paid from the account's cash (the game
-/// would mail the item; there is no game here), and the admin route that puts an item on sale.
-/// The shop starts empty.
+/// /admin/shop: the cash shop's catalog as staff edit it. Categories hold subcategories, both hold
+/// items; a category or subcategory is deleted only once nothing is left in it, and a reorder
+/// writes each one's place in the list as its sort order. Players see what is visible and in its
+/// dates at /shop/catalog and buy at /shop/purchase: the price is taken from their cash and the
+/// item goes out through MailRoutes.
 /// </summary>
 public static class ShopRoutes
 {
-    public sealed class Item
+    public sealed class Category { public int Id, SortOrder; public string Name; public bool IsVisible; }
+    public sealed class Subcategory { public int Id, CategoryId, SortOrder; public string Name; public bool IsVisible; }
+
+    private static readonly List<Category> Categories = new();
+    private static readonly List<Subcategory> Subcategories = new();
+    private static readonly List<JsonObject> Items = new();
+    private static int _lastId;
+
+    private static int Id(JsonObject o) => (int?)o["id"] ?? 0;
+
+    /// <summary>A subcategory's items follow it into its category.</summary>
+    private static void MoveItems(Subcategory s)
     {
-        public int Id, CategoryId, EnchantLevel, Price, DiscountPct, SortOrder;
-        public int? SubCategoryId;
-        public long GameItemId, Quantity;
-        public string Name, Description, ImageUrl;
-        public bool IsLimitedStock, IsVisible;
-        public long? StockRemaining;
-        public DateTime? ValidFrom, ValidTo;
-        public int EffectivePrice => Price * (100 - DiscountPct) / 100;
-        public bool OnSale(DateTime now) => IsVisible && !(ValidFrom > now) && !(ValidTo < now);
+        foreach (var i in Items.Where(i => (int?)i["subCategoryId"] == s.Id)) i["categoryId"] = s.CategoryId;
     }
 
-    public static readonly Dictionary<int, Item> Items = new();
+    /// <summary>Visible, and inside its dates when it has them.</summary>
+    private static bool OnSale(JsonObject i)
+    {
+        var now = DateTime.UtcNow;
+        return (bool?)i["isVisible"] == true && !(((DateTime?)i["validFrom"])?.ToUniversalTime() > now) && !(((DateTime?)i["validTo"])?.ToUniversalTime() < now);
+    }
+
+    private static int Price(JsonObject i) => ((int?)i["price"] ?? 0) * (100 - ((int?)i["discountPct"] ?? 0)) / 100;
+
+    private static object Card(JsonObject i) => new
+    {
+        id = Id(i), categoryId = (int?)i["categoryId"], subCategoryId = (int?)i["subCategoryId"], gameItemId = (long?)i["gameItemId"],
+        enchantLevel = (int?)i["enchantLevel"], quantity = (long?)i["quantityPerPurchase"], name = (string)i["name"],
+        description = (string)i["description"], imageUrl = (string)i["imageUrl"], price = (int?)i["price"], discountPct = (int?)i["discountPct"],
+        effectivePrice = Price(i), isLimitedStock = (bool?)i["isLimitedStock"] == true, stockRemaining = (long?)i["stockRemaining"], validTo = (DateTime?)i["validTo"],
+    };
+
+    private static IResult Done(HttpContext ctx, string action, string what)
+    {
+        AuditRoutes.Add(Store.Caller(ctx), action, null, what);
+        return Store.Ok(what);
+    }
 
     public static void Map(WebApplication app)
     {
@@ -29,14 +57,12 @@ public static class ShopRoutes
             lock (Store.Gate)
                 return Results.Json(new
                 {
-                    categories = Array.Empty<object>(),
-                    items = Items.Values.Where(i => i.OnSale(DateTime.UtcNow)).OrderBy(i => i.SortOrder).Select(i => new
+                    categories = Categories.Where(c => c.IsVisible).OrderBy(c => c.SortOrder).Select(c => new
                     {
-                        id = i.Id, categoryId = i.CategoryId, subCategoryId = i.SubCategoryId, gameItemId = i.GameItemId,
-                        enchantLevel = i.EnchantLevel, quantity = i.Quantity, name = i.Name, description = i.Description,
-                        imageUrl = i.ImageUrl, price = i.Price, discountPct = i.DiscountPct, effectivePrice = i.EffectivePrice,
-                        isLimitedStock = i.IsLimitedStock, stockRemaining = i.StockRemaining, validTo = i.ValidTo,
+                        id = c.Id, name = c.Name,
+                        subcategories = Subcategories.Where(s => s.CategoryId == c.Id && s.IsVisible).OrderBy(s => s.SortOrder).Select(s => new { id = s.Id, name = s.Name }).ToList(),
                     }).ToList(),
+                    items = Items.Where(OnSale).OrderBy(i => (int?)i["sortOrder"] ?? 0).Select(Card).ToList(),
                 });
         });
 
@@ -45,36 +71,137 @@ public static class ShopRoutes
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
             int id = (int?)(await Store.BodyAsync(ctx))["ShopItemId"] ?? 0;
+            JsonObject item;
             lock (Store.Gate)
             {
-                if (!Items.TryGetValue(id, out var item) || !item.OnSale(DateTime.UtcNow)) return Store.Fail("That item isn't for sale.");
-                if (item.IsLimitedStock && !(item.StockRemaining > 0)) return Store.Fail("That item is sold out.");
-                if (!CashRoutes.Add(a, -item.EffectivePrice, "ShopPurchase", item.Name))
-                    return Store.Fail($"Not enough cash: {item.Name} costs {item.EffectivePrice:N0} and you have {a.CashBalance:N0}.");
-                if (item.IsLimitedStock) item.StockRemaining--;
-                return Results.Json(new { success = true, message = "Purchase complete. " + item.Name + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = Guid.NewGuid() });
+                item = Items.FirstOrDefault(i => Id(i) == id && OnSale(i));
+                if (item == null) return Store.Fail("That item isn't for sale.");
+                bool limited = (bool?)item["isLimitedStock"] == true;
+                if (limited && !((long?)item["stockRemaining"] > 0)) return Store.Fail("That item is sold out.");
+                if (!CashRoutes.Add(a, -Price(item), "ShopPurchase", (string)item["name"]))
+                    return Store.Fail($"Not enough cash: it costs {Price(item):N0} and you have {a.CashBalance:N0}.");
+                if (limited) item["stockRemaining"] = (long)item["stockRemaining"] - 1;
             }
+            var d = MailRoutes.Deliver(a, (long?)item["gameItemId"] ?? 0, (int?)item["enchantLevel"] ?? 0, (long?)item["quantityPerPurchase"] ?? 1, "ShopPurchase");
+            return Results.Json(new { success = true, message = "Purchase complete. " + (string)item["name"] + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = Guid.NewGuid(), deliveryId = d.Id });
         });
+
+        app.MapGet("/admin/shop/categories", () => { lock (Store.Gate) return Results.Json(Categories.Select(c => new { id = c.Id, name = c.Name, sortOrder = c.SortOrder, isVisible = c.IsVisible }).ToList()); }).Need("economy.shop");
+
+        app.MapGet("/admin/shop/subcategories", (int? categoryId) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Subcategories.Where(s => categoryId == null || s.CategoryId == categoryId)
+                    .Select(s => new { id = s.Id, categoryId = s.CategoryId, name = s.Name, sortOrder = s.SortOrder, isVisible = s.IsVisible }).ToList());
+        }).Need("economy.shop");
+
+        app.MapGet("/admin/shop/items", () => { lock (Store.Gate) return Results.Json(Items.Select(i => i.DeepClone()).ToList()); }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/categories", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            string name = b.Str("Name")?.Trim();
+            if (string.IsNullOrEmpty(name)) return Store.Fail("Give the category a name.");
+            lock (Store.Gate)
+            {
+                var c = (int?)b["Id"] is int id ? Categories.FirstOrDefault(x => x.Id == id) : new Category { Id = ++_lastId };
+                if (c == null) return Store.Fail("No such category.");
+                if (!Categories.Contains(c)) Categories.Add(c);
+                (c.Name, c.SortOrder, c.IsVisible) = (name, (int?)b["SortOrder"] ?? 0, (bool?)b["IsVisible"] == true);
+            }
+            return Done(ctx, "ShopCategory", "Saved " + name + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/categories/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+            {
+                if (Subcategories.Any(s => s.CategoryId == id) || Items.Any(i => (int?)i["categoryId"] == id)) return Store.Fail("Empty the category first.");
+                if (Categories.RemoveAll(c => c.Id == id) == 0) return Store.Fail("No such category.");
+            }
+            return Done(ctx, "ShopCategoryDelete", "Deleted category " + id + ".");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/subcategories", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            string name = b.Str("Name")?.Trim();
+            int cat = (int?)b["CategoryId"] ?? 0;
+            if (string.IsNullOrEmpty(name)) return Store.Fail("Give the subcategory a name.");
+            lock (Store.Gate)
+            {
+                if (!Categories.Any(c => c.Id == cat)) return Store.Fail("No such category.");
+                var s = (int?)b["Id"] is int id ? Subcategories.FirstOrDefault(x => x.Id == id) : new Subcategory { Id = ++_lastId };
+                if (s == null) return Store.Fail("No such subcategory.");
+                if (!Subcategories.Contains(s)) Subcategories.Add(s);
+                (s.CategoryId, s.Name, s.SortOrder, s.IsVisible) = (cat, name, (int?)b["SortOrder"] ?? 0, (bool?)b["IsVisible"] == true);
+                MoveItems(s);
+            }
+            return Done(ctx, "ShopSubcategory", "Saved " + name + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/subcategories/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+            {
+                if (Items.Any(i => (int?)i["subCategoryId"] == id)) return Store.Fail("Empty the subcategory first.");
+                if (Subcategories.RemoveAll(s => s.Id == id) == 0) return Store.Fail("No such subcategory.");
+            }
+            return Done(ctx, "ShopSubcategoryDelete", "Deleted subcategory " + id + ".");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/categories/reorder", async (HttpContext ctx) =>
+        {
+            var ids = (await Store.BodyAsync(ctx))["Ids"]?.AsArray().Select(n => (int)n).ToList() ?? new();
+            lock (Store.Gate)
+            {
+                if (ids.Count != Categories.Count || ids.Any(id => !Categories.Any(c => c.Id == id))) return Store.Fail("The list doesn't match the categories; refresh.");
+                foreach (var c in Categories) c.SortOrder = ids.IndexOf(c.Id);
+            }
+            return Done(ctx, "ShopReorder", "Categories reordered.");
+        }).Need("economy.shop");
+
+        app.MapPost("/admin/shop/subcategories/reorder", async (HttpContext ctx) =>
+        {
+            var items = (await Store.BodyAsync(ctx))["Items"]?.AsArray().Select(n => (Id: (int)n["Id"], Cat: (int)n["CategoryId"])).ToList() ?? new();
+            lock (Store.Gate)
+            {
+                if (items.Any(p => !Subcategories.Any(s => s.Id == p.Id) || !Categories.Any(c => c.Id == p.Cat))) return Store.Fail("The list doesn't match the catalog; refresh.");
+                foreach (var g in items.GroupBy(p => p.Cat))
+                    foreach (var (p, place) in g.Select((p, place) => (p, place)))
+                    {
+                        var s = Subcategories.First(x => x.Id == p.Id);
+                        (s.CategoryId, s.SortOrder) = (p.Cat, place);
+                        MoveItems(s);
+                    }
+            }
+            return Done(ctx, "ShopReorder", "Subcategories reordered.");
+        }).Need("economy.shop");
 
         app.MapPost("/admin/shop/items", async (HttpContext ctx) =>
         {
-            if (CashRoutes.NotAdmin(Store.Caller(ctx)) is { } refused) return refused;
             var b = await Store.BodyAsync(ctx);
-            if (string.IsNullOrWhiteSpace(b.Str("Name"))) return Store.Fail("The item needs a name.");
-            if ((int?)b["Price"] < 0 || (int?)b["DiscountPct"] is < 0 or > 100) return Store.Fail("Check the price and discount.");
+            var item = new JsonObject();
+            foreach (var kv in b) item[char.ToLowerInvariant(kv.Key[0]) + kv.Key.Substring(1)] = kv.Value?.DeepClone();
+            int cat = (int?)item["categoryId"] ?? 0;
+            int? sub = (int?)item["subCategoryId"];
+            if (string.IsNullOrWhiteSpace((string)item["name"]) || ((int?)item["price"] ?? 0) <= 0) return Store.Fail("An item needs a name and a price.");
             lock (Store.Gate)
             {
-                int id = (int?)b["Id"] ?? Items.Keys.DefaultIfEmpty().Max() + 1;
-                if (!Items.TryGetValue(id, out var i)) Items[id] = i = new Item { Id = id };
-                i.CategoryId = (int?)b["CategoryId"] ?? 0; i.SubCategoryId = (int?)b["SubCategoryId"];
-                i.GameItemId = (long?)b["GameItemId"] ?? 0; i.EnchantLevel = (int?)b["EnchantLevel"] ?? 0; i.Quantity = (long?)b["QuantityPerPurchase"] ?? 0;
-                i.Name = b.Str("Name"); i.Description = b.Str("Description"); i.ImageUrl = b.Str("ImageUrl");
-                i.Price = (int?)b["Price"] ?? 0; i.DiscountPct = (int?)b["DiscountPct"] ?? 0; i.SortOrder = (int?)b["SortOrder"] ?? 0;
-                i.IsLimitedStock = (bool?)b["IsLimitedStock"] == true; i.IsVisible = (bool?)b["IsVisible"] == true;
-                i.StockRemaining = (long?)b["StockRemaining"];
-                i.ValidFrom = (DateTime?)b["ValidFrom"]; i.ValidTo = (DateTime?)b["ValidTo"];
+                if (!Categories.Any(c => c.Id == cat) || (sub != null && !Subcategories.Any(s => s.Id == sub && s.CategoryId == cat))) return Store.Fail("Pick a category (and a subcategory of it).");
+                int? id = (int?)item["id"];
+                if (id != null && Items.RemoveAll(i => Id(i) == id) == 0) return Store.Fail("No such item.");
+                item["id"] = id ?? ++_lastId;
+                Items.Add(item);
             }
-            return Store.Ok("Saved.");
-        });
+            return Done(ctx, "ShopItem", "Saved " + (string)item["name"] + ".");
+        }).Need("economy.shop");
+
+        app.MapDelete("/admin/shop/items/{id:int}", (HttpContext ctx, int id) =>
+        {
+            lock (Store.Gate)
+                if (Items.RemoveAll(i => Id(i) == id) == 0) return Store.Fail("No such item.");
+            return Done(ctx, "ShopItemDelete", "Deleted item " + id + ".");
+        }).Need("economy.shop");
     }
 }

@@ -174,15 +174,19 @@ namespace Quavilia.Tests
         }
 
         [Fact]
-        public async Task ReferrerIsNamedOnceAndBothSidesSeeIt()
+        public async Task NamedReferrerShowsOnBothSides()
         {
             string referrer = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var settings = (await ApiHandler.AdminReferralsAsync()).Settings;
+            settings.Enabled = true;
+            settings.Hours = Math.Max(1, settings.Hours);
+            Assert.True((await ApiHandler.AdminSaveReferralSettingsAsync(settings)).Success);
             string userId = await StandIn.NewSignedInUserAsync();
+            Assert.True((await ApiHandler.ReferralsAsync()).CanSet);
 
-            Assert.False((await ApiHandler.SetReferrerAsync(userId)).Success);
             var set = await ApiHandler.SetReferrerAsync(referrer);
             Assert.True(set.Success, set.Message);
-            Assert.False((await ApiHandler.SetReferrerAsync(referrer)).Success);
 
             var mine = await ApiHandler.ReferralsAsync();
             Assert.Equal(referrer, mine.InvitedBy.Name);

@@ -15,9 +15,11 @@ namespace Quavilia.Tests
         {
             string name = "Item " + Guid.NewGuid().ToString("N").Substring(0, 8);
             await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminUpsertCategoryAsync(null, "Cat " + name, 0, true)).Success);
+            int category = (await ApiHandler.AdminListCategoriesAsync()).Single(c => c.Name == "Cat " + name).Id;
             var saved = await ApiHandler.AdminUpsertShopItemAsync(new AdminShopItem
             {
-                Name = name, GameItemId = 1001, QuantityPerPurchase = 1, Price = price, DiscountPct = discountPct, IsVisible = visible,
+                CategoryId = category, Name = name, GameItemId = 1001, QuantityPerPurchase = 1, Price = price, DiscountPct = discountPct, IsVisible = visible,
             });
             Assert.True(saved.Success, saved.Message);
             return (await ApiHandler.GetShopCatalogAsync()).Items.FirstOrDefault(i => i.Name == name);
