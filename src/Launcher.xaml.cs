@@ -1,7 +1,11 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using Quavilia.Controls;
 using Quavilia.Libs;
 using Quavilia.Windows;
 
@@ -17,17 +21,25 @@ namespace Quavilia
         {
             Statics.mainWindow = this;
             InitializeComponent();
+            // Raised on any thread, once per sign-in.
+            ApiHandler.SessionExpired += () => Dispatcher.BeginInvoke(new Action(OnSessionExpired));
+            Spotlight.Dismissed += (_, _) => EndDiscordAssist();
             Loaded += async (_, _) => await StartAsync();
         }
 
         /// <summary>
-        /// The launcher's own version comes first: an outdated launcher is updated before anything
-        /// else. Then the game files.
+        /// The cached hero banner paints at once. The launcher's own version comes next: an
+        /// outdated launcher is updated before anything else. Then sign-in (start-up never signs
+        /// in by itself), the download workers while their prompt is on, and the game files.
         /// </summary>
         private async Task StartAsync()
         {
+            ShowHero(HeroBannerCache.LoadOrNull());
+            _ = RefreshHeroAsync();
             await CheckLauncherVersionAsync();
-            await CheckForGameUpdates();
+            if (!Session.Current.IsLoggedIn && _LauncherUpdate.Visibility != Visibility.Visible) _LoginForm.Show();
+            if (SettingsManager.Current.ShowWorkerPrompt) new WorkerChooser { Owner = this }.ShowDialog();
+            await CheckGameFilesOrSkipAsync();
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -53,6 +65,288 @@ namespace Quavilia
 
         /// <summary>Boss alert subscriptions; Settings' "Configure boss alerts" closes itself and lands here.</summary>
         public void OpenBossAlerts() => new BossAlertsWindow { Owner = this }.ShowDialog();
+
+        // ------------------------------------------------------------ signed-in shell
+
+        /// <summary>
+        /// The account the shell was last set up for. OnUserSignedIn runs again to refresh (after
+        /// a purchase, say); only a new account repeats the sign-in work.
+        /// </summary>
+        private Guid _shellAccount;
+        private bool _discordBlocked;
+        /// <summary>Set while the Discord assist's welcome step waits for the Account button.</summary>
+        private DiscordAssistPurpose? _assistPurpose;
+
+        /// <summary>True while the server's maintenance holds PLAY.</summary>
+        public bool MaintenanceHoldsPlay { get; set; }
+
+        /// <summary>True when the server requires a linked Discord to download and play.</summary>
+        public bool DiscordLinkRequired { get; private set; }
+
+        private static bool AdminSkipsUpdateCheck => Session.Current.IsAdmin && SettingsManager.Current.AdminSkipUpdateCheck;
+
+        /// <summary>
+        /// The session files are the sign-in files, User.ini and saved-accounts.json: they go at
+        /// exit unless Stay signed in is on. Static, as it runs after the window has closed; it
+        /// never throws.
+        /// </summary>
+        public static void RemoveSessionFilesOnExit()
+        {
+            try
+            {
+                if (SettingsManager.Current.StaySignedIn) return;
+                foreach (var name in new[] { "User.ini", "saved-accounts.json" })
+                {
+                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+                    if (File.Exists(path)) File.Delete(path);
+                }
+            }
+            catch (Exception ex) { Logger.Warn("Couldn't remove the sign-in files at exit", ex); }
+        }
+
+        /// <summary>The launcher has no tray icon: "the tray" is the minimised or hidden window.</summary>
+        public void RestoreFromTray()
+        {
+            Show();
+            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            Activate();
+        }
+
+        /// <summary>Admin only: the update check is skipped and PLAY is on unless maintenance holds it.</summary>
+        public void ReapplyAdminUpdateOverride()
+        {
+            if (!AdminSkipsUpdateCheck) return;
+            _DownloadStatus.progressBar.IsIndeterminate = false;
+            Status("Update check skipped (admin setting).");
+            BtnUpdate.IsEnabled = true;
+            BtnPlay.IsEnabled = !MaintenanceHoldsPlay;
+            Statics.CanPressRepairButton = true;
+        }
+
+        private Task CheckGameFilesOrSkipAsync()
+        {
+            if (!AdminSkipsUpdateCheck) return CheckForGameUpdates();
+            ReapplyAdminUpdateOverride();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// LoginForm (or an account switch) has signed in; ShopWindow calls it again after a
+        /// purchase to refresh the header.
+        /// </summary>
+        public void OnUserSignedIn()
+        {
+            _UserTab.RefreshCashBalance(Session.Current.CashBalance);
+            _LauncherUpdate.ApplyDismissPolicy();
+            if (_shellAccount == Session.Current.AccountId) return;
+            _shellAccount = Session.Current.AccountId;
+            _ = AfterSignInAsync();
+        }
+
+        /// <summary>
+        /// The gated manifest needs the new bearer, so the files are checked again; a player the
+        /// server wants linked to Discord gets the welcome step.
+        /// </summary>
+        private async Task AfterSignInAsync()
+        {
+            try
+            {
+                await RefreshDiscordGateAsync();
+                await CheckGameFilesOrSkipAsync();
+                if (_discordBlocked) BeginDiscordAssist(DiscordAssistPurpose.Download);
+                if (SettingsManager.Current.DiscordPresence) DiscordPresence.Update(null, null, null);
+            }
+            catch (Exception ex) { Logger.Warn("After sign-in steps failed", ex); }
+        }
+
+        /// <summary>
+        /// UserTab and Settings have already ended the session and cleared the header; this puts
+        /// the window in its signed-out state and shows the sign-in form.
+        /// </summary>
+        public void OnUserSignedOut()
+        {
+            SignedOutState();
+            _LoginForm.Show();
+        }
+
+        private void SignedOutState()
+        {
+            _shellAccount = Guid.Empty;
+            DiscordLinkRequired = _discordBlocked = false;
+            EndDiscordAssist();
+            BtnPlay.IsEnabled = false;
+            _LauncherUpdate.ApplyDismissPolicy();
+        }
+
+        /// <summary>The server no longer takes this session: sign out here too, name prefilled.</summary>
+        private void OnSessionExpired()
+        {
+            if (!Session.Current.IsLoggedIn) return;
+            string userId = Session.Current.UserId;
+            Session.Current.SignOut();
+            _UserTab.LogOut();
+            SignedOutState();
+            _LoginForm.Show(userId);
+            ThemedDialog.Show(this, "You were signed out. Sign in again to carry on.", "Signed out", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        /// <summary>
+        /// A saved account with its password signs straight in (with its code, if it asks for
+        /// one); otherwise the sign-in form opens with its name filled in.
+        /// </summary>
+        public async Task SwitchAccountAsync(string userId)
+        {
+            string user = null;
+            try
+            {
+                bool quick = SavedAccounts.TryGetCredentials(userId, out user, out string pass);
+                if (!quick) SavedAccounts.TryGetUsername(userId, out user);
+
+                // The outgoing session's last refusals are not an expiry.
+                ApiHandler.LoggingOutForSwitch = true;
+                try { await ApiHandler.LogoutAsync(); }
+                catch { }
+                Session.Current.SignOut();
+                ApiHandler.LoggingOutForSwitch = false;
+                _UserTab.LogOut();
+                SignedOutState();
+
+                if (quick)
+                {
+                    var result = await TwoFactorFlow.CompleteAsync(this, user, await ApiHandler.LoginAsync(user, pass));
+                    if (result?.Outcome == LoginOutcome.Success) { SignInSwitched(result, user, pass); return; }
+                }
+            }
+            catch (Exception ex) { Logger.Error("Account switch failed", ex); }
+            finally { ApiHandler.LoggingOutForSwitch = false; }
+            _LoginForm.Show(user);
+        }
+
+        /// <summary>What LoginForm does on a successful sign-in, for a saved account.</summary>
+        private void SignInSwitched(LoginResult result, string user, string pass)
+        {
+            var u = result.User;
+            Session.Current.SignIn(u.AccountId, u.UserId, u.Nickname, u.Email, u.CashBalance, u.Privilege, u.GameLinked, u.GameUserNo, u.DiscordLinked, result.Token, result.TokenExpiresAt, u.VmApproved);
+            _UserTab.LogIn(string.IsNullOrEmpty(u.Nickname) ? u.UserId : u.Nickname);
+            SavedAccounts.Remember(u.UserId, u.Nickname, user, pass, true);
+            if (!string.IsNullOrWhiteSpace(result.GeneratedRecoveryCode))
+            {
+                RecoveryCodeStore.Save(u.UserId, result.GeneratedRecoveryCode);
+                new RecoveryCodeDialog(result.GeneratedRecoveryCode, "Save your new recovery code",
+                    "Keep this code somewhere safe. You'll need it to reset your password.") { Owner = this }.ShowDialog();
+            }
+            OnUserSignedIn();
+        }
+
+        /// <summary>The sign-in form with empty fields; a successful sign-in replaces the session.</summary>
+        public void BeginAddAccount()
+        {
+            Statics.hasLoggedOut = true;
+            _LoginForm.Show();
+        }
+
+        private void BtnShop_Click(object sender, RoutedEventArgs e)
+        {
+            if (!Session.Current.IsLoggedIn) { _LoginForm.Show(); return; }
+            new ShopWindow { Owner = this }.ShowDialog();
+        }
+
+        // Hero banner: the last one seen paints at once, then the server's replaces it.
+        private async Task RefreshHeroAsync()
+        {
+            try
+            {
+                var hero = await ApiHandler.GetHeroAsync();
+                if (hero == null) return;
+                HeroBannerCache.Save(hero);
+                ShowHero(hero);
+            }
+            catch (Exception ex) { Logger.Debug("Hero banner fetch failed: " + ex.Message); }
+        }
+
+        private void ShowHero(Newton.HeroBanner hero)
+        {
+            if (hero == null) return;
+            TBHeroPill.Text = hero.Pill;
+            HeroPill.Visibility = string.IsNullOrWhiteSpace(hero.Pill) ? Visibility.Collapsed : Visibility.Visible;
+            TBHeroTitle.Text = hero.Title;
+            TBHeroBody.Text = hero.Body;
+            SPHero.Visibility = Visibility.Visible;
+        }
+
+        // ------------------------------------------------------------ Discord assist
+
+        /// <summary>
+        /// Re-reads whether the server wants a Discord link and whether this account lacks one.
+        /// True when the link was all that blocked downloading and playing and it no longer does.
+        /// </summary>
+        private async Task<bool> RefreshDiscordGateAsync()
+        {
+            var access = await ApiHandler.GetWhitelistStatusAsync();
+            if (access == null) return false;
+            bool wasBlocked = _discordBlocked;
+            DiscordLinkRequired = access.DiscordRequired;
+            _discordBlocked = access.DiscordBlocked;
+            return wasBlocked && !_discordBlocked;
+        }
+
+        /// <summary>AccountWindow saw the link made or removed.</summary>
+        public async void OnDiscordLinkChanged()
+        {
+            try { if (await RefreshDiscordGateAsync()) await CheckGameFilesOrSkipAsync(); }
+            catch (Exception ex) { Logger.Warn("Discord gate refresh failed", ex); }
+        }
+
+        /// <summary>
+        /// The welcome step (step 1 of 4): the spotlight on the Account button, which continues in
+        /// AccountWindow. Purpose says where the player goes once linked.
+        /// </summary>
+        internal void BeginDiscordAssist(DiscordAssistPurpose purpose)
+        {
+            _assistPurpose = purpose;
+            var content = new StackPanel();
+            content.Children.Add(SpotlightOverlay.Eyebrow("STEP 1 OF 4 · WELCOME"));
+            content.Children.Add(SpotlightOverlay.Heading("Link your Discord to play"));
+            content.Children.Add(SpotlightOverlay.Text(DiscordAssistCopy.Why));
+            content.Children.Add(SpotlightOverlay.Text(DiscordAssistCopy.Channels));
+            content.Children.Add(SpotlightOverlay.Instruction("Click Account to start."));
+            content.Children.Add(SpotlightOverlay.Row(14, SpotlightOverlay.QuietLink("Not now", (_, _) => EndDiscordAssist())));
+            Spotlight.Show(_UserTab.BtnAccount, content, true);
+        }
+
+        private void EndDiscordAssist()
+        {
+            _assistPurpose = null;
+            Spotlight.Hide();
+        }
+
+        /// <summary>
+        /// Mid-assist, the Account button opens AccountWindow on its Discord steps; once linked,
+        /// the player carries on to the download or PLAY the assist was for. False when no assist
+        /// is running.
+        /// </summary>
+        public bool ContinueDiscordAssist()
+        {
+            if (_assistPurpose is not DiscordAssistPurpose purpose) return false;
+            EndDiscordAssist();
+            var win = new AccountWindow(Session.Current.UserId) { Owner = this };
+            win.BeginDiscordAssist(purpose, afterIntro: true);
+            win.ShowDialog();
+            if (win.DiscordLinked) _ = ContinueAfterLinkAsync(purpose);
+            return true;
+        }
+
+        private async Task ContinueAfterLinkAsync(DiscordAssistPurpose purpose)
+        {
+            try
+            {
+                await RefreshDiscordGateAsync();
+                await CheckGameFilesOrSkipAsync();
+                var next = purpose == DiscordAssistPurpose.Download ? BtnUpdate : purpose == DiscordAssistPurpose.Play ? BtnPlay : null;
+                if (next?.IsEnabled == true) next.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            }
+            catch (Exception ex) { Logger.Warn("Continuing after the Discord link failed", ex); }
+        }
 
         // ------------------------------------------------------------ launcher and game files
 
@@ -143,7 +437,7 @@ namespace Quavilia
             var access = await ApiHandler.GetWhitelistStatusAsync();
             if (access?.WhitelistBlocked == true)
                 return Refuse(owner, string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
-            if (access?.DiscordBlocked == true) return Refuse(owner, DiscordAssistCopy.Why);
+            if (access?.DiscordBlocked == true) { BeginDiscordAssist(DiscordAssistPurpose.Download); return false; }
             return true;
         }
 
@@ -160,12 +454,13 @@ namespace Quavilia
         internal void OnDownloadLocked(DownloadLockedException locked, Window owner)
         {
             Idle(locked.Message, filesCurrent: false);
-            ThemedDialog.Show(owner, locked.Message, "Download", MessageBoxButton.OK, MessageBoxImage.Warning);
+            if (locked.Code == AccessCodes.Discord) BeginDiscordAssist(DiscordAssistPurpose.Download);
+            else ThemedDialog.Show(owner, locked.Message, "Download", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         /// <summary>
         /// No run going: the status line says text, UPDATE is on unless the files are current, and
-        /// PLAY needs current files and a signed-in player.
+        /// PLAY needs current files, a signed-in player and no maintenance.
         /// </summary>
         private void Idle(string text, bool filesCurrent)
         {
@@ -174,7 +469,7 @@ namespace Quavilia
             _DownloadStatus.TotalPercent.Text = "";
             Status(text);
             BtnUpdate.IsEnabled = !filesCurrent;
-            BtnPlay.IsEnabled = filesCurrent && Session.Current.IsLoggedIn;
+            BtnPlay.IsEnabled = filesCurrent && Session.Current.IsLoggedIn && !MaintenanceHoldsPlay;
             Statics.CanPressRepairButton = true;
         }
 
