@@ -34,6 +34,7 @@ SupportRoutes.Map(app);
 ServerRoutes.Map(app);
 GameRoutes.Map(app);
 ShopRoutes.Map(app);
+AccountRoutes.Map(app);
 GiftCodeRoutes.Map(app);
 MailRoutes.Map(app);
 MarketAdminRoutes.Map(app);
