@@ -6,8 +6,8 @@ namespace ApiServer;
 /// Community settings as staff edit them: the Discord bot's settings (no bot runs here, so the
 /// check only reads what is set), the vote sites players see (CommunityRoutes.VoteSites) with
 /// their secret callback URLs, and referrals. A player names who referred them at
-/// /account/referral; when the two accounts share a device or an address the referral is held
-/// for staff to approve.
+/// /account/referral, and reads both sides there; when the two accounts share a device or an
+/// address the referral is held for staff to approve.
 /// </summary>
 public static class CommunityAdminRoutes
 {
@@ -151,6 +151,26 @@ public static class CommunityAdminRoutes
             AuditRoutes.Add(Store.Caller(ctx), "VoteSiteRotate", null, key);
             return Results.Json(new { success = true, message = "New callback URL made; paste it into the site.", callbackUrl = Callback(ctx, key) });
         }).Need("votes.referrals");
+
+        app.MapGet("/account/referral", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+            {
+                object Link(Referral r, Account who) => new { name = who?.Nickname, setAt = r.CreatedAt, source = "account", playedMinutes = 0, status = Status(r) };
+                var mine = Referrals.FirstOrDefault(r => r.AccountId == a.AccountId);
+                bool on = (bool?)_referralSettings["enabled"] == true;
+                return Results.Json(new
+                {
+                    enabled = on, hours = (int?)_referralSettings["hours"] ?? 10, myFamily = a.GameLinked ? a.Nickname : null,
+                    canSet = on && mine == null,
+                    invitedBy = mine == null ? null : Link(mine, Store.FindById(mine.ReferrerId)),
+                    invited = Referrals.Where(r => r.ReferrerId == a.AccountId).Select(r => Link(r, Store.FindById(r.AccountId))).ToList(),
+                    rewardForInvited = _referralSettings["forNew"]?.DeepClone(), rewardForReferrer = _referralSettings["forReferrer"]?.DeepClone(),
+                });
+            }
+        });
 
         app.MapPost("/account/referral", async (HttpContext ctx) =>
         {

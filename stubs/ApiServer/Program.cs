@@ -34,6 +34,7 @@ SupportRoutes.Map(app);
 ServerRoutes.Map(app);
 GameRoutes.Map(app);
 ShopRoutes.Map(app);
+AccountRoutes.Map(app);
 GiftCodeRoutes.Map(app);
 MailRoutes.Map(app);
 MarketAdminRoutes.Map(app);
@@ -42,6 +43,7 @@ TradeRoutes.Map(app);
 PatchNoteRoutes.Map(app);
 CommunityAdminRoutes.Map(app);
 MarketRoutes.Map(app);
+PlayRoutes.Map(app);
 LiveRoutes.Map(app);
 
 app.Run();

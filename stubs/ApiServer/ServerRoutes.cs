@@ -84,6 +84,11 @@ public static class ServerRoutes
         p.KickedUtc = DateTime.UtcNow;
     }
 
+    /// <summary>Whitelist mode keeps players who aren't on the list out of the game: the 403 naming it, else null.</summary>
+    public static IResult PlayRefusal(Account a) =>
+        _whitelistMode && a.Privilege == 0 && !AdminUserRoutes.Whitelisted(a)
+            ? Results.Json(new { code = "whitelist", message = _whitelistMessage }, statusCode: 403) : null;
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/account/maintenance", () => { lock (Store.Gate) return Results.Json(new { enabled = _maintenance, message = _maintenanceMessage }); });
@@ -134,8 +139,7 @@ public static class ServerRoutes
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            if (_whitelistMode && a.Privilege == 0 && !AdminUserRoutes.Whitelisted(a))
-                return Results.Json(new { code = "whitelist", message = _whitelistMessage }, statusCode: 403);
+            if (PlayRefusal(a) is IResult no) return no;
             var ip = ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
             var now = DateTime.UtcNow;
             var grant = new Grant(a.AccountId, ip, now, now, now.AddMinutes(GrantMinutes), a.UserId);

@@ -5,7 +5,9 @@ namespace ApiServer;
 /// <summary>
 /// /admin/shop: the cash shop's catalog as staff edit it. Categories hold subcategories, both hold
 /// items; a category or subcategory is deleted only once nothing is left in it, and a reorder
-/// writes each one's place in the list as its sort order.
+/// writes each one's place in the list as its sort order. Players see what is visible and in its
+/// dates at /shop/catalog and buy at /shop/purchase: the price is taken from their cash and the
+/// item goes out through MailRoutes.
 /// </summary>
 public static class ShopRoutes
 {
@@ -25,6 +27,23 @@ public static class ShopRoutes
         foreach (var i in Items.Where(i => (int?)i["subCategoryId"] == s.Id)) i["categoryId"] = s.CategoryId;
     }
 
+    /// <summary>Visible, and inside its dates when it has them.</summary>
+    private static bool OnSale(JsonObject i)
+    {
+        var now = DateTime.UtcNow;
+        return (bool?)i["isVisible"] == true && !(((DateTime?)i["validFrom"])?.ToUniversalTime() > now) && !(((DateTime?)i["validTo"])?.ToUniversalTime() < now);
+    }
+
+    private static int Price(JsonObject i) => ((int?)i["price"] ?? 0) * (100 - ((int?)i["discountPct"] ?? 0)) / 100;
+
+    private static object Card(JsonObject i) => new
+    {
+        id = Id(i), categoryId = (int?)i["categoryId"], subCategoryId = (int?)i["subCategoryId"], gameItemId = (long?)i["gameItemId"],
+        enchantLevel = (int?)i["enchantLevel"], quantity = (long?)i["quantityPerPurchase"], name = (string)i["name"],
+        description = (string)i["description"], imageUrl = (string)i["imageUrl"], price = (int?)i["price"], discountPct = (int?)i["discountPct"],
+        effectivePrice = Price(i), isLimitedStock = (bool?)i["isLimitedStock"] == true, stockRemaining = (long?)i["stockRemaining"], validTo = (DateTime?)i["validTo"],
+    };
+
     private static IResult Done(HttpContext ctx, string action, string what)
     {
         AuditRoutes.Add(Store.Caller(ctx), action, null, what);
@@ -33,6 +52,40 @@ public static class ShopRoutes
 
     public static void Map(WebApplication app)
     {
+        app.MapGet("/shop/catalog", () =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    categories = Categories.Where(c => c.IsVisible).OrderBy(c => c.SortOrder).Select(c => new
+                    {
+                        id = c.Id, name = c.Name,
+                        subcategories = Subcategories.Where(s => s.CategoryId == c.Id && s.IsVisible).OrderBy(s => s.SortOrder).Select(s => new { id = s.Id, name = s.Name }).ToList(),
+                    }).ToList(),
+                    items = Items.Where(OnSale).OrderBy(i => (int?)i["sortOrder"] ?? 0).Select(Card).ToList(),
+                });
+        });
+
+        app.MapPost("/shop/purchase", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            int id = (int?)(await Store.BodyAsync(ctx))["ShopItemId"] ?? 0;
+            JsonObject item;
+            lock (Store.Gate)
+            {
+                item = Items.FirstOrDefault(i => Id(i) == id && OnSale(i));
+                if (item == null) return Store.Fail("That item isn't for sale.");
+                bool limited = (bool?)item["isLimitedStock"] == true;
+                if (limited && !((long?)item["stockRemaining"] > 0)) return Store.Fail("That item is sold out.");
+                if (!CashRoutes.Add(a, -Price(item), "ShopPurchase", (string)item["name"]))
+                    return Store.Fail($"Not enough cash: it costs {Price(item):N0} and you have {a.CashBalance:N0}.");
+                if (limited) item["stockRemaining"] = (long)item["stockRemaining"] - 1;
+            }
+            var d = MailRoutes.Deliver(a, (long?)item["gameItemId"] ?? 0, (int?)item["enchantLevel"] ?? 0, (long?)item["quantityPerPurchase"] ?? 1, "ShopPurchase");
+            return Results.Json(new { success = true, message = "Purchase complete. " + (string)item["name"] + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = Guid.NewGuid(), deliveryId = d.Id });
+        });
+
         app.MapGet("/admin/shop/categories", () => { lock (Store.Gate) return Results.Json(Categories.Select(c => new { id = c.Id, name = c.Name, sortOrder = c.SortOrder, isVisible = c.IsVisible }).ToList()); }).Need("economy.shop");
 
         app.MapGet("/admin/shop/subcategories", (int? categoryId) =>
