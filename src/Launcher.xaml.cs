@@ -1,17 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using Quavilia.Controls;
 using Quavilia.Libs;
 using Quavilia.Windows;
+using Quavilia.Windows.Market;
 
 namespace Quavilia
 {
@@ -32,13 +36,15 @@ namespace Quavilia
         }
 
         /// <summary>
-        /// The cached hero banner paints at once. The launcher's own version comes next: an
-        /// outdated launcher is updated before anything else. Then sign-in (start-up never signs
-        /// in by itself), the download workers while their prompt is on, and the game files.
+        /// The cached hero banner paints at once, and the polls that need no sign-in start. The
+        /// launcher's own version comes next: an outdated launcher is updated before anything
+        /// else. Then sign-in (start-up never signs in by itself), the download workers while
+        /// their prompt is on, and the game files.
         /// </summary>
         private async Task StartAsync()
         {
             ShowHero(HeroBannerCache.LoadOrNull());
+            StartPublicPolls();
             _ = RefreshHeroAsync();
             await CheckLauncherVersionAsync();
             if (!Session.Current.IsLoggedIn && _LauncherUpdate.Visibility != Visibility.Visible) _LoginForm.Show();
@@ -144,6 +150,7 @@ namespace Quavilia
             _LauncherUpdate.ApplyDismissPolicy();
             if (_shellAccount == Session.Current.AccountId) return;
             _shellAccount = Session.Current.AccountId;
+            StartSignedInPolls();
             _ = AfterSignInAsync();
         }
 
@@ -176,6 +183,7 @@ namespace Quavilia
         private void SignedOutState()
         {
             _shellAccount = Guid.Empty;
+            StopSignedInPolls();
             DiscordLinkRequired = _discordBlocked = false;
             EndDiscordAssist();
             BtnPlay.IsEnabled = false;
@@ -350,6 +358,221 @@ namespace Quavilia
                 if (next?.IsEnabled == true) next.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             catch (Exception ex) { Logger.Warn("Continuing after the Discord link failed", ex); }
+        }
+
+        // ------------------------------------------------------------ live data and notifications
+
+        private DispatcherTimer _liveTimer, _bossTimer;
+        /// <summary>Null until the first answer, so a launcher opened during maintenance gets no "entered" popup.</summary>
+        private bool? _maintenanceSeen;
+        private string _manifestSeen;
+        /// <summary>The servers up at the last status; null until the first one.</summary>
+        private HashSet<int> _serversUp;
+        /// <summary>The server answered 404 for the live bundle: the separate calls from then on.</summary>
+        private bool _liveBundleMissing;
+        private readonly HashSet<Guid> _invitesAsked = new HashSet<Guid>();
+        private readonly HashSet<(int, DateTime)> _spawnsAlerted = new HashSet<(int, DateTime)>();
+        private readonly List<Window> _toasts = new List<Window>();
+
+        /// <summary>Maintenance and the manifest need no bearer, so they are watched from the start.</summary>
+        private void StartPublicPolls()
+        {
+            Poll(TimeSpan.FromSeconds(60), PollMaintenanceAsync);
+            Poll(TimeSpan.FromMinutes(5), PollManifestAsync);
+        }
+
+        /// <summary>The polls that need a bearer, started once per sign-in.</summary>
+        private void StartSignedInPolls()
+        {
+            if (_liveTimer != null) return;
+            _liveTimer = Poll(TimeSpan.FromSeconds(30), PollLiveAsync);
+            _bossTimer = Poll(TimeSpan.FromMinutes(1), PollBossesAsync);
+        }
+
+        /// <summary>Signed out: the bearer polls stop and what they showed goes with them.</summary>
+        private void StopSignedInPolls()
+        {
+            _liveTimer?.Stop();
+            _bossTimer?.Stop();
+            _liveTimer = _bossTimer = null;
+            _serversUp = null;
+            _liveBundleMissing = false;
+            _invitesAsked.Clear();
+            TBServerStatus.Text = "";
+            FriendsBadge.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// A DispatcherTimer that runs poll now and then every interval, never two at once (a
+        /// prompt may hold one open), its failures logged.
+        /// </summary>
+        private DispatcherTimer Poll(TimeSpan every, Func<Task> poll)
+        {
+            bool busy = false;
+            async void Run()
+            {
+                if (busy) return;
+                busy = true;
+                try { await poll(); }
+                catch (Exception ex) { Logger.Warn("Live poll failed", ex); }
+                finally { busy = false; }
+            }
+            var timer = new DispatcherTimer { Interval = every };
+            timer.Tick += (_, _) => Run();
+            timer.Start();
+            Run();
+            return timer;
+        }
+
+        /// <summary>Maintenance holds PLAY and shows its banner; entering and leaving it is a popup.</summary>
+        private async Task PollMaintenanceAsync()
+        {
+            var m = await ApiHandler.GetMaintenanceAsync();
+            if (m == null) return;
+            bool changed = _maintenanceSeen.HasValue && _maintenanceSeen != m.Enabled;
+            _maintenanceSeen = m.Enabled;
+            MaintenanceHoldsPlay = m.Enabled;
+            TBMaintenance.Text = string.IsNullOrWhiteSpace(m.Message) ? "The server is down for maintenance." : m.Message;
+            MaintenanceBanner.Visibility = m.Enabled ? Visibility.Visible : Visibility.Collapsed;
+            if (m.Enabled) BtnPlay.IsEnabled = false;
+            if (!changed) return;
+            if (SettingsManager.Current.NotifyPatchAndMaintenance)
+                Notify("Maintenance", m.Enabled ? TBMaintenance.Text : "Maintenance is over: the game is open again.");
+            // PLAY comes back through the check, which knows whether the files are current (or
+            // when a running game exits).
+            if (!m.Enabled && !Statics.AnyGameRunning) await CheckGameFilesOrSkipAsync();
+        }
+
+        /// <summary>A change in the manifest is a popup, and the files are checked against it.</summary>
+        private async Task PollManifestAsync()
+        {
+            List<Newton.GameFile> files;
+            try { files = await ApiHandler.GetGameFilesAsync(); }
+            catch (DownloadLockedException) { return; }
+            if (files == null) return;
+            string seen = string.Join("\n", files.Select(f => f.Name + " " + f.Hash));
+            bool changed = _manifestSeen != null && _manifestSeen != seen;
+            _manifestSeen = seen;
+            if (!changed) return;
+            if (SettingsManager.Current.NotifyPatchAndMaintenance)
+                Notify("Game update", "The game's patch files changed.");
+            if (!Statics.AnyGameRunning) await CheckGameFilesOrSkipAsync();
+        }
+
+        /// <summary>
+        /// The live bundle, or on a server without it the separate calls; a part the bundle leaves
+        /// out comes from its own call too. There is no chat or kill panel, so none of either is asked for.
+        /// </summary>
+        private async Task PollLiveAsync()
+        {
+            Newton.LiveBundle bundle = null;
+            if (!_liveBundleMissing)
+            {
+                var (b, notSupported) = await ApiHandler.GetLiveBundleAsync(0, 0, 0);
+                if (b == null && !notSupported) return;
+                (bundle, _liveBundleMissing) = (b, notSupported);
+            }
+            var status = bundle?.Status ?? await ApiHandler.GetServerStatusAsync();
+            int? unread = bundle?.Unread ?? (await ApiHandler.GetUnreadCountAsync())?.Unread;
+            var requests = bundle?.FriendRequests ?? await ApiHandler.GetFriendRequestsAsync();
+            var invites = bundle?.TradeInvites ?? await ApiHandler.LiveTradeInvitesAsync();
+            if (!Session.Current.IsLoggedIn) return;
+
+            ShowServerStatus(status);
+            if (unread != null || requests != null)
+            {
+                int count = (unread ?? 0) + (requests?.Count ?? 0);
+                TBFriendsBadge.Text = count > 99 ? "99+" : count.ToString();
+                FriendsBadge.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+            if (invites != null) await AnswerInvitesAsync(invites);
+        }
+
+        /// <summary>The servers on the home; one coming up or going down is a popup.</summary>
+        private void ShowServerStatus(List<Newton.ServerStatus> status)
+        {
+            if (status == null) return;
+            TBServerStatus.Text = status.Count == 0 ? "No game server is up."
+                : string.Join("   ", status.Select(s => GameNames.Server(s.ServerNo) + ": " + s.Playing + " playing"));
+            var up = new HashSet<int>(status.Select(s => s.ServerNo));
+            if (_serversUp != null && SettingsManager.Current.NotifyServerStatus)
+            {
+                foreach (int no in up.Except(_serversUp)) Notify("Server status", GameNames.Server(no) + " is up.");
+                foreach (int no in _serversUp.Except(up)) Notify("Server status", GameNames.Server(no) + " is down.");
+            }
+            _serversUp = up;
+        }
+
+        /// <summary>Each incoming live-trade invite is asked about once: join it (the trade window opens) or decline it.</summary>
+        private async Task AnswerInvitesAsync(List<Newton.LiveTradeState> invites)
+        {
+            foreach (var invite in invites.Where(i => _invitesAsked.Add(i.Id)).ToList())
+            {
+                string who = string.IsNullOrEmpty(invite.NickA) ? invite.UserAId : invite.NickA;
+                Notify("Trade invite", who + " invites you to a live trade.");
+                var answer = ThemedDialog.Show(this, who + " invites you to a live trade. Join it?", "Trade invite",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (!Session.Current.IsLoggedIn) return;
+                if (answer != MessageBoxResult.Yes) { await ApiHandler.LiveTradeCancelAsync(invite.Id, "Declined."); continue; }
+                var joined = await ApiHandler.LiveTradeAcceptAsync(invite.Id);
+                if (joined.Success) new LiveTradeWindow(invite.Id) { Owner = this }.Show();
+                else ThemedDialog.Show(this, joined.Message ?? "The trade could not be joined.", "Trade invite", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+        /// <summary>
+        /// A subscribed boss whose spawn is within its lead time is a desktop notification, once
+        /// per spawn (what BossAlertsWindow offers).
+        /// </summary>
+        private async Task PollBossesAsync()
+        {
+            if (!SettingsManager.Current.NotificationsEnabled) return;
+            var subs = await ApiHandler.GetBossAlertsAsync();
+            if (subs == null || subs.Count == 0) return;
+            var upcoming = await ApiHandler.GetBossUpcomingAsync((int)Math.Ceiling(subs.Max(s => s.LeadTimeMinutes) / 60.0) + 1);
+            if (upcoming == null) return;
+            await BossNames.EnsureLoadedAsync();
+            var now = DateTime.UtcNow;
+            foreach (var spawn in upcoming)
+            {
+                var sub = subs.FirstOrDefault(s => s.BossCharacterKey == spawn.BossCharacterKey);
+                if (sub == null || spawn.NextSpawnUtc <= now || now < spawn.NextSpawnUtc.AddMinutes(-sub.LeadTimeMinutes)) continue;
+                if (!_spawnsAlerted.Add((spawn.BossCharacterKey, spawn.NextSpawnUtc))) continue;
+                int minutes = (int)Math.Ceiling((spawn.NextSpawnUtc - now).TotalMinutes);
+                Notify("Boss alert", BossNames.LookupFull(spawn.BossCharacterKey) + " spawns in " + minutes + " min"
+                    + (string.IsNullOrWhiteSpace(spawn.EventName) ? "." : " at " + spawn.EventName + "."));
+            }
+        }
+
+        /// <summary>
+        /// A desktop notification: a small toast at the bottom right of the screen that takes no
+        /// focus (the game may be in front), with the notification sound; a click brings the
+        /// launcher back. Nothing shows while notifications are off.
+        /// </summary>
+        private void Notify(string title, string text)
+        {
+            if (!SettingsManager.Current.NotificationsEnabled) return;
+            NotificationSound.Play();
+            int slot = 0;
+            while (_toasts.Any(t => (int)t.Tag == slot)) slot++;
+            var body = new StackPanel();
+            body.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("GoldBrush") });
+            body.Children.Add(new TextBlock { Text = text, Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("TextMain") });
+            var area = SystemParameters.WorkArea;
+            var toast = new Window
+            {
+                Tag = slot, Width = 320, Height = 84, Left = area.Right - 336, Top = area.Bottom - 100 - slot * 92,
+                WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false, Topmost = true,
+                ShowActivated = false, Background = (Brush)FindResource("BgPanel"),
+                Content = new Border { BorderBrush = (Brush)FindResource("StrokeBrush"), BorderThickness = new Thickness(1), Padding = new Thickness(14, 10, 14, 10), Child = body },
+            };
+            var life = new DispatcherTimer { Interval = TimeSpan.FromSeconds(8) };
+            life.Tick += (_, _) => toast.Close();
+            toast.MouseLeftButtonUp += (_, _) => { toast.Close(); RestoreFromTray(); };
+            toast.Closed += (_, _) => { life.Stop(); _toasts.Remove(toast); };
+            _toasts.Add(toast);
+            toast.Show();
+            life.Start();
         }
 
         // ------------------------------------------------------------ launcher and game files
