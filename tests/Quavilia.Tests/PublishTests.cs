@@ -204,7 +204,7 @@ namespace Quavilia.Tests
             string build = Path.Combine(_tmp, "build");
             Directory.CreateDirectory(build);
             string exe = Path.Combine(build, "Quavilia.exe");
-            File.Copy(Path.Combine(Root, "Quavilia.dll"), exe);
+            File.Copy(Path.Combine(Root, "Quavilia.exe"), exe);
             Write(build, "Quavilia.exe.config", "<configuration />");
             foreach (string dll in new[] { "Newtonsoft.Json.dll", "INIFileParser.dll", "xunit.core.dll" })
                 File.Copy(Path.Combine(Root, dll), Path.Combine(build, dll));
