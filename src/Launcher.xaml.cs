@@ -263,6 +263,8 @@ namespace Quavilia
             new ShopWindow { Owner = this }.ShowDialog();
         }
 
+        private void BtnSettings_Click(object sender, RoutedEventArgs e) => new Config(this) { Owner = this }.ShowDialog();
+
         // Hero banner: the last one seen paints at once, then the server's replaces it.
         private async Task RefreshHeroAsync()
         {
