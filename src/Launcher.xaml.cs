@@ -781,6 +781,7 @@ namespace Quavilia
             byte[] sealKey = await ApiHandler.FetchSealKeyAsync();
             string moduleFailure = await GameModule.InstallForLaunchAsync(SettingsManager.Current.IsTestServer);
             if (moduleFailure != null) return moduleFailure;
+            GameLanguage.SwapIn();
 
             AntiCheatReports.Initialize();
             AntiCheatReports.ClearKillFlag();
@@ -826,6 +827,7 @@ namespace Quavilia
             {
                 PlayTicket.Revoke();
                 _kickWatch?.Stop();
+                GameLanguage.Restore();
             }
             RestoreFromTray();
             BtnPlay.IsEnabled = Session.Current.IsLoggedIn && !MaintenanceHoldsPlay;

@@ -42,6 +42,43 @@ namespace Quavilia.Libs
             catch { return path; }
         }
 
+        private static string EnglishPath => Path.Combine(Root, "ads", "languagedata_en.loc");
+        private static string BackupPath => Path.Combine(Root, "ads", "backup", "languagedata_en.loc");
+
+        /// <summary>
+        /// Before a launch: the chosen language's file takes the English file's name, the
+        /// original kept under backup\. English, or a language whose file isn't installed, plays
+        /// the original. A failure leaves the game in English rather than stopping the launch.
+        /// </summary>
+        public static void SwapIn()
+        {
+            string code = Adopt();
+            string source = Path.Combine(Root, "ads", "languagedata_" + code + ".loc");
+            if (code == "en" || !File.Exists(source)) { Restore(); return; }
+            try
+            {
+                if (!File.Exists(BackupPath))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(BackupPath));
+                    File.Move(EnglishPath, BackupPath);
+                }
+                File.Copy(source, EnglishPath, true);
+            }
+            catch (Exception ex) { Logger.Warn("GameLanguage: couldn't swap in '" + code + "'", ex); }
+        }
+
+        /// <summary>Once no game runs: the English original goes back in place.</summary>
+        public static void Restore()
+        {
+            try
+            {
+                if (!File.Exists(BackupPath)) return;
+                File.Copy(BackupPath, EnglishPath, true);
+                File.Delete(BackupPath);
+            }
+            catch (Exception ex) { Logger.Warn("GameLanguage: couldn't restore the English file", ex); }
+        }
+
         /// <summary>
         /// Puts the language's font in place (CJK) or removes the swapped one (others). False when
         /// the files can't be changed, most often because the game holds them.

@@ -14,6 +14,33 @@ namespace Quavilia.Tests
             typeof(SettingsManager).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         [Fact]
+        public void ChosenLanguagePlaysInPlaceOfEnglishUntilTheGameEnds()
+        {
+            string ads = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ads"), en = Path.Combine(ads, "languagedata_en.loc");
+            Directory.CreateDirectory(ads);
+            File.WriteAllText(en, "english");
+            File.WriteAllText(Path.Combine(ads, "languagedata_de.loc"), "deutsch");
+            try
+            {
+                SettingsManager.Current.LanguageChosen = "DE";
+                GameLanguage.SwapIn();
+                Assert.Equal("deutsch", File.ReadAllText(en));
+                // Checks and English-name readers see the kept original while the swap lasts.
+                Assert.Equal("english", File.ReadAllText(GameLanguage.ResolveForCheck(en)));
+
+                GameLanguage.Restore();
+                Assert.Equal("english", File.ReadAllText(en));
+                Assert.Equal(en, GameLanguage.ResolveForCheck(en));
+
+                // A language whose file isn't installed plays English.
+                SettingsManager.Current.LanguageChosen = "ko";
+                GameLanguage.SwapIn();
+                Assert.Equal("english", File.ReadAllText(en));
+            }
+            finally { Directory.Delete(ads, true); Reload(); }
+        }
+
+        [Fact]
         public void SettingsAreSavedAndReadBack()
         {
             var verified = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
