@@ -19,8 +19,7 @@ namespace Quavilia.Libs
             public string UserId, Nickname, Email, Token, StaffLevelName;
             public int CashBalance;
             public byte Privilege;
-            public bool GameLinked, DiscordLinked, VmApproved, LoggedIn, StaffPermsKnown;
-            public int? GameUserNo;
+            public bool GameLinked, LoggedIn, StaffPermsKnown;
             public DateTime TokenExpiresAt;
             public HashSet<string> Perms = new HashSet<string>(StringComparer.Ordinal);
             public State Copy() { var s = (State)MemberwiseClone(); s.Perms = new HashSet<string>(Perms, StringComparer.Ordinal); return s; }
@@ -36,9 +35,6 @@ namespace Quavilia.Libs
         public int CashBalance => _state.CashBalance;
         public byte Privilege => _state.Privilege;
         public bool GameLinked => _state.GameLinked;
-        public int? GameUserNo => _state.GameUserNo;
-        public bool DiscordLinked => _state.DiscordLinked;
-        public bool VmApproved => _state.VmApproved;
         public string Token => _state.Token;
         public DateTime TokenExpiresAt => _state.TokenExpiresAt;
         public bool IsLoggedIn => _state.LoggedIn;
@@ -60,6 +56,10 @@ namespace Quavilia.Libs
             return s.StaffPermsKnown ? perm != null && s.Perms.Contains(perm) : IsAdmin;
         }
 
+        /// <summary>
+        /// The game user no, the Discord link and the VM approval come with the login's account
+        /// but nothing reads them from the session, so they aren't kept.
+        /// </summary>
         public void SignIn(Guid accountId, string userId, string nickname, string email, int cashBalance,
                            byte privilege, bool gameLinked, int? gameUserNo, bool discordLinked,
                            string token, DateTime tokenExpiresAt, bool vmApproved)
@@ -69,8 +69,7 @@ namespace Quavilia.Libs
                 {
                     AccountId = accountId, UserId = userId, Nickname = nickname, Email = email,
                     CashBalance = cashBalance, Privilege = privilege, GameLinked = gameLinked,
-                    GameUserNo = gameUserNo, DiscordLinked = discordLinked, Token = token,
-                    TokenExpiresAt = tokenExpiresAt, VmApproved = vmApproved, LoggedIn = true,
+                    Token = token, TokenExpiresAt = tokenExpiresAt, LoggedIn = true,
                 };
             // A fresh login, so a later expiry is reported again.
             ApiHandler.ResetSessionExpiredLatch();
