@@ -64,10 +64,10 @@ namespace Quavilia.Libs
         public static void EndRun() => Volatile.Write(ref _running, 0);
 
         /// <summary>
-        /// Downloads wait on the network far more than on the CPU, so two workers a core, within
-        /// the worker chooser's 1–20.
+        /// Downloads wait on the network far more than on the CPU, so two workers a core; the
+        /// worker chooser clamps it to its 1–20.
         /// </summary>
-        public static int RecommendParallelism() => Math.Max(1, Math.Min(20, Environment.ProcessorCount * 2));
+        public static int RecommendParallelism() => Environment.ProcessorCount * 2;
 
         /// <summary>
         /// The Resource.ini at the client root holds the player's own options: once it exists it
