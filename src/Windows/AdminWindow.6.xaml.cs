@@ -375,11 +375,8 @@ namespace Quavilia.Windows
                 "fail" or "error" or "bad" => ("✗ ", "RedBrush"),
                 _ => ("· ", "Text3")
             };
-            return new TextBlock
-            {
-                Text = mark + line.Text, Foreground = Res(brush), FontSize = 11,
-                TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0)
-            };
+            // The port gate's wrapped status line, at the size of the check's other lines.
+            return PgLine(mark + line.Text, brush, 11);
         }
 
         private async void BtnWhitelistSaveMessage_Click(object sender, RoutedEventArgs e)
