@@ -510,15 +510,13 @@ namespace Quavilia
         {
             foreach (var invite in invites.Where(i => _invitesAsked.Add(i.Id)).ToList())
             {
-                string who = string.IsNullOrEmpty(invite.NickA) ? invite.UserAId : invite.NickA;
+                string who = PlayerNames.Display(invite.NickA, invite.UserAId);
                 Notify("Trade invite", who + " invites you to a live trade.");
                 var answer = ThemedDialog.Show(this, who + " invites you to a live trade. Join it?", "Trade invite",
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (!Session.Current.IsLoggedIn) return;
                 if (answer != MessageBoxResult.Yes) { await ApiHandler.LiveTradeCancelAsync(invite.Id, "Declined."); continue; }
-                var joined = await ApiHandler.LiveTradeAcceptAsync(invite.Id);
-                if (joined.Success) new LiveTradeWindow(invite.Id) { Owner = this }.Show();
-                else ThemedDialog.Show(this, joined.Message ?? "The trade could not be joined.", "Trade invite", MessageBoxButton.OK, MessageBoxImage.Warning);
+                await LiveTradeWindow.AcceptInviteAsync(this, invite.Id);
             }
         }
 
