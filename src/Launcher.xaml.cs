@@ -88,7 +88,7 @@ namespace Quavilia
         private DiscordAssistPurpose? _assistPurpose;
 
         /// <summary>True while the server's maintenance holds PLAY.</summary>
-        public bool MaintenanceHoldsPlay { get; set; }
+        public bool MaintenanceHoldsPlay => _maintenanceSeen == true;
 
         /// <summary>True when the server requires a linked Discord to download and play.</summary>
         public bool DiscordLinkRequired { get; private set; }
@@ -433,7 +433,6 @@ namespace Quavilia
             if (m == null) return;
             bool changed = _maintenanceSeen.HasValue && _maintenanceSeen != m.Enabled;
             _maintenanceSeen = m.Enabled;
-            MaintenanceHoldsPlay = m.Enabled;
             TBMaintenance.Text = string.IsNullOrWhiteSpace(m.Message) ? "The server is down for maintenance." : m.Message;
             MaintenanceBanner.Visibility = m.Enabled ? Visibility.Visible : Visibility.Collapsed;
             if (m.Enabled) BtnPlay.IsEnabled = false;
