@@ -658,18 +658,27 @@ namespace Quavilia
         /// </summary>
         internal async Task<bool> EnsureMayDownloadAsync(Window owner)
         {
-            if (!Session.Current.IsLoggedIn) return Refuse(owner, "Sign in to download the game.");
-            if (Statics.AnyGameRunning) return Refuse(owner, "Close the game first: its files can't be updated while it runs.");
+            if (!Session.Current.IsLoggedIn) return Refuse(owner, "Download", "Sign in to download the game.");
+            if (Statics.AnyGameRunning) return Refuse(owner, "Download", "Close the game first: its files can't be updated while it runs.");
+            return await AccessAllowsAsync(owner, "Download", DiscordAssistPurpose.Download);
+        }
+
+        /// <summary>
+        /// The server's access gate, the same for a download and PLAY: invite-only mode is refused
+        /// with its message, a missing Discord link starts the assist for purpose.
+        /// </summary>
+        private async Task<bool> AccessAllowsAsync(Window owner, string title, DiscordAssistPurpose purpose)
+        {
             var access = await ApiHandler.GetWhitelistStatusAsync();
             if (access?.WhitelistBlocked == true)
-                return Refuse(owner, string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
-            if (access?.DiscordBlocked == true) { BeginDiscordAssist(DiscordAssistPurpose.Download); return false; }
+                return Refuse(owner, title, string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
+            if (access?.DiscordBlocked == true) { BeginDiscordAssist(purpose); return false; }
             return true;
         }
 
-        private static bool Refuse(Window owner, string message)
+        private static bool Refuse(Window owner, string title, string message)
         {
-            ThemedDialog.Show(owner, message, "Download", MessageBoxButton.OK, MessageBoxImage.Information);
+            ThemedDialog.Show(owner, message, title, MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
 
@@ -747,21 +756,11 @@ namespace Quavilia
         /// </summary>
         private async Task<bool> MayPlayAsync()
         {
-            if (!Session.Current.IsLoggedIn) return RefusePlay("Sign in to play.");
+            if (!Session.Current.IsLoggedIn) return Refuse(this, "Play", "Sign in to play.");
             var maintenance = await ApiHandler.GetMaintenanceAsync();
             if (maintenance?.Enabled == true)
-                return RefusePlay(string.IsNullOrWhiteSpace(maintenance.Message) ? "The game is down for maintenance. Try again soon." : maintenance.Message);
-            var access = await ApiHandler.GetWhitelistStatusAsync();
-            if (access?.WhitelistBlocked == true)
-                return RefusePlay(string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
-            if (access?.DiscordBlocked == true) { BeginDiscordAssist(DiscordAssistPurpose.Play); return false; }
-            return true;
-        }
-
-        private bool RefusePlay(string message)
-        {
-            ThemedDialog.Show(this, message, "Play", MessageBoxButton.OK, MessageBoxImage.Information);
-            return false;
+                return Refuse(this, "Play", string.IsNullOrWhiteSpace(maintenance.Message) ? "The game is down for maintenance. Try again soon." : maintenance.Message);
+            return await AccessAllowsAsync(this, "Play", DiscordAssistPurpose.Play);
         }
 
         /// <summary>
