@@ -815,6 +815,10 @@ namespace Quavilia
             catch (Exception ex) { Logger.Warn("Couldn't apply the affinity mask " + mask, ex); }
         }
 
+        /// <summary>
+        /// PLAY comes back through the file check, as everywhere else: the manifest and
+        /// maintenance polls leave their check to this while a game runs.
+        /// </summary>
         private async void OnGameExited(Process game)
         {
             Statics.ForgetGame(game);
@@ -826,7 +830,7 @@ namespace Quavilia
                 GameLanguage.Restore();
             }
             RestoreFromTray();
-            BtnPlay.IsEnabled = Session.Current.IsLoggedIn && !MaintenanceHoldsPlay;
+            await CheckGameFilesOrSkipAsync();
         }
 
         /// <summary>The anti-cheat service ended this session: the game goes, and the player is told why.</summary>
