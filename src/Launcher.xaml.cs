@@ -88,7 +88,7 @@ namespace Quavilia
         private DiscordAssistPurpose? _assistPurpose;
 
         /// <summary>True while the server's maintenance holds PLAY.</summary>
-        public bool MaintenanceHoldsPlay { get; set; }
+        public bool MaintenanceHoldsPlay => _maintenanceSeen == true;
 
         /// <summary>True when the server requires a linked Discord to download and play.</summary>
         public bool DiscordLinkRequired { get; private set; }
@@ -433,7 +433,6 @@ namespace Quavilia
             if (m == null) return;
             bool changed = _maintenanceSeen.HasValue && _maintenanceSeen != m.Enabled;
             _maintenanceSeen = m.Enabled;
-            MaintenanceHoldsPlay = m.Enabled;
             TBMaintenance.Text = string.IsNullOrWhiteSpace(m.Message) ? "The server is down for maintenance." : m.Message;
             MaintenanceBanner.Visibility = m.Enabled ? Visibility.Visible : Visibility.Collapsed;
             if (m.Enabled) BtnPlay.IsEnabled = false;
@@ -510,15 +509,13 @@ namespace Quavilia
         {
             foreach (var invite in invites.Where(i => _invitesAsked.Add(i.Id)).ToList())
             {
-                string who = string.IsNullOrEmpty(invite.NickA) ? invite.UserAId : invite.NickA;
+                string who = PlayerNames.Display(invite.NickA, invite.UserAId);
                 Notify("Trade invite", who + " invites you to a live trade.");
                 var answer = ThemedDialog.Show(this, who + " invites you to a live trade. Join it?", "Trade invite",
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (!Session.Current.IsLoggedIn) return;
                 if (answer != MessageBoxResult.Yes) { await ApiHandler.LiveTradeCancelAsync(invite.Id, "Declined."); continue; }
-                var joined = await ApiHandler.LiveTradeAcceptAsync(invite.Id);
-                if (joined.Success) new LiveTradeWindow(invite.Id) { Owner = this }.Show();
-                else ThemedDialog.Show(this, joined.Message ?? "The trade could not be joined.", "Trade invite", MessageBoxButton.OK, MessageBoxImage.Warning);
+                await LiveTradeWindow.AcceptInviteAsync(this, invite.Id);
             }
         }
 
@@ -661,18 +658,27 @@ namespace Quavilia
         /// </summary>
         internal async Task<bool> EnsureMayDownloadAsync(Window owner)
         {
-            if (!Session.Current.IsLoggedIn) return Refuse(owner, "Sign in to download the game.");
-            if (Statics.AnyGameRunning) return Refuse(owner, "Close the game first: its files can't be updated while it runs.");
+            if (!Session.Current.IsLoggedIn) return Refuse(owner, "Download", "Sign in to download the game.");
+            if (Statics.AnyGameRunning) return Refuse(owner, "Download", "Close the game first: its files can't be updated while it runs.");
+            return await AccessAllowsAsync(owner, "Download", DiscordAssistPurpose.Download);
+        }
+
+        /// <summary>
+        /// The server's access gate, the same for a download and PLAY: invite-only mode is refused
+        /// with its message, a missing Discord link starts the assist for purpose.
+        /// </summary>
+        private async Task<bool> AccessAllowsAsync(Window owner, string title, DiscordAssistPurpose purpose)
+        {
             var access = await ApiHandler.GetWhitelistStatusAsync();
             if (access?.WhitelistBlocked == true)
-                return Refuse(owner, string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
-            if (access?.DiscordBlocked == true) { BeginDiscordAssist(DiscordAssistPurpose.Download); return false; }
+                return Refuse(owner, title, string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
+            if (access?.DiscordBlocked == true) { BeginDiscordAssist(purpose); return false; }
             return true;
         }
 
-        private static bool Refuse(Window owner, string message)
+        private static bool Refuse(Window owner, string title, string message)
         {
-            ThemedDialog.Show(owner, message, "Download", MessageBoxButton.OK, MessageBoxImage.Information);
+            ThemedDialog.Show(owner, message, title, MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
 
@@ -750,21 +756,11 @@ namespace Quavilia
         /// </summary>
         private async Task<bool> MayPlayAsync()
         {
-            if (!Session.Current.IsLoggedIn) return RefusePlay("Sign in to play.");
+            if (!Session.Current.IsLoggedIn) return Refuse(this, "Play", "Sign in to play.");
             var maintenance = await ApiHandler.GetMaintenanceAsync();
             if (maintenance?.Enabled == true)
-                return RefusePlay(string.IsNullOrWhiteSpace(maintenance.Message) ? "The game is down for maintenance. Try again soon." : maintenance.Message);
-            var access = await ApiHandler.GetWhitelistStatusAsync();
-            if (access?.WhitelistBlocked == true)
-                return RefusePlay(string.IsNullOrWhiteSpace(access.Message) ? "The server is in invite-only mode." : access.Message);
-            if (access?.DiscordBlocked == true) { BeginDiscordAssist(DiscordAssistPurpose.Play); return false; }
-            return true;
-        }
-
-        private bool RefusePlay(string message)
-        {
-            ThemedDialog.Show(this, message, "Play", MessageBoxButton.OK, MessageBoxImage.Information);
-            return false;
+                return Refuse(this, "Play", string.IsNullOrWhiteSpace(maintenance.Message) ? "The game is down for maintenance. Try again soon." : maintenance.Message);
+            return await AccessAllowsAsync(this, "Play", DiscordAssistPurpose.Play);
         }
 
         /// <summary>
@@ -819,6 +815,10 @@ namespace Quavilia
             catch (Exception ex) { Logger.Warn("Couldn't apply the affinity mask " + mask, ex); }
         }
 
+        /// <summary>
+        /// PLAY comes back through the file check, as everywhere else: the manifest and
+        /// maintenance polls leave their check to this while a game runs.
+        /// </summary>
         private async void OnGameExited(Process game)
         {
             Statics.ForgetGame(game);
@@ -830,7 +830,7 @@ namespace Quavilia
                 GameLanguage.Restore();
             }
             RestoreFromTray();
-            BtnPlay.IsEnabled = Session.Current.IsLoggedIn && !MaintenanceHoldsPlay;
+            await CheckGameFilesOrSkipAsync();
         }
 
         /// <summary>The anti-cheat service ended this session: the game goes, and the player is told why.</summary>
