@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -10,23 +9,10 @@ namespace Quavilia.Tests
     /// <summary>The Account window's jobs, through ApiHandler as the window calls it.</summary>
     public class AccountTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
-        /// <summary>A fresh signed-in account holding cash, which only the seeded admin can grant.</summary>
-        internal static async Task<string> NewUserWithCashAsync(int cash)
-        {
-            string userId = await StandIn.NewSignedInUserAsync();
-            Guid id = Session.Current.AccountId;
-            await StandIn.SignInAdminAsync();
-            Assert.True((await ApiHandler.AdminGrantCashAsync(id, cash, "test grant")).Success);
-            await StandIn.SignInAsync(userId);
-            return userId;
-        }
-
         [Fact]
         public async Task InfoAndBalanceFollowTheCashLedger()
         {
-            string userId = await NewUserWithCashAsync(500);
+            string userId = await StandIn.NewUserWithCashAsync(500);
 
             var info = await ApiHandler.GetMyInfoAsync();
             Assert.Equal(userId, info.UserId);
@@ -46,7 +32,7 @@ namespace Quavilia.Tests
         public async Task TransferMovesCashAndRefusesMoreThanTheBalance()
         {
             string to = await StandIn.NewSignedInUserAsync();
-            await NewUserWithCashAsync(300);
+            await StandIn.NewUserWithCashAsync(300);
 
             Assert.False((await ApiHandler.TransferCashAsync("nobody-" + Guid.NewGuid().ToString("N"), 10, null)).Success);
             Assert.False((await ApiHandler.TransferCashAsync(to, 301, null)).Success);
@@ -207,7 +193,7 @@ namespace Quavilia.Tests
             Assert.Equal(DiscordLink.Progress.Waiting, DiscordLink.Read(await ApiHandler.DiscordLinkStatusAsync()));
 
             // The player approves in the browser; Discord sends them back to the server.
-            await Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
 
             var status = await ApiHandler.DiscordLinkStatusAsync();
             Assert.Equal(DiscordLink.Progress.Linked, DiscordLink.Read(status));

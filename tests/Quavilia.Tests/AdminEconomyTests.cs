@@ -11,11 +11,6 @@ namespace Quavilia.Tests
     /// <summary>The admin panel's economy group and the market admin window, through ApiHandler.</summary>
     public class AdminEconomyTests
     {
-        private static readonly Random Rng = new Random();
-
-        /// <summary>An item key no other test uses.</summary>
-        private static int NewKey() => Rng.Next(100000, 900000);
-
         [Fact]
         public async Task GrantAndSetCashAndADonation()
         {
@@ -41,7 +36,7 @@ namespace Quavilia.Tests
         public async Task CashShopCatalogEditedReorderedAndDeleted()
         {
             await StandIn.SignInAdminAsync();
-            string a = "Cat-" + NewKey(), b = "Cat-" + NewKey();
+            string a = "Cat-" + StandIn.NewItemKey(), b = "Cat-" + StandIn.NewItemKey();
             Assert.True((await ApiHandler.AdminUpsertCategoryAsync(null, a, 0, true)).Success);
             Assert.True((await ApiHandler.AdminUpsertCategoryAsync(null, b, 1, true)).Success);
             var cats = await ApiHandler.AdminListCategoriesAsync();
@@ -81,7 +76,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             long userNo = await Game.LinkAsync(userId);
-            int key = NewKey();
+            int key = StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
             Assert.NotNull(await ApiHandler.MarketCreateItemAsync(1, 1, key, 0, 1000));
             Assert.Equal(1000, (await ApiHandler.AdminServerShopPriceAsync(key, 0)).MarketPrice);
@@ -118,7 +113,7 @@ namespace Quavilia.Tests
         public async Task GiftCodeCreatedRedeemedUpdatedAndDeleted()
         {
             string first = await StandIn.RegisterAsync(), second = await StandIn.RegisterAsync(), third = await StandIn.RegisterAsync();
-            string text = "GIFT" + NewKey();
+            string text = "GIFT" + StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
             var created = await ApiHandler.AdminCreateGiftCodeAsync(text, "Launch gift", 3, true, null, null, 250,
                 new List<AdminGiftCodeItem> { new AdminGiftCodeItem { GameItemId = 4242, Quantity = 2 } });
@@ -153,7 +148,7 @@ namespace Quavilia.Tests
             string from = await StandIn.RegisterAsync(), to = await StandIn.RegisterAsync();
             long fromNo = await Game.LinkAsync(from);
             await Game.LinkAsync(to);
-            int key = NewKey();
+            int key = StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
             Assert.True(await ApiHandler.MarketAddWalletItemAsync(fromNo, key, 0, 5));
 
@@ -186,7 +181,7 @@ namespace Quavilia.Tests
             string from = await StandIn.RegisterAsync(), to = await StandIn.RegisterAsync();
             long fromNo = await Game.LinkAsync(from);
             await Game.LinkAsync(to);
-            int key = NewKey();
+            int key = StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
             await ApiHandler.MarketAddWalletItemAsync(fromNo, key, 0, 5);
             Assert.True((await ApiHandler.AdminAddTradeBanAsync(key, "duped")).Success);
@@ -220,7 +215,7 @@ namespace Quavilia.Tests
             var queued = await guard.SendAsync(waiting, null, 5001, 0, 1, "Welcome", "Hello.", null);
             Assert.True(queued.Success, queued.Message);
             Assert.Null(queued.ResolvedFamily);
-            var nobody = await guard.SendAsync("nobody" + NewKey(), null, 5001, 0, 1, "x", "y", null);
+            var nobody = await guard.SendAsync("nobody" + StandIn.NewItemKey(), null, 5001, 0, 1, "x", "y", null);
             Assert.Equal("errNoFamilyDoesNotExist", nobody.ErrorCode);
 
             var d = Assert.Single(await ApiHandler.AdminListDeliveriesAsync("Pending"), x => x.UserId == waiting);
@@ -237,7 +232,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.RegisterAsync();
             long userNo = await Game.LinkAsync(userId);
-            int key = NewKey();
+            int key = StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
 
             Assert.NotNull(await ApiHandler.MarketCreateItemAsync(2, 3, key, 0, 1000));

@@ -133,14 +133,11 @@ namespace Quavilia.Tests
         /// <summary>A sign-in from another machine: the launcher there sends its own HWID.</summary>
         private static async Task SignInFromAsync(string userId, string hwid)
         {
-            using (var http = new HttpClient())
+            var resp = await StandIn.Http.PostAsync(StandIn.Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                var resp = await http.PostAsync(StandIn.Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = "00-11-22-33-44-55",
-                }));
-                Assert.True(resp.IsSuccessStatusCode);
-            }
+                ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = "00-11-22-33-44-55",
+            }));
+            Assert.True(resp.IsSuccessStatusCode);
         }
     }
 }

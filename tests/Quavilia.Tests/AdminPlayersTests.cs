@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Quavilia.Libs;
@@ -10,32 +8,6 @@ using Xunit;
 
 namespace Quavilia.Tests
 {
-    /// <summary>
-    /// What the game itself would write, played through the stand-in's /_standin/game routes: an
-    /// account's game account (made at its first play), chat lines and kills.
-    /// </summary>
-    internal static class Game
-    {
-        private static readonly HttpClient Http = new HttpClient();
-
-        private static Task<HttpResponseMessage> PostAsync(string path, object body)
-            => Http.PostAsync(StandIn.Base + path, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body ?? new { }), Encoding.UTF8, "application/json"));
-
-        public static async Task<long> LinkAsync(string userId)
-            => (long)JObject.Parse(await (await PostAsync("/_standin/game/link/" + userId, null)).Content.ReadAsStringAsync())["gameUserNo"];
-
-        public static Task ChatAsync(long userNo, string nickname, string message) => PostAsync("/_standin/game/chat", new { UserNo = userNo, Nickname = nickname, ChatType = 3, Message = message });
-
-        public static Task KillAsync(string killer, string victim) => PostAsync("/_standin/game/kill", new { Killer = killer, Victim = victim, KillStreak = 1 });
-    }
-
-    internal static class Accounts
-    {
-        /// <summary>An account's id, found the way the admin panel's search finds it (needs a staff session).</summary>
-        public static async Task<Guid> IdAsync(string userId)
-            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
-    }
-
     /// <summary>The admin panel's player jobs, through ApiHandler as the panel calls it.</summary>
     public class AdminPlayersTests
     {

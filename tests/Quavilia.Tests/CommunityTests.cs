@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -14,8 +13,6 @@ namespace Quavilia.Tests
     /// </summary>
     public class CommunityTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
         [Fact]
         public async Task TopupPackagesAreListed()
         {
@@ -41,7 +38,7 @@ namespace Quavilia.Tests
             Assert.Null(site.LastOutcomeAt);
 
             // The vote site confirms the vote to the server; the next poll carries the outcome.
-            (await Http.PostAsync(StandIn.Base + "/_standin/vote/" + site.Key + "/" + userId, null)).EnsureSuccessStatusCode();
+            await StandIn.PostAsync("/_standin/vote/" + site.Key + "/" + userId);
             var after = (await ApiHandler.VoteSitesAsync()).Sites.Single(s => s.Key == site.Key);
             Assert.Equal("Rewarded", after.LastOutcome);
             Assert.NotNull(after.LastOutcomeAt);
@@ -53,9 +50,7 @@ namespace Quavilia.Tests
         public async Task LeaderboardForACategoryAndPeriod()
         {
             foreach (var (family, character, value, daysAgo) in new[] { ("Valen", "Aria", 40, 40), ("Valen", "Aria", 5, 2), ("Morrow", "Kest", 12, 0), ("Ibsen", "Tove", 9, 10) })
-                (await Http.PostAsync(StandIn.Base + "/_standin/game/record", new StringContent(
-                    $"{{\"Family\":\"{family}\",\"Character\":\"{character}\",\"Cat\":\"kills\",\"Value\":{value},\"At\":\"{DateTime.UtcNow.AddDays(-daysAgo):o}\"}}",
-                    System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                await StandIn.PostAsync("/_standin/game/record", new { Family = family, Character = character, Cat = "kills", Value = value, At = DateTime.UtcNow.AddDays(-daysAgo) });
 
             await StandIn.NewSignedInUserAsync();
             var alltime = await ApiHandler.GetLeaderboardAsync("kills", "alltime", 2);

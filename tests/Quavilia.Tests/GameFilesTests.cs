@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -18,7 +17,6 @@ namespace Quavilia.Tests
     public class GameFilesTests : IDisposable
     {
         private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly HttpClient Http = new HttpClient();
 
         /// <summary>What the launcher's window would be told, in order.</summary>
         private sealed class RecordingView : IDownloadView, IProgress<string>
@@ -51,9 +49,6 @@ namespace Quavilia.Tests
 
         private static string Local(Newton.GameFile f) => Path.Combine(Root, Downloader.LocalPath(f.Url));
 
-        private static async Task StandInAsync(string pathAndQuery)
-            => (await Http.PostAsync(StandIn.Base + pathAndQuery, null)).EnsureSuccessStatusCode();
-
         [Fact]
         public async Task UpdateFetchesMissingAndChangedFilesAndLeavesTheRest()
         {
@@ -62,7 +57,7 @@ namespace Quavilia.Tests
 
             var same = files.Single(f => f.Name == "pad00000.meta");
             Directory.CreateDirectory(Path.GetDirectoryName(Local(same)));
-            File.WriteAllBytes(Local(same), await Http.GetByteArrayAsync(same.Url));
+            File.WriteAllBytes(Local(same), await StandIn.Http.GetByteArrayAsync(same.Url));
             var stamp = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(Local(same), stamp);
             var changed = files.Single(f => f.Name == "client.bin");
@@ -117,7 +112,7 @@ namespace Quavilia.Tests
         public async Task AFileThatDoesNotMatchItsHashFailsTheRun()
         {
             await StandIn.NewSignedInUserAsync();
-            await StandInAsync("/_standin/files/damage?path=bin64/client.bin&on=true");
+            await StandIn.PostAsync("/_standin/files/damage?path=bin64/client.bin&on=true");
             try
             {
                 var view = new RecordingView();
@@ -130,28 +125,28 @@ namespace Quavilia.Tests
                 string bin64 = Path.Combine(Root, "bin64");
                 Assert.Empty(Directory.GetFiles(bin64));
             }
-            finally { await StandInAsync("/_standin/files/damage?path=bin64/client.bin&on=false"); }
+            finally { await StandIn.PostAsync("/_standin/files/damage?path=bin64/client.bin&on=false"); }
         }
 
         [Fact]
         public async Task AnUnreachableManifestIsReportedNotGuessed()
         {
             await StandIn.NewSignedInUserAsync();
-            await StandInAsync("/_standin/files/offline?on=true");
+            await StandIn.PostAsync("/_standin/files/offline?on=true");
             try
             {
                 var view = new RecordingView();
                 await Assert.ThrowsAsync<ManifestUnavailableException>(() => new Downloader(view).BuildPlanAsync(view));
                 Assert.DoesNotContain("Downloading", view.Calls);
             }
-            finally { await StandInAsync("/_standin/files/offline?on=false"); }
+            finally { await StandIn.PostAsync("/_standin/files/offline?on=false"); }
         }
 
         [Fact]
         public async Task ALockedManifestNamesItsAccessCode()
         {
             string userId = await StandIn.NewSignedInUserAsync();
-            await StandInAsync("/_standin/lock/" + userId + "?code=whitelist&message=" + Uri.EscapeDataString("Invite only for now."));
+            await StandIn.PostAsync("/_standin/lock/" + userId + "?code=whitelist&message=" + Uri.EscapeDataString("Invite only for now."));
 
             var locked = await Assert.ThrowsAsync<DownloadLockedException>(() => new Downloader(new RecordingView()).BuildPlanAsync(null));
             Assert.Equal("whitelist", locked.Code);
@@ -162,7 +157,7 @@ namespace Quavilia.Tests
         public async Task TheLauncherBundleIsCheckedThenSwappedBesideTheExe()
         {
             // Read as ApiHandler.GetLauncherInfoAsync reads it, which also points IconCdn (WPF) at its icons.
-            var info = Newton.LauncherInfo.FromJson(await Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
+            var info = Newton.LauncherInfo.FromJson(await StandIn.Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
             string dir = Path.Combine(Root, "selfupdate");
             Directory.CreateDirectory(dir);
             string exe = Path.Combine(dir, "TalviRo Launcher.exe"), bundle = Path.Combine(dir, "bundle.zip");

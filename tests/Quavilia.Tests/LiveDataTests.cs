@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -17,11 +15,6 @@ namespace Quavilia.Tests
     /// </summary>
     public class LiveDataTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
-        private static async Task PostAsync(string path, string json = "{}")
-            => (await Http.PostAsync(StandIn.Base + path, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-
         [Fact]
         public async Task ServerStatusFollowsTheGameServersReports()
         {
@@ -29,12 +22,12 @@ namespace Quavilia.Tests
             Assert.Null(await ApiHandler.GetServerStatusAsync());
 
             await StandIn.NewSignedInUserAsync();
-            await PostAsync("/_standin/game/status", "{\"ServerNo\":12,\"LoggingIn\":2,\"Playing\":40}");
+            await StandIn.PostAsync("/_standin/game/status", new { ServerNo = 12, LoggingIn = 2, Playing = 40 });
             var up = (await ApiHandler.GetServerStatusAsync()).Single(s => s.ServerNo == 12);
             Assert.Equal((2, 40), (up.LoggingIn, up.Playing));
 
             // A server that goes down stops reporting, and leaves the list.
-            await PostAsync("/_standin/game/status", "{\"ServerNo\":12,\"Down\":true}");
+            await StandIn.PostAsync("/_standin/game/status", new { ServerNo = 12, Down = true });
             var after = await ApiHandler.GetServerStatusAsync();
             Assert.DoesNotContain(after, s => s.ServerNo == 12);
             Assert.NotEmpty(after);
@@ -79,7 +72,7 @@ namespace Quavilia.Tests
             Assert.Empty(bundle.TradeInvites);
 
             // An older server has no /account/live: the 404 says so, and the separate calls carry the same.
-            await PostAsync("/_standin/live/absent?on=true");
+            await StandIn.PostAsync("/_standin/live/absent?on=true");
             try
             {
                 var absent = await ApiHandler.GetLiveBundleAsync(0, 0, 0);
@@ -89,7 +82,7 @@ namespace Quavilia.Tests
                 Assert.Equal(bundle.FriendRequests.Single().Id, (await ApiHandler.GetFriendRequestsAsync("incoming")).Single().Id);
                 Assert.Equal(bundle.Status.Select(s => s.ServerNo), (await ApiHandler.GetServerStatusAsync()).Select(s => s.ServerNo));
             }
-            finally { await PostAsync("/_standin/live/absent?on=false"); }
+            finally { await StandIn.PostAsync("/_standin/live/absent?on=false"); }
         }
 
         [Fact]

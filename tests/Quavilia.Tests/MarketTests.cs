@@ -16,12 +16,11 @@ namespace Quavilia.Tests
     public class MarketTests
     {
         private const int Coin = 44001;
-        private static readonly Random Rng = new Random();
 
         /// <summary>A market entry for this test alone; staff must be signed in.</summary>
         private static async Task<int> NewItemAsync(long basePrice, int mainCategory = 25, int subCategory = 8)
         {
-            int key = Rng.Next(100000, 900000);
+            int key = StandIn.NewItemKey();
             Assert.NotNull(await ApiHandler.MarketCreateItemAsync(mainCategory, subCategory, key, 0, basePrice));
             return key;
         }
@@ -283,7 +282,7 @@ namespace Quavilia.Tests
         [Fact]
         public async Task ProposedTradeAcceptedSwapsBothSides()
         {
-            int gloves = Rng.Next(100000, 900000), ore = gloves + 1;
+            int gloves = StandIn.NewItemKey(), ore = gloves + 1;
             var (to, _) = await FundedUserAsync(0, (ore, 0, 3));
             var (from, _) = await FundedUserAsync(5_000, (gloves, 0, 2));
             var offer = new[] { new TradeItem { MainKey = gloves, Quantity = 2 } };
@@ -307,7 +306,7 @@ namespace Quavilia.Tests
         [Fact]
         public async Task ProposedTradeRejectedOrCancelledAndWhoMayAnswer()
         {
-            int ore = Rng.Next(100000, 900000);
+            int ore = StandIn.NewItemKey();
             var (to, _) = await FundedUserAsync(0);
             var (from, _) = await FundedUserAsync(3_000);
             var ask = new[] { new TradeItem { MainKey = ore, Quantity = 1 } };
@@ -331,7 +330,7 @@ namespace Quavilia.Tests
         [Fact]
         public async Task LiveTradeFromInviteThroughLockInAndConfirmToCompletion()
         {
-            int stone = Rng.Next(100000, 900000);
+            int stone = StandIn.NewItemKey();
             var (b, _) = await FundedUserAsync(0, (stone, 0, 3));
             var (a, _) = await FundedUserAsync(50_000);
             Guid id = (await ApiHandler.LiveTradeInviteAsync(b)).SessionId.Value;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Quavilia.Libs;
@@ -15,11 +14,6 @@ namespace Quavilia.Tests
     /// </summary>
     public class PlayTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
-        private static async Task StandInAsync(string route) =>
-            (await Http.PostAsync(StandIn.Base + route, null)).EnsureSuccessStatusCode();
-
         private static byte[] Installed() => File.ReadAllBytes(GameModule.InstalledPath);
 
         /// <summary>An admin pushes a new live module; a new player is signed in afterwards.</summary>
@@ -58,13 +52,13 @@ namespace Quavilia.Tests
             byte[] before = Installed();
 
             await PushModuleAsync();
-            await StandInAsync("/_standin/gamemodule/damage?on=true");
+            await StandIn.PostAsync("/_standin/gamemodule/damage?on=true");
             try
             {
                 Assert.Equal("Couldn't get the game module: the download was damaged.", await GameModule.InstallForLaunchAsync(false));
                 Assert.Equal(before, Installed());
             }
-            finally { await StandInAsync("/_standin/gamemodule/damage?on=false"); }
+            finally { await StandIn.PostAsync("/_standin/gamemodule/damage?on=false"); }
         }
 
         [Fact]

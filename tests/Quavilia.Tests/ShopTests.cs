@@ -39,7 +39,7 @@ namespace Quavilia.Tests
         public async Task BuyingTakesTheCashAndRefusesTooLittle()
         {
             var item = await PutOnSaleAsync(300);
-            await AccountTests.NewUserWithCashAsync(400);
+            await StandIn.NewUserWithCashAsync(400);
 
             var bought = await ApiHandler.PurchaseShopItemAsync(item.Id);
             Assert.True(bought.Success, bought.Message);

@@ -1,6 +1,11 @@
 using System;
+using System.Linq;
 using System.Net.Http;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Quavilia.Libs;
 using Xunit;
 
@@ -16,12 +21,26 @@ namespace Quavilia.Tests
     {
         public static readonly string Base = Environment.GetEnvironmentVariable("QUAVILIA_API_BASE") ?? "http://127.0.0.1:5080";
         public const string AdminUser = "admin", AdminPassword = "admin-pass";
-        private static readonly HttpClient Http = new HttpClient();
+        /// <summary>The one client the tests use besides ApiHandler: the stand-in's own routes and its file host.</summary>
+        public static readonly HttpClient Http = new HttpClient();
 
         public static string NewUserId() => "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
 
+        private static int _lastItemKey = new Random().Next(50000, 450000) * 2;
+
+        /// <summary>An item key no other test uses; the key after it (odd) is never handed out either.</summary>
+        public static int NewItemKey() => Interlocked.Add(ref _lastItemKey, 2);
+
         /// <summary>The last code the stand-in "mailed" to an account.</summary>
         public static Task<string> OutboxAsync(string userId) => Http.GetStringAsync(Base + "/_standin/outbox/" + userId);
+
+        /// <summary>POSTs to a /_standin route (body, if any, as JSON) and gives back its answer.</summary>
+        public static async Task<string> PostAsync(string pathAndQuery, object body = null)
+        {
+            var content = body == null ? null : new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            using (var resp = await Http.PostAsync(Base + pathAndQuery, content))
+                return await resp.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+        }
 
         public static async Task<string> RegisterAsync(string password = "pass-123")
         {
@@ -50,5 +69,37 @@ namespace Quavilia.Tests
         }
 
         public static Task SignInAdminAsync() => SignInAsync(AdminUser, AdminPassword);
+
+        /// <summary>A fresh signed-in account holding cash, which only the seeded admin can grant.</summary>
+        public static async Task<string> NewUserWithCashAsync(int cash)
+        {
+            string userId = await NewSignedInUserAsync();
+            Guid id = Session.Current.AccountId;
+            await SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminGrantCashAsync(id, cash, "test grant")).Success);
+            await SignInAsync(userId);
+            return userId;
+        }
+    }
+
+    /// <summary>
+    /// What the game itself would write, played through the stand-in's /_standin/game routes: an
+    /// account's game account (made at its first play), chat lines and kills.
+    /// </summary>
+    internal static class Game
+    {
+        public static async Task<long> LinkAsync(string userId)
+            => (long)JObject.Parse(await StandIn.PostAsync("/_standin/game/link/" + userId))["gameUserNo"];
+
+        public static Task ChatAsync(long userNo, string nickname, string message) => StandIn.PostAsync("/_standin/game/chat", new { UserNo = userNo, Nickname = nickname, ChatType = 3, Message = message });
+
+        public static Task KillAsync(string killer, string victim) => StandIn.PostAsync("/_standin/game/kill", new { Killer = killer, Victim = victim, KillStreak = 1 });
+    }
+
+    internal static class Accounts
+    {
+        /// <summary>An account's id, found the way the admin panel's search finds it (needs a staff session).</summary>
+        public static async Task<Guid> IdAsync(string userId)
+            => (await ApiHandler.AdminListUsersAsync(userId, 25, 0)).Single(u => u.UserId == userId).AccountId;
     }
 }
