@@ -17,11 +17,8 @@ public static class GameRoutes
 
     public static readonly List<Chat> ChatLog = new();
     public static readonly List<Kill> KillLog = new();
-    /// <summary>The last report of each game server that is up, by server number; two are up at start.</summary>
-    private static readonly Dictionary<int, Status> Servers = new()
-    {
-        [10] = new(13, 10, 0, 24, 0, DateTime.UtcNow), [11] = new(13, 11, 1, 7, 0, DateTime.UtcNow),
-    };
+    /// <summary>The last report of each game server that is up, by server number.</summary>
+    private static readonly Dictionary<int, Status> Servers = new();
     private static int _lastUserNo = 100000;
 
     private static bool Has(string s, string part) => s?.Contains(part.Trim(), StringComparison.OrdinalIgnoreCase) == true;

@@ -22,6 +22,7 @@ namespace Quavilia.Tests
             Assert.Null(await ApiHandler.GetServerStatusAsync());
 
             await StandIn.NewSignedInUserAsync();
+            await StandIn.PostAsync("/_standin/game/status", new { ServerNo = 11, Playing = 7 });
             await StandIn.PostAsync("/_standin/game/status", new { ServerNo = 12, LoggingIn = 2, Playing = 40 });
             var up = (await ApiHandler.GetServerStatusAsync()).Single(s => s.ServerNo == 12);
             Assert.Equal((2, 40), (up.LoggingIn, up.Playing));
@@ -57,6 +58,7 @@ namespace Quavilia.Tests
         [Fact]
         public async Task LiveBundleAndTheSeparateCallsWhenTheServerLacksIt()
         {
+            await StandIn.PostAsync("/_standin/game/status", new { ServerNo = 11, Playing = 7 });
             string me = await StandIn.RegisterAsync();
             await StandIn.NewSignedInUserAsync();
             Assert.True((await ApiHandler.SendFriendRequestAsync(me)).Success);
