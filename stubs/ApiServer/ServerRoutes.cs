@@ -6,7 +6,8 @@ namespace ApiServer;
 /// The server's switches and queues: maintenance and the hero banner (set by staff, read by every
 /// launcher), whitelist mode, the port gate (a signed-in launcher opens the game port for its
 /// address; whitelist mode refuses players not on the list), the server-command queue and the
-/// close-for-a-patch steps. No game server manager reads the queue here, so commands stay waiting.
+/// close-for-a-patch steps. No game server manager reads the queue here, so commands stay waiting;
+/// no reconciler turns the grants into firewall rules either, so the port-gate status names none.
 /// </summary>
 public static class ServerRoutes
 {
@@ -149,7 +150,7 @@ public static class ServerRoutes
 
         app.MapGet("/admin/portgate/status", () =>
         {
-            lock (Store.Gate) return Results.Json(new { enforcing = _enforcing, liveAddresses = Grants.Count, grantMinutes = GrantMinutes, reconciler = new { lastRunUtc = DateTime.UtcNow, ageSeconds = 0.0, healthy = true } });
+            lock (Store.Gate) return Results.Json(new { enforcing = _enforcing, liveAddresses = Grants.Count, grantMinutes = GrantMinutes });
         }).Need("system.ops");
 
         app.MapGet("/admin/portgate/grants", (int? limit) => { lock (Store.Gate) return Results.Json(Grants.AsEnumerable().Reverse().Take(limit ?? 500).ToList()); }).Need("system.ops");
