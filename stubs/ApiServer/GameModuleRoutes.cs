@@ -7,6 +7,9 @@ namespace ApiServer;
 /// The game module (version.dll) per channel, live or test: an admin pushes a build and reads what
 /// each channel hands out; a signed-in player fetches the active build with its SHA-256 in the
 /// X-Quavilia-Sha256 header. Pushing a build the channel already had makes it active again.
+///
+/// POST /_standin/gamemodule/damage?on= plays a bad CDN between the server and the launcher: the
+/// game module's bytes arrive changed while its X-Quavilia-Sha256 header still names the real ones.
 /// </summary>
 public static class GameModuleRoutes
 {
@@ -27,6 +30,7 @@ public static class GameModuleRoutes
 
     private static readonly List<Build> Builds = new();
     private static int _lastId;
+    private static volatile bool _damaged;
 
     private static string Channel(HttpContext ctx)
     {
@@ -91,7 +95,11 @@ public static class GameModuleRoutes
             lock (Builds) active = Builds.FirstOrDefault(b => b.Channel == channel && b.Active);
             if (active == null) return Results.NotFound();
             ctx.Response.Headers["X-Quavilia-Sha256"] = active.Sha256;
-            return Results.Bytes(active.Bytes, "application/octet-stream");
+            byte[] sent = (byte[])active.Bytes.Clone();
+            if (_damaged) sent[^1] ^= 0xFF;
+            return Results.Bytes(sent, "application/octet-stream");
         });
+
+        app.MapPost("/_standin/gamemodule/damage", (bool on) => { _damaged = on; return Results.Ok(); });
     }
 }
