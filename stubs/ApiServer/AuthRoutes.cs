@@ -227,7 +227,7 @@ public static class AuthRoutes
     {
         string code;
         lock (Store.Gate) { a.Password = newPassword; a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); }
-        foreach (var t in Store.Tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) Store.Tokens.TryRemove(t, out _);
+        AdminUserRoutes.SignOut(a);
         return Results.Json(new { success = true, recoveryCode = code, message = "Your password was changed." });
     }
 }

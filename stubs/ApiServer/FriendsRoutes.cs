@@ -26,13 +26,7 @@ public static class FriendsRoutes
         => (m.From == a && m.To == b) || (m.From == b && m.To == a);
 
     /// <summary>An account by user id or nickname, the handles the launcher sends.</summary>
-    private static Account ByHandle(string handle)
-    {
-        if (string.IsNullOrWhiteSpace(handle)) return null;
-        lock (Store.Gate)
-            return Store.Find(handle.Trim())
-                   ?? Store.Accounts.Values.FirstOrDefault(a => string.Equals(a.Nickname, handle.Trim(), StringComparison.OrdinalIgnoreCase));
-    }
+    private static Account ByHandle(string handle) => AdminUserRoutes.Resolve(handle);
 
     private static object MessageJson(Message m, Account me)
     {

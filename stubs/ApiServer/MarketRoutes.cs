@@ -87,7 +87,7 @@ public static class MarketRoutes
 
     private static Account ByHandle(string handle) => AdminUserRoutes.Resolve(handle);
 
-    private static MarketAdminRoutes.Entry Entry(int main, int sub) => MarketAdminRoutes.Entries.FirstOrDefault(e => e.MainKey == main && e.SubKey == sub);
+    private static MarketAdminRoutes.Entry Entry(int main, int sub) => MarketAdminRoutes.Find(main, sub);
 
     /// <summary>
     /// Prices offered for an entry today: its base ±30% in 5% steps, inside the band it was
