@@ -4,7 +4,8 @@ namespace ApiServer;
 /// The market as the market admin window edits it: registered entries (a base price kept inside
 /// the band the entry was registered with), game users' market wallets (silver is the key 1/0
 /// row) and listings, including the server's own, which the server can buy from and close for
-/// their owner. The players' own market routes would share this state.
+/// their owner. The players' own market routes (MarketRoutes) share this state, and staff see
+/// their pre-orders here too.
 /// </summary>
 public static class MarketAdminRoutes
 {
@@ -72,7 +73,8 @@ public static class MarketAdminRoutes
                     .GroupBy(e => e.MainKey).Select(g => new
                     {
                         mainKey = g.Key, basePrice = g.OrderBy(e => e.SubKey).First().BasePrice, variantCount = g.Count(),
-                        totalStock = Sells.Where(s => s.MainKey == g.Key).Sum(s => s.LeftCount), preOrderTotal = 0,
+                        totalStock = Sells.Where(s => s.MainKey == g.Key).Sum(s => s.LeftCount),
+                        preOrderTotal = MarketRoutes.Preorders.Where(p => p.MainKey == g.Key).Sum(p => p.Left),
                     }).ToList());
         }).Need("economy.market");
 
@@ -130,7 +132,11 @@ public static class MarketAdminRoutes
                         sellNo = s.SellNo, mainKey = s.MainKey, subKey = s.SubKey, level = s.Level, pricePerOne = s.PricePerOne, leftCount = s.LeftCount, soldCount = s.SoldCount,
                         accumulateMoney = s.AccumulateMoney, userNo = s.UserNo, registerDate = s.RegisterDate, isActive = s.LeftCount > 0, nickname = s.Nickname,
                     }).ToList(),
-                    buys = Array.Empty<object>(),
+                    buys = MarketRoutes.Preorders.Where(p => p.MainKey == main).Select(p => new
+                    {
+                        buyNo = p.BuyNo, mainKey = p.MainKey, subKey = p.SubKey, level = p.Level, pricePerOne = p.Price, leftCount = p.Left, boughtCount = p.ItemsToCollect,
+                        escrow = p.Price * p.Left, userNo = p.UserNo, registerDate = p.At, nickname = Store.Accounts.Values.FirstOrDefault(a => a.GameUserNo == p.UserNo)?.Nickname,
+                    }).ToList(),
                 });
         }).Need("economy.market");
 
