@@ -1,3 +1,4 @@
+// Part of the API stand-in: a plain in-memory replacement for the game's web API, not its server (see Program.cs).
 using System.Text.Json.Nodes;
 
 namespace ApiServer;
