@@ -606,6 +606,7 @@ public static class MarketRoutes
                 switch (action)
                 {
                     case "accept" when Is(t, "toUserId", a):
+                        if (!TradeRoutes._tradingEnabled) return Store.Fail("Trading is switched off for now.");
                         var from = MarketAdminRoutes.Wallet((int)t["fromGameUserNo"]);
                         var to = WalletOf(a);
                         var offer = TradeItems(t["offerItems"]);

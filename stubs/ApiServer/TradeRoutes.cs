@@ -7,8 +7,8 @@ namespace ApiServer;
 /// <summary>
 /// Player-to-player trades as staff oversee them: the trading switch, the items banned from
 /// trading, and the list of proposals. A game-linked player proposes a trade at /market/trade
-/// with what their market wallet holds; it is refused while trading is off or when it names a
-/// banned item.
+/// with what their market wallet holds; it is refused while trading is off (so is accepting one,
+/// in MarketRoutes) or when it names a banned item.
 /// </summary>
 public static class TradeRoutes
 {
@@ -17,7 +17,7 @@ public static class TradeRoutes
 
     public static readonly List<JsonObject> Trades = new();
     private static readonly List<Ban> Bans = new();
-    private static bool _tradingEnabled = true;
+    internal static bool _tradingEnabled = true;
 
     private static List<TradeItem> ItemsOf(JsonNode list) => list?.AsArray().Select(n => new TradeItem((int)n["MainKey"], (int?)n["SubKey"] ?? 0, (long)n["Quantity"])).ToList() ?? new();
 

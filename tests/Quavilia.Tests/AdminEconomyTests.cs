@@ -146,11 +146,11 @@ namespace Quavilia.Tests
         public async Task TradesListedAndTheTradingSwitch()
         {
             string from = await StandIn.RegisterAsync(), to = await StandIn.RegisterAsync();
-            long fromNo = await Game.LinkAsync(from);
-            await Game.LinkAsync(to);
+            long fromNo = await Game.LinkAsync(from), toNo = await Game.LinkAsync(to);
             int key = StandIn.NewItemKey();
             await StandIn.SignInAdminAsync();
             Assert.True(await ApiHandler.MarketAddWalletItemAsync(fromNo, key, 0, 5));
+            Assert.True(await ApiHandler.MarketAddWalletItemAsync(toNo, 1, 0, 100));
 
             await StandIn.SignInAsync(from);
             var offer = new[] { new TradeItem { MainKey = key, Quantity = 2 } };
@@ -166,6 +166,8 @@ namespace Quavilia.Tests
                 Assert.False((await ApiHandler.AdminGetTradeControlsAsync()).TradingEnabled);
                 await StandIn.SignInAsync(from);
                 Assert.False((await ApiHandler.MarketCreateTradeAsync(to, 0, 100, "again", offer, null)).Success);
+                await StandIn.SignInAsync(to);
+                Assert.False((await ApiHandler.MarketAcceptTradeAsync(t.Id)).Success);
             }
             finally
             {
