@@ -47,7 +47,7 @@ public static class GameRoutes
         {
             var a = Store.Find(userId);
             if (a == null) return Results.NotFound();
-            lock (Store.Gate) { a.GameLinked = true; a.GameUserNo ??= ++_lastUserNo; }
+            lock (Store.Gate) a.GameUserNo ??= ++_lastUserNo;
             return Results.Json(new { gameUserNo = a.GameUserNo });
         });
 

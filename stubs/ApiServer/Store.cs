@@ -12,8 +12,10 @@ public sealed class Account
     public string UserId, Nickname, Email, Password, RecoveryCode;
     public int CashBalance;
     public byte Privilege;
-    public bool GameLinked, DiscordLinked, VmApproved, TwoFactor;
+    public bool DiscordLinked, VmApproved, TwoFactor;
     public int? GameUserNo;
+    /// <summary>Linked once the game has made the account's game account (its user number).</summary>
+    public bool GameLinked => GameUserNo != null;
     public DateTime CreatedUtc = DateTime.UtcNow;
     public readonly HashSet<string> DeviceTokens = new();
 
