@@ -35,17 +35,9 @@ namespace Quavilia.Tests
             private void Add(string call) { lock (Calls) Calls.Add(call); }
         }
 
-        public GameFilesTests() => Clear();
+        public GameFilesTests() => StandIn.ClearClient();
 
-        public void Dispose() => Clear();
-
-        private static void Clear()
-        {
-            foreach (string dir in new[] { "Paz", "bin64", "ads", "selfupdate" })
-                if (Directory.Exists(Path.Combine(Root, dir))) Directory.Delete(Path.Combine(Root, dir), true);
-            foreach (string file in new[] { "Resource.ini", "service.ini" })
-                File.Delete(Path.Combine(Root, file));
-        }
+        public void Dispose() => StandIn.ClearClient();
 
         private static string Local(Newton.GameFile f) => Path.Combine(Root, Downloader.LocalPath(f.Url));
 

@@ -23,30 +23,20 @@ namespace Quavilia.Tests
     public class PublishTests : IDisposable
     {
         private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string[] ClientParts = { "Paz", "bin64", "ads", "Resource.ini", "service.ini", "launcher/publish-hashes.json" };
         private readonly string _tmp = Path.Combine(Path.GetTempPath(), "quavilia-publish-" + Guid.NewGuid().ToString("N"));
         private readonly CancellationToken _ct = CancellationToken.None;
 
         public PublishTests()
         {
             Directory.CreateDirectory(_tmp);
-            RemoveClient();
+            StandIn.ClearClient();
         }
 
         public void Dispose()
         {
-            RemoveClient();
+            StandIn.ClearClient();
             File.Delete(PublishSettings.ConfigPath);
             Directory.Delete(_tmp, true);
-        }
-
-        private static void RemoveClient()
-        {
-            foreach (string part in ClientParts.Select(p => Path.Combine(Root, p)))
-            {
-                if (Directory.Exists(part)) Directory.Delete(part, true);
-                else if (File.Exists(part)) File.Delete(part);
-            }
         }
 
         private static void Write(string dir, string rel, string text)

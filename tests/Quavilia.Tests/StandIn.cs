@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -69,6 +70,20 @@ namespace Quavilia.Tests
         }
 
         public static Task SignInAdminAsync() => SignInAsync(AdminUser, AdminPassword);
+
+        /// <summary>
+        /// Removes the game client's parts from the test's base directory, which stands in for the
+        /// launcher's folder (with the self-update and publish leftovers the tests put beside them).
+        /// </summary>
+        public static void ClearClient()
+        {
+            foreach (string part in new[] { "Paz", "bin64", "ads", "Resource.ini", "service.ini", "selfupdate", "launcher/publish-hashes.json" }
+                         .Select(p => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p)))
+            {
+                if (Directory.Exists(part)) Directory.Delete(part, true);
+                else if (File.Exists(part)) File.Delete(part);
+            }
+        }
 
         /// <summary>A fresh signed-in account holding cash, which only the seeded admin can grant.</summary>
         public static async Task<string> NewUserWithCashAsync(int cash)
