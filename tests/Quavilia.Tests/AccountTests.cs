@@ -96,19 +96,11 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.ResetPasswordAsync(userId, fresh.RecoveryCode, "pass-456")).Success);
         }
 
-        private static async Task<string> TurnOnTwoFactorAsync(string userId)
-        {
-            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
-            var on = await ApiHandler.TwoFactorEnableConfirmAsync(start.Challenge, await StandIn.OutboxAsync(userId));
-            Assert.True(on.Success, on.Message);
-            return on.DeviceToken;
-        }
-
         [Fact]
         public async Task TwoFactorTurnsOnAndOff()
         {
             string userId = await StandIn.NewSignedInUserAsync();
-            await TurnOnTwoFactorAsync(userId);
+            await StandIn.TurnOnTwoFactorAsync(userId);
             Assert.True((await ApiHandler.GetTwoFactorStatusAsync()).Enabled);
 
             Assert.False((await ApiHandler.TwoFactorDisableStartAsync("wrong-one")).Success);
@@ -130,7 +122,7 @@ namespace Quavilia.Tests
         public async Task ForgettingDevicesAsksThisPcForACodeAgain()
         {
             string userId = await StandIn.NewSignedInUserAsync();
-            TrustedDeviceStore.Save(userId, await TurnOnTwoFactorAsync(userId));
+            TrustedDeviceStore.Save(userId, await StandIn.TurnOnTwoFactorAsync(userId));
             try
             {
                 Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);

@@ -32,10 +32,7 @@ namespace Quavilia.Tests
         public async Task TwoFactorAccountSignsInWithTheMailedCode()
         {
             string userId = await StandIn.NewSignedInUserAsync();
-            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
-            Assert.True(start.Success, start.Message);
-            var on = await ApiHandler.TwoFactorEnableConfirmAsync(start.Challenge, await StandIn.OutboxAsync(userId));
-            Assert.True(on.Success, on.Message);
+            await StandIn.TurnOnTwoFactorAsync(userId);
 
             var first = await ApiHandler.LoginAsync(userId, "pass-123");
             Assert.Equal(LoginOutcome.TwoFactorRequired, first.Outcome);

@@ -71,6 +71,16 @@ namespace Quavilia.Tests
 
         public static Task SignInAdminAsync() => SignInAsync(AdminUser, AdminPassword);
 
+        /// <summary>Turns two-factor on for the signed-in account (password pass-123) with the mailed code; gives back the device token.</summary>
+        public static async Task<string> TurnOnTwoFactorAsync(string userId)
+        {
+            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
+            Assert.True(start.Success, start.Message);
+            var on = await ApiHandler.TwoFactorEnableConfirmAsync(start.Challenge, await OutboxAsync(userId));
+            Assert.True(on.Success, on.Message);
+            return on.DeviceToken;
+        }
+
         /// <summary>
         /// Removes the game client's parts from the test's base directory, which stands in for the
         /// launcher's folder (with the self-update and publish leftovers the tests put beside them).
