@@ -1,3 +1,4 @@
+// Part of the API stand-in: a plain in-memory replacement for the game's web API, not its server (see Program.cs).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -227,7 +228,7 @@ public static class AuthRoutes
     {
         string code;
         lock (Store.Gate) { a.Password = newPassword; a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); }
-        foreach (var t in Store.Tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) Store.Tokens.TryRemove(t, out _);
+        AdminUserRoutes.SignOut(a);
         return Results.Json(new { success = true, recoveryCode = code, message = "Your password was changed." });
     }
 }

@@ -1,3 +1,4 @@
+// Part of the API stand-in: a plain in-memory replacement for the game's web API, not its server (see Program.cs).
 namespace ApiServer;
 
 /// <summary>
@@ -26,13 +27,7 @@ public static class FriendsRoutes
         => (m.From == a && m.To == b) || (m.From == b && m.To == a);
 
     /// <summary>An account by user id or nickname, the handles the launcher sends.</summary>
-    private static Account ByHandle(string handle)
-    {
-        if (string.IsNullOrWhiteSpace(handle)) return null;
-        lock (Store.Gate)
-            return Store.Find(handle.Trim())
-                   ?? Store.Accounts.Values.FirstOrDefault(a => string.Equals(a.Nickname, handle.Trim(), StringComparison.OrdinalIgnoreCase));
-    }
+    private static Account ByHandle(string handle) => AdminUserRoutes.Resolve(handle);
 
     private static object MessageJson(Message m, Account me)
     {

@@ -1,3 +1,4 @@
+// Part of the API stand-in: a plain in-memory replacement for the game's web API, not its server (see Program.cs).
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -87,7 +88,7 @@ public static class MarketRoutes
 
     private static Account ByHandle(string handle) => AdminUserRoutes.Resolve(handle);
 
-    private static MarketAdminRoutes.Entry Entry(int main, int sub) => MarketAdminRoutes.Entries.FirstOrDefault(e => e.MainKey == main && e.SubKey == sub);
+    private static MarketAdminRoutes.Entry Entry(int main, int sub) => MarketAdminRoutes.Find(main, sub);
 
     /// <summary>
     /// Prices offered for an entry today: its base ±30% in 5% steps, inside the band it was
@@ -605,6 +606,7 @@ public static class MarketRoutes
                 switch (action)
                 {
                     case "accept" when Is(t, "toUserId", a):
+                        if (!TradeRoutes._tradingEnabled) return Store.Fail("Trading is switched off for now.");
                         var from = MarketAdminRoutes.Wallet((int)t["fromGameUserNo"]);
                         var to = WalletOf(a);
                         var offer = TradeItems(t["offerItems"]);
