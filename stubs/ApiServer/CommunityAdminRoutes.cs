@@ -14,7 +14,8 @@ public static class CommunityAdminRoutes
 {
     private static readonly string[] DiscordIds = { "guildId", "memberRoleId", "wallOfShameChannelId", "killFeedChannelId", "worldChatChannelId", "staffChatChannelId", "leaderboardChannelId", "statusChannelId", "antiCheatChannelId" };
     private static readonly JsonObject Discord = new();
-    private static bool _requireLink;
+    /// <summary>Players must link Discord to play (ServerRoutes.PlayRefusal enforces it).</summary>
+    public static bool RequireLink { get; private set; }
 
     /// <summary>A vote site's settings that only staff and the site's callback use, with its secret.</summary>
     private static readonly Dictionary<string, JsonObject> SiteExtras = new();
@@ -80,8 +81,9 @@ public static class CommunityAdminRoutes
             lock (Store.Gate)
             {
                 var s = (JsonObject)Discord.DeepClone();
-                s["requireLink"] = _requireLink;
-                s["linkingConfigured"] = false;
+                s["requireLink"] = RequireLink;
+                // The stand-in links accounts itself (/account/discord/start), so linking is always set up.
+                s["linkingConfigured"] = true;
                 s["linkedAccounts"] = Store.Accounts.Values.Count(a => a.DiscordLinked);
                 s["unlinkedPlayers"] = Store.Accounts.Values.Count(a => !a.DiscordLinked && a.Privilege == 0);
                 return Results.Json(s);
@@ -113,9 +115,9 @@ public static class CommunityAdminRoutes
 
         app.MapPost("/admin/discord/require-link", async (HttpContext ctx) =>
         {
-            _requireLink = (bool?)(await Store.BodyAsync(ctx))["Enabled"] == true;
-            AuditRoutes.Add(Store.Caller(ctx), "DiscordRequireLink", null, _requireLink.ToString());
-            return Store.Ok(_requireLink ? "Players must link Discord to play." : "Linking Discord is optional.");
+            RequireLink = (bool?)(await Store.BodyAsync(ctx))["Enabled"] == true;
+            AuditRoutes.Add(Store.Caller(ctx), "DiscordRequireLink", null, RequireLink.ToString());
+            return Store.Ok(RequireLink ? "Players must link Discord to play." : "Linking Discord is optional.");
         }).Need("discord.settings");
 
         app.MapGet("/admin/vote/sites", (HttpContext ctx) =>

@@ -9,20 +9,19 @@ namespace ApiServer;
 /// The static-file hosts and the gated manifest. The game files are those of a folder the stand-in
 /// fills itself at start (client/, beside it); the manifest lists them the way the launcher's
 /// ClientPublisher writes it (name, url, size, MD5), for the live channel at the root, the test
-/// channel under /test and the signed-in copy at /launcher/manifest. GetLauncherInfo.json names a
+/// channel under /test and the signed-in copy at /launcher/manifest, which refuses whom the port
+/// gate refuses (ServerRoutes.PlayRefusal). GetLauncherInfo.json names a
 /// launcher bundle the stand-in packs itself (placeholder files, flat, as LauncherPublisher packs
 /// them), with its SHA-256. It claims the version the launcher builds as (1.0.0.0), so a launcher
 /// run against the stand-in is current and never installs the placeholders.
 ///
-/// Routes under /_standin play what a real server does on its own, for the tests: lock an account
-/// out of the gated manifest (403 naming an access code), take the file lists offline, or serve a
-/// file whose bytes don't match its listed hash.
+/// Routes under /_standin play what a real server does on its own, for the tests: take the file
+/// lists offline, or serve a file whose bytes don't match its listed hash.
 /// </summary>
 public static class FileRoutes
 {
     private const string LauncherVersion = "1.0.0.0";
     private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "client");
-    private static readonly ConcurrentDictionary<Guid, (string code, string message)> Locks = new();
     private static readonly ConcurrentDictionary<string, bool> Damaged = new(StringComparer.OrdinalIgnoreCase);
     private static volatile bool _offline;
     private static byte[] _bundle;
@@ -47,9 +46,7 @@ public static class FileRoutes
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            if (Locks.TryGetValue(a.AccountId, out var refusal))
-                return Results.Json(new { code = refusal.code, message = refusal.message }, statusCode: 403);
-            return Manifest(ctx);
+            return ServerRoutes.PlayRefusal(a) ?? Manifest(ctx);
         });
 
         app.MapGet("/files/{**rel}", (string rel) =>
@@ -61,14 +58,6 @@ public static class FileRoutes
             return Results.Bytes(bytes, "application/octet-stream");
         });
 
-        app.MapPost("/_standin/lock/{userId}", (string userId, string code, string message) =>
-        {
-            var a = Store.Find(userId);
-            if (a == null) return Results.NotFound();
-            if (string.IsNullOrEmpty(code)) Locks.TryRemove(a.AccountId, out _);
-            else Locks[a.AccountId] = (code, message ?? "");
-            return Results.Ok();
-        });
         app.MapPost("/_standin/files/offline", (bool on) => { _offline = on; return Results.Ok(); });
         app.MapPost("/_standin/files/damage", (string path, bool on) =>
         {

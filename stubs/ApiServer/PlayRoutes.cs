@@ -6,7 +6,7 @@ namespace ApiServer;
 /// <summary>
 /// What PLAY asks of the server besides the port gate (ServerRoutes) and the game module
 /// (GameModuleRoutes): the companion half of the sealed-asset key, 48 bytes the stand-in draws once
-/// at start, refused like the port gate to a player whitelist mode keeps out.
+/// at start, refused like the port gate (ServerRoutes.PlayRefusal).
 /// </summary>
 public static class PlayRoutes
 {

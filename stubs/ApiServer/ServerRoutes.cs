@@ -6,7 +6,8 @@ namespace ApiServer;
 /// <summary>
 /// The server's switches and queues: maintenance and the hero banner (set by staff, read by every
 /// launcher), whitelist mode, the port gate (a signed-in launcher opens the game port for its
-/// address; whitelist mode refuses players not on the list), the server-command queue and the
+/// address; whitelist mode refuses players not on the list, the Discord require-link switch
+/// unlinked players), the server-command queue and the
 /// close-for-a-patch steps. No game server manager reads the queue here, so commands stay waiting;
 /// no reconciler turns the grants into firewall rules either, so the port-gate status names none.
 /// </summary>
@@ -86,10 +87,20 @@ public static class ServerRoutes
         p.KickedUtc = DateTime.UtcNow;
     }
 
-    /// <summary>Whitelist mode keeps players who aren't on the list out of the game: the 403 naming it, else null.</summary>
+    /// <summary>Staff and listed players are let in whatever whitelist mode says.</summary>
+    private static bool Allowed(Account a) => a.Privilege > 0 || AdminUserRoutes.Whitelisted(a);
+
+    /// <summary>Staff are never made to link Discord, so the switch asks a link of players alone.</summary>
+    private static bool DiscordRequired(Account a) => CommunityAdminRoutes.RequireLink && a.Privilege == 0;
+
+    /// <summary>
+    /// Whitelist mode keeps players who aren't on the list out of the game, and the require-link
+    /// switch unlinked players: the 403 naming the access code, else null.
+    /// </summary>
     public static IResult PlayRefusal(Account a) =>
-        _whitelistMode && a.Privilege == 0 && !AdminUserRoutes.Whitelisted(a)
-            ? Results.Json(new { code = "whitelist", message = _whitelistMessage }, statusCode: 403) : null;
+        _whitelistMode && !Allowed(a) ? Results.Json(new { code = "whitelist", message = _whitelistMessage }, statusCode: 403)
+        : DiscordRequired(a) && !a.DiscordLinked ? Results.Json(new { code = "discord", message = "Link your Discord account to download and play." }, statusCode: 403)
+        : null;
 
     public static void Map(WebApplication app)
     {
@@ -117,6 +128,18 @@ public static class ServerRoutes
             AuditRoutes.Add(Store.Caller(ctx), "HeroBanner", null, b.Str("Title"));
             return Store.Ok("Banner saved.");
         }).Need("server.access");
+
+        app.MapGet("/account/whitelist-status", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    enabled = _whitelistMode, allowed = Allowed(a), message = _whitelistMessage,
+                    discordRequired = DiscordRequired(a), discordLinked = a.DiscordLinked,
+                });
+        });
 
         app.MapGet("/admin/whitelist", () =>
         {

@@ -49,11 +49,35 @@ namespace Quavilia.Tests
             var check = await ApiHandler.AdminDiscordCheckAsync();
             Assert.Contains(check.Checks, c => c.State == "ok" && c.Text.Contains("123456789"));
             Assert.Contains(check.Checks, c => c.State == "fail" && c.Text.StartsWith("Member role"));
+        }
 
+        [Fact]
+        public async Task RequireLinkKeepsUnlinkedPlayersOutUntilTheyLink()
+        {
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminGetDiscordSettingsAsync()).LinkingConfigured);
             Assert.True((await ApiHandler.AdminSetDiscordRequireLinkAsync(true)).Success);
-            Assert.True((await ApiHandler.AdminGetDiscordSettingsAsync()).RequireLink);
-            Assert.True((await ApiHandler.AdminSetDiscordRequireLinkAsync(false)).Success);
-            Assert.False((await ApiHandler.AdminGetDiscordSettingsAsync()).RequireLink);
+            try
+            {
+                Assert.True((await ApiHandler.AdminGetDiscordSettingsAsync()).RequireLink);
+                // Staff are never asked to link.
+                Assert.False((await ApiHandler.GetWhitelistStatusAsync()).DiscordBlocked);
+
+                await StandIn.NewSignedInUserAsync();
+                Assert.True((await ApiHandler.GetWhitelistStatusAsync()).DiscordBlocked);
+                var locked = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
+                Assert.Equal(AccessCodes.Discord, locked.Code);
+
+                var start = await ApiHandler.DiscordLinkStartAsync();
+                await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+                Assert.False((await ApiHandler.GetWhitelistStatusAsync()).DiscordBlocked);
+                Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSetDiscordRequireLinkAsync(false);
+            }
         }
 
         [Fact]

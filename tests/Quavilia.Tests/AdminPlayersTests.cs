@@ -153,11 +153,16 @@ namespace Quavilia.Tests
                 Assert.Equal(listed, Assert.Single(view.Accounts).UserId);
                 Assert.True((await ApiHandler.AdminGetUserAsync(id)).Whitelisted);
 
+                // The launcher asks first (AccessAllowsAsync), and the port gate refuses the same.
                 await StandIn.SignInAsync(other);
+                var status = await ApiHandler.GetWhitelistStatusAsync();
+                Assert.True(status.WhitelistBlocked);
+                Assert.Equal("Invite only this week.", status.Message);
                 var locked = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
                 Assert.Equal(AccessCodes.Whitelist, locked.Code);
                 Assert.Equal("Invite only this week.", locked.Message);
                 await StandIn.SignInAsync(listed);
+                Assert.False((await ApiHandler.GetWhitelistStatusAsync()).WhitelistBlocked);
                 Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
             }
             finally

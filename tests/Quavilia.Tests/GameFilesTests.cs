@@ -137,12 +137,20 @@ namespace Quavilia.Tests
         [Fact]
         public async Task ALockedManifestNamesItsAccessCode()
         {
-            string userId = await StandIn.NewSignedInUserAsync();
-            await StandIn.PostAsync("/_standin/lock/" + userId + "?code=whitelist&message=" + Uri.EscapeDataString("Invite only for now."));
-
-            var locked = await Assert.ThrowsAsync<DownloadLockedException>(() => new Downloader(new RecordingView()).BuildPlanAsync(null));
-            Assert.Equal("whitelist", locked.Code);
-            Assert.Equal("Invite only for now.", locked.Message);
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSetWhitelistModeAsync(true, "Invite only for now.")).Success);
+            try
+            {
+                await StandIn.NewSignedInUserAsync();
+                var locked = await Assert.ThrowsAsync<DownloadLockedException>(() => new Downloader(new RecordingView()).BuildPlanAsync(null));
+                Assert.Equal("whitelist", locked.Code);
+                Assert.Equal("Invite only for now.", locked.Message);
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSetWhitelistModeAsync(false, null);
+            }
         }
 
         [Fact]
