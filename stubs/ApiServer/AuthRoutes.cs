@@ -41,15 +41,25 @@ public static class AuthRoutes
         return (null, false);
     }
 
-    private static JsonObject SignedIn(Account a, string deviceToken = null) => new()
+    /// <summary>
+    /// A signed-in answer. An account made without a recovery code (the seeded admin) is given one
+    /// here, at its first sign-in, and shown it this once.
+    /// </summary>
+    private static JsonObject SignedIn(Account a, string deviceToken = null)
     {
-        ["authenticated"] = true,
-        ["token"] = Store.IssueToken(a).ToString("N"),
-        ["tokenExpiresAt"] = DateTime.UtcNow.AddDays(7),
-        ["user"] = a.ToJson(),
-        ["hasRecoveryCode"] = a.RecoveryCode != null,
-        ["deviceToken"] = deviceToken,
-    };
+        string generated = null;
+        lock (Store.Gate) a.RecoveryCode ??= generated = Flat(Store.NewRecoveryCode());
+        return new()
+        {
+            ["authenticated"] = true,
+            ["token"] = Store.IssueToken(a).ToString("N"),
+            ["tokenExpiresAt"] = DateTime.UtcNow.AddDays(7),
+            ["user"] = a.ToJson(),
+            ["hasRecoveryCode"] = true,
+            ["generatedRecoveryCode"] = generated,
+            ["deviceToken"] = deviceToken,
+        };
+    }
 
     public static void Map(WebApplication app)
     {

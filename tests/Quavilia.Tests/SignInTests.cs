@@ -65,6 +65,20 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task AnAccountWithoutARecoveryCodeGetsOneAtItsFirstSignIn()
+        {
+            // The seeded admin has none until its first sign-in in this run, which may be another test's.
+            await StandIn.SignInAdminAsync();
+            var again = await ApiHandler.LoginAsync(StandIn.AdminUser, StandIn.AdminPassword);
+            Assert.True(again.HasRecoveryCode);
+            Assert.Null(again.GeneratedRecoveryCode);
+
+            string issued = StandIn.IssuedRecoveryCodes[StandIn.AdminUser];
+            var reset = await ApiHandler.ResetPasswordAsync(StandIn.AdminUser, issued, StandIn.AdminPassword);
+            Assert.True(reset.Success, reset.Message);
+        }
+
+        [Fact]
         public async Task SignOutEndsTheServerSession()
         {
             await StandIn.NewSignedInUserAsync();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -51,9 +52,13 @@ namespace Quavilia.Tests
             return userId;
         }
 
+        /// <summary>The recovery codes sign-ins handed out (generatedRecoveryCode), by user id.</summary>
+        public static readonly ConcurrentDictionary<string, string> IssuedRecoveryCodes = new ConcurrentDictionary<string, string>();
+
         public static void SignIn(LoginResult r)
         {
             Assert.Equal(LoginOutcome.Success, r.Outcome);
+            if (r.GeneratedRecoveryCode != null) IssuedRecoveryCodes[r.User.UserId] = r.GeneratedRecoveryCode;
             Session.Current.SignIn(r.User.AccountId, r.User.UserId, r.User.Nickname, r.User.Email, r.User.CashBalance,
                 r.User.Privilege, r.User.GameLinked, r.User.GameUserNo, r.User.DiscordLinked, r.Token, r.TokenExpiresAt, r.User.VmApproved);
         }
