@@ -47,7 +47,8 @@ namespace Quavilia
             StartPublicPolls();
             _ = RefreshHeroAsync();
             await CheckLauncherVersionAsync();
-            if (!Session.Current.IsLoggedIn && _LauncherUpdate.Visibility != Visibility.Visible) _LoginForm.Show();
+            // The form draws above the update card, so an admin can sign in and dismiss it.
+            if (!Session.Current.IsLoggedIn) _LoginForm.Show();
             if (SettingsManager.Current.ShowWorkerPrompt) new WorkerChooser { Owner = this }.ShowDialog();
             await CheckGameFilesOrSkipAsync();
         }
@@ -156,7 +157,8 @@ namespace Quavilia
 
         /// <summary>
         /// The gated manifest needs the new bearer, so the files are checked again; a player the
-        /// server wants linked to Discord gets the welcome step.
+        /// server wants linked to Discord gets the welcome step. The hero banner needs the bearer
+        /// too, so it is fetched again.
         /// </summary>
         private async Task AfterSignInAsync()
         {
@@ -165,6 +167,7 @@ namespace Quavilia
                 await RefreshDiscordGateAsync();
                 await CheckGameFilesOrSkipAsync();
                 if (_discordBlocked) BeginDiscordAssist(DiscordAssistPurpose.Download);
+                await RefreshHeroAsync();
                 if (SettingsManager.Current.DiscordPresence) DiscordPresence.Update(null, null, null);
             }
             catch (Exception ex) { Logger.Warn("After sign-in steps failed", ex); }
@@ -263,7 +266,18 @@ namespace Quavilia
             new ShopWindow { Owner = this }.ShowDialog();
         }
 
-        private void BtnSettings_Click(object sender, RoutedEventArgs e) => new Config(this) { Owner = this }.ShowDialog();
+        /// <summary>
+        /// A server swap in Settings leaves PLAY and UPDATE on the other channel's verdict, so the
+        /// files are checked for the new one, and its manifest is no "change" for the poll.
+        /// </summary>
+        private async void BtnSettings_Click(object sender, RoutedEventArgs e)
+        {
+            bool wasTest = SettingsManager.Current.IsTestServer;
+            new Config(this) { Owner = this }.ShowDialog();
+            if (SettingsManager.Current.IsTestServer == wasTest || Statics.AnyGameRunning) return;
+            _manifestSeen = null;
+            await CheckGameFilesOrSkipAsync();
+        }
 
         // Hero banner: the last one seen paints at once, then the server's replaces it.
         private async Task RefreshHeroAsync()
@@ -843,8 +857,10 @@ namespace Quavilia
             ThemedDialog.Show(this, kick, "Play", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
+        /// <summary>A start that failed puts English back, as the game's exit does, once no game runs.</summary>
         private void LaunchFailed(string detail, string message)
         {
+            if (!Statics.AnyGameRunning) GameLanguage.Restore();
             ApiHandler.ReportLaunchIssue("launch", detail);
             ThemedDialog.Show(this, message, "Play", MessageBoxButton.OK, MessageBoxImage.Error);
             BtnPlay.IsEnabled = true;
