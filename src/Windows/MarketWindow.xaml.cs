@@ -221,7 +221,9 @@ namespace Quavilia.Windows
                 // the request loads or if it fails.
                 UpdateBrowseBreadcrumb();
 
-                var rows = await ApiHandler.MarketBrowseAsync(idExact, byKeys, CBInStock.IsChecked == true, _selMain, _selSub);
+                // No name matched: an empty key list would go out unfiltered, so nothing is asked.
+                var rows = byKeys is { Count: 0 } ? new List<MarketBrowseRow>()
+                    : await ApiHandler.MarketBrowseAsync(idExact, byKeys, CBInStock.IsChecked == true, _selMain, _selSub);
                 LVBrowse.ItemsSource = rows?.Select(r => new BrowseRowVm
                 {
                     Name = MarketItemNames.Lookup(r.MainKey),
