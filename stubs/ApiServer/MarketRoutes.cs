@@ -726,6 +726,7 @@ public static class MarketRoutes
                             int main = I(b, "MainKey"), sub = I(b, "SubKey");
                             long qty = L(b, "Quantity");
                             var mine = mineA ? s.ItemsA : s.ItemsB;
+                            if (qty > 0 && TradeRoutes.Banned(main)) return Store.Fail("Item " + main + " can't be traded.");
                             if (qty < 0 || qty > Held(w, main, sub)) return Store.Fail("You don't have that many in your market wallet.");
                             if (qty == 0) mine.Remove((main, sub)); else mine[(main, sub)] = qty;
                         }

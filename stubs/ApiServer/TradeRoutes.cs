@@ -8,7 +8,7 @@ namespace ApiServer;
 /// Player-to-player trades as staff oversee them: the trading switch, the items banned from
 /// trading, and the list of proposals. A game-linked player proposes a trade at /market/trade
 /// with what their market wallet holds; it is refused while trading is off (so is accepting one,
-/// in MarketRoutes) or when it names a banned item.
+/// in MarketRoutes) or when it names a banned item (as is a banned item put into a live trade).
 /// </summary>
 public static class TradeRoutes
 {
@@ -18,6 +18,9 @@ public static class TradeRoutes
     public static readonly List<JsonObject> Trades = new();
     private static readonly List<Ban> Bans = new();
     internal static bool _tradingEnabled = true;
+
+    /// <summary>Whether staff banned the item from trading; the caller holds Store.Gate.</summary>
+    public static bool Banned(int mainKey) => Bans.Any(x => x.MainKey == mainKey);
 
     private static List<TradeItem> ItemsOf(JsonNode list) => list?.AsArray().Select(n => new TradeItem((int)n["MainKey"], (int?)n["SubKey"] ?? 0, (long)n["Quantity"])).ToList() ?? new();
 
@@ -79,7 +82,7 @@ public static class TradeRoutes
             if (to == from) return No("You can't trade with yourself.");
             lock (Store.Gate)
             {
-                if (offer.Concat(ask).FirstOrDefault(i => Bans.Any(x => x.MainKey == i.MainKey)) is { } banned) return No("Item " + banned.MainKey + " can't be traded.");
+                if (offer.Concat(ask).FirstOrDefault(i => Banned(i.MainKey)) is { } banned) return No("Item " + banned.MainKey + " can't be traded.");
                 var w = MarketAdminRoutes.Wallet(fromNo);
                 if (w.GetValueOrDefault((MarketAdminRoutes.SilverKey, 0)) < silver || offer.Any(i => w.GetValueOrDefault((i.MainKey, i.SubKey)) < i.Quantity)) return No("Your market wallet doesn't hold what you offer.");
                 var id = Guid.NewGuid();

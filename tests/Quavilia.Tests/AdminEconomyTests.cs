@@ -194,6 +194,11 @@ namespace Quavilia.Tests
             Assert.Contains(await ApiHandler.MarketTradeBansAsync(), b => b.MainKey == key);
             var offer = new[] { new TradeItem { MainKey = key, Quantity = 1 } };
             Assert.False((await ApiHandler.MarketCreateTradeAsync(to, 0, 0, null, offer, null)).Success);
+            Guid live = (await ApiHandler.LiveTradeInviteAsync(to)).SessionId.Value;
+            await StandIn.SignInAsync(to);
+            Assert.True((await ApiHandler.LiveTradeAcceptAsync(live)).Success);
+            await StandIn.SignInAsync(from);
+            Assert.False((await ApiHandler.LiveTradeSetItemAsync(live, key, 0, 1)).Success);
 
             await StandIn.SignInAdminAsync();
             Assert.True((await ApiHandler.AdminRemoveTradeBanAsync(key)).Success);
@@ -201,6 +206,7 @@ namespace Quavilia.Tests
             await StandIn.SignInAsync(from);
             Assert.DoesNotContain(await ApiHandler.MarketTradeBansAsync(), b => b.MainKey == key);
             Assert.True((await ApiHandler.MarketCreateTradeAsync(to, 0, 0, null, offer, null)).Success);
+            Assert.True((await ApiHandler.LiveTradeSetItemAsync(live, key, 0, 1)).Success);
         }
 
         [Fact]

@@ -500,6 +500,8 @@ namespace Quavilia.Windows.Market
         {
             try
             {
+                // The ban list RebuildWalletView filters by; loaded again once stale.
+                await TradeRules.EnsureLoadedAsync();
                 var w = await ApiHandler.MarketMyWalletAsync();
                 // A null response or an unlinked game clears the wallet so no stale items stay
                 // draggable.
