@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace ApiServer;
 
@@ -12,7 +13,9 @@ namespace ApiServer;
 /// channel under /test and the signed-in copy at /launcher/manifest. GetLauncherInfo.json names a
 /// launcher bundle the stand-in packs itself (placeholder files, flat, as LauncherPublisher packs
 /// them), with its SHA-256. It claims the version the launcher builds as (1.0.0.0), so a launcher
-/// run against the stand-in is current and never installs the placeholders.
+/// run against the stand-in is current and never installs the placeholders. Its icon_base points
+/// the launcher's icon CDN here too: each registered market item's icon is a blank placeholder,
+/// at the content-addressed key the launcher's IconNaming gives its icon path.
 ///
 /// Routes under /_standin play what a real server does on its own, for the tests: lock an account
 /// out of the gated manifest (403 naming an access code), take the file lists offline, or serve a
@@ -26,6 +29,8 @@ public static class FileRoutes
     private static readonly ConcurrentDictionary<string, bool> Damaged = new(StringComparer.OrdinalIgnoreCase);
     private static volatile bool _offline;
     private static byte[] _bundle;
+    /// <summary>A 1×1 transparent PNG (grey and alpha, 8 bits).</summary>
+    private static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAQAAAC1HAwCAAAAC0lEQVR42mNkYAAAAAYAAjCB0C8AAAAASUVORK5CYII=");
 
     public static void Map(WebApplication app)
     {
@@ -38,8 +43,15 @@ public static class FileRoutes
             ["bundle_url"] = Host(ctx) + "/TalviRo-Launcher.zip?v=" + LauncherVersion,
             ["bundle_sha256"] = Convert.ToHexStringLower(SHA256.HashData(_bundle)),
             ["bundle_size"] = _bundle.Length,
+            ["icon_base"] = Host(ctx),
         }));
         app.MapGet("/TalviRo-Launcher.zip", () => Results.Bytes(_bundle, "application/zip"));
+
+        app.MapGet("/icons/{**key}", (string key) =>
+        {
+            lock (Store.Gate)
+                return MarketAdminRoutes.Entries.Any(e => IconKey(MarketRoutes.IconPath(e.MainKey)) == "icons/" + key) ? Results.Bytes(BlankPng, "image/png") : Results.NotFound();
+        });
 
         app.MapGet("/GameFileList.json", Manifest);
         app.MapGet("/test/GameFileList.json", Manifest);
@@ -79,6 +91,16 @@ public static class FileRoutes
     }
 
     private static string Host(HttpContext ctx) => ctx.Request.Scheme + "://" + ctx.Request.Host;
+
+    /// <summary>
+    /// An icon path's object key: the first 10 bytes of SHA-256 over the salt and the path, in hex,
+    /// under its first two characters (the stand-in's paths are already in IconNaming's normal form).
+    /// </summary>
+    private static string IconKey(string path)
+    {
+        string hex = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("talviro/icons/v1\n" + path)))[..20];
+        return $"icons/v1/{hex[..2]}/{hex}.png";
+    }
 
     private static IResult Manifest(HttpContext ctx)
     {

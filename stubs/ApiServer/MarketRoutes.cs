@@ -1,5 +1,7 @@
 // Part of the API stand-in: a plain in-memory replacement for the game's web API, not its server (see Program.cs).
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ApiServer;
@@ -11,7 +13,8 @@ namespace ApiServer;
 /// its silver held), selling (filling pre-orders first), collecting and cancelling, wishlist
 /// alerts, answering proposed trades, and live trades. It also holds the staff settings for the
 /// A Coin exchange (the A Coin trades within 7.5% of a price staff set) and the sell-to-server
-/// vendor (it buys listings that waited long enough at its rate of the base price, untaxed).
+/// vendor (it buys listings that waited long enough at its rate of the base price, untaxed), and
+/// serves the item data the market windows draw with.
 /// </summary>
 public static class MarketRoutes
 {
@@ -215,6 +218,7 @@ public static class MarketRoutes
     public static void Map(WebApplication app)
     {
         MapOrders(app);
+        MapItemData(app);
         MapWishlist(app);
         MapTrades(app);
         MapLiveTrades(app);
@@ -509,6 +513,44 @@ public static class MarketRoutes
                 if (p.Left == 0) Preorders.Remove(p);
                 return Results.Json(new { success = true, message = action == "cancel" ? $"Cancelled; {silver:N0} silver returned." : $"Collected {count:N0}.", count, silver, silverBeforeTax = silver, closed = p.Left == 0 });
             }
+        });
+    }
+
+    // ---------------------------------------------------------------- item data (an entry's sub key is its enchant level)
+
+    /// <summary>Each registered item's top level: the largest sub key it is registered with.</summary>
+    private static Dictionary<int, int> TopLevels()
+    {
+        lock (Store.Gate) return MarketAdminRoutes.Entries.GroupBy(e => e.MainKey).ToDictionary(g => g.Key, g => g.Max(e => e.SubKey));
+    }
+
+    /// <summary>The game's icon path of a registered item, as /market/item-icons maps it (the stand-in names it by key).</summary>
+    public static string IconPath(int mainKey) => $"items/{mainKey}";
+
+    private static void MapItemData(WebApplication app)
+    {
+        app.MapGet("/market/enchant-caps", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.Json(TopLevels()));
+        app.MapGet("/market/enchant-names", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized()
+            : Results.Json(TopLevels().ToDictionary(kv => kv.Key, kv => new { max = kv.Value })));
+
+        app.MapGet("/market/item/{mainKey:int}/stats", (HttpContext ctx, int mainKey) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate)
+            {
+                var levels = MarketAdminRoutes.Entries.Where(e => e.MainKey == mainKey).Select(e => e.SubKey).Order().ToList();
+                return levels.Count == 0 ? Results.NotFound() : Results.Json(new { maxLevel = levels[^1], levels = levels.Select(level => new { level }).ToList() });
+            }
+        });
+
+        // The map's ETag is a hash of it, so an unchanged map answers 304.
+        app.MapGet("/market/item-icons", (HttpContext ctx) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var map = TopLevels().Keys.ToDictionary(k => k, IconPath);
+            string etag = "\"" + Convert.ToHexStringLower(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(map)))[..16] + "\"";
+            ctx.Response.Headers.ETag = etag;
+            return ctx.Request.Headers.IfNoneMatch == etag ? Results.StatusCode(304) : Results.Json(map);
         });
     }
 

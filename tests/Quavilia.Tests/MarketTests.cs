@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -61,6 +62,36 @@ namespace Quavilia.Tests
             var prices = await ApiHandler.MarketPriceLevelsAsync(lightstone, 5);
             Assert.True(prices.Success);
             Assert.Contains(50_000L, prices.Prices);
+        }
+
+        [Fact]
+        public async Task ItemDataAndIconsComeFromTheRegisteredEntries()
+        {
+            await StandIn.SignInAdminAsync();
+            int sword = await NewItemAsync(120_000, 1, 1);
+            Assert.NotNull(await ApiHandler.MarketCreateItemAsync(1, 1, sword, 5, 1_500_000));
+
+            await StandIn.NewSignedInUserAsync();
+            Assert.Equal(5, (await ApiHandler.MarketEnchantCapsAsync())[sword]);
+            Assert.Equal(5, (await ApiHandler.MarketEnchantNamesAsync())[sword].Max);
+            var stats = await ApiHandler.GetItemStatsAsync(sword);
+            Assert.Equal(5, stats.MaxLevel);
+            Assert.Equal(new[] { 0, 5 }, stats.Levels.Select(l => l.Level));
+            Assert.Null(await ApiHandler.GetItemStatsAsync(sword + 1));
+
+            // IconCdn is pointed here (read as GetLauncherInfoAsync reads it, which also configures
+            // IconCdn, WPF), and draws each mapped icon from its key; the map answers 304 until it changes.
+            var info = Newton.LauncherInfo.FromJson(await StandIn.Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
+            Assert.Equal(StandIn.Base, info.IconBase);
+            var (map, etag, _) = await ApiHandler.GetItemIconsIfChangedAsync(null);
+            Assert.True((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
+            var png = await StandIn.Http.GetByteArrayAsync(info.IconBase + "/" + IconNaming.ObjectKey(map[sword]));
+            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
+            var unknown = await StandIn.Http.GetAsync(info.IconBase + "/" + IconNaming.ObjectKey("items/none"));
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            await StandIn.SignInAdminAsync();
+            await NewItemAsync(1_000);
+            Assert.False((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
         }
 
         [Fact]
