@@ -6,7 +6,8 @@ namespace ApiServer;
 /// the band the entry was registered with), game users' market wallets (silver is the key 1/0
 /// row) and listings, including the server's own, which the server can buy from and close for
 /// their owner. The players' own market routes (MarketRoutes) share this state, and staff see
-/// their pre-orders here too.
+/// their pre-orders here too, which the server can fill and close for their owner. A blocked
+/// entry can't be bought or sold; a broadcast puts an item in every game account's wallet.
 /// </summary>
 public static class MarketAdminRoutes
 {
@@ -123,6 +124,41 @@ public static class MarketAdminRoutes
             return Rows(1, "Listed #" + s.SellNo + ".");
         }).Need("economy.market");
 
+        // The editor's entry list: the item's registered entries, each sub key its one level.
+        app.MapGet("/admin/market/items/{main:int}/groups", (int main) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(Entries.Where(e => e.MainKey == main).OrderBy(e => e.SubKey).Select(e => new
+                {
+                    subKey = e.SubKey, minLevel = e.SubKey, maxLevel = e.SubKey, basePrice = e.BasePrice, realMinPrice = e.RealMinPrice, realMaxPrice = e.RealMaxPrice, onMarket = true, blocked = e.Blocked,
+                }).ToList());
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/items/{main:int}/{sub:int}/block", async (HttpContext ctx, int main, int sub) =>
+        {
+            bool blocked = (bool?)(await Store.BodyAsync(ctx))["Blocked"] == true;
+            var e = Find(main, sub);
+            if (e == null) return Results.NotFound();
+            lock (Store.Gate) e.Blocked = blocked;
+            AuditRoutes.Add(Store.Caller(ctx), "MarketBlock", null, $"item={main}/{sub} blocked={blocked}");
+            return Rows(1, blocked ? "Trading blocked." : "Trading open.");
+        }).Need("economy.market");
+
+        // Moves every entry of the item by a percentage, each kept inside its band.
+        app.MapPost("/admin/market/items/{main:int}/adjust-all", async (HttpContext ctx, int main) =>
+        {
+            double pct = (double?)(await Store.BodyAsync(ctx))["Percent"] ?? 0;
+            int rows;
+            lock (Store.Gate)
+            {
+                var entries = Entries.Where(e => e.MainKey == main).ToList();
+                foreach (var e in entries) e.BasePrice = Math.Clamp((long)Math.Round(e.BasePrice * (1 + pct / 100)), e.RealMinPrice, e.RealMaxPrice);
+                rows = entries.Count;
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketAdjustAll", null, $"item={main} pct={pct}");
+            return Rows(rows, "Moved " + rows + " entry price(s) by " + pct + "%.");
+        }).Need("economy.market");
+
         app.MapGet("/admin/market/items/{main:int}/variants", (int main) =>
         {
             lock (Store.Gate)
@@ -166,6 +202,50 @@ public static class MarketAdminRoutes
             }
             AuditRoutes.Add(Store.Caller(ctx), "MarketListingClose", null, $"sell={sellNo}");
             return Results.Json(new { rows = 1, userNo = s.UserNo, refundedQty = s.LeftCount, mainKey = s.MainKey, subKey = s.SubKey, paidSilver = s.AccumulateMoney, message = "Closed #" + sellNo + "." });
+        }).Need("economy.market");
+
+        // The server sells into a player's pre-order; the items wait in it for them.
+        app.MapPost("/admin/market/preorders/{buyNo:long}/fill", async (HttpContext ctx, long buyNo) =>
+        {
+            long qty = (long?)(await Store.BodyAsync(ctx))["Quantity"] ?? 0;
+            lock (Store.Gate)
+            {
+                var p = MarketRoutes.Preorders.FirstOrDefault(x => x.BuyNo == buyNo);
+                if (p == null || qty <= 0 || qty > p.Left) return Refused("Not that many left on #" + buyNo + ".");
+                (p.Left, p.ItemsToCollect) = (p.Left - qty, p.ItemsToCollect + qty);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketServerFill", null, $"buy={buyNo} qty={qty}");
+            return Rows(1, "Filled " + qty + " on #" + buyNo + ".");
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/preorders/{buyNo:long}/cancel", (HttpContext ctx, long buyNo) =>
+        {
+            MarketRoutes.Preorder p;
+            lock (Store.Gate)
+            {
+                p = MarketRoutes.Preorders.FirstOrDefault(x => x.BuyNo == buyNo);
+                if (p == null) return Refused("No pre-order #" + buyNo + ".");
+                MarketRoutes.Close(p);
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketPreorderClose", null, $"buy={buyNo}");
+            return Results.Json(new { rows = 1, userNo = p.UserNo, refundedSilver = p.Left * p.Price, deliveredItems = p.ItemsToCollect, message = "Closed #" + buyNo + "." });
+        }).Need("economy.market");
+
+        app.MapPost("/admin/market/broadcast", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            int main = (int?)b["MainKey"] ?? 0, sub = (int?)b["SubKey"] ?? 0;
+            long qty = (long?)b["Quantity"] ?? 0;
+            if (main <= 0 || qty <= 0) return Refused("Give an item and a positive quantity.");
+            int affected;
+            lock (Store.Gate)
+            {
+                var nos = Store.Accounts.Values.Where(a => a.GameUserNo != null).Select(a => (long)a.GameUserNo).ToList();
+                foreach (var no in nos) Move(Wallet(no), main, sub, qty);
+                affected = nos.Count;
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "MarketBroadcast", null, $"item={main}/{sub} qty={qty} accounts={affected}");
+            return Results.Json(new { affected });
         }).Need("economy.market");
 
         app.MapGet("/admin/market/users", (string search, int? limit) =>

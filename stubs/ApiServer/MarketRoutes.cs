@@ -120,6 +120,18 @@ public static class MarketRoutes
 
     private static void LogTrade(int main, int sub, long qty, long price) => TradeLog.Add(new(main, sub, qty, price, DateTime.UtcNow));
 
+    /// <summary>Closes a pre-order for its owner: what it bought is delivered and the silver still held goes back.</summary>
+    public static void Close(Preorder p)
+    {
+        lock (Store.Gate)
+        {
+            var w = MarketAdminRoutes.Wallet(p.UserNo);
+            Give(w, p.MainKey, p.SubKey, p.ItemsToCollect);
+            GiveSilver(w, p.Left * p.Price);
+            Preorders.Remove(p);
+        }
+    }
+
     /// <summary>Why an order can't be placed, or null.</summary>
     private static string Refusal(Account a, MarketAdminRoutes.Entry e, long price, long qty)
     {
@@ -706,6 +718,16 @@ public static class MarketRoutes
             }
         });
 
+        app.MapGet("/admin/livetrades", (string status, int? limit, int? offset) =>
+        {
+            lock (Store.Gate)
+            {
+                Expire();
+                return Results.Json(LiveSessions.Where(s => string.IsNullOrEmpty(status) || status == "All" || s.Status == status).OrderByDescending(s => s.CreatedAt)
+                    .Skip(offset ?? 0).Take(limit ?? 200).Select(LiveJson).ToList());
+            }
+        }).Need("economy.trades");
+
         app.MapGet("/market/livetrade/invites", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
@@ -879,7 +901,7 @@ public static class MarketRoutes
                 var lists = MarketAdminRoutes.Sells.Where(l => l.UserNo == no && l.MainKey == CoinKey).ToList();
                 var pres = Preorders.Where(p => p.UserNo == no && p.MainKey == CoinKey).ToList();
                 foreach (var l in lists) { Give(w, CoinKey, 0, l.LeftCount); GiveSilver(w, l.AccumulateMoney); MarketAdminRoutes.Sells.Remove(l); }
-                foreach (var p in pres) { Give(w, CoinKey, 0, p.ItemsToCollect); GiveSilver(w, p.Left * p.Price); Preorders.Remove(p); }
+                foreach (var p in pres) Close(p);
                 return Store.Ok($"Cancelled {lists.Count} listing(s) and {pres.Count} pre-order(s) for userNo {no}.");
             }
         }).Need("economy.market");

@@ -11,6 +11,17 @@ namespace Quavilia.Tests
     /// <summary>The admin panel's economy group and the market admin window, through ApiHandler.</summary>
     public class AdminEconomyTests
     {
+        /// <summary>A new player the game linked, and an item registered on the market for this test alone; staff are signed in when this returns.</summary>
+        private static async Task<(string userId, long userNo, int key)> PlayerAndItemAsync()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            int key = StandIn.NewItemKey();
+            await StandIn.SignInAdminAsync();
+            Assert.NotNull(await ApiHandler.MarketCreateItemAsync(2, 3, key, 0, 1000));
+            return (userId, userNo, key);
+        }
+
         [Fact]
         public async Task GrantAndSetCashAndADonation()
         {
@@ -156,10 +167,14 @@ namespace Quavilia.Tests
             var offer = new[] { new TradeItem { MainKey = key, Quantity = 2 } };
             Assert.True((await ApiHandler.MarketCreateTradeAsync(to, 0, 100, "for you", offer, null)).Success);
             Assert.False((await ApiHandler.MarketCreateTradeAsync(to, 0, 100, "too many", new[] { new TradeItem { MainKey = key, Quantity = 9 } }, null)).Success);
+            Guid live = (await ApiHandler.LiveTradeInviteAsync(to)).SessionId.Value;
 
             await StandIn.SignInAdminAsync();
             var t = Assert.Single(await ApiHandler.AdminListTradesAsync("Pending"), x => x.FromUserId == from);
             Assert.Equal((to, 100L, key), (t.ToUserId, t.AskingSilver, t.OfferItems.Single().MainKey));
+            var s = Assert.Single(await ApiHandler.AdminListLiveTradesAsync("Pending"), x => x.Id == live);
+            Assert.Equal((from, to), (s.UserAId, s.UserBId));
+            Assert.DoesNotContain(await ApiHandler.AdminListLiveTradesAsync("Active"), x => x.Id == live);
             Assert.True((await ApiHandler.AdminSetTradingEnabledAsync(false)).Success);
             try
             {
@@ -238,12 +253,7 @@ namespace Quavilia.Tests
         [Fact]
         public async Task MarketAdminBasePriceWalletsAndListings()
         {
-            string userId = await StandIn.RegisterAsync();
-            long userNo = await Game.LinkAsync(userId);
-            int key = StandIn.NewItemKey();
-            await StandIn.SignInAdminAsync();
-
-            Assert.NotNull(await ApiHandler.MarketCreateItemAsync(2, 3, key, 0, 1000));
+            var (userId, userNo, key) = await PlayerAndItemAsync();
             Assert.Null(await ApiHandler.MarketCreateItemAsync(2, 3, key, 0, 1000));
             Assert.NotNull(await ApiHandler.MarketModifyItemAsync(key, 0, 1500));
             Assert.Null(await ApiHandler.MarketModifyItemAsync(key, 0, 50));
@@ -270,6 +280,43 @@ namespace Quavilia.Tests
             var closed = await ApiHandler.MarketCancelListingAsync(sell.SellNo);
             Assert.Equal((1, 3L, 2400L), (closed.Rows, closed.RefundedQty, closed.PaidSilver));
             Assert.Empty((await ApiHandler.MarketVariantsAsync(key)).Sells);
+        }
+
+        [Fact]
+        public async Task MarketAdminEntriesBlockedAdjustedAndBroadcast()
+        {
+            var (_, userNo, key) = await PlayerAndItemAsync();
+            Assert.NotNull(await ApiHandler.MarketCreateItemAsync(2, 3, key, 5, 8000));
+            Assert.NotNull(await ApiHandler.MarketSetBlockedAsync(key, 5, true));
+            Assert.Equal(new[] { (0, false), (5, true) }, (await ApiHandler.MarketGroupsAsync(key)).Select(g => (g.MaxLevel, g.Blocked)));
+            Assert.True((await ApiHandler.MarketGetItemAsync(key, 5)).Blocked);
+
+            // +20% moves both entries; the +5, near its top, stops there (10x what it was registered at).
+            Assert.NotNull(await ApiHandler.MarketModifyItemAsync(key, 5, 70_000));
+            Assert.Equal(2, (await ApiHandler.MarketAdjustAllAsync(key, 20)).Rows);
+            Assert.Equal(new[] { 1_200L, 80_000L }, (await ApiHandler.MarketGroupsAsync(key)).Select(g => g.BasePrice));
+
+            var sent = await ApiHandler.MarketBroadcastAsync(key, 0, 3);
+            Assert.Equal((await ApiHandler.MarketListUsersAsync(null, int.MaxValue)).Count, sent.Affected);
+            Assert.Equal(3, (await ApiHandler.MarketGetWalletAsync(userNo)).Items.Single(i => i.MainKey == key).Count);
+        }
+
+        [Fact]
+        public async Task MarketAdminFillsAPreorderThenClosesItForItsOwner()
+        {
+            var (userId, userNo, key) = await PlayerAndItemAsync();
+            Assert.NotNull(await ApiHandler.MarketSetWalletItemAsync(userNo, 1, 0, 5000));
+            await StandIn.SignInAsync(userId);
+            long buyNo = (await ApiHandler.MarketBuyAsync(key, 0, 0, 1000, 5, true)).PreorderNo;
+
+            await StandIn.SignInAdminAsync();
+            Assert.NotNull(await ApiHandler.MarketFillPreorderAsync(buyNo, 2));
+            Assert.Null(await ApiHandler.MarketFillPreorderAsync(buyNo, 4));
+            var closed = await ApiHandler.MarketCancelPreorderAsync(buyNo);
+            Assert.Equal((1, userNo, 3_000L, 2L), (closed.Rows, closed.UserNo, closed.RefundedSilver, closed.DeliveredItems));
+            var w = await ApiHandler.MarketGetWalletAsync(userNo);
+            Assert.Equal((3_000L, 2L), (w.Silver, w.Items.Single(i => i.MainKey == key).Count));
+            Assert.Empty((await ApiHandler.MarketVariantsAsync(key)).Buys);
         }
     }
 }
