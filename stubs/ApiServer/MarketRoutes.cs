@@ -247,7 +247,8 @@ public static class MarketRoutes
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
             var keySet = keys?.Split(',').Select(k => int.TryParse(k, out var v) ? v : -1).ToHashSet();
             lock (Store.Gate)
-                return Results.Json(MarketAdminRoutes.Entries.Where(e => activeOnly == false || !e.Blocked)
+                return Results.Json(MarketAdminRoutes.Entries.Where(e => activeOnly != true
+                        || (!e.Blocked && MarketAdminRoutes.Sells.Any(l => l.MainKey == e.MainKey && l.SubKey == e.SubKey && l.LeftCount > 0)))
                     .Where(e => string.IsNullOrWhiteSpace(q) ? keySet == null || keySet.Contains(e.MainKey) : int.TryParse(q, out var id) && e.MainKey == id)
                     .Where(e => (mainCategory == null || e.MainCategory == mainCategory) && (subCategory == null || e.SubCategory == subCategory))
                     .GroupBy(e => e.MainKey)

@@ -47,13 +47,19 @@ namespace Quavilia.Tests
             int lightstone = await NewItemAsync(10_000, 85, 7);
             Assert.NotNull(await ApiHandler.MarketCreateItemAsync(85, 7, lightstone, 5, 50_000));
             int ore = await NewItemAsync(1_000);
+            Assert.NotNull(await ApiHandler.MarketCreateListingAsync(lightstone, 5, 5, 1, 50_000));
+            Assert.NotNull(await ApiHandler.MarketCreateListingAsync(ore, 0, 0, 1, 1_000));
+            Assert.NotNull(await ApiHandler.MarketSetBlockedAsync(ore, 0, true));
 
             await StandIn.NewSignedInUserAsync();
-            var both = await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone });
+            var both = await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone }, activeOnly: false);
             Assert.Equal(new[] { lightstone, ore }.OrderBy(k => k), both.Select(r => r.MainKey).OrderBy(k => k));
             Assert.Equal((2, 10_000L), (both.Single(r => r.MainKey == lightstone).VariantCount, both.Single(r => r.MainKey == lightstone).BasePrice));
-            Assert.Equal(ore, (await ApiHandler.MarketBrowseAsync(ore.ToString())).Single().MainKey);
-            var category = await ApiHandler.MarketBrowseAsync(mainCategory: 85, subCategory: 7);
+            // In stock: the listed +5 lightstone alone; the unlisted +0 and the blocked ore are left out.
+            var inStock = Assert.Single(await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone }, activeOnly: true));
+            Assert.Equal((lightstone, 1, 50_000L), (inStock.MainKey, inStock.VariantCount, inStock.BasePrice));
+            Assert.Equal(ore, (await ApiHandler.MarketBrowseAsync(ore.ToString(), activeOnly: false)).Single().MainKey);
+            var category = await ApiHandler.MarketBrowseAsync(mainCategory: 85, subCategory: 7, activeOnly: false);
             Assert.Contains(category, r => r.MainKey == lightstone);
             Assert.All(category, r => Assert.Equal((85, 7), (r.MainCategory, r.SubCategory)));
 
