@@ -184,7 +184,7 @@ public static class MarketAdminRoutes
             {
                 var s = Sells.FirstOrDefault(x => x.SellNo == sellNo);
                 if (s == null || qty <= 0 || qty > s.LeftCount) return Refused("Not that many left on #" + sellNo + ".");
-                (s.LeftCount, s.SoldCount, s.AccumulateMoney) = (s.LeftCount - qty, s.SoldCount + qty, s.AccumulateMoney + qty * s.PricePerOne);
+                MarketRoutes.Sold(s, qty, qty * s.PricePerOne, qty * s.PricePerOne);
             }
             AuditRoutes.Add(Store.Caller(ctx), "MarketServerBuy", null, $"sell={sellNo} qty={qty}");
             return Rows(1, "Bought " + qty + " on #" + sellNo + ".");

@@ -120,6 +120,13 @@ public static class MarketRoutes
 
     private static void LogTrade(int main, int sub, long qty, long price) => TradeLog.Add(new(main, sub, qty, price, DateTime.UtcNow));
 
+    /// <summary>Units of a listing sold for gross silver, of which its seller collects net; the caller holds Store.Gate.</summary>
+    public static void Sold(MarketAdminRoutes.Sell l, long units, long gross, long net)
+    {
+        (l.LeftCount, l.SoldCount, l.AccumulateMoney) = (l.LeftCount - units, l.SoldCount + units, l.AccumulateMoney + net);
+        GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + gross;
+    }
+
     /// <summary>Closes a pre-order for its owner: what it bought is delivered and the silver still held goes back.</summary>
     public static void Close(Preorder p)
     {
@@ -162,9 +169,8 @@ public static class MarketRoutes
             VendorPaid.TryGetValue((l.UserNo, now.Date), out var paid);
             long units = s.DailyLimit > 0 ? Math.Min(l.LeftCount, pay > 0 ? (s.DailyLimit - paid) / pay : 0) : l.LeftCount;
             if (units <= 0) continue;
-            (l.LeftCount, l.SoldCount, l.AccumulateMoney) = (l.LeftCount - units, l.SoldCount + units, l.AccumulateMoney + units * pay);
+            Sold(l, units, units * pay, units * pay);
             VendorPaid[(l.UserNo, now.Date)] = paid + units * pay;
-            GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + units * pay;
             LogTrade(l.MainKey, l.SubKey, units, pay);
         }
     }
@@ -334,7 +340,7 @@ public static class MarketRoutes
                     listings = MarketAdminRoutes.Sells.Where(l => l.UserNo == no).Select(l => new
                     {
                         sellNo = l.SellNo, mainKey = l.MainKey, subKey = l.SubKey, level = l.Level, sealedItem = false, pricePerOne = l.PricePerOne,
-                        left = l.LeftCount, soldToCollect = l.SoldCount, silverToCollect = l.AccumulateMoney, payoutIfCollectedNow = l.AccumulateMoney,
+                        left = l.LeftCount, soldToCollect = l.SoldCount, silverToCollect = GrossToCollect.GetValueOrDefault(l.SellNo), payoutIfCollectedNow = l.AccumulateMoney,
                         inBand = InBand(Entry(l.MainKey, l.SubKey), l.PricePerOne), registeredAt = l.RegisterDate,
                     }).ToList(),
                     preorders = Preorders.Where(p => p.UserNo == no).Select(p => new
@@ -382,8 +388,7 @@ public static class MarketRoutes
                 {
                     long n = Math.Min(qty - bought, l.LeftCount);
                     if (n <= 0) break;
-                    (l.LeftCount, l.SoldCount, l.AccumulateMoney) = (l.LeftCount - n, l.SoldCount + n, l.AccumulateMoney + Keep(n * l.PricePerOne));
-                    GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + n * l.PricePerOne;
+                    Sold(l, n, n * l.PricePerOne, Keep(n * l.PricePerOne));
                     bought += n;
                     spent += n * l.PricePerOne;
                     LogTrade(main, sub, n, l.PricePerOne);

@@ -143,7 +143,7 @@ namespace Quavilia.Tests
 
             await StandIn.SignInAsync(seller);
             var listing = (await ApiHandler.MarketOrdersAsync()).Listings.Single();
-            Assert.Equal((1L, 3L, 4_436L), (listing.Left, listing.SoldToCollect, listing.SilverToCollect));
+            Assert.Equal((1L, 3L, 5_250L, 4_436L), (listing.Left, listing.SoldToCollect, listing.SilverToCollect, listing.PayoutIfCollectedNow));
             var collected = await ApiHandler.MarketMyCollectListingAsync(listing.SellNo);
             Assert.Equal((3L, 4_436L, false), (collected.Count, collected.Silver, collected.Closed));
             Assert.Equal(4_436, (await ApiHandler.MarketMyWalletAsync()).Silver);
