@@ -12,9 +12,10 @@ namespace ApiServer;
 /// and the trade routes keep (proposals): browsing, buying (what is left may wait as a pre-order,
 /// its silver held), selling (filling pre-orders first), collecting and cancelling, wishlist
 /// alerts, answering proposed trades, and live trades. It also holds the staff settings for the
-/// A Coin exchange (the A Coin trades within 7.5% of a price staff set) and the sell-to-server
-/// vendor (it buys listings that waited long enough at its rate of the base price, untaxed), and
-/// serves the item data the market windows draw with.
+/// A Coin exchange (the A Coin trades within 7.5% of a price staff set), the sell-to-server
+/// vendor (it buys listings that waited long enough at its rate of the base price, untaxed) and
+/// web trading (off, the launcher can browse but not buy, sell or manage orders), with the log of
+/// the launcher's buy and sell orders staff read; and the item data the market windows draw with.
 /// </summary>
 public static class MarketRoutes
 {
@@ -37,6 +38,11 @@ public static class MarketRoutes
     public sealed class SellToServerSettings { public bool Enabled; public decimal Rate = 0.5m; public int WaitHours = 24; public long DailyLimit; public string RefuseCategories = ""; }
     public static readonly CoinExchangeSettings CoinExchange = new();
     public static readonly SellToServerSettings SellToServer = new();
+    private static bool _webTrading = true;
+    private const string WebTradingOff = "Staff have turned launcher trading off for now.";
+
+    public sealed record WebLogRow(DateTime At, long UserNo, string Action, int MainKey, int Level, long Price, long Quantity, long OrderNo, bool Success, string Result);
+    private static readonly List<WebLogRow> WebLog = new();
 
     public sealed record WishAlert(long Id, int MainKey, long PricePerOne, long StockMatched, DateTime FiredAt) { public DateTime? SeenAt; }
 
@@ -127,6 +133,13 @@ public static class MarketRoutes
         GrossToCollect[l.SellNo] = GrossToCollect.GetValueOrDefault(l.SellNo) + gross;
     }
 
+    /// <summary>Notes a launcher order (body as /market/buy and /market/sell take it) in the web log, and gives back its answer.</summary>
+    private static IResult Logged(Account a, string action, JsonObject b, long orderNo, bool ok, string result, IResult answer)
+    {
+        WebLog.Add(new(DateTime.UtcNow, a.GameUserNo ?? 0, action, I(b, "MainKey"), I(b, "Level"), L(b, "PricePerOne"), L(b, "Quantity"), orderNo, ok, result));
+        return answer;
+    }
+
     /// <summary>Closes a pre-order for its owner: what it bought is delivered and the silver still held goes back.</summary>
     public static void Close(Preorder p)
     {
@@ -142,6 +155,7 @@ public static class MarketRoutes
     /// <summary>Why an order can't be placed, or null.</summary>
     private static string Refusal(Account a, MarketAdminRoutes.Entry e, long price, long qty)
     {
+        if (!_webTrading) return WebTradingOff;
         if (a.GameUserNo == null) return "Launch the game once so your character gets linked.";
         if (e == null) return "That item isn't on the market.";
         if (e.Blocked) return "This item can't be traded right now.";
@@ -336,7 +350,7 @@ public static class MarketRoutes
                 long no = a.GameUserNo ?? -1;
                 return Results.Json(new
                 {
-                    gameLinked = a.GameUserNo != null, tradingOpen = true, tradingClosedReason = (string)null, account = AccountJson(WalletOf(a)),
+                    gameLinked = a.GameUserNo != null, tradingOpen = _webTrading, tradingClosedReason = _webTrading ? null : WebTradingOff, account = AccountJson(WalletOf(a)),
                     listings = MarketAdminRoutes.Sells.Where(l => l.UserNo == no).Select(l => new
                     {
                         sellNo = l.SellNo, mainKey = l.MainKey, subKey = l.SubKey, level = l.Level, sealedItem = false, pricePerOne = l.PricePerOne,
@@ -362,19 +376,20 @@ public static class MarketRoutes
             int main = I(b, "MainKey"), sub = I(b, "SubKey"), level = I(b, "Level");
             long price = L(b, "PricePerOne"), qty = L(b, "Quantity"), relist = L(b, "RelistBuyNo");
             bool preorder = B(b, "PreorderRemainder");
+            IResult No(string why) => Logged(a, "Buy", b, 0, false, why, Store.Fail(why));
             lock (Store.Gate)
             {
-                if (Refusal(a, Entry(main, sub), price, qty) is string why) return Store.Fail(why);
+                if (Refusal(a, Entry(main, sub), price, qty) is string why) return No(why);
                 long no = a.GameUserNo.Value;
                 var w = WalletOf(a);
                 if (MarketAdminRoutes.Sells.Any(l => l.UserNo == no && l.MainKey == main && l.SubKey == sub && l.LeftCount > 0))
-                    return Store.Fail("You can't buy an item you're selling.");
+                    return No("You can't buy an item you're selling.");
                 var old = relist > 0 ? Preorders.FirstOrDefault(p => p.BuyNo == relist && p.UserNo == no) : null;
-                if (relist > 0 && old == null) return Store.Fail($"Pre-order #{relist} no longer exists.");
+                if (relist > 0 && old == null) return No($"Pre-order #{relist} no longer exists.");
                 if (relist == 0 && preorder && Preorders.Any(p => p.UserNo == no && p.MainKey == main && p.SubKey == sub))
-                    return Store.Fail("You already have a pre-order for this item.");
+                    return No("You already have a pre-order for this item.");
                 long refund = old == null ? 0 : old.Price * old.Left;
-                if (Silver(w) + refund < price * qty) return Store.Fail("You don't have enough silver in your market wallet.");
+                if (Silver(w) + refund < price * qty) return No("You don't have enough silver in your market wallet.");
                 if (old != null)
                 {
                     GiveSilver(w, refund);
@@ -402,18 +417,20 @@ public static class MarketRoutes
                     var p = new Preorder { BuyNo = _nextBuyNo++, UserNo = no, MainKey = main, SubKey = sub, Level = level, Price = price, Left = rest };
                     Preorders.Add(p);
                     GiveSilver(w, -price * rest);
-                    return Results.Json(new
+                    string pre = $"Bought {bought:N0}; pre-ordered {rest:N0} at {price:N0}.";
+                    return Logged(a, "Buy", b, p.BuyNo, true, pre, Results.Json(new
                     {
-                        success = true, message = $"Bought {bought:N0}; pre-ordered {rest:N0} at {price:N0}.", bought, spent,
+                        success = true, message = pre, bought, spent,
                         preorderNo = p.BuyNo, preordered = rest, escrow = price * rest, notFilled = 0L, collectedItems = bought, silverAfter = Silver(w),
-                    });
+                    }));
                 }
-                if (bought == 0) return Store.Fail("None are for sale at that price.");
-                return Results.Json(new
+                if (bought == 0) return No("None are for sale at that price.");
+                string done = $"Bought {bought:N0} for {spent:N0} silver.";
+                return Logged(a, "Buy", b, 0, true, done, Results.Json(new
                 {
-                    success = true, message = $"Bought {bought:N0} for {spent:N0} silver.", bought, spent,
+                    success = true, message = done, bought, spent,
                     preorderNo = 0L, preordered = 0L, escrow = 0L, notFilled = rest, collectedItems = bought, silverAfter = Silver(w),
-                });
+                }));
             }
         });
 
@@ -426,18 +443,19 @@ public static class MarketRoutes
             var b = await Store.BodyAsync(ctx);
             int main = I(b, "MainKey"), sub = I(b, "SubKey"), level = I(b, "Level");
             long price = L(b, "PricePerOne"), qty = L(b, "Quantity"), relist = L(b, "RelistSellNo");
+            IResult No(string why) => Logged(a, "Sell", b, 0, false, why, Store.Fail(why));
             lock (Store.Gate)
             {
-                if (Refusal(a, Entry(main, sub), price, qty) is string why) return Store.Fail(why);
+                if (Refusal(a, Entry(main, sub), price, qty) is string why) return No(why);
                 long no = a.GameUserNo.Value;
                 var w = WalletOf(a);
                 if (Preorders.Any(p => p.UserNo == no && p.MainKey == main && p.SubKey == sub && p.Left > 0))
-                    return Store.Fail("You can't sell an item you've pre-ordered.");
+                    return No("You can't sell an item you've pre-ordered.");
                 var old = relist > 0 ? MarketAdminRoutes.Sells.FirstOrDefault(l => l.SellNo == relist && l.UserNo == no) : null;
-                if (relist > 0 && old == null) return Store.Fail($"Listing #{relist} no longer exists.");
+                if (relist > 0 && old == null) return No($"Listing #{relist} no longer exists.");
                 if (relist == 0 && MarketAdminRoutes.Sells.Any(l => l.UserNo == no && l.MainKey == main && l.SubKey == sub && l.LeftCount > 0))
-                    return Store.Fail("You already have a listing for this item.");
-                if (Held(w, main, sub) + (old?.LeftCount ?? 0) < qty) return Store.Fail("You don't have that many in your market wallet.");
+                    return No("You already have a listing for this item.");
+                if (Held(w, main, sub) + (old?.LeftCount ?? 0) < qty) return No("You don't have that many in your market wallet.");
                 long collected = 0;
                 if (old != null)
                 {
@@ -469,13 +487,13 @@ public static class MarketRoutes
                     MarketAdminRoutes.Sells.Add(listing);
                     FireWishlists(a, listing);
                 }
-                return Results.Json(new
+                string message = (sold > 0 ? $"Sold {sold:N0} to pre-orders for {earned:N0} silver. " : "") + (rest > 0 ? $"Listed {rest:N0} at {price:N0}." : "");
+                return Logged(a, "Sell", b, listing?.SellNo ?? 0, true, message, Results.Json(new
                 {
-                    success = true,
-                    message = (sold > 0 ? $"Sold {sold:N0} to pre-orders for {earned:N0} silver. " : "") + (rest > 0 ? $"Listed {rest:N0} at {price:N0}." : ""),
+                    success = true, message,
                     sold, earned, earnedBeforeTax = gross, listingNo = listing?.SellNo ?? 0, listed = rest, queueNo = 0L, notPlaced = 0L,
                     collectedSilver = collected, silverAfter = Silver(w),
-                });
+                }));
             }
         });
 
@@ -487,6 +505,7 @@ public static class MarketRoutes
             if (a == null) return Results.Unauthorized();
             var b = await Store.BodyAsync(ctx);
             if (action != "cancel" && action != "collect") return Results.NotFound();
+            if (!_webTrading) return Store.Fail(WebTradingOff);
             lock (Store.Gate)
             {
                 RunVendor();
@@ -514,6 +533,7 @@ public static class MarketRoutes
             if (a == null) return Results.Unauthorized();
             var b = await Store.BodyAsync(ctx);
             if (action != "cancel" && action != "collect") return Results.NotFound();
+            if (!_webTrading) return Store.Fail(WebTradingOff);
             lock (Store.Gate)
             {
                 var p = Preorders.FirstOrDefault(x => x.BuyNo == buyNo && x.UserNo == (a.GameUserNo ?? -1));
@@ -880,6 +900,21 @@ public static class MarketRoutes
 
     private static void MapStaff(WebApplication app)
     {
+        app.MapGet("/admin/market/web-trading", () => Results.Json(new { enabled = _webTrading })).Need("economy.market");
+
+        app.MapPost("/admin/market/web-trading", async (HttpContext ctx) =>
+        {
+            _webTrading = B(await Store.BodyAsync(ctx), "Enabled");
+            AuditRoutes.Add(Store.Caller(ctx), "MarketWebTrading", null, _webTrading ? "on" : "off");
+            return Results.Json(new { enabled = _webTrading });
+        }).Need("economy.market");
+
+        app.MapGet("/admin/market/web-log", (long? userNo, int? limit) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(WebLog.Where(r => userNo == null || r.UserNo == userNo).Reverse().Take(limit ?? 100).ToList());
+        }).Need("economy.market");
+
         app.MapGet("/admin/market/coin-exchange", (HttpContext ctx) =>
         {
             lock (Store.Gate) return Results.Json(CoinJson());

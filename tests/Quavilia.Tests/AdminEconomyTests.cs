@@ -318,5 +318,36 @@ namespace Quavilia.Tests
             Assert.Equal((3_000L, 2L), (w.Silver, w.Items.Single(i => i.MainKey == key).Count));
             Assert.Empty((await ApiHandler.MarketVariantsAsync(key)).Buys);
         }
+
+        [Fact]
+        public async Task WebTradingSwitchClosesLauncherOrdersAndTheWebLogShowsThem()
+        {
+            var (userId, userNo, key) = await PlayerAndItemAsync();
+            Assert.True(await ApiHandler.MarketAddWalletItemAsync(userNo, key, 0, 2));
+            await StandIn.SignInAsync(userId);
+            long sellNo = (await ApiHandler.MarketSellAsync(key, 0, 0, false, 1000, 1)).ListingNo;
+
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.MarketWebTradingAsync()).Enabled);
+            Assert.False((await ApiHandler.MarketSetWebTradingAsync(false)).Enabled);
+            try
+            {
+                await StandIn.SignInAsync(userId);
+                var orders = await ApiHandler.MarketOrdersAsync();
+                Assert.False(orders.TradingOpen);
+                Assert.NotNull(orders.TradingClosedReason);
+                Assert.False((await ApiHandler.MarketSellAsync(key, 0, 0, false, 1000, 1)).Success);
+                Assert.False((await ApiHandler.MarketMyCancelListingAsync(sellNo)).Success);
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.MarketSetWebTradingAsync(true);
+            }
+            Assert.True((await ApiHandler.MarketWebTradingAsync()).Enabled);
+            var log = await ApiHandler.MarketWebLogAsync(userNo);
+            Assert.Equal(new[] { (false, 0L), (true, sellNo) }, log.Select(r => (r.Success, r.OrderNo)));
+            Assert.All(log, r => Assert.Equal(("Sell", key, 1L, 1000L), (r.Action, r.MainKey, r.Quantity, r.Price)));
+        }
     }
 }
