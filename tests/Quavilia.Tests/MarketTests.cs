@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -46,13 +47,19 @@ namespace Quavilia.Tests
             int lightstone = await NewItemAsync(10_000, 85, 7);
             Assert.NotNull(await ApiHandler.MarketCreateItemAsync(85, 7, lightstone, 5, 50_000));
             int ore = await NewItemAsync(1_000);
+            Assert.NotNull(await ApiHandler.MarketCreateListingAsync(lightstone, 5, 5, 1, 50_000));
+            Assert.NotNull(await ApiHandler.MarketCreateListingAsync(ore, 0, 0, 1, 1_000));
+            Assert.NotNull(await ApiHandler.MarketSetBlockedAsync(ore, 0, true));
 
             await StandIn.NewSignedInUserAsync();
-            var both = await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone });
+            var both = await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone }, activeOnly: false);
             Assert.Equal(new[] { lightstone, ore }.OrderBy(k => k), both.Select(r => r.MainKey).OrderBy(k => k));
             Assert.Equal((2, 10_000L), (both.Single(r => r.MainKey == lightstone).VariantCount, both.Single(r => r.MainKey == lightstone).BasePrice));
-            Assert.Equal(ore, (await ApiHandler.MarketBrowseAsync(ore.ToString())).Single().MainKey);
-            var category = await ApiHandler.MarketBrowseAsync(mainCategory: 85, subCategory: 7);
+            // In stock: the listed +5 lightstone alone; the unlisted +0 and the blocked ore are left out.
+            var inStock = Assert.Single(await ApiHandler.MarketBrowseAsync(keys: new[] { ore, lightstone }, activeOnly: true));
+            Assert.Equal((lightstone, 1, 50_000L), (inStock.MainKey, inStock.VariantCount, inStock.BasePrice));
+            Assert.Equal(ore, (await ApiHandler.MarketBrowseAsync(ore.ToString(), activeOnly: false)).Single().MainKey);
+            var category = await ApiHandler.MarketBrowseAsync(mainCategory: 85, subCategory: 7, activeOnly: false);
             Assert.Contains(category, r => r.MainKey == lightstone);
             Assert.All(category, r => Assert.Equal((85, 7), (r.MainCategory, r.SubCategory)));
 
@@ -61,6 +68,36 @@ namespace Quavilia.Tests
             var prices = await ApiHandler.MarketPriceLevelsAsync(lightstone, 5);
             Assert.True(prices.Success);
             Assert.Contains(50_000L, prices.Prices);
+        }
+
+        [Fact]
+        public async Task ItemDataAndIconsComeFromTheRegisteredEntries()
+        {
+            await StandIn.SignInAdminAsync();
+            int sword = await NewItemAsync(120_000, 1, 1);
+            Assert.NotNull(await ApiHandler.MarketCreateItemAsync(1, 1, sword, 5, 1_500_000));
+
+            await StandIn.NewSignedInUserAsync();
+            Assert.Equal(5, (await ApiHandler.MarketEnchantCapsAsync())[sword]);
+            Assert.Equal(5, (await ApiHandler.MarketEnchantNamesAsync())[sword].Max);
+            var stats = await ApiHandler.GetItemStatsAsync(sword);
+            Assert.Equal(5, stats.MaxLevel);
+            Assert.Equal(new[] { 0, 5 }, stats.Levels.Select(l => l.Level));
+            Assert.Null(await ApiHandler.GetItemStatsAsync(sword + 1));
+
+            // IconCdn is pointed here (read as GetLauncherInfoAsync reads it, which also configures
+            // IconCdn, WPF), and draws each mapped icon from its key; the map answers 304 until it changes.
+            var info = Newton.LauncherInfo.FromJson(await StandIn.Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
+            Assert.Equal(StandIn.Base, info.IconBase);
+            var (map, etag, _) = await ApiHandler.GetItemIconsIfChangedAsync(null);
+            Assert.True((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
+            var png = await StandIn.Http.GetByteArrayAsync(info.IconBase + "/" + IconNaming.ObjectKey(map[sword]));
+            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
+            var unknown = await StandIn.Http.GetAsync(info.IconBase + "/" + IconNaming.ObjectKey("items/none"));
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            await StandIn.SignInAdminAsync();
+            await NewItemAsync(1_000);
+            Assert.False((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
         }
 
         [Fact]
@@ -106,7 +143,7 @@ namespace Quavilia.Tests
 
             await StandIn.SignInAsync(seller);
             var listing = (await ApiHandler.MarketOrdersAsync()).Listings.Single();
-            Assert.Equal((1L, 3L, 4_436L), (listing.Left, listing.SoldToCollect, listing.SilverToCollect));
+            Assert.Equal((1L, 3L, 5_250L, 4_436L), (listing.Left, listing.SoldToCollect, listing.SilverToCollect, listing.PayoutIfCollectedNow));
             var collected = await ApiHandler.MarketMyCollectListingAsync(listing.SellNo);
             Assert.Equal((3L, 4_436L, false), (collected.Count, collected.Silver, collected.Closed));
             Assert.Equal(4_436, (await ApiHandler.MarketMyWalletAsync()).Silver);
