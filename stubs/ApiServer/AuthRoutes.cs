@@ -184,6 +184,16 @@ public static class AuthRoutes
             return Store.Ok("Two-factor is off.");
         });
 
+        // A new code only for the caller's own pending enable or disable challenge.
+        app.MapPost("/auth/2fa/resend", async (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var b = await Store.BodyAsync(ctx);
+            bool mine = Challenges.TryGetValue(b.Str("Challenge") ?? "", out var p) && p.Account == a && p.Kind is "enable" or "disable";
+            return Resend(b, mine ? p.Kind : null);
+        });
+
         app.MapPost("/auth/2fa/devices/forget", async (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
@@ -218,7 +228,7 @@ public static class AuthRoutes
     private static IResult Resend(JsonObject b, string kind)
     {
         var id = b.Str("Challenge");
-        if (id == null || !Challenges.TryGetValue(id, out var p) || p.Kind != kind) return Store.Fail("That sign-in has expired. Start again.");
+        if (id == null || !Challenges.TryGetValue(id, out var p) || p.Kind != kind) return Store.Fail("That code request has expired. Start again.");
         p.Code = Store.NewCode(6);
         Store.Outbox[p.Account.UserId] = p.Code;
         return Results.Json(new { success = true, challenge = id, message = "We sent a new code." });

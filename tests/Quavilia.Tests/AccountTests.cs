@@ -119,6 +119,21 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task TwoFactorResendMailsANewCodeForThePendingChallenge()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
+            string first = await StandIn.OutboxAsync(userId);
+
+            Assert.False((await ApiHandler.TwoFactorResendAsync("no-such-challenge")).Success);
+            var again = await ApiHandler.TwoFactorResendAsync(start.Challenge);
+            Assert.True(again.Success, again.Message);
+            string code = await StandIn.OutboxAsync(userId);
+            Assert.NotEqual(first, code);
+            Assert.True((await ApiHandler.TwoFactorEnableConfirmAsync(again.Challenge, code)).Success);
+        }
+
+        [Fact]
         public async Task ForgettingDevicesAsksThisPcForACodeAgain()
         {
             string userId = await StandIn.NewSignedInUserAsync();
