@@ -8,6 +8,8 @@ namespace ApiServer;
 /// (/_standin/game/status; a server that is down reports nothing). Staff read the chat and kill
 /// logs at /admin/chat and /admin/kills, newest first, after a cursor; launchers read the servers'
 /// reports at /account/server-status.
+/// The game's own cash shop records what it sells (/_standin/game/purchase, paid from the
+/// account's cash); the account reads it at /account/ingame-purchases.
 /// </summary>
 public static class GameRoutes
 {
@@ -16,7 +18,13 @@ public static class GameRoutes
 
     public sealed record Status(int WorldNo, int ServerNo, int LoggingIn, int Playing, int PcRoom, DateTime UpdatedAt);
 
+    public sealed record Charge(long ChargeNo, string ProductName, long CashProductNo, int Quantity, long OnePrice, long TotalPrice, string CharacterName,
+        int? WorldNo, bool IsGift, string ToCharacterName, long BalanceAfter, DateTime CreatedAt);
+
     public static readonly List<Chat> ChatLog = new();
+    /// <summary>Each account's in-game cash shop purchases, oldest first.</summary>
+    private static readonly Dictionary<Guid, List<Charge>> Charges = new();
+    private static long _lastChargeNo;
     public static readonly List<Kill> KillLog = new();
     /// <summary>The last report of each game server that is up, by server number.</summary>
     private static readonly Dictionary<int, Status> Servers = new();
@@ -27,6 +35,12 @@ public static class GameRoutes
     public static List<Status> ServerStatus()
     {
         lock (Servers) return Servers.Values.OrderBy(x => x.ServerNo).ToList();
+    }
+
+    /// <summary>An account's in-game cash shop purchases, newest first.</summary>
+    public static IResult InGamePurchases(Account a, int? limit)
+    {
+        lock (Store.Gate) return Results.Json((Charges.GetValueOrDefault(a.AccountId) ?? new()).AsEnumerable().Reverse().Take(limit ?? 50).ToList());
     }
 
     public static void Map(WebApplication app)
@@ -64,6 +78,26 @@ public static class GameRoutes
             lock (KillLog) KillLog.Add(new Kill(KillLog.Count + 1, DateTime.UtcNow, b.Str("Killer"), b.Str("KillerGuild"), b.Str("Victim"), b.Str("VictimGuild"), (int?)b["KillStreak"] ?? 0, "pvp"));
             return Results.Ok();
         });
+
+        // The game's cash shop sells to a character of the account with that game user number.
+        app.MapPost("/_standin/game/purchase", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            long userNo = (long?)b["UserNo"] ?? 0, one = (long?)b["OnePrice"] ?? 0;
+            int qty = (int?)b["Quantity"] ?? 1;
+            lock (Store.Gate)
+            {
+                var a = Store.Accounts.Values.FirstOrDefault(x => x.GameUserNo == userNo);
+                if (a == null) return Results.NotFound();
+                if (!CashRoutes.Add(a, -one * qty, "InGameShop", b.Str("ProductName"))) return Results.Conflict("Not enough cash.");
+                if (!Charges.TryGetValue(a.AccountId, out var list)) Charges[a.AccountId] = list = new();
+                list.Add(new Charge(++_lastChargeNo, b.Str("ProductName"), (long?)b["CashProductNo"] ?? 0, qty, one, one * qty, b.Str("CharacterName"),
+                    (int?)b["WorldNo"], b.Str("ToCharacterName") != null, b.Str("ToCharacterName"), a.CashBalance, DateTime.UtcNow));
+            }
+            return Results.Ok();
+        });
+
+        app.MapGet("/account/ingame-purchases", (HttpContext ctx, int? limit) => Store.Caller(ctx) is { } a ? InGamePurchases(a, limit) : Results.Unauthorized());
 
         app.MapGet("/admin/chat", (long? sinceLogNo, int? limit, int? chatType, string player, DateTime? fromUtc, DateTime? toUtc, string keyword) =>
         {

@@ -7,13 +7,27 @@ namespace ApiServer;
 /// /admin/shop: the cash shop's catalog as staff edit it. Categories hold subcategories, both hold
 /// items; a category or subcategory is deleted only once nothing is left in it, and a reorder
 /// writes each one's place in the list as its sort order. Players see what is visible and in its
-/// dates at /shop/catalog and buy at /shop/purchase: the price is taken from their cash and the
-/// item goes out through MailRoutes.
+/// dates at /shop/catalog and buy at /shop/purchase: the price is taken from their cash, the
+/// item goes out through MailRoutes, and the purchase is kept for the account's history
+/// (/account/purchases).
 /// </summary>
 public static class ShopRoutes
 {
     public sealed class Category { public int Id, SortOrder; public string Name; public bool IsVisible; }
     public sealed class Subcategory { public int Id, CategoryId, SortOrder; public string Name; public bool IsVisible; }
+
+    /// <summary>A purchase as the account's history and staff read it; a refund stamps RefundedAt.</summary>
+    public sealed class Purchase
+    {
+        public Guid Id = Guid.NewGuid(), AccountId;
+        public string ItemName;
+        public long GameItemId, Quantity, PricePaid;
+        public DateTime CreatedAt = DateTime.UtcNow;
+        public DateTime? RefundedAt;
+        public MailRoutes.Delivery Delivery;
+    }
+
+    public static readonly List<Purchase> Purchases = new();
 
     private static readonly List<Category> Categories = new();
     private static readonly List<Subcategory> Subcategories = new();
@@ -44,6 +58,20 @@ public static class ShopRoutes
         description = (string)i["description"], imageUrl = (string)i["imageUrl"], price = (int?)i["price"], discountPct = (int?)i["discountPct"],
         effectivePrice = Price(i), isLimitedStock = (bool?)i["isLimitedStock"] == true, stockRemaining = (long?)i["stockRemaining"], validTo = (DateTime?)i["validTo"],
     };
+
+    /// <summary>
+    /// An account's purchases, newest first. Delivery reads DONE once the item is in the game's
+    /// mail (the admin panel refunds only those) and PENDING while it waits for a character.
+    /// </summary>
+    public static IResult History(Account a, int? limit)
+    {
+        lock (Store.Gate)
+            return Results.Json(Purchases.Where(p => p.AccountId == a.AccountId).Reverse().Take(limit ?? 50).Select(p => new
+            {
+                id = p.Id, itemName = p.ItemName, gameItemId = p.GameItemId, quantity = p.Quantity, pricePaid = p.PricePaid,
+                createdAt = p.CreatedAt, refundedAt = p.RefundedAt, deliveryStatus = p.Delivery.Status == "Delivered" ? "DONE" : "PENDING",
+            }).ToList());
+    }
 
     private static IResult Done(HttpContext ctx, string action, string what)
     {
@@ -84,8 +112,12 @@ public static class ShopRoutes
                 if (limited) item["stockRemaining"] = (long)item["stockRemaining"] - 1;
             }
             var d = MailRoutes.Deliver(a, (long?)item["gameItemId"] ?? 0, (int?)item["enchantLevel"] ?? 0, (long?)item["quantityPerPurchase"] ?? 1, "ShopPurchase");
-            return Results.Json(new { success = true, message = "Purchase complete. " + (string)item["name"] + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = Guid.NewGuid(), deliveryId = d.Id });
+            var bought = new Purchase { AccountId = a.AccountId, ItemName = (string)item["name"], GameItemId = d.GameItemId, Quantity = d.Quantity, PricePaid = Price(item), Delivery = d };
+            lock (Store.Gate) Purchases.Add(bought);
+            return Results.Json(new { success = true, message = "Purchase complete. " + bought.ItemName + " is on its way to your in-game mail.", newBalance = a.CashBalance, purchaseId = bought.Id, deliveryId = d.Id });
         });
+
+        app.MapGet("/account/purchases", (HttpContext ctx, int? limit) => Store.Caller(ctx) is { } a ? History(a, limit) : Results.Unauthorized());
 
         app.MapGet("/admin/shop/categories", () => { lock (Store.Gate) return Results.Json(Categories.Select(c => new { id = c.Id, name = c.Name, sortOrder = c.SortOrder, isVisible = c.IsVisible }).ToList()); }).Need("economy.shop");
 

@@ -190,6 +190,37 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task ShopPurchasesAreListedWithTheirDelivery()
+        {
+            var item = await StandIn.PutOnSaleAsync(100);
+            string userId = await StandIn.NewUserWithCashAsync(300);
+
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item.Id)).Success);
+            await Game.LinkAsync(userId);
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item.Id)).Success);
+
+            var list = await ApiHandler.GetPurchaseHistoryAsync(100);
+            Assert.Equal(new[] { "DONE", "PENDING" }, list.Select(p => p.DeliveryStatus));
+            Assert.All(list, p => Assert.Equal((item.Name, 1001L, 1L, 100L, (DateTime?)null), (p.ItemName, p.GameItemId, p.Quantity, p.PricePaid, p.RefundedAt)));
+            Assert.NotEqual(list[0].Id, list[1].Id);
+        }
+
+        [Fact]
+        public async Task InGamePurchasesAreWhatTheGamesCashShopRecorded()
+        {
+            string userId = await StandIn.NewUserWithCashAsync(500);
+            long userNo = await Game.LinkAsync(userId);
+            Assert.Empty(await ApiHandler.GetInGamePurchasesAsync(100));
+
+            await StandIn.PostAsync("/_standin/game/purchase", new { UserNo = userNo, CharacterName = "Aria", CashProductNo = 7, ProductName = "Pearl box", Quantity = 2, OnePrice = 150, ToCharacterName = "Kest" });
+
+            var row = Assert.Single(await ApiHandler.GetInGamePurchasesAsync(100));
+            Assert.Equal(("Pearl box", 2, 300L, "Aria", true, "Kest", 200L), (row.ProductName, row.Quantity, row.TotalPrice, row.CharacterName, row.IsGift, row.ToCharacterName, row.BalanceAfter));
+            Assert.Equal(200, (await ApiHandler.GetBalanceAsync()).CashBalance);
+            Assert.Equal("In-game shop", CashReasons.Friendly((await ApiHandler.GetLedgerAsync(50)).First().Reason));
+        }
+
+        [Fact]
         public async Task DiscordLinkWaitsUntilThePlayerApproves()
         {
             await StandIn.NewSignedInUserAsync();

@@ -95,6 +95,21 @@ namespace Quavilia.Tests
             }
         }
 
+        /// <summary>Puts an item on sale as the seeded admin and gives back its catalog entry.</summary>
+        public static async Task<Newton.ShopItem> PutOnSaleAsync(int price, int discountPct = 0, bool visible = true)
+        {
+            string name = "Item " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminUpsertCategoryAsync(null, "Cat " + name, 0, true)).Success);
+            int category = (await ApiHandler.AdminListCategoriesAsync()).Single(c => c.Name == "Cat " + name).Id;
+            var saved = await ApiHandler.AdminUpsertShopItemAsync(new Newton.AdminShopItem
+            {
+                CategoryId = category, Name = name, GameItemId = 1001, QuantityPerPurchase = 1, Price = price, DiscountPct = discountPct, IsVisible = visible,
+            });
+            Assert.True(saved.Success, saved.Message);
+            return (await ApiHandler.GetShopCatalogAsync()).Items.FirstOrDefault(i => i.Name == name);
+        }
+
         /// <summary>A fresh signed-in account holding cash, which only the seeded admin can grant.</summary>
         public static async Task<string> NewUserWithCashAsync(int cash)
         {
