@@ -2,8 +2,9 @@
 namespace ApiServer;
 
 /// <summary>
-/// /account: the account's info, cash transfers (through CashRoutes.Add), other sessions and the
-/// Discord link.
+/// /account: the account's info and stats, cash transfers (through CashRoutes.Add), other sessions
+/// and the Discord link. The stats come from what the stand-in knows: the
+/// game link, cash, market silver and the game's kill records under the account's family name.
 /// </summary>
 public static class AccountRoutes
 {
@@ -15,6 +16,10 @@ public static class AccountRoutes
     }
 
     private static readonly Dictionary<Guid, DiscordLink> Discord = new();
+
+    /// <summary>The names met most often, with their counts.</summary>
+    private static object Top(IEnumerable<string> names)
+        => names.GroupBy(n => n).OrderByDescending(g => g.Count()).Take(5).Select(g => new { nickname = g.Key, count = g.Count() }).ToList();
 
     public static void Map(WebApplication app)
     {
@@ -28,6 +33,44 @@ public static class AccountRoutes
                 cashBalance = a.CashBalance, totalCashEver = CashRoutes.TotalEver(a), totalCashDonated = CashRoutes.TotalDonated(a),
                 gameLinked = a.GameLinked, gameUserNo = a.GameUserNo,
             });
+        });
+
+        app.MapGet("/account/me/stats", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            bool Mine(string name) => a.GameLinked && string.Equals(name, a.Nickname, StringComparison.OrdinalIgnoreCase);
+            List<GameRoutes.Kill> kills, deaths;
+            lock (GameRoutes.KillLog) (kills, deaths) = (GameRoutes.KillLog.Where(k => Mine(k.Killer)).Reverse().ToList(), GameRoutes.KillLog.Where(k => Mine(k.Victim)).Reverse().ToList());
+            long silver = a.GameUserNo is int no ? MarketAdminRoutes.Wallet(no).GetValueOrDefault((MarketAdminRoutes.SilverKey, 0)) : 0;
+            return Results.Json(new
+            {
+                gameLinked = a.GameLinked, nickname = a.GameLinked ? a.Nickname : null, userNo = a.GameUserNo, accountCreatedAt = a.CreatedUtc,
+                lastLoginAt = SupportRoutes.LastLogin(a), discordLinked = a.DiscordLinked, silver, cashBalance = a.CashBalance,
+                totalCashEver = CashRoutes.TotalEver(a), totalCashDonated = CashRoutes.TotalDonated(a),
+                totalKills = kills.Count, totalDeaths = deaths.Count, bestStreak = kills.Select(k => k.KillStreak).DefaultIfEmpty().Max(),
+                recentKills = kills.Take(10).Select(k => new { when = k.When, opponent = k.Victim, opponentGuild = k.VictimGuild, killStreak = k.KillStreak }),
+                recentDeaths = deaths.Take(10).Select(k => new { when = k.When, opponent = k.Killer, opponentGuild = k.KillerGuild, killStreak = k.KillStreak }),
+                topVictims = Top(kills.Select(k => k.Victim)), topKillers = Top(deaths.Select(k => k.Killer)),
+            });
+        });
+
+        // One point a day over the days asked, from the wallet's first silver change on: the silver at that day's end.
+        app.MapGet("/account/me/silver-history", (HttpContext ctx, int? days) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            int n = Math.Max(1, days ?? 60);
+            var today = DateTime.UtcNow.Date;
+            lock (Store.Gate)
+            {
+                var changes = MarketAdminRoutes.SilverByDay.Where(kv => kv.Key.UserNo == a.GameUserNo).OrderBy(kv => kv.Key.Day).ToList();
+                return Results.Json(new
+                {
+                    points = Enumerable.Range(0, n).Select(i => today.AddDays(i + 1 - n)).Where(d => changes.Any(kv => kv.Key.Day <= d))
+                        .Select(d => new { date = d, silver = changes.Last(kv => kv.Key.Day <= d).Value }).ToList(),
+                });
+            }
         });
 
         app.MapPost("/account/transfer", async (HttpContext ctx) =>

@@ -31,6 +31,8 @@ public static class MarketAdminRoutes
     public static readonly List<Entry> Entries = new();
     private static readonly Dictionary<long, Dictionary<(int Main, int Sub), long>> Wallets = new();
     public static readonly List<Sell> Sells = new();
+    /// <summary>Each game user's silver at the end of each day it changed, for the account's silver chart.</summary>
+    public static readonly Dictionary<(long UserNo, DateTime Day), long> SilverByDay = new();
     internal static long _lastSellNo;
 
     public static Entry Find(int mainKey, int subKey)
@@ -56,6 +58,7 @@ public static class MarketAdminRoutes
             long now = w.GetValueOrDefault((mainKey, subKey)) + delta;
             if (now < 0) return false;
             if (now == 0) w.Remove((mainKey, subKey)); else w[(mainKey, subKey)] = now;
+            if (mainKey == SilverKey && subKey == 0) SilverByDay[(Wallets.First(kv => kv.Value == w).Key, DateTime.UtcNow.Date)] = now;
             return true;
         }
     }

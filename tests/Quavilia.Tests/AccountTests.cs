@@ -221,6 +221,45 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task StatsComeFromTheGameLinkCashAndKillRecords()
+        {
+            string userId = await StandIn.NewUserWithCashAsync(250);
+            var unlinked = await ApiHandler.GetMyStatsAsync();
+            Assert.False(unlinked.GameLinked);
+            Assert.Null(unlinked.Nickname);
+
+            long userNo = await Game.LinkAsync(userId);
+            string rival = StandIn.NewUserId();
+            await Game.KillAsync(userId, rival);
+            await Game.KillAsync(userId, rival);
+            await Game.KillAsync(rival, userId);
+
+            var s = await ApiHandler.GetMyStatsAsync();
+            Assert.Equal((true, userId, (long?)userNo, 250L), (s.GameLinked, s.Nickname, s.UserNo, s.CashBalance));
+            Assert.Equal((2, 1, 1), (s.TotalKills, s.TotalDeaths, s.BestStreak));
+            Assert.Equal((rival, 2), (Assert.Single(s.TopVictims).Nickname, s.TopVictims[0].Count));
+            Assert.Equal(rival, Assert.Single(s.RecentDeaths).Opponent);
+            Assert.Equal(2, s.RecentKills.Count);
+        }
+
+        [Fact]
+        public async Task SilverHistoryFollowsTheMarketWallet()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await StandIn.SignInAsync(userId);
+            Assert.Empty((await ApiHandler.GetSilverHistoryAsync(30)).Points);
+
+            await StandIn.SignInAdminAsync();
+            Assert.NotNull(await ApiHandler.MarketSetWalletItemAsync(userNo, 1, 0, 12_000));
+            await StandIn.SignInAsync(userId);
+
+            var point = Assert.Single((await ApiHandler.GetSilverHistoryAsync(30)).Points);
+            Assert.Equal((DateTime.UtcNow.Date, 12_000L), (point.Date.ToUniversalTime(), point.Silver));
+            Assert.Equal(12_000, (await ApiHandler.GetMyStatsAsync()).Silver);
+        }
+
+        [Fact]
         public async Task DiscordLinkWaitsUntilThePlayerApproves()
         {
             await StandIn.NewSignedInUserAsync();
