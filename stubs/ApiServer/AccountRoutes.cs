@@ -3,7 +3,7 @@ namespace ApiServer;
 
 /// <summary>
 /// /account: the account's info and stats, cash transfers (through CashRoutes.Add), other sessions
-/// and the Discord link. The stats come from what the stand-in knows: the
+/// and the Discord link with its booster reward. The stats come from what the stand-in knows: the
 /// game link, cash, market silver and the game's kill records under the account's family name.
 /// </summary>
 public static class AccountRoutes
@@ -12,10 +12,23 @@ public static class AccountRoutes
     private sealed class DiscordLink
     {
         public string State, Handle, DiscordId;
-        public DateTime? AttemptAt, UsedAt;
+        public DateTime? AttemptAt, UsedAt, BoosterClaimAt;
+        /// <summary>Whether the linked Discord account boosts the server: Discord's side, set by /_standin/discord/booster.</summary>
+        public bool Booster;
     }
 
     private static readonly Dictionary<Guid, DiscordLink> Discord = new();
+
+    /// <summary>The account's Discord link while it is linked, or null; the caller holds Store.Gate.</summary>
+    private static DiscordLink Linked(Account a) => a.DiscordLinked && Discord.TryGetValue(a.AccountId, out var d) ? d : null;
+
+    /// <summary>The booster reward staff set in the Discord settings; claims are 7 days apart unless they set otherwise.</summary>
+    private static (long Item, long Count, string Message, int Days) BoosterReward()
+    {
+        int days = (int?)CommunityAdminRoutes.DiscordSetting("boosterCooldownDays") ?? 0;
+        return ((long?)CommunityAdminRoutes.DiscordSetting("boosterRewardItemKey") ?? 0, (long?)CommunityAdminRoutes.DiscordSetting("boosterRewardItemCount") ?? 0,
+            (string)CommunityAdminRoutes.DiscordSetting("boosterRewardMessage"), days > 0 ? days : 7);
+    }
 
     /// <summary>The names met most often, with their counts.</summary>
     private static object Top(IEnumerable<string> names)
@@ -130,6 +143,77 @@ public static class AccountRoutes
                     lastAttemptAt = d?.AttemptAt, lastUsedAt = d?.UsedAt, lastHandle = d?.Handle,
                 });
             }
+        });
+
+        app.MapPost("/account/discord/unlink", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            lock (Store.Gate)
+            {
+                if (Linked(a) is not { } d) return Store.Fail("No Discord account is linked.");
+                (a.DiscordLinked, d.DiscordId, d.Booster) = (false, null, false);
+            }
+            return Store.Ok("Your Discord account is unlinked.");
+        });
+
+        // No bot reads the Discord server here, so the member role follows the link: it opens once
+        // the account has played (has its game account).
+        app.MapPost("/account/discord/role-check", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            if (!a.DiscordLinked) return Results.Json(new { linked = false, state = "off", message = "Link your Discord account first." });
+            return Results.Json(a.GameLinked
+                ? new { linked = true, state = "unlocked", message = "The community channels in our Discord are open to you." }
+                : new { linked = true, state = "needsPlay", message = "Your community channels open once you've played." });
+        });
+
+        app.MapGet("/account/discord/booster-status", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var r = BoosterReward();
+            lock (Store.Gate)
+            {
+                var d = Linked(a);
+                return Results.Json(new
+                {
+                    linked = d != null, isBooster = d?.Booster == true, lastClaimAt = d?.BoosterClaimAt, nextClaimAt = d?.BoosterClaimAt?.AddDays(r.Days),
+                    cooldownDays = r.Days, error = r.Item > 0 && r.Count > 0 ? null : "No booster reward is set up yet.",
+                });
+            }
+        });
+
+        // The booster reward goes to the game's mail once per cooldown.
+        app.MapPost("/account/discord/claim-booster", (HttpContext ctx) =>
+        {
+            var a = Store.Caller(ctx);
+            if (a == null) return Results.Unauthorized();
+            var r = BoosterReward();
+            var now = DateTime.UtcNow;
+            lock (Store.Gate)
+            {
+                var d = Linked(a);
+                if (d?.Booster != true) return Store.Fail("Only a linked Discord account that boosts our server can claim this.");
+                if (d.BoosterClaimAt?.AddDays(r.Days) is DateTime next && next > now)
+                    return Results.Json(new { success = false, message = $"Already claimed; the next reward is ready {next:yyyy-MM-dd HH:mm} UTC.", nextClaimAt = next });
+                if (r.Item <= 0 || r.Count <= 0) return Store.Fail("No booster reward is set up yet.");
+                d.BoosterClaimAt = now;
+            }
+            MailRoutes.Deliver(a, r.Item, 0, r.Count, "DiscordBooster");
+            return Results.Json(new { success = true, message = string.IsNullOrWhiteSpace(r.Message) ? "Sent to your in-game mail." : r.Message, nextClaimAt = now.AddDays(r.Days) });
+        });
+
+        // Plays Discord's side: whether the account's linked Discord account boosts the server.
+        app.MapPost("/_standin/discord/booster/{userId}", (string userId, bool on) =>
+        {
+            lock (Store.Gate)
+            {
+                if (Store.Find(userId) is not { } a || Linked(a) is not { } d) return Results.NotFound();
+                d.Booster = on;
+            }
+            return Results.Ok();
         });
 
         // Plays the player approving the link in the browser: Discord would send them back to the

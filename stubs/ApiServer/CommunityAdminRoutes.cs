@@ -16,6 +16,12 @@ public static class CommunityAdminRoutes
     private static readonly JsonObject Discord = new();
     private static bool _requireLink;
 
+    /// <summary>A Discord setting as staff saved it (such as the booster reward's), or null.</summary>
+    public static JsonNode DiscordSetting(string key)
+    {
+        lock (Store.Gate) return Discord[key]?.DeepClone();
+    }
+
     /// <summary>A vote site's settings that only staff and the site's callback use, with its secret.</summary>
     private static readonly Dictionary<string, JsonObject> SiteExtras = new();
 

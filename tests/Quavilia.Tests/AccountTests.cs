@@ -260,6 +260,39 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task DiscordCardRoleBoosterClaimAndUnlink()
+        {
+            await StandIn.SignInAdminAsync();
+            var settings = await ApiHandler.AdminGetDiscordSettingsAsync();
+            (settings.BoosterRewardItemKey, settings.BoosterRewardItemCount, settings.BoosterCooldownDays) = (65001, 2, 3);
+            Assert.True((await ApiHandler.AdminSetDiscordSettingsAsync(settings)).Success);
+
+            string userId = await StandIn.NewSignedInUserAsync();
+            Assert.Equal("off", (await ApiHandler.DiscordRoleCheckAsync()).State);
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            Assert.Equal("needsPlay", (await ApiHandler.DiscordRoleCheckAsync()).State);
+            await Game.LinkAsync(userId);
+            Assert.Equal("unlocked", (await ApiHandler.DiscordRoleCheckAsync()).State);
+
+            // Whether the linked account boosts the server is Discord's side.
+            Assert.False((await ApiHandler.DiscordBoosterStatusAsync()).IsBooster);
+            Assert.False((await ApiHandler.DiscordClaimBoosterAsync()).Success);
+            await StandIn.PostAsync("/_standin/discord/booster/" + userId + "?on=true");
+            var ready = await ApiHandler.DiscordBoosterStatusAsync();
+            Assert.Equal((true, (DateTime?)null, 3), (ready.IsBooster, ready.NextClaimAt, ready.CooldownDays));
+            var claim = await ApiHandler.DiscordClaimBoosterAsync();
+            Assert.True(claim.Success, claim.Message);
+            Assert.False((await ApiHandler.DiscordClaimBoosterAsync()).Success);
+            Assert.InRange((await ApiHandler.DiscordBoosterStatusAsync()).NextClaimAt.Value.ToUniversalTime(), DateTime.UtcNow.AddDays(2.9), DateTime.UtcNow.AddDays(3));
+
+            Assert.True((await ApiHandler.DiscordLinkUnlinkAsync()).Success);
+            Assert.False((await ApiHandler.DiscordLinkStatusAsync()).Linked);
+            Assert.False((await ApiHandler.DiscordBoosterStatusAsync()).IsBooster);
+            Assert.False((await ApiHandler.DiscordLinkUnlinkAsync()).Success);
+        }
+
+        [Fact]
         public async Task DiscordLinkWaitsUntilThePlayerApproves()
         {
             await StandIn.NewSignedInUserAsync();
