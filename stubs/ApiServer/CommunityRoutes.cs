@@ -42,6 +42,9 @@ public static class CommunityRoutes
         new(3, "Sunken Temple", 23002, 2, 21, 30, 45), new(4, "Ashen Field", 23003, 6, 15, 0, 60),
     };
 
+    /// <summary>The timetable's bosses by name, which only the game's client holds (FileRoutes writes them into its loc file).</summary>
+    public static readonly Dictionary<int, string> BossNames = new() { [23001] = "Ridge Warden", [23002] = "Drowned Oracle", [23003] = "Ashen Colossus" };
+
     /// <summary>Per account: boss key → (lead minutes, subscribed at).</summary>
     private static readonly Dictionary<Guid, Dictionary<int, (int Lead, DateTime At)>> BossAlerts = new();
 

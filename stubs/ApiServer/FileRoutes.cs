@@ -105,7 +105,6 @@ public static class FileRoutes
             ["Paz/pad00000.meta"] = 2048,
             ["Paz/PAD00001.PAZ"] = 256 * 1024,
             ["bin64/client.bin"] = 64 * 1024,
-            ["ads/languagedata_en.loc"] = 4096,
         };
         int seed = 0;
         foreach (var (rel, size) in files)
@@ -114,8 +113,28 @@ public static class FileRoutes
             new Random(++seed).NextBytes(bytes);
             Write(rel, bytes);
         }
+        Write("ads/languagedata_en.loc", Loc(CommunityRoutes.BossNames));
         Write("Resource.ini", "[Options]\r\nGraphics=2\r\n"u8.ToArray());
         Write("service.ini", "[Service]\r\nType=live\r\n"u8.ToArray());
+    }
+
+    /// <summary>
+    /// A loc file as LocFileReader reads it: the raw size, then zlib of one record per character
+    /// name (length, type 6, key, subcategory 0, group 0, slot 0, the UTF-16 name, 4 spare bytes).
+    /// </summary>
+    private static byte[] Loc(Dictionary<int, string> characterNames)
+    {
+        using var raw = new MemoryStream();
+        using (var w = new BinaryWriter(raw, System.Text.Encoding.Unicode, true))
+            foreach (var (key, name) in characterNames)
+            {
+                w.Write((uint)name.Length); w.Write(6u); w.Write(key); w.Write((short)0); w.Write((byte)0); w.Write((byte)0);
+                w.Write(name.ToCharArray()); w.Write(0u);
+            }
+        using var file = new MemoryStream();
+        file.Write(BitConverter.GetBytes((uint)raw.Length));
+        using (var z = new ZLibStream(file, CompressionLevel.Optimal, true)) raw.WriteTo(z);
+        return file.ToArray();
     }
 
     private static void Write(string rel, byte[] bytes)

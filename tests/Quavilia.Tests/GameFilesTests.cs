@@ -101,6 +101,21 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task BossAlertsNameTheTimetablesBossesFromTheDownloadedLocFile()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var downloader = new Downloader(new RecordingView());
+            await downloader.BuildPlanAsync(null);
+            Assert.True(await downloader.DownloadAllFastAsync(4));
+
+            // BossAlertsWindow lists only the bosses whose names the client's loc file holds.
+            await BossNames.EnsureLoadedAsync();
+            var bosses = (await ApiHandler.GetBossScheduleAsync()).Select(r => r.BossCharacterKey).Distinct().ToList();
+            Assert.NotEmpty(bosses);
+            Assert.All(bosses, key => Assert.True(BossNames.IsLikelyRealBoss(key), BossNames.LookupFull(key)));
+        }
+
+        [Fact]
         public async Task AFileThatDoesNotMatchItsHashFailsTheRun()
         {
             await StandIn.NewSignedInUserAsync();
