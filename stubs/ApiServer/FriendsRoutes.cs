@@ -3,8 +3,8 @@ namespace ApiServer;
 
 /// <summary>
 /// /social: friends, friend requests, direct messages with replies and the typing state, account
-/// search, and /account/player profiles. Online is the server's presence (Store.Online): signed in,
-/// with the launcher calling in lately.
+/// search, the DM GIF picker's search, and /account/player profiles. Online is the server's presence
+/// (Store.Online): signed in, with the launcher calling in lately.
 /// </summary>
 public static class FriendsRoutes
 {
@@ -20,6 +20,14 @@ public static class FriendsRoutes
     private static readonly Dictionary<(Guid, Guid), DateTime> Typing = new();
     private static long _nextId;
     private static readonly TimeSpan TypingFor = TimeSpan.FromSeconds(5);
+
+    /// <summary>The few GIFs the stand-in's GIF search holds, on giphy.com, the host GifUrlPolicy lets chat show.</summary>
+    private sealed record Gif(string Id, string Title, int Width, int Height);
+    private static readonly Gif[] Gifs =
+    {
+        new("standin-gg", "Good game", 480, 270), new("standin-thumbs-up", "Thumbs up", 480, 480), new("standin-laugh", "Laughing so hard", 480, 360),
+        new("standin-facepalm", "Facepalm", 480, 270), new("standin-victory", "Victory dance", 360, 480), new("standin-boss-down", "Boss down, good game", 480, 270),
+    };
 
     private static (Guid, Guid) Pair(Guid a, Guid b) => a.CompareTo(b) < 0 ? (a, b) : (b, a);
     private static bool AreFriends(Account a, Account b) => Friends.ContainsKey(Pair(a.AccountId, b.AccountId));
@@ -223,6 +231,17 @@ public static class FriendsRoutes
 
         // A profile by nickname or user id. The game's own figures (kills, play time, class) come
         // from its database, which the stand-in doesn't have: an account here has none yet.
+        // An empty query lists them all, as the picker asks when it opens.
+        app.MapGet("/social/gif-search", (HttpContext ctx, string q, int? limit) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.Json(new
+        {
+            configured = true,
+            results = Gifs.Where(g => string.IsNullOrWhiteSpace(q) || g.Title.Contains(q.Trim(), StringComparison.OrdinalIgnoreCase)).Take(limit ?? 24).Select(g => new
+            {
+                id = g.Id, title = g.Title, width = g.Width, height = g.Height,
+                previewUrl = $"https://media.giphy.com/media/{g.Id}/200w.gif", fullUrl = $"https://media.giphy.com/media/{g.Id}/giphy.gif",
+            }).ToList(),
+        }));
+
         app.MapGet("/account/player/{key}", (HttpContext ctx, string key) =>
         {
             if (Store.Caller(ctx) == null) return Results.Unauthorized();

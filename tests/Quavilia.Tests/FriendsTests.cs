@@ -201,6 +201,20 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task GifSearchFindsTheHeldGifsByTheQuery()
+        {
+            await StandIn.NewSignedInUserAsync();
+            var all = await ApiHandler.GifSearchAsync("", 24);
+            Assert.True(all.Configured);
+            Assert.All(all.Results, g => Assert.True(GifUrlPolicy.IsAllowed(g.FullUrl) && GifUrlPolicy.IsAllowed(g.PreviewUrl), g.FullUrl));
+
+            var gg = (await ApiHandler.GifSearchAsync("GOOD game", 24)).Results;
+            Assert.InRange(gg.Count, 1, all.Results.Count - 1);
+            Assert.All(gg, g => Assert.Contains("good game", g.Title, StringComparison.OrdinalIgnoreCase));
+            Assert.Empty((await ApiHandler.GifSearchAsync("no-such-gif", 24)).Results);
+        }
+
+        [Fact]
         public async Task APlayersProfileByUserId()
         {
             string other = await StandIn.RegisterAsync();
