@@ -139,7 +139,8 @@ public static class CommunityRoutes
 
         app.MapGet("/leaderboard", (HttpContext ctx, string cat, string period, int? limit) =>
         {
-            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            var me = Store.Caller(ctx);
+            if (me == null) return Results.Unauthorized();
             var now = DateTime.UtcNow;
             var from = PeriodStart(period, now);
             List<((string Family, string Character, int ClassType, string Guild) Key, long Value)> ranked;
@@ -148,14 +149,21 @@ public static class CommunityRoutes
                     .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
                     .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
                     .OrderByDescending(x => x.Value).ToList();
+            // A family is the game-linked account of that nickname; the caller's best row is its rank.
+            bool Online(string family)
+            {
+                lock (Store.Gate) return Store.Accounts.Values.FirstOrDefault(a => a.GameLinked && string.Equals(a.Nickname, family, StringComparison.OrdinalIgnoreCase)) is { } a && Store.Online(a);
+            }
+            int mine = ranked.FindIndex(x => string.Equals(x.Key.Family, me.Nickname, StringComparison.OrdinalIgnoreCase));
             return Results.Json(new
             {
-                total = ranked.Count, updatedAt = now, myRank = (object)null, warmingUp = false,
+                total = ranked.Count, updatedAt = now, warmingUp = false,
+                myRank = mine < 0 ? null : new { rank = mine + 1, value = ranked[mine].Value, trend = 0, character = ranked[mine].Key.Character },
                 rows = ranked.Take(limit ?? 20).Select((x, i) => new
                 {
                     rank = i + 1, name = x.Key.Family, character = x.Key.Character, classType = x.Key.ClassType,
-                    guild = x.Key.Guild, online = false, value = x.Value, trend = 0,
-                }),
+                    guild = x.Key.Guild, online = Online(x.Key.Family), value = x.Value, trend = 0,
+                }).ToList(),
             });
         });
 

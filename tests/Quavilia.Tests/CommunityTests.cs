@@ -64,6 +64,23 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task LeaderboardShowsMyRankAndWhoIsOnline()
+        {
+            string cat = "cat" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string other = await StandIn.RegisterAsync(), me = await StandIn.RegisterAsync();
+            foreach (var (family, value) in new[] { (other, 30), (me, 20) })
+            {
+                await Game.LinkAsync(family);
+                await StandIn.PostAsync("/_standin/game/record", new { Family = family, Character = family + "-c", Cat = cat, Value = value });
+            }
+
+            await StandIn.SignInAsync(me);
+            var board = await ApiHandler.GetLeaderboardAsync(cat, "alltime");
+            Assert.Equal((2, 20L, me + "-c"), (board.MyRank.Rank, board.MyRank.Value, board.MyRank.Character));
+            Assert.Equal(new[] { false, true }, board.Rows.Select(r => r.Online));
+        }
+
+        [Fact]
         public async Task BossScheduleWithSubscribeLeadChangeAndUnsubscribe()
         {
             await StandIn.NewSignedInUserAsync();
