@@ -119,6 +119,21 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task TwoFactorResendMailsANewCodeForThePendingChallenge()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            var start = await ApiHandler.TwoFactorEnableStartAsync("pass-123");
+            string first = await StandIn.OutboxAsync(userId);
+
+            Assert.False((await ApiHandler.TwoFactorResendAsync("no-such-challenge")).Success);
+            var again = await ApiHandler.TwoFactorResendAsync(start.Challenge);
+            Assert.True(again.Success, again.Message);
+            string code = await StandIn.OutboxAsync(userId);
+            Assert.NotEqual(first, code);
+            Assert.True((await ApiHandler.TwoFactorEnableConfirmAsync(again.Challenge, code)).Success);
+        }
+
+        [Fact]
         public async Task ForgettingDevicesAsksThisPcForACodeAgain()
         {
             string userId = await StandIn.NewSignedInUserAsync();
@@ -172,6 +187,109 @@ namespace Quavilia.Tests
 
             await StandIn.SignInAsync(referrer);
             Assert.Equal(userId, Assert.Single((await ApiHandler.ReferralsAsync()).Invited).Name);
+        }
+
+        [Fact]
+        public async Task ShopPurchasesAreListedWithTheirDelivery()
+        {
+            var item = await StandIn.PutOnSaleAsync(100);
+            string userId = await StandIn.NewUserWithCashAsync(300);
+
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item.Id)).Success);
+            await Game.LinkAsync(userId);
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item.Id)).Success);
+
+            var list = await ApiHandler.GetPurchaseHistoryAsync(100);
+            Assert.Equal(new[] { "DONE", "PENDING" }, list.Select(p => p.DeliveryStatus));
+            Assert.All(list, p => Assert.Equal((item.Name, 1001L, 1L, 100L, (DateTime?)null), (p.ItemName, p.GameItemId, p.Quantity, p.PricePaid, p.RefundedAt)));
+            Assert.NotEqual(list[0].Id, list[1].Id);
+        }
+
+        [Fact]
+        public async Task InGamePurchasesAreWhatTheGamesCashShopRecorded()
+        {
+            string userId = await StandIn.NewUserWithCashAsync(500);
+            long userNo = await Game.LinkAsync(userId);
+            Assert.Empty(await ApiHandler.GetInGamePurchasesAsync(100));
+
+            await StandIn.PostAsync("/_standin/game/purchase", new { UserNo = userNo, CharacterName = "Aria", CashProductNo = 7, ProductName = "Pearl box", Quantity = 2, OnePrice = 150, ToCharacterName = "Kest" });
+
+            var row = Assert.Single(await ApiHandler.GetInGamePurchasesAsync(100));
+            Assert.Equal(("Pearl box", 2, 300L, "Aria", true, "Kest", 200L), (row.ProductName, row.Quantity, row.TotalPrice, row.CharacterName, row.IsGift, row.ToCharacterName, row.BalanceAfter));
+            Assert.Equal(200, (await ApiHandler.GetBalanceAsync()).CashBalance);
+            Assert.Equal("In-game shop", CashReasons.Friendly((await ApiHandler.GetLedgerAsync(50)).First().Reason));
+        }
+
+        [Fact]
+        public async Task StatsComeFromTheGameLinkCashAndKillRecords()
+        {
+            string userId = await StandIn.NewUserWithCashAsync(250);
+            var unlinked = await ApiHandler.GetMyStatsAsync();
+            Assert.False(unlinked.GameLinked);
+            Assert.Null(unlinked.Nickname);
+
+            long userNo = await Game.LinkAsync(userId);
+            string rival = StandIn.NewUserId();
+            await Game.KillAsync(userId, rival);
+            await Game.KillAsync(userId, rival);
+            await Game.KillAsync(rival, userId);
+
+            var s = await ApiHandler.GetMyStatsAsync();
+            Assert.Equal((true, userId, (long?)userNo, 250L), (s.GameLinked, s.Nickname, s.UserNo, s.CashBalance));
+            Assert.Equal((2, 1, 1), (s.TotalKills, s.TotalDeaths, s.BestStreak));
+            Assert.Equal((rival, 2), (Assert.Single(s.TopVictims).Nickname, s.TopVictims[0].Count));
+            Assert.Equal(rival, Assert.Single(s.RecentDeaths).Opponent);
+            Assert.Equal(2, s.RecentKills.Count);
+        }
+
+        [Fact]
+        public async Task SilverHistoryFollowsTheMarketWallet()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await StandIn.SignInAsync(userId);
+            Assert.Empty((await ApiHandler.GetSilverHistoryAsync(30)).Points);
+
+            await StandIn.SignInAdminAsync();
+            Assert.NotNull(await ApiHandler.MarketSetWalletItemAsync(userNo, 1, 0, 12_000));
+            await StandIn.SignInAsync(userId);
+
+            var point = Assert.Single((await ApiHandler.GetSilverHistoryAsync(30)).Points);
+            Assert.Equal((DateTime.UtcNow.Date, 12_000L), (point.Date.ToUniversalTime(), point.Silver));
+            Assert.Equal(12_000, (await ApiHandler.GetMyStatsAsync()).Silver);
+        }
+
+        [Fact]
+        public async Task DiscordCardRoleBoosterClaimAndUnlink()
+        {
+            await StandIn.SignInAdminAsync();
+            var settings = await ApiHandler.AdminGetDiscordSettingsAsync();
+            (settings.BoosterRewardItemKey, settings.BoosterRewardItemCount, settings.BoosterCooldownDays) = (65001, 2, 3);
+            Assert.True((await ApiHandler.AdminSetDiscordSettingsAsync(settings)).Success);
+
+            string userId = await StandIn.NewSignedInUserAsync();
+            Assert.Equal("off", (await ApiHandler.DiscordRoleCheckAsync()).State);
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            Assert.Equal("needsPlay", (await ApiHandler.DiscordRoleCheckAsync()).State);
+            await Game.LinkAsync(userId);
+            Assert.Equal("unlocked", (await ApiHandler.DiscordRoleCheckAsync()).State);
+
+            // Whether the linked account boosts the server is Discord's side.
+            Assert.False((await ApiHandler.DiscordBoosterStatusAsync()).IsBooster);
+            Assert.False((await ApiHandler.DiscordClaimBoosterAsync()).Success);
+            await StandIn.PostAsync("/_standin/discord/booster/" + userId + "?on=true");
+            var ready = await ApiHandler.DiscordBoosterStatusAsync();
+            Assert.Equal((true, (DateTime?)null, 3), (ready.IsBooster, ready.NextClaimAt, ready.CooldownDays));
+            var claim = await ApiHandler.DiscordClaimBoosterAsync();
+            Assert.True(claim.Success, claim.Message);
+            Assert.False((await ApiHandler.DiscordClaimBoosterAsync()).Success);
+            Assert.InRange((await ApiHandler.DiscordBoosterStatusAsync()).NextClaimAt.Value.ToUniversalTime(), DateTime.UtcNow.AddDays(2.9), DateTime.UtcNow.AddDays(3));
+
+            Assert.True((await ApiHandler.DiscordLinkUnlinkAsync()).Success);
+            Assert.False((await ApiHandler.DiscordLinkStatusAsync()).Linked);
+            Assert.False((await ApiHandler.DiscordBoosterStatusAsync()).IsBooster);
+            Assert.False((await ApiHandler.DiscordLinkUnlinkAsync()).Success);
         }
 
         [Fact]
