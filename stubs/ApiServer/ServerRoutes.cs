@@ -7,9 +7,10 @@ namespace ApiServer;
 /// The server's switches and queues: maintenance and the hero banner (set by staff, read by every
 /// launcher), whitelist mode, the port gate (a signed-in launcher opens the game port for its
 /// address; whitelist mode refuses players not on the list, the Discord require-link switch
-/// unlinked players), the server-command queue and the
-/// close-for-a-patch steps. No game server manager reads the queue here, so commands stay waiting;
-/// no reconciler turns the grants into firewall rules either, so the port-gate status names none.
+/// unlinked players), the game login lock, the server-command queue and the close-for-a-patch
+/// steps. POST /_standin/game/login/{userId} plays the game taking a login by game id, which the
+/// lock holds. No game server manager reads the queue here, so commands stay waiting; no
+/// reconciler turns the grants into firewall rules either, so the port-gate status names none.
 /// </summary>
 public static class ServerRoutes
 {
@@ -32,7 +33,7 @@ public static class ServerRoutes
         public bool KickStaff, StopServers, MaintenanceSet;
     }
 
-    private static bool _maintenance, _whitelistMode, _enforcing;
+    private static bool _maintenance, _whitelistMode, _enforcing, _gameLoginLock;
     private static string _maintenanceMessage, _whitelistMessage;
     private static JsonObject _hero = new() { ["pill"] = null, ["title"] = null, ["body"] = null };
     private static readonly List<Grant> Grants = new();
@@ -40,6 +41,15 @@ public static class ServerRoutes
     private static Patch _patch = new();
     private static long _lastCommandNo;
     private const int GrantMinutes = 60;
+
+    /// <summary>
+    /// Under the game login lock, who was in game when it went on (their game account keeps the
+    /// shared password until their next PLAY) and when each owner last pressed PLAY, which opens
+    /// its game account's login for a few minutes.
+    /// </summary>
+    private static readonly HashSet<Guid> InGameAtLock = new();
+    private static readonly Dictionary<Guid, DateTime> PlayedAt = new();
+    private const int LoginOpenMinutes = 5;
 
     public sealed record Field(string Kind, string Label, bool Optional);
     public sealed record Info(string Name, string Args, string What, bool NeedConfirm, Field[] Fields);
@@ -86,6 +96,11 @@ public static class ServerRoutes
         p.Phase = "closed";
         p.KickedUtc = DateTime.UtcNow;
     }
+
+    /// <summary>In game: the account's game port is open.</summary>
+    private static bool InGame(Account a) => Grants.Any(g => g.AccountId == a.AccountId && g.ExpiresAt > DateTime.UtcNow);
+
+    private static bool LoginOpened(Account a) => PlayedAt.TryGetValue(a.AccountId, out var at) && DateTime.UtcNow - at < TimeSpan.FromMinutes(LoginOpenMinutes);
 
     /// <summary>Staff and listed players are let in whatever whitelist mode says.</summary>
     private static bool Allowed(Account a) => a.Privilege > 0 || AdminUserRoutes.Whitelisted(a);
@@ -160,6 +175,69 @@ public static class ServerRoutes
             return Store.Ok(_whitelistMode ? "Whitelist mode is on." : "Whitelist mode is off.");
         }).Need("server.access");
 
+        app.MapGet("/admin/whitelist/check", () =>
+        {
+            lock (Store.Gate)
+            {
+                var players = Store.Accounts.Values.Where(a => a.Privilege == 0).ToList();
+                int listed = players.Count(AdminUserRoutes.Whitelisted);
+                var checks = new List<object>
+                {
+                    _whitelistMode ? new { state = "ok", text = "Whitelist mode is on: the signed-in file list, PLAY's port gate and the seal key refuse players who aren't on the list." }
+                        : new { state = "info", text = "Whitelist mode is off: every player can download and launch." },
+                    new { state = _whitelistMode && listed == 0 ? "warning" : "info", text = $"{listed} of {players.Count} players are on the list; staff are let in whatever it says." },
+                };
+                if (CommunityAdminRoutes.RequireLink)
+                    checks.Add(new { state = "info", text = $"Discord linking is required: {players.Count(a => !a.DiscordLinked)} unlinked players are refused too." });
+                if (_whitelistMode)
+                    checks.Add(new { state = "warning", text = "The public file list (/GameFileList.json) and /files aren't gated: a refused launcher stops, but anyone with the address can still fetch the files." });
+                return Results.Json(new { checks });
+            }
+        }).Need("server.access");
+
+        // HashKnown: the client's shared password is read off a game account that has it, so with
+        // no game account made yet the lock can't go on.
+        app.MapGet("/admin/game-login-lock", () =>
+        {
+            lock (Store.Gate)
+            {
+                var game = Store.Accounts.Values.Where(a => a.GameLinked).ToList();
+                int own = _gameLoginLock ? game.Count - InGameAtLock.Count : 0, opened = _gameLoginLock ? game.Count(LoginOpened) : 0;
+                var checks = new List<object>();
+                if (game.Count == 0) checks.Add(new { state = "warning", text = "No game account has been made yet, so the client's shared password isn't known." });
+                else if (!_gameLoginLock) checks.Add(new { state = "warning", text = $"All {game.Count} game accounts use the client's shared password." });
+                else checks.Add(new { state = "ok", text = $"{own} of {game.Count} game accounts have their own password; {opened} opened by PLAY in the last {LoginOpenMinutes} minutes." });
+                if (_gameLoginLock && InGameAtLock.Count > 0)
+                    checks.Add(new { state = "warning", text = $"{InGameAtLock.Count} were in game when the lock went on and keep the shared password until their next PLAY." });
+                return Results.Json(new { enabled = _gameLoginLock, hashKnown = game.Count > 0, armedNow = opened, lockedRows = own, onlineRows = game.Count(InGame), validRows = game.Count, checks });
+            }
+        }).Need("server.access");
+
+        app.MapPost("/admin/game-login-lock", async (HttpContext ctx) =>
+        {
+            bool on = (bool?)(await Store.BodyAsync(ctx))["Enabled"] == true;
+            lock (Store.Gate)
+            {
+                var game = Store.Accounts.Values.Where(a => a.GameLinked).ToList();
+                if (on && game.Count == 0) return Store.Fail("No game account has been made yet, so the shared password isn't known.");
+                _gameLoginLock = on;
+                InGameAtLock.Clear();
+                PlayedAt.Clear();
+                if (on) InGameAtLock.UnionWith(game.Where(InGame).Select(a => a.AccountId));
+            }
+            AuditRoutes.Add(Store.Caller(ctx), "GameLoginLock", null, on ? "on" : "off");
+            return Store.Ok(on ? "The game login lock is on." : "The game login lock is off.");
+        }).Need("server.access");
+
+        // The game taking a login by game id (the account's user id): under the lock, only within
+        // minutes of the owner's PLAY, or while its game account still has the shared password.
+        app.MapPost("/_standin/game/login/{userId}", (string userId) =>
+        {
+            var a = Store.Find(userId);
+            if (a?.GameLinked != true) return Results.NotFound();
+            lock (Store.Gate) return !_gameLoginLock || InGameAtLock.Contains(a.AccountId) || LoginOpened(a) ? Results.Ok() : Results.StatusCode(403);
+        });
+
         app.MapPost("/launcher/portgate/open", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
@@ -168,7 +246,12 @@ public static class ServerRoutes
             var ip = ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
             var now = DateTime.UtcNow;
             var grant = new Grant(a.AccountId, ip, now, now, now.AddMinutes(GrantMinutes), a.UserId);
-            lock (Store.Gate) { Grants.RemoveAll(g => g.IpAddress == ip); Grants.Add(grant); }
+            lock (Store.Gate)
+            {
+                Grants.RemoveAll(g => g.IpAddress == ip);
+                Grants.Add(grant);
+                if (_gameLoginLock) { InGameAtLock.Remove(a.AccountId); PlayedAt[a.AccountId] = now; }
+            }
             return Results.Json(new { success = true, enforcing = _enforcing, ip, addressFamily = "InterNetwork", usableForGame = true, expiresAtUtc = grant.ExpiresAt, ttlSeconds = GrantMinutes * 60 });
         });
 
@@ -229,6 +312,17 @@ public static class ServerRoutes
             AuditRoutes.Add(me, "ServerCommand", null, "#" + c.CommandNo + " " + text);
             return Results.Json(new { success = true, message = "Queued #" + c.CommandNo + ".", commandNo = c.CommandNo, command = text });
         }).Need("server.notice", "server.commands");
+
+        // The composer's player picker for the catalog's family fields: families with a game
+        // account by name, those in game first.
+        app.MapGet("/admin/server-commands/lookup", (string kind, string q) =>
+        {
+            if (kind != "family") return Results.Json(Array.Empty<object>());
+            lock (Store.Gate)
+                return Results.Json(Store.Accounts.Values.Where(a => a.GameLinked && a.Nickname.Contains((q ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(InGame).ThenBy(a => a.Nickname).Take(20)
+                    .Select(a => new { value = a.GameUserNo.ToString(), label = a.Nickname, detail = a.UserId + (InGame(a) ? " · in game" : "") }).ToList());
+        }).Need("server.commands");
 
         app.MapPost("/admin/server-commands/{no:long}/cancel", (HttpContext ctx, long no) =>
         {

@@ -1,12 +1,13 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
 
 namespace Quavilia.Tests
 {
-    /// <summary>The admin panel's server group: maintenance and banner, server commands, the patch close, the port gate.</summary>
+    /// <summary>The admin panel's server group: maintenance and banner, whitelist and the game login lock, server commands, the patch close, the port gate.</summary>
     public class AdminServerTests
     {
         [Fact]
@@ -27,6 +28,77 @@ namespace Quavilia.Tests
             await StandIn.SignInAdminAsync();
             Assert.True((await ApiHandler.AdminSetMaintenanceAsync(false, null)).Success);
             Assert.False((await ApiHandler.GetMaintenanceAsync()).Enabled);
+        }
+
+        [Fact]
+        public async Task WhitelistCheckReportsTheMode()
+        {
+            await StandIn.SignInAdminAsync();
+            Assert.Contains((await ApiHandler.AdminWhitelistCheckAsync()).Checks, c => c.Text.StartsWith("Whitelist mode is off"));
+            Assert.True((await ApiHandler.AdminSetWhitelistModeAsync(true, "Closed beta.")).Success);
+            try
+            {
+                var check = await ApiHandler.AdminWhitelistCheckAsync();
+                Assert.Equal("ok", check.Checks[0].State);
+                Assert.Contains(check.Checks, c => c.State == "warning" && c.Text.Contains("/GameFileList.json"));
+            }
+            finally
+            {
+                await ApiHandler.AdminSetWhitelistModeAsync(false, null);
+            }
+        }
+
+        [Fact]
+        public async Task GameLoginLockHoldsAGameIdUntilItsOwnerPlays()
+        {
+            async Task<HttpStatusCode> GameLoginAsync(string userId)
+            {
+                using (var r = await StandIn.Http.PostAsync(StandIn.Base + "/_standin/game/login/" + userId, null)) return r.StatusCode;
+            }
+            string playing = await StandIn.NewSignedInUserAsync();
+            await Game.LinkAsync(playing);
+            Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            string idle = await StandIn.NewSignedInUserAsync();
+            await Game.LinkAsync(idle);
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminGetGameLoginLockAsync()).HashKnown);
+
+            Assert.True((await ApiHandler.AdminSetGameLoginLockAsync(true)).Success);
+            try
+            {
+                var state = await ApiHandler.AdminGetGameLoginLockAsync();
+                Assert.True(state.Enabled);
+                Assert.Equal(state.ValidRows - 1, state.LockedRows);
+                Assert.Contains(state.Checks, c => c.State == "warning" && c.Text.Contains("until their next PLAY"));
+                // The player in game keeps the shared password; the idle game id is held until its owner's PLAY.
+                Assert.Equal(HttpStatusCode.OK, await GameLoginAsync(playing));
+                Assert.Equal(HttpStatusCode.Forbidden, await GameLoginAsync(idle));
+                await StandIn.SignInAsync(idle);
+                Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+                Assert.Equal(HttpStatusCode.OK, await GameLoginAsync(idle));
+            }
+            finally
+            {
+                await StandIn.SignInAdminAsync();
+                await ApiHandler.AdminSetGameLoginLockAsync(false);
+            }
+            Assert.False((await ApiHandler.AdminGetGameLoginLockAsync()).Enabled);
+        }
+
+        [Fact]
+        public async Task CommandLookupFindsFamiliesInGameFirst()
+        {
+            string idle = await StandIn.RegisterAsync();
+            long idleNo = await Game.LinkAsync(idle);
+            string playing = await StandIn.NewSignedInUserAsync();
+            long playingNo = await Game.LinkAsync(playing);
+            Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            await StandIn.SignInAdminAsync();
+
+            var hit = Assert.Single(await ApiHandler.AdminServerCommandLookupAsync("family", idle.Substring(3)));
+            Assert.Equal((idleNo.ToString(), idle), (hit.Value, hit.Label));
+            var first = (await ApiHandler.AdminServerCommandLookupAsync("family", "u"))[0];
+            Assert.Equal((playingNo.ToString(), playing), (first.Value, first.Label));
         }
 
         [Fact]
