@@ -16,6 +16,11 @@ public static class AuditRoutes
         lock (Rows) Rows.Add(new Row(Rows.Count + 1, action, by?.UserId, targetUserId, details, DateTime.UtcNow));
     }
 
+    public static List<Row> Recent(int n)
+    {
+        lock (Rows) return Rows.AsEnumerable().Reverse().Take(n).ToList();
+    }
+
     private static bool Is(string a, string b) => string.IsNullOrWhiteSpace(b) || string.Equals(a, b.Trim(), StringComparison.OrdinalIgnoreCase);
 
     public static void Map(WebApplication app)

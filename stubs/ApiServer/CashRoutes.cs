@@ -5,7 +5,8 @@ namespace ApiServer;
 /// Cash: an account's balance (Account.CashBalance), its ledger (one row per change) and the
 /// donations recorded for it, in cents. Players read theirs at /account/balance and
 /// /account/ledger; staff grant or take cash, and record a donation, at
-/// /admin/users/{id}/grant-cash and read any ledger.
+/// /admin/users/{id}/grant-cash and read any ledger. The admin overview and the top donors are
+/// counted from the accounts, their sign-ins and these ledgers (a shop sale is a ShopPurchase row).
 /// </summary>
 public static class CashRoutes
 {
@@ -52,6 +53,40 @@ public static class CashRoutes
         app.MapGet("/account/ledger", (HttpContext ctx, int? limit) => Store.Caller(ctx) is { } a ? Ledger(a, limit) : Results.Unauthorized());
 
         app.MapGet("/admin/users/{id:guid}/ledger", (Guid id, int? limit) => Store.FindById(id) is { } a ? Ledger(a, limit) : Results.NotFound()).Need("players.view");
+
+        app.MapGet("/admin/stats/overview", () =>
+        {
+            var now = DateTime.UtcNow;
+            lock (Store.Gate)
+            {
+                var accounts = Store.Accounts.Values.ToList();
+                var rows = Ledgers.Values.SelectMany(l => l).ToList();
+                var sales = rows.Where(e => e.Reason == "ShopPurchase").ToList();
+                var week = sales.Where(e => e.CreatedAt >= now.AddDays(-7)).ToList();
+                return Results.Json(new
+                {
+                    totalUsers = accounts.Count,
+                    activeLast7d = accounts.Count(a => SupportRoutes.LastLogin(a) >= now.AddDays(-7)),
+                    activeLast30d = accounts.Count(a => SupportRoutes.LastLogin(a) >= now.AddDays(-30)),
+                    cashInCirculation = accounts.Sum(a => (long)a.CashBalance),
+                    lifetimeCashIssued = rows.Where(e => e.DeltaSigned > 0 && e.Reason != "Transfer").Sum(e => e.DeltaSigned),
+                    pendingDeliveries = MailRoutes.Pending(),
+                    purchasesLast7d = week.Count,
+                    revenueLast7d = -week.Sum(e => e.DeltaSigned),
+                    topItems = sales.GroupBy(e => e.Note).Select(g => new { name = g.Key, unitsSold = g.Count(), revenue = -g.Sum(e => e.DeltaSigned) })
+                        .OrderByDescending(t => t.unitsSold).ThenByDescending(t => t.revenue).Take(10).ToList(),
+                    recentAuditEntries = AuditRoutes.Recent(20),
+                });
+            }
+        }).Need("stats.view");
+
+        app.MapGet("/account/leaderboard/donors", (HttpContext ctx, int? limit) =>
+        {
+            if (Store.Caller(ctx) == null) return Results.Unauthorized();
+            lock (Store.Gate)
+                return Results.Json(Donated.OrderByDescending(d => d.Value).Take(limit ?? 20)
+                    .Select(d => (a: Store.FindById(d.Key), cents: d.Value)).Select(x => new { userId = x.a.UserId, nickname = x.a.Nickname, total = x.cents }).ToList());
+        });
 
         app.MapPost("/admin/users/{id:guid}/grant-cash", async (HttpContext ctx, Guid id) =>
         {

@@ -31,6 +31,11 @@ public static class MailRoutes
         return d;
     }
 
+    public static int Pending()
+    {
+        lock (Store.Gate) return Deliveries.Count(d => d.Status == "Pending");
+    }
+
     private static bool Attempt(Delivery d, Account a)
     {
         lock (Store.Gate)

@@ -9,9 +9,40 @@ using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Tests
 {
-    /// <summary>The admin panel's logs group: audit, chat and kills, cheats detected, launcher issues, HWID changes.</summary>
+    /// <summary>The admin panel's logs group: the overview, audit, chat and kills, cheats detected, launcher issues, HWID changes.</summary>
     public class AdminLogsTests
     {
+        [Fact]
+        public async Task OverviewAndTopDonorsCountTheAccountsSignInsAndLedger()
+        {
+            string name = "Item " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminUpsertCategoryAsync(null, name, 0, true)).Success);
+            int category = (await ApiHandler.AdminListCategoriesAsync()).Single(c => c.Name == name).Id;
+            Assert.True((await ApiHandler.AdminUpsertShopItemAsync(new AdminShopItem { CategoryId = category, Name = name, GameItemId = 1001, QuantityPerPurchase = 1, Price = 300, IsVisible = true })).Success);
+            int item = (await ApiHandler.GetShopCatalogAsync()).Items.Single(i => i.Name == name).Id;
+            var before = await ApiHandler.AdminGetDashboardAsync();
+
+            string userId = await StandIn.NewSignedInUserAsync();
+            Guid id = Session.Current.AccountId;
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminGrantCashAsync(id, 1000, "PayPal", 100000000)).Success);
+            await StandIn.SignInAsync(userId);
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item)).Success);
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item)).Success);
+
+            await StandIn.SignInAdminAsync();
+            var after = await ApiHandler.AdminGetDashboardAsync();
+            Assert.Equal((before.TotalUsers + 1, before.ActiveLast7d + 1, before.ActiveLast30d + 1), (after.TotalUsers, after.ActiveLast7d, after.ActiveLast30d));
+            Assert.Equal((before.CashInCirculation + 400, before.LifetimeCashIssued + 1000), (after.CashInCirculation, after.LifetimeCashIssued));
+            Assert.Equal((before.PurchasesLast7d + 2, before.RevenueLast7d + 600), (after.PurchasesLast7d, after.RevenueLast7d));
+            var top = after.TopItems.Single(t => t.Name == name);
+            Assert.Equal((2L, 600L), (top.UnitsSold, top.Revenue));
+            Assert.Equal(("GrantCash", userId), (after.RecentAuditEntries[0].ActionType, after.RecentAuditEntries[0].TargetUserId));
+            var donor = (await ApiHandler.GetTopDonorsAsync(20))[0];
+            Assert.Equal((userId, 100000000L), (donor.UserId, donor.Total));
+        }
+
         [Fact]
         public async Task AuditSearchWithFilters()
         {
