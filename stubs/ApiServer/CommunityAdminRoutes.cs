@@ -6,9 +6,9 @@ namespace ApiServer;
 /// <summary>
 /// Community settings as staff edit them: the Discord bot's settings (no bot runs here, so the
 /// check only reads what is set), the vote sites players see (CommunityRoutes.VoteSites) with
-/// their secret callback URLs, and referrals. A player names who referred them at
-/// /account/referral, and reads both sides there; when the two accounts share a device or an
-/// address the referral is held for staff to approve.
+/// their secret callback URLs and the log of confirmed votes, and referrals. A player names who
+/// referred them at /account/referral, and reads both sides there; when the two accounts share a
+/// device or an address the referral is held for staff to approve.
 /// </summary>
 public static class CommunityAdminRoutes
 {
@@ -153,6 +153,11 @@ public static class CommunityAdminRoutes
             }
             AuditRoutes.Add(Store.Caller(ctx), "VoteSiteRotate", null, key);
             return Results.Json(new { success = true, message = "New callback URL made; paste it into the site.", callbackUrl = Callback(ctx, key) });
+        }).Need("votes.referrals");
+
+        app.MapGet("/admin/vote/log", (string site, int? limit) =>
+        {
+            lock (Store.Gate) return Results.Json(CommunityRoutes.VoteLog.AsEnumerable().Reverse().Where(r => string.IsNullOrEmpty(site) || r.Site == site).Take(limit ?? 200).ToList());
         }).Need("votes.referrals");
 
         app.MapGet("/account/referral", (HttpContext ctx) =>

@@ -33,6 +33,10 @@ public static class CommunityRoutes
     private sealed class Vote { public DateTime? LastRewardAt, LastOutcomeAt; public string LastOutcome, LastOutcomeText; }
     private static readonly Dictionary<(Guid, string), Vote> Votes = new();
 
+    /// <summary>Each vote a site confirmed, as the admin vote log shows it; Token is the user id the vote address carried.</summary>
+    public sealed record VoteLogRow(Guid Id, DateTime CreatedAt, string Site, string Outcome, string Token, Guid AccountId, string UserId, string Family, string CallerIp, int CashAwarded, string Detail);
+    public static readonly List<VoteLogRow> VoteLog = new();
+
     /// <summary>One slot of the boss timetable; Weekday counts from Sunday (0), times are UTC.</summary>
     public sealed record BossSlot(int EventNo, string EventName, int BossCharacterKey, byte Weekday, byte StartHour, byte StartMinute, int DurationMinutes);
 
@@ -104,7 +108,7 @@ public static class CommunityRoutes
         });
 
         // The vote site's confirmation: a reward once per cooldown, anything sooner earns nothing.
-        app.MapPost("/_standin/vote/{site}/{userId}", (string site, string userId) =>
+        app.MapPost("/_standin/vote/{site}/{userId}", (HttpContext ctx, string site, string userId) =>
         {
             var a = Store.Find(userId);
             var s = VoteSites.FirstOrDefault(x => x.Key == site);
@@ -114,7 +118,7 @@ public static class CommunityRoutes
             {
                 if (!Votes.TryGetValue((a.AccountId, s.Key), out var v)) Votes[(a.AccountId, s.Key)] = v = new Vote();
                 if (v.LastRewardAt is DateTime last && now < last.AddHours(s.CooldownHours))
-                    (v.LastOutcome, v.LastOutcomeText) = ("TooSoon", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
+                    (v.LastOutcome, v.LastOutcomeText) = ("Cooldown", $"Your vote on {s.Name} came within {s.CooldownHours} h of the last one, so it earned nothing.");
                 else
                 {
                     CashRoutes.Add(a, s.RewardCash, "Vote", s.Name);
@@ -122,6 +126,8 @@ public static class CommunityRoutes
                     (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
                 }
                 v.LastOutcomeAt = now;
+                VoteLog.Add(new(Guid.NewGuid(), now, s.Key, v.LastOutcome, userId, a.AccountId, a.UserId, a.Nickname, ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString(),
+                    v.LastOutcome == "Rewarded" ? s.RewardCash : 0, v.LastOutcomeText));
                 return Results.Text(v.LastOutcome);
             }
         });

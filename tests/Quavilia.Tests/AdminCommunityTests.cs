@@ -7,7 +7,7 @@ using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Tests
 {
-    /// <summary>The admin panel's community group: patch notes, Discord, vote sites, referrals.</summary>
+    /// <summary>The admin panel's community group: patch notes, Discord, vote sites and the vote log, referrals.</summary>
     public class AdminCommunityTests
     {
         [Fact]
@@ -103,6 +103,22 @@ namespace Quavilia.Tests
             Assert.True(rotated.Success, rotated.Message);
             Assert.NotEqual(site.CallbackUrl, rotated.CallbackUrl);
             Assert.Equal(rotated.CallbackUrl, (await ApiHandler.AdminVoteSitesAsync()).Single(x => x.Key == key).CallbackUrl);
+        }
+
+        [Fact]
+        public async Task VoteLogShowsConfirmedVotes()
+        {
+            string key = "log" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSaveVoteSiteAsync(key, new { displayName = "Top List", enabled = true, voteUrl = "https://toplist.example/vote", rewardCash = 20, cooldownHours = 12 }, true)).Success);
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.PostAsync("/_standin/vote/" + key + "/" + userId);
+            await StandIn.PostAsync("/_standin/vote/" + key + "/" + userId);
+
+            var rows = await ApiHandler.AdminVoteLogAsync(key);
+            Assert.Equal(new[] { "Cooldown", "Rewarded" }, rows.Select(r => r.Outcome));
+            Assert.Equal((userId, "20 cash", ""), (rows[1].Player, rows[1].Paid, rows[0].Paid));
+            Assert.Contains(await ApiHandler.AdminVoteLogAsync(), r => r.Site == key);
         }
 
         [Fact]
