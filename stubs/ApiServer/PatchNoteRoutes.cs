@@ -3,11 +3,15 @@ namespace ApiServer;
 
 /// <summary>
 /// Patch notes as staff write, publish and delete them at /admin/patchnotes; every launcher reads
-/// the published ones from the same list (CommunityRoutes.PatchNotes) at /patchnotes.
+/// the published ones from the same list (CommunityRoutes.PatchNotes) at /patchnotes. The
+/// editor's images are kept as uploaded and served at /patchnotes/images/{name}.
 /// </summary>
 public static class PatchNoteRoutes
 {
     private static List<CommunityRoutes.PatchNote> Notes => CommunityRoutes.PatchNotes;
+
+    private static readonly Dictionary<string, (byte[] Bytes, string Type)> Images = new();
+    private const long MaxImageBytes = 8L * 1024 * 1024;
 
     private static IEnumerable<CommunityRoutes.PatchNote> Ordered() => Notes.OrderByDescending(n => n.Pinned).ThenByDescending(n => n.PublishedAt);
 
@@ -38,6 +42,23 @@ public static class PatchNoteRoutes
             AuditRoutes.Add(Store.Caller(ctx), "PatchNote", null, b.Str("Title"));
             return Store.Ok("Saved.");
         }).Need("content.news");
+
+        app.MapPost("/admin/patchnotes/upload-image", async (HttpContext ctx) =>
+        {
+            var file = ctx.Request.HasFormContentType ? (await ctx.Request.ReadFormAsync()).Files["file"] : null;
+            if (file == null || file.ContentType?.StartsWith("image/") != true) return Results.Json(new { error = "Send a PNG, JPEG, GIF or WebP image." }, statusCode: 400);
+            if (file.Length > MaxImageBytes) return Results.Json(new { error = "The image is over the 8 MB cap." }, statusCode: 413);
+            using var ms = new MemoryStream();
+            await file.CopyToAsync(ms);
+            string name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName).ToLowerInvariant();
+            lock (Store.Gate) Images[name] = (ms.ToArray(), file.ContentType);
+            return Results.Json(new { url = $"{ctx.Request.Scheme}://{ctx.Request.Host}/patchnotes/images/{name}" });
+        }).Need("content.news");
+
+        app.MapGet("/patchnotes/images/{name}", (string name) =>
+        {
+            lock (Store.Gate) return Images.TryGetValue(name, out var img) ? Results.Bytes(img.Bytes, img.Type) : Results.NotFound();
+        });
 
         app.MapPost("/admin/patchnotes/{id:guid}/publish", async (HttpContext ctx, Guid id) =>
         {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Quavilia.Libs;
@@ -7,7 +8,7 @@ using static Quavilia.Libs.Newton;
 
 namespace Quavilia.Tests
 {
-    /// <summary>The admin panel's community group: patch notes, Discord, vote sites and the vote log, referrals.</summary>
+    /// <summary>The admin panel's community group: patch notes and their images, Discord, vote sites and the vote log, referrals.</summary>
     public class AdminCommunityTests
     {
         [Fact]
@@ -30,6 +31,25 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.AdminDeletePatchNoteAsync(row.Id)).Success);
             Assert.False((await ApiHandler.AdminDeletePatchNoteAsync(row.Id)).Success);
             Assert.DoesNotContain(await ApiHandler.GetPatchNotesAsync(), n => n.Title == title);
+        }
+
+        [Fact]
+        public async Task PatchNoteImageUploadedAndServed()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+            File.WriteAllBytes(path, bytes);
+            try
+            {
+                await StandIn.SignInAdminAsync();
+                var up = await ApiHandler.AdminUploadPatchImageAsync(path, null);
+                Assert.True(up.Success, up.Error);
+                Assert.Equal(bytes, await StandIn.Http.GetByteArrayAsync(up.Url));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]
