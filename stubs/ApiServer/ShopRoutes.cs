@@ -9,7 +9,7 @@ namespace ApiServer;
 /// writes each one's place in the list as its sort order. Players see what is visible and in its
 /// dates at /shop/catalog and buy at /shop/purchase: the price is taken from their cash, the
 /// item goes out through MailRoutes, and the purchase is kept for the account's history
-/// (/account/purchases).
+/// (/account/purchases), which staff read and refund from.
 /// </summary>
 public static class ShopRoutes
 {
@@ -118,6 +118,24 @@ public static class ShopRoutes
         });
 
         app.MapGet("/account/purchases", (HttpContext ctx, int? limit) => Store.Caller(ctx) is { } a ? History(a, limit) : Results.Unauthorized());
+
+        app.MapGet("/admin/users/{id:guid}/purchases", (Guid id, int? limit) => Store.FindById(id) is { } a ? History(a, limit) : Results.NotFound()).Need("players.view");
+        app.MapGet("/admin/users/{id:guid}/ingame-purchases", (Guid id, int? limit) => Store.FindById(id) is { } a ? GameRoutes.InGamePurchases(a, limit) : Results.NotFound()).Need("players.view");
+
+        // A refund gives the price back through the ledger and marks the purchase, once.
+        app.MapPost("/admin/purchases/{id:guid}/refund", (HttpContext ctx, Guid id) =>
+        {
+            Purchase p;
+            lock (Store.Gate)
+            {
+                p = Purchases.FirstOrDefault(x => x.Id == id);
+                if (p == null) return Store.Fail("No such purchase.");
+                if (p.RefundedAt != null) return Store.Fail("That purchase is already refunded.");
+                CashRoutes.Add(Store.FindById(p.AccountId), p.PricePaid, "Refund", p.ItemName);
+                p.RefundedAt = DateTime.UtcNow;
+            }
+            return Done(ctx, "Refund", "Refunded " + p.PricePaid + " cash for " + p.ItemName + ".");
+        }).Need("economy.cash");
 
         app.MapGet("/admin/shop/categories", () => { lock (Store.Gate) return Results.Json(Categories.Select(c => new { id = c.Id, name = c.Name, sortOrder = c.SortOrder, isVisible = c.IsVisible }).ToList()); }).Need("economy.shop");
 

@@ -83,6 +83,28 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task APlayersPurchasesListedAndOneRefundedOnce()
+        {
+            var item = await StandIn.PutOnSaleAsync(100);
+            string userId = await StandIn.NewUserWithCashAsync(300);
+            long userNo = await Game.LinkAsync(userId);
+            Assert.True((await ApiHandler.PurchaseShopItemAsync(item.Id)).Success);
+            await StandIn.PostAsync("/_standin/game/purchase", new { UserNo = userNo, CharacterName = "Aria", CashProductNo = 7, ProductName = "Pearl box", Quantity = 1, OnePrice = 50 });
+
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+            Assert.Equal("Pearl box", Assert.Single(await ApiHandler.AdminGetUserInGamePurchasesAsync(id)).ProductName);
+            var bought = Assert.Single(await ApiHandler.AdminGetUserPurchasesAsync(id));
+            Assert.True((await ApiHandler.AdminRefundPurchaseAsync(bought.Id)).Success);
+            Assert.False((await ApiHandler.AdminRefundPurchaseAsync(bought.Id)).Success);
+            Assert.NotNull(Assert.Single(await ApiHandler.AdminGetUserPurchasesAsync(id)).RefundedAt);
+
+            await StandIn.SignInAsync(userId);
+            Assert.Equal(250, (await ApiHandler.GetBalanceAsync()).CashBalance);
+            Assert.Equal("Refund", CashReasons.Friendly((await ApiHandler.GetLedgerAsync(50)).First().Reason));
+        }
+
+        [Fact]
         public async Task ServerShopItemsAndPurchases()
         {
             string userId = await StandIn.RegisterAsync();
