@@ -229,9 +229,7 @@ public static class FriendsRoutes
             lock (Gate) return Results.Json(new { typing = Typing.TryGetValue((other, me.AccountId), out var at) && DateTime.UtcNow - at < TypingFor });
         });
 
-        // A profile by nickname or user id. The game's own figures (kills, play time, class) come
-        // from its database, which the stand-in doesn't have: an account here has none yet.
-        // An empty query lists them all, as the picker asks when it opens.
+        // The GIF search: an empty query lists them all, as the picker asks when it opens.
         app.MapGet("/social/gif-search", (HttpContext ctx, string q, int? limit) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.Json(new
         {
             configured = true,
@@ -242,6 +240,8 @@ public static class FriendsRoutes
             }).ToList(),
         }));
 
+        // A profile by nickname or user id. The game's own figures (kills, play time, class) come
+        // from its database, which the stand-in doesn't have: an account here has none yet.
         app.MapGet("/account/player/{key}", (HttpContext ctx, string key) =>
         {
             if (Store.Caller(ctx) == null) return Results.Unauthorized();
