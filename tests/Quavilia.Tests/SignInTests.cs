@@ -84,11 +84,11 @@ namespace Quavilia.Tests
             await StandIn.NewSignedInUserAsync();
             Assert.NotNull(await ApiHandler.TwoFactorEnableStartAsync("pass-123"));
 
+            // The old bearer still goes up: the server must refuse it.
             await ApiHandler.LogoutAsync();
-            Session.Current.SignOut();
-
-            Assert.False(Session.Current.IsLoggedIn);
+            Assert.True(Session.Current.IsLoggedIn);
             Assert.Null(await ApiHandler.TwoFactorEnableStartAsync("pass-123"));
+            Session.Current.SignOut();
         }
 
         [Fact]
