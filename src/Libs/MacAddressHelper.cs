@@ -13,12 +13,12 @@ namespace Quavilia.Libs
     public static class MacAddressHelper
     {
         /// <summary>
-        /// The game's login servers. QUAVILIA_GAME_HOST, read once, points both at one other host
-        /// (e.g. 127.0.0.1), as QUAVILIA_API_BASE does for the web API.
+        /// The game's login servers. QUAVILIA_GAME_HOST, read once, points them at other hosts, as
+        /// QUAVILIA_API_BASE does for the web API: one host for both (e.g. 127.0.0.1), or "live,test".
         /// </summary>
-        private static readonly string GameHostOverride = Environment.GetEnvironmentVariable("QUAVILIA_GAME_HOST");
-        internal static readonly string LiveGameHost = GameHostOverride ?? "play.server.example";
-        internal static readonly string TestGameHost = GameHostOverride ?? "192.168.1.100";
+        private static readonly string[] GameHostOverride = Environment.GetEnvironmentVariable("QUAVILIA_GAME_HOST")?.Split(',');
+        internal static readonly string LiveGameHost = GameHostOverride?[0] ?? "play.server.example";
+        internal static readonly string TestGameHost = GameHostOverride?[GameHostOverride.Length - 1] ?? "192.168.1.100";
 
         /// <summary>
         /// Returns the MAC of the fastest active, non-loopback, non-tunnel adapter.

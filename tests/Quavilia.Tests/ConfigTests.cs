@@ -88,6 +88,7 @@ namespace Quavilia.Tests
         [Fact]
         public void PublishPointsTheGameAtTheChosenServer()
         {
+            Assert.NotEqual(MacAddressHelper.LiveGameHost, MacAddressHelper.TestGameHost);
             try
             {
                 SettingsManager.Current.IsTestServer = true;
