@@ -4,10 +4,11 @@ namespace ApiServer;
 /// <summary>
 /// The game server's side, which the stand-in has no game for. Routes under /_standin/game play
 /// what the game itself would write: an account's game account made at its first play (its game
-/// user number), chat lines and kills, and each game server's population report
-/// (/_standin/game/status; a server that is down reports nothing). Staff read the chat and kill
-/// logs at /admin/chat and /admin/kills, newest first, after a cursor; launchers read the servers'
-/// reports at /account/server-status.
+/// user number), its characters entering and leaving a server (/_standin/game/character), chat
+/// lines and kills, and each game server's population report (/_standin/game/status; a server
+/// that is down reports nothing). Staff read the chat and kill logs at /admin/chat and
+/// /admin/kills, newest first, after a cursor, and an account's characters, to which they grant
+/// titles; launchers read the servers' reports at /account/server-status.
 /// </summary>
 public static class GameRoutes
 {
@@ -15,11 +16,15 @@ public static class GameRoutes
     public sealed record Kill(long KillNo, DateTime When, string Killer, string KillerGuild, string Victim, string VictimGuild, int KillStreak, string TypeOfKill);
 
     public sealed record Status(int WorldNo, int ServerNo, int LoggingIn, int Playing, int PcRoom, DateTime UpdatedAt);
+    public sealed record Character(long UserNo, string Name, int ClassType, int Level, int LastServerNo, DateTime? LastLoginTime, DateTime? LastLogoutTime, bool CurrentlyOnline);
 
     public static readonly List<Chat> ChatLog = new();
     public static readonly List<Kill> KillLog = new();
     /// <summary>The last report of each game server that is up, by server number.</summary>
     private static readonly Dictionary<int, Status> Servers = new();
+    private static readonly List<Character> Characters = new();
+    /// <summary>The titles each game account holds, as (game user number, title key).</summary>
+    private static readonly HashSet<(long, int)> Titles = new();
     private static int _lastUserNo = 100000;
 
     private static bool Has(string s, string part) => s?.Contains(part.Trim(), StringComparison.OrdinalIgnoreCase) == true;
@@ -27,6 +32,11 @@ public static class GameRoutes
     public static List<Status> ServerStatus()
     {
         lock (Servers) return Servers.Values.OrderBy(x => x.ServerNo).ToList();
+    }
+
+    private static List<Character> CharactersOf(Account a)
+    {
+        lock (Characters) return Characters.Where(c => a.GameUserNo != null && c.UserNo == a.GameUserNo).ToList();
     }
 
     public static void Map(WebApplication app)
@@ -49,6 +59,20 @@ public static class GameRoutes
             if (a == null) return Results.NotFound();
             lock (Store.Gate) a.GameUserNo ??= ++_lastUserNo;
             return Results.Json(new { gameUserNo = a.GameUserNo });
+        });
+
+        app.MapPost("/_standin/game/character", async (HttpContext ctx) =>
+        {
+            var b = await Store.BodyAsync(ctx);
+            bool on = (bool?)b["Online"] == true;
+            lock (Characters)
+            {
+                var old = Characters.FirstOrDefault(c => c.Name == b.Str("Name"));
+                Characters.Remove(old);
+                Characters.Add(new Character((long?)b["UserNo"] ?? 0, b.Str("Name"), (int?)b["ClassType"] ?? 0, (int?)b["Level"] ?? 1, (int?)b["ServerNo"] ?? old?.LastServerNo ?? 0,
+                    on ? DateTime.UtcNow : old?.LastLoginTime, on ? old?.LastLogoutTime : DateTime.UtcNow, on));
+            }
+            return Results.Ok();
         });
 
         app.MapPost("/_standin/game/chat", async (HttpContext ctx) =>
@@ -81,5 +105,19 @@ public static class GameRoutes
                 return Results.Json(KillLog.Where(k => k.KillNo > (sinceKillNo ?? 0) && (string.IsNullOrWhiteSpace(player) || Has(k.Killer, player) || Has(k.Victim, player)))
                     .Reverse().Take(limit ?? 100).ToList());
         }).Need("logs.kills");
+
+        app.MapGet("/admin/users/{id:guid}/characters", (Guid id) => Store.FindById(id) is { } a ? Results.Json(CharactersOf(a)) : Results.NotFound()).Need("players.view");
+
+        app.MapPost("/admin/users/{id:guid}/title", async (HttpContext ctx, Guid id) =>
+        {
+            int key = (int?)(await Store.BodyAsync(ctx))["TitleKey"] ?? 0;
+            var a = Store.FindById(id);
+            if (a?.GameUserNo is not int no) return Store.Fail("They have no game account yet.");
+            if (key <= 0) return Store.Fail("Give a title key.");
+            lock (Titles)
+                if (!Titles.Add((no, key))) return Store.Fail(a.UserId + " already has title " + key + ".");
+            AuditRoutes.Add(Store.Caller(ctx), "Title", a.UserId, "title=" + key);
+            return Store.Ok("Granted title " + key + " to " + a.UserId + ".");
+        }).Need("players.view");
     }
 }

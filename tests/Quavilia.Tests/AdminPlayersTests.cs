@@ -79,6 +79,25 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task CharactersAndTitles()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await Game.CharacterAsync(userNo, userId + "a", 61, true, 2);
+            await Game.CharacterAsync(userNo, userId + "b", 30, true);
+            await Game.CharacterAsync(userNo, userId + "b", 31, false);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            var chars = (await ApiHandler.AdminListCharactersAsync(id)).OrderBy(c => c.Name).ToList();
+            Assert.Equal(new[] { (userId + "a", 61, 2, true), (userId + "b", 31, 1, false) }, chars.Select(c => (c.Name, c.Level, c.LastServerNo, c.CurrentlyOnline)));
+            Assert.NotNull(chars[1].LastLogoutTime);
+
+            Assert.True((await ApiHandler.AdminAddTitleAsync(id, 12)).Success);
+            Assert.False((await ApiHandler.AdminAddTitleAsync(id, 12)).Success);
+        }
+
+        [Fact]
         public async Task MuteAndUnmuteInChat()
         {
             string userId = await StandIn.RegisterAsync();

@@ -109,12 +109,16 @@ namespace Quavilia.Tests
 
     /// <summary>
     /// What the game itself would write, played through the stand-in's /_standin/game routes: an
-    /// account's game account (made at its first play), chat lines and kills.
+    /// account's game account (made at its first play), its characters, chat lines and kills.
     /// </summary>
     internal static class Game
     {
         public static async Task<long> LinkAsync(string userId)
             => (long)JObject.Parse(await StandIn.PostAsync("/_standin/game/link/" + userId))["gameUserNo"];
+
+        /// <summary>A character entering (online) or leaving a game server.</summary>
+        public static Task CharacterAsync(long userNo, string name, int level, bool online, int serverNo = 1)
+            => StandIn.PostAsync("/_standin/game/character", new { UserNo = userNo, Name = name, ClassType = 4, Level = level, ServerNo = serverNo, Online = online });
 
         public static Task ChatAsync(long userNo, string nickname, string message) => StandIn.PostAsync("/_standin/game/chat", new { UserNo = userNo, Nickname = nickname, ChatType = 3, Message = message });
 
