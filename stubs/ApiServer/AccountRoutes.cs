@@ -16,6 +16,12 @@ public static class AccountRoutes
 
     private static readonly Dictionary<Guid, DiscordLink> Discord = new();
 
+    /// <summary>The linked Discord account's id and handle, or nulls while the account isn't linked.</summary>
+    public static (string Id, string Handle) DiscordOf(Account a)
+    {
+        lock (Store.Gate) return a.DiscordLinked && Discord.TryGetValue(a.AccountId, out var d) ? (d.DiscordId, d.Handle) : (null, null);
+    }
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/account/me/info", (HttpContext ctx) =>

@@ -5,14 +5,16 @@ namespace ApiServer;
 
 /// <summary>
 /// /admin/users and the moderation around an account: list and search, a user's detail, ban
-/// (a lock that refuses sign-in until it ends), premium, the per-account whitelist, a password
-/// reset, kick, leaderboard exclusions and chat mutes (kept by game user number, as the game does).
+/// (a lock that refuses sign-in until it ends), premium, the
+/// per-account whitelist and the support switches (trade block, VM approval, Discord age waiver),
+/// a fine from the market wallet, a password reset, kick, leaderboard exclusions
+/// and chat mutes (kept by game user number, as the game does).
 /// </summary>
 public static class AdminUserRoutes
 {
     private sealed class Flags
     {
-        public bool Locked, Whitelisted;
+        public bool Locked, Whitelisted, TradeBlocked, AgeWaived;
         public DateTime? LockedUntil, PremiumUntil;
         public string LockReason;
     }
@@ -33,6 +35,9 @@ public static class AdminUserRoutes
     private static bool IsLocked(Flags f) => f.Locked && (f.LockedUntil == null || f.LockedUntil > DateTime.UtcNow);
 
     public static bool Whitelisted(Account a) => Of(a).Whitelisted;
+
+    /// <summary>Staff blocked the account from trading: it can neither propose nor accept a trade.</summary>
+    public static bool TradeBlocked(Account a) => Of(a).TradeBlocked;
 
     /// <summary>Why sign-in is refused (a current ban), or null. The text names the lock, which LoginAsync reads.</summary>
     public static string LoginRefusal(Account a)
@@ -92,6 +97,9 @@ public static class AdminUserRoutes
         o["lastKnownMac"] = mac;
         o["lastKnownHwid"] = hwid;
         o["twoFactorEnabled"] = a.TwoFactor;
+        o["tradeBlocked"] = f.TradeBlocked;
+        o["discordAgeWaived"] = f.AgeWaived;
+        (o["discordId"], o["discordHandle"]) = AccountRoutes.DiscordOf(a);
         o["activeSessionCount"] = Store.Tokens.Count(t => t.Value == a);
         o["totalCashEver"] = CashRoutes.TotalEver(a);
         o["totalCashDonated"] = CashRoutes.TotalDonated(a);
@@ -125,6 +133,14 @@ public static class AdminUserRoutes
         return Store.Ok(done);
     }
 
+    /// <summary>Maps a POST that turns one of the account's switches on or off from the body's named bool.</summary>
+    private static void Switch(WebApplication app, string path, string field, string perm, string action, Action<Account, bool> set, string on, string off)
+        => app.MapPost("/admin/users/{id:guid}/" + path, async (HttpContext ctx, Guid id) =>
+        {
+            bool value = (bool?)(await Store.BodyAsync(ctx))[field] == true;
+            return Act(ctx, id, action, a => { set(a, value); return a.UserId + (value ? on : off); });
+        }).Need(perm);
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/admin/users", (string search, int? limit, int? offset) =>
@@ -132,7 +148,7 @@ public static class AdminUserRoutes
             List<Account> all;
             lock (Store.Gate) all = Store.Accounts.Values.ToList();
             var q = search?.Trim();
-            return Results.Json(all.Where(a => string.IsNullOrEmpty(q) || a.AccountId.ToString() == q.ToLowerInvariant()
+            return Results.Json(all.Where(a => string.IsNullOrEmpty(q) || a.AccountId.ToString() == q.ToLowerInvariant() || a.GameUserNo?.ToString() == q
                     || new[] { a.UserId, a.Nickname, a.Email }.Any(s => s?.Contains(q, StringComparison.OrdinalIgnoreCase) == true))
                 .OrderByDescending(a => a.CreatedUtc).Skip(offset ?? 0).Take(limit ?? 100).Select(Summary).ToList());
         }).Need("players.view");
@@ -164,21 +180,46 @@ public static class AdminUserRoutes
             int? days = (int?)b["AddDays"];
             DateTime? at = (DateTime?)b["ExpiresAt"];
             bool revoke = (bool?)b["Revoke"] == true;
-            if (!revoke && at == null && !(days > 0)) return Store.Fail("Give days to add, an end date or revoke.");
+            if (!revoke && at == null && (days ?? 0) == 0) return Store.Fail("Give days to add or take off, an end date or revoke.");
             return Act(ctx, id, "Premium", a =>
             {
                 var f = Of(a);
                 var from = f.PremiumUntil > DateTime.UtcNow ? f.PremiumUntil.Value : DateTime.UtcNow;
-                f.PremiumUntil = revoke ? null : at?.ToUniversalTime() ?? from.AddDays(days.Value);
+                // Negative days take days off; taking off all that is left ends premium.
+                DateTime? until = revoke ? null : at?.ToUniversalTime() ?? from.AddDays(days.Value);
+                f.PremiumUntil = until > DateTime.UtcNow ? until : null;
                 return f.PremiumUntil == null ? "Premium revoked." : "Premium until " + f.PremiumUntil.Value.ToString("yyyy-MM-dd") + ".";
             });
         }).Need("economy.cash");
 
-        app.MapPost("/admin/users/{id:guid}/whitelist", async (HttpContext ctx, Guid id) =>
+        Switch(app, "whitelist", "Whitelisted", "players.support", "Whitelist", (a, on) => Of(a).Whitelisted = on, " is on the whitelist.", " is off the whitelist.");
+        Switch(app, "trade-block", "Blocked", "players.tradeblock", "TradeBlock", (a, on) => Of(a).TradeBlocked = on, " can't trade now.", " can trade again.");
+        Switch(app, "vm-approval", "Approved", "players.support", "VmApproval", (a, on) => a.VmApproved = on, " may play from a VM or Linux.", " may no longer play from a VM or Linux.");
+        Switch(app, "discord-age-waiver", "Waive", "players.support", "DiscordAgeWaiver", (a, on) => Of(a).AgeWaived = on, " may play with a new Discord account.", " is held to the Discord age rule.");
+
+        app.MapPost("/admin/users/{id:guid}/unlink-discord", (HttpContext ctx, Guid id) =>
+            Act(ctx, id, "DiscordUnlink", a => { a.DiscordLinked = false; return a.UserId + "'s Discord is unlinked."; })).Need("players.support");
+
+        app.MapPost("/admin/users/{id:guid}/2fa/disable", (HttpContext ctx, Guid id) =>
+            Act(ctx, id, "TwoFactorOff", a => { a.TwoFactor = false; a.DeviceTokens.Clear(); return a.UserId + "'s sign-in codes are off."; })).Need("players.support");
+
+        // Without the staff ladder's levels the panel's admins make and unmake admins; only an admin may.
+        foreach (var (verb, level) in new[] { ("promote", 5), ("demote", 0) })
+            app.MapPost("/admin/users/{id:guid}/" + verb, (HttpContext ctx, Guid id) => Store.Caller(ctx).Privilege < 5 ? Results.StatusCode(403)
+                : Act(ctx, id, verb == "promote" ? "Promote" : "Demote", a => { a.Privilege = (byte)level; return a.UserId + (level > 0 ? " is an admin." : " is no longer staff."); })).Need("staff.manage");
+
+        app.MapPost("/admin/users/{id:guid}/fine", async (HttpContext ctx, Guid id) =>
         {
-            bool on = (bool?)(await Store.BodyAsync(ctx))["Whitelisted"] == true;
-            return Act(ctx, id, "Whitelist", a => { Of(a).Whitelisted = on; return a.UserId + (on ? " is on the whitelist." : " is off the whitelist."); });
-        }).Need("players.support");
+            var b = await Store.BodyAsync(ctx);
+            long amount = (long?)b["Amount"] ?? 0;
+            var a = Store.FindById(id);
+            if (a == null) return Store.Fail("No such account.");
+            if (amount <= 0) return Store.Fail("A fine is above zero.");
+            if (a.GameUserNo is not int no) return Store.Fail(a.UserId + " has no character yet.");
+            if (!MarketAdminRoutes.Move(MarketAdminRoutes.Wallet(no), MarketAdminRoutes.SilverKey, 0, -amount)) return Store.Fail(a.UserId + " doesn't have that much silver.");
+            AuditRoutes.Add(Store.Caller(ctx), "Fine", a.UserId, "amount=" + amount + " " + b.Str("Reason"));
+            return Store.Ok("Fined " + a.UserId + " " + amount.ToString("N0") + " silver.");
+        }).Need("players.fine");
 
         app.MapPost("/admin/users/{id:guid}/reset-password", async (HttpContext ctx, Guid id) =>
         {

@@ -607,6 +607,7 @@ public static class MarketRoutes
                 {
                     case "accept" when Is(t, "toUserId", a):
                         if (!TradeRoutes._tradingEnabled) return Store.Fail("Trading is switched off for now.");
+                        if (AdminUserRoutes.TradeBlocked(a)) return Store.Fail("Staff have blocked you from trading.");
                         var from = MarketAdminRoutes.Wallet((int)t["fromGameUserNo"]);
                         var to = WalletOf(a);
                         var offer = TradeItems(t["offerItems"]);

@@ -7,8 +7,8 @@ namespace ApiServer;
 /// <summary>
 /// Player-to-player trades as staff oversee them: the trading switch, the items banned from
 /// trading, and the list of proposals. A game-linked player proposes a trade at /market/trade
-/// with what their market wallet holds; it is refused while trading is off (so is accepting one,
-/// in MarketRoutes) or when it names a banned item.
+/// with what their market wallet holds; it is refused while trading is off or staff blocked the
+/// player from trading (so is accepting one, in MarketRoutes) or when it names a banned item.
 /// </summary>
 public static class TradeRoutes
 {
@@ -75,6 +75,7 @@ public static class TradeRoutes
             long silver = (long?)b["OfferedSilver"] ?? 0, asking = (long?)b["AskingSilver"] ?? 0;
             IResult No(string why) => Results.Json(new { success = false, message = why });
             if (!_tradingEnabled) return No("Trading is switched off for now.");
+            if (AdminUserRoutes.TradeBlocked(from)) return No("Staff have blocked you from trading.");
             if (from.GameUserNo is not int fromNo || to?.GameUserNo is not int toNo) return No("Both players need a character.");
             if (to == from) return No("You can't trade with yourself.");
             lock (Store.Gate)

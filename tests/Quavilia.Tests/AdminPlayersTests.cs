@@ -37,6 +37,10 @@ namespace Quavilia.Tests
             Assert.Equal(a, Assert.Single(found).UserId);
             Assert.Equal(a, Assert.Single(await ApiHandler.AdminListUsersAsync(found[0].AccountId.ToString())).UserId);
             Assert.Equal(b, Assert.Single(await ApiHandler.AdminListUsersAsync(b + "@example.test")).UserId);
+
+            // The chat log's "Open profile" searches by the game account number.
+            long userNo = await Game.LinkAsync(a);
+            Assert.Equal(a, (await ApiHandler.AdminListUsersAsync(userNo.ToString(), 25)).Single(u => u.GameUserNo == userNo).UserId);
         }
 
         [Fact]
@@ -152,9 +156,79 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
             var until = (await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt.Value.ToUniversalTime();
             Assert.InRange(until, DateTime.UtcNow.AddDays(59.9), DateTime.UtcNow.AddDays(60.1));
+            Assert.True((await ApiHandler.AdminSetPremiumAsync(id, -7)).Success);
+            until = (await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt.Value.ToUniversalTime();
+            Assert.InRange(until, DateTime.UtcNow.AddDays(52.9), DateTime.UtcNow.AddDays(53.1));
 
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, null, null, true)).Success);
             Assert.Null((await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt);
+        }
+
+        [Fact]
+        public async Task PromoteAndDemote()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminPromoteUserAsync(id)).Success);
+            Assert.True((await ApiHandler.AdminGetUserAsync(id)).IsAdmin);
+            Assert.True((await ApiHandler.AdminDemoteUserAsync(id)).Success);
+            Assert.False((await ApiHandler.AdminGetUserAsync(id)).IsAdmin);
+        }
+
+        [Fact]
+        public async Task FineTakesSilverFromTheMarketWallet()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+            Assert.NotNull(await ApiHandler.MarketSetWalletItemAsync(userNo, 1, 0, 1_000_000));
+
+            Assert.True((await ApiHandler.AdminFineUserAsync(id, 250_000, "scamming")).Success);
+            Assert.Equal(750_000, (await ApiHandler.MarketGetWalletAsync(userNo)).Silver);
+            Assert.False((await ApiHandler.AdminFineUserAsync(id, 1_000_000, "again")).Success);
+        }
+
+        [Fact]
+        public async Task TradeBlockRefusesTheirTrades()
+        {
+            string other = await StandIn.RegisterAsync(), userId = await StandIn.RegisterAsync();
+            await Game.LinkAsync(other);
+            await Game.LinkAsync(userId);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminSetUserTradeBlockedAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminGetUserAsync(id)).TradeBlocked);
+            await StandIn.SignInAsync(userId);
+            Assert.False((await ApiHandler.MarketCreateTradeAsync(other, 0, 0, null, null, null)).Success);
+
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSetUserTradeBlockedAsync(id, false)).Success);
+            await StandIn.SignInAsync(userId);
+            Assert.True((await ApiHandler.MarketCreateTradeAsync(other, 0, 0, null, null, null)).Success);
+        }
+
+        [Fact]
+        public async Task SupportActions()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await StandIn.TurnOnTwoFactorAsync(userId);
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+            Assert.Equal("mira", (await ApiHandler.AdminGetUserAsync(id)).DiscordHandle);
+
+            Assert.True((await ApiHandler.AdminSetVmApprovalAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminSetDiscordAgeWaiverAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminUnlinkDiscordAsync(id)).Success);
+            Assert.True((await ApiHandler.AdminDisableTwoFactorAsync(id)).Success);
+            var d = await ApiHandler.AdminGetUserAsync(id);
+            Assert.Equal((true, true, null, false), (d.VmApproved, d.DiscordAgeWaived, d.DiscordId, d.TwoFactorEnabled));
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
         }
 
         [Fact]
