@@ -39,6 +39,9 @@ public static class GameRoutes
         lock (Characters) return Characters.Where(c => a.GameUserNo != null && c.UserNo == a.GameUserNo).ToList();
     }
 
+    /// <summary>The account's character that is in the game now, or null.</summary>
+    public static Character Playing(Account a) => CharactersOf(a).FirstOrDefault(c => c.CurrentlyOnline);
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/account/server-status", (HttpContext ctx) => Store.Caller(ctx) == null ? Results.Unauthorized() : Results.Json(ServerStatus()));

@@ -5,12 +5,13 @@ namespace ApiServer;
 
 /// <summary>
 /// What launchers report and staff review: the device each sign-in came from (an HWID other than
-/// the last one is an HWID change), launcher issues and crash reports, and anti-cheat detections
-/// (promoting one bans the account for good). Staff mark them seen, dismiss or promote them.
+/// the last one is an HWID change), the alt accounts those devices tie together, launcher issues
+/// and crash reports, and anti-cheat detections (promoting one bans the account for good). Staff
+/// mark them seen, dismiss or promote them.
 /// </summary>
 public static class SupportRoutes
 {
-    private sealed record Device(string Ip, string Mac, string Hwid, DateTime At);
+    private sealed record Device(string Ip, string Mac, string Hwid, string[] Hardware, DateTime At);
 
     private sealed class Change
     {
@@ -18,7 +19,8 @@ public static class SupportRoutes
         public Guid AccountId;
         public string Kind, FromHwid, ToHwid, FromIp, ToIp;
         public DateTime At;
-        public bool Seen;
+        public bool Seen, HwRead;
+        public List<string> SharedHw;
     }
 
     private sealed class Issue
@@ -55,24 +57,88 @@ public static class SupportRoutes
     private static readonly List<Crash> Crashes = new();
     private static readonly List<Detection> Detections = new();
 
-    private static string Ip(HttpContext ctx) => ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+    /// <summary>The fingerprint's parts that name hardware; unlike the HWID they outlast a new Windows.</summary>
+    private static readonly string[] Serials = { "uuid", "board", "bios", "disk", "mac" };
+    /// <summary>An address or adapter shared by this many accounts is a VPN or a café, not a tie: the alt groups leave it out.</summary>
+    private const int Crowd = 8;
 
-    /// <summary>Called at each sign-in: keeps the device, and an HWID other than the last is a change (back to an earlier one, or a new PC).</summary>
+    public static string Ip(HttpContext ctx) => ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+
+    /// <summary>The hardware serials of a launcher's fingerprint ([{k, v}]), as "kind:hash".</summary>
+    private static string[] Hardware(string fingerprint)
+        => JsonNode.Parse(string.IsNullOrEmpty(fingerprint) ? "[]" : fingerprint).AsArray()
+            .Where(c => Serials.Contains((string)c["k"])).Select(c => (string)c["k"] + ":" + (string)c["v"]).ToArray();
+
+    /// <summary>
+    /// Called at each sign-in: keeps the device, and an HWID other than the last is a change: back
+    /// to an earlier one, the same PC under a new Windows (hardware in common with the last), or a new PC.
+    /// </summary>
     public static void SignedIn(Account a, JsonObject body, HttpContext ctx)
     {
-        var d = new Device(Ip(ctx), body.Str("Mac"), body.Str("Hwid"), DateTime.UtcNow);
+        var d = new Device(Ip(ctx), body.Str("Mac"), body.Str("Hwid"), Hardware(body.Str("Fingerprint")), DateTime.UtcNow);
         lock (Store.Gate)
         {
             if (!Devices.TryGetValue(a.AccountId, out var seen)) Devices[a.AccountId] = seen = new();
             var last = seen.LastOrDefault();
             if (last != null && !string.IsNullOrEmpty(d.Hwid) && d.Hwid != last.Hwid)
+            {
+                var shared = d.Hardware.Intersect(last.Hardware).Select(h => h.Split(':')[0]).Distinct().ToList();
                 Changes.Add(new Change
                 {
-                    Id = Changes.Count + 1, AccountId = a.AccountId, Kind = seen.Any(x => x.Hwid == d.Hwid) ? "back" : "newpc",
-                    FromHwid = last.Hwid, ToHwid = d.Hwid, FromIp = last.Ip, ToIp = d.Ip, At = d.At,
+                    Id = Changes.Count + 1, AccountId = a.AccountId, Kind = seen.Any(x => x.Hwid == d.Hwid) ? "back" : shared.Count > 0 ? "samepc" : "newpc",
+                    FromHwid = last.Hwid, ToHwid = d.Hwid, FromIp = last.Ip, ToIp = d.Ip, At = d.At, SharedHw = shared, HwRead = d.Hardware.Length > 0,
                 });
+            }
             seen.Add(d);
         }
+    }
+
+    /// <summary>What identifies a sign-in's device, by the alt finder's kinds: address, adapter, Windows install (HWID) and hardware.</summary>
+    private static IEnumerable<(string Kind, string Value)> Ids(Device d)
+        => new[] { ("ip", d.Ip), ("mac", d.Mac), ("hwid", d.Hwid) }.Concat(d.Hardware.Select(h => ("hardware", h))).Where(x => !string.IsNullOrEmpty(x.Item2));
+
+    /// <summary>Every identifier the account has signed in with.</summary>
+    public static HashSet<(string Kind, string Value)> IdsOf(Account a)
+    {
+        lock (Store.Gate) return Devices.TryGetValue(a.AccountId, out var l) ? l.SelectMany(Ids).ToHashSet() : new();
+    }
+
+    /// <summary>The accounts that have signed in with the identifier.</summary>
+    public static List<Account> Having(string kind, string value)
+    {
+        lock (Store.Gate) return Devices.Where(kv => kv.Value.SelectMany(Ids).Contains((kind, value))).Select(kv => Store.FindById(kv.Key)).ToList();
+    }
+
+    /// <summary>The other accounts that share an identifier with the account, with what they share.</summary>
+    private static List<(Account Other, List<(string Kind, string Value)> Ids)> Matches(Account a)
+    {
+        var mine = IdsOf(a);
+        lock (Store.Gate)
+            return Devices.Keys.Where(k => k != a.AccountId).Select(Store.FindById).Select(o => (o, IdsOf(o).Where(mine.Contains).ToList())).Where(x => x.Item2.Count > 0).ToList();
+    }
+
+    private static bool Banned(Account a) => AdminUserRoutes.LoginRefusal(a) != null;
+
+    private static object ChangeJson(Change c)
+    {
+        var a = Store.FindById(c.AccountId);
+        return new
+        {
+            id = c.Id, accountId = c.AccountId, login = a.UserId, family = a.Nickname, accountCreatedAt = a.CreatedUtc,
+            banned = Banned(a), isAdmin = a.Privilege >= 5, kind = c.Kind, source = "login", at = c.At, lastAt = c.At, hits = 1,
+            fromHwid = c.FromHwid, toHwid = c.ToHwid, fromIp = c.FromIp, toIp = c.ToIp, seen = c.Seen, sharedHw = c.SharedHw, hwRead = c.HwRead,
+        };
+    }
+
+    /// <summary>An account as the alt views show it; shares names the kinds it matched on.</summary>
+    private static object AltJson(Account a, IEnumerable<string> shares)
+    {
+        var (discordId, discordHandle) = AccountRoutes.DiscordOf(a);
+        return new
+        {
+            accountId = a.AccountId, login = a.UserId, family = a.Nickname, createdAt = a.CreatedUtc, lastLoginAt = LastLogin(a), banned = Banned(a), isAdmin = a.Privilege >= 5,
+            discordId, discordHandle, launcherOnline = Store.Online(a), inGameServerNo = GameRoutes.Playing(a)?.LastServerNo, shares = shares.ToList(),
+        };
     }
 
     public static DateTime? LastLogin(Account a)
@@ -103,18 +169,66 @@ public static class SupportRoutes
                 return Results.Json(new
                 {
                     ready = true, unseen = Changes.Count(c => !c.Seen),
-                    rows = Changes.AsEnumerable().Reverse().Where(c => !(Flag(unseenOnly) && c.Seen) && !(Flag(samePc) && c.Kind != "samepc")).Take(limit ?? 300)
-                        .Select(c =>
-                        {
-                            var a = Store.FindById(c.AccountId);
-                            return new
-                            {
-                                id = c.Id, accountId = c.AccountId, login = a.UserId, family = a.Nickname, accountCreatedAt = a.CreatedUtc,
-                                banned = AdminUserRoutes.LoginRefusal(a) != null, isAdmin = a.Privilege >= 5, kind = c.Kind, source = "login",
-                                at = c.At, lastAt = c.At, hits = 1, fromHwid = c.FromHwid, toHwid = c.ToHwid, fromIp = c.FromIp, toIp = c.ToIp, seen = c.Seen,
-                            };
-                        }).ToList(),
+                    rows = Changes.AsEnumerable().Reverse().Where(c => !(Flag(unseenOnly) && c.Seen) && !(Flag(samePc) && c.Kind != "samepc")).Take(limit ?? 300).Select(ChangeJson).ToList(),
                 });
+        }).Need("players.identity");
+
+        app.MapGet("/admin/users/{id:guid}/alts", (Guid id) => Store.FindById(id) is { } a
+            ? Results.Json(Matches(a).SelectMany(m => m.Ids.Where(x => x.Kind != "hardware").Select(x => new { accountId = m.Other.AccountId, userId = m.Other.UserId, matchKind = x.Kind, matchValue = x.Value, createdAt = m.Other.CreatedUtc, lastLoginAt = LastLogin(m.Other) })).ToList())
+            : Results.NotFound()).Need("players.identity");
+
+        app.MapGet("/admin/alts/account/{id:guid}", (Guid id) =>
+        {
+            var a = Store.FindById(id);
+            if (a == null) return Results.NotFound();
+            lock (Store.Gate)
+            {
+                var mine = Devices.GetValueOrDefault(id) ?? new();
+                return Results.Json(new
+                {
+                    ready = true,
+                    machines = mine.Where(d => !string.IsNullOrEmpty(d.Hwid)).GroupBy(d => d.Hwid).Select(g => new
+                    {
+                        hwid = g.Key, current = g.Key == mine.Last().Hwid, firstSeen = g.First().At, lastSeen = g.Last().At, ips = g.Select(d => d.Ip).Distinct().ToList(),
+                        alsoUsedBy = Having("hwid", g.Key).Where(o => o != a).Select(o => new { accountId = o.AccountId, login = o.UserId, family = o.Nickname, banned = Banned(o) }).ToList(),
+                    }).ToList(),
+                    changes = Changes.Where(c => c.AccountId == id).Reverse().Select(ChangeJson).ToList(),
+                    alts = Matches(a).Select(m => new { account = AltJson(m.Other, m.Ids.Select(x => x.Kind).Distinct()), matches = m.Ids.Select(x => new { kind = x.Kind, value = x.Value }).ToList() }).ToList(),
+                });
+            }
+        }).Need("players.identity");
+
+        // Accounts tied by a shared identifier of the kinds asked for, however indirectly, are one group.
+        app.MapGet("/admin/alts", (string by, string staff) =>
+        {
+            var kinds = (by ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+            lock (Store.Gate)
+            {
+                var ties = Devices.Keys.Select(Store.FindById).Where(a => Flag(staff) || a.Privilege == 0)
+                    .SelectMany(a => IdsOf(a).Where(x => kinds.Contains(x.Kind)).Select(x => (x, a))).GroupBy(p => p.x, p => p.a).Where(t => t.Count() > 1).ToList();
+                var crowded = ties.Where(t => t.Key.Kind is "ip" or "mac" && t.Count() >= Crowd).ToList();
+                var groups = new List<(HashSet<Account> Accounts, List<IGrouping<(string Kind, string Value), Account>> Links)>();
+                foreach (var tie in ties.Except(crowded))
+                {
+                    var hit = groups.Where(g => g.Accounts.Overlaps(tie)).ToList();
+                    groups.RemoveAll(hit.Contains);
+                    groups.Add((hit.SelectMany(g => g.Accounts).Concat(tie).ToHashSet(), hit.SelectMany(g => g.Links).Append(tie).ToList()));
+                }
+                return Results.Json(new
+                {
+                    by = kinds, staff = Flag(staff), leftOut = crowded.GroupBy(t => t.Key.Kind).ToDictionary(k => k.Key, k => k.Count()),
+                    groups = groups.Select(g => new
+                    {
+                        lastLoginAt = g.Accounts.Max(LastLogin),
+                        accounts = g.Accounts.Select(a => AltJson(a, g.Links.Where(l => l.Contains(a)).Select(l => l.Key.Kind).Distinct())).ToList(),
+                        links = g.Links.Select(l => new
+                        {
+                            kind = l.Key.Kind, value = l.Key.Value, accounts = l.Select(a => a.AccountId).ToList(),
+                            current = l.Where(a => Ids(Devices[a.AccountId].Last()).Contains(l.Key)).Select(a => a.AccountId).ToList(),
+                        }).ToList(),
+                    }).OrderByDescending(g => g.lastLoginAt).ToList(),
+                });
+            }
         }).Need("players.identity");
 
         app.MapGet("/admin/alts/changes/count", () => { lock (Store.Gate) return Results.Json(new { ready = true, unseen = Changes.Count(c => !c.Seen) }); }).Need("players.identity");

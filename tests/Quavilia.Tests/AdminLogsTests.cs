@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -112,9 +111,9 @@ namespace Quavilia.Tests
         public async Task HwidChangesMarkedSeen()
         {
             string userId = await StandIn.RegisterAsync();
-            await SignInFromAsync(userId, "HWID-HOME");
-            await SignInFromAsync(userId, "HWID-LAPTOP");
-            await SignInFromAsync(userId, "HWID-HOME");
+            Assert.True(await StandIn.SignInFromAsync(userId, "HWID-HOME"));
+            Assert.True(await StandIn.SignInFromAsync(userId, "HWID-LAPTOP"));
+            Assert.True(await StandIn.SignInFromAsync(userId, "HWID-HOME"));
             await StandIn.SignInAdminAsync();
 
             var r = await ApiHandler.AdminHwidChangesAsync(true, false, 300);
@@ -128,16 +127,6 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.AdminMarkHwidChangesSeenAsync(null)).Success);
             Assert.Equal(0, (await ApiHandler.AdminHwidChangeCountAsync()).Unseen);
             Assert.DoesNotContain((await ApiHandler.AdminHwidChangesAsync(true, false, 300)).Rows, c => c.Login == userId);
-        }
-
-        /// <summary>A sign-in from another machine: the launcher there sends its own HWID.</summary>
-        private static async Task SignInFromAsync(string userId, string hwid)
-        {
-            var resp = await StandIn.Http.PostAsync(StandIn.Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = "00-11-22-33-44-55",
-            }));
-            Assert.True(resp.IsSuccessStatusCode);
         }
     }
 }

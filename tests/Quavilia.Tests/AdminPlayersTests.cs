@@ -83,6 +83,31 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task AltsFromTheirSignInDevices()
+        {
+            string main = await StandIn.RegisterAsync(), alt = await StandIn.RegisterAsync();
+            string pc = "HWID-" + Guid.NewGuid().ToString("N"), board = "BOARD-" + pc;
+            Assert.True(await StandIn.SignInFromAsync(main, pc, board));
+            Assert.True(await StandIn.SignInFromAsync(alt, pc));
+            Assert.True(await StandIn.SignInFromAsync(main, pc + "-reinstalled", board));
+            await StandIn.SignInAdminAsync();
+            Guid mainId = await Accounts.IdAsync(main), altId = await Accounts.IdAsync(alt);
+
+            var group = (await ApiHandler.AdminAltGroupsAsync(new[] { "hwid" }, false)).Groups.Single(g => g.Accounts.Any(a => a.AccountId == mainId));
+            Assert.Equal(new[] { altId, mainId }.OrderBy(x => x), group.Accounts.Select(a => a.AccountId).OrderBy(x => x));
+            var link = Assert.Single(group.Links);
+            Assert.Equal(("hwid", pc, altId), (link.Kind, link.Value, Assert.Single(link.Current)));
+
+            var view = await ApiHandler.AdminAltsForAccountAsync(mainId);
+            Assert.Contains(view.Alts.Single(m => m.Account.AccountId == altId).Matches, x => x.Kind == "hwid" && x.Value == pc);
+            Assert.Equal(new[] { (pc, false), (pc + "-reinstalled", true) }, view.Machines.Select(m => (m.Hwid, m.Current)));
+            var change = Assert.Single(view.Changes);
+            Assert.Equal(("samepc", "board"), (change.Kind, Assert.Single(change.SharedHw)));
+            Assert.Contains((await ApiHandler.AdminHwidChangesAsync(false, true)).Rows, c => c.Id == change.Id);
+            Assert.Contains(await ApiHandler.AdminListAltsAsync(mainId), a => a.AccountId == altId && a.MatchKind == "hwid" && a.MatchValue == pc);
+        }
+
+        [Fact]
         public async Task CharactersAndTitles()
         {
             string userId = await StandIn.RegisterAsync();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -70,6 +71,20 @@ namespace Quavilia.Tests
         }
 
         public static Task SignInAdminAsync() => SignInAsync(AdminUser, AdminPassword);
+
+        /// <summary>
+        /// A sign-in from another machine: the launcher there sends its own HWID, a MAC (by default
+        /// one of that HWID alone) and, when given, its board serial. True when it was let in.
+        /// </summary>
+        public static async Task<bool> SignInFromAsync(string userId, string hwid, string board = null, string mac = null)
+        {
+            using (var resp = await Http.PostAsync(Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = mac ?? "MAC-" + hwid,
+                ["Fingerprint"] = new JArray(board == null ? new JObject[0] : new[] { new JObject { ["k"] = "board", ["v"] = board } }).ToString(),
+            })))
+                return resp.IsSuccessStatusCode;
+        }
 
         /// <summary>Turns two-factor on for the signed-in account (password pass-123) with the mailed code; gives back the device token.</summary>
         public static async Task<string> TurnOnTwoFactorAsync(string userId)
