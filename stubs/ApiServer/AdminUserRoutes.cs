@@ -5,7 +5,7 @@ namespace ApiServer;
 
 /// <summary>
 /// /admin/users and the moderation around an account: list and search, a user's detail, ban
-/// (a lock that refuses sign-in until it ends), premium, the
+/// (a lock that refuses sign-in until it ends, with device bans if asked), premium, the
 /// per-account whitelist and the support switches (trade block, VM approval, Discord age waiver),
 /// a fine from the market wallet, a password reset, kick, leaderboard exclusions
 /// and chat mutes (kept by game user number, as the game does).
@@ -106,8 +106,8 @@ public static class AdminUserRoutes
         return o;
     }
 
-    /// <summary>Locks the account, for good when minutes is null, and ends its sessions.</summary>
-    public static string Ban(Account by, Account a, int? minutes, string reason)
+    /// <summary>Locks the account, for good when minutes is null, and ends its sessions; devices names the device bans to add from its last sign-in.</summary>
+    public static string Ban(Account by, Account a, int? minutes, string reason, params string[] devices)
     {
         var f = Of(a);
         lock (Store.Gate)
@@ -117,6 +117,7 @@ public static class AdminUserRoutes
             f.LockReason = reason;
         }
         SignOut(a);
+        BanRoutes.Add(by, a, devices, reason, f.LockedUntil);
         var done = "Banned " + a.UserId + (minutes == null ? " for good" : " for " + minutes + " min") + ".";
         AuditRoutes.Add(by, "Ban", a.UserId, done + " " + reason);
         return done;
@@ -162,7 +163,8 @@ public static class AdminUserRoutes
             var a = Store.FindById(id);
             if (a == null) return Store.Fail("No such account.");
             if (minutes <= 0) return Store.Fail("A ban lasts at least a minute.");
-            return Store.Ok(Ban(Store.Caller(ctx), a, minutes, b.Str("Reason")));
+            var devices = new[] { "ip", "mac", "hwid" }.Where(k => (bool?)b["Ban" + k] == true).ToArray();
+            return Store.Ok(Ban(Store.Caller(ctx), a, minutes, b.Str("Reason"), devices));
         }).Need("players.ban");
 
         app.MapPost("/admin/users/{id:guid}/unlock", (HttpContext ctx, Guid id) => Act(ctx, id, "Unban", a =>

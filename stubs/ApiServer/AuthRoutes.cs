@@ -82,7 +82,7 @@ public static class AuthRoutes
             var a = Store.Find(b.Str("Username"));
             if (a == null || a.Password != b.Str("Password"))
                 return Results.Json(new { authenticated = false, message = "Invalid username or password." }, statusCode: 401);
-            if (AdminUserRoutes.LoginRefusal(a) is { } locked) return Results.Json(new { authenticated = false, message = locked }, statusCode: 403);
+            if ((AdminUserRoutes.LoginRefusal(a) ?? BanRoutes.LoginRefusal(b, ctx)) is { } locked) return Results.Json(new { authenticated = false, message = locked }, statusCode: 403);
             SupportRoutes.SignedIn(a, b, ctx);
             if (a.TwoFactor && !a.DeviceTokens.Contains(b.Str("DeviceToken") ?? ""))
                 return Results.Json(new { authenticated = false, twoFactorRequired = true, challenge = Challenge(a, "login"), message = "We sent a code to your e-mail." });

@@ -29,6 +29,7 @@ GameModuleRoutes.Map(app);
 StaffRoutes.Map(app);
 AuditRoutes.Map(app);
 AdminUserRoutes.Map(app);
+BanRoutes.Map(app);
 CashRoutes.Map(app);
 SupportRoutes.Map(app);
 ServerRoutes.Map(app);

@@ -83,6 +83,30 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task BanWithDeviceBansLocksTheLastDeviceOut()
+        {
+            string userId = await StandIn.RegisterAsync(), other = await StandIn.RegisterAsync();
+            string pc = "HWID-" + Guid.NewGuid().ToString("N"), mac = "MAC-" + pc;
+            Assert.True(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+            Assert.True(await StandIn.SignInFromAsync(userId, pc));
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminBanUserAsync(id, 60, "ban evasion", false, true, true)).Success);
+            var bans = await ApiHandler.AdminListAccountDeviceBansAsync(id);
+            Assert.Equal(new[] { ("hwid", pc, 0), ("mac", mac, 1) }, bans.OrderBy(b => b.Kind).Select(b => (b.Kind, b.Value, b.OtherAccounts)));
+            Assert.False(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+
+            // Clearing keeps the MAC ban, which matches the other account too; the Bans tab lifts it.
+            Assert.True((await ApiHandler.AdminClearAccountDeviceBansAsync(id)).Success);
+            var macBan = Assert.Single(await ApiHandler.AdminListAccountDeviceBansAsync(id));
+            Assert.Equal(("ban evasion", StandIn.AdminUser), (macBan.Reason, Assert.Single(await ApiHandler.AdminListBansAsync(), b => b.Id == macBan.Id).ByUserId));
+            Assert.True((await ApiHandler.AdminRemoveBanAsync(macBan.Id)).Success);
+            Assert.False((await ApiHandler.AdminRemoveBanAsync(macBan.Id)).Success);
+            Assert.True(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+        }
+
+        [Fact]
         public async Task AltsFromTheirSignInDevices()
         {
             string main = await StandIn.RegisterAsync(), alt = await StandIn.RegisterAsync();
