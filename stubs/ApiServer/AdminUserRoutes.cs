@@ -7,7 +7,7 @@ namespace ApiServer;
 /// /admin/users and the moderation around an account: list and search, a user's detail, ban
 /// (a lock that refuses sign-in until it ends, with device bans if asked), premium, the
 /// per-account whitelist and the support switches (trade block, VM approval, Discord age waiver),
-/// a fine from the market wallet, a password reset, kick, leaderboard exclusions
+/// a fine from the market wallet, a password reset, kick, who is online, leaderboard exclusions
 /// and chat mutes (kept by game user number, as the game does).
 /// </summary>
 public static class AdminUserRoutes
@@ -245,6 +245,20 @@ public static class AdminUserRoutes
             AuditRoutes.Add(Store.Caller(ctx), "Kick", a.UserId, null);
             return Store.Ok("Kicked " + a.UserId + ".");
         }).Need("players.kick");
+
+        // Everyone whose launcher called in lately, and everyone with a character in the game.
+        app.MapGet("/admin/online-users", (int? withinSeconds, bool? includeInGame) =>
+        {
+            List<Account> all;
+            lock (Store.Gate) all = Store.Accounts.Values.ToList();
+            return Results.Json(all.Select(a => (a, open: Store.Online(a, withinSeconds ?? 90), c: includeInGame == true ? GameRoutes.Playing(a) : null)).Where(x => x.open || x.c != null).Select(x => new
+            {
+                accountId = x.a.AccountId, userId = x.a.UserId, email = x.a.Email, nickname = x.a.Nickname, gameUserNo = x.a.GameUserNo,
+                lastSeenAt = Store.LastSeen.TryGetValue(x.a.AccountId, out var at) ? at : (DateTime?)null, whitelisted = Whitelisted(x.a), isAdmin = x.a.Privilege >= 5,
+                discordId = AccountRoutes.DiscordOf(x.a).Id, launcherOpen = x.open, inGameServerNo = x.c?.LastServerNo, character = x.c?.Name, characterClass = x.c?.ClassType,
+                characterLevel = x.c?.Level, characterMinutes = (int?)(DateTime.UtcNow - x.c?.LastLoginTime)?.TotalMinutes,
+            }).ToList());
+        }).Need("players.online");
 
         app.MapGet("/admin/leaderboard-exclusions", () =>
         {

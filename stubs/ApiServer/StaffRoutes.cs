@@ -5,6 +5,7 @@ namespace ApiServer;
 /// /admin/staff: the staff ladder. An account's staff level is its Privilege (0 = player, 5 = full
 /// admin); each launcher permission opens from a lowest level the top level may change, and every
 /// admin route checks its permission through Need. Until changed, each permission is for level 5.
+/// The top level also keeps the hidden staff accounts, each shown as a main account.
 /// </summary>
 public static class StaffRoutes
 {
@@ -47,6 +48,8 @@ public static class StaffRoutes
     private const int Top = 5;
     private static readonly Dictionary<string, int> MinLevel = Perms.ToDictionary(p => p.Key, _ => Top);
     private static readonly Dictionary<int, string> Names = new() { [1] = "Trainee CM", [2] = "CM", [3] = "Senior CM", [4] = "GM", [5] = "Admin" };
+    /// <summary>Hidden staff accounts and the main account each is shown as.</summary>
+    private static readonly Dictionary<Guid, Guid> HiddenAs = new();
 
     public static bool Can(Account a, string perm)
     {
@@ -65,6 +68,12 @@ public static class StaffRoutes
         if (a == null) return Results.Unauthorized();
         return perms.Any(p => Can(a, p)) ? await next(f) : Results.StatusCode(403);
     });
+
+    /// <summary>An account named by family name (or login, or id) or by game account number, as the hidden-staff form takes them.</summary>
+    private static Account Named(string who)
+    {
+        lock (Store.Gate) return AdminUserRoutes.Resolve(who) ?? Store.Accounts.Values.FirstOrDefault(a => a.GameUserNo != null && a.GameUserNo.ToString() == who?.Trim());
+    }
 
     public static void Map(WebApplication app)
     {
@@ -120,5 +129,36 @@ public static class StaffRoutes
             AuditRoutes.Add(me, "StaffLadder", null, string.Join(" ", mins.Select(m => m.Key + "=" + m.Value)));
             return Store.Ok("Ladder saved.");
         }).Need("staff.manage");
+
+        app.MapGet("/admin/staff/hidden", (HttpContext ctx) =>
+        {
+            lock (Store.Gate)
+                return Results.Json(new
+                {
+                    canEdit = Store.Caller(ctx).Privilege >= Top,
+                    hidden = HiddenAs.Select(h => new { hiddenAccountId = h.Key, hiddenFamily = Store.FindById(h.Key).Nickname, mainAccountId = h.Value, mainFamily = Store.FindById(h.Value).Nickname }).ToList(),
+                });
+        }).Need("staff.hidden");
+
+        // Only the top level edits the list: it adds a pair, or removes the hidden account named by id.
+        app.MapPost("/admin/staff/hidden", async (HttpContext ctx) =>
+        {
+            var me = Store.Caller(ctx);
+            if (me.Privilege < Top) return Results.StatusCode(403);
+            var b = await Store.BodyAsync(ctx);
+            if (Guid.TryParse(b.Str("remove"), out var gone))
+            {
+                lock (Store.Gate)
+                    if (!HiddenAs.Remove(gone)) return Store.Fail("That account isn't hidden.");
+                AuditRoutes.Add(me, "StaffShown", Store.FindById(gone)?.UserId, null);
+                return Store.Ok("It shows as itself again.");
+            }
+            Account hidden = Named(b.Str("addHidden")), main = Named(b.Str("addMain"));
+            if (hidden == null || main == null) return Store.Fail("No account by that family name or game account number.");
+            if (hidden == main) return Store.Fail("An account can't be shown as itself.");
+            lock (Store.Gate) HiddenAs[hidden.AccountId] = main.AccountId;
+            AuditRoutes.Add(me, "StaffHidden", hidden.UserId, "as " + main.UserId);
+            return Store.Ok(hidden.Nickname + " is shown as " + main.Nickname + ".");
+        }).Need("staff.hidden");
     }
 }

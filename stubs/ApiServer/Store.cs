@@ -80,9 +80,9 @@ public static class Store
     /// <summary>When each account's launcher last called in with a bearer.</summary>
     public static readonly ConcurrentDictionary<Guid, DateTime> LastSeen = new();
 
-    /// <summary>Online: still signed in, and its launcher called in within the admin online list's 90 seconds.</summary>
-    public static bool Online(Account a)
-        => LastSeen.TryGetValue(a.AccountId, out var at) && DateTime.UtcNow - at < TimeSpan.FromSeconds(90) && Tokens.Values.Contains(a);
+    /// <summary>Online: still signed in, and its launcher called in within the admin online list's 90 seconds (or the seconds given).</summary>
+    public static bool Online(Account a, int seconds = 90)
+        => LastSeen.TryGetValue(a.AccountId, out var at) && DateTime.UtcNow - at < TimeSpan.FromSeconds(seconds) && Tokens.Values.Contains(a);
 
     public static Guid IssueToken(Account a)
     {

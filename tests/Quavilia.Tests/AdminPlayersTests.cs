@@ -281,6 +281,26 @@ namespace Quavilia.Tests
         }
 
         [Fact]
+        public async Task OnlineFromTheLauncherOrTheGame()
+        {
+            string player = await StandIn.NewSignedInUserAsync();
+            await ApiHandler.GetBalanceAsync();
+            string gamer = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(gamer);
+            await Game.CharacterAsync(userNo, gamer + "c", 50, true, 2);
+            await StandIn.SignInAdminAsync();
+
+            var rows = await ApiHandler.AdminGetOnlineUsersAsync(90);
+            var p = rows.Single(r => r.UserId == player);
+            Assert.Equal((true, null), (p.LauncherOpen, p.InGameServerNo));
+            var g = rows.Single(r => r.UserId == gamer);
+            Assert.Equal((false, 2, gamer + "c", 50), (g.LauncherOpen, g.InGameServerNo.Value, g.Character, g.CharacterLevel.Value));
+
+            await Game.CharacterAsync(userNo, gamer + "c", 50, false);
+            Assert.DoesNotContain(await ApiHandler.AdminGetOnlineUsersAsync(90), r => r.UserId == gamer);
+        }
+
+        [Fact]
         public async Task WhitelistModeLetsOnlyListedPlayersPlay()
         {
             string listed = await StandIn.RegisterAsync(), other = await StandIn.RegisterAsync();
@@ -342,6 +362,24 @@ namespace Quavilia.Tests
                 await StandIn.SignInAdminAsync();
                 await ApiHandler.AdminSaveStaffLadderAsync(new Dictionary<string, int> { ["chat.view"] = 5 }, new Dictionary<int, string> { [2] = "CM" });
             }
+        }
+
+        [Fact]
+        public async Task HiddenStaffAccounts()
+        {
+            string hidden = await StandIn.RegisterAsync(), main = await StandIn.RegisterAsync();
+            long mainNo = await Game.LinkAsync(main);
+            await StandIn.SignInAdminAsync();
+
+            Assert.True((await ApiHandler.AdminSaveStaffHiddenAsync(hidden, mainNo.ToString(), null)).Success);
+            Assert.False((await ApiHandler.AdminSaveStaffHiddenAsync("nobody-" + Guid.NewGuid(), main, null)).Success);
+            var list = await ApiHandler.AdminStaffHiddenAsync();
+            Assert.True((bool)list["canEdit"]);
+            var pair = list["hidden"].Single(h => (string)h["hiddenFamily"] == hidden);
+            Assert.Equal(main, (string)pair["mainFamily"]);
+
+            Assert.True((await ApiHandler.AdminSaveStaffHiddenAsync(null, null, (string)pair["hiddenAccountId"])).Success);
+            Assert.DoesNotContain((await ApiHandler.AdminStaffHiddenAsync())["hidden"], h => (string)h["hiddenFamily"] == hidden);
         }
 
         [Fact]
