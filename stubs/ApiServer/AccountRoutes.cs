@@ -34,6 +34,12 @@ public static class AccountRoutes
     private static object Top(IEnumerable<string> names)
         => names.GroupBy(n => n).OrderByDescending(g => g.Count()).Take(5).Select(g => new { nickname = g.Key, count = g.Count() }).ToList();
 
+    /// <summary>The linked Discord account's id and handle, or nulls while the account isn't linked.</summary>
+    public static (string Id, string Handle) DiscordOf(Account a)
+    {
+        lock (Store.Gate) return Linked(a) is { } d ? (d.DiscordId, d.Handle) : (null, null);
+    }
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/account/me/info", (HttpContext ctx) =>

@@ -5,14 +5,16 @@ namespace ApiServer;
 
 /// <summary>
 /// /admin/users and the moderation around an account: list and search, a user's detail, ban
-/// (a lock that refuses sign-in until it ends), premium, the per-account whitelist, a password
-/// reset, kick, leaderboard exclusions and chat mutes (kept by game user number, as the game does).
+/// (a lock that refuses sign-in until it ends, with device bans if asked), premium, the
+/// per-account whitelist and the support switches (trade block, VM approval, Discord age waiver),
+/// a fine from the market wallet, a password reset, kick, who is online, leaderboard exclusions
+/// and chat mutes (kept by game user number, as the game does).
 /// </summary>
 public static class AdminUserRoutes
 {
     private sealed class Flags
     {
-        public bool Locked, Whitelisted;
+        public bool Locked, Whitelisted, TradeBlocked, AgeWaived;
         public DateTime? LockedUntil, PremiumUntil;
         public string LockReason;
     }
@@ -33,6 +35,9 @@ public static class AdminUserRoutes
     private static bool IsLocked(Flags f) => f.Locked && (f.LockedUntil == null || f.LockedUntil > DateTime.UtcNow);
 
     public static bool Whitelisted(Account a) => Of(a).Whitelisted;
+
+    /// <summary>Staff blocked the account from trading: it can neither propose nor accept a trade.</summary>
+    public static bool TradeBlocked(Account a) => Of(a).TradeBlocked;
 
     /// <summary>Why sign-in is refused (a current ban), or null. The text names the lock, which LoginAsync reads.</summary>
     public static string LoginRefusal(Account a)
@@ -92,14 +97,17 @@ public static class AdminUserRoutes
         o["lastKnownMac"] = mac;
         o["lastKnownHwid"] = hwid;
         o["twoFactorEnabled"] = a.TwoFactor;
+        o["tradeBlocked"] = f.TradeBlocked;
+        o["discordAgeWaived"] = f.AgeWaived;
+        (o["discordId"], o["discordHandle"]) = AccountRoutes.DiscordOf(a);
         o["activeSessionCount"] = Store.Tokens.Count(t => t.Value == a);
         o["totalCashEver"] = CashRoutes.TotalEver(a);
         o["totalCashDonated"] = CashRoutes.TotalDonated(a);
         return o;
     }
 
-    /// <summary>Locks the account, for good when minutes is null, and ends its sessions.</summary>
-    public static string Ban(Account by, Account a, int? minutes, string reason)
+    /// <summary>Locks the account, for good when minutes is null, and ends its sessions; devices names the device bans to add from its last sign-in.</summary>
+    public static string Ban(Account by, Account a, int? minutes, string reason, params string[] devices)
     {
         var f = Of(a);
         lock (Store.Gate)
@@ -109,6 +117,7 @@ public static class AdminUserRoutes
             f.LockReason = reason;
         }
         SignOut(a);
+        BanRoutes.Add(by, a, devices, reason, f.LockedUntil);
         var done = "Banned " + a.UserId + (minutes == null ? " for good" : " for " + minutes + " min") + ".";
         AuditRoutes.Add(by, "Ban", a.UserId, done + " " + reason);
         return done;
@@ -125,6 +134,14 @@ public static class AdminUserRoutes
         return Store.Ok(done);
     }
 
+    /// <summary>Maps a POST that turns one of the account's switches on or off from the body's named bool.</summary>
+    private static void Switch(WebApplication app, string path, string field, string perm, string action, Action<Account, bool> set, string on, string off)
+        => app.MapPost("/admin/users/{id:guid}/" + path, async (HttpContext ctx, Guid id) =>
+        {
+            bool value = (bool?)(await Store.BodyAsync(ctx))[field] == true;
+            return Act(ctx, id, action, a => { set(a, value); return a.UserId + (value ? on : off); });
+        }).Need(perm);
+
     public static void Map(WebApplication app)
     {
         app.MapGet("/admin/users", (string search, int? limit, int? offset) =>
@@ -132,7 +149,7 @@ public static class AdminUserRoutes
             List<Account> all;
             lock (Store.Gate) all = Store.Accounts.Values.ToList();
             var q = search?.Trim();
-            return Results.Json(all.Where(a => string.IsNullOrEmpty(q) || a.AccountId.ToString() == q.ToLowerInvariant()
+            return Results.Json(all.Where(a => string.IsNullOrEmpty(q) || a.AccountId.ToString() == q.ToLowerInvariant() || a.GameUserNo?.ToString() == q
                     || new[] { a.UserId, a.Nickname, a.Email }.Any(s => s?.Contains(q, StringComparison.OrdinalIgnoreCase) == true))
                 .OrderByDescending(a => a.CreatedUtc).Skip(offset ?? 0).Take(limit ?? 100).Select(Summary).ToList());
         }).Need("players.view");
@@ -146,7 +163,8 @@ public static class AdminUserRoutes
             var a = Store.FindById(id);
             if (a == null) return Store.Fail("No such account.");
             if (minutes <= 0) return Store.Fail("A ban lasts at least a minute.");
-            return Store.Ok(Ban(Store.Caller(ctx), a, minutes, b.Str("Reason")));
+            var devices = new[] { "ip", "mac", "hwid" }.Where(k => (bool?)b["Ban" + k] == true).ToArray();
+            return Store.Ok(Ban(Store.Caller(ctx), a, minutes, b.Str("Reason"), devices));
         }).Need("players.ban");
 
         app.MapPost("/admin/users/{id:guid}/unlock", (HttpContext ctx, Guid id) => Act(ctx, id, "Unban", a =>
@@ -164,21 +182,46 @@ public static class AdminUserRoutes
             int? days = (int?)b["AddDays"];
             DateTime? at = (DateTime?)b["ExpiresAt"];
             bool revoke = (bool?)b["Revoke"] == true;
-            if (!revoke && at == null && !(days > 0)) return Store.Fail("Give days to add, an end date or revoke.");
+            if (!revoke && at == null && (days ?? 0) == 0) return Store.Fail("Give days to add or take off, an end date or revoke.");
             return Act(ctx, id, "Premium", a =>
             {
                 var f = Of(a);
                 var from = f.PremiumUntil > DateTime.UtcNow ? f.PremiumUntil.Value : DateTime.UtcNow;
-                f.PremiumUntil = revoke ? null : at?.ToUniversalTime() ?? from.AddDays(days.Value);
+                // Negative days take days off; taking off all that is left ends premium.
+                DateTime? until = revoke ? null : at?.ToUniversalTime() ?? from.AddDays(days.Value);
+                f.PremiumUntil = until > DateTime.UtcNow ? until : null;
                 return f.PremiumUntil == null ? "Premium revoked." : "Premium until " + f.PremiumUntil.Value.ToString("yyyy-MM-dd") + ".";
             });
         }).Need("economy.cash");
 
-        app.MapPost("/admin/users/{id:guid}/whitelist", async (HttpContext ctx, Guid id) =>
+        Switch(app, "whitelist", "Whitelisted", "players.support", "Whitelist", (a, on) => Of(a).Whitelisted = on, " is on the whitelist.", " is off the whitelist.");
+        Switch(app, "trade-block", "Blocked", "players.tradeblock", "TradeBlock", (a, on) => Of(a).TradeBlocked = on, " can't trade now.", " can trade again.");
+        Switch(app, "vm-approval", "Approved", "players.support", "VmApproval", (a, on) => a.VmApproved = on, " may play from a VM or Linux.", " may no longer play from a VM or Linux.");
+        Switch(app, "discord-age-waiver", "Waive", "players.support", "DiscordAgeWaiver", (a, on) => Of(a).AgeWaived = on, " may play with a new Discord account.", " is held to the Discord age rule.");
+
+        app.MapPost("/admin/users/{id:guid}/unlink-discord", (HttpContext ctx, Guid id) =>
+            Act(ctx, id, "DiscordUnlink", a => { a.DiscordLinked = false; return a.UserId + "'s Discord is unlinked."; })).Need("players.support");
+
+        app.MapPost("/admin/users/{id:guid}/2fa/disable", (HttpContext ctx, Guid id) =>
+            Act(ctx, id, "TwoFactorOff", a => { a.TwoFactor = false; a.DeviceTokens.Clear(); return a.UserId + "'s sign-in codes are off."; })).Need("players.support");
+
+        // Without the staff ladder's levels the panel's admins make and unmake admins; only an admin may.
+        foreach (var (verb, level) in new[] { ("promote", 5), ("demote", 0) })
+            app.MapPost("/admin/users/{id:guid}/" + verb, (HttpContext ctx, Guid id) => Store.Caller(ctx).Privilege < 5 ? Results.StatusCode(403)
+                : Act(ctx, id, verb == "promote" ? "Promote" : "Demote", a => { a.Privilege = (byte)level; return a.UserId + (level > 0 ? " is an admin." : " is no longer staff."); })).Need("staff.manage");
+
+        app.MapPost("/admin/users/{id:guid}/fine", async (HttpContext ctx, Guid id) =>
         {
-            bool on = (bool?)(await Store.BodyAsync(ctx))["Whitelisted"] == true;
-            return Act(ctx, id, "Whitelist", a => { Of(a).Whitelisted = on; return a.UserId + (on ? " is on the whitelist." : " is off the whitelist."); });
-        }).Need("players.support");
+            var b = await Store.BodyAsync(ctx);
+            long amount = (long?)b["Amount"] ?? 0;
+            var a = Store.FindById(id);
+            if (a == null) return Store.Fail("No such account.");
+            if (amount <= 0) return Store.Fail("A fine is above zero.");
+            if (a.GameUserNo is not int no) return Store.Fail(a.UserId + " has no character yet.");
+            if (!MarketAdminRoutes.Move(MarketAdminRoutes.Wallet(no), MarketAdminRoutes.SilverKey, 0, -amount)) return Store.Fail(a.UserId + " doesn't have that much silver.");
+            AuditRoutes.Add(Store.Caller(ctx), "Fine", a.UserId, "amount=" + amount + " " + b.Str("Reason"));
+            return Store.Ok("Fined " + a.UserId + " " + amount.ToString("N0") + " silver.");
+        }).Need("players.fine");
 
         app.MapPost("/admin/users/{id:guid}/reset-password", async (HttpContext ctx, Guid id) =>
         {
@@ -202,6 +245,20 @@ public static class AdminUserRoutes
             AuditRoutes.Add(Store.Caller(ctx), "Kick", a.UserId, null);
             return Store.Ok("Kicked " + a.UserId + ".");
         }).Need("players.kick");
+
+        // Everyone whose launcher called in lately, and everyone with a character in the game.
+        app.MapGet("/admin/online-users", (int? withinSeconds, bool? includeInGame) =>
+        {
+            List<Account> all;
+            lock (Store.Gate) all = Store.Accounts.Values.ToList();
+            return Results.Json(all.Select(a => (a, open: Store.Online(a, withinSeconds ?? 90), c: includeInGame == true ? GameRoutes.Playing(a) : null)).Where(x => x.open || x.c != null).Select(x => new
+            {
+                accountId = x.a.AccountId, userId = x.a.UserId, email = x.a.Email, nickname = x.a.Nickname, gameUserNo = x.a.GameUserNo,
+                lastSeenAt = Store.LastSeen.TryGetValue(x.a.AccountId, out var at) ? at : (DateTime?)null, whitelisted = Whitelisted(x.a), isAdmin = x.a.Privilege >= 5,
+                discordId = AccountRoutes.DiscordOf(x.a).Id, launcherOpen = x.open, inGameServerNo = x.c?.LastServerNo, character = x.c?.Name, characterClass = x.c?.ClassType,
+                characterLevel = x.c?.Level, characterMinutes = (int?)(DateTime.UtcNow - x.c?.LastLoginTime)?.TotalMinutes,
+            }).ToList());
+        }).Need("players.online");
 
         app.MapGet("/admin/leaderboard-exclusions", () =>
         {

@@ -37,6 +37,10 @@ namespace Quavilia.Tests
             Assert.Equal(a, Assert.Single(found).UserId);
             Assert.Equal(a, Assert.Single(await ApiHandler.AdminListUsersAsync(found[0].AccountId.ToString())).UserId);
             Assert.Equal(b, Assert.Single(await ApiHandler.AdminListUsersAsync(b + "@example.test")).UserId);
+
+            // The chat log's "Open profile" searches by the game account number.
+            long userNo = await Game.LinkAsync(a);
+            Assert.Equal(a, (await ApiHandler.AdminListUsersAsync(userNo.ToString(), 25)).Single(u => u.GameUserNo == userNo).UserId);
         }
 
         [Fact]
@@ -76,6 +80,74 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.AdminUnlockUserAsync(id)).Success);
             Assert.False((await ApiHandler.AdminGetUserAsync(id)).Locked);
             Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+        }
+
+        [Fact]
+        public async Task BanWithDeviceBansLocksTheLastDeviceOut()
+        {
+            string userId = await StandIn.RegisterAsync(), other = await StandIn.RegisterAsync();
+            string pc = "HWID-" + Guid.NewGuid().ToString("N"), mac = "MAC-" + pc;
+            Assert.True(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+            Assert.True(await StandIn.SignInFromAsync(userId, pc));
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminBanUserAsync(id, 60, "ban evasion", false, true, true)).Success);
+            var bans = await ApiHandler.AdminListAccountDeviceBansAsync(id);
+            Assert.Equal(new[] { ("hwid", pc, 0), ("mac", mac, 1) }, bans.OrderBy(b => b.Kind).Select(b => (b.Kind, b.Value, b.OtherAccounts)));
+            Assert.False(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+
+            // Clearing keeps the MAC ban, which matches the other account too; the Bans tab lifts it.
+            Assert.True((await ApiHandler.AdminClearAccountDeviceBansAsync(id)).Success);
+            var macBan = Assert.Single(await ApiHandler.AdminListAccountDeviceBansAsync(id));
+            Assert.Equal(("ban evasion", StandIn.AdminUser), (macBan.Reason, Assert.Single(await ApiHandler.AdminListBansAsync(), b => b.Id == macBan.Id).ByUserId));
+            Assert.True((await ApiHandler.AdminRemoveBanAsync(macBan.Id)).Success);
+            Assert.False((await ApiHandler.AdminRemoveBanAsync(macBan.Id)).Success);
+            Assert.True(await StandIn.SignInFromAsync(other, pc + "-theirs", mac: mac));
+        }
+
+        [Fact]
+        public async Task AltsFromTheirSignInDevices()
+        {
+            string main = await StandIn.RegisterAsync(), alt = await StandIn.RegisterAsync();
+            string pc = "HWID-" + Guid.NewGuid().ToString("N"), board = "BOARD-" + pc;
+            Assert.True(await StandIn.SignInFromAsync(main, pc, board));
+            Assert.True(await StandIn.SignInFromAsync(alt, pc));
+            Assert.True(await StandIn.SignInFromAsync(main, pc + "-reinstalled", board));
+            await StandIn.SignInAdminAsync();
+            Guid mainId = await Accounts.IdAsync(main), altId = await Accounts.IdAsync(alt);
+
+            var group = (await ApiHandler.AdminAltGroupsAsync(new[] { "hwid" }, false)).Groups.Single(g => g.Accounts.Any(a => a.AccountId == mainId));
+            Assert.Equal(new[] { altId, mainId }.OrderBy(x => x), group.Accounts.Select(a => a.AccountId).OrderBy(x => x));
+            var link = Assert.Single(group.Links);
+            Assert.Equal(("hwid", pc, altId), (link.Kind, link.Value, Assert.Single(link.Current)));
+
+            var view = await ApiHandler.AdminAltsForAccountAsync(mainId);
+            Assert.Contains(view.Alts.Single(m => m.Account.AccountId == altId).Matches, x => x.Kind == "hwid" && x.Value == pc);
+            Assert.Equal(new[] { (pc, false), (pc + "-reinstalled", true) }, view.Machines.Select(m => (m.Hwid, m.Current)));
+            var change = Assert.Single(view.Changes);
+            Assert.Equal(("samepc", "board"), (change.Kind, Assert.Single(change.SharedHw)));
+            Assert.Contains((await ApiHandler.AdminHwidChangesAsync(false, true)).Rows, c => c.Id == change.Id);
+            Assert.Contains(await ApiHandler.AdminListAltsAsync(mainId), a => a.AccountId == altId && a.MatchKind == "hwid" && a.MatchValue == pc);
+        }
+
+        [Fact]
+        public async Task CharactersAndTitles()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await Game.CharacterAsync(userNo, userId + "a", 61, true, 2);
+            await Game.CharacterAsync(userNo, userId + "b", 30, true);
+            await Game.CharacterAsync(userNo, userId + "b", 31, false);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            var chars = (await ApiHandler.AdminListCharactersAsync(id)).OrderBy(c => c.Name).ToList();
+            Assert.Equal(new[] { (userId + "a", 61, 2, true), (userId + "b", 31, 1, false) }, chars.Select(c => (c.Name, c.Level, c.LastServerNo, c.CurrentlyOnline)));
+            Assert.NotNull(chars[1].LastLogoutTime);
+
+            Assert.True((await ApiHandler.AdminAddTitleAsync(id, 12)).Success);
+            Assert.False((await ApiHandler.AdminAddTitleAsync(id, 12)).Success);
         }
 
         [Fact]
@@ -133,9 +205,99 @@ namespace Quavilia.Tests
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, 30, null, null)).Success);
             var until = (await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt.Value.ToUniversalTime();
             Assert.InRange(until, DateTime.UtcNow.AddDays(59.9), DateTime.UtcNow.AddDays(60.1));
+            Assert.True((await ApiHandler.AdminSetPremiumAsync(id, -7)).Success);
+            until = (await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt.Value.ToUniversalTime();
+            Assert.InRange(until, DateTime.UtcNow.AddDays(52.9), DateTime.UtcNow.AddDays(53.1));
 
             Assert.True((await ApiHandler.AdminSetPremiumAsync(id, null, null, true)).Success);
             Assert.Null((await ApiHandler.AdminGetUserAsync(id)).PremiumExpiresAt);
+        }
+
+        [Fact]
+        public async Task PromoteAndDemote()
+        {
+            string userId = await StandIn.RegisterAsync();
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminPromoteUserAsync(id)).Success);
+            Assert.True((await ApiHandler.AdminGetUserAsync(id)).IsAdmin);
+            Assert.True((await ApiHandler.AdminDemoteUserAsync(id)).Success);
+            Assert.False((await ApiHandler.AdminGetUserAsync(id)).IsAdmin);
+        }
+
+        [Fact]
+        public async Task FineTakesSilverFromTheMarketWallet()
+        {
+            string userId = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(userId);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+            Assert.NotNull(await ApiHandler.MarketSetWalletItemAsync(userNo, 1, 0, 1_000_000));
+
+            Assert.True((await ApiHandler.AdminFineUserAsync(id, 250_000, "scamming")).Success);
+            Assert.Equal(750_000, (await ApiHandler.MarketGetWalletAsync(userNo)).Silver);
+            Assert.False((await ApiHandler.AdminFineUserAsync(id, 1_000_000, "again")).Success);
+        }
+
+        [Fact]
+        public async Task TradeBlockRefusesTheirTrades()
+        {
+            string other = await StandIn.RegisterAsync(), userId = await StandIn.RegisterAsync();
+            await Game.LinkAsync(other);
+            await Game.LinkAsync(userId);
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+
+            Assert.True((await ApiHandler.AdminSetUserTradeBlockedAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminGetUserAsync(id)).TradeBlocked);
+            await StandIn.SignInAsync(userId);
+            Assert.False((await ApiHandler.MarketCreateTradeAsync(other, 0, 0, null, null, null)).Success);
+
+            await StandIn.SignInAdminAsync();
+            Assert.True((await ApiHandler.AdminSetUserTradeBlockedAsync(id, false)).Success);
+            await StandIn.SignInAsync(userId);
+            Assert.True((await ApiHandler.MarketCreateTradeAsync(other, 0, 0, null, null, null)).Success);
+        }
+
+        [Fact]
+        public async Task SupportActions()
+        {
+            string userId = await StandIn.NewSignedInUserAsync();
+            await StandIn.TurnOnTwoFactorAsync(userId);
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            await StandIn.SignInAdminAsync();
+            var id = await Accounts.IdAsync(userId);
+            Assert.Equal("mira", (await ApiHandler.AdminGetUserAsync(id)).DiscordHandle);
+
+            Assert.True((await ApiHandler.AdminSetVmApprovalAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminSetDiscordAgeWaiverAsync(id, true)).Success);
+            Assert.True((await ApiHandler.AdminUnlinkDiscordAsync(id)).Success);
+            Assert.True((await ApiHandler.AdminDisableTwoFactorAsync(id)).Success);
+            var d = await ApiHandler.AdminGetUserAsync(id);
+            Assert.Equal((true, true, null, false), (d.VmApproved, d.DiscordAgeWaived, d.DiscordId, d.TwoFactorEnabled));
+            Assert.Equal(LoginOutcome.Success, (await ApiHandler.LoginAsync(userId, "pass-123")).Outcome);
+        }
+
+        [Fact]
+        public async Task OnlineFromTheLauncherOrTheGame()
+        {
+            string player = await StandIn.NewSignedInUserAsync();
+            await ApiHandler.GetBalanceAsync();
+            string gamer = await StandIn.RegisterAsync();
+            long userNo = await Game.LinkAsync(gamer);
+            await Game.CharacterAsync(userNo, gamer + "c", 50, true, 2);
+            await StandIn.SignInAdminAsync();
+
+            var rows = await ApiHandler.AdminGetOnlineUsersAsync(90);
+            var p = rows.Single(r => r.UserId == player);
+            Assert.Equal((true, null), (p.LauncherOpen, p.InGameServerNo));
+            var g = rows.Single(r => r.UserId == gamer);
+            Assert.Equal((false, 2, gamer + "c", 50), (g.LauncherOpen, g.InGameServerNo.Value, g.Character, g.CharacterLevel.Value));
+
+            await Game.CharacterAsync(userNo, gamer + "c", 50, false);
+            Assert.DoesNotContain(await ApiHandler.AdminGetOnlineUsersAsync(90), r => r.UserId == gamer);
         }
 
         [Fact]
@@ -205,6 +367,24 @@ namespace Quavilia.Tests
                 await StandIn.SignInAdminAsync();
                 await ApiHandler.AdminSaveStaffLadderAsync(new Dictionary<string, int> { ["chat.view"] = 5 }, new Dictionary<int, string> { [2] = "CM" });
             }
+        }
+
+        [Fact]
+        public async Task HiddenStaffAccounts()
+        {
+            string hidden = await StandIn.RegisterAsync(), main = await StandIn.RegisterAsync();
+            long mainNo = await Game.LinkAsync(main);
+            await StandIn.SignInAdminAsync();
+
+            Assert.True((await ApiHandler.AdminSaveStaffHiddenAsync(hidden, mainNo.ToString(), null)).Success);
+            Assert.False((await ApiHandler.AdminSaveStaffHiddenAsync("nobody-" + Guid.NewGuid(), main, null)).Success);
+            var list = await ApiHandler.AdminStaffHiddenAsync();
+            Assert.True((bool)list["canEdit"]);
+            var pair = list["hidden"].Single(h => (string)h["hiddenFamily"] == hidden);
+            Assert.Equal(main, (string)pair["mainFamily"]);
+
+            Assert.True((await ApiHandler.AdminSaveStaffHiddenAsync(null, null, (string)pair["hiddenAccountId"])).Success);
+            Assert.DoesNotContain((await ApiHandler.AdminStaffHiddenAsync())["hidden"], h => (string)h["hiddenFamily"] == hidden);
         }
 
         [Fact]

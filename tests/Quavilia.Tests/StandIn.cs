@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -76,6 +77,20 @@ namespace Quavilia.Tests
 
         public static Task SignInAdminAsync() => SignInAsync(AdminUser, AdminPassword);
 
+        /// <summary>
+        /// A sign-in from another machine: the launcher there sends its own HWID, a MAC (by default
+        /// one of that HWID alone) and, when given, its board serial. True when it was let in.
+        /// </summary>
+        public static async Task<bool> SignInFromAsync(string userId, string hwid, string board = null, string mac = null)
+        {
+            using (var resp = await Http.PostAsync(Base + "/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Username"] = userId, ["Password"] = "pass-123", ["Hwid"] = hwid, ["Mac"] = mac ?? "MAC-" + hwid,
+                ["Fingerprint"] = new JArray(board == null ? new JObject[0] : new[] { new JObject { ["k"] = "board", ["v"] = board } }).ToString(),
+            })))
+                return resp.IsSuccessStatusCode;
+        }
+
         /// <summary>Turns two-factor on for the signed-in account (password pass-123) with the mailed code; gives back the device token.</summary>
         public static async Task<string> TurnOnTwoFactorAsync(string userId)
         {
@@ -129,12 +144,16 @@ namespace Quavilia.Tests
 
     /// <summary>
     /// What the game itself would write, played through the stand-in's /_standin/game routes: an
-    /// account's game account (made at its first play), chat lines and kills.
+    /// account's game account (made at its first play), its characters, chat lines and kills.
     /// </summary>
     internal static class Game
     {
         public static async Task<long> LinkAsync(string userId)
             => (long)JObject.Parse(await StandIn.PostAsync("/_standin/game/link/" + userId))["gameUserNo"];
+
+        /// <summary>A character entering (online) or leaving a game server.</summary>
+        public static Task CharacterAsync(long userNo, string name, int level, bool online, int serverNo = 1)
+            => StandIn.PostAsync("/_standin/game/character", new { UserNo = userNo, Name = name, ClassType = 4, Level = level, ServerNo = serverNo, Online = online });
 
         public static Task ChatAsync(long userNo, string nickname, string message) => StandIn.PostAsync("/_standin/game/chat", new { UserNo = userNo, Nickname = nickname, ChatType = 3, Message = message });
 
