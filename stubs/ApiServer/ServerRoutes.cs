@@ -97,8 +97,8 @@ public static class ServerRoutes
         p.KickedUtc = DateTime.UtcNow;
     }
 
-    /// <summary>In game: the account's game port is open.</summary>
-    private static bool InGame(Account a) => Grants.Any(g => g.AccountId == a.AccountId && g.ExpiresAt > DateTime.UtcNow);
+    /// <summary>In game: the game reports one of the account's characters on a server, as the online list reads it.</summary>
+    private static bool InGame(Account a) => GameRoutes.Playing(a) != null;
 
     private static bool LoginOpened(Account a) => PlayedAt.TryGetValue(a.AccountId, out var at) && DateTime.UtcNow - at < TimeSpan.FromMinutes(LoginOpenMinutes);
 

@@ -55,9 +55,8 @@ namespace Quavilia.Tests
             {
                 using (var r = await StandIn.Http.PostAsync(StandIn.Base + "/_standin/game/login/" + userId, null)) return r.StatusCode;
             }
-            string playing = await StandIn.NewSignedInUserAsync();
-            await Game.LinkAsync(playing);
-            Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            string playing = await StandIn.RegisterAsync();
+            await Game.CharacterAsync(await Game.LinkAsync(playing), "Lock" + playing, 10, true);
             string idle = await StandIn.NewSignedInUserAsync();
             await Game.LinkAsync(idle);
             await StandIn.SignInAdminAsync();
@@ -90,15 +89,16 @@ namespace Quavilia.Tests
         {
             string idle = await StandIn.RegisterAsync();
             long idleNo = await Game.LinkAsync(idle);
-            string playing = await StandIn.NewSignedInUserAsync();
+            string playing = await StandIn.RegisterAsync();
             long playingNo = await Game.LinkAsync(playing);
-            Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
+            await Game.CharacterAsync(playingNo, "Cmd" + playing, 10, true);
             await StandIn.SignInAdminAsync();
 
             var hit = Assert.Single(await ApiHandler.AdminServerCommandLookupAsync("family", idle.Substring(3)));
             Assert.Equal((idleNo.ToString(), idle), (hit.Value, hit.Label));
-            var first = (await ApiHandler.AdminServerCommandLookupAsync("family", "u"))[0];
-            Assert.Equal((playingNo.ToString(), playing), (first.Value, first.Label));
+            // Other tests' players may be in game too: the rows in game come first, this one among them.
+            var inGame = (await ApiHandler.AdminServerCommandLookupAsync("family", "u")).TakeWhile(r => r.Detail.EndsWith("in game"));
+            Assert.Contains(inGame, r => (r.Value, r.Label) == (playingNo.ToString(), playing));
         }
 
         [Fact]
