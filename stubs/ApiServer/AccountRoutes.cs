@@ -30,6 +30,16 @@ public static class AccountRoutes
             (string)CommunityAdminRoutes.DiscordSetting("boosterRewardMessage"), days > 0 ? days : 7);
     }
 
+    /// <summary>
+    /// The Discord member role, which the status and the role check both carry. No bot reads the
+    /// Discord server here, so it follows the link: it opens once the account has played (has its
+    /// game account).
+    /// </summary>
+    private static (string State, string Message) Role(Account a) =>
+        !a.DiscordLinked ? ("off", "Link your Discord account first.")
+        : a.GameLinked ? ("unlocked", "The community channels in our Discord are open to you.")
+        : ("needsPlay", "Your community channels open once you've played.");
+
     /// <summary>The names met most often, with their counts.</summary>
     private static object Top(IEnumerable<string> names)
         => names.GroupBy(n => n).OrderByDescending(g => g.Count()).Take(5).Select(g => new { nickname = g.Key, count = g.Count() }).ToList();
@@ -146,7 +156,7 @@ public static class AccountRoutes
                 return Results.Json(new
                 {
                     linked = a.DiscordLinked, discordId = d?.DiscordId, handle = a.DiscordLinked ? d?.Handle : null,
-                    lastAttemptAt = d?.AttemptAt, lastUsedAt = d?.UsedAt, lastHandle = d?.Handle,
+                    roleState = Role(a).State, roleMessage = Role(a).Message, lastAttemptAt = d?.AttemptAt, lastUsedAt = d?.UsedAt, lastHandle = d?.Handle,
                 });
             }
         });
@@ -163,16 +173,12 @@ public static class AccountRoutes
             return Store.Ok("Your Discord account is unlinked.");
         });
 
-        // No bot reads the Discord server here, so the member role follows the link: it opens once
-        // the account has played (has its game account).
         app.MapPost("/account/discord/role-check", (HttpContext ctx) =>
         {
             var a = Store.Caller(ctx);
             if (a == null) return Results.Unauthorized();
-            if (!a.DiscordLinked) return Results.Json(new { linked = false, state = "off", message = "Link your Discord account first." });
-            return Results.Json(a.GameLinked
-                ? new { linked = true, state = "unlocked", message = "The community channels in our Discord are open to you." }
-                : new { linked = true, state = "needsPlay", message = "Your community channels open once you've played." });
+            var (state, message) = Role(a);
+            return Results.Json(new { linked = a.DiscordLinked, state, message });
         });
 
         app.MapGet("/account/discord/booster-status", (HttpContext ctx) =>

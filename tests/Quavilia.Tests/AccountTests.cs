@@ -274,6 +274,8 @@ namespace Quavilia.Tests
             Assert.Equal("needsPlay", (await ApiHandler.DiscordRoleCheckAsync()).State);
             await Game.LinkAsync(userId);
             Assert.Equal("unlocked", (await ApiHandler.DiscordRoleCheckAsync()).State);
+            // The assist's channel step reads it from the link status.
+            Assert.Equal("unlocked", (await ApiHandler.DiscordLinkStatusAsync()).RoleState);
 
             // Whether the linked account boosts the server is Discord's side.
             Assert.False((await ApiHandler.DiscordBoosterStatusAsync()).IsBooster);
