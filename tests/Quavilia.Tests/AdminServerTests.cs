@@ -67,7 +67,9 @@ namespace Quavilia.Tests
             {
                 var state = await ApiHandler.AdminGetGameLoginLockAsync();
                 Assert.True(state.Enabled);
-                Assert.Equal(state.ValidRows - 1, state.LockedRows);
+                // Other tests' players may be in game too; each in game keeps the shared password.
+                Assert.InRange(state.OnlineRows, 1, state.ValidRows);
+                Assert.Equal(state.ValidRows - state.OnlineRows, state.LockedRows);
                 Assert.Contains(state.Checks, c => c.State == "warning" && c.Text.Contains("until their next PLAY"));
                 // The player in game keeps the shared password; the idle game id is held until its owner's PLAY.
                 Assert.Equal(HttpStatusCode.OK, await GameLoginAsync(playing));
