@@ -49,25 +49,6 @@ namespace Quavilia.Tests
         }
 
         [Fact]
-        public async Task GiftCodeAddsItsCashOncePerAccount()
-        {
-            string userId = await StandIn.NewSignedInUserAsync();
-            string code = "GIFT" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            await StandIn.SignInAdminAsync();
-            var made = await ApiHandler.AdminCreateGiftCodeAsync(code, "Welcome gift", 10, true, null, null, 250, null);
-            Assert.True(made.Success, made.Message);
-            await StandIn.SignInAsync(userId);
-
-            Assert.False((await ApiHandler.RedeemGiftCodeAsync("NOT" + code)).Success);
-            var first = await ApiHandler.RedeemGiftCodeAsync(code.ToLowerInvariant());
-            Assert.True(first.Success, first.Message);
-            Assert.Equal(250, first.CashAwarded);
-            Assert.Equal(250, first.NewBalance);
-            Assert.False((await ApiHandler.RedeemGiftCodeAsync(code)).Success);
-            Assert.Equal(250, (await ApiHandler.GetBalanceAsync()).CashBalance);
-        }
-
-        [Fact]
         public async Task ChangePasswordNeedsTheCurrentOne()
         {
             string userId = await StandIn.NewSignedInUserAsync();

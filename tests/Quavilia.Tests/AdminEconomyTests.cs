@@ -120,19 +120,12 @@ namespace Quavilia.Tests
             Assert.False((await ApiHandler.AdminServerShopSaveAsync(new ServerShopItem { MainKey = key + 1, ItemName = "Not listed", MarketMultiplier = 1, IsActive = true })).result.Success);
             Assert.Equal(1500, (await ApiHandler.AdminServerShopListAsync()).Single(i => i.Id == id).UnitPrice);
 
+            // The player's side of a purchase is MarketTests'; staff see it on the profile.
             await StandIn.SignInAsync(userId);
-            Assert.False((await ApiHandler.ServerShopBuyAsync(id, 2, 1000)).Success);
-            Assert.False((await ApiHandler.ServerShopBuyAsync(id, 4, 1500)).Success);
-            var bought = await ApiHandler.ServerShopBuyAsync(id, 2, 1500);
-            Assert.True(bought.Success, bought.Headline);
-            Assert.Equal(3000, bought.SpentSilver);
-
+            Assert.True((await ApiHandler.ServerShopBuyAsync(id, 2, 1500)).Success);
             await StandIn.SignInAdminAsync();
             var p = Assert.Single(await ApiHandler.AdminServerShopPurchasesAsync(await Accounts.IdAsync(userId)));
             Assert.Equal((id, 2L, 3000L), (p.ItemId, p.Quantity, p.Spent));
-            var wallet = await ApiHandler.MarketGetWalletAsync(userNo);
-            Assert.Equal(2000, wallet.Silver);
-            Assert.Equal(2, wallet.Items.Single(i => i.MainKey == key).Count);
 
             Assert.True((await ApiHandler.AdminServerShopSetActiveAsync(id, false)).Success);
             await StandIn.SignInAsync(userId);
@@ -154,6 +147,7 @@ namespace Quavilia.Tests
             Assert.False((await ApiHandler.AdminCreateGiftCodeAsync(text, "again", null, false, null, null, 1, null)).Success);
 
             await StandIn.SignInAsync(first);
+            Assert.False((await ApiHandler.RedeemGiftCodeAsync("NOT" + text)).Success);
             var r = await ApiHandler.RedeemGiftCodeAsync(text.ToLowerInvariant());
             Assert.True(r.Success, r.Message);
             Assert.Equal((250, 250L, 1), (r.CashAwarded, r.NewBalance, r.ItemsAwarded));

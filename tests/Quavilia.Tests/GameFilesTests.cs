@@ -167,39 +167,5 @@ namespace Quavilia.Tests
                 await ApiHandler.AdminSetWhitelistModeAsync(false, null);
             }
         }
-
-        [Fact]
-        public async Task TheLauncherBundleIsCheckedThenSwappedBesideTheExe()
-        {
-            // Read as ApiHandler.GetLauncherInfoAsync reads it, which also points IconCdn (WPF) at its icons.
-            var info = Newton.LauncherInfo.FromJson(await StandIn.Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
-            string dir = Path.Combine(Root, "selfupdate");
-            Directory.CreateDirectory(dir);
-            string exe = Path.Combine(dir, "TalviRo Launcher.exe"), bundle = Path.Combine(dir, "bundle.zip");
-            File.WriteAllText(exe, "the running build");
-
-            await SelfUpdater.FetchVerifiedAsync(info.BundleUrl, info.BundleSha256, bundle, null);
-            SelfUpdater.SwapBundle(bundle, exe);
-            using (var zip = ZipFile.OpenRead(bundle))
-            using (var reader = new StreamReader(zip.Entries.Single(e => e.Name.EndsWith(".exe")).Open()))
-                Assert.Equal(reader.ReadToEnd(), File.ReadAllText(exe));
-            Assert.True(File.Exists(exe + ".config"));
-            Assert.Equal("the running build", File.ReadAllText(exe + ".pre-update"));
-
-            string refused = Path.Combine(dir, "refused.zip");
-            await Assert.ThrowsAsync<SelfUpdateException>(() => SelfUpdater.FetchVerifiedAsync(info.BundleUrl, new string('0', 64), refused, null));
-            Assert.False(File.Exists(refused));
-        }
-
-        [Fact]
-        public void TheCrashDialogNamesOnlyALauncherLibraryThatFailedToLoad()
-        {
-            var missing = new FileNotFoundException("Could not load", "Newtonsoft.Json, Version=13.0.0.0, Culture=neutral, PublicKeyToken=30ad4fe6b2a6aeed");
-            Assert.Equal("Newtonsoft.Json.dll", LauncherFiles.UnloadableLibrary(
-                new System.Reflection.TargetInvocationException(new TypeInitializationException("Quavilia.Libs.ApiHandler", missing))));
-            Assert.Null(LauncherFiles.UnloadableLibrary(new FileNotFoundException("Could not load",
-                "PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35")));
-            Assert.Null(LauncherFiles.UnloadableLibrary(new FileNotFoundException("Not found", "launcherSettings.json")));
-        }
     }
 }

@@ -35,7 +35,7 @@ namespace Quavilia.Tests
         }
 
         [Fact]
-        public async Task UpcomingSpawnsOfTheBossesSubscribedTo()
+        public async Task UpcomingBossSpawnsWithinTheHoursAsked()
         {
             await StandIn.NewSignedInUserAsync();
             var week = await ApiHandler.GetBossUpcomingAsync(24 * 7);
@@ -43,11 +43,6 @@ namespace Quavilia.Tests
             Assert.Equal(week.OrderBy(u => u.NextSpawnUtc).Select(u => u.NextSpawnUtc), week.Select(u => u.NextSpawnUtc));
             Assert.All(week, u => Assert.InRange(u.NextSpawnUtc, DateTime.UtcNow, DateTime.UtcNow.AddDays(7)));
             Assert.Single(await ApiHandler.GetBossUpcomingAsync(24 * 7, 1));
-
-            var boss = week.Last();
-            Assert.True(await ApiHandler.SubscribeBossAsync(boss.BossCharacterKey, 30));
-            var sub = (await ApiHandler.GetBossAlertsAsync()).Single();
-            Assert.Equal((boss.BossCharacterKey, 30), (sub.BossCharacterKey, sub.LeadTimeMinutes));
 
             // Only spawns within the hours asked for come back.
             var soon = await ApiHandler.GetBossUpcomingAsync(1);

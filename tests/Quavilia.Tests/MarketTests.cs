@@ -207,6 +207,9 @@ namespace Quavilia.Tests
             await FundedUserAsync(20_000);
             var row = (await ApiHandler.ServerShopListAsync()).Single(r => r.Id == id);
             Assert.Equal((3_000L, 12L), (row.UnitPrice, row.LeftToday.Value));
+            // A price the list showed before it changed, and more than one purchase may take.
+            Assert.False((await ApiHandler.ServerShopBuyAsync(id, 5, row.UnitPrice - 1)).Success);
+            Assert.False((await ApiHandler.ServerShopBuyAsync(id, 11, row.UnitPrice)).Success);
             var buy = await ApiHandler.ServerShopBuyAsync(id, 5, row.UnitPrice);
             Assert.True(buy.Success, buy.Headline);
             Assert.Equal((5L, 15_000L), (buy.OutputCount, buy.SpentSilver));

@@ -220,6 +220,9 @@ namespace Quavilia.Tests
                 await SelfUpdater.FetchVerifiedAsync(info.BundleUrl, info.BundleSha256, bundle, null);
                 Assert.Equal(info.BundleSize, new FileInfo(bundle).Length);
                 await SelfUpdater.FetchVerifiedAsync(info.LauncherUrl, info.LauncherSha256, Path.Combine(_tmp, "got", "launcher.exe"), null);
+                string refused = Path.Combine(_tmp, "got", "refused.zip");
+                await Assert.ThrowsAsync<SelfUpdateException>(() => SelfUpdater.FetchVerifiedAsync(info.BundleUrl, new string('0', 64), refused, null));
+                Assert.False(File.Exists(refused));
 
                 string installed = Path.Combine(_tmp, "installed", LauncherPublisher.StableExeName);
                 Write(_tmp, "installed/" + LauncherPublisher.StableExeName, "older launcher");
@@ -227,6 +230,7 @@ namespace Quavilia.Tests
                     Assert.All(zip.Entries, e => Assert.Equal(e.Name, e.FullName));
                 SelfUpdater.SwapBundle(bundle, installed);
                 Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(installed));
+                Assert.Equal("older launcher", File.ReadAllText(installed + ".pre-update"));
                 foreach (string f in new[] { "Quavilia.exe.config", "Newtonsoft.Json.dll", "INIFileParser.dll" })
                     Assert.Equal(File.ReadAllBytes(Path.Combine(build, f)),
                         File.ReadAllBytes(f.EndsWith(".config") ? installed + ".config" : Path.Combine(_tmp, "installed", f)));
