@@ -26,6 +26,7 @@ namespace Quavilia.Tests
             Assert.Equal(500, row.DeltaSigned);
             Assert.Equal(500, row.BalanceAfter);
             Assert.Equal("Admin grant", CashReasons.Friendly(row.Reason));
+            Assert.Equal("test grant", row.Note);
         }
 
         [Fact]

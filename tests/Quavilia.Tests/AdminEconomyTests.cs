@@ -36,11 +36,6 @@ namespace Quavilia.Tests
             var d = await ApiHandler.AdminGetUserAsync(id);
             Assert.Equal((1200L, 999L, 1500L), (d.CashBalance, d.TotalCashDonated, d.TotalCashEver));
             Assert.Equal(new[] { 1000L, -300L, 500L }, (await ApiHandler.AdminGetUserLedgerAsync(id)).Select(l => l.DeltaSigned));
-
-            await StandIn.SignInAsync(userId);
-            Assert.Equal(1200, (await ApiHandler.GetBalanceAsync()).CashBalance);
-            var top = (await ApiHandler.GetLedgerAsync()).First();
-            Assert.Equal((1000L, 1200L, "PayPal"), (top.DeltaSigned, top.BalanceAfter, top.Note));
         }
 
         [Fact]

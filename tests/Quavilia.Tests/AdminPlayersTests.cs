@@ -269,7 +269,8 @@ namespace Quavilia.Tests
             await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
             await StandIn.SignInAdminAsync();
             var id = await Accounts.IdAsync(userId);
-            Assert.Equal("mira", (await ApiHandler.AdminGetUserAsync(id)).DiscordHandle);
+            var before = await ApiHandler.AdminGetUserAsync(id);
+            Assert.Equal(("mira", true, true), (before.DiscordHandle, before.DiscordId != null, before.TwoFactorEnabled));
 
             Assert.True((await ApiHandler.AdminSetVmApprovalAsync(id, true)).Success);
             Assert.True((await ApiHandler.AdminSetDiscordAgeWaiverAsync(id, true)).Success);

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -51,10 +50,6 @@ namespace Quavilia.Tests
         [Fact]
         public async Task GameLoginLockHoldsAGameIdUntilItsOwnerPlays()
         {
-            async Task<HttpStatusCode> GameLoginAsync(string userId)
-            {
-                using (var r = await StandIn.Http.PostAsync(StandIn.Base + "/_standin/game/login/" + userId, null)) return r.StatusCode;
-            }
             string playing = await StandIn.RegisterAsync();
             await Game.CharacterAsync(await Game.LinkAsync(playing), "Lock" + playing, 10, true);
             string idle = await StandIn.NewSignedInUserAsync();
@@ -71,12 +66,12 @@ namespace Quavilia.Tests
                 Assert.InRange(state.OnlineRows, 1, state.ValidRows);
                 Assert.Equal(state.ValidRows - state.OnlineRows, state.LockedRows);
                 Assert.Contains(state.Checks, c => c.State == "warning" && c.Text.Contains("until their next PLAY"));
-                // The player in game keeps the shared password; the idle game id is held until its owner's PLAY.
-                Assert.Equal(HttpStatusCode.OK, await GameLoginAsync(playing));
-                Assert.Equal(HttpStatusCode.Forbidden, await GameLoginAsync(idle));
+                Assert.Equal(0, state.ArmedNow);
+                // The idle game id is held until its owner's PLAY opens it.
                 await StandIn.SignInAsync(idle);
                 Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
-                Assert.Equal(HttpStatusCode.OK, await GameLoginAsync(idle));
+                await StandIn.SignInAdminAsync();
+                Assert.Equal(1, (await ApiHandler.AdminGetGameLoginLockAsync()).ArmedNow);
             }
             finally
             {

@@ -34,7 +34,7 @@ namespace Quavilia.Tests
             Assert.True(before.CanVote);
             var site = before.Sites.Single(s => s.Key == key);
             Assert.True(Uri.TryCreate(site.Url, UriKind.Absolute, out _));
-            Assert.Equal(0, site.WaitSeconds);
+            Assert.Equal((0, 20), (site.WaitSeconds, site.RewardCash));
             Assert.Null(site.LastOutcomeAt);
 
             // The vote site confirms the vote to the server; the next poll carries the outcome.
@@ -107,14 +107,14 @@ namespace Quavilia.Tests
         [Fact]
         public async Task PatchNotesAreListedAndNeverBlank()
         {
+            string title = "Sunken Temple " + Guid.NewGuid().ToString("N").Substring(0, 8);
             await StandIn.SignInAdminAsync();
-            Assert.True((await ApiHandler.AdminUpsertPatchNoteAsync(null, "v1.2", "Sunken Temple", "A new world boss.", "The Sunken Temple boss spawns on Tuesdays.", "Content", DateTime.UtcNow, true, false)).Success);
+            Assert.True((await ApiHandler.AdminUpsertPatchNoteAsync(null, "v1.2", title, "A new world boss.", "The boss spawns on Tuesdays.", "content, bosses", DateTime.UtcNow, true, false)).Success);
 
             await StandIn.NewSignedInUserAsync();
-            var notes = await ApiHandler.GetPatchNotesAsync();
-            Assert.NotEmpty(notes);
-            Assert.DoesNotContain(notes, n => n.Id == "offline");
-            Assert.All(notes, n => Assert.False(string.IsNullOrEmpty(n.Title) || string.IsNullOrEmpty(n.Body)));
+            var note = (await ApiHandler.GetPatchNotesAsync()).Single(n => n.Title == title);
+            Assert.Equal(("v1.2", "The boss spawns on Tuesdays."), (note.Version, note.Body));
+            Assert.Equal(new[] { "content", "bosses" }, note.Tags);
 
             // Unreadable (here: signed out), the list holds the one placeholder note.
             Session.Current.SignOut();

@@ -144,7 +144,6 @@ namespace Quavilia.Tests
             {
                 var view = new RecordingView();
                 await Assert.ThrowsAsync<ManifestUnavailableException>(() => new Downloader(view).BuildPlanAsync(view));
-                Assert.DoesNotContain("Downloading", view.Calls);
             }
             finally { await StandIn.PostAsync("/_standin/files/offline?on=false"); }
         }

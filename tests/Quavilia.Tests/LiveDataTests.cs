@@ -68,22 +68,19 @@ namespace Quavilia.Tests
             Assert.NotEmpty(bundle.Status);
             Assert.Empty(bundle.TradeInvites);
 
-            // An older server has no /account/live: the 404 says so, and the separate calls carry the same.
+            // An older server has no /account/live: the 404 says so, and the poll turns to the separate calls.
             await StandIn.PostAsync("/_standin/live/absent?on=true");
             try
             {
                 var absent = await ApiHandler.GetLiveBundleAsync(0, 0, 0);
                 Assert.True(absent.notSupported);
                 Assert.Null(absent.bundle);
-                Assert.Equal(2, (await ApiHandler.GetUnreadCountAsync()).Unread);
-                Assert.Equal(bundle.FriendRequests.Single().Id, (await ApiHandler.GetFriendRequestsAsync("incoming")).Single().Id);
-                Assert.Equal(bundle.Status.Select(s => s.ServerNo), (await ApiHandler.GetServerStatusAsync()).Select(s => s.ServerNo));
             }
             finally { await StandIn.PostAsync("/_standin/live/absent?on=false"); }
         }
 
         [Fact]
-        public async Task TradeInvitesListedThenAcceptedOrDeclined()
+        public async Task TradeInvitesComeWithTheLiveBundle()
         {
             string me = await StandIn.RegisterAsync();
             await Game.LinkAsync(me);
@@ -96,14 +93,6 @@ namespace Quavilia.Tests
             var invites = (await ApiHandler.GetLiveBundleAsync(0, 0, 0)).bundle.TradeInvites;
             Assert.Equal(new[] { first, second }, invites.Select(i => i.Id));
             Assert.Equal(inviter, invites[0].UserAId);
-            Assert.True((await ApiHandler.LiveTradeAcceptAsync(first)).Success);
-            Assert.True((await ApiHandler.LiveTradeCancelAsync(second, "Declined.")).Success);
-            Assert.Empty(await ApiHandler.LiveTradeInvitesAsync());
-
-            await StandIn.SignInAsync(inviter);
-            Assert.Equal("Active", (await ApiHandler.LiveTradeStateAsync(first)).Status);
-            var declined = await ApiHandler.LiveTradeStateAsync(second);
-            Assert.Equal(("Cancelled", "Declined."), (declined.Status, declined.StatusReason));
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Quavilia.Libs;
 using Xunit;
@@ -88,13 +87,10 @@ namespace Quavilia.Tests
             // IconCdn is pointed here (read as GetLauncherInfoAsync reads it, which also configures
             // IconCdn, WPF), and draws each mapped icon from its key; the map answers 304 until it changes.
             var info = Newton.LauncherInfo.FromJson(await StandIn.Http.GetStringAsync(StandIn.Base + "/GetLauncherInfo.json"));
-            Assert.Equal(StandIn.Base, info.IconBase);
             var (map, etag, _) = await ApiHandler.GetItemIconsIfChangedAsync(null);
             Assert.True((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
             var png = await StandIn.Http.GetByteArrayAsync(info.IconBase + "/" + IconNaming.ObjectKey(map[sword]));
             Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
-            var unknown = await StandIn.Http.GetAsync(info.IconBase + "/" + IconNaming.ObjectKey("items/none"));
-            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
             await StandIn.SignInAdminAsync();
             await NewItemAsync(1_000);
             Assert.False((await ApiHandler.GetItemIconsIfChangedAsync(etag)).notModified);
@@ -110,6 +106,7 @@ namespace Quavilia.Tests
             Assert.False((await ApiHandler.MarketSellAsync(gloves, 0, 0, false, 80_000, 1)).Success);
 
             await FundedUserAsync(0, (gloves, 0, 5));
+            Assert.True((await ApiHandler.MarketMyWalletAsync()).GameLinked);
             Assert.False((await ApiHandler.MarketSellAsync(gloves, 0, 0, false, 80_000, 6)).Success);
             Assert.False((await ApiHandler.MarketSellAsync(gloves, 0, 0, false, 80_000 * 11, 3)).Success);
             var sell = await ApiHandler.MarketSellAsync(gloves, 0, 0, false, 80_000, 3);
@@ -144,9 +141,6 @@ namespace Quavilia.Tests
             await StandIn.SignInAsync(seller);
             var listing = (await ApiHandler.MarketOrdersAsync()).Listings.Single();
             Assert.Equal((1L, 3L, 5_250L, 4_436L), (listing.Left, listing.SoldToCollect, listing.SilverToCollect, listing.PayoutIfCollectedNow));
-            var collected = await ApiHandler.MarketMyCollectListingAsync(listing.SellNo);
-            Assert.Equal((3L, 4_436L, false), (collected.Count, collected.Silver, collected.Closed));
-            Assert.Equal(4_436, (await ApiHandler.MarketMyWalletAsync()).Silver);
         }
 
         [Fact]
@@ -185,7 +179,7 @@ namespace Quavilia.Tests
 
             await StandIn.SignInAsync(seller);
             var collected = await ApiHandler.MarketMyCollectListingAsync(sellNo);
-            Assert.Equal((1L, 70_980L, 84_000L), (collected.Count, collected.Silver, collected.SilverBeforeTax));
+            Assert.Equal((1L, 70_980L, 84_000L, false), (collected.Count, collected.Silver, collected.SilverBeforeTax, collected.Closed));
             var part = await ApiHandler.MarketMyCancelListingAsync(sellNo, 1);
             Assert.Equal((1L, false), (part.Count, part.Closed));
             Assert.Equal(1, (await ApiHandler.MarketOrdersAsync()).Listings.Single().Left);

@@ -262,12 +262,8 @@ namespace Quavilia.Tests
             Assert.Equal("built today", view.Active.Note);
             Assert.Contains(view.History, h => h.Sha256 == sha);
 
-            // The same build again is re-activated, not stored twice; players get it as pushed.
+            // The same build again is re-activated, not stored twice (PLAY's fetch is PlayTests').
             Assert.True((await ApiHandler.AdminPushGameModuleAsync(dll, true, null)).Reused);
-            var fetched = await ApiHandler.FetchGameModuleAsync(true);
-            Assert.Null(fetched.Failure);
-            Assert.Equal(dll, fetched.Bytes);
-            Assert.Equal(sha, fetched.Sha256);
         }
     }
 }
