@@ -251,8 +251,7 @@ namespace Quavilia.Tests
 
             string userId = await StandIn.NewSignedInUserAsync();
             Assert.Equal("off", (await ApiHandler.DiscordRoleCheckAsync()).State);
-            var start = await ApiHandler.DiscordLinkStartAsync();
-            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            await StandIn.LinkDiscordAsync();
             Assert.Equal("needsPlay", (await ApiHandler.DiscordRoleCheckAsync()).State);
             await Game.LinkAsync(userId);
             Assert.Equal("unlocked", (await ApiHandler.DiscordRoleCheckAsync()).State);

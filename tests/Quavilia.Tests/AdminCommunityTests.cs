@@ -86,8 +86,7 @@ namespace Quavilia.Tests
                 var locked = await Assert.ThrowsAsync<PlayLockedException>(() => ApiHandler.OpenGamePortAsync());
                 Assert.Equal(AccessCodes.Discord, locked.Code);
 
-                var start = await ApiHandler.DiscordLinkStartAsync();
-                await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+                await StandIn.LinkDiscordAsync();
                 Assert.False((await ApiHandler.GetWhitelistStatusAsync()).DiscordBlocked);
                 Assert.True((await ApiHandler.OpenGamePortAsync()).Success);
             }

@@ -265,8 +265,7 @@ namespace Quavilia.Tests
         {
             string userId = await StandIn.NewSignedInUserAsync();
             await StandIn.TurnOnTwoFactorAsync(userId);
-            var start = await ApiHandler.DiscordLinkStartAsync();
-            await StandIn.Http.GetStringAsync(StandIn.Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+            await StandIn.LinkDiscordAsync();
             await StandIn.SignInAdminAsync();
             var id = await Accounts.IdAsync(userId);
             var before = await ApiHandler.AdminGetUserAsync(id);

@@ -102,6 +102,16 @@ namespace Quavilia.Tests
         }
 
         /// <summary>
+        /// Links Discord to the signed-in account: started as AccountWindow starts it, then approved
+        /// as the player would in the browser (handle "mira").
+        /// </summary>
+        public static async Task LinkDiscordAsync()
+        {
+            var start = await ApiHandler.DiscordLinkStartAsync();
+            await Http.GetStringAsync(Base + "/_standin/discord/authorize/" + start.State + "?handle=mira");
+        }
+
+        /// <summary>
         /// Removes the game client's parts from the test's base directory, which stands in for the
         /// launcher's folder (with the self-update and publish leftovers the tests put beside them).
         /// </summary>
