@@ -72,6 +72,14 @@ public static class AccountRoutes
             List<GameRoutes.Kill> kills, deaths;
             lock (GameRoutes.KillLog) (kills, deaths) = (GameRoutes.KillLog.Where(k => Mine(k.Killer)).Reverse().ToList(), GameRoutes.KillLog.Where(k => Mine(k.Victim)).Reverse().ToList());
             long silver = a.GameUserNo is int no ? MarketAdminRoutes.Wallet(no).GetValueOrDefault((MarketAdminRoutes.SilverKey, 0)) : 0;
+            var premium = AdminUserRoutes.PremiumUntil(a);
+            int listings, asyncTrades, liveTrades;
+            lock (Store.Gate)
+            {
+                listings = MarketAdminRoutes.Sells.Count(l => l.UserNo == (a.GameUserNo ?? -1) && l.LeftCount > 0);
+                asyncTrades = TradeRoutes.Trades.Count(t => (string)t["status"] == "Accepted" && ((string)t["fromUserId"] == a.UserId || (string)t["toUserId"] == a.UserId));
+                liveTrades = MarketRoutes.LiveSessions.Count(x => x.Status == "Completed" && (x.A == a || x.B == a));
+            }
             return Results.Json(new
             {
                 gameLinked = a.GameLinked, nickname = a.GameLinked ? a.Nickname : null, userNo = a.GameUserNo, accountCreatedAt = a.CreatedUtc,
@@ -81,6 +89,8 @@ public static class AccountRoutes
                 recentKills = kills.Take(10).Select(k => new { when = k.When, opponent = k.Victim, opponentGuild = k.VictimGuild, killStreak = k.KillStreak }),
                 recentDeaths = deaths.Take(10).Select(k => new { when = k.When, opponent = k.Killer, opponentGuild = k.KillerGuild, killStreak = k.KillStreak }),
                 topVictims = Top(kills.Select(k => k.Victim)), topKillers = Top(deaths.Select(k => k.Killer)),
+                characters = GameRoutes.CharactersOf(a), isPremium = premium > DateTime.UtcNow, premiumExpiresAt = premium, activeListings = listings,
+                asyncTradesCompleted = asyncTrades, liveTradesCompleted = liveTrades, totalPlayTimeMin = GameRoutes.PlayMinutes(a),
             });
         });
 
@@ -238,6 +248,7 @@ public static class AccountRoutes
                 if (d == null || d.UsedAt != null) return Results.NotFound();
                 d.UsedAt = DateTime.UtcNow; d.Handle = handle ?? "player"; d.DiscordId = Store.NewCode(9) + Store.NewCode(9);
                 Store.FindById(id).DiscordLinked = true;
+                Store.FindById(id).SecurityChanges.Add(("Discord linked", d.UsedAt.Value));
             }
             return Results.Text("ok");
         });

@@ -36,6 +36,19 @@ public static class AdminUserRoutes
 
     public static bool Whitelisted(Account a) => Of(a).Whitelisted;
 
+    /// <summary>Whether staff left the game-linked account of that family name out of the leaderboards.</summary>
+    public static bool LeaderboardExcluded(string family)
+    {
+        lock (Store.Gate)
+            return Store.Accounts.Values.Any(a => a.GameLinked && string.Equals(a.Nickname, family, StringComparison.OrdinalIgnoreCase) && LeaderboardHidden.ContainsKey(a.AccountId));
+    }
+
+    /// <summary>Why the account is banned, while it is.</summary>
+    public static string BanReason(Account a) => IsLocked(Of(a)) ? Of(a).LockReason : null;
+
+    /// <summary>When the premium staff gave the account ends, or null.</summary>
+    public static DateTime? PremiumUntil(Account a) => Of(a).PremiumUntil;
+
     /// <summary>Staff blocked the account from trading: it can neither propose nor accept a trade.</summary>
     public static bool TradeBlocked(Account a) => Of(a).TradeBlocked;
 
@@ -101,6 +114,9 @@ public static class AdminUserRoutes
         o["discordAgeWaived"] = f.AgeWaived;
         (o["discordId"], o["discordHandle"]) = AccountRoutes.DiscordOf(a);
         o["activeSessionCount"] = Store.Tokens.Count(t => t.Value == a);
+        o["launcherOnline"] = Store.Online(a);
+        o["inGameServerNo"] = GameRoutes.Playing(a)?.LastServerNo;
+        o["staffLevelName"] = StaffRoutes.LevelName(a.Privilege);
         o["totalCashEver"] = CashRoutes.TotalEver(a);
         o["totalCashDonated"] = CashRoutes.TotalDonated(a);
         return o;
@@ -231,7 +247,7 @@ public static class AdminUserRoutes
             if (string.IsNullOrEmpty(pass) || pass.Length < 6) return Store.Fail("The password needs at least 6 characters.");
             var a = Store.FindById(id);
             if (a == null) return Store.Fail("No such account.");
-            lock (Store.Gate) a.Password = pass;
+            lock (Store.Gate) { a.Password = pass; a.SecurityChanges.Add(("new password", DateTime.UtcNow)); }
             SignOut(a);
             AuditRoutes.Add(Store.Caller(ctx), "ResetPassword", a.UserId, generate ? "generated" : "typed");
             return Results.Json(new { success = true, message = "Password changed; they were signed out.", recoveryCode = generate ? pass : null });

@@ -110,8 +110,8 @@ public static class AuthRoutes
             return Results.Json(SignedIn(p.Account, device));
         });
 
-        app.MapPost("/auth/login/resend", async (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "login"));
-        app.MapPost("/auth/reset-password/resend", async (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "reset"));
+        app.MapPost("/auth/login/resend", async Task<IResult> (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "login"));
+        app.MapPost("/auth/reset-password/resend", async Task<IResult> (HttpContext ctx) => Resend(await Store.BodyAsync(ctx), "reset"));
 
         app.MapPost("/auth/logout", (HttpContext ctx) =>
         {
@@ -220,7 +220,7 @@ public static class AuthRoutes
             var b = await Store.BodyAsync(ctx);
             if (a.Password != b.Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
             if (string.IsNullOrEmpty(b.Str("NewPassword")) || b.Str("NewPassword").Length < 6) return Store.Fail("The password needs at least 6 characters.");
-            lock (Store.Gate) a.Password = b.Str("NewPassword");
+            lock (Store.Gate) { a.Password = b.Str("NewPassword"); a.SecurityChanges.Add(("new password", DateTime.UtcNow)); }
             return Store.Ok("Your password was changed.");
         });
 
@@ -230,7 +230,7 @@ public static class AuthRoutes
             if (a == null) return Results.Unauthorized();
             if (a.Password != (await Store.BodyAsync(ctx)).Str("CurrentPassword")) return Store.Fail("Your current password isn't right.");
             string code;
-            lock (Store.Gate) a.RecoveryCode = code = Flat(Store.NewRecoveryCode());
+            lock (Store.Gate) { a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); a.SecurityChanges.Add(("new recovery code", DateTime.UtcNow)); }
             return Results.Json(new { success = true, recoveryCode = code, message = "Your new recovery code is ready." });
         });
     }
@@ -247,7 +247,7 @@ public static class AuthRoutes
     private static IResult Reset(Account a, string newPassword)
     {
         string code;
-        lock (Store.Gate) { a.Password = newPassword; a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); }
+        lock (Store.Gate) { a.Password = newPassword; a.RecoveryCode = code = Flat(Store.NewRecoveryCode()); a.SecurityChanges.Add(("new password", DateTime.UtcNow)); }
         AdminUserRoutes.SignOut(a);
         return Results.Json(new { success = true, recoveryCode = code, message = "Your password was changed." });
     }

@@ -33,8 +33,9 @@ public static class CommunityRoutes
     private sealed class Vote { public DateTime? LastRewardAt, LastOutcomeAt; public string LastOutcome, LastOutcomeText; }
     private static readonly Dictionary<(Guid, string), Vote> Votes = new();
 
-    /// <summary>Each vote a site confirmed, as the admin vote log shows it; Token is the user id the vote address carried.</summary>
-    public sealed record VoteLogRow(Guid Id, DateTime CreatedAt, string Site, string Outcome, string Token, Guid AccountId, string UserId, string Family, string CallerIp, int CashAwarded, string Detail);
+    /// <summary>Each vote a site confirmed, as the admin vote log shows it; Token is the user id the vote address carried, the item and delivery the reward item mailed.</summary>
+    public sealed record VoteLogRow(Guid Id, DateTime CreatedAt, string Site, string Outcome, string Token, Guid AccountId, string UserId, string Family, string CallerIp, int CashAwarded, string Detail,
+        long? ItemKey = null, long? ItemCount = null, Guid? DeliveryId = null);
     public static readonly List<VoteLogRow> VoteLog = new();
 
     /// <summary>One slot of the boss timetable; Weekday counts from Sunday (0), times are UTC.</summary>
@@ -110,13 +111,14 @@ public static class CommunityRoutes
                 });
         });
 
-        // The vote site's confirmation: a reward once per cooldown, anything sooner earns nothing.
+        // The vote site's confirmation: a reward (cash, and the item to the game's mail) once per cooldown, anything sooner earns nothing.
         app.MapPost("/_standin/vote/{site}/{userId}", (HttpContext ctx, string site, string userId) =>
         {
             var a = Store.Find(userId);
             var s = VoteSites.FirstOrDefault(x => x.Key == site);
             if (a == null || s == null) return Results.NotFound();
             var now = DateTime.UtcNow;
+            MailRoutes.Delivery item = null;
             lock (Store.Gate)
             {
                 if (!Votes.TryGetValue((a.AccountId, s.Key), out var v)) Votes[(a.AccountId, s.Key)] = v = new Vote();
@@ -125,12 +127,13 @@ public static class CommunityRoutes
                 else
                 {
                     CashRoutes.Add(a, s.RewardCash, "Vote", s.Name);
+                    if (s.RewardItemKey > 0 && s.RewardItemCount > 0) item = MailRoutes.Deliver(a, s.RewardItemKey, 0, s.RewardItemCount, "Vote");
                     v.LastRewardAt = now;
                     (v.LastOutcome, v.LastOutcomeText) = ("Rewarded", $"Thanks for voting on {s.Name}: {s.RewardCash} cash added.");
                 }
                 v.LastOutcomeAt = now;
                 VoteLog.Add(new(Guid.NewGuid(), now, s.Key, v.LastOutcome, userId, a.AccountId, a.UserId, a.Nickname, ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString(),
-                    v.LastOutcome == "Rewarded" ? s.RewardCash : 0, v.LastOutcomeText));
+                    v.LastOutcome == "Rewarded" ? s.RewardCash : 0, v.LastOutcomeText, item?.GameItemId, item?.Quantity, item?.Id));
                 return Results.Text(v.LastOutcome);
             }
         });
@@ -151,7 +154,7 @@ public static class CommunityRoutes
             var from = PeriodStart(period, now);
             List<((string Family, string Character, int ClassType, string Guild) Key, long Value)> ranked;
             lock (Records)
-                ranked = Records.Where(r => r.Cat == cat && r.At >= from)
+                ranked = Records.Where(r => r.Cat == cat && r.At >= from && !AdminUserRoutes.LeaderboardExcluded(r.Family))
                     .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
                     .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
                     .OrderByDescending(x => x.Value).ToList();

@@ -28,6 +28,19 @@ public static class FileRoutes
     private static readonly ConcurrentDictionary<string, bool> Damaged = new(StringComparer.OrdinalIgnoreCase);
     private static volatile bool _offline;
     private static byte[] _bundle;
+    /// <summary>
+    /// The few items the client's loc file names (key, name, description), which staff can register
+    /// on the market; the A Coin is MarketRoutes.CoinKey.
+    /// </summary>
+    private static readonly (int Key, string Name, string Description)[] ItemNames =
+    {
+        (MarketRoutes.CoinKey, "A Coin", "A coin traded on the market for silver."),
+        (10010, "Iron Longsword", "A plain blade of forged iron."),
+        (10020, "Ash Shortbow", "A light bow cut from ash wood."),
+        (11010, "Leather Jerkin", "Hardened leather armour for the body."),
+        (16010, "Minor Healing Potion", "Restores a little health at once."),
+        (16020, "Minor Mana Potion", "Restores a little mana at once."),
+    };
     /// <summary>A 1×1 transparent PNG (grey and alpha, 8 bits).</summary>
     private static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAQAAAC1HAwCAAAAC0lEQVR42mNkYAAAAAYAAjCB0C8AAAAASUVORK5CYII=");
 
@@ -124,23 +137,25 @@ public static class FileRoutes
             new Random(++seed).NextBytes(bytes);
             Write(rel, bytes);
         }
-        Write("ads/languagedata_en.loc", Loc(CommunityRoutes.BossNames));
+        Write("ads/languagedata_en.loc", Loc(CommunityRoutes.BossNames.Select(b => (6u, b.Key, (byte)0, b.Value))
+            .Concat(ItemNames.SelectMany(i => new[] { (0u, i.Key, (byte)0, i.Name), (0u, i.Key, (byte)1, i.Description) }))));
         Write("Resource.ini", "[Options]\r\nGraphics=2\r\n"u8.ToArray());
         Write("service.ini", "[Service]\r\nType=live\r\n"u8.ToArray());
     }
 
     /// <summary>
-    /// A loc file as LocFileReader reads it: the raw size, then zlib of one record per character
-    /// name (length, type 6, key, subcategory 0, group 0, slot 0, the UTF-16 name, 4 spare bytes).
+    /// A loc file as LocFileReader reads it: the raw size, then zlib of one record per string
+    /// (length, type (0 item, 6 character), key, subcategory 0, group 0, slot (0 name, 1 description),
+    /// the UTF-16 text, 4 spare bytes).
     /// </summary>
-    private static byte[] Loc(Dictionary<int, string> characterNames)
+    private static byte[] Loc(IEnumerable<(uint Type, int Key, byte Slot, string Text)> records)
     {
         using var raw = new MemoryStream();
         using (var w = new BinaryWriter(raw, System.Text.Encoding.Unicode, true))
-            foreach (var (key, name) in characterNames)
+            foreach (var (type, key, slot, text) in records)
             {
-                w.Write((uint)name.Length); w.Write(6u); w.Write(key); w.Write((short)0); w.Write((byte)0); w.Write((byte)0);
-                w.Write(name.ToCharArray()); w.Write(0u);
+                w.Write((uint)text.Length); w.Write(type); w.Write(key); w.Write((short)0); w.Write((byte)0); w.Write(slot);
+                w.Write(text.ToCharArray()); w.Write(0u);
             }
         using var file = new MemoryStream();
         file.Write(BitConverter.GetBytes((uint)raw.Length));

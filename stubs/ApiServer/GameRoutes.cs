@@ -31,6 +31,8 @@ public static class GameRoutes
     /// <summary>The last report of each game server that is up, by server number.</summary>
     private static readonly Dictionary<int, Status> Servers = new();
     private static readonly List<Character> Characters = new();
+    /// <summary>Minutes each game account played, between the game's enter and leave reports of its characters.</summary>
+    private static readonly Dictionary<long, double> Played = new();
     /// <summary>The titles each game account holds, as (game user number, title key).</summary>
     private static readonly HashSet<(long, int)> Titles = new();
     private static int _lastUserNo = 100000;
@@ -48,13 +50,18 @@ public static class GameRoutes
         lock (Store.Gate) return Results.Json((Charges.GetValueOrDefault(a.AccountId) ?? new()).AsEnumerable().Reverse().Take(limit ?? 50).ToList());
     }
 
-    private static List<Character> CharactersOf(Account a)
+    public static List<Character> CharactersOf(Account a)
     {
         lock (Characters) return Characters.Where(c => a.GameUserNo != null && c.UserNo == a.GameUserNo).ToList();
     }
 
     /// <summary>The account's character that is in the game now, or null.</summary>
     public static Character Playing(Account a) => CharactersOf(a).FirstOrDefault(c => c.CurrentlyOnline);
+
+    public static long PlayMinutes(Account a)
+    {
+        lock (Characters) return a.GameUserNo is int no ? (long)Played.GetValueOrDefault(no) : 0;
+    }
 
     public static void Map(WebApplication app)
     {
@@ -86,6 +93,7 @@ public static class GameRoutes
             {
                 var old = Characters.FirstOrDefault(c => c.Name == b.Str("Name"));
                 Characters.Remove(old);
+                if (!on && old is { CurrentlyOnline: true, LastLoginTime: DateTime since }) Played[old.UserNo] = Played.GetValueOrDefault(old.UserNo) + (DateTime.UtcNow - since).TotalMinutes;
                 Characters.Add(new Character((long?)b["UserNo"] ?? 0, b.Str("Name"), (int?)b["ClassType"] ?? 0, (int?)b["Level"] ?? 1, (int?)b["ServerNo"] ?? old?.LastServerNo ?? 0,
                     on ? DateTime.UtcNow : old?.LastLoginTime, on ? old?.LastLogoutTime : DateTime.UtcNow, on));
             }

@@ -56,7 +56,7 @@ public static class StaffRoutes
         lock (Store.Gate) return a.Privilege > 0 && MinLevel.TryGetValue(perm, out var min) && a.Privilege >= min;
     }
 
-    private static string LevelName(int level)
+    public static string LevelName(int level)
     {
         lock (Store.Gate) return level == 0 ? "Player" : Names.TryGetValue(level, out var n) ? n : "Level " + level;
     }

@@ -18,6 +18,8 @@ public sealed class Account
     public bool GameLinked => GameUserNo != null;
     public DateTime CreatedUtc = DateTime.UtcNow;
     public readonly HashSet<string> DeviceTokens = new();
+    /// <summary>Each new password, recovery code and Discord link, for the HWID changes' "around" column.</summary>
+    public readonly List<(string What, DateTime At)> SecurityChanges = new();
 
     public JsonObject ToJson() => new()
     {

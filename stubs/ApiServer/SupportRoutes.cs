@@ -119,6 +119,10 @@ public static class SupportRoutes
 
     private static bool Banned(Account a) => AdminUserRoutes.LoginRefusal(a) != null;
 
+    /// <summary>The other accounts that signed in on the Windows install, as the alt views name them.</summary>
+    private static List<object> Others(string hwid, Account a)
+        => Having("hwid", hwid).Where(o => o != a).Select(o => (object)new { accountId = o.AccountId, login = o.UserId, family = o.Nickname, banned = Banned(o) }).ToList();
+
     private static object ChangeJson(Change c)
     {
         var a = Store.FindById(c.AccountId);
@@ -127,6 +131,8 @@ public static class SupportRoutes
             id = c.Id, accountId = c.AccountId, login = a.UserId, family = a.Nickname, accountCreatedAt = a.CreatedUtc,
             banned = Banned(a), isAdmin = a.Privilege >= 5, kind = c.Kind, source = "login", at = c.At, lastAt = c.At, hits = 1,
             fromHwid = c.FromHwid, toHwid = c.ToHwid, fromIp = c.FromIp, toIp = c.ToIp, seen = c.Seen, sharedHw = c.SharedHw, hwRead = c.HwRead,
+            alsoOnNew = Others(c.ToHwid, a), alsoOnOld = Others(c.FromHwid, a),
+            around = a.SecurityChanges.Where(x => x.At >= c.At.AddDays(-1) && x.At <= c.At.AddDays(3)).Select(x => new { what = x.What, at = x.At }).ToList(),
         };
     }
 
@@ -136,8 +142,8 @@ public static class SupportRoutes
         var (discordId, discordHandle) = AccountRoutes.DiscordOf(a);
         return new
         {
-            accountId = a.AccountId, login = a.UserId, family = a.Nickname, createdAt = a.CreatedUtc, lastLoginAt = LastLogin(a), banned = Banned(a), isAdmin = a.Privilege >= 5,
-            discordId, discordHandle, launcherOnline = Store.Online(a), inGameServerNo = GameRoutes.Playing(a)?.LastServerNo, shares = shares.ToList(),
+            accountId = a.AccountId, login = a.UserId, family = a.Nickname, createdAt = a.CreatedUtc, lastLoginAt = LastLogin(a), banned = Banned(a), banReason = AdminUserRoutes.BanReason(a),
+            isAdmin = a.Privilege >= 5, discordId, discordHandle, launcherOnline = Store.Online(a), inGameServerNo = GameRoutes.Playing(a)?.LastServerNo, shares = shares.ToList(),
         };
     }
 
@@ -190,7 +196,7 @@ public static class SupportRoutes
                     machines = mine.Where(d => !string.IsNullOrEmpty(d.Hwid)).GroupBy(d => d.Hwid).Select(g => new
                     {
                         hwid = g.Key, current = g.Key == mine.Last().Hwid, firstSeen = g.First().At, lastSeen = g.Last().At, ips = g.Select(d => d.Ip).Distinct().ToList(),
-                        alsoUsedBy = Having("hwid", g.Key).Where(o => o != a).Select(o => new { accountId = o.AccountId, login = o.UserId, family = o.Nickname, banned = Banned(o) }).ToList(),
+                        alsoUsedBy = Others(g.Key, a),
                     }).ToList(),
                     changes = Changes.Where(c => c.AccountId == id).Reverse().Select(ChangeJson).ToList(),
                     alts = Matches(a).Select(m => new { account = AltJson(m.Other, m.Ids.Select(x => x.Kind).Distinct()), matches = m.Ids.Select(x => new { kind = x.Kind, value = x.Value }).ToList() }).ToList(),

@@ -120,18 +120,20 @@ namespace Quavilia.Tests
         }
 
         [Fact]
-        public async Task VoteLogShowsConfirmedVotes()
+        public async Task VoteLogShowsConfirmedVotesAndTheItemRewardIsMailedOnce()
         {
             string key = "log" + Guid.NewGuid().ToString("N").Substring(0, 6);
             await StandIn.SignInAdminAsync();
-            Assert.True((await ApiHandler.AdminSaveVoteSiteAsync(key, new { displayName = "Top List", enabled = true, voteUrl = "https://toplist.example/vote", rewardCash = 20, cooldownHours = 12 }, true)).Success);
+            Assert.True((await ApiHandler.AdminSaveVoteSiteAsync(key, new { displayName = "Top List", enabled = true, voteUrl = "https://toplist.example/vote", rewardCash = 20, cooldownHours = 12, rewardItemKey = 4242, rewardItemCount = 3 }, true)).Success);
             string userId = await StandIn.RegisterAsync();
             await StandIn.PostAsync("/_standin/vote/" + key + "/" + userId);
             await StandIn.PostAsync("/_standin/vote/" + key + "/" + userId);
 
             var rows = await ApiHandler.AdminVoteLogAsync(key);
             Assert.Equal(new[] { "Cooldown", "Rewarded" }, rows.Select(r => r.Outcome));
-            Assert.Equal((userId, "20 cash", ""), (rows[1].Player, rows[1].Paid, rows[0].Paid));
+            Assert.Equal((userId, "20 cash + Item 4242 ×3", ""), (rows[1].Player, rows[1].Paid, rows[0].Paid));
+            var mailed = Assert.Single(await ApiHandler.AdminListDeliveriesAsync("All"), d => d.UserId == userId);
+            Assert.Equal((4242L, 3L, (Guid?)mailed.Id), (mailed.GameItemId, mailed.Quantity, rows[1].DeliveryId));
             Assert.Contains(await ApiHandler.AdminVoteLogAsync(), r => r.Site == key);
         }
 

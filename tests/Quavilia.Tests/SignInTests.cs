@@ -36,6 +36,9 @@ namespace Quavilia.Tests
 
             var first = await ApiHandler.LoginAsync(userId, "pass-123");
             Assert.Equal(LoginOutcome.TwoFactorRequired, first.Outcome);
+            // The prompt's "resend" answers with its message and mails a new code in place of the first.
+            var resent = await ApiHandler.ResendLoginCodeAsync(first.Challenge);
+            Assert.True(resent.Success, resent.Message);
             string code = await StandIn.OutboxAsync(userId);
 
             var miss = await ApiHandler.VerifyLoginAsync(first.Challenge, code == "000000" ? "111111" : "000000", false);
