@@ -77,7 +77,7 @@ public static class AccountRoutes
             lock (Store.Gate)
             {
                 listings = MarketAdminRoutes.Sells.Count(l => l.UserNo == (a.GameUserNo ?? -1) && l.LeftCount > 0);
-                asyncTrades = TradeRoutes.Trades.Count(t => (string)t["status"] == "Accepted" && ((string)t["fromUserId"] == a.UserId || (string)t["toUserId"] == a.UserId));
+                asyncTrades = TradeRoutes.Trades.Count(t => (string)t["status"] == "Accepted" && (MarketRoutes.Is(t, "fromUserId", a) || MarketRoutes.Is(t, "toUserId", a)));
                 liveTrades = MarketRoutes.LiveSessions.Count(x => x.Status == "Completed" && (x.A == a || x.B == a));
             }
             return Results.Json(new
@@ -247,8 +247,9 @@ public static class AccountRoutes
                 var (id, d) = Discord.FirstOrDefault(kv => kv.Value.State == state);
                 if (d == null || d.UsedAt != null) return Results.NotFound();
                 d.UsedAt = DateTime.UtcNow; d.Handle = handle ?? "player"; d.DiscordId = Store.NewCode(9) + Store.NewCode(9);
-                Store.FindById(id).DiscordLinked = true;
-                Store.FindById(id).SecurityChanges.Add(("Discord linked", d.UsedAt.Value));
+                var a = Store.FindById(id);
+                a.DiscordLinked = true;
+                a.SecurityChanges.Add(("Discord linked", d.UsedAt.Value));
             }
             return Results.Text("ok");
         });

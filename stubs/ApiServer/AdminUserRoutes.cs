@@ -36,11 +36,11 @@ public static class AdminUserRoutes
 
     public static bool Whitelisted(Account a) => Of(a).Whitelisted;
 
-    /// <summary>Whether staff left the game-linked account of that family name out of the leaderboards.</summary>
-    public static bool LeaderboardExcluded(string family)
+    /// <summary>The family names of the game-linked accounts staff left out of the leaderboards.</summary>
+    public static HashSet<string> LeaderboardExcludedFamilies()
     {
         lock (Store.Gate)
-            return Store.Accounts.Values.Any(a => a.GameLinked && string.Equals(a.Nickname, family, StringComparison.OrdinalIgnoreCase) && LeaderboardHidden.ContainsKey(a.AccountId));
+            return Store.Accounts.Values.Where(a => a.GameLinked && LeaderboardHidden.ContainsKey(a.AccountId)).Select(a => a.Nickname).ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>Why the account is banned, while it is.</summary>

@@ -153,8 +153,9 @@ public static class CommunityRoutes
             var now = DateTime.UtcNow;
             var from = PeriodStart(period, now);
             List<((string Family, string Character, int ClassType, string Guild) Key, long Value)> ranked;
+            var excluded = AdminUserRoutes.LeaderboardExcludedFamilies();
             lock (Records)
-                ranked = Records.Where(r => r.Cat == cat && r.At >= from && !AdminUserRoutes.LeaderboardExcluded(r.Family))
+                ranked = Records.Where(r => r.Cat == cat && r.At >= from && !excluded.Contains(r.Family))
                     .GroupBy(r => (r.Family, r.Character, r.ClassType, r.Guild))
                     .Select(g => (g.Key, Value: g.Sum(r => r.Value)))
                     .OrderByDescending(x => x.Value).ToList();

@@ -654,7 +654,7 @@ public static class MarketRoutes
 
     // ---------------------------------------------------------------- proposed trades (made at TradeRoutes' /market/trade)
 
-    private static bool Is(JsonObject t, string field, Account a) => string.Equals((string)t[field], a.UserId, StringComparison.OrdinalIgnoreCase);
+    public static bool Is(JsonObject t, string field, Account a) => string.Equals((string)t[field], a.UserId, StringComparison.OrdinalIgnoreCase);
 
     private static void MapTrades(WebApplication app)
     {
