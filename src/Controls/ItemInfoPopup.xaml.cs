@@ -44,10 +44,11 @@ namespace Quavilia.Controls
             SetPatternEffects(null);
             TBLevelBadge.Text = EnchantNames.IconBadgeFor(mainKey, subKey) ?? "";
 
-            _stats = await ItemStatsCache.GetAsync(mainKey);
+            var stats = await ItemStatsCache.GetAsync(mainKey);
             // If LoadAsync was called again for another item during the await, this older call
             // stops so it does not overwrite the newer card.
             if (_mainKey != mainKey) return;
+            _stats = stats;
 
             if (_stats == null || _stats.Levels == null || _stats.Levels.Count == 0)
             {
