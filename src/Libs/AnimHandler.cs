@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Animation;
@@ -7,6 +8,9 @@ namespace Quavilia.Libs
 {
     internal static class AnimHandler
     {
+        private static readonly ConditionalWeakTable<FrameworkElement, object> PendingFadeOuts =
+            new ConditionalWeakTable<FrameworkElement, object>();
+
         /// <summary>
         /// async void: callers cannot await the fade. Hiding is timed by Task.Delay, not by the
         /// animation's completion.
@@ -28,7 +32,14 @@ namespace Quavilia.Libs
             // Opacity sets.
             sb.Begin();
 
+            var token = new object();
+            PendingFadeOuts.Remove(element);
+            PendingFadeOuts.Add(element, token);
+
             await Task.Delay(millisecondsDuration);
+            if (!PendingFadeOuts.TryGetValue(element, out var current) || current != token)
+                return;
+            PendingFadeOuts.Remove(element);
             // Hidden, unlike Collapsed, keeps the element's layout space.
             element.Visibility = Visibility.Hidden;
         }
@@ -36,6 +47,7 @@ namespace Quavilia.Libs
         public static void FadeIn(FrameworkElement element, int millisecondsDuration)
         {
             // Made visible first so the fade can be seen, since FadeOut leaves it Hidden.
+            PendingFadeOuts.Remove(element);
             element.Visibility = Visibility.Visible;
             var sb = new Storyboard();
             var animation = new DoubleAnimation
