@@ -47,6 +47,17 @@ namespace Quavilia.Libs
         // pool instead of paying for a new TCP connection and TLS handshake per call.
         private static readonly HttpClient _http = CreateHttp();
 
+        // Large transfers (the game-module download and the patch-image upload) use their own
+        // client without the overall time limit, so a slow connection can still finish them.
+        private static readonly HttpClient _httpLong = CreateLongHttp();
+
+        private static HttpClient CreateLongHttp()
+        {
+            var http = CreateHttp();
+            http.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+            return http;
+        }
+
         private static HttpClient CreateHttp()
         {
             // More connections per host, so the launcher's own polls don't queue
@@ -63,9 +74,10 @@ namespace Quavilia.Libs
                 AllowAutoRedirect = true,
                 UseProxy = false,
             })));
-            // This one limit covers every call on the shared client, including the full
-            // game-module download and the patch-image upload. When it runs out, it surfaces as a
-            // TaskCanceledException, which several methods here report as "didn't answer in time".
+            // This limit covers every call on the shared client. The game-module download and the
+            // patch-image upload go through the long-transfer client instead. When it runs out, it
+            // surfaces as a TaskCanceledException, which several methods here report as "didn't
+            // answer in time".
             http.Timeout = TimeSpan.FromSeconds(20);
             return http;
         }
@@ -540,7 +552,7 @@ namespace Quavilia.Libs
                         AddBearer(req);
                         // Returns once headers arrive. The body is read in full on the next line
                         // either way.
-                        using (var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                        using (var resp = await _httpLong.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                         {
                             var raw = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                             try
@@ -2400,7 +2412,7 @@ namespace Quavilia.Libs
                     // The VM stamp rides the request that fetches the release.
                     try { var vmResult = VmDetect.Detect(); if (vmResult.IsVirtualMachine) req.Headers.TryAddWithoutValidation("X-Quavilia-Vm", vmResult.Reason ?? "1"); } catch { }
 
-                    using (var resp = await _http.SendAsync(req).ConfigureAwait(false))
+                    using (var resp = await _httpLong.SendAsync(req).ConfigureAwait(false))
                     {
                         if (!resp.IsSuccessStatusCode)
                         {
@@ -2417,8 +2429,8 @@ namespace Quavilia.Libs
                                     : $"server error {(int)resp.StatusCode}");
                         }
 
-                        // The whole DLL is held in memory, and the client's 20-second limit covers
-                        // the full transfer.
+                        // The whole DLL is held in memory. The long-transfer client sets no overall
+                        // time limit on the transfer.
                         var bytes = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
 
                         // Hash the bytes we actually hold and compare with what the server published.
@@ -3020,13 +3032,10 @@ namespace Quavilia.Libs
                     case System.Net.WebExceptionStatus.ReceiveFailure:
                     case System.Net.WebExceptionStatus.SendFailure:
                     case System.Net.WebExceptionStatus.ConnectionClosed:
-                        // A send or receive failure may have reached the server, so only GET and
-                        // HEAD retry. A POST is not repeated.
-                        return method == HttpMethod.Get || method == HttpMethod.Head;
-
                     case System.Net.WebExceptionStatus.KeepAliveFailure:
-                        // A keep-alive failure retries for every verb, POST included.
-                        return true;
+                        // A send, receive or keep-alive failure may have reached the server, so
+                        // only GET and HEAD retry. A POST is not repeated.
+                        return method == HttpMethod.Get || method == HttpMethod.Head;
                 }
 
                 return false;
