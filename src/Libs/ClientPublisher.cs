@@ -444,7 +444,10 @@ namespace Quavilia.Libs
                 {
                     // Stdout is read to the end before WaitForExit. A full pipe buffer would
                     // otherwise block rclone and this wait forever.
+                    // Stderr is drained at the same time so a noisy run cannot fill that pipe either.
+                    Task<string> stderrTask = p.StandardError.ReadToEndAsync();
                     stdout = await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+                    await stderrTask.ConfigureAwait(false);
                     p.WaitForExit();
                     // A failed listing gives null, not an empty list, so callers can tell "could
                     // not list" apart from "no orphans".
