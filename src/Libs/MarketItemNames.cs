@@ -166,7 +166,7 @@ namespace Quavilia.Libs
                 // Drop the precomputed list so the next AllSorted rebuilds against
                 // the now-populated dictionary. Without this a dialog opened mid-fill
                 // would sort the partial catalog and never see the rest.
-                Volatile.Write(ref _sorted, null);
+                lock (_sortedGate) Volatile.Write(ref _sorted, null);
                 // This is set even when no file was found or parsing failed, so the file is not
                 // probed again in this process.
                 _loaded = true;
