@@ -278,16 +278,16 @@ namespace Quavilia.Libs
             // divider lands within two decimals; otherwise falls back to
             // the comma-grouped form.
             if (value >= 1000000000000L && value % 10000000000L == 0L)
-                return (value / 1e12).ToString("0.##") + "t";
+                return (value / 1e12).ToString("0.##", CultureInfo.InvariantCulture) + "t";
             // Each modulus limits the quotient to two decimals, so "0.##" never rounds: 1,500,000
             // gives "1.5m". A value that misses a boundary falls to a smaller suffix, so 1,234,000
             // reads "1234k". Negative values always take the N0 form.
             if (value >= 1000000000L && value % 10000000L == 0L)
-                return (value / 1e9).ToString("0.##") + "b";
+                return (value / 1e9).ToString("0.##", CultureInfo.InvariantCulture) + "b";
             if (value >= 1000000L && value % 10000L == 0L)
-                return (value / 1e6).ToString("0.##") + "m";
+                return (value / 1e6).ToString("0.##", CultureInfo.InvariantCulture) + "m";
             if (value >= 1000L && value % 10L == 0L)
-                return (value / 1000.0).ToString("0.##") + "k";
+                return (value / 1000.0).ToString("0.##", CultureInfo.InvariantCulture) + "k";
             return value.ToString("N0", CultureInfo.InvariantCulture);
         }
 

@@ -120,6 +120,23 @@ namespace Quavilia.Tests
             Assert.False((await ApiHandler.MarketSellAsync(gloves, 0, 0, false, 80_000, 1)).Success);
         }
 
+        /// <summary>
+        /// The market shows silver in short forms ("1.5m") that AmountParse reads back; a player
+        /// whose culture writes a decimal comma must get the same amount back, not ten times it.
+        /// </summary>
+        [Fact]
+        public void SilverShortFormReadsBackUnderACommaDecimalCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(AmountParse.TryParse(AmountParse.Format(1_500_000), out long back));
+                Assert.Equal(1_500_000, back);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         [Fact]
         public async Task BuyFromAnotherAccountMovesSilverAndItems()
         {
