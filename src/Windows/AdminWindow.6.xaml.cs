@@ -176,9 +176,10 @@ namespace Quavilia.Windows
                 // Game account lock rides along - it tells people why their download button said no
                 _ = RefreshGameLoginLockAsync();
 
-                _whitelistView = await ApiHandler.AdminGetWhitelistAsync();
+                var view = await ApiHandler.AdminGetWhitelistAsync();
                 // On a null result the toggle, message and list keep their previous values.
-                if (_whitelistView == null) return;
+                if (view == null) return;
+                _whitelistView = view;
 
                 TBWhitelistMode.IsChecked = _whitelistView.Enabled;
                 TBWhitelistMode.Content = _whitelistView.Enabled ? "ON" : "OFF";
