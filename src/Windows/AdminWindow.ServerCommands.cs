@@ -157,7 +157,7 @@ public partial class AdminWindow
                 // field gives no value and no error, numbers must fall in Min..Max, and other
                 // kinds need a non-empty pick.
                 editor.Read = () => picker.Value == null && picker.Text.Trim().Length > 0
-                    ? ("", name ? $"Pick a {f.Label.ToLowerInvariant()}: " + (numeric ? "search it, or type its number." : "search the name, then pick it.")
+                    ? ("", name ? $"Pick a {label.ToLowerInvariant()}: " + (numeric ? "search it, or type its number." : "search the name, then pick it.")
                         : picker.Text.Trim().Length >= 3
                             ? "You didn't pick one: select the " + f.Kind + " from the list."
                             : picker.Text.Trim() + " matches nothing here: check the spelling on the board.")
@@ -167,7 +167,7 @@ public partial class AdminWindow
                                 ? ("", $"{label} is a number from {f.Min:N0} to {f.Max:N0}.")
                                 : (n.ToString(CultureInfo.InvariantCulture), (string)null)
                               : (picker.Value ?? "").Length == 0
-                                ? ("", $"{char.ToUpper(label[0])}{label.Substring(1)} is a chosen {f.Label.ToLowerInvariant()}: pick it.")
+                                ? ("", $"{char.ToUpper(label[0])}{label.Substring(1)} is a chosen {label.ToLowerInvariant()}: pick it.")
                                 : (picker.Value.Trim(), (string)null)));
                 input = picker.View;
                 width = 240;
@@ -179,7 +179,7 @@ public partial class AdminWindow
 
                 // Empty text is an error only when there's no default; with one, the empty value
                 // is accepted and then left out of the line.
-                editor.Read = () => (text.Text.Trim(), text.Text.Trim().Length == 0 && (string)f.Default is null ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {f.Label.ToLowerInvariant()}: type it." : null);
+                editor.Read = () => (text.Text.Trim(), text.Text.Trim().Length == 0 && (string)f.Default is null ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {label.ToLowerInvariant()}: type it." : null);
                 input = text;
                 width = 420;
                 break;
@@ -287,7 +287,7 @@ public partial class AdminWindow
                 TextBox fallback = FieldBox(f.Default);
 
                 // Unlike the text kind, an empty value here is always an error, default or not.
-                editor.Read = () => (fallback.Text.Trim(), fallback.Text.Trim().Length == 0 ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {f.Label.ToLowerInvariant()}: type it." : null);
+                editor.Read = () => (fallback.Text.Trim(), fallback.Text.Trim().Length == 0 ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {label.ToLowerInvariant()}: type it." : null);
                 input = fallback;
                 width = 180;
                 break;
