@@ -1051,7 +1051,7 @@ namespace Quavilia.Windows
                 ClearReplyState();
                 // forceScroll bypasses the signature check and pins the view to the newest
                 // message, the one just sent.
-                await RefreshChatThreadAsync(_chatFriend.Value, forceScroll: true);
+                if (_chatFriend.HasValue) await RefreshChatThreadAsync(_chatFriend.Value, forceScroll: true);
             }
             finally
             {
