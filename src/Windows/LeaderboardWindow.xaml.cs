@@ -78,6 +78,7 @@ namespace Quavilia.Windows
         private string _cat = "kills", _period = "alltime";
         private LeaderboardPayload _payload;
         private bool _loading;
+        private int _fetchSeq;
         private string _query = "";
         internal const string EmptyCopy = "No rankings yet.";
         // Periodically update the status line so the "updated … ago" text
@@ -275,10 +276,13 @@ namespace Quavilia.Windows
             // as in progress.
             TBStatus.Text = "Loading…";
             _loading = true;
+            int seq = ++_fetchSeq;
             try
             {
                 // Fetches at most 20 rows, which is why the subtitle reads "20 of N".
-                _payload = await ApiHandler.GetLeaderboardAsync(_cat, _period, 20);
+                var payload = await ApiHandler.GetLeaderboardAsync(_cat, _period, 20);
+                if (seq != _fetchSeq) return;
+                _payload = payload;
                 // A null payload replaces the previous one, but the old rows stay on screen.
                 // ShowStatus ignores null, so the error text stays until the next successful
                 // fetch.
@@ -289,9 +293,9 @@ namespace Quavilia.Windows
             catch (Exception ex)
             {
                 Logger.Warn("Leaderboard fetch failed", ex);
-                TBStatus.Text = "Couldn't reach the server.";
+                if (seq == _fetchSeq) TBStatus.Text = "Couldn't reach the server.";
             }
-            finally { _loading = false; }
+            finally { if (seq == _fetchSeq) _loading = false; }
         }
 
         private void ShowStatus()
