@@ -1325,8 +1325,9 @@ namespace Quavilia.Windows.Market
         private void LBSuggest_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!(LBSuggest.SelectedItem is SuggestRow row)) return;
-            _addItemKey = row.Key;
             TBAddItemSearch.Text = row.Name;
+            _addItemKey = row.Key;
+            _suggestDebounce.Cancel();
             TBAddItemSearch.CaretIndex = TBAddItemSearch.Text.Length;
             POPSuggest.IsOpen = false;
             // Clearing the selection lets the same suggestion be picked again. The resulting null
