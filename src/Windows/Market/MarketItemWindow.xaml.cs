@@ -127,6 +127,7 @@ namespace Quavilia.Windows.Market
             {
                 TBSub.Text = "Item #" + _mainKey;
                 TBSummary.Text = ApiHandler.DescribeRecentFailure() ?? "This item isn't on the market.";
+                _entry = null;
                 BtnGo.IsEnabled = false;
                 return;
             }
