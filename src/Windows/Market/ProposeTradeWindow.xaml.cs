@@ -35,6 +35,7 @@ namespace Quavilia.Windows.Market
         private Point _dragStart;
         private object _dragRow;          // list row under the mouse (wallet or catalog)
         private string _dragSource;       // "Wallet" | "Catalog"
+        private bool _sending;            // true while a proposal request is pending
         private const string DragFormatWallet  = "ProposeTradeWalletRow";
         private const string DragFormatCatalog = "ProposeTradeCatalogRow";
 
@@ -299,9 +300,9 @@ namespace Quavilia.Windows.Market
             bool askSilverOk   = AmountParse.TryParse(TBAskSilver.Text, out long asl) && asl > 0;
             bool someOffer     = _offer.Count > 0 || offerSilverOk;
             bool someAsk       = _ask.Count > 0 || askSilverOk;
-            // Send is enabled when either side holds an item or positive silver. This mirrors the
-            // refusal check in BtnPropose_Click.
-            BtnPropose.IsEnabled = someOffer || someAsk;
+            // Send is enabled when either side holds an item or positive silver, and no proposal is
+            // pending. This mirrors the refusal check in BtnPropose_Click.
+            BtnPropose.IsEnabled = !_sending && (someOffer || someAsk);
         }
 
         // ---------------------------------------------------------------------
@@ -414,7 +415,7 @@ namespace Quavilia.Windows.Market
         private void TBSilver_KeyDown(object sender, KeyEventArgs e)
         {
             // This passes null event args, which works only while BtnPropose_Click never reads e.
-            if (e.Key == Key.Return) BtnPropose_Click(sender, null);
+            if (e.Key == Key.Return && !_sending) BtnPropose_Click(sender, null);
         }
 
         private async void BtnPropose_Click(object sender, RoutedEventArgs e)
@@ -434,6 +435,7 @@ namespace Quavilia.Windows.Market
             // This blocks a second submit while the request is in flight. The finally block
             // recomputes the state from the inputs rather than re-enabling unconditionally.
             BtnPropose.IsEnabled = false;
+            _sending = true;
             try
             {
                 CreateTradeResult r = await ApiHandler.MarketCreateTradeAsync(
@@ -449,7 +451,7 @@ namespace Quavilia.Windows.Market
                 // The window only closes on success. On failure the user can adjust and resend.
                 if (r.Success) Close();
             }
-            finally { UpdateSendEnabled(); }
+            finally { _sending = false; UpdateSendEnabled(); }
         }
 
         // ---------------------------------------------------------------------
