@@ -27,12 +27,13 @@ namespace Quavilia.Windows
             InitializeComponent();
             BuildCategoryTree();     // build the tree once
             // The five refreshes run concurrently, and each catches and logs its own errors.
-            // WhenAll therefore always completes, and the poll timer below always starts, but only
-            // after the first load has finished.
+            // WhenAll therefore always completes, and the poll timer below then starts unless the
+            // window has closed meanwhile, but only after the first load has finished.
             Loaded += async (_, _) =>
             {
                 // Kick off the always-visible bits in parallel.
                 await Task.WhenAll(RefreshBrowseAsync(), RefreshWalletAsync(), RefreshOrdersAsync(), RefreshTradesAsync(), RefreshWishlistAsync());
+                if (_closed) return;
                 // Background poll so the Trades tab feels live.
                 _tradesTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
                 // The timer ticks every 5 s. Off the Trades tab, the time check below lets the
@@ -63,6 +64,7 @@ namespace Quavilia.Windows
             {
                 // Stopping the timer keeps its ticks from calling the server and touching controls
                 // after the window has closed.
+                _closed = true;
                 try { _tradesTimer?.Stop(); } catch { }
                 // A window that closes after a newer one has taken its place must not clear the
                 // newer reference.
@@ -70,6 +72,7 @@ namespace Quavilia.Windows
             };
         }
         private DispatcherTimer _tradesTimer;
+        private bool _closed;
         private DateTime _lastBadgePoll = DateTime.MinValue;
 
         /// <summary>Open the market, or bring the one already open to the front.</summary>
