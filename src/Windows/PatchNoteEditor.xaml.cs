@@ -1531,8 +1531,9 @@ namespace Quavilia.Windows
                 else
                     return;
                 bmp.EndInit();
-                // Frozen, the bitmap is read-only and can be shared across threads.
-                bmp.Freeze();
+                // Frozen, the bitmap is read-only and can be shared across threads. A bitmap
+                // still downloading cannot be frozen and is used as it is.
+                if (bmp.CanFreeze) bmp.Freeze();
                 im.PreviewSurface.Child = new Image
                 {
                     Source = bmp,
@@ -2803,6 +2804,7 @@ namespace Quavilia.Windows
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e)
         {
+            if (!BtnSave.IsEnabled) return;
             // The title is checked before any publish step, so a push never runs for a note that
             // could not be saved.
             string title = (TBTitle.Text ?? string.Empty).Trim();
@@ -2841,7 +2843,7 @@ namespace Quavilia.Windows
             // The picker yields local midnight with Kind Unspecified, and ToUniversalTime treats
             // that as local. Example: at UTC+2 a chosen day becomes 22:00 UTC the day before. On
             // load, ToLocalTime().Date brings back the chosen day.
-            DateTime when = (DPDate.SelectedDate ?? DateTime.UtcNow.Date).ToUniversalTime();
+            DateTime when = DateTime.SpecifyKind(DPDate.SelectedDate ?? DateTime.UtcNow.Date, DateTimeKind.Local).ToUniversalTime();
 
             // Tags: the chips' selection state is the view. Join the selected
             // ones comma+space.
@@ -2850,6 +2852,7 @@ namespace Quavilia.Windows
             string bodyJson = SerializeBlocks();
             TBFooterStatus.Text = "Saving…";
             TBFooterStatus.Foreground = (Brush)FindResource("Text4");
+            BtnSave.IsEnabled = false;
 
             // version goes up as null; the body is always the block JSON from SerializeBlocks.
             var r = await ApiHandler.AdminUpsertPatchNoteAsync(
@@ -2866,6 +2869,7 @@ namespace Quavilia.Windows
             // On failure the window stays open with every edit kept.
             if (r == null || !r.Success)
             {
+                BtnSave.IsEnabled = !_publishBusy;
                 ShowFooterError(r?.Message ?? "Failed.");
                 return;
             }
