@@ -455,9 +455,13 @@ namespace Quavilia.Windows
             // The name tells the admin what this is. The picker sets it; a typed
             // mainKey falls back to the table name.
             string itemName = (TBName.Text ?? string.Empty).Trim();
-            // An empty name falls back to the table name. The lookup may still give nothing, which
-            // is refused below.
-            if (itemName.Length == 0) itemName = MarketItemNames.Lookup(mainKey);
+            // An empty name, or a pasted numeric mainKey, falls back to the table name. For an
+            // empty name the lookup may still give nothing, which is refused below.
+            if (itemName.Length == 0 || (int.TryParse(itemName, out int typedKey) && typedKey > 0))
+            {
+                string tableName = MarketItemNames.Lookup(mainKey);
+                if (itemName.Length == 0 || !string.IsNullOrWhiteSpace(tableName)) itemName = tableName;
+            }
             if (string.IsNullOrWhiteSpace(itemName))
             { ShowError("The item needs a name."); return; }
 
