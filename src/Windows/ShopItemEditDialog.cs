@@ -1191,12 +1191,13 @@ namespace Quavilia.Windows
                 {
                     var bi = new BitmapImage();
                     bi.BeginInit();
-                    // OnLoad reads the image during EndInit, so Freeze can follow. Any exception
-                    // from loading or freezing shows the icon instead.
+                    // OnLoad reads a local image during EndInit, so Freeze can follow; a remote
+                    // image still downloading is left unfrozen. Any exception from loading or
+                    // freezing shows the icon instead.
                     bi.CacheOption = BitmapCacheOption.OnLoad;
                     bi.UriSource = uri;
                     bi.EndInit();
-                    bi.Freeze();
+                    if (!bi.IsDownloading) bi.Freeze();
                     PvImage.Source = bi;
                     PvImage.Visibility = Visibility.Visible;
                     PvIcon.Visibility  = Visibility.Collapsed;
