@@ -141,7 +141,7 @@ namespace Quavilia.Windows
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => VisualTreeUtil.TitleBarDrag(this, e);
 
-        private void BtnCancel_Click(object sender, RoutedEventArgs e) { DialogResult = false; Close(); }
+        private void BtnCancel_Click(object sender, RoutedEventArgs e) { if (_busy) return; DialogResult = false; Close(); }
 
         // Escape cancels, the same as the Cancel button.
         protected override void OnKeyDown(KeyEventArgs e)
