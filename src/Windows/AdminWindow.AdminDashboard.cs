@@ -10,10 +10,10 @@ public partial class AdminWindow
 {
     private async void BtnToggleTrading_Click(object sender, RoutedEventArgs e)
     {
-        // Tag true means trading is currently off. A missing or non-bool Tag counts as on, so the
-        // click offers to disable.
-        bool wasOff = BtnToggleTrading.Tag is bool b && b;
-        bool enable = !wasOff;
+        // Tag holds whether trading is on, as RefreshAdminTradesAsync last read it. A missing or
+        // non-bool Tag counts as off, so the click offers to enable.
+        bool wasEnabled = BtnToggleTrading.Tag is bool b && b;
+        bool enable = !wasEnabled;
         var msg = enable
             ? "Re-enable player-to-player trading server-wide?"
             : "DISABLE all player-to-player trading server-wide?\nNew proposals + accepts will be refused.";
