@@ -99,16 +99,16 @@ namespace Quavilia.Controls
 
             // If "Blurple" is missing or not a solid brush, the ring has no border brush and its
             // glow falls back to SlateBlue.
-            var gold = Res("Blurple") as SolidColorBrush;
+            var accent = Res("Blurple") as SolidColorBrush;
             _ring = new Border
             {
-                BorderBrush     = gold,
+                BorderBrush     = accent,
                 BorderThickness = new Thickness(2),
                 CornerRadius    = new CornerRadius(HoleRadius),
                 IsHitTestVisible = false,
                 Effect = new DropShadowEffect
                 {
-                    Color = gold?.Color ?? Colors.SlateBlue,
+                    Color = accent?.Color ?? Colors.SlateBlue,
                     BlurRadius = 22, ShadowDepth = 0, Opacity = 0.95,
                 },
             };

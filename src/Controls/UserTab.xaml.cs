@@ -150,7 +150,7 @@ namespace Quavilia.Controls
             if (!isCurrent)
             {
                 // Forget = local only.
-                var x = new Button
+                var forgetButton = new Button
                 {
                     Content = "✕",
                     Width = 20, Height = 20,
@@ -165,7 +165,7 @@ namespace Quavilia.Controls
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
 
-                x.Click += (s, ev) =>
+                forgetButton.Click += (s, ev) =>
                 {
                     ev.Handled = true;               // don't also switch to the row we're removing
                     SavedAccounts.Forget(account.UserId);
@@ -174,7 +174,7 @@ namespace Quavilia.Controls
                     BuildAccountList();
                 };
 
-                stack.Children.Add(x);
+                stack.Children.Add(forgetButton);
             }
 
             row.Child = stack;

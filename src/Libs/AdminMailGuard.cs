@@ -149,9 +149,9 @@ namespace Quavilia.Libs
             var d = ParseDetails(r.Details);
             // Each of item, ench and qty must be present, parse and be equal. A missing or
             // unparsable field rejects the entry.
-            if (!d.TryGetValue("item", out var a1) || !long.TryParse(a1, out var a2) || a2 != item) return false;
-            if (!d.TryGetValue("ench", out var b1) || !int.TryParse(b1, out var b2) || b2 != enchant) return false;
-            if (!d.TryGetValue("qty", out var c1) || !long.TryParse(c1, out var c2) || c2 != quantity) return false;
+            if (!d.TryGetValue("item", out var itemText) || !long.TryParse(itemText, out var loggedItem) || loggedItem != item) return false;
+            if (!d.TryGetValue("ench", out var enchantText) || !int.TryParse(enchantText, out var loggedEnchant) || loggedEnchant != enchant) return false;
+            if (!d.TryGetValue("qty", out var quantityText) || !long.TryParse(quantityText, out var loggedQuantity) || loggedQuantity != quantity) return false;
             d.TryGetValue("family", out var f);
             // Matches on the logged user id, or on the logged family against either the typed
             // target or the family it resolved to.

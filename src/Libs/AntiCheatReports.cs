@@ -41,7 +41,7 @@ namespace Quavilia.Libs
         /// The v2 slot layout is kind (0), seq (4), timestamp ms (8), 48-byte value (16) and a
         /// 16-byte MAC (64). That adds up to 80 bytes, so TotalSizeV2 = 144 + 64 * 80 = 5264.
         /// </summary>
-        private const int HeaderSizeV2 = 144, SlotSizeV2 = 80, OffSlotMac = 64, TotalSizeV2 = HeaderSizeV2 + 64 * SlotSizeV2;
+        private const int HeaderSizeV2 = 144, SlotSizeV2 = 80, OffSlotMac = 64, TotalSizeV2 = HeaderSizeV2 + SlotCount * SlotSizeV2;
         /// <summary>
         /// Each read index counts reports consumed on its own ring. It is compared with the ring's
         /// running write counter at offset 8.

@@ -2781,7 +2781,7 @@ namespace Quavilia.Libs
                 Logger.Warn("Bearer rejected while signed in — treating the session as expired.");
                 // A throwing subscriber is logged and goes no further. The API call that noticed
                 // the expiry still returns its null normally.
-                try { SessionExpired?.Invoke(); } catch (Exception hex) { Logger.Warn("SessionExpired handler threw", hex); }
+                try { SessionExpired?.Invoke(); } catch (Exception handlerEx) { Logger.Warn("SessionExpired handler threw", handlerEx); }
             }
 
             return null;

@@ -267,7 +267,7 @@ namespace Quavilia.Libs
         }
 
         /// <summary>Split into what changed (upload) and the published paths that have no local file.</summary>
-        public static (List<FileEntry> changed, List<string> unchanged) Diff(List<FileEntry> files,
+        public static (List<FileEntry> changed, List<string> removed) Diff(List<FileEntry> files,
             Dictionary<string, (long size, string hash)> published)
         {
             var changed = files.Where(f =>
@@ -282,9 +282,9 @@ namespace Quavilia.Libs
 
             // Published objects with no local file are only reported here, never deleted.
             var local = new HashSet<string>(files.Select(f => f.Rel), StringComparer.OrdinalIgnoreCase);
-            var unchanged = published.Keys.Where(k => !local.Contains(k)).OrderBy(k => k, StringComparer.Ordinal).ToList();
+            var removed = published.Keys.Where(k => !local.Contains(k)).OrderBy(k => k, StringComparer.Ordinal).ToList();
 
-            return (changed, unchanged);
+            return (changed, removed);
         }
 
         // --------------------------------------------------------------- upload

@@ -17,7 +17,7 @@ namespace Quavilia.Libs
             (500, 35), (300, 30), (200, 25), (100, 20), (50, 15), (25, 10)
         };
 
-        /// <summary>0 below $25 — a $13.50 charge returns exactly 1350.</summary>
+        /// <summary>0 below $25, so Cash returns a $13.50 charge as exactly 1350.</summary>
         public static int BonusPercent(long cents)
         {
             // The absolute value puts a negative amount in the same tier as its positive: -5000

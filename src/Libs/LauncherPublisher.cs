@@ -300,8 +300,8 @@ namespace Quavilia.Libs
                     // A fresh nonce on the public URL, so no cache can answer for
                     // the origin.
                     string nonce = "&readiness=" + Guid.NewGuid().ToString("N");
-                    string localHash = await HashOfAsync(http, plan.PublishUrl + nonce, ct).ConfigureAwait(false);
-                    bool exeOk = string.Equals(localHash, plan.Sha256, StringComparison.OrdinalIgnoreCase);
+                    string originHash = await HashOfAsync(http, plan.PublishUrl + nonce, ct).ConfigureAwait(false);
+                    bool exeOk = string.Equals(originHash, plan.Sha256, StringComparison.OrdinalIgnoreCase);
 
                     // The bundle too: the exe alone being servable while its bundle is
                     // not is no working update.

@@ -104,11 +104,11 @@ namespace Quavilia.Libs
                 long payloadLen = fs.Length - 4;
                 // Six bytes is the header plus the trailer, with no deflate data.
                 if (payloadLen < 6) throw new InvalidDataException("loc file too short.");
-                byte[] stream = br.ReadBytes((int)payloadLen);
-                int zl0 = 2;
-                int zl1 = stream.Length - 2 - 4;
-                if (zl1 <= 0) throw new InvalidDataException("loc payload missing.");
-                using (var zipStream = new MemoryStream(stream, zl0, zl1, writable: false))
+                byte[] payload = br.ReadBytes((int)payloadLen);
+                int deflateOffset = 2;
+                int deflateLength = payload.Length - 2 - 4;
+                if (deflateLength <= 0) throw new InvalidDataException("loc payload missing.");
+                using (var zipStream = new MemoryStream(payload, deflateOffset, deflateLength, writable: false))
                 using (var deflate = new DeflateStream(zipStream, CompressionMode.Decompress))
                 using (var output = new MemoryStream((int)rawSize))
                 {

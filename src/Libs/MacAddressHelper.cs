@@ -41,8 +41,7 @@ namespace Quavilia.Libs
                 var bytes = best.GetPhysicalAddress().GetAddressBytes();
                 // Gives 12 uppercase hex digits with no separators, e.g. "001A2B3C4D5E". An empty
                 // string means no adapter matched or the lookup failed.
-                var mac   = BitConverter.ToString(bytes).Replace("-", "");
-                return mac;
+                return BitConverter.ToString(bytes).Replace("-", "");
             }
             catch (Exception e) { Logger.Warn("MAC lookup failed", e); return string.Empty; }
         }

@@ -338,12 +338,12 @@ namespace Quavilia.Libs
                         {
                             sb.AppendLine(pb.Text);
                         }
-                        else if (block is PatchSectionBlock sb2)
+                        else if (block is PatchSectionBlock section)
                         {
-                            sb.AppendLine(sb2.Title);
-                            if (!string.IsNullOrEmpty(sb2.Text)) sb.AppendLine(sb2.Text);
-                            if (sb2.Items != null)
-                                foreach (var li in sb2.Items) sb.AppendLine("• " + li);
+                            sb.AppendLine(section.Title);
+                            if (!string.IsNullOrEmpty(section.Text)) sb.AppendLine(section.Text);
+                            if (section.Items != null)
+                                foreach (var li in section.Items) sb.AppendLine("• " + li);
                         }
                     }
                     // This drops the newline left by the last AppendLine, so a body with one

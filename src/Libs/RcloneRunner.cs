@@ -164,16 +164,16 @@ namespace Quavilia.Libs
                 // A zero total is skipped so that Done/Total never reports against an empty range.
                 // This report always uses its own fixed stage text, not the stage argument.
                 if (chk.Success
-                    && int.TryParse(chk.Groups["done"].Value, out int cd)
-                    && int.TryParse(chk.Groups["total"].Value, out int ct2)
-                    && ct2 > 0)
+                    && int.TryParse(chk.Groups["done"].Value, out int checksDone)
+                    && int.TryParse(chk.Groups["total"].Value, out int checksTotal)
+                    && checksTotal > 0)
                 {
                     progress?.Report(new ClientPublisher.Progress
                     {
                         Stage  = "Comparing with R2",
-                        Done   = cd,
-                        Total  = ct2,
-                        Detail = string.Format("{0:N0} / {1:N0} file(s) checked", cd, ct2)
+                        Done   = checksDone,
+                        Total  = checksTotal,
+                        Detail = string.Format("{0:N0} / {1:N0} file(s) checked", checksDone, checksTotal)
                     });
                     return;
                 }
