@@ -34,18 +34,18 @@ public partial class AdminWindow
             // A null result leaves the cursor, rows and status text untouched until the next tick.
             if (rows is null) return;
 
-            var born = new List<object>(rows.Count);
+            var batch = new List<object>(rows.Count);
             foreach (var r in rows)
             {
                 if (!searching && r.LogNo > _chatCursor) _chatCursor = r.LogNo; // cursor only moves in tail mode
                 _chatTypeNames.TryGetValue(r.ChatType, out var lbl);
                 string time = searching ? r.When.ToLocalTime().ToString("MM-dd HH:mm:ss")
                                         : r.When.ToLocalTime().ToString("HH:mm:ss");
-                born.Add(new { When = time, TypeName = lbl ?? r.ChatType.ToString(), Nickname = r.Nickname ?? ("#" + r.UserNo), Message = r.Message ?? string.Empty, r.UserNo });
+                batch.Add(new { When = time, TypeName = lbl ?? r.ChatType.ToString(), Nickname = r.Nickname ?? ("#" + r.UserNo), Message = r.Message ?? string.Empty, r.UserNo });
             }
             // Inserting back-to-front keeps the batch in returned order above the older rows:
             // [A,B,C] ends up as A,B,C at the top.
-            for (int i = born.Count - 1; i >= 0; i--) _chatRows.Insert(0, born[i]);
+            for (int i = batch.Count - 1; i >= 0; i--) _chatRows.Insert(0, batch[i]);
             while (_chatRows.Count > 1000) _chatRows.RemoveAt(_chatRows.Count - 1);
 
             if (TBChatStatus != null)

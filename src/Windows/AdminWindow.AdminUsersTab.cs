@@ -95,7 +95,7 @@ public partial class AdminWindow
             }).ToList();
             var lv = MakeTable(rows, RowsHeight(rows.Count), ("Account", "UserId", 200), ("Match", "Kind", 80), ("Value", "Value", 330), ("Created", "Created", 120), ("Last login", "LastLogin", 170));
             lv.ToolTip = "Double-click to open that account";
-            lv.MouseDoubleClick += (s2, a) =>
+            lv.MouseDoubleClick += (_, _) =>
             {
                 // The selected item is one of these anonymous rows. Matching by reference gives
                 // typed access to AccountId, and no selection means no navigation.

@@ -250,7 +250,7 @@ namespace Quavilia.Windows
 
         /// <summary>
         /// Integer division rounds hours down, so 59 gives "59 m", 150 gives "2 h" and 90000 gives
-        /// "90,000 h" shown with N0 separators.
+        /// "1,500 h" shown with N0 separators.
         /// </summary>
         private static string PlayedText(long minutes)
             => minutes >= 60 ? $"{minutes / 60:N0} h" : $"{minutes} m";

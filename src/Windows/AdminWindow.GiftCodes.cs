@@ -185,7 +185,7 @@ namespace Quavilia.Windows
                         g.ItemCount,
                         StatusDisplay = expired ? "EXPIRED" : "ACTIVE",
                         StatusTone = expired ? "neutral" : "green",
-                        StatusBrush = expired ? (Brush)Res("Text3") : (Brush)Res("GreenBright"),
+                        StatusBrush = expired ? Res("Text3") : Res("GreenBright"),
                     };
                 }).ToList();
             }
@@ -314,9 +314,9 @@ namespace Quavilia.Windows
                 SPGiftDetail.Children.Add(new TextBlock { Text = "Items", Foreground = (Brush)FindResource("GoldBrush"), Margin = new Thickness(0, 14, 0, 4) });
                 foreach (var it in detail.Items)
                 {
-                    var key8 = (int)it.GameItemId;
-                    var name = MarketItemNames.Lookup(key8);
-                    var enchName = EnchantNames.LabelFor(key8, it.EnchantLevel);
+                    var itemKey = (int)it.GameItemId;
+                    var name = MarketItemNames.Lookup(itemKey);
+                    var enchName = EnchantNames.LabelFor(itemKey, it.EnchantLevel);
                     var ench = string.IsNullOrEmpty(enchName) ? "" : $" ({enchName})";
                     SPGiftDetail.Children.Add(new TextBlock { Text = $"• {name}{ench}  ×{it.Quantity:N0}", Foreground = (Brush)FindResource("TextMain"), FontSize = 12 });
                 }
@@ -444,8 +444,8 @@ namespace Quavilia.Windows
             try
             {
                 // At most 300 deliveries are requested per refresh.
-                var list = await ApiHandler.AdminListDeliveriesAsync(filter, 300);
-                LVDeliveries.ItemsSource = list?.Select(d => new
+                var deliveries = await ApiHandler.AdminListDeliveriesAsync(filter, 300);
+                LVDeliveries.ItemsSource = deliveries?.Select(d => new
                 {
                     d.Id,
                     AccountId = d.LauncherAccountId,

@@ -44,11 +44,11 @@ namespace Quavilia.Windows
         // "hardware" shows its label alone; other kinds add the single value or a count.
         private static string AltKindSummary(List<AltLink> links, (string Kind, string Label) k)
         {
-            List<AltLink> of = links.Where(l => l.Kind == k.Kind).ToList();
+            List<AltLink> matching = links.Where(l => l.Kind == k.Kind).ToList();
             // "hardware" ignores its values. For other kinds, one link shows its short value and
             // three links show "×3".
             if (k.Kind == "hardware") return k.Label;
-            return k.Label + " " + (of.Count == 1 ? AltShort(of[0].Kind, of[0].Value) : "×" + of.Count);
+            return k.Label + " " + (matching.Count == 1 ? AltShort(matching[0].Kind, matching[0].Value) : "×" + matching.Count);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace Quavilia.Windows
             if (r.Success) await AfterProfileChangeAsync(id);
         }
 
-        // Clear a user's recorded HWIDs.
+        // Offer to clear a user's device / HWID bans.
         private async void ShowProfileHwids(AdminUserDetail d) => await ClearDeviceBansFlowAsync(d.AccountId, d.UserId, false);
 
         private async void ResultsList_Open(ListView lv)

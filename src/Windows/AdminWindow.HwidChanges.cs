@@ -173,12 +173,12 @@ namespace Quavilia.Windows
             // Serial keys without a friendly name are shown as the raw key.
             var shared = (c.SharedHw ?? new List<string>()).Select(k => HwidSerialNames.TryGetValue(k, out var label) ? label : k).ToList();
 
-            string label2, tone, detail, detailTip;
+            string kindLabel, tone, detail, detailTip;
             // Any Kind other than "newpc" or "back", including null, is shown as the same PC.
             switch (c.Kind)
             {
                 case "newpc":
-                    label2 = "NEW PC";
+                    kindLabel = "NEW PC";
                     // Red when the hardware was read and still matches no earlier PC. Amber when
                     // it couldn't be read, so nothing could be compared.
                     tone = c.HwRead ? "red" : "amber";
@@ -189,13 +189,13 @@ namespace Quavilia.Windows
 
                 case "back":
                     // Repeated moves get a count, e.g. Hits = 3 gives "BACK ON EARLIER PC ×3".
-                    label2 = "BACK ON EARLIER PC" + (c.Hits > 1 ? " ×" + c.Hits : "");
+                    kindLabel = "BACK ON EARLIER PC" + (c.Hits > 1 ? " ×" + c.Hits : "");
                     tone = "amber";
                     detail = c.Hits > 1 ? "between 2 PCs, last " + Ago(c.LastAt) : "between 2 PCs";
                     break;
 
                 default:   // same PC
-                    label2 = "SAME PC, NEW WINDOWS";
+                    kindLabel = "SAME PC, NEW WINDOWS";
                     tone = "neutral";
                     detail = shared.Count == 0 ? "the same motherboard" : "same " + string.Join(", ", shared);
                     break;
@@ -225,7 +225,7 @@ namespace Quavilia.Windows
                 TitleWeight = c.Seen ? FontWeights.Normal : FontWeights.SemiBold,
                 Sub = string.Join(" · ", tip),
                 SubTip = subTip,
-                Label = label2,
+                Label = kindLabel,
                 Tone = tone,
                 ToneBrush = Res(tone == "red" ? "RedBrush" : tone == "amber" ? "AmberBright" : "SteelBrush"),
                 Detail = detail,

@@ -22,11 +22,11 @@ namespace Quavilia.Windows
             // The panel may have moved to another account while the searches ran; stale results
             // must not be added to SPUserDetail.
             if (stale()) return;
-            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>? list = ((byTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? byTask.Result : null);
-            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>? list2 = ((toTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? toTask.Result : null);
+            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>? byEntries = ((byTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? byTask.Result : null);
+            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>? toEntries = ((toTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? toTask.Result : null);
             // The error note appears only when both searches failed. If one failed, the log shows
             // the other's rows without saying it is partial.
-            if (list2 == null && list == null)
+            if (toEntries == null && byEntries == null)
             {
                 SPUserDetail.Children.Add(Note("Couldn't load the audit log.", "RedBrush"));
                 return;
@@ -34,14 +34,14 @@ namespace Quavilia.Windows
             // An entry can come back from both queries, so rows are grouped by Id and one copy
             // kept before sorting newest first. Two full pages give at most 300 rows, fewer after
             // duplicates go.
-            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry> list3 = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Select(System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Concat(list2 ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>(), list ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>()), (Quavilia.Libs.Newton.AdminAuditEntry a) => a.Id), (System.Linq.IGrouping<long, Quavilia.Libs.Newton.AdminAuditEntry> g) => System.Linq.Enumerable.First(g)), (Quavilia.Libs.Newton.AdminAuditEntry a) => a.CreatedAt));
-            SPUserDetail.Children.Add(SectionTitle("Audit log", list3.Count.ToString()));
-            if (list3.Count == 0)
+            System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry> entries = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Select(System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Concat(toEntries ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>(), byEntries ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.AdminAuditEntry>()), (Quavilia.Libs.Newton.AdminAuditEntry a) => a.Id), (System.Linq.IGrouping<long, Quavilia.Libs.Newton.AdminAuditEntry> g) => System.Linq.Enumerable.First(g)), (Quavilia.Libs.Newton.AdminAuditEntry a) => a.CreatedAt));
+            SPUserDetail.Children.Add(SectionTitle("Audit log", entries.Count.ToString()));
+            if (entries.Count == 0)
             {
                 SPUserDetail.Children.Add(Note("Nothing logged for this account.", "Text4"));
                 return;
             }
-            var source = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(list3, (Quavilia.Libs.Newton.AdminAuditEntry a) => new
+            var source = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(entries, (Quavilia.Libs.Newton.AdminAuditEntry a) => new
             {
                 When = a.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
                 ActionType = a.ActionType,
@@ -93,9 +93,9 @@ namespace Quavilia.Windows
         private static string ShortType(string? type)
         {
             if (string.IsNullOrEmpty(type)) return "";
-            int num = type.LastIndexOf('.');
-            if (num < 0) return type;
-            return type.Substring(num + 1);
+            int dot = type.LastIndexOf('.');
+            if (dot < 0) return type;
+            return type.Substring(dot + 1);
         }
 
         /// <summary>
@@ -107,9 +107,9 @@ namespace Quavilia.Windows
             {
                 Quavilia.Libs.Newton.LaunchIssueCounts counts = await Quavilia.Libs.ApiHandler.AdminLaunchIssueCountsAsync();
                 // A missing counts object counts as zero, which collapses the badge.
-                int num = (counts?.Issues ?? 0) + (counts?.Crashes ?? 0);
-                TBBadgeLaunchIssues.Text = BadgeText(num);
-                BadgeLaunchIssues.Visibility = ((num > 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+                int total = (counts?.Issues ?? 0) + (counts?.Crashes ?? 0);
+                TBBadgeLaunchIssues.Text = BadgeText(total);
+                BadgeLaunchIssues.Visibility = ((total > 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
             }
             catch
             {
@@ -133,27 +133,27 @@ namespace Quavilia.Windows
             {
                 Quavilia.Libs.Logger.Warn("Launcher issues refresh failed", e);
             }
-            System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchIssue>? list = ((issuesTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? issuesTask.Result : null);
-            System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchCrash>? list2 = ((crashesTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? crashesTask.Result : null);
+            System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchIssue>? issues = ((issuesTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? issuesTask.Result : null);
+            System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchCrash>? crashes = ((crashesTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? crashesTask.Result : null);
             Quavilia.Libs.Newton.LaunchIssueCounts? launchIssueCounts = ((countsTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion) ? countsTask.Result : null);
             // With both lists failed, the previous lists and views stay as they were. If only one
             // failed it shows as empty, and the stats line does not say so.
-            if (list == null && list2 == null)
+            if (issues == null && crashes == null)
             {
                 TBLaunchIssuesStats.Text = "Couldn't load. Is the auth server updated, with migration 048 applied?";
                 return;
             }
-            _launchIssues = list ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchIssue>();
-            _launchCrashes = list2 ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchCrash>();
+            _launchIssues = issues ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchIssue>();
+            _launchCrashes = crashes ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.LaunchCrash>();
             LVLaunchIssues.ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(_launchIssues, IssueView));
             LVLaunchCrashes.ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(_launchCrashes, CrashView));
-            int num = launchIssueCounts?.Issues ?? 0;
-            int num2 = launchIssueCounts?.Crashes ?? 0;
+            int newIssues = launchIssueCounts?.Issues ?? 0;
+            int newCrashes = launchIssueCounts?.Crashes ?? 0;
             // The "new" totals come from the counts request, not the shown lists, e.g. "1 new
             // issue · 3 new crashes · 20 + 5 shown". Failed counts read as 0.
-            TBLaunchIssuesStats.Text = $"{num} new {((num == 1) ? "issue" : "issues")} · {num2} new {((num2 == 1) ? "crash" : "crashes")}" + $" · {_launchIssues.Count} + {_launchCrashes.Count} shown";
-            TBBadgeLaunchIssues.Text = BadgeText(num + num2);
-            BadgeLaunchIssues.Visibility = ((num + num2 > 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+            TBLaunchIssuesStats.Text = $"{newIssues} new {((newIssues == 1) ? "issue" : "issues")} · {newCrashes} new {((newCrashes == 1) ? "crash" : "crashes")}" + $" · {_launchIssues.Count} + {_launchCrashes.Count} shown";
+            TBBadgeLaunchIssues.Text = BadgeText(newIssues + newCrashes);
+            BadgeLaunchIssues.Visibility = ((newIssues + newCrashes > 0) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
         }
 
         private async void BtnRefreshLaunchIssues_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -213,28 +213,28 @@ namespace Quavilia.Windows
             string clipboard = stringBuilder.ToString();
             // Splits on '\n' and trims a trailing '\r', so both LF and CRLF traces give the same
             // lines. Blank lines are dropped before the 18-line cap is applied.
-            System.Collections.Generic.List<string> list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select((c.StackTrace ?? "").Split('\n'), (string l) => l.TrimEnd('\r')), (string l) => l.Length > 0));
-            System.Collections.Generic.List<string> list2 = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(list, 18));
-            if (list2.Count > 0)
+            System.Collections.Generic.List<string> stackLines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select((c.StackTrace ?? "").Split('\n'), (string l) => l.TrimEnd('\r')), (string l) => l.Length > 0));
+            System.Collections.Generic.List<string> shownLines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(stackLines, 18));
+            if (shownLines.Count > 0)
             {
                 stringBuilder.AppendLine();
             }
-            foreach (string item in list2)
+            foreach (string item in shownLines)
             {
                 stringBuilder.AppendLine((item.Length <= 150) ? item : (item.Substring(0, 150) + "…"));
             }
             // The clipboard is written only when lines were dropped. With 40 stack lines the
             // dialog shows 18 and says "… 22 more lines"; with 18 or fewer nothing is copied.
-            if (list.Count > list2.Count)
+            if (stackLines.Count > shownLines.Count)
             {
                 try
                 {
-                    System.Windows.Clipboard.SetText(clipboard + System.Environment.NewLine + string.Join(System.Environment.NewLine, list));
-                    stringBuilder.AppendLine($"… {list.Count - list2.Count} more lines. The full report is on the clipboard.");
+                    System.Windows.Clipboard.SetText(clipboard + System.Environment.NewLine + string.Join(System.Environment.NewLine, stackLines));
+                    stringBuilder.AppendLine($"… {stackLines.Count - shownLines.Count} more lines. The full report is on the clipboard.");
                 }
                 catch
                 {
-                    stringBuilder.AppendLine($"… {list.Count - list2.Count} more lines.");
+                    stringBuilder.AppendLine($"… {stackLines.Count - shownLines.Count} more lines.");
                 }
             }
             ThemedDialog.Show(this, stringBuilder.ToString().TrimEnd(), "Launcher crash", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
@@ -306,13 +306,13 @@ namespace Quavilia.Windows
                     Width = 80.0,
                     DisplayMemberBinding = new System.Windows.Data.Binding("Version")
                 });
-                System.Collections.Generic.List<AdminWindow.LaunchIssueView> list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(profileIssues, IssueView));
+                System.Collections.Generic.List<AdminWindow.LaunchIssueView> issueRows = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(profileIssues, IssueView));
                 System.Windows.Controls.ListView content = new System.Windows.Controls.ListView
                 {
                     View = view,
                     Style = (System.Windows.Style)FindResource("QuaviliaDataGridListViewSm"),
-                    Height = RowsHeight(list.Count, 40.0, 120.0, 400.0),
-                    ItemsSource = list
+                    Height = RowsHeight(issueRows.Count, 40.0, 120.0, 400.0),
+                    ItemsSource = issueRows
                 };
                 Quavilia.Libs.WheelBubble.Attach(content);
                 SPUserDetail.Children.Add(Framed(content));
@@ -347,15 +347,15 @@ namespace Quavilia.Windows
             // The default start is ten minutes ahead, rounded down to five minutes: at 14:37 it
             // becomes 14:47, then 14:45, and "until" is 15:45. The date comes from the rounded
             // value, so a time past midnight lands on the next day.
-            System.DateTime value = System.DateTime.Now.AddMinutes(10.0);
-            value = new System.DateTime(value.Year, value.Month, value.Day, value.Hour, value.Minute / 5 * 5, 0, System.DateTimeKind.Local);
-            System.DateTime value2 = value.AddHours(1.0);
+            System.DateTime start = System.DateTime.Now.AddMinutes(10.0);
+            start = new System.DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute / 5 * 5, 0, System.DateTimeKind.Local);
+            System.DateTime until = start.AddHours(1.0);
             // Both pickers start at today, so past dates are never offered.
             DPScAt.DisplayDateStart = (DPScUntil.DisplayDateStart = System.DateTime.Today);
-            DPScAt.SelectedDate = value.Date;
-            TBScAtTime.Text = value.ToString("HH:mm");
-            DPScUntil.SelectedDate = value2.Date;
-            TBScUntilTime.Text = value2.ToString("HH:mm");
+            DPScAt.SelectedDate = start.Date;
+            TBScAtTime.Text = start.ToString("HH:mm");
+            DPScUntil.SelectedDate = until.Date;
+            TBScUntilTime.Text = until.ToString("HH:mm");
             // CBScCommand_SelectionChanged ignores changes until this flag is set, so fields are
             // built only after the time boxes are filled.
             _scReady = true;
@@ -421,12 +421,12 @@ namespace Quavilia.Windows
                 CBScCommand.ItemsSource = _scCatalog;
                 CBScCommand.SelectedItem = (System.Linq.Enumerable.FirstOrDefault(_scCatalog, (Quavilia.Libs.Newton.ServerCommandInfo c) => c.Name == "kickByUserNo") ?? _scCatalog[0]);
             }
-            System.Collections.Generic.List<AdminWindow.ServerCommandView> list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(q.Rows ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.ServerCommandRow>(), ScView));
-            LVServerCommands.ItemsSource = list;
+            System.Collections.Generic.List<AdminWindow.ServerCommandView> rows = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(q.Rows ?? new System.Collections.Generic.List<Quavilia.Libs.Newton.ServerCommandRow>(), ScView));
+            LVServerCommands.ItemsSource = rows;
             // Rows counted as waiting are exactly those with Status 0, the ones that show a Cancel
             // button.
-            int num = System.Linq.Enumerable.Count(list, (AdminWindow.ServerCommandView v) => v.CancelVisibility == System.Windows.Visibility.Visible);
-            TBScCount.Text = list.Count + " shown · " + num + " waiting";
+            int waiting = System.Linq.Enumerable.Count(rows, (AdminWindow.ServerCommandView v) => v.CancelVisibility == System.Windows.Visibility.Visible);
+            TBScCount.Text = rows.Count + " shown · " + waiting + " waiting";
             UpdateScComposer();
         }
 
@@ -492,18 +492,18 @@ namespace Quavilia.Windows
 
         private async void BtnScCancel_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            object obj = (sender as System.Windows.FrameworkElement)?.Tag;
+            object tag = (sender as System.Windows.FrameworkElement)?.Tag;
             // The button's Tag must hold the command number as a boxed long; anything else is
             // ignored.
-            if (!(obj is long))
+            if (!(tag is long))
             {
                 return;
             }
-            long no = (long)obj;
+            long no = (long)tag;
             // The text is only for the prompt. If the row is gone from the list, the prompt shows
             // the number alone.
-            AdminWindow.ServerCommandView? obj2 = (LVServerCommands.ItemsSource is System.Collections.Generic.IEnumerable<AdminWindow.ServerCommandView> views) ? System.Linq.Enumerable.FirstOrDefault(views, (AdminWindow.ServerCommandView v) => v.No == no) : null;
-            if (ThemedDialog.Show(this, $"Cancel #{no}?\n\n{obj2?.Command}", "Cancel command", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
+            AdminWindow.ServerCommandView? row = (LVServerCommands.ItemsSource is System.Collections.Generic.IEnumerable<AdminWindow.ServerCommandView> views) ? System.Linq.Enumerable.FirstOrDefault(views, (AdminWindow.ServerCommandView v) => v.No == no) : null;
+            if (ThemedDialog.Show(this, $"Cancel #{no}?\n\n{row?.Command}", "Cancel command", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
             {
                 Quavilia.Libs.ApiResult result = await Quavilia.Libs.ApiHandler.AdminCancelServerCommandAsync(no);
                 Report(result, "Cancel");

@@ -41,7 +41,7 @@ namespace Quavilia.Windows
             else if (cash.Count == 0) SPUserDetail.Children.Add(Note("None.", "Text4"));
             else
             {
-                var p = cash.Select(x => new
+                var cashRows = cash.Select(x => new
                     {
                         Id = x.Id,
                         When = x.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
@@ -51,7 +51,7 @@ namespace Quavilia.Windows
                         Status = x.RefundedAt is not null ? "Refunded" : (x.DeliveryStatus ?? "—")
                     })
                     .ToList();
-                var lv = MakeTable(p, RowsHeight(p.Count), ("When", "When", 140), ("Item", "Item", 360), ("Qty", "Qty", 80), ("Price", "Price", 120), ("Status", "Status", 200));
+                var lv = MakeTable(cashRows, RowsHeight(cashRows.Count), ("When", "When", 140), ("Item", "Item", 360), ("Qty", "Qty", 80), ("Price", "Price", 120), ("Status", "Status", 200));
                 SPUserDetail.Children.Add(Framed(lv));
                 var refund = new Button { Content = "Refund selected", Style = (Style)FindResource("DialogSecondaryButton"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
                 refund.Click += (_, __) =>
@@ -80,7 +80,7 @@ namespace Quavilia.Windows
                 await MarketItemNames.EnsureLoadedAsync();
                 // A second await happened above, so staleness is checked again before appending.
                 if (stale()) return;
-                var bp = bfs.Select(x => new
+                var bfsRows = bfs.Select(x => new
                     {
                         When = x.PurchasedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
                         Item = (MarketItemNames.Lookup(x.MainKey) ?? $"#{x.MainKey}") + (x.SubKey > 0 ? "  " + EnchantNames.LabelFor(x.MainKey, x.SubKey) : ""),
@@ -89,7 +89,7 @@ namespace Quavilia.Windows
                         Spent = x.Spent.ToString("N0")
                     })
                     .ToList();
-                SPUserDetail.Children.Add(Framed(MakeTable(bp, RowsHeight(bp.Count), ("When", "When", 140), ("Item", "Item", 360), ("Qty", "Qty", 80), ("Each", "Each", 140), ("Spent silver", "Spent", 180))));
+                SPUserDetail.Children.Add(Framed(MakeTable(bfsRows, RowsHeight(bfsRows.Count), ("When", "When", 140), ("Item", "Item", 360), ("Qty", "Qty", 80), ("Each", "Each", 140), ("Spent silver", "Spent", 180))));
             }
 
             var ig = inGameTask.Status == TaskStatus.RanToCompletion ? inGameTask.Result : null;
@@ -98,7 +98,7 @@ namespace Quavilia.Windows
             else if (ig.Count == 0) SPUserDetail.Children.Add(Note("None.", "Text4"));
             else
             {
-                var ep = ig.Select(x => new
+                var inGameRows = ig.Select(x => new
                     {
                         When = x.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
                         Item = string.IsNullOrWhiteSpace(x.ProductName) ? $"#{x.CashProductNo}" : x.ProductName,
@@ -108,7 +108,7 @@ namespace Quavilia.Windows
                         GiftTo = x.IsGift && !string.IsNullOrWhiteSpace(x.ToCharacterName) ? x.ToCharacterName : ""
                     })
                     .ToList();
-                SPUserDetail.Children.Add(Framed(MakeTable(ep, RowsHeight(ep.Count), ("When", "When", 140), ("Item", "Item", 300), ("Qty", "Qty", 70), ("Price", "Price", 100), ("Character", "Character", 160), ("Gift to", "GiftTo", 130))));
+                SPUserDetail.Children.Add(Framed(MakeTable(inGameRows, RowsHeight(inGameRows.Count), ("When", "When", 140), ("Item", "Item", 300), ("Qty", "Qty", 70), ("Price", "Price", 100), ("Character", "Character", 160), ("Gift to", "GiftTo", 130))));
             }
         }
 

@@ -144,7 +144,7 @@ namespace Quavilia.Windows
 			return c.Value == (f.Default ?? ((f.Kind == "enchant") ? "0" : null));
 		}
 
-		private void ScField_SelectionChanged(object a, SelectionChangedEventArgs b)
+		private void ScField_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			this.UpdateScComposer();
 		}
@@ -154,9 +154,9 @@ namespace Quavilia.Windows
 			return new ValueTuple<string, string>(this._scWorldNo.ToString(CultureInfo.InvariantCulture), null);
 		}
 
-		private static ValueTuple<string, string> ScFixedValue(long me)
+		private static ValueTuple<string, string> ScFixedValue(long value)
 		{
-			return new ValueTuple<string, string>(me.ToString(CultureInfo.InvariantCulture), null);
+			return new ValueTuple<string, string>(value.ToString(CultureInfo.InvariantCulture), null);
 		}
 
 		private static ValueTuple<string, string> ScPickValue(ComboBox cb, string label)

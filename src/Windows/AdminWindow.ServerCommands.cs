@@ -179,7 +179,7 @@ public partial class AdminWindow
 
                 // Empty text is an error only when there's no default; with one, the empty value
                 // is accepted and then left out of the line.
-                editor.Read = () => (text.Text.Trim(), text.Text.Trim().Length == 0 && (string)f.Default is null ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {label.ToLowerInvariant()}: type it." : null);
+                editor.Read = () => (text.Text.Trim(), text.Text.Trim().Length == 0 && f.Default is null ? $"{char.ToUpper(label[0])}{label.Substring(1)} is what {label.ToLowerInvariant()}: type it." : null);
                 input = text;
                 width = 420;
                 break;
@@ -235,7 +235,7 @@ public partial class AdminWindow
                 foreach (ServerCommandChoice c in levels)
                     box.Items.Add(new ComboBoxItem { Content = c.Label, Tag = c.Value });
                 // A default that isn't among the choices selects the first one.
-                box.SelectedIndex = Math.Max(0, levels.FindIndex(c => c.Value == (string)f.Default));
+                box.SelectedIndex = Math.Max(0, levels.FindIndex(c => c.Value == f.Default));
                 box.SelectionChanged += (_, _) => UpdateScComposer();
 
                 editor.Read = () => ((string)((ComboBoxItem)box.SelectedItem).Tag, (string)null);

@@ -270,7 +270,7 @@ namespace Quavilia.Windows
 
             var save = MakeButton("Save the ladder", async () =>
             {
-                var ids = new Dictionary<string, int>(StringComparer.Ordinal);
+                var minLevels = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (var kv in edits)
                 {
                     // Each picker's Tag holds the level it loaded with, so only changed picks are
@@ -278,7 +278,7 @@ namespace Quavilia.Windows
                     // nothing selected is never sent.
                     if (kv.Value.SelectedItem is ComboBoxItem item && item.Tag is int lv
                         && !Equals(kv.Value.Tag, lv))
-                        ids[kv.Key] = lv;
+                        minLevels[kv.Key] = lv;
                 }
                 var names = new Dictionary<int, string>();
                 foreach (var kv in nameEdits)
@@ -291,12 +291,12 @@ namespace Quavilia.Windows
                         names[kv.Key] = now;
                 }
                 // With no changes, no request is made.
-                if (ids.Count == 0 && names.Count == 0)
+                if (minLevels.Count == 0 && names.Count == 0)
                 {
                     Toast("Nothing changed.", "GreenBright");
                     return;
                 }
-                var res = await ApiHandler.AdminSaveStaffLadderAsync(ids, names);
+                var res = await ApiHandler.AdminSaveStaffLadderAsync(minLevels, names);
                 Report(res, "Staff ladder");
                 if (res.Success)
                 {

@@ -578,10 +578,10 @@ public partial class AdminWindow : Window
         grid.Children.Add(textStack);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
-        foreach (var (text, tone2, act) in actions)
+        foreach (var (text, buttonTone, act) in actions)
         {
             // Any button tone other than primary, danger or destructive gets the secondary style.
-            string styleName = tone2 switch
+            string styleName = buttonTone switch
             {
                 "primary" => "QuaviliaButton.Primary",
                 "danger" => "QuaviliaButton.Danger",

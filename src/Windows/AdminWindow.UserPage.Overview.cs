@@ -167,7 +167,7 @@ namespace Quavilia.Windows
             SPUserDetail.Children.Add(SectionTitle("More actions"));
             // Collects the remaining action buttons. It is only added to the page if it ends up
             // non-empty.
-            var x3 = new WrapPanel();
+            var actions = new WrapPanel();
             var s = Libs.Session.Current;
             // The level check is strict, so staff can only change accounts below their own level.
             // A level 3 staff member sees this button for levels 0 to 2, and never for their own
@@ -175,7 +175,7 @@ namespace Quavilia.Windows
             if (s.StaffPermsKnown && Can("staff.manage") && d.StaffLevel < s.Privilege
                 && id != s.AccountId)   //  not on yourself, and only below your own level
             {
-                x3.Children.Add(MakeButton(
+                actions.Children.Add(MakeButton(
                     "Staff level…  (" + (d.StaffLevel == 0 ? "player" : StaffLevelLabel(d.StaffLevel)) + ")",
                     () =>
                     {
@@ -187,7 +187,7 @@ namespace Quavilia.Windows
             }
             else if (!s.StaffPermsKnown && s.IsAdmin)        //  without staff permissions, admins toggle admin
             {
-                x3.Children.Add(MakeButton(d.IsAdmin ? "Remove admin" : "Make admin", async () =>
+                actions.Children.Add(MakeButton(d.IsAdmin ? "Remove admin" : "Make admin", async () =>
                 {
                     if (ThemedDialog.Show(this, d.IsAdmin ? "Remove admin from " + d.UserId + "?" : "Make " + d.UserId + " an admin?",
                         "Admin", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -207,7 +207,7 @@ namespace Quavilia.Windows
             }
             if (Can("players.fine"))
             {
-                x3.Children.Add(MakeButton("Fine…", async () =>
+                actions.Children.Add(MakeButton("Fine…", async () =>
                 {
                     var dlg = new SimpleEditDialog("Fine " + d.UserId, new List<(string, string)> { ("Amount (e.g. 1b, 500m, 250k)", ""), ("Reason", "") }) { Owner = this };
                     if (dlg.ShowDialog() != true)
@@ -245,7 +245,7 @@ namespace Quavilia.Windows
             }
             if (Can("players.tradeblock"))
             {
-                x3.Children.Add(MakeButton(d.TradeBlocked ? "Unblock trading" : "Block trading", async () =>
+                actions.Children.Add(MakeButton(d.TradeBlocked ? "Unblock trading" : "Block trading", async () =>
                 {
                     // Computed from the snapshot, so it matches the button label the staff member
                     // clicked.
@@ -269,7 +269,7 @@ namespace Quavilia.Windows
             //  VM / Linux: the prompt says out loud what it costs: both get around device bans.
             if (support)
             {
-                x3.Children.Add(MakeButton(d.VmApproved ? "Block VM / Linux" : "Allow VM / Linux", async () =>
+                actions.Children.Add(MakeButton(d.VmApproved ? "Block VM / Linux" : "Allow VM / Linux", async () =>
                 {
                     var allow = !d.VmApproved;
                     if (ThemedDialog.Show(this, allow
@@ -293,7 +293,7 @@ namespace Quavilia.Windows
             // linked here.
             if (support && !string.IsNullOrWhiteSpace(d.DiscordId))
             {
-                x3.Children.Add(MakeButton("Unlink Discord", async () =>
+                actions.Children.Add(MakeButton("Unlink Discord", async () =>
                 {
                     if (ThemedDialog.Show(this, "Unlink " + d.UserId + "'s Discord?",
                         "Discord", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -313,7 +313,7 @@ namespace Quavilia.Windows
             if (support && !d.IsAdmin)
             {
                 // Never offered for admin accounts.
-                x3.Children.Add(MakeButton(d.DiscordAgeWaived ? "Remove Discord age waiver" : "Waive Discord age",
+                actions.Children.Add(MakeButton(d.DiscordAgeWaived ? "Remove Discord age waiver" : "Waive Discord age",
                     async () =>
                     {
                         // The toggle comes from the snapshot, and the prompt text below follows
@@ -342,7 +342,7 @@ namespace Quavilia.Windows
             {
                 // Only shown while sign-in codes are on, so there is never a button to turn off
                 // codes that are already off.
-                x3.Children.Add(MakeButton("Turn off sign-in codes", async () =>
+                actions.Children.Add(MakeButton("Turn off sign-in codes", async () =>
                 {
                     if (ThemedDialog.Show(this, "Turn off this player's Discord sign-in codes?\n\n"
                             + "Make sure it's really them first: \"I lost my Discord\" is what someone "
@@ -362,12 +362,12 @@ namespace Quavilia.Windows
 
             if (support)
             {
-                x3.Children.Add(MakeButton("Reset password…", () => PromptResetPasswordAsync(id, d.UserId)));
+                actions.Children.Add(MakeButton("Reset password…", () => PromptResetPasswordAsync(id, d.UserId)));
             }
 
-            if (x3.Children.Count > 0)
+            if (actions.Children.Count > 0)
             {
-                SPUserDetail.Children.Add(x3);
+                SPUserDetail.Children.Add(actions);
             }
             else
             {

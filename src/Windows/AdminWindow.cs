@@ -110,14 +110,14 @@ namespace Quavilia.Windows
 
         private void RenderAlerts(AdminUserDetail d)
         {
-            var arr = _profileAlerts;
+            var alerts = _profileAlerts;
             // Null means the alerts failed to load, which is shown differently from an empty list.
-            if (arr is null)
+            if (alerts is null)
             {
                 SPUserDetail.Children.Add(Note("Couldn't load this player's alerts.", "RedBrush"));
                 return;
             }
-            if (arr.Count == 0)
+            if (alerts.Count == 0)
             {
                 SPUserDetail.Children.Add(Note("No anti-cheat alerts for this player.", "Text4"));
                 return;
@@ -135,7 +135,7 @@ namespace Quavilia.Windows
             view.Columns.Add(new GridViewColumn { Header = "Status", Width = 86, CellTemplate = PillCell(nameof(AlertRow.StatusLabel), nameof(AlertRow.StatusTone), nameof(AlertRow.StatusBrush)) });
             view.Columns.Add(new GridViewColumn { Header = "", Width = 130, CellTemplate = AlertActionsCell() });
 
-            var rows = arr.Select(t =>
+            var rows = alerts.Select(t =>
             {
                 // A missing status counts as pending, so the row still gets its Dismiss and Ban
                 // buttons.
@@ -301,12 +301,12 @@ namespace Quavilia.Windows
                 // The button is disabled for the duration of the request so one click grants one
                 // title.
                 titleBtn.IsEnabled = false;
-                var r1 = await ApiHandler.AdminAddTitleAsync(d.AccountId, key);
-                Report(r1, "Title");
+                var r = await ApiHandler.AdminAddTitleAsync(d.AccountId, key);
+                Report(r, "Title");
                 titleBtn.IsEnabled = true;
                 // The key is cleared only on success, so a failed key stays in the box for another
                 // try.
-                if (r1.Success) titleBox.Text = string.Empty;
+                if (r.Success) titleBox.Text = string.Empty;
             };
             titleRow.Children.Add(titleBox);
             titleRow.Children.Add(titleBtn);

@@ -182,13 +182,13 @@ namespace Quavilia.Windows
                 var filter = (CBTradeFilter.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "All";
 
                 // Grab both proposal logs in parallel, render to grid.
-                var p1 = ApiHandler.AdminListTradesAsync(filter);
-                var p2 = ApiHandler.AdminListLiveTradesAsync(filter);
+                var tradesTask = ApiHandler.AdminListTradesAsync(filter);
+                var liveTradesTask = ApiHandler.AdminListLiveTradesAsync(filter);
 
                 // The raw list keeps the same order as the projected rows, so a double-click's
                 // SelectedIndex maps straight into it. Sorting or filtering the projection alone
                 // would break that mapping.
-                _adminTradesRaw = (await p1) ?? new List<TradeRow>();
+                _adminTradesRaw = (await tradesTask) ?? new List<TradeRow>();
                 LVAdminTrades.ItemsSource = _adminTradesRaw
                     .Select(t => new
                     {
@@ -202,7 +202,7 @@ namespace Quavilia.Windows
                     })
                     .ToList();
 
-                _adminLiveTradesRaw = (await p2) ?? new List<LiveTradeState>();
+                _adminLiveTradesRaw = (await liveTradesTask) ?? new List<LiveTradeState>();
                 LVAdminLiveTrades.ItemsSource = _adminLiveTradesRaw
                     .Select(s => new
                     {
@@ -332,8 +332,8 @@ namespace Quavilia.Windows
                         StatusBadge = r.IsPublished ? "PUB"   : "DRAFT",
                         StatusTone  = r.IsPublished ? "green" : "neutral",
                         StatusBrush = r.IsPublished
-                            ? (System.Windows.Media.Brush)Res("GreenBright")
-                            : (System.Windows.Media.Brush)Res("Text3"),
+                            ? Res("GreenBright")
+                            : Res("Text3"),
                         TitleDisplay       = r.Title ?? "",
                         Version            = r.Version ?? "",
                         PublishedDisplay   = r.PublishedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
@@ -547,7 +547,7 @@ namespace Quavilia.Windows
             // The grid rows are anonymous objects, so Id is read by reflection. Only an int Id
             // leads to the editor.
             var id = LVServerShop.SelectedItem?.GetType().GetProperty("Id")?.GetValue(LVServerShop.SelectedItem);
-            if (id is int row) await EditServerShopItemAsync(_serverShop?.FirstOrDefault(r => r.Id == row));
+            if (id is int itemId) await EditServerShopItemAsync(_serverShop?.FirstOrDefault(r => r.Id == itemId));
         }
 
         private async Task EditServerShopItemAsync(ServerShopItem existing)

@@ -295,7 +295,7 @@ namespace Quavilia.Windows
       // reload that arrives after the user has gone back to the list does nothing.
       if (_profileId != accountId) return;
       // Each load or section switch takes a new token. A load that finishes after a newer one
-      // started sees a different token at 283 and drops its results, so a slow response for an
+      // started sees a different token on return and drops its results, so a slow response for an
       // earlier account never overwrites the page.
       var token = Interlocked.Increment(ref _userDetailRenderToken);
 
