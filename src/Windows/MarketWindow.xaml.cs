@@ -794,14 +794,14 @@ namespace Quavilia.Windows
 
                 // The "in" count covers every incoming row in any status; the badge counts only
                 // Pending ones.
-                int inPending = inn?.Count ?? 0;
+                int inCount = inn?.Count ?? 0;
                 int outSent   = outg?.Count ?? 0;
                 int liveCount = live?.Count ?? 0;
                 int invitesWaiting = inn?.Count(t => t.Status == "Pending") ?? 0;
-                TBTradesInCount.Text   = inPending.ToString();
+                TBTradesInCount.Text   = inCount.ToString();
                 TBTradesOutCount.Text  = outSent.ToString();
                 TBTradesLiveCount.Text = liveCount.ToString();
-                TBTradesStatus.Text    = inPending + " in · " + outSent + " out · " + liveCount + " live";
+                TBTradesStatus.Text    = inCount + " in · " + outSent + " out · " + liveCount + " live";
                 UpdateTradesBadge(invitesWaiting);
             }
             catch (Exception ex)
@@ -835,10 +835,10 @@ namespace Quavilia.Windows
         /// <summary>Live trade row for the active-sessions list.</summary>
         private object ProjectLiveTradeRow(LiveTradeState s)
         {
-            string Side(long s2, List<LiveTradeItem> items)
+            string Side(long silver, List<LiveTradeItem> items)
             {
                 var bits = new List<string>();
-                if (s2 > 0) bits.Add(AmountParse.Format(s2) + " silver");
+                if (silver > 0) bits.Add(AmountParse.Format(silver) + " silver");
                 if (items != null)
                     foreach (var it in items) bits.Add(it.Quantity.ToString("N0") + "× " + MarketItemNames.Lookup(it.MainKey));
                 return bits.Count > 0 ? string.Join(", ", bits) : "(nothing)";
@@ -849,7 +849,7 @@ namespace Quavilia.Windows
             string mine = sideA ? Side(s.SilverA, s.ItemsA) : Side(s.SilverB, s.ItemsB);
             string theirs = sideA ? Side(s.SilverB, s.ItemsB) : Side(s.SilverA, s.ItemsA);
             // Unknown statuses are shown as sent, with a neutral brush.
-            var (text2, status) = s.Status switch
+            var (label, brushKey) = s.Status switch
             {
                 "Completed" => ("Completed", "GreenBright"),
                 "Cancelled" => ("Cancelled", "RedBrush"),
@@ -865,8 +865,8 @@ namespace Quavilia.Windows
                 Counterparty = counterparty ?? "—",
                 Gave        = mine,
                 Got         = theirs,
-                StatusLabel = text2,
-                StatusBrush = Res(status),
+                StatusLabel = label,
+                StatusBrush = Res(brushKey),
                 When        = AmountParse.RelativeTime(s.UpdatedAt),
             };
         }

@@ -458,8 +458,7 @@ namespace Quavilia.Windows.Market
                 StageBtnIcon.Visibility = Visibility.Visible;
                 // Must match the label colour chosen at the end of this method: TextMain for
                 // secondary, a fixed brush otherwise.
-                Brush iconBrush = variant == "secondary" ? Res("TextMain") : new SolidColorBrush(Color.FromRgb(14,20,24));
-                StageBtnIcon.Stroke = iconBrush;
+                StageBtnIcon.Stroke = variant == "secondary" ? Res("TextMain") : new SolidColorBrush(Color.FromRgb(14,20,24));
                 // An unrecognised key keeps whatever icon was drawn before.
                 StageBtnIcon.Data = iconKey switch
                 {
@@ -622,8 +621,7 @@ namespace Quavilia.Windows.Market
             try
             {
                 // This format string must match the one checked by the drop target handlers.
-                var data = new DataObject("LiveTradeWalletRow", _dragRow);
-                DragDrop.DoDragDrop(LVWallet, data, DragDropEffects.Copy);
+                DragDrop.DoDragDrop(LVWallet, new DataObject("LiveTradeWalletRow", _dragRow), DragDropEffects.Copy);
             }
             catch (Exception ex) { Logger.Debug("DoDragDrop failed: " + ex.Message); }
         }
@@ -783,8 +781,7 @@ namespace Quavilia.Windows.Market
 
         private Brush Res(string key)
         {
-            var brush = ResourceLookup.Brush(this, key);
-            return brush;
+            return ResourceLookup.Brush(this, key);
         }
 
         /// <summary>

@@ -1489,11 +1489,11 @@ namespace Quavilia.Windows.Market
             BusyEnter();
             try
             {
-                var ok = row.IsSell
+                var reply = row.IsSell
                     ? await ApiHandler.MarketBuyFromSellAsync(row.Id, qty)
                     : await ApiHandler.MarketFillPreorderAsync(row.Id, qty);
-                if (ok == null) { Fail(row.IsSell ? "Server buy refused" : "Server fill refused"); return; }
-                Status(ok.Message ?? ((row.IsSell ? "Bought " : "Filled ") + qty.ToString("N0") + " on #" + row.Id + "."));
+                if (reply == null) { Fail(row.IsSell ? "Server buy refused" : "Server fill refused"); return; }
+                Status(reply.Message ?? ((row.IsSell ? "Bought " : "Filled ") + qty.ToString("N0") + " on #" + row.Id + "."));
             }
             finally { BusyLeave(); }
             await LoadListingsAsync(row.MainKey);

@@ -301,19 +301,18 @@ namespace Quavilia.Windows.Market
             // A table price is applied only if it is also one of the offered choices; any other
             // click is ignored.
             if (_suppress || LVPrices.SelectedItem is not TableRow row
-                || CBPrice.ItemsSource is not List<PriceChoice> list) return;
-            var match = list.FirstOrDefault(p => p.Price == row.Price);
+                || CBPrice.ItemsSource is not List<PriceChoice> choices) return;
+            var match = choices.FirstOrDefault(p => p.Price == row.Price);
             if (match != null) CBPrice.SelectedItem = match;
         }
 
         private void BtnPriceStep_Click(object sender, RoutedEventArgs e)
         {
-            if (CBPrice.ItemsSource is not List<PriceChoice> list || list.Count == 0) return;
+            if (CBPrice.ItemsSource is not List<PriceChoice> choices || choices.Count == 0) return;
             int step = int.Parse((string)((System.Windows.Controls.Button)sender).Tag, CultureInfo.InvariantCulture);
             // Clamped to the list bounds, so stepping past either end stays on the last choice.
             // From no selection (-1), "+" lands on index 0 and "−" stays at 0.
-            int next = Math.Max(0, Math.Min(list.Count - 1, CBPrice.SelectedIndex + step));
-            CBPrice.SelectedIndex = next;
+            CBPrice.SelectedIndex = Math.Max(0, Math.Min(choices.Count - 1, CBPrice.SelectedIndex + step));
         }
 
         private void BtnMax_Click(object sender, RoutedEventArgs e)
@@ -615,23 +614,23 @@ namespace Quavilia.Windows.Market
             BtnGo.IsEnabled = false;
             try
             {
-                string out_;
+                string reply;
                 bool ok;
                 if (sell)
                 {
                     var r = await ApiHandler.MarketSellAsync(_mainKey, _entry.SubKey, candidateLevel, SealedSell(), price, qty, _relistSellNo);
                     ok = r?.Success == true;
-                    out_ = r?.Message ?? ApiHandler.DescribeRecentFailure() ?? "Didn't hear back from the server.";
+                    reply = r?.Message ?? ApiHandler.DescribeRecentFailure() ?? "Didn't hear back from the server.";
                 }
                 else
                 {
                     var r = await ApiHandler.MarketBuyAsync(_mainKey, _entry.SubKey, candidateLevel, price, qty, CBPreorder.IsChecked == true, _relistBuyNo);
                     ok = r?.Success == true;
-                    out_ = r?.Message ?? ApiHandler.DescribeRecentFailure() ?? "Didn't hear back from the server.";
+                    reply = r?.Message ?? ApiHandler.DescribeRecentFailure() ?? "Didn't hear back from the server.";
                 }
-                TBResult.Text = out_;
+                TBResult.Text = reply;
                 TBResult.Foreground = ok ? Res("GreenBright") : Res("AmberBright");
-                ThemedDialog.Show(this, out_, ok ? "Done" : "Not done",
+                ThemedDialog.Show(this, reply, ok ? "Done" : "Not done",
                     MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 // Raised after every server answer, success or not, so owners refresh their own
                 // views. It is not raised when the call throws.

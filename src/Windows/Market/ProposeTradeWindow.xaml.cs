@@ -296,8 +296,8 @@ namespace Quavilia.Windows.Market
 
         private void UpdateSendEnabled()
         {
-            bool offerSilverOk = AmountParse.TryParse(TBOfferSilver.Text, out long os) && os > 0;
-            bool askSilverOk   = AmountParse.TryParse(TBAskSilver.Text, out long asl) && asl > 0;
+            bool offerSilverOk = AmountParse.TryParse(TBOfferSilver.Text, out long offerSilver) && offerSilver > 0;
+            bool askSilverOk   = AmountParse.TryParse(TBAskSilver.Text, out long askSilver) && askSilver > 0;
             bool someOffer     = _offer.Count > 0 || offerSilverOk;
             bool someAsk       = _ask.Count > 0 || askSilverOk;
             // Send is enabled when either side holds an item or positive silver, and no proposal is

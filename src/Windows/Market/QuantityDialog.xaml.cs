@@ -118,8 +118,7 @@ namespace Quavilia.Windows.Market
                     Tag = s > 0 ? "pos" : "neg",
                     Margin = new Thickness(i == 0 ? 0 : 3, 0, i == _activeSteps.Length - 1 ? 0 : 3, 0)
                 };
-                long captured = s;
-                btn.Click += (_, __) => ApplyDelta(captured);
+                btn.Click += (_, __) => ApplyDelta(s);
                 UPChips.Children.Add(btn);
                 _chipButtons[i] = btn;
             }
