@@ -991,7 +991,7 @@ namespace Quavilia.Windows
                 {
                     combined.AddRange(game.Select(g =>
                     {
-                        var row = new PurchaseRow
+                        return new PurchaseRow
                         {
                             SortKey        = g.CreatedAt,
                             CreatedAtLocal = g.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
@@ -1009,7 +1009,6 @@ namespace Quavilia.Windows
                             StatusBorder   = successBorder,
                             StatusFg       = successFg,
                         };
-                        return row;
                     }));
                 }
 
@@ -1542,11 +1541,11 @@ namespace Quavilia.Windows
             SPRefInvited.Children.Clear();
             // A null invite list is treated as empty, so the "Nobody has named you yet" line
             // shows.
-            var list = r.Invited ?? new List<Newton.ReferralLink>();
-            if (list.Count == 0)
+            var invited = r.Invited ?? new List<Newton.ReferralLink>();
+            if (invited.Count == 0)
                 SPRefInvited.Children.Add(RefLine("Nobody has named you yet.", "TextMuted"));
-            foreach (var i in list)
-                SPRefInvited.Children.Add(InvitedRow(i, need));
+            foreach (var link in invited)
+                SPRefInvited.Children.Add(InvitedRow(link, need));
 
             // "none" means both reward sets are null or empty. Then the two reward lines are
             // hidden and only the explanatory head line shows.
@@ -1574,23 +1573,23 @@ namespace Quavilia.Windows
             return string.IsNullOrWhiteSpace(Session.Current.UserId) ? null : Session.Current.UserId;
         }
 
-        private FrameworkElement InvitedRow(Newton.ReferralLink i, int need)
+        private FrameworkElement InvitedRow(Newton.ReferralLink link, int need)
         {
             var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var name = new TextBlock { Text = i.Name, FontSize = 12.5, FontWeight = FontWeights.SemiBold,
+            var name = new TextBlock { Text = link.Name, FontSize = 12.5, FontWeight = FontWeights.SemiBold,
                 Foreground = Res("TextMain"), TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center };
             row.Children.Add(name);
 
             string label;
             string colorKey;
-            switch (i.Status)
+            switch (link.Status)
             {
                 case "rewarded":
-                    label = i.YouWerePaid ? "Rewards sent" : "Rewarded (you'd reached the limit)";
+                    label = link.YouWerePaid ? "Rewards sent" : "Rewarded (you'd reached the limit)";
                     colorKey = "GreenBright";
                     break;
                 case "review":
@@ -1604,7 +1603,7 @@ namespace Quavilia.Windows
                 default:
                     // Progress for a player still playing. Example: 90 minutes with need 3 reads
                     // "1.5 / 3 h played", and 120 minutes reads "2 / 3 h played".
-                    label = $"{i.PlayedMinutes / 60.0:0.#} / {need} h played";
+                    label = $"{link.PlayedMinutes / 60.0:0.#} / {need} h played";
                     colorKey = "TextMuted";
                     break;
             }

@@ -347,17 +347,17 @@ namespace Quavilia.Windows
             else
                 inlines.Add(new Run($"for {days} day" + (days == 1 ? "" : "s")) { Foreground = (Brush)FindResource("Text2"), FontWeight = FontWeights.SemiBold });
 
-            var cappedTargets = new List<string>();
+            var capturedTargets = new List<string>();
             // A check only counts when that identifier was captured, matching what Ban_Click
             // returns.
-            if (CBBanIp.IsChecked   == true && _hasIp)   cappedTargets.Add("IP");
-            if (CBBanMac.IsChecked  == true && _hasMac)  cappedTargets.Add("MAC");
-            if (CBBanHwid.IsChecked == true && _hasHwid) cappedTargets.Add("HWID");
+            if (CBBanIp.IsChecked   == true && _hasIp)   capturedTargets.Add("IP");
+            if (CBBanMac.IsChecked  == true && _hasMac)  capturedTargets.Add("MAC");
+            if (CBBanHwid.IsChecked == true && _hasHwid) capturedTargets.Add("HWID");
 
-            if (cappedTargets.Count > 0)
+            if (capturedTargets.Count > 0)
             {
                 inlines.Add(new Run(" · also "));
-                inlines.Add(new Run(string.Join(" + ", cappedTargets)) { Foreground = (Brush)FindResource("Text2"), FontWeight = FontWeights.SemiBold });
+                inlines.Add(new Run(string.Join(" + ", capturedTargets)) { Foreground = (Brush)FindResource("Text2"), FontWeight = FontWeights.SemiBold });
             }
 
             if (CBWallOfShame?.IsChecked == true)

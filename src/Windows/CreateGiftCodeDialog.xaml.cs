@@ -355,7 +355,7 @@ namespace Quavilia.Windows
 			var query = (TBSearch.Text ?? string.Empty).Trim();
 			_lastQuery = query;
 			IEnumerable<int> all;
-			bool numeric = !string.IsNullOrEmpty(query) && int.TryParse(query, out var num);
+			bool numeric = !string.IsNullOrEmpty(query) && int.TryParse(query, out _);
 			if (string.IsNullOrEmpty(query))
 			{
 				all = MarketItemNames.All().Select(kv => kv.Key);

@@ -49,7 +49,7 @@ namespace Quavilia.Windows
 
         // reply-to state (cancellable banner above compose)
         private long? _replyToId;
-        private string? _replyToFromUserId;
+        private string? _replyToFromName;
         private string? _replyToBody;
 
         private string _activeTab = "friends";
@@ -972,12 +972,12 @@ namespace Quavilia.Windows
             if (!id.HasValue) return;
 
             _replyToId = id.Value;
-            // This field holds banner text ("yourself" or the chat partner's display name), not a
-            // user id. Nothing sends it to the server; only _replyToId goes out with the message.
-            _replyToFromUserId = fromMe ? "yourself" : (_chatFriendName ?? "(no family name yet)");
+            // This is banner text ("yourself" or the chat partner's display name). Nothing sends it
+            // to the server; only _replyToId goes out with the message.
+            _replyToFromName = fromMe ? "yourself" : (_chatFriendName ?? "(no family name yet)");
             _replyToBody = body ?? "";
 
-            TBReplyTo.Text = "Replying to " + (string.IsNullOrEmpty(_replyToFromUserId) ? "—" : _replyToFromUserId);
+            TBReplyTo.Text = "Replying to " + (string.IsNullOrEmpty(_replyToFromName) ? "—" : _replyToFromName);
             TBReplyPreview.Text = PreviewReplyBody(_replyToBody);
             ReplyBanner.Visibility = Visibility.Visible;
             TBChatCompose.Focus();
@@ -988,7 +988,7 @@ namespace Quavilia.Windows
         private void ClearReplyState()
         {
             _replyToId = null;
-            _replyToFromUserId = null;
+            _replyToFromName = null;
             _replyToBody = null;
             if (ReplyBanner != null) ReplyBanner.Visibility = Visibility.Collapsed;
         }

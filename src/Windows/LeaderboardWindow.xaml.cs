@@ -242,12 +242,12 @@ namespace Quavilia.Windows
             TBHeaderMetric.Text = Cfg.MetricLabel;
 
             // Categories without periods lock the first three period buttons and dim them to 40%.
-            bool p = Cfg.PeriodsAllowed;
-            SegToday.IsEnabled = SegWeek.IsEnabled = SegMonth.IsEnabled = p;
-            SegToday.Opacity = SegWeek.Opacity = SegMonth.Opacity = p ? 1.0 : 0.4;
+            bool periodsAllowed = Cfg.PeriodsAllowed;
+            SegToday.IsEnabled = SegWeek.IsEnabled = SegMonth.IsEnabled = periodsAllowed;
+            SegToday.Opacity = SegWeek.Opacity = SegMonth.Opacity = periodsAllowed ? 1.0 : 0.4;
             // Setting IsChecked raises Period_Checked, but _period is already "alltime" by then,
             // so that handler returns early and the caller's single refresh is the only one.
-            if (!p && _period != "alltime") { _period = "alltime"; SegAlltime.IsChecked = true; }
+            if (!periodsAllowed && _period != "alltime") { _period = "alltime"; SegAlltime.IsChecked = true; }
         }
 
         // ── search ────────────────────────────────────────────────

@@ -462,8 +462,8 @@ namespace Quavilia.Windows
             foreach (var t in SelectedTags().Take(4).ToList())
                 WPPreviewTags.Children.Add(BuildPreviewPill(t.Name, t.Tone));
             // Example: 6 selected tags show 4 pills and "+2 more".
-            int extra = SelectedTags().Count();
-            if (extra > 4)
+            int selectedCount = SelectedTags().Count();
+            if (selectedCount > 4)
             {
                 var more = new Border
                 {
@@ -475,7 +475,7 @@ namespace Quavilia.Windows
                     Margin = new Thickness(0, 0, 4, 4),
                     Child = new TextBlock
                     {
-                        Text = "+" + (extra - 4) + " more",
+                        Text = "+" + (selectedCount - 4) + " more",
                         Foreground = (Brush)FindResource("Text5"),
                         FontSize = 9, FontWeight = FontWeights.Bold,
                     },
@@ -1088,8 +1088,7 @@ namespace Quavilia.Windows
             };
             tb.TextChanged += (_, __) => ph.Visibility = string.IsNullOrEmpty(tb.Text) ? Visibility.Visible : Visibility.Collapsed;
 
-            var g = new Grid { Children = { tb, ph } };
-            return g;
+            return new Grid { Children = { tb, ph } };
         }
 
         private FrameworkElement BuildSectionEditor(SectionBlockModel s)
@@ -2575,10 +2574,10 @@ namespace Quavilia.Windows
                     "Preview — changes to publish",
                     MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                Logger.Error("Publish preview threw", e2);
-                SetPublishStatus("Preview failed: " + e2.Message, "RedBrush");
+                Logger.Error("Publish preview threw", ex);
+                SetPublishStatus("Preview failed: " + ex.Message, "RedBrush");
             }
             finally { SetPublishBusy(false); }
         }

@@ -442,12 +442,12 @@ namespace Quavilia.Windows
             // Eyebrow: "PATCH V<version> · <relative date>"; a missing
             // version shows as a dash.
             string verText = string.IsNullOrEmpty(note.Version) ? "—" : note.Version;
-            string range = note.RelativeDate ?? string.Empty;
+            string relativeDate = note.RelativeDate ?? string.Empty;
             // Version and relative date are upper-cased together: version "1.2b" with "2 days ago"
             // shows "PATCH V1.2B  ·  2 DAYS AGO", and the separator is dropped when there is no
             // date.
             RunEyebrow.Text = "PATCH V" + verText.ToUpperInvariant() +
-                              (string.IsNullOrEmpty(range) ? "" : "  ·  " + range.ToUpperInvariant());
+                              (string.IsNullOrEmpty(relativeDate) ? "" : "  ·  " + relativeDate.ToUpperInvariant());
 
             TBDetailTitle.Text = note.Title ?? string.Empty;
 

@@ -7,8 +7,8 @@ using Quavilia.Libs;
 namespace Quavilia.Windows
 {
     /// <summary>
-    /// Shown right after a self-service password reset lands - displays the fresh
-    /// recovery code and lets the user copy it.
+    /// Shown whenever a fresh recovery code is issued (sign-up, password reset, sign-in or a
+    /// new code from the account page) - displays it and lets the user copy it.
     /// </summary>
     public partial class RecoveryCodeDialog : Window
     {

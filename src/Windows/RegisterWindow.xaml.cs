@@ -31,7 +31,8 @@ namespace Quavilia.Windows
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            // Like 277, this only works when the window was shown with ShowDialog.
+            // Like the DialogResult set in BtnRegister_Click, this only works when the window was
+            // shown with ShowDialog.
             DialogResult = false;
             Close();
         }

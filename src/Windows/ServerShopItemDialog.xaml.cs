@@ -251,15 +251,15 @@ namespace Quavilia.Windows
             });
 
             var stack = new StackPanel();
-            var nameRun = new TextBlock
+            var nameBlock = new TextBlock
             {
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = (Brush)FindResource("Text2"),
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            ItemSuggest.ApplyHighlightedName(nameRun, row.Name, _query);
-            stack.Children.Add(nameRun);
+            ItemSuggest.ApplyHighlightedName(nameBlock, row.Name, _query);
+            stack.Children.Add(nameBlock);
             stack.Children.Add(new TextBlock
             {
                 Text = "#" + row.MainKey,
@@ -369,10 +369,10 @@ namespace Quavilia.Windows
             if (parsed && _marketPrice is long mp && mp > 0)
             {
                 // Rounds up to a whole coin: 1,234,567 × 1.5 = 1,851,850.5, shown as 1,851,851.
-                decimal a = Math.Ceiling(mp * m);
+                decimal rounded = Math.Ceiling(mp * m);
                 // A result too large for a long leaves sellPrice at 0, so the banner shows a note
                 // instead of a price.
-                if (a <= long.MaxValue) sellPrice = (long)a;
+                if (rounded <= long.MaxValue) sellPrice = (long)rounded;
             }
 
             bool ok = sellPrice > 0;

@@ -81,14 +81,13 @@ namespace Quavilia.Windows
             MarketItemNames.EnsureLoadedAsync();
 
             // Defaults for a new item: visible, quantity 1, price 100, enchant level 0.
-            AdminShopItem o = existing ?? new AdminShopItem
+            _original = existing ?? new AdminShopItem
             {
                 IsVisible         = true,
                 QuantityPerPurchase = 1,
                 Price             = 100,
                 EnchantLevel      = 0
             };
-            _original = o;
 
             // Categories are sorted once here; this order drives both the picker and the fallback
             // choice. Subcategories are sorted per category each time their picker opens.
@@ -1236,13 +1235,13 @@ namespace Quavilia.Windows
             }
 
             // Stock chip.
-            long qty;
-            if (TGLimited.IsChecked == true && long.TryParse(TBStock.Text, out qty) && qty >= 0)
+            long stock;
+            if (TGLimited.IsChecked == true && long.TryParse(TBStock.Text, out stock) && stock >= 0)
             {
                 PvStockChip.Visibility = Visibility.Visible;
-                TBPvStock.Text = "Stock " + qty.ToString("N0") + " left";
+                TBPvStock.Text = "Stock " + stock.ToString("N0") + " left";
                 // 10 or fewer left shows red and more shows amber; 0 counts as 10 or fewer.
-                if (qty <= 10)
+                if (stock <= 10)
                 {
                     PvStockChip.Background  = (Brush)FindResource("RedSoft");
                     PvStockChip.BorderBrush = (Brush)FindResource("Red55");

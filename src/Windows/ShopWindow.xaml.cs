@@ -593,7 +593,7 @@ namespace Quavilia.Windows
       {
         // Runs on every exit path, including a declined reply or an exception. The buy button
         // comes back unless a limited item's known stock has reached zero. For example, a limited
-        // row at 1 left drops to 0 below and stays disabled.
+        // row at 1 left drops to 0 above and stays disabled.
         row.CanBuy = (row.StockRemaining is null or > 0) || !row.IsLimitedStock;
         btn.Content = originalContent;
       }
